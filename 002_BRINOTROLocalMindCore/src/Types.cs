@@ -1,0 +1,76 @@
+namespace BRINOTRO.LocalMind.Core;
+
+/// <summary>
+/// Smart LocalMind 状态机：统一状态词汇
+/// </summary>
+public enum LocalMindState
+{
+    NotConfigured,   // 未配置
+    RuntimeMissing,  // 未安装运行时
+    Stopped,         // 已停止
+    Starting,        // 启动中
+    Running,         // 运行中
+    Stopping,        // 停止中
+    Error            // 错误
+}
+
+/// <summary>
+/// Tiers run from least to most capable hardware, so the declared order matters if values are
+/// compared.
+/// </summary>
+public enum HardwareTier
+{
+    Limited,
+    Entry,
+    Light,
+    Balanced,
+    Flagship
+}
+
+/// <summary>
+/// Levels run from worst to best fit; code that compares them depends on this order.
+/// </summary>
+public enum FitLevel
+{
+    TooLarge,   // 无法运行
+    Tight,      // 勉强
+    Runnable,   // 可运行
+    Smooth,     // 流畅
+    Perfect     // 最佳
+}
+
+public enum DownloadStatus
+{
+    Queued,
+    Downloading,
+    Paused,
+    Verifying,
+    Completed,
+    Failed,
+    Canceled
+}
+
+public enum DownloadKind
+{
+    Model,
+    Runtime,
+    Other
+}
+
+public enum ModelRole
+{
+    Companion,
+    Assistant,
+    Reasoning,
+    Coding,
+    Light
+}
+
+public enum RecommendationGoal
+{
+    Companion,
+    Balanced,
+    Quality,
+    Light,
+    Reasoning
+}
