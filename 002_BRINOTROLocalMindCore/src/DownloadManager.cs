@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 /// <summary>
 /// 下载引擎：单链队列，HTTP Range 续传、SHA256 校验、速度/ETA、暂停/继续。
@@ -51,10 +51,10 @@ public sealed class DownloadManager : IDisposable
     {
         // The file name is sanitized and the path is checked to stay under modelsRoot before
         // anything is queued.
-        string target = Path.Combine(modelsRoot, LocalMindPaths.SafeFileName(file.FileName));
+        string target = Path.Combine(modelsRoot, LocMindPaths.SafeFileName(file.FileName));
         if (File.Exists(target))
             throw new InvalidOperationException("模型文件已存在，请在模型库中直接使用");
-        if (!LocalMindPaths.IsUnder(target, modelsRoot))
+        if (!LocMindPaths.IsUnder(target, modelsRoot))
             throw new InvalidOperationException("模型目标路径非法");
 
         var item = new DownloadItem
@@ -177,7 +177,7 @@ public sealed class DownloadManager : IDisposable
 
         if (item.ExpectedBytes > 0)
         {
-            long free = LocalMindPaths.GetFreeBytes(dir);
+            long free = LocMindPaths.GetFreeBytes(dir);
             // Keeps a margin of 10% of the expected size plus 200 MiB free; for a 4 GiB file that
             // is about 4.6 GiB. A reported free size of 0 is treated as unknown, and the check is
             // skipped.

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Text;
 
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 /// <summary>GGUF 文件头轻量解析（只读元数据，绝不触及张量数据）。</summary>
 public sealed class GgufMetadata

@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 /// <summary>导入 / 下载进度快照。</summary>
 public sealed record ImportProgress(double Percent, string Message);

@@ -1,25 +1,25 @@
-using BRINOTRO.LocalMind.Hardware;
-using BRINOTRO.LocalMind.Models;
-using BRINOTRO.LocalMind.Persona;
-using BRINOTRO.LocalMind.Recommend;
-using BRINOTRO.LocalMind.Runtime;
-using BRINOTRO.LocalMind.Security;
-using BRINOTRO.LocalMind.Server;
+using BRINOTRO.LocMind.Hardware;
+using BRINOTRO.LocMind.Models;
+using BRINOTRO.LocMind.Persona;
+using BRINOTRO.LocMind.Recommend;
+using BRINOTRO.LocMind.Runtime;
+using BRINOTRO.LocMind.Security;
+using BRINOTRO.LocMind.Server;
 using System.IO;
 using System.Text;
 
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 /// <summary>
 /// 本地服务门面：初始化、探测、模型库、运行时、下载与一键配置（UI 线程只调用这里的异步方法）
 /// </summary>
-public sealed class LocalMindService
+public sealed class LocMindService
 {
     /// <summary>
     /// Lazy gives one thread-safe instance, created on first access.
     /// </summary>
-    private static readonly Lazy<LocalMindService> LazyInstance = new(() => new LocalMindService());
-    public static LocalMindService Instance => LazyInstance.Value;
+    private static readonly Lazy<LocMindService> LazyInstance = new(() => new LocMindService());
+    public static LocMindService Instance => LazyInstance.Value;
 
     private readonly SemaphoreSlim _initGate = new(1, 1);
     private readonly SemaphoreSlim _scanGate = new(1, 1);
@@ -34,9 +34,9 @@ public sealed class LocalMindService
     private DownloadManager _downloads = null!;
     private RuntimeManager _runtimeManager = null!;
 
-    private LocalMindService()
+    private LocMindService()
     {
-        Config = LocalMindConfigStore.CreateDefault();
+        Config = LocMindConfigStore.CreateDefault();
         BuildNetworkLayer();
         // The server is created once and never replaced, so these subscriptions are made only here
         // and survive network rebuilds.
@@ -46,7 +46,7 @@ public sealed class LocalMindService
         _lastProxy = Config.Proxy;
     }
 
-    public LocalMindConfig Config { get; private set; }
+    public LocMindConfig Config { get; private set; }
     public HardwareProfile? Hardware { get; private set; }
     public RuntimeInfo? Runtime { get; private set; }
     public ModelScanResult? Library { get; private set; }
@@ -58,17 +58,17 @@ public sealed class LocalMindService
     public bool IsInitialized => _initialized;
     public string? InitError { get; private set; }
     public string ApiKey { get; private set; } = string.Empty;
-    public LocalMindEndpoint? Endpoint => Server.Endpoint;
+    public LocMindEndpoint? Endpoint => Server.Endpoint;
 
     #region 事件
 
     public event EventHandler? Initialized;
     public event EventHandler<ServerStatus>? StatusChanged;
-    public event EventHandler<LocalMindEndpoint?>? EndpointChanged;
+    public event EventHandler<LocMindEndpoint?>? EndpointChanged;
     public event EventHandler? LibraryChanged;
     public event EventHandler? DownloadsChanged;
     public event EventHandler<string>? LogLine;
-    public event EventHandler<LocalMindToast>? Toast;
+    public event EventHandler<LocMindToast>? Toast;
     public event EventHandler? ConfigSaved;
 
     #endregion
@@ -84,8 +84,8 @@ public sealed class LocalMindService
         try
         {
             if (_initialized) return;
-            LocalMindPaths.Ensure();
-            Config = await LocalMindConfigStore.LoadOrCreateAsync(ct).ConfigureAwait(false);
+            LocMindPaths.Ensure();
+            Config = await LocMindConfigStore.LoadOrCreateAsync(ct).ConfigureAwait(false);
             _lastHfEndpoint = Config.HfEndpoint;
             _lastProxy = Config.Proxy;
             // The network layer is rebuilt because the constructor built it from the default
@@ -164,7 +164,7 @@ public sealed class LocalMindService
     {
         try { DownloadsChanged?.Invoke(this, EventArgs.Empty); } catch { }
         if (item.Kind == DownloadKind.Model && item.Status == DownloadStatus.Completed)
-            Toast?.Invoke(this, new LocalMindToast($"{item.DisplayName} 下载完成，可在模型库中启动", false));
+            Toast?.Invoke(this, new LocMindToast($"{item.DisplayName} 下载完成，可在模型库中启动", false));
     }
 
     private void OnServerStatusChanged(object? sender, ServerStatus status)
@@ -189,9 +189,9 @@ public sealed class LocalMindService
         var raw = Server.GetStatus();
         // Any state other than ModelMissing is returned unchanged. ModelMissing is refined here:
         // no runtime means RuntimeMissing, and a remembered model means Stopped.
-        if (raw.State != LocalMindState.ModelMissing) return raw;
-        var state = Runtime == null ? LocalMindState.RuntimeMissing
-            : string.IsNullOrWhiteSpace(Config.LastModelPath) ? LocalMindState.ModelMissing : LocalMindState.Stopped;
+        if (raw.State != LocMindState.ModelMissing) return raw;
+        var state = Runtime == null ? LocMindState.RuntimeMissing
+            : string.IsNullOrWhiteSpace(Config.LastModelPath) ? LocMindState.ModelMissing : LocMindState.Stopped;
         return new ServerStatus
         {
             State = state,
@@ -472,7 +472,7 @@ public sealed class LocalMindService
         if (!SafeHttp.IsValidRepoId(repo)) throw new HfApiException("仓库格式应为 作者/仓库", 0, null);
         var entry = ModelCatalog.All.FirstOrDefault(e => e.Repo.Equals(repo, StringComparison.OrdinalIgnoreCase));
         var file = await Hf.ResolveGgufAsync(repo, preferredQuant, ct).ConfigureAwait(false);
-        var existingPath = Path.Combine(Config.EffectiveModelsRoot, LocalMindPaths.SafeFileName(file.FileName));
+        var existingPath = Path.Combine(Config.EffectiveModelsRoot, LocMindPaths.SafeFileName(file.FileName));
         // An already-present file is returned from the library without a download. If the scan
         // does not list it, the code falls through to re-register it and write its sidecar.
         if (File.Exists(existingPath))
@@ -488,10 +488,10 @@ public sealed class LocalMindService
         IProgress<double>? progress, CancellationToken ct)
     {
         Directory.CreateDirectory(Config.EffectiveModelsRoot);
-        var destPath = Path.Combine(Config.EffectiveModelsRoot, LocalMindPaths.SafeFileName(file.FileName));
+        var destPath = Path.Combine(Config.EffectiveModelsRoot, LocMindPaths.SafeFileName(file.FileName));
         // The file name comes from the remote listing, so the final path is checked to stay inside
         // the models root before anything is written.
-        if (!LocalMindPaths.IsUnder(destPath, Config.EffectiveModelsRoot))
+        if (!LocMindPaths.IsUnder(destPath, Config.EffectiveModelsRoot))
             throw new InvalidOperationException("模型目标路径非法");
         if (!File.Exists(destPath))
         {
@@ -587,7 +587,7 @@ public sealed class LocalMindService
     public async Task AddExternalRootAsync(string folder, CancellationToken ct = default)
     {
         await EnsureInitializedAsync(ct).ConfigureAwait(false);
-        var full = LocalMindPaths.Expand(folder);
+        var full = LocMindPaths.Expand(folder);
         if (!Directory.Exists(full)) throw new DirectoryNotFoundException("文件夹不存在");
         // The expanded path is both compared and stored, so different spellings of the same folder
         // can still be added twice.
@@ -631,7 +631,7 @@ public sealed class LocalMindService
 
     #region 服务控制
 
-    public async Task<LocalMindEndpoint> StartModelAsync(InstalledModel model, CancellationToken ct = default)
+    public async Task<LocMindEndpoint> StartModelAsync(InstalledModel model, CancellationToken ct = default)
     {
         await EnsureInitializedAsync(ct).ConfigureAwait(false);
         if (!model.CanStart) throw new InvalidOperationException(model.AvailabilityText);
@@ -659,7 +659,7 @@ public sealed class LocalMindService
         await Server.StopAsync(ct).ConfigureAwait(false);
     }
 
-    public async Task<LocalMindEndpoint> RestartServerAsync(CancellationToken ct = default)
+    public async Task<LocMindEndpoint> RestartServerAsync(CancellationToken ct = default)
     {
         await EnsureInitializedAsync(ct).ConfigureAwait(false);
         if (Runtime == null || !Runtime.IsUsable) throw new InvalidOperationException("推理运行时不可用");
@@ -751,20 +751,20 @@ public sealed class LocalMindService
         _runtimeManager?.UpdateSource(Config.RuntimeSource);
         var networkChanged = !Config.HfEndpoint.Equals(_lastHfEndpoint, StringComparison.OrdinalIgnoreCase)
                              || !Config.Proxy.Equals(_lastProxy, StringComparison.OrdinalIgnoreCase);
-        await LocalMindConfigStore.SaveAsync(Config, ct).ConfigureAwait(false);
+        await LocMindConfigStore.SaveAsync(Config, ct).ConfigureAwait(false);
         try { ConfigSaved?.Invoke(this, EventArgs.Empty); } catch { }
         if (!networkChanged) return;
         // The rebuild is deferred while downloads are active. The last-applied endpoint and proxy
         // stay stale, so a later save after the downloads finish detects the change and rebuilds.
         if (_downloads.HasActiveWork)
         {
-            Toast?.Invoke(this, new LocalMindToast("网络设置已保存，将在当前下载结束后生效", false));
+            Toast?.Invoke(this, new LocMindToast("网络设置已保存，将在当前下载结束后生效", false));
             return;
         }
         _lastHfEndpoint = Config.HfEndpoint;
         _lastProxy = Config.Proxy;
         BuildNetworkLayer();
-        Toast?.Invoke(this, new LocalMindToast("网络设置已生效", false));
+        Toast?.Invoke(this, new LocMindToast("网络设置已生效", false));
     }
 
     public bool SetHfToken(string? token)
@@ -773,7 +773,7 @@ public sealed class LocalMindService
         // passed on as a request to clear it.
         if (!string.IsNullOrWhiteSpace(token) && token.Trim().Length > 512) return false;
         var ok = SecretStore.SaveHfToken(token);
-        if (ok) Toast?.Invoke(this, new LocalMindToast(string.IsNullOrWhiteSpace(token) ? "已清除 HuggingFace Token" : "HuggingFace Token 已加密保存", false));
+        if (ok) Toast?.Invoke(this, new LocMindToast(string.IsNullOrWhiteSpace(token) ? "已清除 HuggingFace Token" : "HuggingFace Token 已加密保存", false));
         return ok;
     }
 
@@ -791,14 +791,14 @@ public sealed class LocalMindService
         await SaveConfigAsync(ct).ConfigureAwait(false);
     }
 
-    public void OpenModelsFolder() => LocalMindPaths.OpenFolder(Config.EffectiveModelsRoot);
+    public void OpenModelsFolder() => LocMindPaths.OpenFolder(Config.EffectiveModelsRoot);
     public void OpenModelLocation(InstalledModel model)
     {
-        if (!string.IsNullOrWhiteSpace(model.Path)) LocalMindPaths.RevealFile(model.Path);
-        else if (!string.IsNullOrWhiteSpace(model.Folder)) LocalMindPaths.OpenFolder(model.Folder);
+        if (!string.IsNullOrWhiteSpace(model.Path)) LocMindPaths.RevealFile(model.Path);
+        else if (!string.IsNullOrWhiteSpace(model.Folder)) LocMindPaths.OpenFolder(model.Folder);
     }
-    public void OpenRuntimeFolder() => LocalMindPaths.OpenFolder(Runtime?.Home ?? LocalMindPaths.RuntimeRoot);
-    public void OpenLogsFolder() => LocalMindPaths.OpenFolder(LocalMindPaths.LogsDir);
+    public void OpenRuntimeFolder() => LocMindPaths.OpenFolder(Runtime?.Home ?? LocMindPaths.RuntimeRoot);
+    public void OpenLogsFolder() => LocMindPaths.OpenFolder(LocMindPaths.LogsDir);
 
     /// <summary>生成脱敏诊断报告（不含对话正文与 Token）</summary>
     public string BuildDiagnostics()
@@ -807,7 +807,7 @@ public sealed class LocalMindService
         sb.AppendLine("BRINOTRO LocalMind 诊断");
         sb.AppendLine($"时间: {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
         sb.AppendLine($"模块版本: 1.0.0  {Hardware?.OsDescription}");
-        sb.AppendLine($"配置: {LocalMindPaths.ConfigFile}");
+        sb.AppendLine($"配置: {LocMindPaths.ConfigFile}");
         sb.AppendLine($"模型库: {Config.EffectiveModelsRoot}");
         sb.AppendLine($"外部目录: {(Config.ExternalRoots.Count == 0 ? "无" : string.Join("; ", Config.ExternalRoots))}");
         sb.AppendLine($"HuggingFace: {Config.HfEndpoint}  Token={(HasHfToken ? "已配置" : "未配置")}");

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 /// <summary>精选模型目录条目。以下数据为编写时的工程估算。</summary>
 public sealed class CatalogEntry

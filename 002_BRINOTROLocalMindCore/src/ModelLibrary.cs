@@ -2,7 +2,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
 using System.Text.Json;
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 /// <summary>
 /// 本地模型库：扫描 Models 目录与已登记的外部目录中的 .gguf 文件，缓存元数据索引，
@@ -239,7 +239,7 @@ public sealed class ModelLibrary
             index++;
             progress?.Report(new ImportProgress((index - 1) * 100.0 / total, "导入 " + Path.GetFileName(source) + "…"));
 
-            var target = Path.Combine(modelsRoot, LocalMindPaths.SafeFileName(Path.GetFileName(source)));
+            var target = Path.Combine(modelsRoot, LocMindPaths.SafeFileName(Path.GetFileName(source)));
             // Equality here means the same length and the same last-write time. If both match, the
             // existing file is kept and no copy is made.
             if (File.Exists(target) && !FilesEqual(source, target))
@@ -277,7 +277,7 @@ public sealed class ModelLibrary
         {
             var part = Path.Combine(dir, $"{prefix}-{i:00000}-of-{count:00000}.gguf");
             if (!File.Exists(part)) continue;
-            var target = Path.Combine(modelsRoot, LocalMindPaths.SafeFileName(Path.GetFileName(part)));
+            var target = Path.Combine(modelsRoot, LocMindPaths.SafeFileName(Path.GetFileName(part)));
             // Later parts go under their own names even when the first part got a unique name. A
             // part already present with that name is not copied again.
             if (!File.Exists(target))
@@ -351,7 +351,7 @@ public sealed class ModelLibrary
     {
         // Only non-external models inside the models root are deleted. Any other model is left
         // untouched, and no error is raised.
-        if (!model.IsExternal && LocalMindPaths.IsUnder(model.Path, modelsRoot))
+        if (!model.IsExternal && LocMindPaths.IsUnder(model.Path, modelsRoot))
         {
             try
             {
@@ -437,7 +437,7 @@ public sealed class ModelLibrary
     {
         try
         {
-            var json = await AtomicFile.ReadAllTextOrNullAsync(LocalMindPaths.LibraryIndexFile, ct).ConfigureAwait(false);
+            var json = await AtomicFile.ReadAllTextOrNullAsync(LocMindPaths.LibraryIndexFile, ct).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(json)) return new Dictionary<string, CachedModel>(StringComparer.OrdinalIgnoreCase);
             var file = JsonSerializer.Deserialize<LibraryCacheFile>(json, AtomicFile.JsonOptions);
             // A duplicate path in the file makes ToDictionary throw. The catch below then returns
@@ -458,7 +458,7 @@ public sealed class ModelLibrary
             // Schema is fixed at 1, and LoadCacheAsync does not check it.
             var file = new LibraryCacheFile { Schema = 1, ScannedAt = DateTime.Now, Models = cache.Values.ToList() };
             var json = JsonSerializer.Serialize(file, AtomicFile.JsonOptions);
-            await AtomicFile.WriteAllTextAsync(LocalMindPaths.LibraryIndexFile, json, ct).ConfigureAwait(false);
+            await AtomicFile.WriteAllTextAsync(LocMindPaths.LibraryIndexFile, json, ct).ConfigureAwait(false);
         }
         catch
         {

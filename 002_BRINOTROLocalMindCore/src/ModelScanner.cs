@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 public sealed class InstalledModel
 {

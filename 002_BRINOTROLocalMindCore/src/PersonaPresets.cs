@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 /// <summary>
 /// Built-in persona table. Get falls back to the entry with IsDefault, so exactly one entry must
@@ -105,7 +105,7 @@ public static class PersonaPresets
         ?? All.First(p => p.IsDefault);
 
     /// <summary>把人格的推理参数写回配置。</summary>
-    public static void ApplyTo(LocalMindConfig config)
+    public static void ApplyTo(LocMindConfig config)
     {
         // Overwrites any user-tuned Temperature, TopP and MaxTokens with the preset's values; an
         // unknown persona applies the default's numbers.

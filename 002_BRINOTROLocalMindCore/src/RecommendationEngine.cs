@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 public sealed record CatalogRecommendation(
     CatalogEntry Entry,

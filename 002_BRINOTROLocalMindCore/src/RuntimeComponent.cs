@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 /// <summary>发布中的一个可下载文件。</summary>
 public sealed class RuntimeAsset

@@ -3,14 +3,14 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace BRINOTRO.LocalMind.Core;
+namespace BRINOTRO.LocMind.Core;
 
 public static class SecretStore
 {
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("BRINOTRO.LocalMind.v1");
 
-    public static string ApiKeyPath => Path.Combine(LocalMindPaths.SecretsDir, "api-key.bin");
-    public static string HfTokenPath => Path.Combine(LocalMindPaths.SecretsDir, "hf-token.bin");
+    public static string ApiKeyPath => Path.Combine(LocMindPaths.SecretsDir, "api-key.bin");
+    public static string HfTokenPath => Path.Combine(LocMindPaths.SecretsDir, "hf-token.bin");
 
     public static string GetOrCreateApiKey()
     {
@@ -63,7 +63,7 @@ public static class SecretStore
         error = null!;
         try
         {
-            Directory.CreateDirectory(LocalMindPaths.SecretsDir);
+            Directory.CreateDirectory(LocMindPaths.SecretsDir);
             var data = Encoding.UTF8.GetBytes(value);
             var cipher = ProtectedData.Protect(data, Entropy, DataProtectionScope.CurrentUser);
             var tmp = path + ".tmp";

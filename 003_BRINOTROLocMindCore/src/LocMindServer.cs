@@ -57,6 +57,7 @@ public sealed class ServerStatus
         LocMindState.Stopping => "停止中",
         LocMindState.Stopped => "未启动",
         LocMindState.RuntimeMissing => "缺少运行时",
+        LocMindState.ModelMissing => "未选择模型",
         LocMindState.NotConfigured => "待配置",
         LocMindState.Error => "异常",
         _ => "未知",

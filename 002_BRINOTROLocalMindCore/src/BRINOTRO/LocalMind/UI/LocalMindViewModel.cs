@@ -8,10 +8,10 @@ using System.Text.Json;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using BRINOTRO.LocalMind.Core;
+using BRINOTRO.LocMind.Core;
 using System.Threading;
 
-namespace BRINOTRO.LocalMind.UI;
+namespace BRINOTRO.LocMind.UI;
 
 /// <summary>LocalMind 主窗口 ViewModel：一键配置、模型库、远程搜索与试聊。</summary>
 public sealed class LocalMindViewModel : ObservableObject, IDisposable
@@ -67,7 +67,7 @@ public sealed class LocalMindViewModel : ObservableObject, IDisposable
         // The dispatcher is captured when the view model is built. Every service event is later
         // posted back to it, so the view model must be created on the UI thread.
         _dispatcher = Dispatcher.CurrentDispatcher;
-        Service = LocalMindService.Instance;
+        Service = LocMindService.Instance;
         _selectedPersona = PersonaPresets.Get(Service.Config.Persona);
         _selectedGoal = GoalOptions[0];
         // notify is false because no binding is attached yet during construction. The value is
@@ -201,8 +201,8 @@ public sealed class LocalMindViewModel : ObservableObject, IDisposable
         Service.Toast += OnServiceToast;
     }
 
-    public LocalMindService Service { get; }
-    public LocalMindConfig Config => Service.Config;
+    public LocMindService Service { get; }
+    public LocMindConfig Config => Service.Config;
     public ObservableCollection<NavItem> NavItems { get; }
     public ObservableCollection<CatalogRecommendation> Recommendations { get; } = new();
     public ObservableCollection<InstalledModel> Models { get; } = new();
@@ -501,7 +501,7 @@ public sealed class LocalMindViewModel : ObservableObject, IDisposable
     {
         get
         {
-            var free = LocalMindPaths.GetFreeBytes(Config.EffectiveModelsRoot);
+            var free = LocMindPaths.GetFreeBytes(Config.EffectiveModelsRoot);
             // A zero or negative value from GetFreeBytes is treated as unknown rather than shown
             // as 0 bytes.
             return free > 0 ? "可用 " + ModelMetrics.FormatBytes(free) : "可用空间未知";
@@ -1702,7 +1702,7 @@ public sealed class LocalMindViewModel : ObservableObject, IDisposable
     private void OnServiceDownloadsChanged(object? sender, EventArgs e) =>
         _dispatcher.BeginInvoke(new Action(RefreshDownloads));
 
-    private void OnServiceToast(object? sender, LocalMindToast toast) =>
+    private void OnServiceToast(object? sender, LocMindToast toast) =>
         _dispatcher.BeginInvoke(new Action(() => ShowToast(toast.Message, toast.IsError)));
 
     public void Dispose()
