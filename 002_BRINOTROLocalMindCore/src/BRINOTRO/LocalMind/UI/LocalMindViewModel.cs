@@ -9,6 +9,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using BRINOTRO.LocMind.Core;
+using BRINOTRO.LocMind.Models;
+using BRINOTRO.LocMind.Persona;
+using BRINOTRO.LocMind.Recommend;
 using System.Threading;
 
 namespace BRINOTRO.LocMind.UI;
@@ -1577,7 +1580,7 @@ public sealed class LocalMindViewModel : ObservableObject, IDisposable
             long lastNotify = 0;
             // The text is updated on every piece. The scroll event is throttled to at most once
             // every 60 ms of elapsed time.
-            await foreach (var piece in Service.ChatStreamAsync(history, cancellationToken: _chatCts.Token))
+            await foreach (var piece in Service.ChatStreamAsync(history, ct: _chatCts.Token))
             {
                 buffer.Append(piece);
                 assistant.Text = buffer.ToString();

@@ -1,0 +1,45 @@
+using System.IO;
+using BRINOTRO.LocMind.Core;
+using Xunit;
+
+namespace BRINOTRO.Tests.LocMind;
+
+/// <summary>模型库扫描与启动，经由托盘使用的 LocMindService 单例（LocMindHost.StartBestModelAsync 的路径）。</summary>
+[Collection("LocMind")]
+public sealed class LocMindLibraryTests
+{
+    [Fact]
+    public async Task Service_ScansModelsFolder_PicksBestModel_AndStartReportsMissingRuntime()
+    {
+        var root = LocMindPaths.ModelsDir;
+        Directory.CreateDirectory(root);
+        const long size = 600 * 1024;
+        LocMindTestData.WriteGguf(Path.Combine(root, "tiny-chat-Q8_0.gguf"), "Tiny Chat", 8192, 24, 15, size);
+        LocMindTestData.WriteGguf(Path.Combine(root, "big-00001-of-00002.gguf"), "Big", 4096, 32, 15, size);
+        LocMindTestData.WriteGguf(Path.Combine(root, "big-00002-of-00002.gguf"), "Big", 4096, 32, 15, size);
+        File.WriteAllBytes(Path.Combine(root, "broken.gguf"), new byte[1024]);
+
+        var svc = LocMindService.Instance;
+        await svc.InitializeAsync();
+        var scan = await svc.RefreshLibraryAsync(force: true);
+
+        // 小于 512 KiB 的文件与非首片的分片被跳过；首片列出但不能启动。
+        Assert.Equal(2, scan.Models.Count);
+        Assert.Equal(2, scan.Skipped);
+        Assert.False(scan.Models.Single(m => m.IsMultiPart).CanStart);
+        var tiny = scan.Models.Single(m => !m.IsMultiPart);
+        Assert.Equal("Tiny Chat", tiny.DisplayName);
+        Assert.Equal("Q8_0", tiny.Quant);         // 文件名优先于头部的 file_type
+        Assert.Equal(8192, tiny.ContextLength);
+        Assert.Equal(0.49, tiny.ParamsB);
+
+        var best = svc.GetBestInstalledModel();
+        Assert.Equal(tiny.Path, best?.Path);
+
+        // 这里没有 llama.cpp 运行时：启动不拉起任何进程，而是报告缺少运行时。
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => svc.StartModelAsync(best!));
+        Assert.Contains("运行时", ex.Message);
+        Assert.False(svc.Server.IsRunning);
+        Assert.Equal(LocMindState.RuntimeMissing, svc.GetStatus().State);
+    }
+}

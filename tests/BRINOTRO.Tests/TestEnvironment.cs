@@ -1,0 +1,21 @@
+using System.Runtime.CompilerServices;
+
+namespace BRINOTRO.Tests;
+
+/// <summary>
+/// The program keeps its files under ApplicationData and LocalApplicationData (on Linux XDG_CONFIG_HOME and
+/// XDG_DATA_HOME), resolved once per process. Before any test touches them, both point at a temp folder,
+/// so no test writes into the user's folders; the folder is deleted when the run ends.
+/// </summary>
+internal static class TestEnvironment
+{
+    [ModuleInitializer]
+    internal static void RedirectAppFolders()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var dir = Directory.CreateTempSubdirectory("brinotro-tests-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(dir, "data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(dir, "config")).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(dir, true); } catch { } };
+    }
+}
