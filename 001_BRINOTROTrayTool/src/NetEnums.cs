@@ -12,6 +12,8 @@ public enum CandidateSource
     Cache = 3,
     UpnP = 4,
     AdaptiveScan = 5,
+    /// <summary>A peer the user added by hand.</summary>
+    AddUserGc = 6,
 }
 
 /// <summary>
@@ -41,29 +43,35 @@ public enum DeadConnAction
     ProbesSent = 1,
 }
 
-public enum FirewallStatus
-{
-    OK = 0,
-    RulesMissing = 1,
-    Inaccessible = 2,
-    NoAdminAccess = 3,
-    Repaired = 4,
-    PreInstalled = 5,
-}
-
 public enum PathSwitchReason
 {
     RttExceeded = 0,
     PacketLoss = 1,
     Disconnected = 2,
     Manual = 3,
+    ConnectionTimeout = 4,
+    HighPacketLoss = 5,
+    HighRtt = 6,
 }
 
-public enum UPnPMappingStatus
+namespace BRINOTRO.TrayTool.TTNet.Events
 {
-    OK = 0,
-    Partial = 1,
-    Unsupported = 2,
-    Disabled = 3,
-    Failed = 4,
+    public enum FirewallStatus
+    {
+        OK = 0,
+        RulesMissing = 1,
+        Inaccessible = 2,
+        NoAdminAccess = 3,
+        Repaired = 4,
+        PreInstalled = 5,
+    }
+
+    public enum UPnPMappingStatus
+    {
+        OK = 0,
+        Partial = 1,
+        Unsupported = 2,
+        Disabled = 3,
+        Failed = 4,
+    }
 }

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using BRINOTRO.TrayTool.Auth.Lfv;
 using BRINOTRO.TrayTool.Config;
-using BRINOTRO.TrayTool.UI.Verification;
 using BRINOTRO.TrayTool.Utils;
 
 namespace BRINOTRO.TrayTool.Auth;

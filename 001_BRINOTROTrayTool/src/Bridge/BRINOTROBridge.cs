@@ -5,29 +5,12 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using BRINOTRO.AgentRuntime;
-using BRINOTRO.AgentRuntime.Heartbeat;
-using BRINOTRO.AgentRuntime.Context;
-using BRINOTRO.AgentRuntime.Security;
-using BRINOTRO.AgentRuntime.Gateway;
-using BRINOTRO.AgentRuntime.Tools;
-using BRINOTRO.AgentRuntime.Storage;
-using BRINOTRO.LocMind.ContextHub.MCP;
-using BRINOTRO.LocMind.DualModel;
-using BRINOTRO.LocMind.SharedStorage;
-using BRINOTRO.LocMind.DataSource;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.IPC;
 using BRINOTRO.TrayTool.Core;
-using BRINOTRO.TrayTool.Delegation;
-using BRINOTRO.TrayTool.Agent;
 using BRINOTRO.TrayTool.Bridge.Kernel;
 using BRINOTRO.TrayTool.Utils;
 using BRINOTRO.TrayTool.Bridge.Rpa;
-using BRINOTRO.TrayTool.Bridge.Tools;
-using BRINOTRO.TrayTool.Bridge.Llm;
-using BRINOTRO.TrayTool.Utils.OpenSource;
-using BRINOTRO.TrayTool.OpenSource;
 
 // ══════════════════════════════════════════════════════════════════════════════
 // BRINOTROBridge.cs — TrayTool 与各开源引擎的统一 IPC 桥接器

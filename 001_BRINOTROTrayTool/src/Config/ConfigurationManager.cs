@@ -326,10 +326,10 @@ public sealed class ConfigurationManager
             var id = fileName.ToLowerInvariant().Replace(" ", "_");
             if (!seen.Add(id)) continue;
             result.Add(new SkinEntry(
-                id: id,
-                displayName: fileName,
-                apkPath: apkPath,
-                isCurrent: id == AppState.Instance.CurrentSkinId
+                Id: id,
+                Name: fileName,
+                Path: apkPath,
+                IsCurrent: id == AppState.Instance.CurrentSkinId
             ));
         }
     }

@@ -28,6 +28,10 @@ public enum ConnectorStatus
     Ready = 2,
     Active = 3,
     Error = 4,
+    // The names AppState and ConnectorRegistry read for the states the connectors set.
+    Connected = Ready,
+    Live = Active,
+    Streaming = Active,
 }
 
 /// <summary>

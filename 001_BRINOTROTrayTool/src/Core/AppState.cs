@@ -491,7 +491,7 @@ public sealed class AppState : INotifyPropertyChanged
     public bool IsUnityRunning => UnityProcessId > 0;
 
     /// <summary>当前是否处于可操作状态（就绪或监控中）。</summary>
-    public bool IsOperational => RunState is AppRunState.Ready or AppRunState.Monitoring;
+    public bool IsOperational => RunState is AppRunState.Standby or AppRunState.Monitoring;
 
     /// <summary>IPC 管道是否就绪（已启动监控且已连通）。</summary>
     public bool IsIpcReady => RunState == AppRunState.Monitoring && IpcConnected;
@@ -506,8 +506,8 @@ public sealed class AppState : INotifyPropertyChanged
     }
 
     /// <summary>当前是否已获得合法授权。</summary>
-    public bool IsLicensed => _licenseStatus is Auth.LicenseStatus.Active or Auth.LicenseStatus.Grace
-        or Auth.LicenseStatus.Trial or Auth.LicenseStatus.Offline;
+    public bool IsLicensed => _licenseStatus is Auth.LicenseStatus.Valid or Auth.LicenseStatus.SoftWarning
+        or Auth.LicenseStatus.Offline;
 
     /// <summary>三层桥接总状态。</summary>
     public BridgeState BridgeState

@@ -20,4 +20,5 @@ public enum NativeChannelState
     Disconnected = 4,
     Reconnecting = 5,
     Stopped = 6,
+    ExtensionModeActive = 7,
 }

@@ -34,8 +34,10 @@ public static class FoxBridgeRelayEntry
     /// 在 stdin/stdout 与 pipe 之间双向转发 Native Messaging 帧。
     /// </summary>
     /// <param name="ct">取消令牌</param>
+    /// <param name="chromeInput">Chrome 侧输入流（默认 stdin）</param>
+    /// <param name="chromeOutput">Chrome 侧输出流（默认 stdout）</param>
     /// <returns>进程退出码（0 = 正常结束）</returns>
-    public static async Task<int> RunRelayAsync(CancellationToken ct = default)
+    public static async Task<int> RunRelayAsync(CancellationToken ct = default, Stream? chromeInput = null, Stream? chromeOutput = null)
     {
         Log("中继进程启动，连接主实例...");
 
@@ -87,8 +89,8 @@ public static class FoxBridgeRelayEntry
         }
 
         // Chrome stdin/stdout
-        Stream? chromeIn  = Console.OpenStandardInput();
-        Stream? chromeOut = Console.OpenStandardOutput();
+        Stream? chromeIn  = chromeInput ?? Console.OpenStandardInput();
+        Stream? chromeOut = chromeOutput ?? Console.OpenStandardOutput();
 
         // 双流双向中继：stdin->pipe 和 pipe->stdout
         using var relayCts = CancellationTokenSource.CreateLinkedTokenSource(ct);

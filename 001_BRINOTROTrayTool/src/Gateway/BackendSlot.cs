@@ -586,7 +586,7 @@ public sealed class BackendSlot : IDisposable
         LastProbeTime: _lastProbeTime,
         LastError: _lastError,
         Enabled: Enabled,
-        RateLimitCooldownExpires: CooldownExpiresAt);
+        CooldownExpiresAt: CooldownExpiresAt);
 
     private HttpRequestMessage CreateRequest(HttpMethod method, string url)
     {

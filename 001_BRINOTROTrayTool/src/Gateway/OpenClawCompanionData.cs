@@ -18,10 +18,4 @@ internal readonly record struct WsProbeResult(WsProbeStatus Status, bool Support
     public static WsProbeResult Timeout => new(WsProbeStatus.Timeout, SupportsDeviceId: false);
 }
 
-/// <summary>OpenClaw 进程探活结果。</summary>
-public sealed record OpenClawProbeResult(
-    bool IsAlive, int Port, string GatewayBaseUrl, string WsUrl,
-    string Token, string ClientId, string IntegrationMode,
-    bool SupportsDeviceId = false,
-    string HttpApiUrl = "",
-    bool HttpApiAlive = false);
+// OpenClawProbeResult: the copy built is the one in GatewayIntegrationService.cs (with BaseUrl, which its callers use).

@@ -61,6 +61,13 @@ public static class RouterDiagLog
     public static void Data(string slotId, string phase, string label, string data)
         => Write("DATA", slotId, phase, $"[{label}] {data}");
 
+    /// <summary>Diagnostic detail (configuration dumps and the like).</summary>
+    public static void Diag(string slotId, string phase, string msg)
+        => Write("DIAG", slotId, phase, msg);
+
+    /// <summary>Path of this session's log file (empty when it could not be created).</summary>
+    public static string LogPath { get { EnsureInitialized(); return _logFilePath ?? string.Empty; } }
+
     /// <summary>Write session banner (call once at startup for each new session).</summary>
     public static void WriteSessionBanner()
     {

@@ -105,13 +105,13 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 slotId:            "oc-ws",
                 kind:              BackendKind.OcWs,
                 priority:          10,
-                displayName:       "OpenClaw WS（对话路径）",
+                label:             "OpenClaw WS（对话路径）",
                 baseUrl:           string.Empty,         // WS 槽无 HTTP URL
                 model:             cfg.Gateway.PrimaryModel,
                 apiKey:            cfg.Gateway.ApiKey,
                 probeTimeoutMs:    r.OcWs.ProbeTimeoutMs,
                 enabled:           true,
-                probeProvider:     "");
+                wsUrl:             "");
             _slots.Add(slot);
             RouterDiagLog.Info("oc-ws", "BUILD", "槽位已建立  priority=10  host=" + r.OcWs.Host);
         }
@@ -123,13 +123,13 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 slotId:            "oc-http-api",
                 kind:              BackendKind.OcHttpApi,
                 priority:          20,
-                displayName:       "OpenClaw HTTP API（Agent 路径）",
+                label:             "OpenClaw HTTP API（Agent 路径）",
                 baseUrl:           r.OcHttpApi.BaseUrl,
                 model:             r.OcHttpApi.Model,
                 apiKey:            r.OcHttpApi.ApiKey,
                 probeTimeoutMs:    r.OcHttpApi.ProbeTimeoutMs,
                 enabled:           true,
-                probeProvider:     "",
+                wsUrl:             "",
                 true,
                 r.OcHttpApi.VerifyWithModelList);
             _slots.Add(slot);
@@ -153,13 +153,13 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 slotId:             custom.Id,
                 kind:               kind,
                 priority:           custom.Priority,
-                displayName:        custom.DisplayName,
+                label:              custom.DisplayName,
                 baseUrl:            custom.BaseUrl,
                 model:              custom.Model,
                 apiKey:             custom.ApiKey,
                 probeTimeoutMs:     custom.ProbeTimeoutMs,
                 enabled:            custom.Enabled,
-                probeProvider:      "",
+                wsUrl:              "",
                 extraHeaders:       custom.ExtraHeaders,
                 enabledForAgent:    custom.EnabledForAgent);
             _slots.Add(slot);
@@ -174,13 +174,13 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 slotId:            "ollama-local",
                 kind:              BackendKind.OllamaLocal,
                 priority:          30,
-                displayName:       "Ollama 本地（全功能兜底）",
+                label:             "Ollama 本地（全功能兜底）",
                 baseUrl:           r.Ollama.BaseUrl,
                 model:             r.Ollama.Model,
                 apiKey:            string.Empty,
                 probeTimeoutMs:    r.Ollama.ProbeTimeoutMs,
                 enabled:           true,
-                probeProvider:     "",
+                wsUrl:             "",
                 r.Ollama.VerifyModelExists);
             _slots.Add(slot);
             RouterDiagLog.Info("ollama-local", "BUILD",
@@ -200,13 +200,13 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 slotId:            "official-relay",
                 kind:              BackendKind.OfficialRelay,
                 priority:          50,
-                displayName:       "官方兜底中转（内置 Token 池）",
+                label:             "官方兜底中转（内置 Token 池）",
                 baseUrl:           "http://127.0.0.1:3001/v1/chat/completions",
                 model:             "brinotro-chat",
                 apiKey:            string.Empty,
                 probeTimeoutMs:    8000,
                 enabled:           true,
-                probeProvider:     "");
+                wsUrl:             "");
             _slots.Add(slot);
             RouterDiagLog.Info("official-relay", "BUILD",
                 "官方中转兜底槽位已建立  priority=50  url=TDC  tokenPool=20");
@@ -221,13 +221,13 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
             slotId:         "offline",
             kind:           BackendKind.OfflineFallback,
             priority:       99,
-            displayName:    "离线文本兜底",
+            label:          "离线文本兜底",
             baseUrl:        string.Empty,
             model:          string.Empty,
             apiKey:         string.Empty,
             probeTimeoutMs: 100,
             enabled:        true,
-            probeProvider:  "");
+            wsUrl:          "");
 
         // Sorting ascending by priority is what makes both resolvers pick the highest-priority
         // slot: they walk _slots in order and return the first match. Custom slots take their
@@ -299,7 +299,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
             ActiveAgentSlotId: ActiveAgentSlotId,
             ActiveChatSlotId:  ActiveChatSlotId,
             Slots:             allSlots,
-            LastProbeTime:     _lastFullProbeTime,
+            LastFullProbeTime: _lastFullProbeTime,
             Mode:              _routerCfg.Mode);
     }
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
-using BRINOTRO.TrayTool.Core.Constants;
 
 namespace BRINOTRO.TrayTool.IPC;
 

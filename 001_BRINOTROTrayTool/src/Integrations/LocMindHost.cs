@@ -75,7 +75,7 @@ public sealed class LocMindHost
     /// 初始化 LocMind 并按配置启动模型（后台），随后同步路由槽位与事件订阅。
     /// _initTask 赋值在 _initLock 内完成，重复调用等同等待同一个初始化任务。
     /// </summary>
-    public Task EnsureInitializedAsync(bool autoStart)
+    public Task EnsureInitializedAsync(bool autoStart = false)
     {
         lock (_initLock)
         {
@@ -164,7 +164,7 @@ public sealed class LocMindHost
     /// 为 false 时只写入配置，不通知 Router。
     /// </param>
     /// <param name="force">true 时忽略签名去重，强制执行同步。</param>
-    public async Task SyncRouterSlotAsync(bool probe, bool force = false)
+    public async Task SyncRouterSlotAsync(bool probe = true, bool force = false)
     {
         // Checked before taking the gate, so a sync already queued on _syncGate when shutdown
         // begins still runs to completion.

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using BRINOTRO.TrayTool.TTNet.Diagnostics;
 using BRINOTRO.TrayTool.TTNet.Events;
-using BRINOTRO.TrayTool.TTNet.Protocol;
-using BRINOTRO.TrayTool.TTNet.Peer;
 
 namespace BRINOTRO.TrayTool.TTNet;
 

@@ -7,10 +7,7 @@ using System.Threading.Tasks;
 using BRINOTRO.TrayTool.TTNet.Config;
 using BRINOTRO.TrayTool.TTNet.Diagnostics;
 using BRINOTRO.TrayTool.TTNet.Events;
-using BRINOTRO.TrayTool.TTNet.Peer;
 using BRINOTRO.TrayTool.TTNet.Pro.Co;
-using BRINOTRO.TrayTool.TTNet.Protocol;
-using BRINOTRO.TrayTool.TTNet.Vst;
 using BRINOTRO.TrayTool.Tray;
 
 using TAVisibleToolTip = System.Windows.Forms.ToolTipIcon;

@@ -9,6 +9,7 @@ using BRINOTRO.TrayTool.TTNet.Events;
 using BRINOTRO.TrayTool.TTNet.Pro.Discovery;
 using BRINOTRO.TrayTool.TTNet.Registry;
 using BRINOTRO.TrayTool.UI;
+using BRINOTRO.TrayTool.UI;
 
 namespace BRINOTRO.TrayTool.TTNet;
 

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using BRINOTRO.TrayTool.TTNet.Crypto;
-using BRINOTRO.TrayTool.TTNet.Protocol;
-using BRINOTRO.TrayTool.TTNet.Peer;
 using System.Net.Sockets;
 using BRINOTRO.TrayTool.TTNet.Events;
 

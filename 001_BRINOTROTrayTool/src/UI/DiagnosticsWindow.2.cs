@@ -13,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using BRINOTRO.TrayTool.Bridge.Integration;
 using BRINOTRO.TrayTool.Bridge.Kernel;
 using BRINOTRO.TrayTool.Bridge.Rpa;
 using BRINOTRO.TrayTool.Bridge.Rpa.McpFox;
@@ -557,19 +556,7 @@ namespace BRINOTRO.TrayTool.UI
                     return;
                 }
                 var vms = scheduler.GetAllTasks()
-                    .Select(t => new CronTaskVm
-                    {
-                        TaskId = t.TaskId,
-                        Name = t.Name,
-                        CronExpression = t.CronExpression,
-                        Status = t.Status,
-                        StatusDisplay = StatusDisplay(t.Status),
-                        LastRunTimeDisplay = t.LastRunTime?.ToLocalTime().ToString("HH:mm:ss") ?? "--",
-                        NextRunTimeDisplay = t.NextRunTime?.ToLocalTime().ToString("MM-dd HH:mm") ?? "--",
-                        RunCount = t.RunCount,
-                        FailureCount = t.FailureCount,
-                        LastError = t.LastError,
-                    }).ToList();
+                    .Select(ToCronTaskVm).ToList();
                 DgTask_Cron.ItemsSource = vms;
             }
             catch (Exception ex)

@@ -172,20 +172,20 @@ namespace BRINOTRO.TrayTool.UI
         /// Fire-and-forget dispatch at Background priority, so a status change posted just after an
         /// AppendLog lands after that log line, and callers off the UI thread can use it.
         /// </summary>
-        private void SetStatus(string text, bool running = false)
+        private void SetStatus(string text, bool isLoading = false)
         {
             Dispatcher.InvokeAsync(() =>
             {
                 TxtStatus.Text = text;
                 // _isRunning is only flipped inside the dispatched callback, so for a short moment
                 // after SetStatus(..., true) returns, another click can still see it as false.
-                _isRunning = running;
+                _isRunning = isLoading;
                 EllStatus.Fill = new SolidColorBrush(
-                    running ? Color.FromRgb(110, 231, 183) : Color.FromRgb(64, 64, 80));
-                BtnRunAll.IsEnabled = !running;
+                    isLoading ? Color.FromRgb(110, 231, 183) : Color.FromRgb(64, 64, 80));
+                BtnRunAll.IsEnabled = !isLoading;
                 // The elapsed clock restarts from zero on every running status; a second run
                 // started while one is active resets the displayed time.
-                if (running) { _startTime = DateTime.Now; _elapsedTimer.Start(); }
+                if (isLoading) { _startTime = DateTime.Now; _elapsedTimer.Start(); }
                 else _elapsedTimer.Stop();
             }, DispatcherPriority.Background);
         }

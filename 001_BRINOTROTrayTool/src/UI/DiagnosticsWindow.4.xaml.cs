@@ -210,7 +210,7 @@ public partial class DiagnosticsWindow
             };
             // An empty or null ID is read as the scheduler not being initialized, and nothing is
             // refreshed.
-            var tempId = await WebCronScheduler.Instance.AddTaskAsync(def, CancellationToken.None, enable: true);
+            var tempId = await WebCronScheduler.Instance.AddTaskAsync(def, CancellationToken.None);
             if (string.IsNullOrEmpty(tempId))
             {
                 AppendLog("创建任务失败: WebCronScheduler 尚未初始化（WebCompanion 未启用）", "WARN");

@@ -14,7 +14,6 @@ using BRINOTRO.TrayTool.TTNet.Facade;
 using BRINOTRO.TrayTool.TTNet.Pro;
 using BRINOTRO.TrayTool.TTNet.Pro.Discovery;
 using BRINOTRO.TrayTool.TTNet.Pro.Connection;
-using BRINOTRO.TrayTool.TTNet.Pro.Models;
 using BRINOTRO.TrayTool.TTNet.Diagnostics;
 
 namespace BRINOTRO.TrayTool.UI

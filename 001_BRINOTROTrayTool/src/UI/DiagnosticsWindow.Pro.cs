@@ -248,7 +248,7 @@ public partial class DiagnosticsWindow
         // event, completed scan or probe. A zero counter shows the idle label.
         bool active_disc    = disc.TotalDiscoveryEvents > 0;
         // Both a full and a partial port mapping count as active for the indicator.
-        bool active_upnp    = mapper.LastStatus == UPnPMappingStatus.Mapped
+        bool active_upnp    = mapper.LastStatus == UPnPMappingStatus.OK
                            || mapper.LastStatus == UPnPMappingStatus.Partial;
         bool active_scan    = scan.ScansCompleted > 0;
         bool active_health  = health.TotalProbes > 0;

@@ -199,17 +199,7 @@ public partial class DiagnosticsWindow : System.Windows.Window, System.Windows.M
         int connected = summary.connected;
 
         var rows = snapshot
-            .SelectMany(g => g.Channels.Select(ch => new SpryChannelRowVm
-            {
-                ChannelLabel = ch.Label,
-                AccountId    = ch.AccountId,
-                StateText    = ch.State.ToString(),
-                IsConnected  = ch.IsConnected,
-                SelfName     = string.IsNullOrEmpty(ch.SelfName)
-                                    ? g.ChannelId
-                                    : $"{ch.SelfName}（{ch.AccountId}）",
-                InGroupChatsText = ch.SupportsGroups ? "可入群・可发言" : "仅单聊",
-            }))
+            .SelectMany(BuildChannelRows)
             .ToList();
 
         await base.Dispatcher.InvokeAsync(delegate

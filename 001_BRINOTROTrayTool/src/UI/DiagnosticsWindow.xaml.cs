@@ -48,7 +48,7 @@ public partial class DiagnosticsWindow : System.Windows.Window
     private DateTime _startTime;
 
     // ── OC probe diagnostics state ──────────────────────────────────────────
-    private enum OcTestState { Idle, Running, Pass, Fail }
+    private enum OcTestState { Idle, Running, Pass, Fail, Skip }
     /// <summary>
     /// Token, handshake, heartbeat and echo start as Idle. Idle means a step has not run yet, which
     /// is different from a step that failed.

@@ -249,3 +249,6 @@ public sealed class PeerTestCardVm : INotifyPropertyChanged
     private void Notify([CallerMemberName] string? prop = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(prop));
 }
+
+/// <summary>测试卡的阶段；Idle（默认）为尚未测试。</summary>
+public enum CardState { Idle, Testing, Pass, Partial, Fail, Error }

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using BRINOTRO.TrayTool.SpryClaw.Infrastructure;
-using BRINOTRO.TrayTool.TTNet.Char;
 using BRINOTRO.TrayTool.TTNet.Social;
 
 namespace BRINOTRO.TrayTool.UI

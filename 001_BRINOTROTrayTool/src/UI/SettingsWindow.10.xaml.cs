@@ -8,15 +8,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using BRINOTRO.TrayTool.Audio;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
-using BRINOTRO.TrayTool.Security;
 using BRINOTRO.TrayTool.Bridge;
 using System.Threading.Tasks;
 using System;
 using System.ComponentModel;
-using BRINOTRO.TrayTool.Logging;
 
 namespace BRINOTRO.TrayTool.UI;
 

@@ -11,25 +11,11 @@ using BRINOTRO.TrayTool.Utils;
 using BRINOTRO.TrayTool.Bridge;
 using BRINOTRO.TrayTool.Bridge.Kernel;
 using BRINOTRO.TrayTool.Bridge.Rpa.McpFox;
-using BRINOTRO.TrayTool.Agents.Todo;
-using BRINOTRO.TrayTool.Agents.Memory;
-using BRINOTRO.TrayTool.Agents.Archive;
-using BRINOTRO.TrayTool.Agents.Form;
-using BRINOTRO.TrayTool.Agents.Schedule;
-using BRINOTRO.TrayTool.Agents.CronScheduler;
-using BRINOTRO.TrayTool.Agents.Work;
-using BRINOTRO.TrayTool.Agents.ChatAssist;
-using BRINOTRO.TrayTool.Agents.Learning;
-using BRINOTRO.TrayTool.Bridge.Io;
 using System.Windows.Media;
 using System.Collections.Generic;
-using BRINOTRO.TrayTool.Services.Compliance;
 using BRINOTRO.TrayTool.Core;
-using BRINOTRO.TrayTool.Agents.Overlay;
 using Microsoft.Web.WebView2.Core;
-using BRINOTRO.TrayTool.Browser;
 using System.Windows.Controls;
-using BRINOTRO.TrayTool.UKM.Engine;
 using System.Windows.Threading;
 using System.Text.Json;
 using System.Windows.Markup;
@@ -480,7 +466,7 @@ public partial class SettingsWindow
             LicCharIdLabel.Text = license?.CharacterId ?? "—";
 
         if (BtnActivate != null)
-            BtnActivate.Visibility = status is LicenseStatus.None or LicenseStatus.Frozen
+            BtnActivate.Visibility = status is LicenseStatus.NotActivated or LicenseStatus.Frozen
                 ? Visibility.Visible : Visibility.Collapsed;
 
         if (slots != null && DeviceSlotsLabel != null && DeviceSlotBar != null)

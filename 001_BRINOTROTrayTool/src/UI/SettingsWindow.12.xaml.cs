@@ -6,30 +6,17 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
-using BRINOTRO.TrayTool.Chat;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.I18n;
-using BRINOTRO.TrayTool.Input;
-using BRINOTRO.TrayTool.Memory;
-using BRINOTRO.TrayTool.Stats;
-using BRINOTRO.TrayTool.Terminal;
 using BRINOTRO.TrayTool.Utils;
-using BRINOTRO.TrayTool.Tts.Backend;
-using BRINOTRO.TrayTool.Tts.Parser;
-using BRINOTRO.TrayTool.WebSearch.Providers;
-using BRINOTRO.TrayTool.WebSearch.Reading;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Speech.Synthesis;
-using BRINOTRO.TrayTool.Windows;
-using BRINOTRO.TrayTool.Windows.Notifications;
 using System.Timers;
 using BRINOTRO.TrayTool.Auth;
 using BRINOTRO.TrayTool.TTNet;
 using BRINOTRO.TrayTool.TTNet.Events;
-using BRINOTRO.TrayTool.UI.Widgets;
-using BRINOTRO.TrayTool.UI.Presentation;
 
 namespace BRINOTRO.TrayTool.UI;
 
@@ -293,10 +280,10 @@ public partial class SettingsWindow : Window
                         _ = Dispatcher.InvokeAsync(() => LoadCalibTab());
                 }));
             _calibSubs.Add(TTNetEventBus.Instance.Subscribe<BRINOTRO.TrayTool.TTNet.Events.PeerConnectedEvent>(
-                _ => _ = Dispatcher.InvokeAsync(() => LoadCalibTab())));
+                e => _ = Dispatcher.InvokeAsync(() => LoadCalibTab())));
             // T154: 联邦成员加入时刷新校准 Tab
             _calibSubs.Add(TTNetEventBus.Instance.Subscribe<BRINOTRO.TrayTool.TTNet.Events.CohortMemberJoinedEvent>(
-                _ => _ = Dispatcher.InvokeAsync(() => LoadCalibTab())));
+                e => _ = Dispatcher.InvokeAsync(() => LoadCalibTab())));
         }
 
         // The config is read on a worker thread. Controls are touched only inside the Dispatcher
@@ -538,7 +525,7 @@ public partial class SettingsWindow : Window
         {
             // The store applies the draft from the current controls. Failures are only logged, and
             // the controls keep showing the unsaved values.
-            await BRINOTRO.TrayTool.TTNet.Config.TTNetConfigStore.Instance.UpdateAsync(ApplyProConfigDraft).ConfigureAwait(false);
+            await BRINOTRO.TrayTool.TTNet.Config.TTNetConfigStore.Instance.UpdateAsync(SaveProSettings).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -604,7 +591,7 @@ public partial class SettingsWindow : Window
     {
         try
         {
-            await BRINOTRO.TrayTool.TTNet.Config.TTNetConfigStore.Instance.UpdateAsync(ApplyAuthorityConfigDraft).ConfigureAwait(false);
+            await BRINOTRO.TrayTool.TTNet.Config.TTNetConfigStore.Instance.UpdateAsync(SaveAuthoritySettings).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -1,21 +1,13 @@
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
-using BRINOTRO.TrayTool.Core.LocClaw;
 using BRINOTRO.TrayTool.Gateway;
 using BRINOTRO.TrayTool.Hotkey;
 using BRINOTRO.TrayTool.I18n;
 using BRINOTRO.TrayTool.IPC;
-using BRINOTRO.TrayTool.Notification;
-using BRINOTRO.TrayTool.NativeInterop;
-using BRINOTRO.TrayTool.Presentation;
-using BRINOTRO.TrayTool.Services;
-using BRINOTRO.TrayTool.SpryClaw.Application;
 using BRINOTRO.TrayTool.SpryClaw;
 using BRINOTRO.TrayTool.SpryClaw.MultiOc;
 using BRINOTRO.TrayTool.SpryClaw.Orchestration;
 using BRINOTRO.TrayTool.SpryClaw.Transport;
-using BRINOTRO.TrayTool.SpryClaw.Stores;
-using BRINOTRO.TrayTool.Tts;
 using BRINOTRO.TrayTool.Utils;
 using Microsoft.Win32;
 using System;
@@ -425,7 +417,7 @@ public partial class SettingsWindow : Window
 
         // The output handler is removed in finally on every path, so repeated installs never
         // attach it twice.
-        OpenClawInstallService.Instance.InstallOutput += OnInstallOutput;
+        OpenClawInstallService.Instance.InstallOutput += OnOcInstallOutput;
 
         try
         {
@@ -462,7 +454,7 @@ public partial class SettingsWindow : Window
         }
         finally
         {
-            OpenClawInstallService.Instance.InstallOutput -= OnInstallOutput;
+            OpenClawInstallService.Instance.InstallOutput -= OnOcInstallOutput;
             // Only the install button is re-enabled here; the cancel button is hidden, and its
             // IsEnabled is reset at the next install start.
             InstallOcButton.IsEnabled      = true;

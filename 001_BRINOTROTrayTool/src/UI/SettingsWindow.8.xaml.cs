@@ -18,17 +18,12 @@ using Microsoft.Win32;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.IPC;
-using BRINOTRO.TrayTool.Services;
-using BRINOTRO.TrayTool.Services.Voice;
 using BRINOTRO.TrayTool.Utils;
 using BRINOTRO.TrayTool.I18n;
 using BRINOTRO.TrayTool.Gateway;
-using BRINOTRO.TrayTool.Services.Heartbeat;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using BRINOTRO.TrayTool.Logic.Shared;
-using BRINOTRO.TrayTool.Services.Conversation;
 
 namespace BRINOTRO.TrayTool.UI
 {
@@ -221,10 +216,10 @@ namespace BRINOTRO.TrayTool.UI
                 : "未发现可用端点  策略: " + DescribeStrategy(result.Strategy);
 
             // The label text is padded so the values in the result rows line up.
-            fwt(AutoCfgResultOcWs, result.OcWsUrl, "OC WS:     ");
-            fwt(AutoCfgResultOcHttp, result.OcHttpApiUrl, "OC HTTP:   ");
-            fwt(AutoCfgResultOllama, result.OllamaBaseUrl, "Ollama:    ");
-            fwt(AutoCfgResultOllamaModel,
+            SetLabeledText(AutoCfgResultOcWs, result.OcWsUrl, "OC WS:     ");
+            SetLabeledText(AutoCfgResultOcHttp, result.OcHttpApiUrl, "OC HTTP:   ");
+            SetLabeledText(AutoCfgResultOllama, result.OllamaBaseUrl, "Ollama:    ");
+            SetLabeledText(AutoCfgResultOllamaModel,
                 result.OllamaBestModel != null
                     ? $"{result.OllamaBestModel}  (共 {result.OllamaModels.Count} 个已安装)"
                     : null,

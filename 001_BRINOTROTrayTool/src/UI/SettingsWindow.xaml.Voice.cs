@@ -3,12 +3,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using BRINOTRO.TrayTool.Audio;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.I18n;
 using BRINOTRO.TrayTool.IPC;
-using BRINOTRO.TrayTool.UI.Theme;
 using BRINOTRO.TrayTool.Utils;
 using BRINOTRO.TrayTool.Voice;
 
@@ -125,9 +123,9 @@ public partial class SettingsWindow
         // the remaining rows and the summary keep their previous state.
         if (svc == null)
         {
-            TtsHealthDotEdge.Fill   = FWM("#56566A");
+            TtsHealthDotEdge.Fill   = BrushFromHex("#56566A");
             TtsHealthEdgeDetail.Text = "等待初始化";
-            TtsHealthDotSapi.Fill   = FWM("#56566A");
+            TtsHealthDotSapi.Fill   = BrushFromHex("#56566A");
             TtsHealthSapiDetail.Text = "等待初始化";
             return;
         }
@@ -149,17 +147,17 @@ public partial class SettingsWindow
             .ToHashSet();
 
         // Edge
-        TtsHealthDotEdge.Fill = isEdge ? FWM("#4DCA65")
-                              : fallbackSet.Contains("edge") ? FWM("#FFA500")
-                              : FWM("#56566A");
+        TtsHealthDotEdge.Fill = isEdge ? BrushFromHex("#4DCA65")
+                              : fallbackSet.Contains("edge") ? BrushFromHex("#FFA500")
+                              : BrushFromHex("#56566A");
         TtsHealthEdgeDetail.Text = isEdge ? "活跃"
                                  : fallbackSet.Contains("edge") ? "降级备用"
                                  : "未启用";
 
         // SAPI
-        TtsHealthDotSapi.Fill = isSapi ? FWM("#4DCA65")
-                              : fallbackSet.Contains("sapi") ? FWM("#FFA500")
-                              : FWM("#56566A");
+        TtsHealthDotSapi.Fill = isSapi ? BrushFromHex("#4DCA65")
+                              : fallbackSet.Contains("sapi") ? BrushFromHex("#FFA500")
+                              : BrushFromHex("#56566A");
         TtsHealthSapiDetail.Text = isSapi ? "活跃"
                                  : fallbackSet.Contains("sapi") ? "降级备用（离线）"
                                  : "未启用";
@@ -167,9 +165,9 @@ public partial class SettingsWindow
         // Baidu
         TtsHealthRowBaidu.Visibility = (isBaidu || fallbackSet.Contains("baidu"))
             ? Visibility.Visible : Visibility.Collapsed;
-        TtsHealthDotBaidu.Fill = isBaidu ? FWM("#4DCA65")
-                               : fallbackSet.Contains("baidu") ? FWM("#FFA500")
-                               : FWM("#56566A");
+        TtsHealthDotBaidu.Fill = isBaidu ? BrushFromHex("#4DCA65")
+                               : fallbackSet.Contains("baidu") ? BrushFromHex("#FFA500")
+                               : BrushFromHex("#56566A");
         TtsHealthBaiduDetail.Text = isBaidu ? "活跃"
                                   : fallbackSet.Contains("baidu") ? $"已配置（发音人 {cfg.BaiduTtsSpeaker}）"
                                   : "未配置";
@@ -180,7 +178,7 @@ public partial class SettingsWindow
         // and ElevenLabs rows appear when credentials are present. A configured engine that is
         // missing from the chain still shows as orange.
         TtsHealthRowXfyun.Visibility = (xfyunConfigured || isXfyun) ? Visibility.Visible : Visibility.Collapsed;
-        TtsHealthDotXfyun.Fill = isXfyun ? FWM("#4DCA65") : xfyunConfigured ? FWM("#FFA500") : FWM("#56566A");
+        TtsHealthDotXfyun.Fill = isXfyun ? BrushFromHex("#4DCA65") : xfyunConfigured ? BrushFromHex("#FFA500") : BrushFromHex("#56566A");
         TtsHealthXfyunDetail.Text = isXfyun ? "活跃"
                                   : xfyunConfigured ? "已配置 APPID=" + cfg.XfyunAppId[..Math.Min(6, cfg.XfyunAppId.Length)] + "***  声线=" + cfg.XfyunVoiceName
                                   : "未配置 APPID";
@@ -188,7 +186,7 @@ public partial class SettingsWindow
         // ElevenLabs
         bool elConfigured = !string.IsNullOrEmpty(cfg.ElevenLabsApiKeyEncrypted);
         TtsHealthRowElevenLabs.Visibility = (elConfigured || isElevenLabs) ? Visibility.Visible : Visibility.Collapsed;
-        TtsHealthDotElevenLabs.Fill = isElevenLabs ? FWM("#4DCA65") : elConfigured ? FWM("#FFA500") : FWM("#56566A");
+        TtsHealthDotElevenLabs.Fill = isElevenLabs ? BrushFromHex("#4DCA65") : elConfigured ? BrushFromHex("#FFA500") : BrushFromHex("#56566A");
         TtsHealthElevenLabsDetail.Text = isElevenLabs ? "活跃"
                                        : elConfigured ? "已配置  声线=" + cfg.ElevenLabsVoiceId[..Math.Min(8, cfg.ElevenLabsVoiceId.Length)] + "…  模型=" + cfg.ElevenLabsModelId
                                        : "未配置 API Key";
@@ -208,10 +206,10 @@ public partial class SettingsWindow
         // Red for the disabled engine, green for the Edge/SAPI pair, and blue for every other
         // cloud engine.
         TtsActiveEngineSummary.Foreground = isNoop
-            ? FWM("#CC4444")
+            ? BrushFromHex("#CC4444")
             : isEdge || isSapi
-                ? FWM("#5A9A7A")
-                : FWM("#5A8ACA");
+                ? BrushFromHex("#5A9A7A")
+                : BrushFromHex("#5A8ACA");
     }
 
     // ---------- TTS 快速配置事件 ----------
@@ -314,7 +312,7 @@ public partial class SettingsWindow
         // never reflects IPC.
         if (!cfg.EnableTts)
         {
-            TtsIpcDot.Fill          = FWN("#56566A");
+            TtsIpcDot.Fill          = HexToBrush("#56566A");
             TtsIpcReadyTitle.Text   = "TTS 已禁用（全局开关关闭）";
             TtsIpcReadyDetail.Text  = "在下方「启用 TTS」开关处打开即可激活";
             return;
@@ -325,25 +323,25 @@ public partial class SettingsWindow
             // This case must stay before the plain Connected case: switch arms match in order, and
             // the ready state would otherwise be reported as still initialising.
             case IpcConnectionState.Connected when svc?.IsReady == true:
-                TtsIpcDot.Fill         = FWN("#4DCA65");
+                TtsIpcDot.Fill         = HexToBrush("#4DCA65");
                 TtsIpcReadyTitle.Text  = "Unity IPC · TTS 已就绪   引擎：" + svc.ActiveEngineName;
                 TtsIpcReadyDetail.Text = "Unity 端可发送 tts_request 消息触发语音播报";
                 break;
 
             case IpcConnectionState.Connected:
-                TtsIpcDot.Fill         = FWN("#FFA500");
+                TtsIpcDot.Fill         = HexToBrush("#FFA500");
                 TtsIpcReadyTitle.Text  = "Unity IPC 已连接，TTS 引擎初始化中…";
                 TtsIpcReadyDetail.Text = "引擎 Warmup 完成后自动就绪，请稍候";
                 break;
 
             case IpcConnectionState.Connecting:
-                TtsIpcDot.Fill         = FWN("#F5A623");
+                TtsIpcDot.Fill         = HexToBrush("#F5A623");
                 TtsIpcReadyTitle.Text  = "Unity IPC 连接中…";
                 TtsIpcReadyDetail.Text = "连接成功后 TTS 状态将自动推送至 Unity 端";
                 break;
 
             default:
-                TtsIpcDot.Fill         = FWN("#56566A");
+                TtsIpcDot.Fill         = HexToBrush("#56566A");
                 TtsIpcReadyTitle.Text  = "Unity IPC · TTS 未连接";
                 TtsIpcReadyDetail.Text = "请先在 Unity 端启动 BRINOTRO IPC 客户端后再使用 TTS";
                 break;
@@ -389,7 +387,7 @@ public partial class SettingsWindow
             try
             {
                 // Any interface language other than en-US is sent as "zh".
-                string lang = BRINOTRO.TrayTool.Config.ConfigurationManager.Instance.Current.Language == "en-US"
+                string lang = BRINOTRO.TrayTool.Config.ConfigurationManager.Instance.Current.General.Language == "en-US"
                     ? "en" : "zh";
                 await IpcClient.Instance.SendAudioPlayTtsAsync(text, lang, "neutral", null, null);
             }

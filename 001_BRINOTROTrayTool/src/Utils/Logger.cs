@@ -39,20 +39,20 @@ namespace BRINOTRO.TrayTool.Utils
         // ── 写日志接口 ──────────────────────────────────────────────────
 
         public static void Debug(string msg,
-            [CallerMemberName] string caller = null)
-            => Write(LogLevel.Debug, msg, caller);
+            [CallerMemberName] string source = null)
+            => Write(LogLevel.Debug, msg, source);
 
         public static void Info(string msg,
-            [CallerMemberName] string caller = null)
-            => Write(LogLevel.Info, msg, caller);
+            [CallerMemberName] string source = null)
+            => Write(LogLevel.Info, msg, source);
 
         public static void Warning(string msg,
-            [CallerMemberName] string caller = null)
-            => Write(LogLevel.Warning, msg, caller);
+            [CallerMemberName] string source = null)
+            => Write(LogLevel.Warning, msg, source);
 
         public static void Error(string msg,
-            [CallerMemberName] string caller = null)
-            => Write(LogLevel.Error, msg, caller);
+            [CallerMemberName] string source = null)
+            => Write(LogLevel.Error, msg, source);
 
         /// <summary>
         /// Writes one Error entry holding the outer exception, its stack trace and up to five inner
@@ -60,7 +60,7 @@ namespace BRINOTRO.TrayTool.Utils
         /// </summary>
         public static void Exception(Exception ex,
             string context = "",
-            [CallerMemberName] string caller = null)
+            [CallerMemberName] string source = null)
         {
             var sb = new StringBuilder();
             sb.AppendLine($"{context} | {ex.GetType().Name}: {ex.Message}");
@@ -75,7 +75,7 @@ namespace BRINOTRO.TrayTool.Utils
                 inner = inner.InnerException;
                 depth++;
             }
-            Write(LogLevel.Error, sb.ToString().TrimEnd(), caller);
+            Write(LogLevel.Error, sb.ToString().TrimEnd(), source);
         }
 
         // ── 内部写入 ──────────────────────────────────────────────────

@@ -246,12 +246,12 @@ public sealed class MicrophoneCapture : IDisposable
 
         // ── 2. 降级到 WaveInEvent（WinMM，仍支持 16kHz）
         // 查找匹配名称的设备编号
-        int deviceNumber = WaveIn.DeviceCount > 0 ? 0 : -1;
+        int deviceNumber = WaveInEvent.DeviceCount > 0 ? 0 : -1;
         if (!string.IsNullOrEmpty(_preferredDeviceName))
         {
-            for (int i = 0; i < WaveIn.DeviceCount; i++)
+            for (int i = 0; i < WaveInEvent.DeviceCount; i++)
             {
-                var cap = WaveIn.GetCapabilities(i);
+                var cap = WaveInEvent.GetCapabilities(i);
                 if (cap.ProductName.Contains(_preferredDeviceName, StringComparison.OrdinalIgnoreCase))
                 {
                     deviceNumber = i;
@@ -287,7 +287,7 @@ public sealed class MicrophoneCapture : IDisposable
         {
             try
             {
-                var caps = WaveIn.GetCapabilities(wie.DeviceNumber);
+                var caps = WaveInEvent.GetCapabilities(wie.DeviceNumber);
                 return caps.ProductName;
             }
             catch { return "WaveIn 设备"; }

@@ -9,5 +9,6 @@ public enum PreferredSttEngine
     SherpaParaformer,
     BaiduCloud,
     Vosk,
-    Sapi
+    Sapi,
+    LocalModel
 }

@@ -41,7 +41,7 @@ public static class SttEngineFactory
     // 默认优先级：百度 STT → Sherpa Paraformer → SAPI（降级兜底）
     public static ISttEngine[] Build(PreferredSttEngine preferred) => preferred switch
     {
-        PreferredSttEngine.SherpaParaformer => [
+        PreferredSttEngine.SherpaParaformer or PreferredSttEngine.LocalModel => [
             new SherpaParaformerEngine(),
             new BaiduSttEngine(),          // 百度云端
             new SapiEngine()

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.IPC;
+using BRINOTRO.TrayTool.Voice.Tts;
 using Logger = BRINOTRO.TrayTool.Utils.Logger;
 
 namespace BRINOTRO.TrayTool.Voice;
@@ -328,7 +329,7 @@ public sealed class VcIntentRouter : IDisposable
         // Takes the original text, not the synonym-expanded one.
         var semResult = await _semantic.ClassifyAsync(text, ct);
 
-        if (semResult.Status != VcClassifyStatus.Success)
+        if (semResult.Status != VcSemanticStatus.Success)
         {
             Log($"Phase 2 失败（{semResult.Status}），降级 L2");
             return await FallToL2Async(text, confidence, sessionId, "semantic_failed");

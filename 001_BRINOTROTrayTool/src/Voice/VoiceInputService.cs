@@ -690,7 +690,7 @@ namespace BRINOTRO.TrayTool.Voice
                     Log($"STT 结果置信度过低（{result.Confidence:F2} < {_config.RejectBelowConfidence:F2}），丢弃：\"{result.Text}\"");
                     _publisher.PublishVoiceInputError(sessionId, "LOW_CONFIDENCE",
                         $"置信度 {result.Confidence:F2} 低于最低阈值 {_config.RejectBelowConfidence:F2}，结果已丢弃",
-                        recoverable: false);
+                        retryable: false);
                     _publisher.PublishVoiceInputEnd(sessionId, finalDur, false, null);
                     return;
                 }
@@ -766,7 +766,7 @@ namespace BRINOTRO.TrayTool.Voice
                 // RecognizeAsync before the session was ended; the reported duration here is the
                 // raw durationMs, not the derived one.
                 _sessions.EndSession();
-                _publisher.PublishVoiceInputError(sessionId, "STT_ENGINE_CRASH", ex.Message, recoverable: true);
+                _publisher.PublishVoiceInputError(sessionId, "STT_ENGINE_CRASH", ex.Message, retryable: true);
                 _publisher.PublishVoiceInputEnd(sessionId, durationMs, false, null);
                 Log($"STT 异常 session={Short(sessionId)}：{ex.Message}");
             }
@@ -878,7 +878,7 @@ namespace BRINOTRO.TrayTool.Voice
             // cancelled.
             var session = _sessions.CancelSession();
             string sid = session?.SessionId ?? string.Empty;
-            _publisher.PublishVoiceInputError(sid, "MIC_UNAVAILABLE", ex.Message, recoverable: false);
+            _publisher.PublishVoiceInputError(sid, "MIC_UNAVAILABLE", ex.Message, retryable: false);
             if (!string.IsNullOrEmpty(sid))
                 _publisher.PublishVoiceInputEnd(sid, 0, false, "mic_error");
             Log($"麦克风错误：{ex.Message}");
@@ -957,8 +957,8 @@ namespace BRINOTRO.TrayTool.Voice
             if (!d.VoiceEnabled)
             {
                 Log("Unity voiceEnabled=false，TrayTool 将抑制 mic_start_request 直到下次 voice_ready");
-                _publisher.PublishVoiceReadyAck(d.Ts, trayReady: false,
-                    sttEngine: _activeEngine?.EngineName ?? string.Empty);
+                _publisher.PublishVoiceReadyAck(d.Ts, traytoolVoiceReady: false,
+                    activeSttEngine: _activeEngine?.EngineName ?? string.Empty);
                 AppState.Instance.VoiceHandshakeCompleted = false;
                 AppState.Instance.VoiceHandshakeRttMs     = -1f;
                 return;
@@ -977,8 +977,8 @@ namespace BRINOTRO.TrayTool.Voice
                                              || _config.TriggerMode == VoiceTriggerMode.Both);
 
             // 5. 发送 voice_ready_ack
-            _publisher.PublishVoiceReadyAck(echoTs: d.Ts, trayReady: trayReady,
-                sttEngine: _activeEngine?.EngineName ?? string.Empty);
+            _publisher.PublishVoiceReadyAck(pingTs: d.Ts, traytoolVoiceReady: trayReady,
+                activeSttEngine: _activeEngine?.EngineName ?? string.Empty);
 
             // 6. 更新握手标志
             AppState.Instance.VoiceHandshakeCompleted = trayReady;
@@ -1034,12 +1034,12 @@ namespace BRINOTRO.TrayTool.Voice
 
             _publisher.PublishCapabilityReport(
                 micAvailable: micAvail,
-                defaultMic:   micName,
-                sttEngine:    _activeEngine?.EngineName ?? "none",
-                vadAvailable: true,
-                kwsAvailable: _kws.IsAvailable,
-                supportedLang: supportedLang,
-                backends: backends);
+                micDeviceName: micName,
+                activeSttEngine: _activeEngine?.EngineName ?? "none",
+                supportsVad: true,
+                supportsWakeword: _kws.IsAvailable,
+                supportedLangs: supportedLang,
+                servicesJson: backends);
 
             _publisher.PublishVoiceConfigPush();
         }

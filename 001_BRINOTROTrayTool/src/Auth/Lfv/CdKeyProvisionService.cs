@@ -16,7 +16,12 @@ public enum CdKeyVerifyStatus
     CdKeyMismatch,
     CdKeyRateLimited,
     LfvDegraded,
-    InternalError
+    InternalError,
+    FormatValidated,
+    OfflineActivated,
+    NoMatch,
+    InvalidFormat,
+    RateLimited
 }
 
 public sealed record CdKeyVerifyResult(

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using BRINOTRO.TrayTool.Types;
 using BRINOTRO.TrayTool.Utils;
 
 namespace BRINOTRO.TrayTool.Auth.Lfv;

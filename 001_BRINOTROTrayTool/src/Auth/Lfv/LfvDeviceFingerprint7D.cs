@@ -25,8 +25,7 @@ namespace BRINOTRO.TrayTool.Auth.Lfv;
 public static partial class LfvDeviceFingerprint7D
 {
     /// <summary>
-    /// Bounds every WMI query, but QueryWmi is not shown using it here, so a change to this value
-    /// may have no effect.
+    /// Bounds every WMI query (QueryWmi passes it to the searcher).
     /// </summary>
     private static readonly TimeSpan WmiTimeout = TimeSpan.FromSeconds(5);
     

@@ -1,15 +1,6 @@
 namespace BRINOTRO.TrayTool.Auth.Lfv;
 
-public enum CdKeyVerifyStatus
-{
-    CdKeyMatch = 0,
-    FormatValidated = 1,
-    OfflineActivated = 2,
-    NoMatch = 3,
-    InvalidFormat = 4,
-    RateLimited = 5,
-    InternalError = 6,
-}
+// CdKeyVerifyStatus: built from CdKeyProvisionService.cs, which holds the members of both copies.
 
 public enum LfvAuthStatus
 {
@@ -22,6 +13,14 @@ public enum LfvAuthStatus
     LfvKeyMissing = 6,
     LfvRevoked = 7,
     LfvChainCorrupted = 8,
+    Authorized = 9,
+    BornActivated = 10,
+    DeviceLimitExhausted = 11,
+    DeviceMismatch = 12,
+    EditionMismatch = 13,
+    VmEnvironment = 14,
+    LfvUnsigned = 15,
+    NotEvaluated = 16,
 }
 
 /// <summary>
@@ -48,6 +47,7 @@ public enum LfvEdition : byte
     Standard = 1,
     Pro = 2,
     Enterprise = 3,
+    Unknown = 255,
 }
 
 public enum LfvKeyState
@@ -58,10 +58,4 @@ public enum LfvKeyState
     Corrupted = 3,
 }
 
-public enum LfvLogLevel
-{
-    Debug = 0,
-    Info = 1,
-    Warning = 2,
-    Error = 3,
-}
+// LfvLogLevel: built from LfvModels.cs (same members).

@@ -57,7 +57,7 @@ public sealed record LfvAuthResult(
 
     /// <summary>是否为授权通过（含两种宽松状态）。</summary>
     public bool IsAuthorized =>
-        Status is LfvAuthStatus.BornActivated or LfvAuthStatus.Authorized;
+        Status is LfvAuthStatus.LfvActive or LfvAuthStatus.LfvWarning;
 
     /// <summary>是否为 Promo 永久激活（RemainingGraceDays == -1）。</summary>
     public bool IsPromoUnlimited => RemainingGraceDays == -1;

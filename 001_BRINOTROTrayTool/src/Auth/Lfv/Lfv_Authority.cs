@@ -97,7 +97,7 @@ namespace BRINOTRO.TrayTool.Auth.Lfv
                     }
                     // The fingerprint is recollected so the new anchor block records the current
                     // hardware, not a cached value.
-                    var fp     = LfvDeviceFingerprint7D.Collect(forceRecollect: true);
+                    var fp     = LfvDeviceFingerprint7D.Collect(forceRefresh: true);
                     // A positive nvsTimestampMs takes precedence. Zero or a negative value falls
                     // back to the local UTC clock.
                     long ts    = nvsTimestampMs > 0 ? nvsTimestampMs : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -136,7 +136,7 @@ namespace BRINOTRO.TrayTool.Auth.Lfv
                 using var bundle = LfvKeyManager.TryLoad()
                                    ?? throw new CryptographicException("LFV 密钥持久化后无法加载");
 
-                var fp = LfvDeviceFingerprint7D.Collect(forceRecollect: true);
+                var fp = LfvDeviceFingerprint7D.Collect(forceRefresh: true);
                 LfvChainStore.WriteGenesisBlock(materials, fp, bundle.KLfv, materials.AnchorTimestamp, GetMonoMs());
                 LfvTimeAnchor.SetAnchor(materials.AnchorTimestamp);
 
@@ -258,7 +258,7 @@ namespace BRINOTRO.TrayTool.Auth.Lfv
             }
 
             // 4. 设备指纹
-            var currentFp    = LfvDeviceFingerprint7D.Collect(forceRecollect: false);
+            var currentFp    = LfvDeviceFingerprint7D.Collect(forceRefresh: false);
             var savedDims    = LfvChainStore.LoadDimensionSnapshot();
             // With no saved snapshot, similarity is taken as 1.0 and the fingerprint checks always
             // pass.
@@ -343,8 +343,8 @@ namespace BRINOTRO.TrayTool.Auth.Lfv
                 Status:            status,
                 ConfidenceScore:   confidence,
                 RemainingGraceDays: remainingGrace,
-                ClockDriftDetected: status == LfvAuthStatus.LfvWarning || timeEval.MonoDriftDetected,
-                FailReason:        null,
+                RequiresNetworkSync: status == LfvAuthStatus.LfvWarning || timeEval.MonoDriftDetected,
+                FailureReason:     null,
                 EvaluatedAt:       DateTime.UtcNow);
         }
 

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using BRINOTRO.TrayTool.Bridge.Kernel;
-using BRINOTRO.TrayTool.Agent.Ipc;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Utils;
 

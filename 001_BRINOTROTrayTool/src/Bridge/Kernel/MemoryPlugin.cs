@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Text;
-using BRINOTRO.TrayTool.Services.Automation;
 using BRINOTRO.TrayTool.Utils;
 
 namespace BRINOTRO.TrayTool.Bridge.Kernel;
@@ -94,7 +93,7 @@ public sealed class MemoryPlugin
             // Recall applies MinRecallScore (0.05) and is scoped to the current session, so other
             // sessions' memories are not returned.
             var results = await VectorMemoryService.Instance.SearchAsync(
-                query, k, minScore: MinRecallScore, scopeKey: _sessionId);
+                query, k, minScore: MinRecallScore, sessionId: _sessionId);
 
             if (results.Count == 0)
                 return "未找到相关记忆。";
@@ -169,7 +168,7 @@ public sealed class MemoryPlugin
             // minScore 0 means the single best match is taken however weak it is, so a vague
             // description can still expire an unrelated memory.
             var results = await VectorMemoryService.Instance.SearchAsync(
-                factDescription, 1, minScore: 0f, scopeKey: _sessionId);
+                factDescription, 1, minScore: 0f, sessionId: _sessionId);
 
             if (results.Count == 0)
                 return "未找到匹配的记忆，无需遗忘。";
@@ -206,7 +205,7 @@ public sealed class MemoryPlugin
             // Same top-1, zero-threshold lookup as ForgetFact, so the weakest match can still be
             // promoted.
             var results = await VectorMemoryService.Instance.SearchAsync(
-                factDescription, 1, minScore: 0f, scopeKey: _sessionId);
+                factDescription, 1, minScore: 0f, sessionId: _sessionId);
 
             if (results.Count == 0)
                 return "未找到匹配的记忆，无法晋升。";

@@ -131,3 +131,56 @@ internal sealed class MetricBucket
         return sorted[rank];
     }
 }
+
+/// <summary>
+/// 进程内性能指标（RPA 各层、McpFOX 调用）：每个指标一个滑动窗口桶，快照供诊断窗口与日志。
+/// </summary>
+public sealed class PerformanceMonitor
+{
+    public static PerformanceMonitor Instance { get; } = new();
+
+    private readonly ConcurrentDictionary<string, MetricBucket> _buckets = new(StringComparer.OrdinalIgnoreCase);
+    private readonly DateTime _startedAt = DateTime.UtcNow;
+
+    private PerformanceMonitor() { }
+
+    private MetricBucket Bucket(string name) => _buckets.GetOrAdd(name, _ => new MetricBucket());
+
+    /// <summary>计时开始；Dispose 时记录延迟。</summary>
+    public MetricTimer StartTimer(string metricName) => new(metricName, this);
+
+    public void RecordLatency(string metricName, long ms) => Bucket(metricName).AddLatency(ms);
+
+    public void RecordOutcome(string metricName, bool success) => Bucket(metricName).RecordOutcome(success);
+
+    public void RecordRpaLayerOutcome(string layer, bool success, long ms)
+    {
+        var name = "rpa." + layer;
+        RecordLatency(name, ms);
+        RecordOutcome(name, success);
+    }
+
+    public void RecordRpaFallback(string fromLayer, string toLayer) => RecordOutcome($"rpa.fallback.{fromLayer}->{toLayer}", true);
+
+    public void RecordMcpFoxCall(bool success, long ms = 0, bool fallback = false)
+    {
+        if (ms > 0) RecordLatency("mcpfox.call", ms);
+        RecordOutcome("mcpfox.call", success);
+        if (fallback) RecordOutcome("mcpfox.fallback", true);
+    }
+
+    public Task<PerformanceSnapshot> GetSnapshotAsync() => Task.FromResult(new PerformanceSnapshot(
+        DateTime.UtcNow,
+        _buckets.OrderBy(kv => kv.Key, StringComparer.Ordinal).Select(kv => kv.Value.BuildSummary(kv.Key)).ToArray(),
+        (long)(DateTime.UtcNow - _startedAt).TotalSeconds,
+        Process.GetCurrentProcess().WorkingSet64 / (1024 * 1024)));
+
+    /// <summary>把当前快照写入日志。</summary>
+    public async Task FlushToLogAsync()
+    {
+        var snap = await GetSnapshotAsync().ConfigureAwait(false);
+        foreach (var m in snap.Metrics)
+            Utils.Logger.Info($"[Perf] {m.Name}  p50={m.P50Ms}ms p95={m.P95Ms}ms p99={m.P99Ms}ms  ok={m.SuccessRate:P1}  n={m.SampleCount}");
+        Utils.Logger.Info($"[Perf] uptime={snap.UptimeSeconds}s  mem={snap.MemoryUsageMb}MB");
+    }
+}

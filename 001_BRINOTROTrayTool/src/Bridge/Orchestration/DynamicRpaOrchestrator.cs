@@ -462,17 +462,4 @@ public sealed class DynamicRpaOrchestrator
     }
 }
 
-/// <summary>动态任务规划条目（AI 推理输出格式）</summary>
-public sealed class DynamicRpaStepPlan
-{
-    public int StepIndex { get; set; }
-    public string StepDesc { get; set; } = string.Empty;
-    public string TargetDesc { get; set; } = string.Empty;
-    /// <summary>
-    /// Values are the model's text lowercased. The parser does not check them against this list.
-    /// </summary>
-    public string RiskLevel { get; set; } = "safe";  // safe | standard | sensitive | critical
-    public string ActionType { get; set; } = "click"; // click | type | scroll | fox_interact
-    public string? ActionValue { get; set; }
-    public string Status { get; set; } = "pending"; // pending | running | succeeded | failed
-}
+// DynamicRpaStepPlan (the same members) is built from AutoConfigOrchestrator.cs.

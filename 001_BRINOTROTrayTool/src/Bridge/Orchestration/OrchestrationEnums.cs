@@ -23,3 +23,22 @@ public enum TaskComplexity
     Handoff = 1,
     Magentic = 2,
 }
+
+/// <summary>
+/// 专家智能体配置。ExpertRole.cs holds an older form of this record (AgentId, DefaultEmotion) beside a
+/// second ExpertRole enum; ExpertAgentRegistry builds this one.
+/// </summary>
+public sealed record ExpertAgentConfig(
+    ExpertRole Role,
+    string Id,
+    string DisplayName,
+    string SystemPrompt,
+    TraitsVector Traits,
+    string Motion,
+    string[] Specializations
+)
+{
+    /// <summary>The group-chat orchestrator's names for Id and Motion.</summary>
+    public string AgentId => Id;
+    public string DefaultEmotion => Motion;
+}

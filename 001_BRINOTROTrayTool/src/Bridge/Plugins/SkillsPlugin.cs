@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using BRINOTRO.TrayTool.Bridge.Kernel;
 using BRINOTRO.TrayTool.Bridge.Skills;
 using BRINOTRO.TrayTool.IPC;
 using BRINOTRO.TrayTool.Utils;

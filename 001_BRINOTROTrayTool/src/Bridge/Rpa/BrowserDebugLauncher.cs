@@ -221,3 +221,6 @@ public static class BrowserDebugLauncher
         catch { return null; }
     }
 }
+
+/// <summary>EnsureDebugBrowserAsync 的结果：端口是否可达、是否已拉起、所用浏览器路径与状态说明。</summary>
+public sealed record BrowserDebugLaunchResult(bool ProbeOk, bool Launched, string? BrowserPath, string StatusLine);

@@ -77,6 +77,7 @@ public enum RpaLogTag
     DynamicRpa = 8,
     Office = 9,
     Vision = 10,
+    Rpa = 11,
 }
 
 /// <summary>

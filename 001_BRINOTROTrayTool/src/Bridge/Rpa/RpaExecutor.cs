@@ -5,6 +5,7 @@ using BRINOTRO.TrayTool.Utils;
 
 namespace BRINOTRO.TrayTool.Bridge.Rpa;
 
+#if REPEATED_COPY // built copy: RpaSelector.cs
 /// <summary>RPA 选择器</summary>
 public record RpaSelector(
     string Kind,              // "xpath" | "css" | "uia" | "win32" | "role_name" | "ocr_coord" | "ocr_text" | "image" | "clipboard" | "natural"
@@ -18,6 +19,7 @@ public record RpaSelector(
     string? NaturalDescription = null,  // 自然语言描述
     int Index = 0,             // 当多个匹配时取第 N 个（0-based）
     string? Layer = null);     // "l1" | "l2" — 选择器所属层级，用于高斯路由回退
+#endif
 
 /// <summary>RPA 动作结果</summary>
 public sealed record RpaActionResult(
@@ -26,8 +28,10 @@ public sealed record RpaActionResult(
     string? ErrorMessage = null,
     string Layer = "none");    // 实际使用的层级
 
+#if REPEATED_COPY // built copy: RpaContracts.cs
 /// <summary>元素状态等待目标</summary>
 public enum RpaElementState { Visible, Hidden, Enabled, Disabled, Focused }
+#endif
 
 /// <summary>RPA 执行器接口 —— L1(UIA) 和 L2(Playwright) 共同实现</summary>
 public interface IRpaExecutor

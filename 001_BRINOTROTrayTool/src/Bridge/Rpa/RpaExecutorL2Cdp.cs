@@ -125,7 +125,7 @@ public sealed class RpaExecutorL2Cdp : IRpaExecutor, IAsyncDisposable
             return ConnectError();
 
         var js = BuildClickExpression(selector);
-        return await EvalAsync(js, timeout ?? DefaultTimeout, ct);
+        return await EvalResultAsync(js, timeout ?? DefaultTimeout, ct);
     }
 
     public async Task<RpaActionResult> DoubleClickAsync(RpaSelector selector, TimeSpan? timeout = null,

@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace BRINOTRO.TrayTool.Bridge.Rpa;
 
+#if REPEATED_COPY // built copies: RpaSelector.cs, RpaActionResult in RpaExecutor.cs, BrowserType in RpaContracts.cs
 /// <summary>RPA 定位器（多方式统一定位模型）</summary>
 public sealed class RpaSelector
 {
@@ -76,6 +77,8 @@ public enum BrowserType
     Chrome, Edge, WebView2, Unknown
 }
 
+#endif
+
 /// <summary>RPA 操作优先级（分层小类）</summary>
 public enum RpaLayer
 {
@@ -88,6 +91,7 @@ public enum RpaLayer
     L3    // 视觉识别（兜底）
 }
 
+#if REPEATED_COPY // built copy: RpaContracts.cs
 /// <summary>等待条件</summary>
 public enum RpaElementState
 {
@@ -98,6 +102,7 @@ public enum RpaElementState
     Enabled,
     Disabled
 }
+#endif
 
             // ===================== RPA 任务领域模型 =====================
 

@@ -216,7 +216,7 @@ public sealed class RpaStateSync : IAsyncDisposable
                     TaskName: t.Definition.TaskName,
                     TargetUrl: t.Definition.TargetUrl,
                     StatusText: BuildStatusText(t.Status),
-                    IsRunning: t.Status is not Bridge.Web.CronTaskStatus.Running,
+                    IsRunning: t.Status is Bridge.Web.CronTaskStatus.Running,
                     NextRunAt: FormatNextRun(t.NextRunAt)))
                 .ToList();
 

@@ -28,4 +28,4 @@ public sealed record FieldExecutionResult(
     bool Success,
     string? ActualValue,
     string Layer,    // "A" | "B" | "C"
-    string? ErrorMessage);
+    string? ErrorMessage = null);

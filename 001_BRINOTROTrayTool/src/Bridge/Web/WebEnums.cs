@@ -19,6 +19,8 @@ public enum CronTaskStatus
     Paused = 2,
     Suspended = 3,
     Deleted = 4,
+    // The dashboard's name for a task waiting on its schedule.
+    Active = Scheduled,
 }
 
 public enum FillExecutionLevel

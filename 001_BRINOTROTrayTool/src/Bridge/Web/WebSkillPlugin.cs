@@ -103,7 +103,7 @@ namespace BRINOTRO.TrayTool.Bridge.Web
 
             try
             {
-                var taskId = await _cron.AddTaskAsync(def, ct, persist: true);
+                var taskId = await _cron.AddTaskAsync(def, ct);
                 // The task is read back only to display its next run time. If it is not found,
                 // placeholder text is shown and the event's CronExpr is left empty.
                 var createdTask = (await _cron.GetAllTasksAsync(false, ct)).FirstOrDefault(t => t.TaskId == taskId);
@@ -757,7 +757,7 @@ namespace BRINOTRO.TrayTool.Bridge.Web
                             // "_reschedule_tmp" name, before anything is removed. If this
                             // registration returns no ID, the old task is never touched, so a
                             // rejected cron expression leaves the original schedule in place.
-                            var newId = await _cron.AddTaskAsync(def, ct, persist: true);
+                            var newId = await _cron.AddTaskAsync(def, ct);
                             if (string.IsNullOrEmpty(newId))
                             {
                                 result = $"更新「{taskName}」调度失败（新 Cron 无法注册），原任务未被修改。";

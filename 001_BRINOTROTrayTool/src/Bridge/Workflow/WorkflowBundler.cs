@@ -302,8 +302,9 @@ public static class WorkflowBundleImporter
     /// <summary>一键导入：包 → 格式族/版本/定义校验 → 语义重估 → 高危再确认 →
     /// WorkflowStore.Register 写入用户域 → 回执。
     ///
-    /// register=false（CLI --dry-run）：校验 + 重估 + 确认关口全跑一遍，
+    /// save=false（CLI --dry-run）：校验 + 重估 + 确认关口全跑一遍，
     /// 但不注册不落盘，返回 PreviewOnly 回执。
+    /// assumeConfirmHighSteps=true：调用方已在入口闸门确认过（CLI 正式导入），跳过高危再确认。
     ///
     /// confirmProvider=null 时取 CliCommandRegistry.Instance.SecurityGate.ConfirmProvider，
     /// 绝不回退无交互放行。</summary>
@@ -311,9 +312,9 @@ public static class WorkflowBundleImporter
         string json,
         CliSource source = CliSource.Internal,
         ICliConfirmProvider? confirmProvider = null,
-        bool persist = true,
+        bool save = true,
         CancellationToken ct = default,
-        bool register = true)
+        bool assumeConfirmHighSteps = false)
     {
         WorkflowBundle? bundle = WorkflowBundler.FromJson(json, out string? parseError);
         if (bundle == null)
@@ -339,7 +340,7 @@ public static class WorkflowBundleImporter
             return BundleImportOutcome.Fail(
                 "流程包被拒绝：" + string.Join("；", reassess.Errors), reassess);
 
-        if (reassess.NeedsConfirm)
+        if (reassess.NeedsConfirm && !assumeConfirmHighSteps)
         {
             // confirmProvider=null 时取统一入口级关口的确认提供者，绝不回退无交互放行。
             ICliConfirmProvider provider = confirmProvider
@@ -390,7 +391,7 @@ public static class WorkflowBundleImporter
 
         // The dry run returns here after the confirmation gate has run, so a preview still asks
         // about high-risk steps, and Meta is left untouched.
-        if (!register)
+        if (!save)
         {
             return new BundleImportOutcome { Success = true, Imported = def, Report = reassess, PreviewOnly = true };
         }
@@ -406,7 +407,7 @@ public static class WorkflowBundleImporter
 
         // A failure is explained only by whether the id is a built-in; any other refusal gets the
         // generic message.
-        bool ok = WorkflowStore.Instance.Register(def, persist);
+        bool ok = WorkflowStore.Instance.Register(def, save);
         return ok
             ? new BundleImportOutcome { Success = true, Imported = def, Report = reassess }
             : BundleImportOutcome.Fail(

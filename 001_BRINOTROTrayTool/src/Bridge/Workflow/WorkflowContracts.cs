@@ -15,6 +15,10 @@ public enum WorkflowConfidence
     Exact = 0,
     High = 1,
     Low = 2,
+    // Names the planner, importer and assistant use for the same three tiers.
+    Direct = Exact,
+    Inferred = High,
+    RequireConfirmation = Low,
 }
 
 public enum WorkflowRunState
@@ -35,4 +39,5 @@ public enum WorkflowStepState
     Failed = 3,
     Skipped = 4,
     Cancelled = 5,
+    PendingConfirmation = 6,
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BRINOTRO.TrayTool.AI;
 using BRINOTRO.TrayTool.CLI.Contracts;
 using BRINOTRO.TrayTool.Utils;
 

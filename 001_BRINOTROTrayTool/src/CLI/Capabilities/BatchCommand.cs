@@ -1,7 +1,6 @@
 using System.Linq;
 using BRINOTRO.TrayTool.CLI.Contracts;
 using BRINOTRO.TrayTool.CLI.Core;
-using BRINOTRO.TrayTool.CLI.Security;
 
 namespace BRINOTRO.TrayTool.CLI.Capabilities;
 

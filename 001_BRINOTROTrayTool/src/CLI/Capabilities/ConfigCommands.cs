@@ -151,7 +151,7 @@ public sealed class ConfigAutoStartCommand : CliCapabilityBase
         await cfg.UpdateAsync(c => c.General.AutoStart = on);
         // The undo input is the opposite state. It is only offered when the registry write
         // succeeded.
-        return ok ? CliResult.Undoable(CommandId, compensatingInput: on ? "off" : "on", message: "开机自启已" + (on ? "启用" : "禁用"))
+        return ok ? CliResult.Undoable(CommandId, undoToken: on ? "off" : "on", message: "开机自启已" + (on ? "启用" : "禁用"))
                   : CliResult.Fail(400, CommandId, "写入自启注册表失败");
     }
     public override Task<CliResult> DryRunAsync(CliInvocation inv, CancellationToken ct = default)
@@ -173,6 +173,6 @@ public sealed class ConfigLangCommand : CliCapabilityBase
         LocalizationManager.Instance.SwitchLanguage(code);
         await ConfigurationManager.Instance.UpdateAsync(c => c.General.Language = code);
         TrayIconManager.Instance.RebuildContextMenu(); // 刷新菜单文案
-        return CliResult.Undoable(CommandId, compensatingInput: prev, message: "语言已切换：" + code);
+        return CliResult.Undoable(CommandId, undoToken: prev, message: "语言已切换：" + code);
     }
 }

@@ -116,7 +116,7 @@ public sealed class TtnetConnectCommand : TtnetCommandBase
         var ip = inv.Args.GetString("ip");
         var port = inv.Args.GetInt("port");
         await TTNetFacade.Instance.ConnectAsync(ttid, ip, port, ct);
-        return CliResult.Undoable(CommandId, undoCommand: $"ttnet.disconnect {ttid}",
+        return CliResult.Undoable(CommandId, undoToken: $"ttnet.disconnect {ttid}",
             message: $"已发起连接 {ttid} @ {ip}:{port}");
     }
 

@@ -63,4 +63,7 @@ public enum CliSource
     Wt = 3,
     Agent = 4,
     McpExternal = 5,
+    AutoPr = 6,
+    Apply = 7,
+    Verify = 8,
 }

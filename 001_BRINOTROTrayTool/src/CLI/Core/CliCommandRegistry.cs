@@ -224,7 +224,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
                 // Non-read-only commands always get a dry run, even when not requested, so the
                 // gate can see the plan; read-only commands get one only when --dryrun asks for
                 // it.
-                if (inv.DryRun || cap.RiskLevel != CliRiskLevel.ReadOnly)
+                if (inv.DryRun || cap.RiskLevel != CliRiskLevel.Low)
                 {
                     dryRun = await cap.DryRunAsync(inv, ct);
                     plan = dryRun.Plan;
@@ -240,7 +240,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
                 }
 
                 // 集中式变更闸门（安全加固）：解析已标准化的全局修饰符
-                var needsConfirm = cap.RiskLevel != CliRiskLevel.ReadOnly;
+                var needsConfirm = cap.RiskLevel != CliRiskLevel.Low;
                 if (emit) _lights.OnGate(inv.Source, wtLed, needsConfirm, cap.RiskLevel);
                 // The audit records the decision before any rejection result, so a denied command
                 // leaves both a decision entry and a result entry.

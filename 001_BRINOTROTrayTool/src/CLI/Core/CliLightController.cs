@@ -94,7 +94,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
         /// the second lamp.
         /// </summary>
         public void OnGate(CliSource source, bool wtLed, bool needsConfirm, CliRiskLevel risk)
-            => Set(new CliLightSnapshot { C1 = LampColor.Working, M1 = LampMode.Solid, C2 = needsConfirm ? LampColor.Hold : LampColor.Pass, M2 = needsConfirm ? LampMode.Blink : LampMode.Solid, C3 = LampColor.Off, M3 = LampMode.Off, Source = source, WtLed = wtLed });
+            => Set(new CliLightSnapshot { C1 = LampColor.Working, M1 = LampMode.Solid, C2 = needsConfirm ? LampColor.Confirm : LampColor.Pass, M2 = needsConfirm ? LampMode.Blink : LampMode.Solid, C3 = LampColor.Off, M3 = LampMode.Off, Source = source, WtLed = wtLed });
 
         public void OnGateDenied(CliSource source, bool wtLed)
         {

@@ -12,9 +12,9 @@ namespace BRINOTRO.TrayTool.CLI.Core
     {
         public Task<bool> RequestConfirmAsync(CliInvocation inv, CliRiskLevel risk, IReadOnlyList<string> planLines, CancellationToken ct)
         {
-            // Only Tray, Chat and Index count as local; every other source gets no automatic Mid
+            // Only the in-app source counts as local; every other source gets no automatic Mid
             // approval.
-            var isLocal = inv.Source is CliSource.Tray or CliSource.Chat or CliSource.Index;
+            var isLocal = inv.Source is CliSource.Internal;
             // Any level other than Mid and High, including Low, is allowed.
             bool allow = risk switch
             {
@@ -72,6 +72,22 @@ namespace BRINOTRO.TrayTool.CLI.Core
                 if (commandId.StartsWith(p + ".", StringComparison.OrdinalIgnoreCase) || commandId.Equals(p, StringComparison.OrdinalIgnoreCase))
                     return true;
             return false;
+        }
+
+        /// <summary>
+        /// 门控核心：外部来源红线 → 构建要求 → Mid/High 风险交确认提供者裁决（Low 直接放行）。
+        /// </summary>
+        public async Task<GateDecision> EvaluateAsync(CliInvocation inv, ICliCapability cap, IReadOnlyList<string>? plan, CancellationToken ct)
+        {
+            if (inv.Source == CliSource.McpExternal && IsRedline(inv.CommandId))
+                return GateDecision.Deny(CliResult.Fail(CliCode.PermissionDenied, inv.CommandId, "外部调用禁止：" + inv.CommandId), "redline");
+            if (cap.RequiredBuild == CliBuildRequirement.Full && !IsFullBuild())
+                return GateDecision.Deny(CliResult.Fail(CliCode.BuildUnsupported, inv.CommandId, "当前构建不支持该命令"), "build");
+            if (cap.RiskLevel == CliRiskLevel.Low) return GateDecision.Allow();
+            if (await _confirmProvider.RequestConfirmAsync(inv, cap.RiskLevel, plan ?? Array.Empty<string>(), ct))
+                return GateDecision.Allow("confirmed");
+            return GateDecision.Deny(CliResult.Fail(inv.AssumeYes ? CliCode.ConfirmRejected : CliCode.ConfirmRequired, inv.CommandId,
+                $"{cap.RiskLevel} 风险命令未获确认" + (inv.AssumeYes ? "" : "（需 --yes 或交互确认）")), "confirm-denied");
         }
 
         /// <summary>是否完整版构建（恒为 true）。</summary>

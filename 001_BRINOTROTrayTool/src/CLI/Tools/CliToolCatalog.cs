@@ -124,7 +124,7 @@ public static class CliToolCatalog
     {
         // The Local exposure is not filtered, so High-risk and non-exposable commands are
         // included.
-        if (exposure == CliToolExposure.Local) return All();
+        if (exposure == CliToolExposure.Internal) return All();
         // Mcp 暴露面必须同时满足两条：风险非 High + ExternalExposable=true
         return All().Where(t => t.Risk != CliRiskLevel.High && t.ExternalExposable).ToList();
     }

@@ -11,6 +11,7 @@ public enum AiriBackendMode
 {
     ServerRuntime = 0,
     FullServer = 1,
+    DesktopRuntime = ServerRuntime,
 }
 
 public enum AiriEmotionMode

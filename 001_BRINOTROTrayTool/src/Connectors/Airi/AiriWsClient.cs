@@ -579,7 +579,7 @@ internal sealed class AiriWsClient : IAsyncDisposable
 
     // ── 发送消息 ──────────────────────────────────────────────────────────
 
-    private async Task SendRawAsync(string json, CancellationToken ct)
+    internal async Task SendRawAsync(string json, CancellationToken ct)
     {
         // This throws before any encoding when the socket is not open, so callers in loops must
         // catch InvalidOperationException as well as send errors.

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using BRINOTRO.TrayTool.Services;
 
 namespace BRINOTRO.TrayTool.Connectors.Sap;
 

@@ -144,8 +144,8 @@ public sealed class SapConnector : IExternalConnector, IAsyncDisposable
                 // Returns true only when cancelled (a requested disconnect), false when a
                 // heartbeat fails, so only a lost connection falls through to the backoff wait and
                 // a retry.
-                bool lost = await RunKeepAliveLoopAsync(ct);
-                if (!lost)
+                bool stopped = await RunKeepAliveLoopAsync(ct);
+                if (stopped)
                 {
                     // Leaves the outer loop so a stop request does not flip the status back to
                     // Connecting.
@@ -450,7 +450,7 @@ public sealed class SapConnector : IExternalConnector, IAsyncDisposable
                 }
 
                 // 在 SystemPrompt 中追加情感格式要求
-                if (req.InjectEmotionPrompt && _cfg.EmotionMode == EmotionMode.EmbedInText)
+                if (req.InjectEmotionPrompt && _cfg.EmotionMode == SapEmotionMode.PromptInjection)
                 {
                     systemContent += SapStreamParser.BuildEmotionPromptSuffix(_cfg.CustomEmotionPrompt);
                 }
@@ -464,7 +464,7 @@ public sealed class SapConnector : IExternalConnector, IAsyncDisposable
         }
 
         // 如果没有 system 消息，注入情感格式要求
-        if (!systemInjected && req.InjectEmotionPrompt && _cfg.EmotionMode == EmotionMode.EmbedInText)
+        if (!systemInjected && req.InjectEmotionPrompt && _cfg.EmotionMode == SapEmotionMode.PromptInjection)
         {
             // 去掉前导空白
             var emotionOnly = SapStreamParser.BuildEmotionPromptSuffix(_cfg.CustomEmotionPrompt).TrimStart();

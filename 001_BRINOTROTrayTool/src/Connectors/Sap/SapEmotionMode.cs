@@ -5,4 +5,5 @@ public enum SapEmotionMode
     PromptInjection = 0,
     SemanticInference = 1,
     Disabled = 2,
+    PerMessage = 3,
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BRINOTRO.TrayTool.PluginCenter;
 using BRINOTRO.TrayTool.Plugins.BrinotroTerm.Core;
 
 namespace BRINOTRO.TrayTool.Plugins.BrinotroTerm

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.FoxBridge;
-using BRINOTRO.TrayTool.PluginCenter;
 using BRINOTRO.TrayTool.Utils;
 using BRINOTRO.TrayTool.UI.PluginCenter;
 using System.Windows;

@@ -13,7 +13,6 @@ using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.Tray;
 using BRINOTRO.TrayTool.Utils;
-using BRINOTRO.TrayTool.Views;
 
 namespace BRINOTRO.TrayTool.Plugins.WebCompanion;
 

@@ -36,11 +36,11 @@ internal sealed class YunjieStudioPluginAdapter
     {
         new PluginQuickAction("打开蕴藉主轴", "✍",
             () => YunjieStudioPlugin.Instance.OpenWindow(),
-            isEnabled: () => YunjieStudioPlugin.Instance.IsActivated),
+            IsEnabled: () => YunjieStudioPlugin.Instance.IsActivated),
         new PluginQuickAction("打开成果库目录", "⤓",
             () => YunjieStudioPlugin.Instance.OpenHarvestFolder()),
         new PluginQuickAction("刷新会话与云端书目", "⟳",
             () => YunjieStudioPlugin.Instance.RequestRefresh(),
-            isEnabled: () => YunjieStudioPlugin.Instance.IsActivated),
+            IsEnabled: () => YunjieStudioPlugin.Instance.IsActivated),
     };
 }

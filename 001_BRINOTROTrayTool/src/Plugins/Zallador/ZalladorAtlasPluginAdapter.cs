@@ -42,9 +42,13 @@ internal sealed class ZalladorAtlasPluginAdapter : IPlugin, IPluginConfigurable,
 
     public string CapabilityNamespace => "zallador";
 
-    /// <summary>
-    /// Reserves the "zallador" namespace but registers no CLI commands yet, so nothing under it
-    /// resolves.
-    /// </summary>
-    public IReadOnlyList<ICliCapability> GetCapabilities() => Array.Empty<ICliCapability>();
+    /// <summary>The 13 zallador.* CLI commands, bound while the plugin is Active.</summary>
+    public IReadOnlyList<ICliCapability> GetCapabilities() => new ICliCapability[]
+    {
+        new Cli.ZalladorOpenCommand(), new Cli.ZalladorSessionCommand(), new Cli.ZalladorSessionClearCommand(),
+        new Cli.ZalladorStatusCommand(), new Cli.ZalladorWhereCommand(), new Cli.ZalladorNearbyCommand(),
+        new Cli.ZalladorHarvestCommand(), new Cli.ZalladorPlayCommand(), new Cli.ZalladorPauseCommand(),
+        new Cli.ZalladorStopCommand(), new Cli.ZalladorTemplateCommand(), new Cli.ZalladorViewCommand(),
+        new Cli.ZalladorSelfTestCommand(),
+    };
 }

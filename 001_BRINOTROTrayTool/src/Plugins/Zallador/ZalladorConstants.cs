@@ -9,6 +9,15 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador
     {
         // ===== 插件身份 =====
         public const string PluginId = "zallador-atlas";
+
+        // ===== 偏好取值（ZalladorParamSpec 的域值 / 生成预览字面） =====
+        public const string ContentTypeIdMyth = "myth";
+        public const string ContentTypeIdHistory = "history";
+        /// <summary>题材上限：ZalladorPrefResolver 合成时 Take(5)。</summary>
+        public const int MaxContentTypes = 5;
+        public const string StyleLullaby = "lullaby";
+        /// <summary>生成参数里 contentType 行的键名（题材只经 promptAppend 注入，不得出现在此键下）。</summary>
+        public const string ContentTypeHint = "contentType";
         /// <summary>
         /// This value appears in the activation log and in the success event's fields.
         /// </summary>

@@ -122,6 +122,9 @@ namespace BRINOTRO.TrayTool.SpryClaw.Auth
         }
 
         /// <summary>保存已验证的 Token（DPAPI 加密写盘 + 写元数据）。</summary>
+        /// <summary>Saves the token of the primary (local) OC gateway.</summary>
+        public Task SavePrimaryTokenAsync(string token, CancellationToken ct = default) => SaveTokenAsync(token, ct: ct);
+
         public async Task SaveTokenAsync(
             string token,
             DateTime? expiresAtUtc = null,

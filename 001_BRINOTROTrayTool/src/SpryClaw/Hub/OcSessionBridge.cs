@@ -307,7 +307,7 @@ public sealed class OcSessionBridge : IDisposable
         {
             // Only the first non-empty text block is forwarded. Later text blocks and non-text
             // blocks are ignored.
-            foreach (var block in raw.Content ?? [])
+            foreach (var block in raw.Content as Protocol.OcContentBlock[] ?? [])
             {
                 if (block.Type == Protocol.OcContentBlockType.Text && !string.IsNullOrEmpty(block.Text))
                     return block.Text;

@@ -279,20 +279,20 @@ public sealed class SpryClawXPerformanceMonitor : IDisposable
             IntentLlmHits: Interlocked.Read(ref _intentLlmHits),
             IntentCacheHits: Interlocked.Read(ref _intentCacheHits),
             IntentAvgLatencyMs: intentAvg,
-            IntentHistogram: intentHist,
+            IntentLatencyHistogram: intentHist,
             ActionPlanTotal: apTotal,
             ActionPlanSuccess: apSuccess,
             ActionPlanFailed: apFailed,
             ActionPlanAvgLatencyMs: apAvgMs,
             ActionPlanAvgSteps: apAvgSteps,
-            ActionPlanHistogram: apHist,
+            ActionPlanLatencyHistogram: apHist,
             Adapters: adapters,
             SessionMessagesTotal: Interlocked.Read(ref _sessionMessagesTotal),
             MessagesPerMinute: messagesPerMin,
             Gen0Collections: gen0,
             Gen1Collections: gen1,
             Gen2Collections: gen2,
-            SnapshotAt: DateTime.UtcNow,
+            SnapshotTime: DateTime.UtcNow,
             Uptime: DateTime.UtcNow - _startedAt);
     }
 

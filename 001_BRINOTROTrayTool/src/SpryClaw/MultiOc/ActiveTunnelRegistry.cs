@@ -280,7 +280,7 @@ public sealed class ActiveTunnelRegistry : IAsyncDisposable
                 // token is what normally ends a slow probe.
                 probeCts.CancelAfter(TimeSpan.FromSeconds(8));
 
-                var healthUrl = session.AgentApiUrl.TrimEnd('/') + "/v1/health";
+                var healthUrl = session.AgentApiUrl.TrimEnd('/') + "/health";
                 using var response = await _httpClient.GetAsync(healthUrl, probeCts.Token).ConfigureAwait(false);
                 healthy = response.IsSuccessStatusCode;
             }

@@ -115,6 +115,13 @@ public sealed class MultiOcManager
     public OcInstanceConnector? Get(string instanceId)
         => _connectors.TryGetValue(instanceId, out var c) ? c : null;
 
+    /// <summary>Same as <see cref="Get"/> (name used by the canvas).</summary>
+    public OcInstanceConnector? GetConnector(string instanceId) => Get(instanceId);
+
+    /// <summary>Adds a remote instance from the settings dialog and starts it.</summary>
+    public Task<OcInstanceConnector> AddRemoteInstanceAsync(OcInstanceConfig config, CancellationToken ct = default)
+        => GetOrCreateAsync(config, ct);
+
     /// <summary>主实例连接器（未初始化时返回 null）。</summary>
     public OcInstanceConnector? Primary
         => _connectors.TryGetValue(PrimaryInstanceId, out var c) ? c : null;

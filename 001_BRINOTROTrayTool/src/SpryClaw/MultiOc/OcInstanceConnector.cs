@@ -85,6 +85,9 @@ public sealed class OcInstanceConnector : IAsyncDisposable
         }
     }
 
+    /// <summary>Disconnects this instance (same as <see cref="StopAsync"/>).</summary>
+    public Task DisconnectAsync() => StopAsync();
+
     public async Task StopAsync()
     {
         // Stopping never touches the shared primary transport.
@@ -150,12 +153,12 @@ public sealed class OcInstanceConnector : IAsyncDisposable
             // 1000 ms step can therefore land anywhere from 800 to 1200 ms.
             Transport = new OcInstanceTransport(
                 Config.InstanceId, Config,
-                reconnectBaseMs:      1000,
-                reconnectMaxMs:       16000,
-                heartbeatIntervalSec: 30,
-                timeoutSec:           10,
-                authCooldownSec:      30,
-                jitterFrac:           0.2);
+                globalReconnectInitMs:  1000,
+                globalReconnectMaxMs:   16000,
+                globalHeartbeatSec:     30,
+                globalHeartbeatTimeout: 10,
+                globalRpcTimeoutSec:    30,
+                globalJitter:           0.2);
 
             // Handlers are attached before StartAsync so the first state transitions are not
             // missed.
@@ -293,11 +296,11 @@ public sealed class OcInstanceConnector : IAsyncDisposable
             return result;
         }
 
-        // A failed RPC, or a result that is not an array, yields an empty list and leaves
+        // A failed RPC, or a result without an accounts array, yields an empty list and leaves
         // ChannelCount unchanged.
         if (!res.IsSuccess) return result;
 
-        var items = res.Result?.AsArray();
+        var items = res.Result?["accounts"]?.AsArray();
         if (items is null) return result;
 
         foreach (var item in items)
@@ -305,10 +308,10 @@ public sealed class OcInstanceConnector : IAsyncDisposable
             // Missing or null fields default to empty strings and offline, so malformed entries
             // still produce an item.
             result.Add(new OcChannelInfo(
-                AccountId:   item?["account_id"]?.GetValue<string>()   ?? "",
-                ChannelType: item?["channel_type"]?.GetValue<string>() ?? "",
-                DisplayName: item?["display_name"]?.GetValue<string>() ?? "",
-                IsOnline:    item?["online"]?.GetValue<bool>()         ?? false
+                AccountId:   item?["accountId"]?.GetValue<string>()   ?? "",
+                ChannelType: item?["channelType"]?.GetValue<string>() ?? "",
+                DisplayName: item?["name"]?.GetValue<string>()        ?? "",
+                IsOnline:    item?["connected"]?.GetValue<bool>()     ?? false
             ));
         }
 
@@ -403,7 +406,7 @@ public sealed class OcInstanceConnector : IAsyncDisposable
                 // The instance id is attached so subscribers can tell remote streams apart from
                 // the primary one.
                 EventBus.Instance.Publish(new OcChatMessageEvent(
-                    sessionKey, runId, chunk, null, isComplete, state, error, null, InstanceId: Config.InstanceId));
+                    sessionKey, runId, chunk, null, isComplete, state, error, null, SourceInstanceId: Config.InstanceId));
             }
             catch (Exception ex)
             {
@@ -439,7 +442,7 @@ public sealed class OcInstanceConnector : IAsyncDisposable
                 Config.InstanceId,
                 Config.Label,
                 status,
-                Reason: status == OcConnectionStatus.Error ? "连接异常" : null));
+                ErrorMessage: status == OcConnectionStatus.Error ? "连接异常" : null));
         }
         catch { /* 事件发布失败不影响主流程 */ }
     }
@@ -456,7 +459,7 @@ public sealed class OcInstanceConnector : IAsyncDisposable
                 Config.InstanceId,
                 Config.Label,
                 Status,
-                Reason: Status == OcConnectionStatus.Error ? "连接异常" : null));
+                ErrorMessage: Status == OcConnectionStatus.Error ? "连接异常" : null));
         }
         catch { }
     }

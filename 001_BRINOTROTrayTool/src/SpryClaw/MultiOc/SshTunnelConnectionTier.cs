@@ -90,10 +90,10 @@ internal sealed class SshTunnelConnectionTier : IConnectionTier
         if (cm != null)
         {
             var cmResult = await cm.ForwardPortAsync(
-                localBindPort: localPort,
-                remoteTargetPort: req.AgentPort,
-                remoteTargetHost: "127.0.0.1",
-                timeoutMs: req.SshProbeTimeoutMs,
+                localPort: localPort,
+                remotePort: req.AgentPort,
+                remoteHost: "127.0.0.1",
+                probeTimeoutMs: req.SshProbeTimeoutMs,
                 ct: ct).ConfigureAwait(false);
 
             if (cmResult.Success)

@@ -21,7 +21,16 @@ public enum SshTunnelState
 
     Failed,
 
-    Disposed
+    Disposed,
+
+    // States of the single-tunnel service (SshTunnelService) and its callers.
+    Stopped,
+    Starting,
+    Tunneling,
+    Restoring,
+    Stopping,
+    Active,
+    Disconnected
 }
 
 /// <summary>

@@ -17,7 +17,9 @@ public enum TunnelSessionState
     Connecting,
     Active,
     Degraded,
-    Error
+    Error,
+    Failed,
+    Reconnecting
 }
 
 /// <summary>

@@ -132,7 +132,7 @@ public static class WizardToInstanceBridge
         await _persistLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var mgr = Config.ConfigurationManager.Instance;
+            var mgr = global::BRINOTRO.TrayTool.Config.ConfigurationManager.Instance;
             var config = mgr.Current;
             if (config.SpryClawX == null) { SpryLogger.Instance.Warn(LogTag, "SpryClawX config is null — cannot persist OC instance"); return; }
 
@@ -155,7 +155,7 @@ public static class WizardToInstanceBridge
     private static OcInstanceConfig? _FindExistingByWsUrl(string wsUrl)
     {
         // Any config read error counts as "not found", so a new config is built.
-        try { return Config.ConfigurationManager.Instance.Current.SpryClawX?.OcInstances?.FirstOrDefault(i => string.Equals(i.WsUrl, wsUrl, StringComparison.OrdinalIgnoreCase)); }
+        try { return global::BRINOTRO.TrayTool.Config.ConfigurationManager.Instance.Current.SpryClawX?.OcInstances?.FirstOrDefault(i => string.Equals(i.WsUrl, wsUrl, StringComparison.OrdinalIgnoreCase)); }
         catch { return null; }
     }
 

@@ -251,7 +251,7 @@ public sealed class SpryClawXOrchestrator : IAsyncDisposable
         HealthMonitor.Instance.Report("Infrastructure", ComponentHealth.Healthy, null);
 
         // 性能监控
-        SpryClawXPerformanceMonitor.Instance.Start(intervalSec: 60);
+        SpryClawXPerformanceMonitor.Instance.Start(flushIntervalSec: 60);
         HealthMonitor.Instance.Report("PerfMonitor", ComponentHealth.Healthy, null);
 
         SpryLogger.Instance.Info(Tag, "[Phase 1] 基础设施就绪。");
@@ -294,12 +294,12 @@ public sealed class SpryClawXOrchestrator : IAsyncDisposable
 
         var transport = Transport.OCWebSocketTransport.Instance;
         transport.Configure(
-            url: cfg.OcWsUrl,
+            wsUrl: cfg.OcWsUrl,
             rpcTimeoutSec: cfg.RpcTimeoutSec,
-            heartbeatIntervalSec: cfg.HeartbeatIntervalSec,
+            heartbeatSec: cfg.HeartbeatIntervalSec,
             heartbeatTimeoutSec: cfg.HeartbeatTimeoutSec,
-            reconnectInitialDelayMs: cfg.ReconnectInitialDelayMs,
-            reconnectMaxDelayMs: cfg.ReconnectMaxDelayMs,
+            reconnectInitMs: cfg.ReconnectInitialDelayMs,
+            reconnectMaxMs: cfg.ReconnectMaxDelayMs,
             reconnectJitter: cfg.ReconnectJitter,
             authProtocol: cfg.AuthProtocol);
 

@@ -240,7 +240,7 @@ public sealed class HistoryLoader : IDisposable
             _lastLoadTicks[sessionKey] = Environment.TickCount64;
 
             // 推送加载完成事件
-            EventBus.Instance.Publish(new SessionHistoryLoadedEvent(sessionKey, newMessages.Count, isNewMessage: false));
+            EventBus.Instance.Publish(new SessionHistoryLoadedEvent(sessionKey, newMessages.Count, IsFromCache: false));
 
             SpryLogger.Instance.Debug(Tag,
                 $"历史加载完成: {sessionKey} count={newMessages.Count}");

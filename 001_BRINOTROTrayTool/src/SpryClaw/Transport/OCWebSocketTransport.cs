@@ -46,7 +46,7 @@ namespace BRINOTRO.TrayTool.SpryClaw.Transport
         private readonly ConcurrentDictionary<string, PendingRpcCall> _pending = new();
 
         // ───── 发送队列 ─────
-        private readonly Channel<byte[]> _sendQueue = Channel.CreateBounded<byte[]>(
+        private readonly Channel<byte[]> _sendQueue = System.Threading.Channels.Channel.CreateBounded<byte[]>(
             new BoundedChannelOptions(128)
             {
                 FullMode = BoundedChannelFullMode.DropOldest,

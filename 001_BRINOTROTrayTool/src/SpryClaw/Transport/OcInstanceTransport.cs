@@ -44,7 +44,7 @@ public sealed class OcInstanceTransport : IAsyncDisposable
     /// The queue holds at most 128 frames. When full, the oldest unsent request is dropped without
     /// notice, and its caller only learns of it through its RPC timeout.
     /// </summary>
-    private readonly Channel<byte[]> _sendQueue = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(128)
+    private readonly Channel<byte[]> _sendQueue = System.Threading.Channels.Channel.CreateBounded<byte[]>(new BoundedChannelOptions(128)
     {
         FullMode = BoundedChannelFullMode.DropOldest
     });
@@ -1065,7 +1065,7 @@ public sealed class OcInstanceTransport : IAsyncDisposable
 
             if (result.IsSuccess)
             {
-                var channels = result.Result?.AsArray();
+                var channels = result.Result?["accounts"]?.AsArray();
                 int count = channels?.Count ?? 0;
                 return new OcConnectionTestStep("OC 认证 & RPC", true, (int)sw.ElapsedMilliseconds,
                     $"Token 有效，OC RPC 可达。频道数: {count}");

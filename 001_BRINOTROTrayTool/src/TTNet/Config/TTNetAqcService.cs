@@ -132,7 +132,7 @@ public sealed class TTNetAqcService : IAsyncDisposable
                 TTNetEventBus.Instance.Publish(new AqcLevelChangedEvent(
                     OldLevel:    lastApplied,
                     NewLevel:    current,
-                    IntervalMs:  intervalMs,
+                    BroadcastIntervalMs: intervalMs,
                     RelayThrottled: shouldThrottle));
 
                 SpryLogger.Instance.Info(Tag,

@@ -224,7 +224,7 @@ public sealed class TTLocalPipeDiscovery : IAsyncDisposable
                 // Published before the ack is sent. A Secondary that drops off before reading the
                 // ack is still reported as discovered here.
                 TTNetEventBus.Instance.Publish(new LocalInstanceDiscoveredEvent(
-                    body.Ttid, body.Pid, body.Port, IsPrimary: true));
+                    body.Ttid, body.Pid, body.Port, IAmPrimary: true));
 
                 var ackBody = JsonSerializer.Serialize(new LocalAckBody(_localTtid, _localPort));
                 var ack = JsonSerializer.Serialize(new PipeEnvelope("tt.local.ack", ackBody));
@@ -281,7 +281,7 @@ public sealed class TTLocalPipeDiscovery : IAsyncDisposable
 
             // Secondary 发布事件 (Station 级)
             TTNetEventBus.Instance.Publish(new LocalInstanceDiscoveredEvent(
-                ackBody.PrimaryTtid, 0, ackBody.PrimaryPort, IsPrimary: false));
+                ackBody.PrimaryTtid, 0, ackBody.PrimaryPort, IAmPrimary: false));
         }
         catch (TimeoutException)
         {

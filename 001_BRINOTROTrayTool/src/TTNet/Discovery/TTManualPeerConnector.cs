@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BRINOTRO.TrayTool.TTNet.Config;
-using BRINOTRO.TrayTool.TTNet.Core;
 using BRINOTRO.TrayTool.TTNet.Diagnostics;
 using BRINOTRO.TrayTool.TTNet.Events;
 using BRINOTRO.TrayTool.TTNet.Registry;
@@ -185,7 +184,7 @@ namespace BRINOTRO.TrayTool.TTNet.Discovery
                         displayName: $"Manual({ipOrHost})",
                         ipAddress: ipOrHost,
                         port: port,
-                        origin: "Manual",
+                        source: "Manual",
                         ct: ct).ConfigureAwait(false);
                 }
                 else

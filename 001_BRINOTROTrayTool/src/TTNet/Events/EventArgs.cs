@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BRINOTRO.TrayTool.TTNet.Stat.PeerInfo;
 
 namespace BRINOTRO.TrayTool.TTNet.Events;
 

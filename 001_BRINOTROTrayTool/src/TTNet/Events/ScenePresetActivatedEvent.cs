@@ -1,4 +1,3 @@
-using BRINOTRO.TrayTool.TTNet.Models;
 
 namespace BRINOTRO.TrayTool.TTNet.Events;
 

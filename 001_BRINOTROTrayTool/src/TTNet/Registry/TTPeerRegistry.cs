@@ -141,7 +141,7 @@ public sealed class TTPeerRegistry
         if (from != node.State)
         {
             TTNetEventBus.Instance.Publish(new NodeStateChangedEvent(ttid,
-                from, node.State, reason: null));
+                from, node.State, Reason: null));
         }
     }
     /// <summary>嘗試狀態轉移，不合法則記錄 warn 並回傳 false。</summary>
@@ -270,7 +270,7 @@ public sealed class TTPeerRegistry
         SpryLogger.Instance.Info(Tag, $"Node blocked: {SafeShort(ttid)}…");
 
         TTNetEventBus.Instance.Publish(new NodeStateChangedEvent(ttid,
-            oldState, TTNodeState.Blocked, reason: "User blocked"));
+            oldState, TTNodeState.Blocked, Reason: "User blocked"));
     }
     /// <summary>解除阻止。</summary>
     public async Task UnblockNodeAsync(string ttid, CancellationToken ct = default)

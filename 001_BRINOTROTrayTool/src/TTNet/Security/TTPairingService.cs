@@ -586,11 +586,11 @@ public sealed class TTPairingService
         var env = new
         {
             v   = 1,
-            t   = (int)type,
+            type = (int)type,
             msgId = Guid.NewGuid().ToString("N")[..12],
-            src = _localTtid,
-            dst = dstTtid,
-            sent= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            srcTtid = _localTtid,
+            dstTtid,
+            ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             body,
         };
         return JsonSerializer.Serialize(env, JsonOpts);

@@ -400,7 +400,7 @@ public sealed class EnvironmentParamSyncService : IAsyncDisposable
         // 额外手动广播
         var msg = new
         {
-            type = (int)MsgType.ParamSync,
+            type = (int)TTNetMessageType.ParamSync,
             src = _localTtid,
             body = new
             {
@@ -446,7 +446,7 @@ public sealed class EnvironmentParamSyncService : IAsyncDisposable
             RequestId = Guid.NewGuid().ToString("N")[..8],
         };
 
-        var req = new { type = (int)MsgType.EnvChangeRequest, body };
+        var req = new { type = (int)TTNetMessageType.EnvChangeRequest, body };
         var json = JsonSerializer.Serialize(req);
 
         try
@@ -509,7 +509,7 @@ public sealed class EnvironmentParamSyncService : IAsyncDisposable
         }));
 
         // 监听 TTNet 重新上线 → 从上次预设恢复
-        _subs.Add(bus.Subscribe<Events.TTNetStartedEvent>(_ =>
+        _subs.Add(bus.Subscribe<Events.TTNetStartedEvent>(started =>
         {
             var activePreset = ScenePresetStore.Instance.GetActivePreset();
             if (activePreset != null)

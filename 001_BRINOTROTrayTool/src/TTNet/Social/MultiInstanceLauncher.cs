@@ -3,7 +3,6 @@ using System.Text.Json;
 using BRINOTRO.TrayTool.SpryClaw.Infrastructure;
 using BRINOTRO.TrayTool.TTNet.Events;
 using BRINOTRO.TrayTool.TTNet.Facade;
-using BRINOTRO.TrayTool.TTNet.Messages;
 using BRINOTRO.TrayTool.TTNet.Registry;
 using BRINOTRO.TrayTool.TTNet.Security;
 using BRINOTRO.TrayTool.TTNet.Transport;
@@ -244,7 +243,7 @@ public sealed class MultiInstanceLauncher : IAsyncDisposable
         // 广播 primary_closing
         string closingJson = JsonSerializer.Serialize(new
         {
-            type   = (int)MessageType.InstanceShutdownRequest,
+            type   = (int)TTNetMessageType.InstanceShutdownRequest,
             srcTtid = _localTtid,
             body   = new { reason = "primary_closing", graceMs = 3000 },
         });
@@ -386,7 +385,7 @@ public sealed class MultiInstanceLauncher : IAsyncDisposable
     {
         string json = JsonSerializer.Serialize(new
         {
-            type    = (int)MessageType.InstanceShutdownRequest,
+            type    = (int)TTNetMessageType.InstanceShutdownRequest,
             srcTtid = _localTtid,
             dstTtid = ttid,
             body    = new { reason = "preset_change", graceMs = gracefulMs },
@@ -454,7 +453,7 @@ public sealed class MultiInstanceLauncher : IAsyncDisposable
     {
         string json = JsonSerializer.Serialize(new
         {
-            type      = (int)MessageType.ScenePresetActivate,
+            type      = (int)TTNetMessageType.ScenePresetActivate,
             srcTtid   = _localTtid,
             presetId  = preset.Id,
             presetName = preset.Name,

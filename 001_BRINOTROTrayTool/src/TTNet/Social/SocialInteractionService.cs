@@ -366,10 +366,10 @@ public sealed class SocialInteractionService : IAsyncDisposable
     {
         var envelope = JsonSerializer.Serialize(new
         {
-            t       = (int)TtMsgType.SocialInteraction,
-            src     = _localTtid,
-            dst     = dstTtid,
-            eventType = interactionType,
+            type    = (int)TTNetMessageType.SocialInteraction,
+            srcTtid = _localTtid,
+            dstTtid,
+            interactionType,
             data    = bodyJson,
         });
 

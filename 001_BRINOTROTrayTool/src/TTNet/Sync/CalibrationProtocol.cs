@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using BRINOTRO.TrayTool.TTNet.Diagnostics;
-using BRINOTRO.TrayTool.TTNet.Messaging;
 
 namespace BRINOTRO.TrayTool.TTNet.Sync
 {

@@ -272,8 +272,8 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
             TTNetEventBus.Instance.Publish(new MigrationProposedEvent(
                 SrcTtid: srcTtid, DstTtid: _localTtid,
                 MigrationId: migId, TransitionType: proposal.TransitionType,
-                ScreenIndex: proposal.DstScreenIndex,
-                PosX: proposal.DstPosX, PosY: proposal.DstPosY,
+                DstScreenIndex: proposal.DstScreenIndex,
+                DstPosX: proposal.DstPosX, DstPosY: proposal.DstPosY,
                 ExpiresAt: DateTime.UtcNow.AddMilliseconds(proposal.TimeoutMs)));
 
             // Send ReadyAck
@@ -710,16 +710,15 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
         // ---------------------------------------------------------------
         private string BuildMessage<T>(TTNetMessageType type, string dstTtid, T body)
         {
-            // Envelope field names are the wire format: v, type, msgId, srcT, dstT, tMs and body.
-            // Receivers read body by exactly that name. msgId is the first 12 hex characters of a
-            // GUID.
+            // Envelope field names are the wire format the transport and router read: v, type,
+            // msgId, srcTtid, dstTtid, tMs and body. msgId is the first 12 hex characters of a GUID.
             var env = new
             {
                 v     = 1,
                 type  = (int)type,
                 msgId = Guid.NewGuid().ToString("N")[..12],
-                srcT  = _localTtid,
-                dstT  = dstTtid,
+                srcTtid = _localTtid,
+                dstTtid,
                 tMs   = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 body,
             };

@@ -130,8 +130,8 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
                 // Score 9999 marks a forced pick in the event. The real scores never reach 9999.
                 TTNetEventBus.Instance.Publish(new CoordinatorElectedEvent(
                     ttid, isLocal ? "（本机）" : ttid,
-                    score:   9999,
-                    isLocal: isLocal));
+                    Score:   9999,
+                    IsLocalNode: isLocal));
             }
             catch { }
 
@@ -296,8 +296,8 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
             {
                 TTNetEventBus.Instance.Publish(new CoordinatorElectedEvent(
                     winner.ttid, winner.name,
-                    score:   winner.score,
-                    isLocal: isLocal));
+                    Score:   winner.score,
+                    IsLocalNode: isLocal));
             }
             catch { }
 

@@ -620,7 +620,7 @@ public sealed class TTParamSyncBus : IAsyncDisposable
         var env = new
         {
             v = 1,
-            msgType = (int)type,
+            type = (int)type,
             msgId = Guid.NewGuid().ToString("N")[..12],
             srcTtid = _localTtid,
             dstTtid,
@@ -635,7 +635,7 @@ public sealed class TTParamSyncBus : IAsyncDisposable
         var env = new
         {
             v = 1,
-            msgType = (int)type,
+            type = (int)type,
             msgId = Guid.NewGuid().ToString("N")[..12],
             srcTtid = _localTtid,
             dstTtid = (string?)null,   // null = broadcast

@@ -214,7 +214,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
                 var authTok = authMgr.Current;
                 // All four conditions must hold to suppress. An unset reason, epoch 0 or an empty
                 // authority id counts as "no session", and the broadcast goes ahead.
-                if (authTok.Reason != TTNet.Pro.Authority.AuthorityReason.Unset
+                if (authTok.Reason != TTNet.Pro.Authority.AuthReason.None
                     && authTok.Epoch > 0
                     && !string.IsNullOrEmpty(authTok.AuthorityTtid)
                     && !authMgr.IsLocalAuthority)

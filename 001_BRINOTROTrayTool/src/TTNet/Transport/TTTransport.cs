@@ -123,8 +123,9 @@ public sealed class TTTransport : IAsyncDisposable
         _mainCts   = CancellationTokenSource.CreateLinkedTokenSource(ct);
         if (_isConnector)
             return Task.Run(() => ConnectorLoopAsync(_mainCts.Token), _mainCts.Token);
-        else
-            return Task.Run(() => StartIoLoopsAsync(_mainCts.Token), _mainCts.Token);
+        // An accepted socket is already open, so a server transport is connected from the start.
+        SetState(TTTransportState.Connected);
+        return Task.Run(() => StartIoLoopsAsync(_mainCts.Token), _mainCts.Token);
     }
 
     /// <summary>

@@ -293,7 +293,7 @@ public sealed class CanvasRouteEngine : IDisposable
             // 5s 超时，防止 WebSocket 半开态时 ConfigureAwait(false) 后的 continuation 永久挂死
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             var result = await OCWebSocketTransport.Instance.CallAsync(
-                "chat.send", frame, timeoutMs: null, cancellationToken: cts.Token).ConfigureAwait(false);
+                "chat.send", frame, timeoutSeconds: null, ct: cts.Token).ConfigureAwait(false);
 
             return result.IsSuccess
                 ? (true, null)

@@ -1,4 +1,3 @@
-using BRINOTRO.TrayTool.Mobile;
 
 namespace BRINOTRO.TrayTool.UI.Canvas;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.SpryClaw.Channel;
 using BRINOTRO.TrayTool.SpryClaw.Infrastructure;
+using BRINOTRO.TrayTool.SpryClaw.Protocol;
 using BRINOTRO.TrayTool.SpryClaw.Session;
 
 namespace BRINOTRO.TrayTool.UI.Canvas;

@@ -1,4 +1,3 @@
-using BRINOTRO.TrayTool.Services;
 
 namespace BRINOTRO.TrayTool.UI.Canvas;
 

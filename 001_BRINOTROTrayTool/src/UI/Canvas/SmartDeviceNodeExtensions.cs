@@ -1,4 +1,3 @@
-using BRINOTRO.TrayTool.Hardware;
 
 namespace BRINOTRO.TrayTool.UI.Canvas;
 

@@ -140,7 +140,7 @@ public sealed class LibraryEntry : INotifyPropertyChanged
         _ => L10n.T("library.hosting.native"),
     };
 
-    public string OriginLabel => Origin == OriginKind.BuiltIn
+    public string OriginLabel => Origin == OriginKind.Builtin
         ? L10n.T("library.origin.builtin")
         : L10n.T("library.origin.external");
 

@@ -99,7 +99,7 @@ namespace BRINOTRO.TrayTool.UI.Library
                 Hosting = GuessHosting(d.Id),
                 Origin = OriginKind.Builtin,
                 Trust = TrustLevel.Official,
-                Ownership = e.Status == PluginStatus.Planned ? OwnershipState.Planned : OwnershipState.Installed,
+                Ownership = e.Status == PluginStatus.Planned ? OwnershipState.Planned : OwnershipState.Owned,
                 RuntimeStatus = e.Status
             };
         }

@@ -228,7 +228,7 @@ namespace BRINOTRO.TrayTool.Voice.Tts
                 // 解码器
                 reader = format.ToLowerInvariant() switch
                 {
-                    "mp3"  => new Mp3FileReader(ms),
+                    "mp3"  => new Mp3FileReaderBase(ms, wf => new AcmMp3FrameDecompressor(wf)),
                     "wav"  => new WaveFileReader(ms),
                     _      => TryCreateReader(ms, bytes)
                 };
@@ -308,7 +308,7 @@ namespace BRINOTRO.TrayTool.Voice.Tts
             // MP3: ID3 or 0xFF
             if ((bytes[0] == 0x49 && bytes[1] == 0x44 && bytes[2] == 0x33) || // ID3
                 (bytes[0] == 0xFF && (bytes[1] & 0xE0) == 0xE0))              // MPEG sync
-                return new Mp3FileReader(ms);
+                return new Mp3FileReaderBase(ms, wf => new AcmMp3FrameDecompressor(wf));
 
             return null;
         }

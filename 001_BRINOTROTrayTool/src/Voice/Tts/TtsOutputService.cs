@@ -67,6 +67,9 @@ public sealed class TtsOutputService : IAsyncDisposable
     public bool IsReady => _engine.IsAvailable;
     public int QueuedCount => _sessionManager.QueuedCount;
 
+    /// <summary>最近一个会话的生命周期状态（尚无会话时为 null）。</summary>
+    public TtsSessionStatus? CurrentSessionStatus { get; private set; }
+
     // ─────────────────────────────────────────────────────────────
     // 构造与工厂
     // ─────────────────────────────────────────────────────────────
@@ -332,6 +335,7 @@ public sealed class TtsOutputService : IAsyncDisposable
     {
         var cfg = _configStore.Current;
         var opts = session.Options;
+        CurrentSessionStatus = new TtsSessionStatus(session.SessionId, TtsLifecycleState.Synthesizing);
 
         // 缓存查询
         string cacheKey = $"{opts.VoiceName}|{opts.EmotionStyle}|{session.Text}";
@@ -382,6 +386,7 @@ public sealed class TtsOutputService : IAsyncDisposable
             await _publisher.PublishStreamAsync(session, engine.StreamAsync(session.Text, opts, ct),
                 allFrames, ct);
             sw.Stop();
+            CurrentSessionStatus = new TtsSessionStatus(session.SessionId, TtsLifecycleState.DispatchedToPlayer);
 
             int totalLen = allFrames.Sum(f => f.Length);
             var merged = new byte[totalLen];
@@ -447,6 +452,7 @@ public sealed class TtsOutputService : IAsyncDisposable
         }
 
         _publisher.SendFinalPacket(session, result, emotionStyle);
+        CurrentSessionStatus = new TtsSessionStatus(session.SessionId, TtsLifecycleState.DispatchedToPlayer);
 
         if (streaming)
         {
@@ -463,6 +469,7 @@ public sealed class TtsOutputService : IAsyncDisposable
     /// </summary>
     private void OnSessionCompleted(object? sender, TtsSessionCompletedArgs e)
     {
+        CurrentSessionStatus = new TtsSessionStatus(e.Session.SessionId, TtsLifecycleState.Completed);
         try
         {
             // Subscriber exceptions are caught and logged so they do not propagate back into the

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using BRINOTRO.TrayTool.Plugins.CubitBar.Logging;
 
 namespace BRINOTRO.TrayTool.Plugins.CubitBar.Recording;
 

@@ -157,7 +157,7 @@ internal sealed class YunjieHarvestBridge : IDisposable
             var writeOutcome = Services.YunjieHarvestStore.Instance.Write(
                 bookId, innerTitle, fmt, bytes,
                 Models.HarvestChannel.DownloadIntercept,
-                _settings(), genre: genre, wordCount: words, sectionId: sectionId);
+                _settings(), genre: genre, wordCount: words, sourceSectionId: sectionId);
 
             TryDelete(staging);
             OnHarvested?.Invoke(writeOutcome, innerTitle);
@@ -450,7 +450,7 @@ internal sealed class YunjieHarvestBridge : IDisposable
                     System.Text.Encoding.UTF8.GetBytes(extracted),
                     Models.HarvestChannel.SessionApi,
                     settings, genre: book.Genre, wordCount: book.TotalWordCount,
-                    sectionId: sectionId);
+                    sourceSectionId: sectionId);
                 // A write failure ends the loop, but a fetch failure only moves on to the next
                 // format.
                 if (!lastOutcome.Success) break;   // 落地失败则停止（磁盘/大小限制）

@@ -17,6 +17,9 @@ internal static class ZalladorParamSpec
     /// <summary>域 + 映射**表**的版本号。域/映射的任何变更都要升此号（§6.0）。</summary>
     public const string SpecVersion = "v1";
 
+    /// <summary>显式命令行这一层的来源标签（ZalladorPrefResolver 写入 Origins 的值）。</summary>
+    public const string SourceCli = "命令行";
+
     // ---------- 域（合法值集）----------
 
     /// <summary>①用途场景。UI 文字中文，内部值英文。</summary>
@@ -106,7 +109,7 @@ internal static class ZalladorParamSpec
     /// <summary>语言偏好 → 生成语言 + 提示词须提示的特例。
     /// zh-HK：生成侧 language 只有 zh/en/zh-en，粤语经提示词表达。
     /// ja：生成链尚无日语，落 en 并在 notes 标出。</summary>
-    public static readonly IReadOnlyDictionary<string, (string GenLanguage, string? Note)>
+    public static readonly IReadOnlyDictionary<string, (string GenLang, string? Downgrade)>
         LanguageToGen = new Dictionary<string, (string, string?)>(StringComparer.OrdinalIgnoreCase)
         {
             // Every PrefLanguage value has an entry here, so a lookup with a valid language always

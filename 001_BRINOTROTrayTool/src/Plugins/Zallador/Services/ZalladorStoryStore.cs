@@ -202,7 +202,7 @@ internal sealed class ZalladorStoryStore
                 if (string.Equals(existing.Checksum, story.Checksum, StringComparison.Ordinal))
                 {
                     ZalladorLogger.Harvest.Info($"内容未变，跳过落地：{story.StoryId}", cid);
-                    return HarvestOutcome.Success(story.StoryId, "内容未变，已跳过", duplicate: true);
+                    return HarvestOutcome.Success(story.StoryId, "内容未变，已跳过", dup: true);
                 }
                 // 指纹变 = 内容变更 → 旧版本化保留
                 VersionizeExisting(dir, cid);
@@ -237,7 +237,7 @@ internal sealed class ZalladorStoryStore
             ZalladorLogger.Harvest.Done(story.Channel.ToString(), story.StoryId, story.WordCount, bytes, story.HasAudio, sw.ElapsedMilliseconds, cid);
             // Only a warning is issued when over quota; the save has already succeeded.
             CheckQuota();
-            return HarvestOutcome.Success(story.StoryId, "已落地：" + story.Title, duplicate: false);
+            return HarvestOutcome.Success(story.StoryId, "已落地：" + story.Title, dup: false);
         }
         catch (Exception ex)
         {

@@ -68,7 +68,7 @@ internal sealed class ZalladorTemplateStore
     }
 
     /// <summary>保存自定义模板。返回 <c>(成功, 提示)</c>。</summary>
-    public (bool ok, string msg) Save(string? id, string? name, ZalladorPrefSnapshot prefs)
+    public (bool Ok, string Message) Save(string? id, string? name, ZalladorPrefSnapshot prefs)
     {
         // Sanitizing happens before every check, so "My Sleep!" becomes "mysleep" and is compared
         // in that form; input that is only disallowed characters ends up empty and is rejected.
@@ -107,7 +107,7 @@ internal sealed class ZalladorTemplateStore
         return (true, $"模板「{name}」已保存");
     }
 
-    public (bool ok, string msg) Delete(string? id)
+    public (bool Ok, string Message) Delete(string? id)
     {
         if (BuiltIn.Any(t => t.Id.Equals(id, StringComparison.OrdinalIgnoreCase)))
             return (false, "内置模板不可删除");

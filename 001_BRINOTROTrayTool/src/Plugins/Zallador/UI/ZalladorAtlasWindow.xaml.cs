@@ -631,7 +631,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.UI
 
                 ZalladorLogger.Emit(ZalladorTag.Ui, ZalladorSeverity.Info, "ui.viewmode",
                     $"观看模式 {ZalladorViewModeInfo.Label(from)} → {ZalladorViewModeInfo.Label(mode)}",
-                    data: ZalladorLogger.F(("from", from.ToString()), ("to", mode.ToString())));
+                    fields: ZalladorLogger.F(("from", from.ToString()), ("to", mode.ToString())));
 
                 // The exit hint toast appears only when leaving Normal, not when moving between
                 // Cinema and Clean.

@@ -580,7 +580,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.UI
         {
             PanelRecentEvents.Children.Clear();
             // At most 40 events at Info severity or above are fetched.
-            var events = ZalladorLogger.Snapshot(minSeverity: ZalladorSeverity.Info, take: 40);
+            var events = ZalladorLogger.Snapshot(minSeverity: ZalladorSeverity.Info, max: 40);
             if (events.Count == 0)
             {
                 PanelRecentEvents.Children.Add(new TextBlock

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using BRINOTRO.TrayTool.TTNet.Diagnostics;
 using BRINOTRO.TrayTool.TTNet.Events;
-using BRINOTRO.TrayTool.TTNet.Timeout;
 using BRINOTRO.TrayTool.TTNet.Transport;
 
 namespace BRINOTRO.TrayTool.TTNet.Plus.Arbiter;
@@ -385,7 +384,7 @@ public sealed class TTNetPlusHandshakeMonitor : IAsyncDisposable
 
         switch (e.NewState)
         {
-            case Topology.TTNodeState.Online:
+            case TTNodeState.Online:
                 // Handshake 完成！清除 timeout tracking，開始 dead conn monitor
                 if (_handshakes.TryRemove(e.Ttid, out var record))
                 {
@@ -414,9 +413,9 @@ public sealed class TTNetPlusHandshakeMonitor : IAsyncDisposable
                 }
                 break;
 
-            case Topology.TTNodeState.Disconnected:
-            case Topology.TTNodeState.Error:
-            case Topology.TTNodeState.Offline:
+            case TTNodeState.Disconnected:
+            case TTNodeState.Error:
+            case TTNodeState.Offline:
                 // 清除監控（如果有的話）
                 if (_deadMonitors.TryRemove(e.Ttid, out var deadRec))
                 {

@@ -204,7 +204,7 @@ public sealed class TTAuthorityManager : IAsyncDisposable
             $"{Tag} ClaimAuthority → Epoch={nextEpoch} Reason={reason} Hint={hint ?? "—"} " +
             $"local={SafeShort(local)}…");
 
-        TTNetEventBus.Instance.Publish(new AuthorityClaimedEvent(local, nextEpoch, reason, hint, WasLocal: true));
+        TTNetEventBus.Instance.Publish(new AuthorityClaimedEvent(local, nextEpoch, reason, hint, IsLocal: true));
         BroadcastClaim(token);
         return true;
     }
@@ -328,7 +328,7 @@ public sealed class TTAuthorityManager : IAsyncDisposable
             $"Epoch={peerToken.Epoch} Reason={peerToken.Reason} Hint={peerToken.Hint ?? "—"}");
 
         TTNetEventBus.Instance.Publish(new AuthorityClaimedEvent(
-            peerToken.AuthorityTtid, peerToken.Epoch, peerToken.Reason, peerToken.Hint, WasLocal: false));
+            peerToken.AuthorityTtid, peerToken.Epoch, peerToken.Reason, peerToken.Hint, IsLocal: false));
 
         // After accepting, the claim is re-broadcast once for each TTID:Epoch pair. Only the last
         // key is kept, so a claim seen again after another pair has been relayed is forwarded

@@ -182,7 +182,7 @@ public sealed class TTNetProCoCohortEventBridge : IAsyncDisposable
         // Forward PeerConnected → explicit CohortManager.TryJoin
         TTNetProCoCohortManager.Instance.TryJoin(ttid,
             displayName: node?.DisplayName ?? ttid,
-            nodeCapabilities: node?.Capabilities?.CapabilityFlags ?? 0);
+            capFlags: node?.Capabilities?.CapabilityFlags ?? 0);
 
         // ── CohortJoin FullSync ──
         if (SendFullSyncAsync is not null || RequestFullSyncFromAsync is not null)

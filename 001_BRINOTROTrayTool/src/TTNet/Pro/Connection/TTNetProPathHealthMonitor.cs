@@ -409,8 +409,8 @@ public sealed class TTNetProPathHealthMonitor : IAsyncDisposable
 
             TTNetEventBus.Instance.Publish(new PathQualityDegradedEvent(
                 Ttid:   state.Ttid,
-                AvgRttMs:    (long)avgRtt,
-                PacketLoss: pktLoss,
+                CurrentRttMs: (long)avgRtt,
+                PacketLossRate: pktLoss,
                 Action: action));
 
             if (needSwitch)

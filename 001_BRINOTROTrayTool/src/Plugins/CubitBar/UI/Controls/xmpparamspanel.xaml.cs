@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using BRINOTRO.TrayTool.Plugins.CubitBar.Models;
 using BRINOTRO.TrayTool.Plugins.CubitBar.Services;
-using BRINOTRO.TrayTool.Services;
 
 namespace BRINOTRO.TrayTool.Plugins.CubitBar.UI.Controls;
 

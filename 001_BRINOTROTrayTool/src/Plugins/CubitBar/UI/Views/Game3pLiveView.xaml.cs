@@ -6,7 +6,6 @@ using System.Windows.Media;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using BRINOTRO.TrayTool.Plugins.CubitBar.Bridge;
-using BRINOTRO.TrayTool.Plugins.CubitBar.PluginFramework;
 using BRINOTRO.TrayTool.Plugins.CubitBar.Services;
 
 namespace BRINOTRO.TrayTool.Plugins.CubitBar.UI.Views

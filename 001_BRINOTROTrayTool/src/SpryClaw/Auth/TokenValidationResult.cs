@@ -1,0 +1,3 @@
+namespace BRINOTRO.TrayTool.SpryClaw.Auth;
+
+public enum TokenValidationResult { Valid, NotFound, Expired, Corrupted }

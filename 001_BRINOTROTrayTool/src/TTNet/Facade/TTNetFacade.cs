@@ -1,0 +1,337 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using BRINOTRO.TrayTool.TTNet.Config;
+using BRINOTRO.TrayTool.TTNet.Diagnostics;
+using BRINOTRO.TrayTool.TTNet.Discovery;
+using BRINOTRO.TrayTool.TTNet.Events;
+using BRINOTRO.TrayTool.TTNet.Pro.Authority;
+using BRINOTRO.TrayTool.TTNet.Pro.Co;
+using BRINOTRO.TrayTool.TTNet.Registry;
+using BRINOTRO.TrayTool.TTNet.Security;
+using BRINOTRO.TrayTool.TTNet.Social;
+using BRINOTRO.TrayTool.TTNet.Sync;
+using BRINOTRO.TrayTool.TTNet.Transport;
+
+namespace BRINOTRO.TrayTool.TTNet.Facade;
+
+/// <summary>State of the TTNet subsystem as the tray, CLI and windows show it.</summary>
+public enum TTNetStatus { Disabled, Starting, Ready, Connected, Authenticated, Coordinating, Degraded, Stopping, Error }
+
+/// <summary>
+/// Starts and joins the TTNet parts: the peer listener (<c>ws://&lt;ip&gt;:&lt;port&gt;/ttnet</c>), one
+/// <see cref="TTTransport"/> per peer, the <see cref="TTMessageRouter"/> and the send/identity hooks of
+/// the services.
+/// </summary>
+public sealed class TTNetFacade : IAsyncDisposable
+{
+    private static readonly Lazy<TTNetFacade> _inst = new(() => new TTNetFacade());
+    public static TTNetFacade Instance => _inst.Value;
+
+    /// <summary>Port used when <c>advanced.listenPort</c> is 0 (the port a Hello announces by default).</summary>
+    public const int DefaultListenPort = 57891;
+
+    private readonly ConcurrentDictionary<string, TTTransport> _transports = new();
+    private HttpListener? _listener;
+    private CancellationTokenSource? _cts;
+    private TTHeartbeatManager? _heartbeat;
+    private TTMdnsService? _mdns;
+    private IDisposable? _discoveredSub;
+    private TTNetConfig _cfg = new();
+    private volatile TTNetStatus _status = TTNetStatus.Disabled;
+
+    private TTNetFacade() { }
+
+    public TTNetStatus Status => _status;
+    public string LocalTtid { get; private set; } = string.Empty;
+    public string LocalName { get; private set; } = string.Empty;
+    public int ListenPort { get; private set; }
+    public long LocalCapabilityFlags => (long)(TTNodeCapabilityFlags.SupportsScreenMigration | TTNodeCapabilityFlags.SupportsParamSync
+        | TTNodeCapabilityFlags.SupportsFMates);
+
+    // ── Cohort / coordinator ──
+    public bool IsCohortActive => TTNetProCoCohortManager.Instance.IsInCohort;
+    public string? SessionLeaderTtid => NullIfEmpty(TTNetProCoCohortManager.Instance.SessionLeaderTtid);
+    public bool IsLocalSessionLeader => TTNetProCoCohortManager.Instance.IsLocalLeader;
+    public int GetCohortMemberCount() => TTNetProCoCohortManager.Instance.ActiveMemberCount;
+    public string? CoordinatorTtid => TTCoordinatorService.Instance.CoordinatorTtid;
+    public bool IsLocalCoordinator => TTCoordinatorService.Instance.IsLocalCoordinator;
+    public bool IsCoordinatorHeartbeatAlive => TTCoordinatorHeartbeat.Instance.IsHeartbeatAlive;
+    public long CoordinatorTerm => TTCoordinatorHeartbeat.Instance.CurrentTerm;
+    public long PositionBroadcastCount => TTPositionTracker.Instance.BroadcastCount;
+    public long PositionSuppressedCount => TTPositionTracker.Instance.SuppressedCount;
+    /// <summary>No UDP beacon runs in this build, so no clock-drift hint is ever recorded.</summary>
+    public IReadOnlyList<string> UdpBeaconLargeDriftNodeIds { get; } = Array.Empty<string>();
+    public int UdpBeaconLargeDriftHintCount => UdpBeaconLargeDriftNodeIds.Count;
+
+    // ── Unity / IPC hooks (set by TTNetIpcBridge) ──
+    public Func<Task<StateSnapshotBody?>>? UnitySnapshotCollector
+    {
+        get => CharacterMigrationService.Instance.UnitySnapshotCollector;
+        set => CharacterMigrationService.Instance.UnitySnapshotCollector = value;
+    }
+    public Func<string, string, Task>? SocialIpcCallback
+    {
+        get => SocialInteractionService.Instance.UnityIpcCallback;
+        set => SocialInteractionService.Instance.UnityIpcCallback = value;
+    }
+    public Func<string, (float x, float y)?>? PeerPositionProvider
+    {
+        get => SocialInteractionService.Instance.PeerPositionProvider;
+        set => SocialInteractionService.Instance.PeerPositionProvider = value;
+    }
+
+    // ── Lifecycle ──
+
+    public async Task StartAsync(CancellationToken ct = default)
+    {
+        if (_status is not (TTNetStatus.Disabled or TTNetStatus.Error)) return;
+        _status = TTNetStatus.Starting;
+        try
+        {
+            _cfg = await TTNetConfigStore.Instance.GetAsync(ct).ConfigureAwait(false);
+            if (!_cfg.Enabled) { _status = TTNetStatus.Disabled; return; }
+            LocalTtid = _cfg.LocalTtid;
+            LocalName = string.IsNullOrWhiteSpace(_cfg.DisplayName) ? Environment.MachineName : _cfg.DisplayName;
+            ListenPort = _cfg.Advanced.ListenPort > 0 ? _cfg.Advanced.ListenPort : DefaultListenPort;
+            _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+
+            _listener = new HttpListener();
+            _listener.Prefixes.Add($"http://+:{ListenPort}/ttnet/");
+            _listener.Start();
+            _ = AcceptLoopAsync(_listener, _cts.Token);
+
+            JoinServices();
+            _heartbeat = new TTHeartbeatManager(LocalTtid, TTPeerRegistry.Instance, FindTransport);
+            await _heartbeat.StartAsync(_cfg.Sync, _cts.Token).ConfigureAwait(false);
+            await TTManualPeerConnector.Instance.StartAsync(_cfg.Discovery, _cts.Token).ConfigureAwait(false);
+            // Discovered peers (mDNS, pairing wizard, cohort) are dialled unless a session exists.
+            _discoveredSub = TTNetEventBus.Instance.Subscribe<NodeDiscoveredEvent>(e =>
+            {
+                if (e.Ttid == LocalTtid || e.Port <= 0 || string.IsNullOrEmpty(e.IpAddress) || FindTransport(e.Ttid) != null) return;
+                _ = ConnectAsync(e.Ttid, e.IpAddress, e.Port).ContinueWith(t =>
+                    TTNetLogger.Warning(TTNetTag.Facade, $"[Facade] Dial {e.IpAddress}:{e.Port} failed: {t.Exception?.InnerException?.Message}"),
+                    TaskContinuationOptions.OnlyOnFaulted);
+            });
+            if (_cfg.Discovery.MdnsEnabled)
+            {
+                _mdns = new TTMdnsService(LocalTtid, ListenPort, LocalName, LocalCapabilityFlags);
+                await _mdns.StartAsync(_cts.Token).ConfigureAwait(false);
+            }
+
+            _status = TTNetStatus.Ready;
+            TTNetLogger.Info(TTNetTag.Facade, $"[Facade] Started ttid={LocalTtid} port={ListenPort}");
+            TTNetEventBus.Instance.Publish(new TTNetStartedEvent(LocalTtid, ListenPort));
+        }
+        catch (Exception ex)
+        {
+            _status = TTNetStatus.Error;
+            TTNetLogger.Error(TTNetTag.Facade, "[Facade] Start failed", ex);
+            try { _listener?.Close(); } catch { }
+            _listener = null;
+        }
+    }
+
+    /// <summary>Sets the send callbacks and identities of the services and registers their handlers.</summary>
+    private void JoinServices()
+    {
+        var router = TTMessageRouter.Instance;
+        router.Initialize(LocalTtid, LocalName);
+        router.SendAsync = SendDirectAsync;
+        if (_cfg.Security.AutoTrustLanPeers)
+            router.OnBrinotroNodeDiscoveredAsync = (ttid, name, ct) =>
+                TTPairingService.Instance.InitiatePairingAsync(ttid, name, autoTrust: true, ct);
+
+        TTPairingService.Instance.Initialize(LocalTtid, LocalName);
+        TTPairingService.Instance.SendAsync = SendDirectAsync;
+
+        var bus = TTParamSyncBus.Instance;
+        bus.SendAsync = SendDirectAsync;
+        bus.BroadcastAction = Broadcast;
+        bus.Start(LocalTtid, _cts!.Token);
+        foreach (var t in new[] { TTNetMessageType.ParamSyncDelta, TTNetMessageType.ParamSyncDigest,
+                     TTNetMessageType.ParamSyncFullRequest, TTNetMessageType.ParamSyncFull })
+            router.Register(t, (s, r, c) => bus.HandleMessageAsync((int)t, s, r, c));
+
+        var mig = CharacterMigrationService.Instance;
+        mig.Initialize(LocalTtid);
+        mig.SendAsync = SendDirectAsync;
+        foreach (var t in new[] { TTNetMessageType.MigrationProposal, TTNetMessageType.MigrationReadyAck,
+                     TTNetMessageType.MigrationNack, TTNetMessageType.StateSnapshotTransfer,
+                     TTNetMessageType.MigrationCommit, TTNetMessageType.MigrationAbort })
+            router.Register(t, (s, r, c) => mig.HandleMessageAsync((int)t, s, r, c));
+
+        SocialInteractionService.Instance.Start(LocalTtid);
+        router.Register(TTNetMessageType.SocialInteraction, SocialInteractionService.Instance.HandleRemoteSocialEventAsync);
+
+        TTCoordinatorService.Instance.Start(LocalTtid);
+        TTAuthorityManager.Instance.GetLocalTtid = () => LocalTtid;
+        TTAuthorityManager.Instance.Start(LocalTtid);
+        TTAuthorityFastPath.Instance.GetLocalTtid = () => LocalTtid;
+        TTAuthorityFastPath.Instance.BroadcastAction = Broadcast;
+        TTAuthorityFastPath.Instance.Initialize();
+        TTNetProCoCohortManager.Instance.Start(LocalTtid, LocalName);
+
+        TTLanTestService.Instance.IsSessionConnected = ttid => FindTransport(ttid)?.IsConnected == true;
+    }
+
+    public async Task StopAsync()
+    {
+        if (_status is TTNetStatus.Disabled or TTNetStatus.Stopping) return;
+        _status = TTNetStatus.Stopping;
+        foreach (var ttid in _transports.Keys.ToList())
+            await DisconnectAsync(ttid).ConfigureAwait(false);
+        _cts?.Cancel();
+        try { _listener?.Close(); } catch { }
+        _listener = null;
+        _discoveredSub?.Dispose();
+        if (_mdns != null) await _mdns.DisposeAsync().ConfigureAwait(false);
+        _mdns = null;
+        if (_heartbeat != null) await _heartbeat.DisposeAsync().ConfigureAwait(false);
+        _heartbeat = null;
+        _status = TTNetStatus.Disabled;
+        TTNetEventBus.Instance.Publish(new TTNetStoppedEvent("stop"));
+    }
+
+    public ValueTask DisposeAsync() => new(StopAsync());
+
+    // ── Peers ──
+
+    /// <summary>
+    /// Dials <c>ws://ip:port/ttnet</c> and sends Hello. <paramref name="ttid"/> may be a placeholder
+    /// key; the peer is re-keyed under its real TTID once its first message arrives. Throws when the
+    /// first connection attempt fails.
+    /// </summary>
+    public async Task ConnectAsync(string ttid, string ip, int port, CancellationToken ct = default)
+    {
+        var uri = $"ws://{ip}:{port}/ttnet";
+        var t = new TTTransport(LocalTtid, uri, _cfg.Advanced.ReconnectBaseDelayMs, _cfg.Advanced.ReconnectMaxDelayMs);
+        var first = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        t.SetMaxRetries(1, () => first.TrySetResult(false));
+        t.StateChanged += (_, s) => { if (s == TTTransportState.Connected) first.TrySetResult(true); };
+        Attach(ttid, t);
+        await t.StartAsync(_cts?.Token ?? ct).ConfigureAwait(false);
+        if (!await first.Task.WaitAsync(ct).ConfigureAwait(false))
+        {
+            _transports.TryRemove(ttid, out _);
+            await t.DisposeAsync().ConfigureAwait(false);
+            throw new IOException($"TTNet connect to {uri} failed");
+        }
+        t.SetMaxRetries(-1);
+        TTNetDiagStore.Instance.RecordConnEvent(ttid, ttid, TTNetConnEventType.Connected, uri);
+        await t.SendDirectAsync(BuildMessage(TTNetMessageType.Hello, "", new HelloBody
+        {
+            Ttid = LocalTtid, DisplayName = LocalName, HostName = Environment.MachineName,
+            IpAddresses = LocalIPv4(), TtNetPort = ListenPort, AppSignature = "brinotro-traytool-v1",
+            Capabilities = new NodeCapabilityManifest { CapabilityFlags = LocalCapabilityFlags },
+        }), ct).ConfigureAwait(false);
+    }
+
+    public Task DisconnectNodeAsync(string ttid) => DisconnectAsync(ttid);
+
+    public async Task DisconnectAsync(string ttid)
+    {
+        var t = FindTransport(ttid);
+        if (t == null) return;
+        foreach (var kv in _transports.Where(kv => kv.Value == t).ToList()) _transports.TryRemove(kv.Key, out _);
+        try { await t.SendDirectAsync(BuildMessage(TTNetMessageType.Goodbye, ttid, new GoodbyeBody())).ConfigureAwait(false); }
+        catch { }
+        await t.DisposeAsync().ConfigureAwait(false);
+        TTNetDiagStore.Instance.RecordConnEvent(ttid, ttid, TTNetConnEventType.Disconnected);
+        TTNetEventBus.Instance.Publish(new PeerDisconnectedEvent(ttid, true, "local disconnect"));
+    }
+
+    /// <summary>TTIDs of the peers with an open transport whose identity is known.</summary>
+    public IReadOnlyList<string> GetConnectedPeers() =>
+        _transports.Where(kv => kv.Value.IsConnected && kv.Key == kv.Value.PeerTtid).Select(kv => kv.Key).ToList();
+
+    /// <summary>Probes the manual peers of the config again.</summary>
+    public Task TriggerDiscoveryScanAsync(CancellationToken ct = default)
+    {
+        foreach (var ip in _cfg.Discovery.ManualPeers)
+            TTNetEventBus.Instance.Publish(new ManualPeerAddedEvent(ip));
+        return Task.CompletedTask;
+    }
+
+    // ── Messages ──
+
+    public async Task SendDirectAsync(string dstTtid, string json, CancellationToken ct = default)
+    {
+        var t = FindTransport(dstTtid) ?? throw new InvalidOperationException($"TTNet: no session with {dstTtid}");
+        await t.SendDirectAsync(json, ct).ConfigureAwait(false);
+    }
+
+    public void Broadcast(string json)
+    {
+        foreach (var t in _transports.Values.Distinct()) t.Enqueue(json);
+    }
+
+    public Task<string?> MigrateCharacterToAsync(string dstTtid, int dstScreenIndex, float x, float y, string transition,
+        CancellationToken ct = default) =>
+        CharacterMigrationService.Instance.ProposeAsync(dstTtid, dstScreenIndex, x, y, transition, ct);
+
+    public Task<bool> InitiatePairingAsync(string ttid, string displayName, CancellationToken ct = default) =>
+        TTPairingService.Instance.InitiatePairingAsync(ttid, displayName, false, ct);
+
+    public Task ConfirmPairingAsync(string ttid, bool accept, string? pin = null, CancellationToken ct = default) =>
+        TTPairingService.Instance.UserConfirmPinAsync(ttid, accept, pin, ct);
+
+    // ── Internals ──
+
+    private TTTransport? FindTransport(string ttid) =>
+        _transports.TryGetValue(ttid, out var t) ? t : _transports.Values.FirstOrDefault(x => x.PeerTtid == ttid);
+
+    private void Attach(string key, TTTransport t)
+    {
+        _transports[key] = t;
+        t.MessageReceived += (sender, e) =>
+        {
+            if (!string.IsNullOrEmpty(e.SrcTtid) && !_transports.ContainsKey(e.SrcTtid))
+            {
+                _transports.TryRemove(key, out _);
+                _transports[e.SrcTtid] = t;
+                key = e.SrcTtid;
+            }
+            _heartbeat?.RecordFrameReceived(e.SrcTtid);
+            _ = TTMessageRouter.Instance.DispatchAsync(e.SrcTtid, e.RawJson, _cts?.Token ?? default, e.RemoteIp);
+        };
+    }
+
+    private async Task AcceptLoopAsync(HttpListener listener, CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested && listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await listener.GetContextAsync().ConfigureAwait(false); }
+            catch { break; }
+            if (!ctx.Request.IsWebSocketRequest) { ctx.Response.StatusCode = 400; ctx.Response.Close(); continue; }
+            try
+            {
+                var ws = await ctx.AcceptWebSocketAsync(null).ConfigureAwait(false);
+                var t = new TTTransport(LocalTtid, ws.WebSocket) { RemoteIp = ctx.Request.RemoteEndPoint?.Address.ToString() ?? "" };
+                Attach("in-" + Guid.NewGuid().ToString("N")[..8], t);
+                await t.StartAsync(ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) { TTNetLogger.Warning(TTNetTag.Facade, $"[Facade] Accept failed: {ex.Message}"); }
+        }
+    }
+
+    private string BuildMessage<T>(TTNetMessageType type, string dstTtid, T body) => JsonSerializer.Serialize(new
+    {
+        v = 1, type = (int)type, msgId = Guid.NewGuid().ToString("N")[..12], srcTtid = LocalTtid, dstTtid,
+        ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), body,
+    });
+
+    private static List<string> LocalIPv4()
+    {
+        try
+        {
+            return Dns.GetHostAddresses(Dns.GetHostName())
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => a.ToString()).ToList();
+        }
+        catch { return new(); }
+    }
+
+    private static string? NullIfEmpty(string? s) => string.IsNullOrEmpty(s) ? null : s;
+}

@@ -1,0 +1,110 @@
+using System.Buffers.Binary;
+using System.IO.Pipelines;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using BRINOTRO.Tests.Mcp;
+using BRINOTRO.TrayTool.FoxBridge;
+using Xunit;
+
+namespace BRINOTRO.Tests.Bridge;
+
+[Collection("FoxBridge")]
+public class FoxBridgeTests
+{
+    private static async Task WriteFrameAsync(Stream s, string json)
+    {
+        var payload = Encoding.UTF8.GetBytes(json);
+        var head = new byte[4];
+        BinaryPrimitives.WriteUInt32LittleEndian(head, (uint)payload.Length);
+        await s.WriteAsync(head);
+        await s.WriteAsync(payload);
+        await s.FlushAsync();
+    }
+
+    private static async Task<string> ReadFrameAsync(Stream s)
+    {
+        var head = new byte[4];
+        await s.ReadExactlyAsync(head);
+        var payload = new byte[BinaryPrimitives.ReadUInt32LittleEndian(head)];
+        await s.ReadExactlyAsync(payload);
+        return Encoding.UTF8.GetString(payload);
+    }
+
+    [Fact]
+    public async Task HttpMcpRequest_TravelsThroughPipeAndRelay_AndTheExtensionAnswerComesBack()
+    {
+        var svc = FoxBridgeService.Instance;
+        var config = FoxBridgeConfig.Default();
+        config.Port = McpServerTests.FreePort();
+        config.AutoRegisterOnInstall = false;
+        config.Auth.Token = "fox-test-token";
+        var chromeIn = new Pipe();
+        var chromeOut = new Pipe();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        await svc.StartAsync(config);
+        Task<int>? relay = null;
+        try
+        {
+            Assert.True(svc.IsStarted, svc.Reporter.GetStatusSummary().ErrorMessage);
+            relay = FoxBridgeRelayEntry.RunRelayAsync(cts.Token, chromeIn.Reader.AsStream(), chromeOut.Writer.AsStream());
+            // The extension speaks first once its native port opens.
+            await WriteFrameAsync(chromeIn.Writer.AsStream(), """{"type":"hello"}""");
+
+            using var http = new HttpClient();
+            var url = $"http://127.0.0.1:{config.Port}/mcp";
+            HttpRequestMessage Request(string token) => new(HttpMethod.Post, url)
+            {
+                Content = new StringContent("""{"jsonrpc":"2.0","id":7,"method":"tools/call","params":{"name":"page_text"}}""", Encoding.UTF8, "application/json"),
+                Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) },
+            };
+
+            using (var refused = await http.SendAsync(Request("wrong"), cts.Token))
+                Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+
+            var pending = http.SendAsync(Request("fox-test-token"), cts.Token);
+            var frame = JsonDocument.Parse(await ReadFrameAsync(chromeOut.Reader.AsStream())).RootElement;
+            Assert.Equal("http_request", frame.GetProperty("type").GetString());
+            Assert.Equal("/mcp", frame.GetProperty("path").GetString());
+            Assert.Equal("tools/call", frame.GetProperty("body").GetProperty("method").GetString());
+            var requestId = frame.GetProperty("requestId").GetString();
+            await WriteFrameAsync(chromeIn.Writer.AsStream(),
+                JsonSerializer.Serialize(new { requestId, status = 200, body = new { jsonrpc = "2.0", id = 7, result = new { content = new[] { new { type = "text", text = "page body" } } } } }));
+
+            using var answer = await pending;
+            Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+            Assert.Contains("page body", await answer.Content.ReadAsStringAsync(cts.Token));
+            var summary = svc.Reporter.GetStatusSummary();
+            Assert.Equal((1, 1, 0), (summary.ToolCallCount, summary.ToolSuccessCount, summary.ToolFailCount));
+        }
+        finally
+        {
+            chromeIn.Writer.Complete();
+            if (relay != null) await relay.WaitAsync(TimeSpan.FromSeconds(10));
+            await svc.StopAsync();
+        }
+        Assert.False(svc.IsStarted);
+    }
+
+    [Fact]
+    public async Task Relay_StopsOnAFrameOverTenMegabytes()
+    {
+        var svc = FoxBridgeService.Instance;
+        var config = FoxBridgeConfig.Default();
+        config.Port = McpServerTests.FreePort();
+        config.AutoRegisterOnInstall = false;
+        await svc.StartAsync(config);
+        try
+        {
+            var chromeIn = new Pipe();
+            var relay = FoxBridgeRelayEntry.RunRelayAsync(CancellationToken.None, chromeIn.Reader.AsStream(), Stream.Null);
+            var head = new byte[4];
+            BinaryPrimitives.WriteUInt32LittleEndian(head, 10 * 1024 * 1024 + 1);
+            await chromeIn.Writer.WriteAsync(head);
+            // The input stays open: only the size bound can end the relay.
+            Assert.Equal(0, await relay.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        finally { await svc.StopAsync(); }
+    }
+}

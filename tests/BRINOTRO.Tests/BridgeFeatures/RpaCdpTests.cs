@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using BRINOTRO.TrayTool.Bridge.Rpa;
+using Xunit;
+
+namespace BRINOTRO.Tests.BridgeFeatures;
+
+/// <summary>
+/// RPA over Chrome DevTools: Debian's chromium, headless on a free loopback port, opens a page this
+/// test serves on 127.0.0.1; the L2 executor reads, fills and clicks it.
+/// </summary>
+public sealed class RpaCdpTests : IAsyncLifetime
+{
+    private const string Page = """
+        <html><head><title>RPA 测试页</title></head><body>
+        <p id="msg">你好 RPA</p><input id="name"><button id="go" onclick="document.getElementById('out').textContent='hi '+document.getElementById('name').value">Go</button>
+        <p id="out"></p></body></html>
+        """;
+
+    private readonly HttpListener _http = new();
+    private readonly string _profile = Directory.CreateTempSubdirectory("chromium").FullName;
+    private Process? _chromium;
+    private int _cdpPort;
+    private string _url = string.Empty;
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    public async Task InitializeAsync()
+    {
+        _url = $"http://127.0.0.1:{FreePort()}/";
+        _http.Prefixes.Add(_url);
+        _http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_http.IsListening)
+            {
+                var ctx = await _http.GetContextAsync();
+                var body = Encoding.UTF8.GetBytes(Page);
+                ctx.Response.ContentType = "text/html; charset=utf-8";
+                await ctx.Response.OutputStream.WriteAsync(body);
+                ctx.Response.Close();
+            }
+        });
+        _cdpPort = FreePort();
+        _chromium = Process.Start(new ProcessStartInfo("chromium",
+            $"--headless --no-sandbox --disable-gpu --disable-dev-shm-usage --no-first-run --remote-debugging-address=127.0.0.1 " +
+            $"--remote-debugging-port={_cdpPort} --user-data-dir={_profile} {_url}") { RedirectStandardError = true });
+        using var probe = new HttpClient();
+        for (int i = 0; i < 100; i++)
+        {
+            try { if ((await probe.GetStringAsync($"http://127.0.0.1:{_cdpPort}/json")).Contains(_url)) return; }
+            catch (HttpRequestException) { }
+            await Task.Delay(100);
+        }
+    }
+
+    public Task DisposeAsync()
+    {
+        _chromium?.Kill(entireProcessTree: true);
+        _chromium?.WaitForExit(5000);
+        _http.Stop();
+        try { Directory.Delete(_profile, true); } catch (IOException) { }
+        return Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task L2_reads_fills_and_clicks_a_served_page()
+    {
+        await using var l2 = new RpaExecutorL2Cdp();
+        Assert.True(await l2.ConnectAsync(_cdpPort, "127.0.0.1"));
+
+        var read = await l2.GetTextAsync(RpaSelector.ByCss("#msg"));
+        Assert.True(read.Success, read.ErrorMessage);
+        Assert.Equal("你好 RPA", read.Value);
+        Assert.True((await l2.TypeTextAsync(RpaSelector.ByCss("#name"), "小明")).Success);
+        Assert.True((await l2.ClickAsync(RpaSelector.ByCss("#go"))).Success);
+        Assert.Equal("hi 小明", (await l2.GetTextAsync(RpaSelector.ByCss("#out"))).Value);
+
+        var missing = await l2.ClickAsync(RpaSelector.ByCss("#nope"), TimeSpan.FromSeconds(1));
+        Assert.False(missing.Success);
+        var shot = await l2.CaptureScreenAsync();
+        Assert.True(shot.Success && Convert.FromBase64String(shot.Value!).Length > 100);
+    }
+
+}

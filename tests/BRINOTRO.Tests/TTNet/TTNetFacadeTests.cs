@@ -1,0 +1,180 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using BRINOTRO.TrayTool.TTNet.Config;
+using BRINOTRO.TrayTool.TTNet.Events;
+using BRINOTRO.TrayTool.TTNet.Facade;
+using BRINOTRO.TrayTool.TTNet.Security;
+using Xunit;
+
+namespace BRINOTRO.Tests.TTNet;
+
+/// <summary>
+/// The facade and the services it joins are process-wide singletons, so the second instance is played
+/// by <see cref="LoopbackPeer"/>: a WebSocket endpoint on 127.0.0.1 speaking the TT-Net wire format.
+/// The facade keeps its config in its own folder (XDG_CONFIG_HOME) and listens on a free loopback port.
+/// </summary>
+public sealed class TTNetFacadeTests : IAsyncLifetime
+{
+    private const string PeerTtid = "peer-b-0000-0000-0000-000000000001";
+    private static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "ttnet-test-" + Guid.NewGuid().ToString("N")[..8]);
+    private readonly LoopbackPeer _peer = new(PeerTtid);
+    private static TTNetFacade F => TTNetFacade.Instance;
+
+    public async Task InitializeAsync()
+    {
+        if (F.Status != TTNetStatus.Ready)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+            await TTNetConfigStore.Instance.UpdateAsync(c =>
+            {
+                c.Advanced.ListenPort = FreePort();
+                c.Discovery.MdnsEnabled = false;
+                c.Security.AutoTrustLanPeers = false;
+            });
+            await F.StartAsync();
+        }
+        Assert.Equal(TTNetStatus.Ready, F.Status);
+        _peer.Start();
+        await F.ConnectAsync("probe-b", "127.0.0.1", _peer.Port);
+        var hello = await _peer.WaitForAsync(1);
+        Assert.Equal(F.LocalTtid, hello.GetProperty("srcTtid").GetString());
+        await _peer.SendAsync(2, new { ttid = PeerTtid, displayName = "Peer B", ttNetPort = _peer.Port, ttNetVer = 1 });
+        for (int i = 0; i < 50 && !F.GetConnectedPeers().Contains(PeerTtid); i++) await Task.Delay(50);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await F.DisconnectAsync(PeerTtid);
+        await _peer.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task ManualPeer_Connects_ReceivesDirectMessage_AndDisconnects()
+    {
+        Assert.Contains(PeerTtid, F.GetConnectedPeers());
+        Assert.Equal("Peer B", BRINOTRO.TrayTool.TTNet.Registry.TTPeerRegistry.Instance.GetByTtid(PeerTtid)?.DisplayName);
+
+        await F.SendDirectAsync(PeerTtid, JsonSerializer.Serialize(new { type = 70, srcTtid = F.LocalTtid, body = new { hi = "there" } }));
+        var direct = await _peer.WaitForAsync(70);
+        Assert.Equal("there", direct.GetProperty("body").GetProperty("hi").GetString());
+
+        await F.DisconnectAsync(PeerTtid);
+        await _peer.WaitForAsync(3); // Goodbye
+        Assert.DoesNotContain(PeerTtid, F.GetConnectedPeers());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => F.SendDirectAsync(PeerTtid, "{}"));
+    }
+
+    [Fact]
+    public async Task Connect_ToClosedPort_Fails()
+    {
+        await Assert.ThrowsAsync<IOException>(() => F.ConnectAsync("closed", "127.0.0.1", FreePort()));
+        Assert.DoesNotContain("closed", F.GetConnectedPeers());
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Pairing_ConfirmsWithRightPin_RejectsWrongPin(bool rightPin)
+    {
+        var failed = new TaskCompletionSource<PairingFailedEvent>();
+        using var sub = TTNetEventBus.Instance.Subscribe<PairingFailedEvent>(e => failed.TrySetResult(e));
+
+        Assert.True(await F.InitiatePairingAsync(PeerTtid, "Peer B"));
+        var request = (await _peer.WaitForAsync(30)).GetProperty("body");
+
+        // Peer B answers as a responder does: ECDH, then the PIN hash under the shared key.
+        using var keys = TTKeyExchange.CreateEphemeralKeyPair();
+        using var remote = TTKeyExchange.ImportRemoteEcdh(request.GetProperty("pubKeyBase64").GetString()!);
+        var sessionKey = TTKeyExchange.DeriveSessionKey(keys, remote.PublicKey, PeerTtid, F.LocalTtid);
+        using var hmac = new HMACSHA256(sessionKey);
+        var pinHash = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes($"brinotro-pin-verify|{PeerTtid}|{F.LocalTtid}")));
+        await _peer.SendAsync(31, new { responderTtid = PeerTtid, pubKeyBase64 = TTKeyExchange.ExportPublicKeyBase64(keys), nonce = "n", pinHash });
+
+        var pin = TTKeyExchange.DerivePin(sessionKey);
+        for (int i = 0; i < 50 && TTPairingService.Instance.GetDisplayPin(PeerTtid) == null; i++) await Task.Delay(20);
+        Assert.Equal(pin, TTPairingService.Instance.GetDisplayPin(PeerTtid));
+
+        var typed = rightPin ? pin : (pin == "000000" ? "111111" : "000000");
+        await F.ConfirmPairingAsync(PeerTtid, true, typed);
+        var confirm = (await _peer.WaitForAsync(32)).GetProperty("body");
+        Assert.Equal(rightPin, confirm.GetProperty("confirmed").GetBoolean());
+        if (!rightPin)
+            Assert.Equal("USER_REJECTED", (await failed.Task.WaitAsync(TimeSpan.FromSeconds(5))).ReasonCode);
+    }
+
+    private static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    /// <summary>The other instance: accepts the facade's WebSocket on 127.0.0.1 and records what it sends.</summary>
+    private sealed class LoopbackPeer : IAsyncDisposable
+    {
+        private readonly string _ttid;
+        private readonly HttpListener _http = new();
+        private readonly List<JsonElement> _seen = new();
+        private WebSocket? _ws;
+        public int Port { get; } = FreePort();
+
+        public LoopbackPeer(string ttid) { _ttid = ttid; _http.Prefixes.Add($"http://127.0.0.1:{Port}/ttnet/"); }
+
+        public void Start()
+        {
+            _http.Start();
+            _ = Task.Run(async () =>
+            {
+                var ctx = await _http.GetContextAsync();
+                _ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+                var buf = new byte[65536];
+                while (_ws.State == WebSocketState.Open)
+                {
+                    var sb = new StringBuilder();
+                    WebSocketReceiveResult r;
+                    do
+                    {
+                        try { r = await _ws.ReceiveAsync(buf, CancellationToken.None); } catch { return; }
+                        if (r.MessageType == WebSocketMessageType.Close) return;
+                        sb.Append(Encoding.UTF8.GetString(buf, 0, r.Count));
+                    } while (!r.EndOfMessage);
+                    foreach (var line in sb.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries))
+                        lock (_seen) _seen.Add(JsonDocument.Parse(line).RootElement.Clone());
+                }
+            });
+        }
+
+        public async Task<JsonElement> WaitForAsync(int type)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                lock (_seen)
+                {
+                    int idx = _seen.FindIndex(e => e.TryGetProperty("type", out var t) && t.GetInt32() == type);
+                    if (idx >= 0) { var e = _seen[idx]; _seen.RemoveAt(idx); return e; }
+                }
+                await Task.Delay(50);
+            }
+            throw new TimeoutException($"peer never received type {type}");
+        }
+
+        public Task SendAsync(int type, object body)
+        {
+            var json = JsonSerializer.Serialize(new { v = 1, type, msgId = Guid.NewGuid().ToString("N")[..12], srcTtid = _ttid, ts = 0L, body });
+            return _ws!.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            try { _ws?.Abort(); } catch { }
+            try { _http.Close(); } catch { }
+            await Task.CompletedTask;
+        }
+    }
+}

@@ -1,0 +1,77 @@
+using BRINOTRO.TrayTool.Config;
+using BRINOTRO.TrayTool.Core;
+using BRINOTRO.TrayTool.IPC;
+using BRINOTRO.TrayTool.Voice;
+using Xunit;
+using static BRINOTRO.Tests.Voice.VoiceTestKit;
+
+namespace BRINOTRO.Tests.Voice;
+
+[Collection("Voice")]
+public sealed class VcIntentRouterTests
+{
+    [Fact]
+    public async Task Builtin_keyword_rule_sends_vc_command()
+    {
+        using var router = new VcIntentRouter(IpcClient.Instance, new VcRouterConfig());
+        var sid = Guid.NewGuid().ToString("N");
+
+        var r = await router.RouteAsync("我今天好开心", 0.95f, sid);
+
+        Assert.Equal(VcRouteCategory.L1Command, r.Category);
+        var cmd = Assert.Single(Sent<VcCommandPayload>("vc_command"), c => c.SessionId == sid);
+        Assert.Equal(("emotion", "happy", "builtin.emotion.happy"), (cmd.CmdType, cmd.CmdName, cmd.RuleId));
+    }
+
+    [Fact]
+    public async Task Custom_rule_outranks_builtins_and_unmatched_text_goes_to_dialogue()
+    {
+        var cfg = new VcRouterConfig
+        {
+            CustomRules = [new CustomVcRule { Id = "user.dance", CmdType = "action", CmdName = "dance", Keywords = ["跳个舞"], Priority = 250 }],
+        };
+        using var router = new VcIntentRouter(IpcClient.Instance, cfg);
+        var sid = Guid.NewGuid().ToString("N");
+
+        var hit = await router.RouteAsync("开心地跳个舞", 0.95f, sid);
+        var miss = await router.RouteAsync("今天天气怎么样", 0.95f, sid);
+
+        Assert.Equal("user.dance", hit.Match?.RuleId);
+        Assert.Contains(Sent<VcCommandPayload>("vc_command"), c => c.SessionId == sid && c.CmdName == "dance");
+        Assert.Equal(VcRouteCategory.L2Inject, miss.Category);
+        Assert.Contains(Sent<UserVoiceInputPayload>("user_voice_input"), p => p.SessionId == sid && p.Text == "今天天气怎么样");
+    }
+
+    private static async Task<(VcRouteResult result, string sid)> ConfirmAsync(string? answer)
+    {
+        using var router = new VcIntentRouter(IpcClient.Instance, new VcRouterConfig { ConfirmTimeoutSec = 1 });
+        AppState.Instance.VcRouter = router;
+        var sid = Guid.NewGuid().ToString("N");
+        // between ConfirmThreshold (0.6) and the direct threshold (0.85): a confirm bubble first
+        var routing = router.RouteAsync("挥挥手", 0.7f, sid);
+        Assert.True(await WaitFor(() => Sent<VcConfirmRequestPayload>("vc_confirm_request").Any(q => q.SessionId == sid)));
+        var req = Sent<VcConfirmRequestPayload>("vc_confirm_request").Single(q => q.SessionId == sid);
+        Assert.Equal(("action", "wave"), (req.CmdType, req.CmdName));
+        if (answer != null)
+            FromUnity("vc_confirm_response", new VcConfirmResponsePayload { OrigMsgId = req.MsgId, Action = answer });
+        var result = await routing;
+        AppState.Instance.VcRouter = null;
+        return (result, sid);
+    }
+
+    [Fact]
+    public async Task Confirmation_runs_the_command_on_yes_only()
+    {
+        var (yes, yesSid) = await ConfirmAsync("confirm");
+        Assert.Equal(VcRouteCategory.L1Command, yes.Category);
+        Assert.Contains(Sent<VcCommandPayload>("vc_command"), c => c.SessionId == yesSid && c.CmdName == "wave");
+
+        var (no, noSid) = await ConfirmAsync("cancel");
+        var (silent, silentSid) = await ConfirmAsync(null);
+        foreach (var (r, sid) in new[] { (no, noSid), (silent, silentSid) })
+        {
+            Assert.Equal(VcRouteCategory.L2Inject, r.Category);
+            Assert.DoesNotContain(Sent<VcCommandPayload>("vc_command"), c => c.SessionId == sid);
+        }
+    }
+}
