@@ -776,6 +776,7 @@ public sealed partial class BRINOTROTrayApp : Application
                 catch (Exception ex2) { Logger.Warning($"[App] SpryClawX Token 中转导入失败（非阻塞）: {ex2.Message}"); }
 
                 Logger.Info("[App] SpryClawX 内核启动中...");
+                await MultiOcManager.Instance.InitializeAsync(sprCfg);
                 await SpryClawXOrchestrator.Instance.StartAsync();
                 Logger.Info($"[App] SpryClawX 内核启动完成。状态={AppState.Instance.SpryClawXStatus}");
             }

@@ -47,14 +47,14 @@ public partial class OcCanvasWindow : Window
             if (_nodeControlsById.TryGetValue(node.NodeId, out var existing))
             {
                 UpdateNodeCardInPlace(existing, node);
-                Canvas.SetLeft(existing, node.PositionX);
-                Canvas.SetTop(existing, node.PositionY);
+                System.Windows.Controls.Canvas.SetLeft(existing, node.PositionX);
+                System.Windows.Controls.Canvas.SetTop(existing, node.PositionY);
             }
             else
             {
                 var card = BuildNodeCard(node);
-                Canvas.SetLeft(card, node.PositionX);
-                Canvas.SetTop(card, node.PositionY);
+                System.Windows.Controls.Canvas.SetLeft(card, node.PositionX);
+                System.Windows.Controls.Canvas.SetTop(card, node.PositionY);
                 NodeLayer.Children.Add(card);
                 _nodeControlsById[node.NodeId] = card;
             }

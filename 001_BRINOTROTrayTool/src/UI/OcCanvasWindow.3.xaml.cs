@@ -3,10 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using BRINOTRO.TrayTool.SpryClaw.Infrastructure;
 using BRINOTRO.TrayTool.SpryClaw.MultiOc;
-using BRINOTRO.TrayTool.SpryClaw.Routing;
 using BRINOTRO.TrayTool.SpryClaw.Session;
 using BRINOTRO.TrayTool.UI.Canvas;
-using BRINOTRO.TrayTool.UI.Canvas.Painters;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace BRINOTRO.TrayTool.UI;

@@ -128,8 +128,8 @@ public partial class OcCanvasWindow
         _draggingNode.PositionY = newY;
 
         // 更新卡片渲染位置（不重绘整个画布）
-        Canvas.SetLeft(_draggingCard, newX);
-        Canvas.SetTop(_draggingCard, newY);
+        System.Windows.Controls.Canvas.SetLeft(_draggingCard, newX);
+        System.Windows.Controls.Canvas.SetTop(_draggingCard, newY);
 
         // 更新关联边
         if (_edgeRenderer != null)
@@ -256,8 +256,8 @@ public partial class OcCanvasWindow
             IsHitTestVisible = false
         };
 
-        Canvas.SetLeft(_portHighlightDot, portPos.X - 6);
-        Canvas.SetTop(_portHighlightDot, portPos.Y - 6);
+        System.Windows.Controls.Canvas.SetLeft(_portHighlightDot, portPos.X - 6);
+        System.Windows.Controls.Canvas.SetTop(_portHighlightDot, portPos.Y - 6);
         HudLayer.Children.Add(_portHighlightDot);
     }
 

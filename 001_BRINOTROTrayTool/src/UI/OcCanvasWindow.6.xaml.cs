@@ -8,26 +8,6 @@ namespace BRINOTRO.TrayTool.UI;
 
 public partial class OcCanvasWindow : Window
 {
-    /// <summary>
-    /// Async void click handler; after the awaited stop it resumes off the UI thread, so later UI
-    /// writes go through the Dispatcher.
-    /// </summary>
-    private async void BtnDisconnectRemote_Click(object sender, RoutedEventArgs e)
-    {
-        // Does nothing when no node is selected or its InstanceId is null or empty.
-        if (_selectedNode?.InstanceId is not { Length: > 0 } id) return;
-        var connector = MultiOcManager.Instance.GetConnector(id);
-        TxtStatusBar.Text = $"[{_selectedNode?.DisplayName}] 断开中...";
-        // A missing connector is not an error; the UI still moves to the disconnected state.
-        if (connector is not null)
-            await connector.StopAsync().ConfigureAwait(false);
-        await Dispatcher.InvokeAsync(() =>
-        {
-            TxtStatusBar.Text = $"[{_selectedNode?.DisplayName}] 已断开连接";
-            BtnDisconnectRemote.IsEnabled = false;
-        });
-    }
-
     private async Task DisconnectTtNetAsync(string ttid, string displayName)
     {
         try

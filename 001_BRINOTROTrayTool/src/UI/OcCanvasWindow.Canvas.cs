@@ -9,18 +9,13 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using BRINOTRO.LocMind;
-using BRINOTRO.TrayTool.Core.Extended.Instance;
-using BRINOTRO.TrayTool.Services;
 using BRINOTRO.TrayTool.SpryClaw.Infrastructure;
 using BRINOTRO.TrayTool.SpryClaw.Config;
 using BRINOTRO.TrayTool.SpryClaw.MultiOc;
 using BRINOTRO.TrayTool.SpryClaw.Session;
-using BRINOTRO.TrayTool.Services.BRINOTRO;
 using BRINOTRO.TrayTool.UI.Canvas;
 using BRINOTRO.TrayTool.UI.Design;
-using BRINOTRO.TrayTool.UI.Settings;
 using Microsoft.Web.WebView2.Core;
-using BRINOTRO.TrayTool.UI.Canvas.Views;
 using Path = System.IO.Path;
 
 namespace BRINOTRO.TrayTool.UI;

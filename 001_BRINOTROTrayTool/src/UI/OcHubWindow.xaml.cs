@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using BRINOTRO.TrayTool.Config;
-using BRINOTRO.TrayTool.Infrastructure;
 using BRINOTRO.TrayTool.SpryClaw.Infrastructure;
 using BRINOTRO.TrayTool.SpryClaw.Channel;
 using BRINOTRO.TrayTool.SpryClaw.Hub;

@@ -45,7 +45,7 @@ public partial class OcRemoteInstanceDialog : Window
         InitializeComponent();
 
         // Apply validation highlights after window is loaded (controls must be initialised first)
-        if (validationReport is { OverallLevel: not ComplianceLevel.Ok })
+        if (validationReport is { OverallLevel: not ComplianceLevel.OK })
             Loaded += (_, _) => ApplyValidationHighlights(validationReport);
 
         if (config != null)

@@ -217,7 +217,7 @@ namespace BRINOTRO.TrayTool.UI
                         ScrollToBottom();
                     });
 
-                    AgentEventEmitter.Instance.EmitTokenChunk(taskId, token);
+                    AgentEventEmitter.Instance.EmitTokenChunk(taskId, token, false);
                 }
 
                 // 将完整回复写入历史

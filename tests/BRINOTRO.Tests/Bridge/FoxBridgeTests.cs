@@ -82,7 +82,7 @@ public class FoxBridgeTests
         {
             chromeIn.Writer.Complete();
             if (relay != null) await relay.WaitAsync(TimeSpan.FromSeconds(10));
-            await svc.StopAsync();
+            await svc.StopAsync().WaitAsync(TimeSpan.FromSeconds(20));
         }
         Assert.False(svc.IsStarted);
     }
@@ -105,6 +105,6 @@ public class FoxBridgeTests
             // The input stays open: only the size bound can end the relay.
             Assert.Equal(0, await relay.WaitAsync(TimeSpan.FromSeconds(30)));
         }
-        finally { await svc.StopAsync(); }
+        finally { await svc.StopAsync().WaitAsync(TimeSpan.FromSeconds(20)); }
     }
 }

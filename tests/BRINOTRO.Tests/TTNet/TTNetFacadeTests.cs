@@ -34,12 +34,12 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
                 c.Advanced.ListenPort = FreePort();
                 c.Discovery.MdnsEnabled = false;
                 c.Security.AutoTrustLanPeers = false;
-            });
-            await F.StartAsync();
+            }).WaitAsync(TimeSpan.FromSeconds(10));
+            await F.StartAsync().WaitAsync(TimeSpan.FromSeconds(10));
         }
         Assert.Equal(TTNetStatus.Ready, F.Status);
         _peer.Start();
-        await F.ConnectAsync("probe-b", "127.0.0.1", _peer.Port);
+        await F.ConnectAsync("probe-b", "127.0.0.1", _peer.Port).WaitAsync(TimeSpan.FromSeconds(10));
         var hello = await _peer.WaitForAsync(1);
         Assert.Equal(F.LocalTtid, hello.GetProperty("srcTtid").GetString());
         await _peer.SendAsync(2, new { ttid = PeerTtid, displayName = "Peer B", ttNetPort = _peer.Port, ttNetVer = 1 });

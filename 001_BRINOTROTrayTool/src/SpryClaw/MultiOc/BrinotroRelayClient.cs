@@ -45,6 +45,70 @@ public sealed class BrinotroRelayClient : IAsyncDisposable
     // ── 公开 API ──────────────────────────────────────────────────────────
 
     /// <summary>
+    /// Opens the WSS link with the bearer token, sends relay.hello for the tunnel and waits for
+    /// relay.ready, whose proxyUrl is where the agent is reached; then pings until disconnected.
+    /// </summary>
+    public async Task<RelayConnectResult> ConnectAsync(
+        RelayConnectionParams p, IProgress<ConnectionProgress>? progress = null, CancellationToken ct = default)
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        await _stateLock.WaitAsync(ct).ConfigureAwait(false);
+        try { _state = RelayClientState.Connecting; }
+        finally { _stateLock.Release(); }
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(p.ConnectTimeoutMs);
+        try
+        {
+            _ws = new ClientWebSocket();
+            _ws.Options.SetRequestHeader("Authorization", "Bearer " + p.RelayToken);
+            if (p.AllowSelfSignedTls) _ws.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
+            await _ws.ConnectAsync(new Uri(p.RelayWssEndpoint), timeout.Token).ConfigureAwait(false);
+            progress?.Report(new ConnectionProgress
+            {
+                Phase = 3, TotalPhases = 5, Tier = ConnectionTierKind.Relay,
+                Message = "[Relay] 已连接 " + _SafeHost(p.RelayWssEndpoint) + "，申请隧道 " + p.TunnelId,
+            });
+            await _SendTextAsync(JsonSerializer.Serialize(new { type = "relay.hello", tunnelId = p.TunnelId, agentPort = p.AgentPort }), timeout.Token)
+                .ConfigureAwait(false);
+            var reply = await _ReceiveTextAsync(timeout.Token).ConfigureAwait(false);
+            if (reply == null) return await _FailAndCloseAsync("Relay 关闭了连接", "", sw).ConfigureAwait(false);
+            using var doc = JsonDocument.Parse(reply);
+            var root = doc.RootElement;
+            var type = root.TryGetProperty("type", out var t) ? t.GetString() : null;
+            var proxyUrl = root.TryGetProperty("proxyUrl", out var u) ? u.GetString() : null;
+            if (type != "relay.ready" || string.IsNullOrEmpty(proxyUrl))
+            {
+                var err = root.TryGetProperty("error", out var e) ? e.ToString() : type ?? "?";
+                return await _FailAndCloseAsync("Relay 拒绝隧道: " + err, reply, sw).ConfigureAwait(false);
+            }
+            _localProxyUrl = proxyUrl;
+            _connectedTunnelId = p.TunnelId;
+            _lifetimeCts = new CancellationTokenSource();
+            _pingLoop = _PingLoopAsync(p.PingIntervalMs, _lifetimeCts.Token);
+            await _stateLock.WaitAsync(ct).ConfigureAwait(false);
+            try { _state = RelayClientState.Connected; }
+            finally { _stateLock.Release(); }
+            SpryLogger.Instance.Info(LogTag, $"Relay tunnel {p.TunnelId} ready via {_SafeHost(p.RelayWssEndpoint)}");
+            return new RelayConnectResult { Success = true, ElapsedMs = sw.ElapsedMilliseconds, LocalProxyUrl = proxyUrl, TunnelId = p.TunnelId };
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            return await _FailAndCloseAsync($"连接 Relay 超时（{p.ConnectTimeoutMs}ms）", "", sw).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is WebSocketException or JsonException or UriFormatException or System.Security.Authentication.AuthenticationException)
+        {
+            return await _FailAndCloseAsync("Relay 连接失败: " + ex.Message, ex.ToString(), sw).ConfigureAwait(false);
+        }
+    }
+
+    private async Task<RelayConnectResult> _FailAndCloseAsync(string msg, string diag, System.Diagnostics.Stopwatch sw)
+    {
+        await _CloseAsync("connect_failed").ConfigureAwait(false);
+        _state = RelayClientState.Idle;
+        return _Fail(msg, diag, sw.ElapsedMilliseconds);
+    }
+
+    /// <summary>
     /// 断开与 Relay 的连接，发送 relay.bye。
     /// </summary>
     public async Task DisconnectAsync()

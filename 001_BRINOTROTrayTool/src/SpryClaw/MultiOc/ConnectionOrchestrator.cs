@@ -89,3 +89,45 @@ internal sealed class TierAttemptResult
     public SshBackendKind? SshBackend { get; init; }
     public BranchDiscoveredInstance? Discovered { get; init; }
 }
+
+/// <summary>
+/// Tries the tiers in the request's TierOrder (LAN, SSH tunnel, relay), skipping those that do not
+/// apply, and returns the first that reaches the agent, with a diagnostic for every attempt.
+/// Cancellation is thrown to the caller.
+/// </summary>
+public sealed class ConnectionOrchestrator
+{
+    public static ConnectionOrchestrator Instance { get; } = new();
+
+    private readonly Dictionary<ConnectionTierKind, IConnectionTier> _tiers = new IConnectionTier[]
+        { new LanConnectionTier(), new SshTunnelConnectionTier(), new RelayConnectionTier() }.ToDictionary(t => t.Kind);
+
+    public async Task<ConnectionResult> ConnectAsync(
+        ConnectionRequest req, IProgress<ConnectionProgress>? onProgress, CancellationToken ct = default)
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var diags = new List<TierAttemptDiagnostic>();
+        foreach (var kind in req.TierOrder.Distinct())
+        {
+            ct.ThrowIfCancellationRequested();
+            if (!_tiers.TryGetValue(kind, out var tier) || !tier.IsApplicable(req)) continue;
+            TierAttemptResult r;
+            try { r = await tier.TryConnectAsync(req, onProgress, ct).ConfigureAwait(false); }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ex) { r = new TierAttemptResult { Success = false, Summary = $"[{kind}] {ex.Message}" }; }
+            diags.Add(new TierAttemptDiagnostic { Tier = kind, Succeeded = r.Success, ElapsedMs = r.ElapsedMs, Summary = r.Summary, RawOutput = r.RawOutput });
+            SpryLogger.Instance.Info("[Orchestrator]", $"{req.Key} tier {kind}: {(r.Success ? "ok" : "failed")} — {r.Summary}");
+            if (!r.Success)
+            {
+                onProgress?.Report(new ConnectionProgress { Phase = 1, TotalPhases = 1, Message = r.Summary, Tier = kind, IsError = true });
+                continue;
+            }
+            return new ConnectionResult
+            {
+                Outcome = ConnectionOutcome.Success, AgentApiUrl = r.AgentApiUrl, WinningTier = kind, SshBackend = r.SshBackend,
+                LocalPort = r.LocalPort, ElapsedMs = sw.ElapsedMilliseconds, TierDiagnostics = diags, DiscoveredInstance = r.Discovered,
+            };
+        }
+        return new ConnectionResult { Outcome = ConnectionOutcome.Failed, ElapsedMs = sw.ElapsedMilliseconds, TierDiagnostics = diags };
+    }
+}

@@ -211,7 +211,7 @@ public sealed class TTNetFacade : IAsyncDisposable
         t.SetMaxRetries(1, () => first.TrySetResult(false));
         t.StateChanged += (_, s) => { if (s == TTTransportState.Connected) first.TrySetResult(true); };
         Attach(ttid, t);
-        await t.StartAsync(_cts?.Token ?? ct).ConfigureAwait(false);
+        _ = t.StartAsync(_cts?.Token ?? ct); // the returned task is the connector loop itself
         if (!await first.Task.WaitAsync(ct).ConfigureAwait(false))
         {
             _transports.TryRemove(ttid, out _);
@@ -311,7 +311,7 @@ public sealed class TTNetFacade : IAsyncDisposable
                 var ws = await ctx.AcceptWebSocketAsync(null).ConfigureAwait(false);
                 var t = new TTTransport(LocalTtid, ws.WebSocket) { RemoteIp = ctx.Request.RemoteEndPoint?.Address.ToString() ?? "" };
                 Attach("in-" + Guid.NewGuid().ToString("N")[..8], t);
-                await t.StartAsync(ct).ConfigureAwait(false);
+                _ = t.StartAsync(ct);
             }
             catch (Exception ex) { TTNetLogger.Warning(TTNetTag.Facade, $"[Facade] Accept failed: {ex.Message}"); }
         }

@@ -738,11 +738,15 @@ internal sealed class UndoHistory
     private readonly Stack<ICanvasOperation> _undoStack = new();
     private readonly Stack<ICanvasOperation> _redoStack = new();
     private readonly object _lock = new();
+    // Set while an undo/redo replays an operation: the view-model calls it makes record no new
+    // history, so the redo branch survives an undo.
+    private bool _replaying;
 
     public void Push(ICanvasOperation op)
     {
         lock (_lock)
         {
+            if (_replaying) return;
             _undoStack.Push(op);
             if (_undoStack.Count > MaxSteps)
             {
@@ -770,7 +774,8 @@ internal sealed class UndoHistory
             op = _undoStack.Pop();
             _redoStack.Push(op);
         }
-        op.Undo();
+        _replaying = true;
+        try { op.Undo(); } finally { _replaying = false; }
         return true;
     }
 
@@ -783,7 +788,8 @@ internal sealed class UndoHistory
             op = _redoStack.Pop();
             _undoStack.Push(op);
         }
-        op.Do();
+        _replaying = true;
+        try { op.Do(); } finally { _replaying = false; }
         return true;
     }
 

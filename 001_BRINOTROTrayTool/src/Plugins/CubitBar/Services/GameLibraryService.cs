@@ -104,7 +104,7 @@ namespace BRINOTRO.TrayTool.Plugins.CubitBar.Services
 
         // 预热磁盘缓存
         // 磁盘有效 → 立即返回；磁盘无效 → 阻塞拉取写盘
-        public async Task EnsureCacheAsync(CancellationToken ct)
+        public async Task EnsureCacheAsync(CancellationToken ct = default)
         {
             // Only checks file age; a corrupt but fresh file still counts as valid and blocks the
             // fetch.

@@ -44,7 +44,7 @@ internal sealed class XmpGameRunner : UserControl
         _bridge = new XmpBridgeHandler(game.Id);
         await _bridge.AttachAsync(core);
         var schema = await XmpSchemaService.Instance.GetSchemaAsync(game);
-        _params = new XmpParamsPanel(schema.Params, game.Id, schema.Presets);
+        _params = new XmpParamsPanel(schema.Params, game.Id, schema.BuiltinPresets);
         _params.ParamChanged += async (_, _) => { if (_bridge is { } b && _params is { } p) await b.SendParamsAsync(p.GetSnapshot()); };
         _paramsHost.Content = _params;
         core.Navigate(game.PlayUrl);

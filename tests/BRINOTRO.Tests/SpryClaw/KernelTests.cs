@@ -1,0 +1,66 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using BRINOTRO.Stubs.OcGateway;
+using BRINOTRO.TrayTool.Config;
+using BRINOTRO.TrayTool.Core;
+using BRINOTRO.TrayTool.SpryClaw;
+using BRINOTRO.TrayTool.SpryClaw.Config;
+using BRINOTRO.TrayTool.SpryClaw.MultiOc;
+using BRINOTRO.TrayTool.SpryClaw.Orchestration;
+using BRINOTRO.TrayTool.SpryClaw.Transport;
+using Xunit;
+
+namespace BRINOTRO.Tests.SpryClaw;
+
+/// <summary>
+/// The kernel as BRINOTROTrayApp starts it, against the stand-in gateway. The primary token is kept
+/// with DPAPI (Windows only), so on this machine no token can be put in place and the kernel sends
+/// an empty one: a gateway with an empty token accepts it, one with a token refuses it.
+/// </summary>
+public class KernelTests
+{
+    private static void UseGateway(OcGatewayStub gw)
+        => ConfigurationManager.Instance.Current.SpryClawX = new SpryClawXConfig { Enabled = true, OcWsUrl = gw.WsUrl };
+
+    [Fact]
+    public async Task KernelStart_ConnectsAndServesPluginFunctions_WrongTokenNeverConnects()
+    {
+        var orch = SpryClawXOrchestrator.Instance;
+        await using (var refusing = new OcGatewayStub("tok"))
+        {
+            UseGateway(refusing);
+            await orch.StartAsync();
+            Assert.True(await Loopback.WaitUntilAsync(() => refusing.RejectedConnects > 0, 20_000));
+            await Task.Delay(500);
+            Assert.False(OCWebSocketTransport.Instance.IsConnected);
+            Assert.NotEqual(SpryClawXStatus.Connected, AppState.Instance.SpryClawXStatus);
+            await orch.StopAsync();
+        }
+
+        await using var gw = new OcGatewayStub("");
+        gw.Accounts.Add(new JsonObject { ["channelType"] = "telegram", ["accountId"] = "bot1", ["name"] = "Bot", ["connected"] = true });
+        UseGateway(gw);
+        await MultiOcManager.Instance.InitializeAsync(ConfigurationManager.Instance.Current.SpryClawX!);
+        await orch.StartAsync();
+        try
+        {
+            Assert.True(await Loopback.WaitUntilAsync(() => AppState.Instance.SpryClawXStatus == SpryClawXStatus.Connected, 20_000));
+            Assert.True(OCWebSocketTransport.Instance.IsConnected);
+
+            var plugin = new SpryClawXPlugin();
+            var sent = JsonNode.Parse(await plugin.SendChannelMessageAsync("agent:main:main", "hello there"))!;
+            Assert.True((bool?)sent["ok"]);
+            Assert.True(await Loopback.WaitUntilAsync(() => gw.History("agent:main:main").Any(m => (string?)m["content"] == "hello there")));
+
+            Assert.True(await Loopback.WaitUntilAsync(() => JsonNode.Parse(plugin.GetChannelList()) is JsonArray { Count: > 0 }));
+            var ch = JsonNode.Parse(plugin.GetChannelList())!.AsArray()[0]!;
+            Assert.Equal("bot1", (string?)ch["accountId"]);
+            Assert.Equal("connected", (string?)ch["status"]);
+
+            Assert.False((bool?)JsonNode.Parse(plugin.GetSessionStatus("no such key"))!["ok"] ?? false);
+            Assert.NotNull(JsonNode.Parse(plugin.ListActiveSessions()));
+            Assert.Equal("Connected", (string?)JsonNode.Parse(plugin.GetKernelStatus())!["status"]);
+        }
+        finally { await orch.StopAsync(); }
+    }
+}

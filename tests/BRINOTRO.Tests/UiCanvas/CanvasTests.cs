@@ -1,0 +1,156 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using BRINOTRO.TrayTool.SpryClaw.Orchestration;
+using BRINOTRO.TrayTool.SpryClaw.Session;
+using BRINOTRO.TrayTool.UI.Canvas;
+using Xunit;
+
+namespace BRINOTRO.Tests.UiCanvas;
+
+/// <summary>The OC canvas: routing by edge conditions, undo/redo, document export/import (one collection: the view model is a singleton).</summary>
+[Collection("UiCanvas")]
+public sealed class CanvasTests
+{
+    private static readonly OcCanvasViewModel Vm = OcCanvasViewModel.Instance;
+
+    private static CanvasNodeVm Node(string channel, string account) => new()
+    {
+        NodeId = SessionManager.BuildSessionKey(channel, account), NodeType = CanvasNodeType.ChannelAccount,
+        ChannelType = channel, AccountId = account, DisplayName = account,
+    };
+
+    private static OcCanvasEdge Route(string src, string dst, RouteConditionSpec cond) =>
+        new() { EdgeType = EdgeType.Route, SourceNodeId = src, TargetNodeId = dst, Condition = cond };
+
+    /// <summary>
+    /// The engine's constructor takes a WPF Dispatcher (WindowsBase, absent on Linux) that routing never uses,
+    /// so the engine is created without it and given the fields its constructor and initializers set.
+    /// </summary>
+    private static CanvasRouteEngine NewEngine()
+    {
+        var engine = (CanvasRouteEngine)RuntimeHelpers.GetUninitializedObject(typeof(CanvasRouteEngine));
+        void Set(string f, object v) => typeof(CanvasRouteEngine).GetField(f, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(engine, v);
+        Set("_vm", Vm);
+        Set("_eventToken", -1);
+        Set("_processedRunIds", new ConcurrentDictionary<string, long>(StringComparer.Ordinal));
+        return engine;
+    }
+
+    [Fact]
+    public async Task Route_engine_forwards_by_matching_conditions_only()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var src = Node("telegram", "src" + tag);
+        var refund = Node("discord", "refund" + tag);
+        var other = Node("slack", "all" + tag);
+        Vm.SyncSpecialNodes(new[] { src, refund, other }, CanvasNodeType.ChannelAccount);
+        var edges = new[]
+        {
+            // keyword AND sender: both must hold.
+            Route(src.NodeId, refund.NodeId, new RouteConditionSpec
+            {
+                Priority = 10, Operator = RouteConditionOperator.And,
+                Composite = [new() { Type = "keyword", Value = "REFUND" }, new() { Type = "sender", Value = "src" + tag }],
+            }),
+            Route(src.NodeId, other.NodeId, new RouteConditionSpec { Type = "always", Priority = 200 }),
+        };
+        foreach (var e in edges) Vm.AddEdge(e);
+
+        var seen = new ConcurrentQueue<RouteExecutedEvent>();
+        var done = new SemaphoreSlim(0);
+        var token = EventBus.Instance.Subscribe<RouteExecutedEvent>(ev =>
+        {
+            if (ev.SourceNodeId != src.NodeId) return;
+            seen.Enqueue(ev);
+            // The always-edge comes last by priority, so its event closes one message.
+            if (ev.TargetNodeId == other.NodeId) done.Release();
+        });
+        using var engine = NewEngine();
+        engine.Start();
+        try
+        {
+            EventBus.Instance.Publish(new OcChatMessageEvent(src.NodeId, "r1" + tag, "please refund my order", null, false, "started", null, null));
+            Assert.True(await done.WaitAsync(5000));
+            Assert.Equal(new[] { refund.NodeId, other.NodeId }, seen.Select(x => x.TargetNodeId));
+            var hit = seen.First();
+            Assert.Equal(edges[0].EdgeId, hit.MatchedEdgeId);
+            // No gateway here: the forward is attempted and reported as failed.
+            Assert.False(hit.Success);
+            Assert.Equal("Transport not connected", hit.ErrorMessage);
+
+            seen.Clear();
+            EventBus.Instance.Publish(new OcChatMessageEvent(src.NodeId, "r2" + tag, "hello there", null, false, "started", null, null));
+            Assert.True(await done.WaitAsync(5000));
+            Assert.Equal(new[] { other.NodeId }, seen.Select(x => x.TargetNodeId));
+        }
+        finally
+        {
+            EventBus.Instance.Unsubscribe(token);
+            foreach (var e in edges) Vm.RemoveEdge(e.EdgeId);
+            Vm.SyncSpecialNodes(Array.Empty<CanvasNodeVm>(), CanvasNodeType.ChannelAccount);
+        }
+    }
+
+    [Fact]
+    public void Removing_a_node_undoes_and_redoes()
+    {
+        var router = new CanvasNodeVm { NodeId = "router-" + Guid.NewGuid().ToString("N"), NodeType = CanvasNodeType.Router };
+        bool Present() => Vm.GetNodes().Any(n => n.NodeId == router.NodeId);
+        Vm.AddRouterNode(router);
+        Vm.RemoveNode(router.NodeId);
+        Assert.False(Present());
+
+        Assert.True(Vm.Undo());
+        Assert.True(Present());
+        Assert.True(Vm.CanRedo);
+        Assert.True(Vm.Redo());
+        Assert.False(Present());
+        Vm.ClearHistory();
+    }
+
+    [Fact]
+    public async Task Exported_document_imports_as_the_same_graph()
+    {
+        var doc = new OcCanvasDocument { TranslateX = 12, TranslateY = -4, Scale = 1.5 };
+        doc.Nodes["a"] = new CanvasNodeLayout { X = 60, Y = 190 };
+        doc.Nodes["b"] = new CanvasNodeLayout { X = 260, Y = 60 };
+        doc.Edges.Add(Route("a", "b", new RouteConditionSpec
+        {
+            Priority = 5, Operator = RouteConditionOperator.And,
+            Composite = [new() { Type = "keyword_regex", Value = "^vip" }, new() { Type = "channel_type", Value = "telegram" }],
+        }));
+        doc.Edges.Add(new OcCanvasEdge { EdgeType = EdgeType.BelongsTo, SourceNodeId = "b", TargetNodeId = "a" });
+        var path = Path.Combine(Path.GetTempPath(), "canvas-" + Guid.NewGuid().ToString("N") + ".occanvas");
+        try
+        {
+            await CanvasImportExport.ExportAsync(doc, path);
+            var result = await CanvasImportExport.ImportAsync(path);
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.Equal(3, result.SchemaVersion);
+            Assert.Equal(JsonSerializer.Serialize(doc), JsonSerializer.Serialize(result.Document));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task Import_reports_malformed_and_missing_files()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "canvas-" + Guid.NewGuid().ToString("N") + ".occanvas");
+        await File.WriteAllTextAsync(path, "{ \"schemaVersion\": 3, \"document\": { \"nodes\": [ ");
+        try
+        {
+            var bad = await CanvasImportExport.ImportAsync(path);
+            Assert.False(bad.Success);
+            Assert.Null(bad.Document);
+            Assert.Equal(0, bad.SchemaVersion);
+            Assert.StartsWith("JSON 解析失败", bad.ErrorMessage);
+        }
+        finally { File.Delete(path); }
+
+        var missing = await CanvasImportExport.ImportAsync(path);
+        Assert.False(missing.Success);
+        Assert.StartsWith("文件不存在", missing.ErrorMessage);
+    }
+}
