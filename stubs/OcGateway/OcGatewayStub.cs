@@ -98,7 +98,14 @@ public sealed class OcGatewayStub : IAsyncDisposable
             }
         }
         catch (WebSocketException) { }
-        finally { _clients.TryRemove(ws, out _); ws.Dispose(); }
+        finally
+        {
+            _clients.TryRemove(ws, out _);
+            // A client that closed first gets the close handshake answered.
+            if (ws.State == WebSocketState.CloseReceived)
+                try { await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None); } catch (WebSocketException) { }
+            ws.Dispose();
+        }
     }
 
     private async Task<JsonObject> HandleAsync(string? id, string method, JsonObject? p)

@@ -616,6 +616,11 @@ public sealed partial class BRINOTROTrayApp : Application
                 _voiceInputService = new BRINOTRO.TrayTool.Voice.VoiceInputService(
                     BRINOTRO.TrayTool.IPC.IpcClient.Instance,
                     voiceCfg);
+                AppState.Instance.VoiceService = _voiceInputService;
+                var vcRouter = new BRINOTRO.TrayTool.Voice.VcIntentRouter(
+                    BRINOTRO.TrayTool.IPC.IpcClient.Instance, cfg.VcRouter, cfg.Gateway);
+                _voiceInputService.RegisterVcRouter(vcRouter);
+                AppState.Instance.VcRouter = vcRouter;
 
                 // 注册 WT 命令钩子：先走 WT 路由，无匹配时交回对话通路
                 _voiceInputService.RegisterWtCommandHook(

@@ -90,11 +90,11 @@ namespace BRINOTRO.TrayTool.App
                 nameof(ConfirmViaAgentHilAsync));
 
             AgentEventEmitter.Instance.EmitConfirmRequired(
-                confirmId: confirmId,
-                action: 0,
-                summary: summary,
-                risk: RiskLevel.Red,
-                timeoutSec: _timeoutSec);
+                taskId: confirmId,
+                stepIndex: 0,
+                confirmPrompt: summary,
+                riskLevel: RiskLevel.Red,
+                timeoutSeconds: _timeoutSec);
 
             // 联动 TTS 1 句（R3）—— 与弹窗并行，不阻塞确认通道
             SpeakAsync("高危操作待确认，请在确认提示中批准或取消。");
@@ -149,7 +149,7 @@ namespace BRINOTRO.TrayTool.App
                 try
                 {
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                    await tts.SpeakAsync(text, "confirm", subtitle: null, cts.Token).ConfigureAwait(false);
+                    await tts.SpeakAsync(text, "confirm", refMsgId: null, cts.Token).ConfigureAwait(false);
                 }
                 catch (Exception ex)
                 {

@@ -160,14 +160,14 @@ public sealed class AgentEventEmitter : IDisposable
     //  便捷方法                                                             //
     // ------------------------------------------------------------------ //
 
-    public void EmitTaskStart(string taskId, string taskTitle, int estimatedSteps,
-        string[] toolsRequired)
+    public void EmitTaskStart(string taskId, string taskTitle, int estimatedSteps = 0,
+        string[]? toolsRequired = null)
     {
         // The orchestrator ID already in the context is kept and the step is reset to 0. The lock
         // is released between the read and the write.
         SetContext(taskId, _orchestratorId, 0);
         Emit("agent_task_start", new AgentTaskStartPayload(
-            taskId, taskTitle, estimatedSteps, toolsRequired));
+            taskId, taskTitle, estimatedSteps, toolsRequired ?? Array.Empty<string>()));
         Logger.Info($"[AgentEventEmitter] → agent_task_start taskId={taskId} title='{taskTitle}'");
     }
 
@@ -205,8 +205,8 @@ public sealed class AgentEventEmitter : IDisposable
     }
 
     public void EmitTaskComplete(string taskId, bool success,
-        int completedSteps, int totalSteps,
-        string resultSummary, int affectionDelta,
+        int completedSteps = 0, int totalSteps = 0,
+        string resultSummary = "", int affectionDelta = 0,
         string achievementKey = "")
     {
         Emit("agent_task_complete", new AgentTaskCompletePayload(

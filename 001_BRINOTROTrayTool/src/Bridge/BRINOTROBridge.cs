@@ -207,10 +207,10 @@ public sealed class BRINOTROBridge : IAsyncDisposable
             return orch.GetStatus(taskId);
 
         // 兜底：遍历全量（应对 taskId 未登记到索引的边缘情况）
-        foreach (var orch in _orchestrators.Values)
+        foreach (var o in _orchestrators.Values)
         {
             // Orchestrators are queried in dictionary order, and the first non-null status wins.
-            var status = orch.GetStatus(taskId);
+            var status = o.GetStatus(taskId);
             if (status is not null) return status;
         }
         return null;

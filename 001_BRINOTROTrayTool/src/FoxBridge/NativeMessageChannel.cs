@@ -286,13 +286,11 @@ internal sealed class NativeMessageChannel : IAsyncDisposable
         var firstMessage = true;
         try
         {
-            // 原子切换流引用
+            // 原子切换流引用（CloseActiveStreamsAsync 自取 _streamSwapLock，故在取锁前调用）
+            await CloseActiveStreamsAsync().ConfigureAwait(false);
             await _streamSwapLock.WaitAsync(ct).ConfigureAwait(false);
             try
             {
-                // CloseActiveStreamsAsync takes _streamSwapLock itself, and SemaphoreSlim is not
-                // reentrant, so calling it while the lock is held here waits forever.
-                await CloseActiveStreamsAsync().ConfigureAwait(false);
                 _readStream  = pipe;
                 _writeStream = pipe;
             }

@@ -48,9 +48,9 @@ internal sealed class RequestRouter : IDisposable
         _channel.MessageReceived += OnNativeMessageReceived;
     }
 
-    /// <summary>通道是否已就绪。</summary>
+    /// <summary>通道是否已就绪（Communicating 也是活动连接：收到任一帧后即处于该状态）。</summary>
     public bool IsChannelReady =>
-        _channel.State is NativeChannelState.Connected or NativeChannelState.ExtensionModeActive;
+        _channel.State is NativeChannelState.Connected or NativeChannelState.Communicating or NativeChannelState.ExtensionModeActive;
 
     // ── 核心路由方法 ─────────────────────────────────────────────
 

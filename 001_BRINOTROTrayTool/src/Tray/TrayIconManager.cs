@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Utils;
+using BRINOTRO.TrayTool.TTNet.Events;
 
 namespace BRINOTRO.TrayTool.Tray
 {

@@ -78,6 +78,7 @@ public sealed class RpaCdpTests : IAsyncLifetime
         await using var l2 = new RpaExecutorL2Cdp();
         Assert.True(await l2.ConnectAsync(_cdpPort, "127.0.0.1"));
 
+        Assert.True((await l2.WaitForElementAsync(RpaSelector.ByCss("#go"))).Success);
         var read = await l2.GetTextAsync(RpaSelector.ByCss("#msg"));
         Assert.True(read.Success, read.ErrorMessage);
         Assert.Equal("你好 RPA", read.Value);
@@ -89,6 +90,19 @@ public sealed class RpaCdpTests : IAsyncLifetime
         Assert.False(missing.Success);
         var shot = await l2.CaptureScreenAsync();
         Assert.True(shot.Success && Convert.FromBase64String(shot.Value!).Length > 100);
+    }
+
+    [Fact]
+    public async Task Web_page_capture_reads_html_url_and_element_of_the_page()
+    {
+        var capture = BRINOTRO.TrayTool.Bridge.Web.WebPageCapture.Instance;
+        capture.Configure(_cdpPort, "127.0.0.1", 2);
+        Assert.Contains("你好 RPA", await capture.GetPageHtmlAsync());
+        Assert.Equal(_url, await capture.GetActiveTabUrlAsync());
+        var page = await capture.CapturePageAsync();
+        Assert.Same(page, await capture.CapturePageAsync());
+        Assert.True(Convert.FromBase64String((await capture.CaptureElementAsync("#msg"))!).Length > 50);
+        Assert.Null(await capture.CaptureElementAsync("#nope"));
     }
 
 }

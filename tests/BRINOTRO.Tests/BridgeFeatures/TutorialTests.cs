@@ -29,7 +29,7 @@ public sealed class TutorialTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, "broken.yaml"), "tutorial_id: [unclosed");
         Assert.Equal(1, await TutorialRegistry.Instance.ScanDirectoryAsync(_dir));
 
-        var script = TutorialRegistry.Instance.FindBestMatch("怎么用记事本")!;
+        var script = TutorialRegistry.Instance.FindBestMatch("记事本入门")!;
         Assert.Equal("notepad-basics", script.TutorialId);
         Assert.Equal(TutorialDemoType.Launch, script.Steps[0].Demo!.Type);
         Assert.Equal(("hello", 10, "做得好"), (script.Steps[1].Validation!.ExpectedText, script.Steps[1].Validation!.TimeoutSeconds, script.Steps[1].SuccessPhruse));

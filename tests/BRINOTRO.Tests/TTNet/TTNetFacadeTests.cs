@@ -34,6 +34,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
                 c.Advanced.ListenPort = FreePort();
                 c.Discovery.MdnsEnabled = false;
                 c.Security.AutoTrustLanPeers = false;
+                c.Pro.Enabled = false; // no UPnP multicast from a test
             }).WaitAsync(TimeSpan.FromSeconds(10));
             await F.StartAsync().WaitAsync(TimeSpan.FromSeconds(10));
         }
@@ -104,6 +105,20 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         Assert.Equal(rightPin, confirm.GetProperty("confirmed").GetBoolean());
         if (!rightPin)
             Assert.Equal("USER_REJECTED", (await failed.Task.WaitAsync(TimeSpan.FromSeconds(5))).ReasonCode);
+    }
+
+    [Fact]
+    public async Task ParamSync_FromPeer_IsPublishedWithItsValues()
+    {
+        var got = new TaskCompletionSource<ParamSyncReceivedEvent>();
+        using var sub = TTNetEventBus.Instance.Subscribe<ParamSyncReceivedEvent>(e => { if (e.SrcTtid == PeerTtid) got.TrySetResult(e); });
+
+        await _peer.SendAsync(102, new { scope = "mandatory", items = new { env_background = "beach", posX = 0.25 } });
+
+        var e = await got.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal("mandatory", e.SyncMode);
+        Assert.Equal("beach", e.Params["env_background"]);
+        Assert.Equal(0.25, e.Params["posX"]);
     }
 
     private static int FreePort()

@@ -167,9 +167,9 @@ public sealed class ReplyAssistService
                 ? new RpaSelector { AutomationId = "input_cached" }
                 : new RpaSelector { ClassName = "Edit" };
 
-            // click is false and the wait is capped at 5 seconds. Nothing here presses send.
+            // The box is not cleared first and the wait is capped at 5 seconds. Nothing here presses send.
             var result = await CompositeRpaExecutor.Instance.TypeTextAsync(
-                inputSelector, text, click: false,
+                inputSelector, text, clearFirst: false,
                 TimeSpan.FromSeconds(5), ct);
 
             if (result.Success)

@@ -510,11 +510,11 @@ public sealed class ClawXBridge : IAsyncDisposable
         {
             JsonObject result = await CallRpcAsync("system.health", null, ct);
             return new ClawXHealth(
-                IsRunning: true,
+                IsAlive: true,
                 Version: result["version"]?.ToString() ?? "unknown",
-                Uptime: result["uptime"]?.GetValue<int>() ?? 0,
-                ChannelCount: result["connectedChannels"]?.GetValue<int>() ?? 0,
-                OcStatus: result["ocStatus"]?.ToString() ?? "unknown"
+                UptimeSeconds: result["uptime"]?.GetValue<int>() ?? 0,
+                ConnectedChannels: result["connectedChannels"]?.GetValue<int>() ?? 0,
+                OcGatewayStatus: result["ocStatus"]?.ToString() ?? "unknown"
             );
         }
         catch (Exception ex)
@@ -537,7 +537,7 @@ public sealed class ClawXBridge : IAsyncDisposable
                 Type: n?["type"]?.ToString() ?? string.Empty,
                 Name: n?["name"]?.ToString() ?? string.Empty,
                 Status: n?["status"]?.ToString() ?? string.Empty,
-                ErrorMsg: n?["error"]?.ToString()
+                ErrorMessage: n?["error"]?.ToString() ?? string.Empty
             )).ToList();
         }
         catch (Exception ex)

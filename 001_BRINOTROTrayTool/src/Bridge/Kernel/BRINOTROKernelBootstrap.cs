@@ -56,6 +56,9 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
     /// <summary>已注册的插件函数总数（不含技能动态函数）。</summary>
     public int RegisteredPluginCount { get; private set; }
 
+    /// <summary>DynamicRPA 编排器（EnableDynamicRpa 时由 RegisterDynamicRpaAsync 创建）。</summary>
+    public BRINOTRO.TrayTool.Bridge.Orchestration.DynamicRpaOrchestrator? DynamicRpa { get; private set; }
+
     /// <summary>Bootstrap 是否已完成初始化。</summary>
     public bool IsInitialized { get; private set; }
 
@@ -97,7 +100,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         }
 
         // Step 22：基于 UnifiedAiRouter 状态构建真实路由服务注入管线。
-        var textGenerationService = new BRINOTRO.TrayTool.Bridge.Ai.BrinotroTextGenerationService(cfg);
+        var textGenerationService = new BrinotroTextGenerationService(cfg);
         // Pipeline is assigned before any filter or plugin is added, because every later step
         // reads it and several use the null-forgiving operator on it.
         Pipeline = new BRINOTROInvocationPipeline(textGenerationService);
@@ -131,6 +134,8 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                 if (!string.IsNullOrEmpty(localDir) && System.IO.Directory.Exists(localDir))
                     await SkillRegistry.Instance.ScanDirectoryAsync(localDir, ct);
                 Logger.Info("[KernelBootstrap] SkillRegistry 加载完成", source: nameof(InitializeAsync));
+                SkillExecutor.Instance.SetRpaExecutor(CompositeRpaExecutor.Instance);
+                await SkillExecutor.Instance.InitializeAsync(cfg.Agent?.VectorMemoryDbPath ?? string.Empty, ct);
             }
             catch (Exception ex)
             {
@@ -319,9 +324,9 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
             var detector = new BrowserDetector(
                 cdpPort:        cfg.Rpa?.CdpPort         ?? 9222,
                 firefoxPort:    cfg.Rpa?.FirefoxDebugPort ?? 6000,
-                cdpHost:        cfg.Rpa?.CdpHost         ?? "localhost");
+                host:           cfg.Rpa?.CdpHost         ?? "localhost");
 
-            CdpConnectionPool.Instance.Initialize(detector, poolSize: cfg.Rpa?.CdpConnectionPoolSize ?? 2);
+            CdpConnectionPool.Instance.Initialize(detector, maxPoolSize: cfg.Rpa?.CdpConnectionPoolSize ?? 2);
             Logger.Info("[KernelBootstrap] Step38 CdpConnectionPool 初始化完成",
                         source: nameof(RegisterCdpConnectionPoolAsync));
         }
@@ -343,7 +348,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         {
             // 0.8 is used only when no TemplateMatchThreshold is configured.
             var l3 = new RpaExecutorL3Vision(
-                threshold:  cfg.Rpa?.TemplateMatchThreshold ?? 0.8);
+                templateMatchThreshold: cfg.Rpa?.TemplateMatchThreshold ?? 0.8);
 
             CompositeRpaExecutor.Instance.ConfigureL3(l3);
             Logger.Info("[KernelBootstrap] Step39 L3 视觉识别层已注入",
@@ -373,12 +378,12 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                             ? BRINOTRO.TrayTool.Bridge.Rpa.McpFox.McpFoxBridgeClient.Instance
                             : null);
 
-            // The instance is not stored in any field by this class.
-            _ = new BRINOTRO.TrayTool.Bridge.Orchestration.DynamicRpaOrchestrator(
-                    aiClient:        Pipeline!.ChatClient,
-                    executor:        CompositeRpaExecutor.Instance,
-                    observer:        observer,
-                    foxClient:       (cfg.Rpa?.EnableMcpFoxIntegration ?? false)
+            // Kept on DynamicRpa so the orchestrator outlives this registration step.
+            DynamicRpa = new BRINOTRO.TrayTool.Bridge.Orchestration.DynamicRpaOrchestrator(
+                    chatClient:      Pipeline!.ChatClient,
+                    rpa:             CompositeRpaExecutor.Instance,
+                    screenObs:       observer,
+                    mcpFox:          (cfg.Rpa?.EnableMcpFoxIntegration ?? false)
                                      ? BRINOTRO.TrayTool.Bridge.Rpa.McpFox.McpFoxBridgeClient.Instance
                                      : null,
                     riskPreference:  cfg.Rpa?.DynamicRpaRiskPreference ?? "standard");
@@ -458,8 +463,8 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                 // The plugin is registered even if McpFOX is down right now. Each call relies on
                 // IsAvailable at run time.
                 var plugin = new BRINOTRO.TrayTool.Bridge.Plugins.McpFoxPlugin(
-                    foxClient:      foxClient,
-                    threshold:      cfg.Rpa?.McpFoxQualityScoreThreshold ?? 30);
+                    fox:              foxClient,
+                    qualityThreshold: cfg.Rpa?.McpFoxQualityScoreThreshold ?? 30);
 
                 RegisteredPluginCount += Pipeline!.RegisterPlugin("McpFOX", plugin);
                 Logger.Info("[KernelBootstrap] Step42-C McpFoxPlugin 注册完成 (\"McpFOX\")",

@@ -92,9 +92,9 @@ public sealed class BrinotroTextGenerationService : IChatClient
         // The same role mapping as the HTTP builders: anything other than user or system becomes
         // "assistant".
         var messages = history.Select(m => new ExternalChatMessage(
-            role    : m.Role == ChatRole.User      ? "user"   :
+            Role    : m.Role == ChatRole.User      ? "user"   :
                       m.Role == ChatRole.System    ? "system" : "assistant",
-            content : m.Text ?? string.Empty
+            Content : m.Text ?? string.Empty
         )).ToList();
 
         return new ExternalChatRequest
@@ -619,7 +619,7 @@ public sealed class BrinotroTextGenerationService : IChatClient
         }
 
         // OpenClaw 需要 Gateway token 与 X-Client-Id 标识客户端身份
-        if (ep == null || ep.Kind is BackendKind.OpenClawGateway or BackendKind.OpenClawHttp)
+        if (ep == null || ep.Kind is BackendKind.OcWs or BackendKind.OcHttpApi)
         {
             var probe = GatewayIntegrationService.Instance.LastResult;
             if (!string.IsNullOrEmpty(probe?.Token))

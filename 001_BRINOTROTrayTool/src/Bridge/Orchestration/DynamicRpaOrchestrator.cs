@@ -375,7 +375,7 @@ public sealed class DynamicRpaOrchestrator
                 await _rpa.TypeTextAsync(selector, step.ActionValue ?? string.Empty, ct: ct),
 
             "scroll" =>
-                await _rpa.ScrollAsync(selector, ct: ct),
+                await _rpa.ScrollAsync(selector, int.TryParse(step.ActionValue, out var delta) ? delta : 0, ct: ct),
 
             "fox_interact" =>
                 await ExecuteFoxInteractAsync(step, screenState, ct),

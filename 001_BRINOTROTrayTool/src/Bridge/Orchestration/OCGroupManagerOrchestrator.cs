@@ -91,14 +91,14 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
         _tasks[taskId] = status;
 
         // S05 Stage2：设置运行时 Agent 上下文（供子 Agent 随口吐槽触发用）
-        AgentEventEmitter.Instance.SetContext(taskId, OrchestratorId, turn: 0);
+        AgentEventEmitter.Instance.SetContext(taskId, OrchestratorId, stepIndex: 0);
 
         // AS.01 铺设：群聊开始事件
         AgentEventEmitter.Instance.EmitTaskStart(
             taskId: taskId,
-            task: $"群组讨论：{input}",
-            totalSteps: _activeAgents.Length,
-            plan: ["Character"]);
+            taskTitle: $"群组讨论：{input}",
+            estimatedSteps: _activeAgents.Length,
+            toolsRequired: ["Character"]);
 
         // AS.01 铺设：注册桌宠互动状态
         AppState.Instance.ActiveAgentTaskId = taskId;
@@ -309,8 +309,8 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                             success       : false,
                             completedSteps: completedAgents,
                             totalSteps    : orderedAgents.Count,
-                            summary       : $"群组讨论被用户中止（已完成 {completedAgents} 轮）",
-                            creditsEarned : completedAgents / 2);
+                            resultSummary       : $"群组讨论被用户中止（已完成 {completedAgents} 轮）",
+                            affectionDelta : completedAgents / 2);
                         AppState.Instance.ActiveAgentTaskId = string.Empty;
                         _cts.TryRemove(taskId, out _);
                         return;
@@ -384,7 +384,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                 // used whole.
                 var keyFinding = $"群组讨论摘要：{input[..Math.Min(40, input.Length)]} — {completedAgents} 轮";
                 await AgentMemoryService.Instance.SaveAsync(
-                    sessionId, OrchestratorId, keyFinding, importance: 5, cancellationToken: taskCt);
+                    sessionId, OrchestratorId, keyFinding, importance: 5, ct: taskCt);
             }
 
             // AS.01 铺设：群聊完成，记录积分
@@ -394,8 +394,8 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                 success       : true,
                 completedSteps: completedAgents,
                 totalSteps    : orderedAgents.Count,
-                summary       : $"群组讨论完成（{completedAgents}/{orderedAgents.Count} 轮）",
-                creditsEarned : credits);
+                resultSummary       : $"群组讨论完成（{completedAgents}/{orderedAgents.Count} 轮）",
+                affectionDelta : credits);
 
             UpdateStatus(taskId, AgentTaskState.Completed, completedAgents, orderedAgents.Count, null);
 
@@ -418,8 +418,8 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                 success       : false,
                 completedSteps: completedAgents,
                 totalSteps    : orderedAgents.Count,
-                summary       : $"群组讨论超时（已完成 {completedAgents} 轮）",
-                creditsEarned : 0);
+                resultSummary       : $"群组讨论超时（已完成 {completedAgents} 轮）",
+                affectionDelta : 0);
         }
         catch (OperationCanceledException)
         {
@@ -436,8 +436,8 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                 success       : false,
                 completedSteps: completedAgents,
                 totalSteps    : orderedAgents.Count,
-                summary       : ex.Message.Length > 200 ? ex.Message[..200] : ex.Message,
-                creditsEarned : 0);
+                resultSummary       : ex.Message.Length > 200 ? ex.Message[..200] : ex.Message,
+                affectionDelta : 0);
         }
         finally
         {
@@ -521,7 +521,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
     /// </summary>
     private async Task SelectExpertsForTopicAsync(string topic)
     {
-        var selected = ExpertAgentRegistry.SelectForTopic(topic, maxExperts: 3);
+        var selected = ExpertAgentRegistry.SelectForTopic(topic, maxCount: 3);
         // This overwrites the shared _activeAgents, so later runs reuse this selection instead of
         // selecting again by topic.
         _activeAgents = selected.Select(e => new GroupAgentConfig

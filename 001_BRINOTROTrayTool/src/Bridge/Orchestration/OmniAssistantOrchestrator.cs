@@ -166,14 +166,14 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
                 await AgentMemoryService.Instance.SaveAsync(
                     sessionId, OrchestratorId,
                     $"任务: {input[..Math.Min(50, input.Length)]} → {finalResponse[..Math.Min(100, finalResponse.Length)]}",
-                    weight: 6, ct: taskCt);
+                    importance: 6, ct: taskCt);
                 // 跨会话 Vector 沉淀
                 try
                 {
                     await VectorMemoryService.Instance.SaveAsync(
                         "global",
                         $"任务: {input[..Math.Min(50, input.Length)]} → {finalResponse[..Math.Min(100, finalResponse.Length)]}",
-                        tier: MemoryTier.Mid, weight: 6, category: "task_summary", ct: taskCt);
+                        tier: MemoryTier.Mid, importance: 6, category: "task_summary", ct: taskCt);
                 }
                 catch (Exception vex) { Logger.Debug($"[OmniAssistant] 跨会话记忆沉淀失败（非阻断）: {vex.Message}", "RunOmniTaskAsync"); }
             }

@@ -4,6 +4,7 @@ using System.Text.Json;
 using BRINOTRO.TrayTool.Bridge.Kernel;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.IPC;
+using BRINOTRO.TrayTool.Voice.Tts;
 using BRINOTRO.TrayTool.Utils;
 
 namespace BRINOTRO.TrayTool.Bridge.Plugins;

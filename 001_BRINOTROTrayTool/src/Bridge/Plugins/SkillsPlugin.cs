@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BRINOTRO.TrayTool.Bridge.Kernel;
 using BRINOTRO.TrayTool.Bridge.Skills;
+using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.IPC;
 using BRINOTRO.TrayTool.Utils;
 

@@ -242,7 +242,7 @@ namespace BRINOTRO.TrayTool.Bridge.Plugins
             {
                 await TutorialProgressStore.Instance.SaveProgressAsync(
                     _currentTutorialId, _currentStepIndex,
-                    completedSteps: 0, skipped: false, elapsedMs: 0,
+                    totalSteps: 0, isCompleted: false, affectionDelta: 0,
                     cancellationToken);
             }
             catch (Exception ex)
@@ -308,7 +308,7 @@ namespace BRINOTRO.TrayTool.Bridge.Plugins
 
             Logger.Info($"[TutorialPlugin] ExecuteLaunch  target={target}", nameof(ExecuteLaunchAsync));
             var result = await CompositeRpaExecutor.Instance.LaunchApplicationAsync(
-                target, timeout: TimeSpan.FromSeconds(15), cancellationToken: ct);
+                target, waitForReady: TimeSpan.FromSeconds(15), ct: ct);
             return result.Success ? $"已启动：{target}" : $"[启动失败] {result.ErrorMessage}";
         }
 
@@ -318,7 +318,7 @@ namespace BRINOTRO.TrayTool.Bridge.Plugins
             if (!string.IsNullOrWhiteSpace(target))
             {
                 var result = await CompositeRpaExecutor.Instance.TypeTextAsync(
-                    RpaSelector.ByName(target), value, clearFirst: true, cancellationToken: ct);
+                    RpaSelector.ByName(target), value, clearFirst: true, ct: ct);
                 var preview = value.Length > 50 ? value[..50] : value;
                 return result.Success ? $"输入完成（目标={target}）：\"{preview}\"" : $"[输入失败] {result.ErrorMessage}";
             }
@@ -339,7 +339,7 @@ namespace BRINOTRO.TrayTool.Bridge.Plugins
             Logger.Info($"[TutorialPlugin] ExecuteClick  target='{target}'", nameof(ExecuteClickDemoAsync));
             if (string.IsNullOrWhiteSpace(target)) return "[忽略] click target 为空";
             var result = await CompositeRpaExecutor.Instance.ClickAsync(
-                RpaSelector.ByName(target), timeout: TimeSpan.FromSeconds(5), cancellationToken: ct);
+                RpaSelector.ByName(target), timeout: TimeSpan.FromSeconds(5), ct: ct);
             return result.Success ? $"已点击：{target}" : $"[点击失败] {result.ErrorMessage}";
         }
 
@@ -348,7 +348,7 @@ namespace BRINOTRO.TrayTool.Bridge.Plugins
             Logger.Info($"[TutorialPlugin] ExecuteScroll  target='{target}'", nameof(ExecuteScrollDemoAsync));
             if (string.IsNullOrWhiteSpace(target)) return "[忽略] scroll target 为空";
             var result = await CompositeRpaExecutor.Instance.ScrollAsync(
-                RpaSelector.ByName(target), clicks: 3, timeout: TimeSpan.FromSeconds(5), cancellationToken: ct);
+                RpaSelector.ByName(target), deltaLines: 3, timeout: TimeSpan.FromSeconds(5), ct: ct);
             return result.Success ? $"已滚动：{target}" : $"[滚动失败] {result.ErrorMessage}";
         }
 

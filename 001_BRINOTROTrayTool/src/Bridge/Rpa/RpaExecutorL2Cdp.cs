@@ -344,10 +344,8 @@ public sealed class RpaExecutorL2Cdp : IRpaExecutor, IAsyncDisposable
         var result = await EvalAsync(js, timeout ?? DefaultTimeout, ct);
 
         if (!result.Success) return result;
-        // The script returns null when the element is missing. EvalAsync maps undefined to a null
-        // Value but passes a JSON null through as the text "null", and that text is what is
-        // checked here.
-        return result.Value == "null"
+        // The script returns null when the element is missing; EvalAsync gives a JSON null as a null Value.
+        return result.Value is null or "null"
             ? new RpaActionResult(false, null, "元素未找到", LayerName)
             : result;
     }
@@ -548,15 +546,17 @@ public sealed class RpaExecutorL2Cdp : IRpaExecutor, IAsyncDisposable
             var resultType = resultObj?["type"]?.GetValue<string>();
 
             string? value;
-            // Objects are re-serialised to JSON text so EvalResultAsync can parse {ok, err}. Other
-            // types use their value, falling back to the description text.
+            // Objects are re-serialised to JSON text so EvalResultAsync can parse {ok, err}. Strings
+            // keep their text, booleans and numbers become their JSON text ("true"), and a value-less
+            // result falls back to the description text.
             if (resultType == "undefined" || resultObj == null)
                 value = null;
             else if (resultType == "object")
                 value = resultObj["value"]?.ToJsonString();
             else
-                value = resultObj["value"]?.GetValue<string>()
-                     ?? resultObj["description"]?.GetValue<string>();
+                value = resultObj["value"] is JsonValue v
+                     ? (v.TryGetValue<string>(out var text) ? text : v.ToJsonString())
+                     : resultObj["description"]?.GetValue<string>();
 
             return new RpaActionResult(true, value, null, LayerName);
         }

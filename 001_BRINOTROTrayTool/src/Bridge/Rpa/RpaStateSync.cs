@@ -216,8 +216,8 @@ public sealed class RpaStateSync : IAsyncDisposable
                     TaskName: t.Definition.TaskName,
                     TargetUrl: t.Definition.TargetUrl,
                     StatusText: BuildStatusText(t.Status),
-                    IsRunning: t.Status is Bridge.Web.CronTaskStatus.Running,
-                    NextRunAt: FormatNextRun(t.NextRunAt)))
+                    IsActive: t.Status is Bridge.Web.CronTaskStatus.Running,
+                    NextRunText: FormatNextRun(t.NextRunAt)))
                 .ToList();
 
             // The published list is capped at MaxCronSummaryItems, but the total counts every

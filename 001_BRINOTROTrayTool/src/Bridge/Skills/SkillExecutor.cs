@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
 using BRINOTRO.TrayTool.Bridge.Rpa;
+using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.IPC;
 using BRINOTRO.TrayTool.Utils;
 using Microsoft.Data.Sqlite;
@@ -338,7 +339,7 @@ public sealed class SkillExecutor : IAsyncDisposable
                 var target = step.Target ?? string.Empty;
                 if (string.IsNullOrWhiteSpace(target))
                     return (false, "launch: target 为空", null);
-                var r = await _rpa.LaunchApplicationAsync(target, timeout: null, ct: ct);
+                var r = await _rpa.LaunchApplicationAsync(target, waitForReady: null, ct: ct);
                 return (r.Success, r.ErrorMessage, null);
             }
 
@@ -430,7 +431,7 @@ public sealed class SkillExecutor : IAsyncDisposable
                 var name = step.Target ?? string.Empty;
                 if (string.IsNullOrWhiteSpace(name))
                     return (false, "close_window: target(进程名) 为空", null);
-                var r = await _rpa.CloseWindowAsync(name, force: false, ct: ct);
+                var r = await _rpa.CloseWindowAsync(name, forceKill: false, ct: ct);
                 return (r.Success, r.ErrorMessage, null);
             }
 

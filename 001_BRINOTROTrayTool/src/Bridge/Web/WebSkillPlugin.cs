@@ -786,7 +786,7 @@ namespace BRINOTRO.TrayTool.Bridge.Web
                                 // The final task gets a fresh ID from AddTaskAsync. The event
                                 // emitted below still reports target.TaskId, which is the ID of
                                 // the removed task.
-                                var finalId = await _cron.AddTaskAsync(finalDef, ct, persist: true);
+                                var finalId = await _cron.AddTaskAsync(finalDef, ct);
                                 success = !string.IsNullOrEmpty(finalId);
                                 appliedCron = newCronExpr;
                                 result = success

@@ -88,7 +88,7 @@ public sealed class WorkflowEngine
         if (ps == null) return null;
         var lines = new List<string> { $"{WorkflowModel.Marker(def.Meta.Confidence)} {def.Name}（{def.Id}）· {def.Steps.Count} 步" };
         foreach (var s in def.Steps)
-            lines.Add($"  [{s.Id}] {s.Title} → {Expand(s.Command, ps, new())}" +
+            lines.Add($"  [{s.Id}] {s.Title} → {Expand(s.Command, ps, new Dictionary<string, string>())}" +
                       (string.IsNullOrWhiteSpace(s.Condition) ? "" : $"（条件：{s.Condition}）"));
         return lines;
     }

@@ -30,6 +30,12 @@ public static class CliBootstrap
 
     private static IEnumerable<ICliCapability> CreateCapabilities() => new ICliCapability[]
     {
+        new McpStatusCommand(), new McpToolsCommand(), new McpConnectCommand(), new McpDisconnectCommand(),
+        new McpTokenListCommand(), new McpTokenIssueCommand(), new McpTokenRevokeCommand(),
+        new TtnetStatusCommand(), new TtnetPeersCommand(), new TtnetScanCommand(), new TtnetConnectCommand(), new TtnetDisconnectCommand(),
+        new PluginListCommand(), new PluginInfoCommand(), new PluginOnCommand(), new PluginOffCommand(),
+        new PluginOpenCommand(), new PluginConfigCommand(), new PluginActionCommand(),
+        new LibraryListCommand(), new LibraryOpenCommand(), new SpriteOpenCommand(),
         new AliasListCommand(), new AliasShowCommand(), new AliasAddCommand(), new AliasRemoveCommand(), new AliasRunCommand(),
         new BatchCommand(),
     };

@@ -6,8 +6,10 @@ using BRINOTRO.TrayTool.TTNet.Config;
 using BRINOTRO.TrayTool.TTNet.Diagnostics;
 using BRINOTRO.TrayTool.TTNet.Discovery;
 using BRINOTRO.TrayTool.TTNet.Events;
+using BRINOTRO.TrayTool.TTNet.Plus.Firewall;
 using BRINOTRO.TrayTool.TTNet.Pro.Authority;
 using BRINOTRO.TrayTool.TTNet.Pro.Co;
+using BRINOTRO.TrayTool.TTNet.Pro.Connection;
 using BRINOTRO.TrayTool.TTNet.Registry;
 using BRINOTRO.TrayTool.TTNet.Security;
 using BRINOTRO.TrayTool.TTNet.Social;
@@ -120,6 +122,10 @@ public sealed class TTNetFacade : IAsyncDisposable
                 await _mdns.StartAsync(_cts.Token).ConfigureAwait(false);
             }
 
+            _ = TTNetPlusFirewallGuard.Instance.CheckAsync(_cts.Token);
+            if (_cfg.Pro.Enabled)
+                _ = TTNetProUpnpMapper.Instance.RunAsync(ListenPort, _cfg.Discovery.BeaconPort, _cfg.Pro.Connection, _cts.Token);
+
             _status = TTNetStatus.Ready;
             TTNetLogger.Info(TTNetTag.Facade, $"[Facade] Started ttid={LocalTtid} port={ListenPort}");
             TTNetEventBus.Instance.Publish(new TTNetStartedEvent(LocalTtid, ListenPort));
@@ -161,6 +167,11 @@ public sealed class TTNetFacade : IAsyncDisposable
                      TTNetMessageType.MigrationNack, TTNetMessageType.StateSnapshotTransfer,
                      TTNetMessageType.MigrationCommit, TTNetMessageType.MigrationAbort })
             router.Register(t, (s, r, c) => mig.HandleMessageAsync((int)t, s, r, c));
+
+        router.Register(TTNetMessageType.ParamSync, OnParamSyncAsync);
+        TTWindowSyncService.Instance.Start();
+        TTNetProCoCohortSyncBroadcaster.Instance.SendAsync = SendDirectAsync;
+        TTNetProCoCohortSyncBroadcaster.Instance.Start(LocalTtid, _cfg.Pro.Co.IdlePingIntervalSec, _cts.Token);
 
         SocialInteractionService.Instance.Start(LocalTtid);
         router.Register(TTNetMessageType.SocialInteraction, SocialInteractionService.Instance.HandleRemoteSocialEventAsync);
@@ -278,6 +289,26 @@ public sealed class TTNetFacade : IAsyncDisposable
         TTPairingService.Instance.UserConfirmPinAsync(ttid, accept, pin, ct);
 
     // ── Internals ──
+
+    /// <summary>
+    /// A ParamSync (102) message becomes a <see cref="ParamSyncReceivedEvent"/>: its body is either
+    /// <c>{scope, items, ...}</c> (scene presets) or a flat key/value map (authority fast path, cohort).
+    /// </summary>
+    private static Task OnParamSyncAsync(string srcTtid, string rawJson, CancellationToken ct)
+    {
+        using var doc = JsonDocument.Parse(rawJson);
+        if (!doc.RootElement.TryGetProperty("body", out var body) || body.ValueKind != JsonValueKind.Object) return Task.CompletedTask;
+        var mode = body.TryGetProperty("scope", out var sc) ? sc.GetString() ?? "soft" : "soft";
+        var items = body.TryGetProperty("items", out var it) && it.ValueKind == JsonValueKind.Object ? it : body;
+        var dict = items.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.ValueKind switch
+        {
+            JsonValueKind.String => p.Value.GetString(), JsonValueKind.Number => p.Value.GetDouble(),
+            JsonValueKind.True => true, JsonValueKind.False => false, JsonValueKind.Null => null, _ => (object?)p.Value.GetRawText(),
+        });
+        long ts = doc.RootElement.TryGetProperty("ts", out var t) && t.TryGetInt64(out var v) ? v : 0;
+        TTNetEventBus.Instance.Publish(new ParamSyncReceivedEvent(srcTtid, mode, dict, ts));
+        return Task.CompletedTask;
+    }
 
     private TTTransport? FindTransport(string ttid) =>
         _transports.TryGetValue(ttid, out var t) ? t : _transports.Values.FirstOrDefault(x => x.PeerTtid == ttid);

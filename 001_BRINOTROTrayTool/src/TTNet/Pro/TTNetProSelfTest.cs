@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using BRINOTRO.TrayTool.TTNet.Config;
+using BRINOTRO.TrayTool.TTNet.Events;
 using BRINOTRO.TrayTool.TTNet.Facade;
 using BRINOTRO.TrayTool.TTNet.Plus.Firewall;
 using BRINOTRO.TrayTool.TTNet.Pro.Connection;

@@ -401,7 +401,7 @@ public sealed class EnvironmentParamSyncService : IAsyncDisposable
         var msg = new
         {
             type = (int)TTNetMessageType.ParamSync,
-            src = _localTtid,
+            srcTtid = _localTtid,
             body = new
             {
                 scope = "mandatory",
