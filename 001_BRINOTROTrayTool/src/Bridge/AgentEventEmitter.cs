@@ -59,17 +59,17 @@ public sealed class AgentEventEmitter : IDisposable
     //  发送辅助                                                             //
     // ------------------------------------------------------------------ //
 
-    public void Emit<T>(string messageType, T payload) where T : class
+    public void Emit<T>(string kind, T payload) where T : class
     {
         // Send failures are only logged, so event calls never throw back into the agent's
         // execution path.
         try
         {
-            IpcClient.Instance.Send(messageType, payload);
+            IpcClient.Instance.Send(kind, payload);
         }
         catch (Exception ex)
         {
-            Logger.Warning($"[AgentEventEmitter] Emit failed type={messageType}: {ex.Message}");
+            Logger.Warning($"[AgentEventEmitter] Emit failed type={kind}: {ex.Message}");
         }
     }
 

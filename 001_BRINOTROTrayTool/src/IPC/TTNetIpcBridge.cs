@@ -233,7 +233,7 @@ namespace BRINOTRO.TrayTool.IPC
             try
             {
                 TTNet.Pro.Authority.TTAuthorityFastPath.Instance.EnqueuePositionUpdate(
-                    payload.NormX, payload.NormY, isAutonomous: false);
+                    payload.NormX, payload.NormY);
             }
             catch { /* FastPath not initialized (single-PC legacy path) — Core tracker still updated */ }
         }

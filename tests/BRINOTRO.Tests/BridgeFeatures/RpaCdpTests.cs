@@ -95,6 +95,8 @@ public sealed class RpaCdpTests : IAsyncLifetime
     [Fact]
     public async Task Web_page_capture_reads_html_url_and_element_of_the_page()
     {
+        await using (var l2 = new RpaExecutorL2Cdp())
+            Assert.True(await l2.ConnectAsync(_cdpPort, "127.0.0.1") && (await l2.WaitForElementAsync(RpaSelector.ByCss("#go"))).Success);
         var capture = BRINOTRO.TrayTool.Bridge.Web.WebPageCapture.Instance;
         capture.Configure(_cdpPort, "127.0.0.1", 2);
         Assert.Contains("你好 RPA", await capture.GetPageHtmlAsync());

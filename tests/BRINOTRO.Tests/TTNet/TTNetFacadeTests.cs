@@ -15,12 +15,11 @@ namespace BRINOTRO.Tests.TTNet;
 /// <summary>
 /// The facade and the services it joins are process-wide singletons, so the second instance is played
 /// by <see cref="LoopbackPeer"/>: a WebSocket endpoint on 127.0.0.1 speaking the TT-Net wire format.
-/// The facade keeps its config in its own folder (XDG_CONFIG_HOME) and listens on a free loopback port.
+/// The facade keeps its config in the test run's config folder (TestEnvironment) and listens on a free loopback port.
 /// </summary>
 public sealed class TTNetFacadeTests : IAsyncLifetime
 {
     private const string PeerTtid = "peer-b-0000-0000-0000-000000000001";
-    private static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "ttnet-test-" + Guid.NewGuid().ToString("N")[..8]);
     private readonly LoopbackPeer _peer = new(PeerTtid);
     private static TTNetFacade F => TTNetFacade.Instance;
 
@@ -28,7 +27,6 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
     {
         if (F.Status != TTNetStatus.Ready)
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
             await TTNetConfigStore.Instance.UpdateAsync(c =>
             {
                 c.Advanced.ListenPort = FreePort();

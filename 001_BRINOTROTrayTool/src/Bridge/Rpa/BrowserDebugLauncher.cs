@@ -223,4 +223,8 @@ public static class BrowserDebugLauncher
 }
 
 /// <summary>EnsureDebugBrowserAsync 的结果：端口是否可达、是否已拉起、所用浏览器路径与状态说明。</summary>
-public sealed record BrowserDebugLaunchResult(bool ProbeOk, bool Launched, string? BrowserPath, string StatusLine);
+public sealed record BrowserDebugLaunchResult(bool ProbeOk, bool Launched, string? BrowserPath, string StatusLine)
+{
+    /// <summary>The status line as the plugin shows it in its toast.</summary>
+    public string Message => StatusLine;
+}

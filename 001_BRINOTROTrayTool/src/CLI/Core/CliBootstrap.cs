@@ -35,7 +35,7 @@ public static class CliBootstrap
         new TtnetStatusCommand(), new TtnetPeersCommand(), new TtnetScanCommand(), new TtnetConnectCommand(), new TtnetDisconnectCommand(),
         new PluginListCommand(), new PluginInfoCommand(), new PluginOnCommand(), new PluginOffCommand(),
         new PluginOpenCommand(), new PluginConfigCommand(), new PluginActionCommand(),
-        new LibraryListCommand(), new LibraryOpenCommand(), new SpriteOpenCommand(),
+        new PluginCenterOpenCommand(), new LibraryListCommand(), new LibraryOpenCommand(), new SpriteOpenCommand(),
         new AliasListCommand(), new AliasShowCommand(), new AliasAddCommand(), new AliasRemoveCommand(), new AliasRunCommand(),
         new BatchCommand(),
     };

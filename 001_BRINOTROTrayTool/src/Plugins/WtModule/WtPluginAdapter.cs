@@ -37,9 +37,9 @@ internal sealed class WtPluginAdapter : IPlugin, IPluginQuickActions, IPluginSta
         try
         {
             var cfg = ConfigurationManager.Instance.Current.Wt;
-            // Any RoutePath other than exactly "internal" selects the external agent path.
+            // Any RoutePath other than exactly "internal" selects the external CLI path.
             WtVoiceRouter.Instance.SetActivePath(
-                cfg.RoutePath == "internal" ? WtRoutePath.InternalAgent : WtRoutePath.ExternalAgent);
+                cfg.RoutePath == "internal" ? WtRoutePath.InternalAgent : WtRoutePath.ExternalCli);
             AppState.Instance.VoiceControlEnabled = true;
             CliLightController.Instance.SetWtStandby(cfg.LightsStandbyHeartbeat);
             // The flag is set only after every step succeeds; on an exception it stays false, so a
