@@ -1,6 +1,6 @@
-// Base of the loopback stand-in servers in stubs/ (model server, licence server, AIRI, OpenClaw
-// gateway): an HttpListener on a free 127.0.0.1 port that hands each request, or WebSocket, to the
-// subclass. Start() picks the port; BaseUrl names it; Stop()/Dispose() end it.
+// Base of the loopback stand-in servers in stubs/ (model server, licence server, AIRI): an
+// HttpListener on a free 127.0.0.1 port that hands each request, or WebSocket, to the subclass.
+// Start() picks the port; BaseUrl names it; Stop()/Dispose() end it.
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;

@@ -170,6 +170,14 @@ namespace BRINOTRO.TrayTool.IPC
         public void Send<T>(string type, T payload) where T : class
             => Send(IpcMessage.Create(type, payload));
 
+        /// <summary>TTS test (settings): asks the character app to play the text as speech.</summary>
+        public Task SendAudioPlayTtsAsync(string text, string lang, string emotion, string? voiceId, string? refMsgId)
+        {
+            Send("audio_play_tts", new Voice.Tts.TtsRequestPayload
+                { SessionId = Guid.NewGuid().ToString("N"), Text = text, Language = lang, EmotionStyle = emotion, VoiceId = voiceId, RefMsgId = refMsgId });
+            return Task.CompletedTask;
+        }
+
         /// <summary>
         /// Resets backoff so the next attempt is immediate. The flag is only acted on by the
         /// heartbeat loop, so the current connection ends at its next 10 s tick, not at once.

@@ -555,13 +555,13 @@ namespace BRINOTRO.TrayTool.UI
                 // Each event, streamed chunks included, adds its own bubble; chunks are not merged
                 // into one.
                 AddSpryChatBubble(text, false, evt.SessionKey);
-                // When IsDone is set the state shows "完成" no matter what State says; a null State
+                // When IsComplete is set the state shows "完成" no matter what State says; a null State
                 // shows "接收中".
-                var state = evt.IsDone ? "完成" : (evt.State ?? "接收中");
+                var state = evt.IsComplete ? "完成" : (evt.State ?? "接收中");
                 TxtI_ChatStatus.Text = $"[{state}] 收到回复  {DateTime.Now:HH:mm:ss}";
                 SpryLogger.Instance.Debug(Tag_Chat,
                     $"Received OcChatMsg session={InputSanitizer.SanitizeForLog(evt.SessionKey)} " +
-                    $"state={evt.State} isDone={evt.IsDone} text_len={text.Length}");
+                    $"state={evt.State} isDone={evt.IsComplete} text_len={text.Length}");
             }, DispatcherPriority.Normal);
         }
 

@@ -253,9 +253,9 @@ public partial class DiagnosticsWindow
                 IpAddress   = p.IpAddresses.FirstOrDefault() ?? "—",
                 Port        = p.TtNetPort.ToString(),
                 LatencyText = GetPeerLatencyText(p.Ttid),
-                LastSeenText = p.LastSeen == DateTimeOffset.MinValue
+                LastSeenText = p.LastSeen == DateTime.MinValue
                     ? "—"
-                    : p.LastSeen.LocalDateTime.ToString("HH:mm:ss"),
+                    : p.LastSeen.ToLocalTime().ToString("HH:mm:ss"),
             })
             .ToList();
 

@@ -332,7 +332,7 @@ public partial class OcHubWindow : Window
                 DisplayName   = displayName,
                 SubLabel      = s.ChannelType,
                 DotColor      = HubSessionVm.ChannelBrush(s.ChannelType),
-                IsStreaming   = s.StreamState != SessionStreamState.Idle,
+                IsStreaming   = s.StreamState != StreamingState.Idle,
                 IsChannelOnly = false,
                 IsConnected   = true,
             });

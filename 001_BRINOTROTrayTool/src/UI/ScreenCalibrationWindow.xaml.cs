@@ -419,8 +419,8 @@ public partial class ScreenCalibrationWindow : Window
                 };
                 // The quality label sits at the midpoint of the connecting line, shifted left 12
                 // and up 8 to roughly centre the text.
-                Canvas.SetLeft(qualityText, (localX + screenW + peerX) / 2 - 12);
-                Canvas.SetTop(qualityText, (localY + screenH / 2 + peerY + screenH / 2) / 2 - 8);
+                System.Windows.Controls.Canvas.SetLeft(qualityText, (localX + screenW + peerX) / 2 - 12);
+                System.Windows.Controls.Canvas.SetTop(qualityText, (localY + screenH / 2 + peerY + screenH / 2) / 2 - 8);
                 TopologyCanvas.Children.Add(qualityText);
 
                 DrawScreenBox(peerX, peerY, screenW, screenH, name, borderColor, $"主屏");
@@ -443,8 +443,8 @@ public partial class ScreenCalibrationWindow : Window
         stack.Children.Add(new TextBlock { Text = label, FontSize = 10, FontWeight = FontWeights.SemiBold, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center });
         stack.Children.Add(new TextBlock { Text = subLabel, FontSize = 9, Foreground = new SolidColorBrush(Color.FromRgb(0x88, 0x99, 0xAA)), HorizontalAlignment = HorizontalAlignment.Center });
         border.Child = stack;
-        Canvas.SetLeft(border, x);
-        Canvas.SetTop(border, y);
+        System.Windows.Controls.Canvas.SetLeft(border, x);
+        System.Windows.Controls.Canvas.SetTop(border, y);
         TopologyCanvas.Children.Add(border);
     }
 

@@ -489,7 +489,7 @@ namespace BRINOTRO.TrayTool.UI
                         vm.DisplayName, Gateway.BackendStatus.Error,
                         string.Empty, string.Empty, string.Empty,
                         DateTimeOffset.UtcNow, "槽位不存在于路由器",
-                        VisibleForAgent: false, LastSuccessAt: DateTimeOffset.MinValue));
+                        Enabled: false, CooldownExpiresAt: DateTimeOffset.MinValue));
             }
             catch (Exception ex)
             {
@@ -501,7 +501,7 @@ namespace BRINOTRO.TrayTool.UI
                     vm.DisplayName, Gateway.BackendStatus.Error,
                     string.Empty, string.Empty, string.Empty,
                     DateTimeOffset.UtcNow, ex.Message,
-                    VisibleForAgent: false, LastSuccessAt: DateTimeOffset.MinValue));
+                    Enabled: false, CooldownExpiresAt: DateTimeOffset.MinValue));
             }
         }
 

@@ -109,8 +109,8 @@ public partial class SettingsWindow
         {
             Dispatcher.InvokeAsync(() =>
             {
-                progressBar.Value = p.Percent;
-                progressLabel.Text = $"{p.Percent:F0}%  {p.FileName}";
+                progressBar.Value = p.ProgressPct;
+                progressLabel.Text = $"{p.ProgressPct:F0}%  {p.FileName}";
             });
         };
 

@@ -4,6 +4,7 @@ using BRINOTRO.Stubs;
 using BRINOTRO.TrayTool.Auth;
 using BRINOTRO.TrayTool.Auth.Lfv;
 using BRINOTRO.TrayTool.Config;
+using Xunit;
 
 namespace BRINOTRO.Tests.Gateway;
 

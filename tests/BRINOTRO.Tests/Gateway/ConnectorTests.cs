@@ -2,6 +2,7 @@ using BRINOTRO.Stubs;
 using BRINOTRO.TrayTool.Connectors;
 using BRINOTRO.TrayTool.Connectors.Airi;
 using BRINOTRO.TrayTool.Connectors.Sap;
+using Xunit;
 
 namespace BRINOTRO.Tests.Gateway;
 

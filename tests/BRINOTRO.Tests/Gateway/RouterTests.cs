@@ -1,6 +1,7 @@
 using BRINOTRO.Stubs;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Gateway;
+using Xunit;
 
 namespace BRINOTRO.Tests.Gateway;
 

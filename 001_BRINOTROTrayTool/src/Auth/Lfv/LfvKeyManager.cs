@@ -277,4 +277,18 @@ public static class LfvKeyManager
             try { File.Delete(path); } catch { /* 忽略 */ }
         }
     }
+
+    /// <summary>
+    /// The Settings licence tab's CD-key check: the verdict is LfvCdKeyVerifier's. The verifier reports no
+    /// product, wisdom amount or term, so those stay empty.
+    /// </summary>
+    public static async Task<LfvKeyVerifyResult> VerifyKeyAsync(string input)
+    {
+        var r = await LfvCdKeyVerifier.VerifyAsync(input).ConfigureAwait(false);
+        return new LfvKeyVerifyResult(r.IsActivated, "", 0, false, 0, r.IsActivated ? null : r.Status.ToString());
+    }
 }
+
+/// <summary>What <see cref="LfvKeyManager.VerifyKeyAsync"/> tells the Settings window.</summary>
+public sealed record LfvKeyVerifyResult(bool IsValid, string ProductName, long WisdomAmount, bool IsPermanent,
+    int RemainingDays, string? ErrorMessage);

@@ -1,6 +1,7 @@
 using BRINOTRO.TrayTool.CLI.Capabilities;
 using BRINOTRO.TrayTool.CLI.Contracts;
 using BRINOTRO.TrayTool.Core;
+using BRINOTRO.TrayTool.Interop;
 using BRINOTRO.TrayTool.Utils;
 
 namespace BRINOTRO.TrayTool.CLI.Core;
@@ -30,12 +31,25 @@ public static class CliBootstrap
 
     private static IEnumerable<ICliCapability> CreateCapabilities() => new ICliCapability[]
     {
+        new StatusCommand(),
+        new ConfigGetCommand(), new ConfigSetCommand(), new ConfigTemplateCommand(), new ConfigAutoStartCommand(), new ConfigLangCommand(),
+        new UiShowCommand(), new UiHideCommand(), new UiToggleCommand(), new UiEmotionCommand(), new UiSkinCommand(),
+        new UiVolumeCommand(), new UiMuteCommand(), new UiUnmuteCommand(), new UiModeCommand(), new UiModeGetCommand(),
+        new HotkeyListCommand(), new HotkeyGetCommand(), new HotkeySetCommand(),
+        new DiagReportCommand(), new DiagAuditCommand(), new DiagCommandsCommand(), new DiagLogLevelCommand(), new DiagWorkflowCommand(),
+        new GatewayStatusCommand(), new GatewayReloadCommand(),
+        new WtEnableCommand(), new WtDisableCommand(), new WtStatusCommand(), new WtTriggerCommand(), new WtExecCommand(),
+        new AgentRunCommand(), new AgentStatusCommand(), new AgentCancelCommand(),
+        new WorkflowRunCommand(), new WorkflowPlanCommand(), new WorkflowStatusCommand(), new WorkflowListCommand(),
+        new WorkflowShowCommand(), new WorkflowResumeCommand(), new WorkflowCancelCommand(),
+        new WorkflowExportCommand(), new WorkflowImportCommand(),
         new McpStatusCommand(), new McpToolsCommand(), new McpConnectCommand(), new McpDisconnectCommand(),
         new McpTokenListCommand(), new McpTokenIssueCommand(), new McpTokenRevokeCommand(),
         new TtnetStatusCommand(), new TtnetPeersCommand(), new TtnetScanCommand(), new TtnetConnectCommand(), new TtnetDisconnectCommand(),
         new PluginListCommand(), new PluginInfoCommand(), new PluginOnCommand(), new PluginOffCommand(),
         new PluginOpenCommand(), new PluginConfigCommand(), new PluginActionCommand(),
         new PluginCenterOpenCommand(), new LibraryListCommand(), new LibraryOpenCommand(), new SpriteOpenCommand(),
+        new CompanionListCommand(), new CompanionRunCommand(),
         new AliasListCommand(), new AliasShowCommand(), new AliasAddCommand(), new AliasRemoveCommand(), new AliasRunCommand(),
         new BatchCommand(),
     };
