@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
 
+// The program's services are process-wide singletons (config, router, transports, registry): test classes
+// run one after another so that none sees another's settings.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BRINOTRO.Tests;
 
 /// <summary>

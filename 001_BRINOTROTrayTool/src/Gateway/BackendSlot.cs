@@ -47,7 +47,7 @@ public sealed record EndpointInfo(
 public sealed class BackendSlot : IDisposable
 {
     private volatile BackendStatus _status;
-    private readonly HttpClient _http;
+    private HttpClient _http;
     private readonly SemaphoreSlim _probeLock = new(1, 1);
     private DateTimeOffset _lastProbeTime = DateTimeOffset.MinValue;
     private string _lastError = string.Empty;
@@ -158,8 +158,10 @@ public sealed class BackendSlot : IDisposable
         Enabled = enabled;
         EnabledForAgent = enabledForAgent;
         // Uses the same 1000 ms floor as the constructor. HttpClient accepts a new Timeout only
-        // before its first request has been sent.
-        _http.Timeout = TimeSpan.FromMilliseconds(Math.Max(probeTimeoutMs, 1000));
+        // before its first request has been sent, so the slot takes a new client.
+        var old = _http;
+        _http = new HttpClient { Timeout = TimeSpan.FromMilliseconds(Math.Max(probeTimeoutMs, 1000)) };
+        old.Dispose();
 
         // Any config change drops a Ready slot to Unknown, so GetEndpointInfo returns null until
         // the next successful probe or injection.
