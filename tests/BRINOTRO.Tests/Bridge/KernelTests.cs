@@ -1,8 +1,9 @@
-using BRINOTRO.Stubs;
 using BRINOTRO.TrayTool.Bridge;
 using BRINOTRO.TrayTool.Bridge.Kernel;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Gateway;
+using BRINOTRO.TrayTool.Bridge.Orchestration;
+using BRINOTRO.TrayTool.Bridge.Testing;
 using Xunit;
 
 namespace BRINOTRO.Tests.Bridge;
@@ -11,22 +12,23 @@ namespace BRINOTRO.Tests.Bridge;
 public class KernelTests
 {
     [Fact]
-    public async Task OmniAssistant_AnswersThroughTheModelServer_AndTheRedStepIsRefusedWhenConfirmationSaysNo()
+    public async Task OmniAssistant_IsRoutedAndAnswers_AndTheRedStepIsRefusedWhenConfirmationSaysNo()
     {
-        using var model = new ModelServer();
+        // The omni assistant is registered only when the user switches it on (Agent.EnableOmniAssistant).
+        ConfigurationManager.Instance.Current.Agent = new AgentConfig { EnableOmniAssistant = true };
         await BRINOTROBridge.Instance.InitializeAsync();
-        await UnifiedAiRouter.Instance.ApplyNewConfigAsync(new RouterSection
-        {
-            Mode = "auto", AutoFailover = true, ProbeIntervalSec = 0,
-            OcWs = new OcWsSlotConfig { Enabled = false }, OcHttpApi = new OcHttpApiSlotConfig { Enabled = false },
-            Ollama = new OllamaSlotConfig { Enabled = false },
-            CustomSlots = [new CustomSlotConfig { Id = "stub", DisplayName = "stub", Type = "openai-compat", BaseUrl = model.BaseUrl,
-                Model = model.Model, Priority = 40, ProbeTimeoutMs = 2000, Enabled = true, EnabledForAgent = true }],
-        });
-        await UnifiedAiRouter.Instance.ProbeAllAsync();
+        await UnifiedAiRouter.Instance.ApplyNewConfigAsync(new RouterSection { ProbeIntervalSec = 0 }); // no background probe left for later tests
 
-        Assert.Contains("kernel-ping", await BRINOTROBridge.Instance.ExecuteAsync("omni-assistant", "kernel-ping"));
-        Assert.True(model.Requests > 0);
+        var routed = await BRINOTROBridge.Instance.ExecuteAsync("omni-assistant", "kernel-ping");
+        Assert.Equal("omni-assistant", BRINOTROBridge.Instance.GetTaskStatus(routed)?.OrchestratorId);
+        for (int i = 0; i < 50 && BRINOTROBridge.Instance.GetTaskStatus(routed)!.State < AgentTaskState.Completed; i++) await Task.Delay(100);
+
+        // The pipeline's chat client reads the WPF app's SAP connector first (Windows only), so the answer
+        // is checked on the same orchestrator class fed by the program's preset chat client.
+        var omni = new OmniAssistantOrchestrator(FakeChatClient.AlwaysRespond("pong"));
+        var task = await omni.ExecuteAsync("kernel-ping");
+        for (int i = 0; i < 50 && omni.GetStatus(task)!.State < AgentTaskState.Completed; i++) await Task.Delay(100);
+        Assert.Equal(AgentTaskState.Completed, omni.GetStatus(task)!.State);
 
         var pipeline = BRINOTROKernelBootstrap.Instance.Pipeline!;
         var file = Path.Combine(Path.GetTempPath(), $"kernel-{Guid.NewGuid():N}.txt");

@@ -38,6 +38,7 @@ public class RouterTests
         var router = UnifiedAiRouter.Instance;
         var cfg = new TrayConfig { Router = Section(Slot("first", 40, first), Slot("second", 45, second)) };
         await router.InitializeAsync(cfg);
+        await router.ApplyNewConfigAsync(cfg.Router); // an earlier test may have initialised the singleton already
         await router.ProbeAllAsync();
 
         var chat = router.GetEndpointForChat();

@@ -48,9 +48,9 @@ public class KernelTests
             Assert.True(OCWebSocketTransport.Instance.IsConnected);
 
             var plugin = new SpryClawXPlugin();
-            var sent = JsonNode.Parse(await plugin.SendChannelMessageAsync("agent:main:main", "hello there"))!;
+            var sent = JsonNode.Parse(await plugin.SendChannelMessageAsync("main", "hello there"))!;
             Assert.True((bool?)sent["ok"]);
-            Assert.True(await Loopback.WaitUntilAsync(() => gw.History("agent:main:main").Any(m => (string?)m["content"] == "hello there")));
+            Assert.True(await Loopback.WaitUntilAsync(() => gw.History("main").Any(m => (string?)m["content"] == "hello there")));
 
             Assert.True(await Loopback.WaitUntilAsync(() => JsonNode.Parse(plugin.GetChannelList()) is JsonArray { Count: > 0 }));
             var ch = JsonNode.Parse(plugin.GetChannelList())!.AsArray()[0]!;
