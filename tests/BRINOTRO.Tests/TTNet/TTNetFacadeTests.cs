@@ -4,10 +4,14 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using BRINOTRO.TrayTool.TTNet;
 using BRINOTRO.TrayTool.TTNet.Config;
 using BRINOTRO.TrayTool.TTNet.Events;
 using BRINOTRO.TrayTool.TTNet.Facade;
+using BRINOTRO.TrayTool.TTNet.Pro.Authority;
+using BRINOTRO.TrayTool.TTNet.Pro.Co;
 using BRINOTRO.TrayTool.TTNet.Security;
+using BRINOTRO.TrayTool.TTNet.Social;
 using Xunit;
 
 namespace BRINOTRO.Tests.TTNet;
@@ -118,6 +122,60 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         Assert.Equal("beach", e.Params["env_background"]);
         Assert.Equal(0.25, e.Params["posX"]);
     }
+
+    [Fact]
+    public async Task ScenePresets_EightBuiltinsLoad_UserPresetIsSavedAndApplied()
+    {
+        var store = ScenePresetStore.Instance;
+        await store.EnsureLoadedAsync();
+        Assert.Equal(8, store.GetBuiltins().Count);
+        Assert.All(store.GetBuiltins(), p => Assert.True(p.IsBuiltin));
+        await Assert.ThrowsAsync<ArgumentException>(() => store.SaveUserPresetAsync(store.GetBuiltins()[0]));
+
+        // As the preset window does: clone a built-in, edit it, save. One slot per instance already online,
+        // so applying it neither launches nor shuts down an instance.
+        var preset = store.GetBuiltins()[0].DeepClone("Mine");
+        preset.Environment.Background = "beach";
+        int online = 1 + BRINOTRO.TrayTool.TTNet.Registry.TTPeerRegistry.Instance.GetAll()
+            .Count(n => n.State is TTNodeState.Online or TTNodeState.Paired);
+        preset.Positions = Enumerable.Range(0, online).Select(_ => new PositionSlotPreset()).ToList();
+        Assert.True(await store.SaveUserPresetAsync(preset));
+        Assert.Contains("Mine", await File.ReadAllTextAsync(Path.Combine(BRINOTRO.TrayTool.Core.Constants.AppDataDir, "scene_presets.json")));
+
+        // Applied as the tray menu does: the peer is told, the environment goes out, the preset becomes active.
+        Assert.True(await MultiInstanceLauncher.Instance.ActivatePresetAsync(preset.Id));
+        Assert.Equal(preset.Id, (await _peer.WaitForAsync(72)).GetProperty("presetId").GetString());
+        var env = EnvironmentParamSyncService.Instance;
+        var bg = env.IAmPrimary()
+            ? (await _peer.WaitForAsync(102)).GetProperty("body").GetProperty("items").GetProperty(EnvironmentParamSyncService.KeyBackground)
+            : (await _peer.WaitForAsync(73)).GetProperty("body").GetProperty("Background");
+        Assert.Equal("beach", bg.GetString());
+        Assert.Equal(preset.Id, store.ActivePresetId);
+    }
+
+    [Fact]
+    public async Task Authority_LocalLock_YieldsToNewerPeerClaim_AndClearsOnPeerRelease()
+    {
+        var auth = TTAuthorityManager.Instance;
+        auth.ManualLock();
+        Assert.True(auth.IsLocalAuthority);
+        long epoch = auth.Current.Epoch;
+
+        await SendClaimAsync(1, new AuthorityClaimBody { AuthorityTtid = PeerTtid, Epoch = epoch + 1, Reason = (int)AuthReason.ManualLock });
+        for (int i = 0; i < 50 && auth.Current.AuthorityTtid != PeerTtid; i++) await Task.Delay(20);
+        Assert.Equal(PeerTtid, auth.Current.AuthorityTtid);
+        Assert.False(auth.IsLocalAuthority);
+
+        await SendClaimAsync(2, new AuthorityClaimBody { AuthorityTtid = PeerTtid, Epoch = epoch + 1, Reason = (int)AuthReason.None, Hint = "release" });
+        for (int i = 0; i < 50 && auth.Current.AuthorityTtid == PeerTtid; i++) await Task.Delay(20);
+        Assert.True(string.IsNullOrEmpty(auth.Current.AuthorityTtid));
+    }
+
+    /// <summary>An authority claim as the peer's cohort sync sends it: a ParamSync whose one value is the delta body.</summary>
+    private Task SendClaimAsync(long seqNo, AuthorityClaimBody claim) => _peer.SendAsync(102, new Dictionary<string, string>
+    {
+        [TTNetProCoCohortSyncBroadcaster.ParamKey] = JsonSerializer.Serialize(new CohortStateDeltaBody { SrcTtid = PeerTtid, SeqNo = seqNo, Authority = claim }),
+    });
 
     private static int FreePort()
     {

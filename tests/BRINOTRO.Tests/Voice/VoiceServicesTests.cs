@@ -11,6 +11,20 @@ namespace BRINOTRO.Tests.Voice;
 [Collection("Voice")]
 public sealed class VoiceServicesTests
 {
+    private static readonly string TtsConfigPath = Path.Combine(Constants.AppDataDir, "tts_config.json");
+
+    /// <summary>The process's one TtsOutputService (a singleton), started once as the app starts it.
+    /// tts_config.json names the engine; noop renders no audio, so a text-only request goes back.</summary>
+    private static readonly Lazy<Task<TtsOutputService>> Tts = new(async () =>
+    {
+        Directory.CreateDirectory(Constants.AppDataDir);
+        File.WriteAllText(TtsConfigPath, JsonSerializer.Serialize(new TtsConfig { PrimaryEngine = "noop", CacheSize = 0 }));
+        await TtsConfigStore.Instance.LoadAsync();
+        var tts = TtsOutputService.Create(IpcClient.Instance, TtsConfigStore.Instance);
+        await tts.StartAsync();
+        return tts;
+    });
+
     [Fact]
     public async Task HealthMonitor_goes_online_on_a_pong_and_offline_after_the_timeout()
     {
@@ -41,13 +55,7 @@ public sealed class VoiceServicesTests
     [Fact]
     public async Task Tts_request_is_rendered_by_the_configured_engine_and_answered_to_unity()
     {
-        // tts_config.json names the engine; noop renders no audio, so the text-only request goes back
-        var path = Path.Combine(Constants.AppDataDir, "tts_config.json");
-        Directory.CreateDirectory(Constants.AppDataDir);
-        File.WriteAllText(path, JsonSerializer.Serialize(new TtsConfig { PrimaryEngine = "noop", CacheSize = 0 }));
-        await TtsConfigStore.Instance.LoadAsync();
-        var tts = TtsOutputService.Create(IpcClient.Instance, TtsConfigStore.Instance);
-        await tts.StartAsync();
+        var tts = await Tts.Value;
         Assert.Equal("noop", tts.ActiveEngineName);
 
         SetConnected(true);
@@ -62,10 +70,37 @@ public sealed class VoiceServicesTests
         // hot reload: a change to tts_config.json on disk is seen by the store and reconfigures the service
         var reloaded = new TaskCompletionSource<TtsConfig>();
         TtsConfigStore.Instance.ConfigReloaded += (_, c) => reloaded.TrySetResult(c);
-        File.WriteAllText(path, JsonSerializer.Serialize(new TtsConfig { PrimaryEngine = "noop", DefaultVoiceId = "zh-CN-YunxiNeural", CacheSize = 0 }));
+        File.WriteAllText(TtsConfigPath, JsonSerializer.Serialize(new TtsConfig { PrimaryEngine = "noop", DefaultVoiceId = "zh-CN-YunxiNeural", CacheSize = 0 }));
         var seen = await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("zh-CN-YunxiNeural", seen.DefaultVoiceId);
         Assert.Equal("zh-CN-YunxiNeural", TtsConfigStore.Instance.Current.DefaultVoiceId);
+    }
+
+    [Fact]
+    public async Task Tts_cancel_stops_a_queued_session_and_the_next_one_still_speaks()
+    {
+        var tts = await Tts.Value;
+        // The session loop runs one session at a time: holding the first one's completion keeps the next queued.
+        using var hold = new ManualResetEventSlim();
+        var completed = new List<string>();
+        EventHandler<TtsSessionCompletedArgs> onDone = (_, e) => { lock (completed) completed.Add(e.Session.SessionId); if (e.Session.SessionId == "tts-hold-01") hold.Wait(5000); };
+        tts.SessionCompleted += onDone;
+        SetConnected(true);
+        try
+        {
+            await tts.HandleTtsRequestAsync(new TtsRequestPayload { SessionId = "tts-hold-01", Text = "先说这一句" });
+            Assert.True(await WaitFor(() => tts.CurrentSessionStatus == new TtsSessionStatus("tts-hold-01", TtsLifecycleState.Completed)));
+            await tts.HandleTtsRequestAsync(new TtsRequestPayload { SessionId = "tts-drop-01", Text = "这一句被取消了" });
+            tts.HandleTtsCancel(new TtsCancelPayload { SessionId = "tts-drop-01", Reason = "user_interrupt" });
+            await tts.HandleTtsRequestAsync(new TtsRequestPayload { SessionId = "tts-next-01", Text = "再说这一句" });
+            hold.Set();
+
+            Assert.True(await WaitFor(() => tts.CurrentSessionStatus == new TtsSessionStatus("tts-next-01", TtsLifecycleState.Completed)));
+            Assert.DoesNotContain(Sent<VcTtsRequestPayload>("vc_tts_request"), r => r.Text == "这一句被取消了");
+            Assert.Contains(Sent<VcTtsRequestPayload>("vc_tts_request"), r => r.Text == "再说这一句");
+            lock (completed) Assert.Equal(["tts-hold-01", "tts-next-01"], completed);
+        }
+        finally { hold.Set(); tts.SessionCompleted -= onDone; SetConnected(false); }
     }
 
     [Fact]

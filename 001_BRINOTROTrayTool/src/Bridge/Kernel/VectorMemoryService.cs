@@ -56,7 +56,7 @@ public sealed class VectorMemoryService : IAsyncDisposable
     private SqliteConnection? _conn;
     private bool _initialized;
     private bool _disposed;
-    private readonly SemaphoreSlim _writeLock = new(1, 1);
+    private SemaphoreSlim _writeLock = new(1, 1);
 
     /// <summary>
     /// 跟踪所有后台 fire-and-forget 任务。
@@ -912,6 +912,7 @@ public sealed class VectorMemoryService : IAsyncDisposable
         // 清除后台 fire-and-forget 任务引用
         while (_backgroundTasks.TryTake(out _)) { }
         DbPath = string.Empty;
+        _writeLock = new(1, 1); // a lock DisposeAsync disposed would fail every later save
     }
 
     public async ValueTask DisposeAsync()

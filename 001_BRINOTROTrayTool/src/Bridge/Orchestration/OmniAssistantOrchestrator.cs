@@ -111,6 +111,7 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
                 var skillPlugin = new SkillsPlugin();
                 skillPlugin.SetContext(taskId);
                 var skillResult = await skillPlugin.ExecuteSkillAsync(skillMatch.SkillId, "{}", taskCt);
+                taskCt.ThrowIfCancellationRequested(); // the plugin turns a cancel into text: report it as Cancelled
                 AgentEventEmitter.Instance.EmitTaskComplete(taskId, true,
                     skillMatch.Steps.Count, skillMatch.Steps.Count, skillResult, 3, "");
                 // Both fast paths return before the shared completion code, so the status stays at

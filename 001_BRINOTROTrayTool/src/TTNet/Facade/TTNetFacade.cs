@@ -174,6 +174,8 @@ public sealed class TTNetFacade : IAsyncDisposable
         TTNetProCoCohortSyncBroadcaster.Instance.Start(LocalTtid, _cfg.Pro.Co.IdlePingIntervalSec, _cts.Token);
 
         SocialInteractionService.Instance.Start(LocalTtid);
+        EnvironmentParamSyncService.Instance.Start(LocalTtid);
+        MultiInstanceLauncher.Instance.Start(LocalTtid);
         router.Register(TTNetMessageType.SocialInteraction, SocialInteractionService.Instance.HandleRemoteSocialEventAsync);
 
         TTCoordinatorService.Instance.Start(LocalTtid);

@@ -1,0 +1,53 @@
+using System.Text.Json;
+using BRINOTRO.TrayTool.Bridge;
+using BRINOTRO.TrayTool.Bridge.Skills;
+using BRINOTRO.TrayTool.CLI.Contracts;
+using BRINOTRO.TrayTool.CLI.Core;
+using BRINOTRO.TrayTool.Config;
+using Xunit;
+
+namespace BRINOTRO.Tests.Bridge;
+
+/// <summary>agent.status / agent.cancel as the CLI runs them, for a task running on the bridge's omni assistant.</summary>
+public class AgentCliTests
+{
+    private static Task<CliResult> Run(string line) => CliCommandRegistry.Instance.ExecuteAsync(line, CliSource.Internal);
+
+    private static async Task<string> StateAsync(string taskId)
+    {
+        var r = await Run($"agent.status {taskId}");
+        Assert.True(r.Success, r.Message);
+        return JsonSerializer.SerializeToElement(r.Data).GetProperty("state").GetString()!;
+    }
+
+    // A skill whose trigger the input matches keeps the task running (a 30 s delay step) until it is cancelled.
+    [Fact]
+    public async Task Status_follows_a_running_task_and_cancel_ends_it_as_cancelled()
+    {
+        CliBootstrap.Initialize(appVersion: null);
+        ConfigurationManager.Instance.Current.Agent = new AgentConfig { EnableOmniAssistant = true };
+        await BRINOTROBridge.Instance.InitializeAsync();
+        var skill = new SkillScript { SkillId = "test.agent-wait", Title = "wait", TriggerPhrases = { "zzagent qqwait" },
+            Steps = { new SkillStep { StepId = "s1", Type = "delay", Value = "30000", TimeoutSec = 60 } } };
+        SkillRegistry.Instance.Register(skill);
+        try
+        {
+            Assert.Equal(103, (await Run("agent.status nosuch")).Code);
+            Assert.Equal(103, (await Run("agent.cancel nosuch --yes")).Code);
+
+            var started = await Run("agent.run \"zzagent qqwait\" --yes");
+            Assert.True(started.Success, started.Message);
+            var id = started.TaskId!;
+            Assert.Equal("omni-assistant", BRINOTROBridge.Instance.GetTaskStatus(id)?.OrchestratorId);
+            for (int i = 0; i < 50 && await StateAsync(id) == "Pending"; i++) await Task.Delay(50);
+            await Task.Delay(300);
+            Assert.Equal("Planning", await StateAsync(id));
+
+            Assert.True((await Run($"agent.cancel {id} --yes")).Success);
+            string state = "";
+            for (int i = 0; i < 50 && (state = await StateAsync(id)) == "Planning"; i++) await Task.Delay(100);
+            Assert.Equal("Cancelled", state);
+        }
+        finally { SkillRegistry.Instance.Unregister(skill.SkillId); }
+    }
+}

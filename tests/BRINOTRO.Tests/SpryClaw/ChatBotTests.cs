@@ -1,0 +1,106 @@
+using System.Text.Json.Nodes;
+using BRINOTRO.Stubs.OcGateway;
+using BRINOTRO.TrayTool.Config;
+using BRINOTRO.TrayTool.SpryClaw;
+using BRINOTRO.TrayTool.SpryClaw.Channel;
+using BRINOTRO.TrayTool.SpryClaw.Config;
+using BRINOTRO.TrayTool.SpryClaw.Orchestration;
+using BRINOTRO.TrayTool.SpryClaw.Protocol;
+using BRINOTRO.TrayTool.SpryClaw.Session;
+using BRINOTRO.TrayTool.SpryClaw.Transport;
+using Xunit;
+
+namespace BRINOTRO.Tests.SpryClaw;
+
+/// <summary>The kernel started against the stand-in gateway (empty token, see KernelTests): the chat bot
+/// answers channel users through chat.send, the channel monitor and history loader read the gateway.</summary>
+public class ChatBotTests
+{
+    private static async Task StartKernelAsync(OcGatewayStub gw, int maxPerSecond = 10)
+    {
+        ConfigurationManager.Instance.Current.SpryClawX = new SpryClawXConfig
+        { Enabled = true, OcWsUrl = gw.WsUrl, MaxMessagesPerSecondPerChannel = maxPerSecond };
+        await SpryClawXOrchestrator.Instance.StartAsync();
+        Assert.True(await Loopback.WaitUntilAsync(() => OCWebSocketTransport.Instance.IsConnected, 20_000));
+    }
+
+    private static List<string> Replies(OcGatewayStub gw, string key)
+        => gw.History(key).Where(m => (string?)m["role"] == "assistant").Select(m => (string?)m["content"] ?? "").ToList();
+
+    [Fact]
+    public async Task ChatBot_AnswersHelpAndStatus_AndDropsMessagesOverThePerSessionLimit()
+    {
+        await using var gw = new OcGatewayStub("");
+        await StartKernelAsync(gw, maxPerSecond: 1);
+        try
+        {
+            string a = SessionManager.BuildSessionKey("telegram", "alice"), b = SessionManager.BuildSessionKey("telegram", "bob");
+            await gw.InboundAsync(a, "/help");
+            Assert.True(await Loopback.WaitUntilAsync(() => Replies(gw, a).Count == 1));
+            Assert.Contains("/status", Replies(gw, a)[0]);
+
+            await Task.Delay(1100);
+            await gw.InboundAsync(a, "/status");
+            Assert.True(await Loopback.WaitUntilAsync(() => Replies(gw, a).Count == 2));
+            Assert.Contains($"`{SpryClawXStatus.Connected}`", Replies(gw, a)[1]);
+
+            // One message a second per session: the second one within the second is dropped, another
+            // session is counted on its own.
+            await Task.Delay(1100);
+            await gw.InboundAsync(a, "/help");
+            await gw.InboundAsync(a, "/status");
+            await gw.InboundAsync(b, "/status");
+            Assert.True(await Loopback.WaitUntilAsync(() => Replies(gw, a).Count == 3 && Replies(gw, b).Count == 1));
+            await Task.Delay(1000);
+            Assert.Equal(3, Replies(gw, a).Count);
+            Assert.Contains("/status", Replies(gw, a)[2]);
+        }
+        finally { await SpryClawXOrchestrator.Instance.StopAsync(); }
+    }
+
+    [Fact]
+    public async Task ChannelSnapshotsFollowTheGateway_AndHistoryMergesLocalUserMessages()
+    {
+        await using var gw = new OcGatewayStub("");
+        gw.Accounts.Add(new JsonObject { ["channelType"] = "telegram", ["accountId"] = "t1", ["connected"] = true });
+        gw.Accounts.Add(new JsonObject { ["channelType"] = "discord", ["accountId"] = "d1", ["running"] = true, ["lastError"] = "401" });
+        await StartKernelAsync(gw);
+        try
+        {
+            var monitor = ChannelMonitor.Instance;
+            await monitor.RefreshAsync();
+            Assert.True(await Loopback.WaitUntilAsync(() => monitor.GetSnapshot().Count == 2));
+            Assert.Equal(new[] { "discord", "telegram" }, monitor.GetSnapshot().Select(g => g.ChannelType));
+            Assert.Equal((2, 1), monitor.GetCountSummary());
+            Assert.Equal(OcChannelConnectionStatus.Error, monitor.GetAccount("DISCORD", "d1")!.DerivedStatus);
+
+            // A full refresh replaces the cache: an account gone from the gateway leaves it.
+            gw.Accounts.RemoveAt(1);
+            await Task.Delay(3100);
+            Assert.True(await monitor.RefreshAsync() || monitor.GetSnapshot().Count == 1);
+            Assert.Equal("telegram", Assert.Single(monitor.GetSnapshot()).ChannelType);
+            Assert.False(await monitor.RefreshAsync());   // within 3 s of the last refresh
+
+            // History: server messages in order, a local user message not on the server put in by its
+            // time, a local-only assistant message dropped; while a run is live the newest local user
+            // message stays last.
+            string key = SessionManager.BuildSessionKey("telegram", "carol");
+            var send = new JsonObject { ["sessionKey"] = key, ["message"] = "first" };
+            Assert.True((await OCWebSocketTransport.Instance.CallAsync("chat.send", send)).IsSuccess);
+            await Task.Delay(50);
+            Assert.True((await OCWebSocketTransport.Instance.CallAsync("chat.send", new JsonObject { ["sessionKey"] = key, ["message"] = "second" })).IsSuccess);
+            var session = SessionManager.Instance.GetOrCreate("telegram", "carol");
+            Assert.True(await Loopback.WaitUntilAsync(() => session.MessageCount == 2));
+            long t1 = (long)gw.History(key)[0]["timestamp"]!, t2 = (long)gw.History(key)[1]["timestamp"]!;
+            session.AppendMessage(new OcRawMessage { Role = OcChatRole.User, Content = "between", Timestamp = (t1 + t2) / 2 });
+            session.AppendMessage(new OcRawMessage { Id = "local-only", Role = OcChatRole.Assistant, Content = "gone", Timestamp = t2 });
+            session.OnRunStarted("run-x");
+            session.AppendMessage(new OcRawMessage { Role = OcChatRole.User, Content = "just sent", Timestamp = 1 });
+
+            Assert.True(await HistoryLoader.Instance.LoadAsync(key, forceRefresh: true));
+            Assert.Equal(new[] { "first", "between", "second", "just sent" }, session.GetHistory().Select(m => m.Content as string));
+            Assert.False(await HistoryLoader.Instance.LoadAsync(key));   // within 4 s
+        }
+        finally { await SpryClawXOrchestrator.Instance.StopAsync(); }
+    }
+}
