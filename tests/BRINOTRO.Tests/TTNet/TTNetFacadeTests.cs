@@ -144,7 +144,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
 
         // Applied as the tray menu does: the peer is told, the environment goes out, the preset becomes active.
         Assert.True(await MultiInstanceLauncher.Instance.ActivatePresetAsync(preset.Id));
-        Assert.Equal(preset.Id, (await _peer.WaitForAsync(72)).GetProperty("presetId").GetString());
+        Assert.Equal(preset.Id, (await _peer.WaitForAsync(72)).GetProperty("body").GetProperty("presetId").GetString());
         var env = EnvironmentParamSyncService.Instance;
         var bg = env.IAmPrimary()
             ? (await _peer.WaitForAsync(102)).GetProperty("body").GetProperty("items").GetProperty(EnvironmentParamSyncService.KeyBackground)

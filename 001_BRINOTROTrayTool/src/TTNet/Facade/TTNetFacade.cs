@@ -176,6 +176,7 @@ public sealed class TTNetFacade : IAsyncDisposable
         SocialInteractionService.Instance.Start(LocalTtid);
         EnvironmentParamSyncService.Instance.Start(LocalTtid);
         MultiInstanceLauncher.Instance.Start(LocalTtid);
+        router.Register(TTNetMessageType.ScenePresetActivate, EnvironmentParamSyncService.Instance.HandleScenePresetActivateAsync);
         router.Register(TTNetMessageType.SocialInteraction, SocialInteractionService.Instance.HandleRemoteSocialEventAsync);
 
         TTCoordinatorService.Instance.Start(LocalTtid);

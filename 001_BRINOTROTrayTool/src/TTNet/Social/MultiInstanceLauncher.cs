@@ -455,10 +455,13 @@ public sealed class MultiInstanceLauncher : IAsyncDisposable
         {
             type      = (int)TTNetMessageType.ScenePresetActivate,
             srcTtid   = _localTtid,
-            presetId  = preset.Id,
-            presetName = preset.Name,
-            positions = preset.Positions,
-            moods     = preset.Moods,
+            body      = new
+            {
+                presetId  = preset.Id,
+                presetName = preset.Name,
+                positions = preset.Positions,
+                moods     = preset.Moods,
+            },
         });
         TTNetFacade.Instance.Broadcast(json);
 
