@@ -504,7 +504,7 @@ public partial class DiagnosticsWindow : Window
         AppendLog($"[STUB] 归档检索: 「{query}」— 待实现 UI 结果列表展示", "WARN");
         try
         {
-            var results = await VectorMemoryService.Instance.SearchAsync(query, Pro11HistoryMax, 0f, null);
+            var results = await VectorMemoryService.Instance.SearchAsync(query, Pro11HistoryMax, 0f, null, categoryPrefix: "web_");
             AppendLog($"  VectorMemory 返回 {results.Count} 条（无 UI 列表）", results.Count > 0 ? "PASS" : "WARN");
         }
         catch (Exception ex) { AppendLog($"检索异常: {ex.Message}", "FAIL"); }

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using BRINOTRO.TrayTool.Bridge.Rpa;
+using BRINOTRO.TrayTool.Config;
 using Xunit;
 
 namespace BRINOTRO.Tests.BridgeFeatures;
@@ -105,6 +106,21 @@ public sealed class RpaCdpTests : IAsyncLifetime
         Assert.Same(page, await capture.CapturePageAsync());
         Assert.True(Convert.FromBase64String((await capture.CaptureElementAsync("#msg"))!).Length > 50);
         Assert.Null(await capture.CaptureElementAsync("#nope"));
+    }
+
+    [Fact]
+    public async Task Composite_executor_reads_over_the_configured_browser_and_fails_a_missing_element()
+    {
+        // The composite's L2 dials the config's rpa.cdpPort/cdpHost; a CSS selector routes to it.
+        ConfigurationManager.Instance.Current.Rpa = new RpaConfig { CdpPort = _cdpPort, CdpHost = "127.0.0.1" };
+        var rpa = CompositeRpaExecutor.Instance;
+        Assert.True((await rpa.WaitForElementAsync(RpaSelector.ByCss("#msg"))).Success);
+        var read = await rpa.GetTextAsync(RpaSelector.ByCss("#msg"));
+        Assert.Equal((true, "你好 RPA", "cdp"), (read.Success, read.Value, read.Layer));
+
+        // L2 finds nothing and the L1 retry cannot take a CSS selector: the L2 failure comes back.
+        var missing = await rpa.GetTextAsync(RpaSelector.ByCss("#nope"), TimeSpan.FromSeconds(1));
+        Assert.Equal((false, "cdp"), (missing.Success, missing.Layer));
     }
 
 }

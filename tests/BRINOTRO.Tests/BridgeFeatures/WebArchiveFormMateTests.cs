@@ -41,10 +41,11 @@ public sealed class WebArchiveFormMateTests : IAsyncLifetime
             { SourceUrl = "http://127.0.0.1/news/1", Content = "同一篇文章的更新：实验结果已经发表。" });
         Assert.Equal(saved.SessionId, again.SessionId);
 
-        var hits = await VectorMemoryService.Instance.SearchAsync("量子计算机纠错实验", 1, 0.1f, saved.SessionId);
-        var top = Assert.Single(hits);
-        Assert.Contains("量子计算机", top.Content);
-        Assert.Equal((MemoryTier.Mid, 2, "web_manual"), (top.Tier, top.Importance, top.Category));
+        // The archive search (OC's SearchWebArchive) finds the page across the archive's sessions.
+        var plugin = new WebSkillPlugin(WebCronScheduler.Instance, FormMateService.Instance, ProfileCardStore.Instance, archiver);
+        var answer = await plugin.SearchWebArchiveAsync("量子计算机纠错实验", topK: 1);
+        Assert.Contains("找到 1 条", answer);
+        Assert.Contains("[Mid 层 | 重要性 2/10]", answer);
 
         // An important cron result goes to long-term memory with top importance; too short a text is refused.
         var cron = await archiver.ArchiveNowAsync(new ArchiveRequest

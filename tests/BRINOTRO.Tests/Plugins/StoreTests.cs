@@ -127,4 +127,27 @@ public class BrinotroTermTests
         Assert.Equal(new[] { "three", "two" }, store.Settings.History.Select(h => h.Command));
         Assert.Single(store.Settings.Nodes, n => n.Kind == TerminalNodeKind.Local);
     }
+
+    [Fact]
+    public async Task LocalNode_KeepsItsShellBetweenCommands_AndTheRunIsSavedMasked()
+    {
+        // A local node with the POSIX shell (the Windows defaults, PowerShell and cmd, are not here).
+        var svc = BrinotroTermService.Instance;
+        await svc.InitializeAsync();
+        var node = new TerminalNodeProfile { Kind = TerminalNodeKind.Local, LocalShell = TerminalShellKind.Posix, TimeoutMs = 10_000 };
+        await svc.AddNodeAsync(node);
+        try
+        {
+            Assert.True((await svc.RunAsync(node.Id, "X=kept; token=s3cret")).Success);
+            var r = await svc.RunAsync(node.Id, "echo $X; test -z \"$X\"");
+            Assert.Equal("kept", r.Output.Trim());
+            Assert.Equal(1, r.ExitCode);
+
+            await BrinotroTermStore.Instance.LoadAsync();   // read back from disk
+            var h = BrinotroTermStore.Instance.Settings.History;
+            Assert.Equal((node.Id, "kept", 1), (h[0].NodeId, h[0].Output.Trim(), h[0].ExitCode));
+            Assert.Equal("X=kept; token=***", h[1].Command);
+        }
+        finally { await svc.RemoveNodeAsync(node.Id); }
+    }
 }

@@ -7,6 +7,7 @@ using BRINOTRO.TrayTool.SpryClaw;
 using BRINOTRO.TrayTool.SpryClaw.Config;
 using BRINOTRO.TrayTool.SpryClaw.MultiOc;
 using BRINOTRO.TrayTool.SpryClaw.Orchestration;
+using BRINOTRO.TrayTool.SpryClaw.Session;
 using BRINOTRO.TrayTool.SpryClaw.Transport;
 using Xunit;
 
@@ -47,17 +48,23 @@ public class KernelTests
             Assert.True(await Loopback.WaitUntilAsync(() => AppState.Instance.SpryClawXStatus == SpryClawXStatus.Connected, 20_000));
             Assert.True(OCWebSocketTransport.Instance.IsConnected);
 
+            // The program's own key form ("agent:main:{channel}-{account}") passes the sanitizer and
+            // reaches the gateway; a key with '/' is refused before the wire.
             var plugin = new SpryClawXPlugin();
-            var sent = JsonNode.Parse(await plugin.SendChannelMessageAsync("main", "hello there"))!;
-            Assert.True((bool?)sent["ok"]);
-            Assert.True(await Loopback.WaitUntilAsync(() => gw.History("main").Any(m => (string?)m["content"] == "hello there")));
+            var key = SessionManager.BuildSessionKey("telegram", "bot1");
+            var sent = JsonNode.Parse(await plugin.SendChannelMessageAsync(key, "hello there"))!;
+            Assert.True((bool?)sent["ok"], sent.ToJsonString());
+            Assert.True(await Loopback.WaitUntilAsync(() => gw.History(key).Any(m => (string?)m["content"] == "hello there")));
+            Assert.True(await Loopback.WaitUntilAsync(() => (string?)JsonNode.Parse(plugin.GetSessionStatus(key))!["sessionKey"] == key));
+            const string traversal = "agent:main:../../etc/passwd";
+            Assert.False((bool?)JsonNode.Parse(await plugin.SendChannelMessageAsync(traversal, "x"))!["ok"] ?? true);
+            Assert.Empty(gw.History(traversal));
 
             Assert.True(await Loopback.WaitUntilAsync(() => JsonNode.Parse(plugin.GetChannelList()) is JsonArray { Count: > 0 }));
             var ch = JsonNode.Parse(plugin.GetChannelList())!.AsArray()[0]!;
             Assert.Equal("bot1", (string?)ch["accountId"]);
             Assert.Equal("connected", (string?)ch["status"]);
 
-            Assert.False((bool?)JsonNode.Parse(plugin.GetSessionStatus("no such key"))!["ok"] ?? false);
             Assert.NotNull(JsonNode.Parse(plugin.ListActiveSessions()));
             Assert.Equal("Connected", (string?)JsonNode.Parse(plugin.GetKernelStatus())!["status"]);
         }

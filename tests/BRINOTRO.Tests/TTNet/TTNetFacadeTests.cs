@@ -6,10 +6,13 @@ using System.Text;
 using System.Text.Json;
 using BRINOTRO.TrayTool.TTNet;
 using BRINOTRO.TrayTool.TTNet.Config;
+using BRINOTRO.TrayTool.TTNet.Discovery;
 using BRINOTRO.TrayTool.TTNet.Events;
 using BRINOTRO.TrayTool.TTNet.Facade;
+using BRINOTRO.TrayTool.TTNet.Pro;
 using BRINOTRO.TrayTool.TTNet.Pro.Authority;
 using BRINOTRO.TrayTool.TTNet.Pro.Co;
+using BRINOTRO.TrayTool.TTNet.Pro.Discovery;
 using BRINOTRO.TrayTool.TTNet.Security;
 using BRINOTRO.TrayTool.TTNet.Social;
 using Xunit;
@@ -36,7 +39,11 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
                 c.Advanced.ListenPort = FreePort();
                 c.Discovery.MdnsEnabled = false;
                 c.Security.AutoTrustLanPeers = false;
-                c.Pro.Enabled = false; // no UPnP multicast from a test
+                // Pro parts start, but none sends multicast/SSDP, scans a subnet or races a fixed address.
+                c.Pro.Connection.UpnpMappingEnabled = false;
+                c.Pro.Connection.CandidatePoolEnabled = false;
+                c.Pro.Discovery.SsdpEnabled = false;
+                c.Pro.Discovery.AdaptiveScanEnabled = false;
             }).WaitAsync(TimeSpan.FromSeconds(10));
             await F.StartAsync().WaitAsync(TimeSpan.FromSeconds(10));
         }
@@ -169,6 +176,63 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         await SendClaimAsync(2, new AuthorityClaimBody { AuthorityTtid = PeerTtid, Epoch = epoch + 1, Reason = (int)AuthReason.None, Hint = "release" });
         for (int i = 0; i < 50 && auth.Current.AuthorityTtid == PeerTtid; i++) await Task.Delay(20);
         Assert.True(string.IsNullOrEmpty(auth.Current.AuthorityTtid));
+    }
+
+    [Fact]
+    public async Task Migration_ProposeReadySnapshotCommit_Completes()
+    {
+        var done = new TaskCompletionSource<MigrationCompletedEvent>();
+        using var sub = TTNetEventBus.Instance.Subscribe<MigrationCompletedEvent>(e => done.TrySetResult(e));
+        // The collector as TTNetIpcBridge sets it: the last snapshot Unity pushed.
+        F.UnitySnapshotCollector = () => Task.FromResult<StateSnapshotBody?>(new() { CharacterName = "Rin", Params = { ["scale"] = 1.25 } });
+        try
+        {
+            var migId = await F.MigrateCharacterToAsync(PeerTtid, 1, 0.25f, 0.75f, "walk");
+            var proposal = (await _peer.WaitForAsync(40)).GetProperty("body");
+            Assert.Equal(migId, proposal.GetProperty("migId").GetString());
+            Assert.Equal(1, proposal.GetProperty("dstScreenIdx").GetInt32());
+
+            await _peer.SendAsync(41, new MigrationReadyAckBody { MigrationId = migId!, DstTtid = PeerTtid });
+            var snap = JsonSerializer.Deserialize<StateSnapshotBody>((await _peer.WaitForAsync(43)).GetProperty("body").GetRawText())!;
+            Assert.Equal("Rin", snap.CharacterName);
+            // The receiver verifies the checksum over the params as it got them.
+            var sum = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(snap.Params)))).ToLowerInvariant()[..16];
+            Assert.Equal(sum, snap.Checksum);
+
+            await _peer.SendAsync(44, new MigrationCommitBody { MigrationId = migId!, DstTtid = PeerTtid });
+            var completed = await done.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.True(completed.Success);
+            Assert.Equal((F.LocalTtid, PeerTtid), (completed.SrcTtid, completed.DstTtid));
+        }
+        finally { F.UnitySnapshotCollector = null; }
+    }
+
+    [Fact]
+    public async Task LanTest_ReportsTheConnectedPeerOnLoopback()
+    {
+        var report = await TTLanTestService.Instance.RunTestAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Contains($"| Peer B | 127.0.0.1:{_peer.Port} | ✅ |", report);
+    }
+
+    [Fact]
+    public async Task ProSelfTest_ReturnsItsReport()
+    {
+        var report = await TTNetProSelfTest.Instance.RunAllAsync().WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Equal(18, report.Items.Count);
+        Assert.Equal(report.Items.Count(i => i.Passed), report.Passed);
+        // The loopback probe reaches the facade's own listener; the RTT window keeps its rules.
+        Assert.Contains("connected=True", report.Items.Single(i => i.TestId == "S2-03").Detail);
+        Assert.True(report.Items.Single(i => i.TestId == "S3-02").Passed);
+    }
+
+    [Fact]
+    public async Task ProDiscoveryEngine_StartedWithTheFacade_TakesDiscoveredPeers()
+    {
+        // As mDNS hands on a peer it found; the session already exists, so the facade does not dial it again.
+        TTNetEventBus.Instance.Publish(new NodeDiscoveredEvent(PeerTtid, "Peer B", "mDNS", "127.0.0.1", _peer.Port));
+        for (int i = 0; i < 50 && !TTNetProDiscoveryEngine.Instance.GetCandidates(PeerTtid).Any(c => c.Port == _peer.Port); i++)
+            await Task.Delay(20);
+        Assert.Contains(TTNetProDiscoveryEngine.Instance.GetCandidates(PeerTtid), c => c.IpAddress == "127.0.0.1" && c.Port == _peer.Port);
     }
 
     /// <summary>An authority claim as the peer's cohort sync sends it: a ParamSync whose one value is the delta body.</summary>

@@ -232,14 +232,15 @@ public sealed class VectorMemoryService : IAsyncDisposable
     /// <summary>
     /// 余弦相似度搜索，返回 top-K 结果。
     /// 自动过滤已过期行 (V-3 软删除)。
-    /// 未指定 sessionId 时仅搜索全局记忆。
+    /// 未指定 sessionId 时仅搜索全局记忆；指定 categoryPrefix 时搜索所有会话中该类别的记忆（网页归档）。
     /// </summary>
     public async Task<IReadOnlyList<MemorySearchResult>> SearchAsync(
         string query,
         int topK = 5,
         float minScore = 0f,
         string? sessionId = null,
-        CancellationToken ct = default)
+        CancellationToken ct = default,
+        string? categoryPrefix = null)
     {
         if (!_initialized || string.IsNullOrWhiteSpace(query))
             return [];
@@ -251,9 +252,21 @@ public sealed class VectorMemoryService : IAsyncDisposable
         var candidates = new List<(int id, string content, float[] vec, MemoryTier tier, int importance, string category)>();
 
         using var cmd = conn.CreateCommand();
-        // With a sessionId, rows of that session and of session_id 'global' are both candidates.
-        // Without one, only 'global' rows are.
-        if (sessionId is not null)
+        // With a category prefix (the archive's web_* categories), rows of every session in those
+        // categories are candidates. With a sessionId, rows of that session and of session_id
+        // 'global' are both candidates. Without either, only 'global' rows are.
+        if (categoryPrefix is not null)
+        {
+            cmd.CommandText = """
+                SELECT id, content, vector_blob, tier, importance, category
+                FROM   vector_memory
+                WHERE  category LIKE $cat || '%'
+                  AND  (expires_at IS NULL OR expires_at > $now)
+                ORDER  BY importance DESC, access_count DESC;
+                """;
+            cmd.Parameters.AddWithValue("$cat", categoryPrefix);
+        }
+        else if (sessionId is not null)
         {
             cmd.CommandText = """
                 SELECT id, content, vector_blob, tier, importance, category

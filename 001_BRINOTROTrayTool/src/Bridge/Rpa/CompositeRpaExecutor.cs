@@ -21,7 +21,7 @@ public sealed class CompositeRpaExecutor : IRpaExecutor, IAsyncDisposable
     private CompositeRpaExecutor()
     {
         _l1 = new RpaExecutorL1Uia3();
-        _l2 = new RpaExecutorL2Cdp();
+        _l2 = new RpaExecutorL2Cdp(followConfig: true);
     }
 
     public string LayerName => "composite";

@@ -31,6 +31,10 @@ public sealed class RpaExecutorL2Cdp : IRpaExecutor, IAsyncDisposable
     private readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromSeconds(5) };
     private readonly SemaphoreSlim _connectLock = new(1, 1);
     private bool _disposed;
+    private readonly bool _followConfig;
+
+    /// <param name="followConfig">Lazy reconnects use the config's rpa.cdpPort/cdpHost (the composite's L2).</param>
+    public RpaExecutorL2Cdp(bool followConfig = false) => _followConfig = followConfig;
 
     public string LayerName => "cdp";
 
@@ -97,9 +101,10 @@ public sealed class RpaExecutorL2Cdp : IRpaExecutor, IAsyncDisposable
     private async Task<bool> EnsureConnectedAsync(CancellationToken ct)
     {
         // Reconnects lazily. Every operation first tries to restore a dropped session using the
-        // last host and port.
+        // configured host and port when following the config, else the last ones.
         if (_session?.IsConnected == true) return true;
-        return await ConnectAsync(_cdpPort, _cdpHost, ct);
+        var rpa = _followConfig ? Config.ConfigurationManager.Instance.Current.Rpa : null;
+        return await ConnectAsync(rpa?.CdpPort ?? _cdpPort, rpa?.CdpHost ?? _cdpHost, ct);
     }
 
     private async Task<JsonArray> GetTargetsAsync(CancellationToken ct)

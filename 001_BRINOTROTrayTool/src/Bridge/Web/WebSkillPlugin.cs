@@ -372,7 +372,8 @@ namespace BRINOTRO.TrayTool.Bridge.Web
                     query: query,
                     topK: topK,
                     minScore: minScore,
-                    ct: ct);
+                    ct: ct,
+                    categoryPrefix: "web_");
 
                 if (results.Count == 0)
                     return $"在我的网页记忆里没找到「{query}」相关的内容。要不要先建几个监控任务，让我开始帮你收集资料？";

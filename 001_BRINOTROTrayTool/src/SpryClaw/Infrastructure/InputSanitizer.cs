@@ -77,11 +77,12 @@ public static class InputSanitizer
         RegexOptions.Compiled);
 
     /// <summary>
-    /// Valid session key format: alphanumeric, hyphens, underscores, dots, at-signs.
-    /// Prevents path traversal (e.g. "weixin:../../../etc/passwd" would fail if '/' is excluded).
+    /// Valid session key format: alphanumeric, hyphens, underscores, dots, at-signs, colons
+    /// (keys are "agent:main:{channel}-{account}"). Prevents path traversal: '/' and '\' are
+    /// excluded, so "weixin:../../../etc/passwd" fails.
     /// </summary>
     private static readonly Regex _sessionKeyPattern = new(
-        @"^[A-Za-z0-9\-_\.@]{1,256}$",
+        @"^[A-Za-z0-9\-_\.@:]{1,256}$",
         RegexOptions.Compiled);
 
     /// <summary>
@@ -210,8 +211,8 @@ public static class InputSanitizer
             return SanitizeResult.Reject(
                 $"sessionKey too long ({sessionKey.Length} > {MaxSessionKeyLength})");
 
-        // Anchored whole-string match: slash, backslash, colon and spaces all fail, but dots are
-        // allowed, so a key such as ".." still matches.
+        // Anchored whole-string match: slash, backslash and spaces all fail, but dots and colons
+        // are allowed, so a key such as ".." still matches.
         if (!_sessionKeyPattern.IsMatch(sessionKey))
         {
             SpryLogger.Instance.Warn(Tag,

@@ -147,6 +147,7 @@ public sealed class OcBranchListener : IDisposable
     {
         WebSocketContext? wsCtx = null;
         WebSocket? ws = null;
+        WsBranchConnection? conn = null;
         string instanceId = string.Empty;
 
         try
@@ -204,7 +205,7 @@ public sealed class OcBranchListener : IDisposable
 
             // 把 data 节点传给 manager（hello handler 会提取 service_version 等字段）
             var helloData = helloMsg["data"] as JsonObject ?? helloMsg;
-            var conn = new WsBranchConnection(ws!, remoteAddr, instanceId);
+            conn = new WsBranchConnection(ws!, remoteAddr, instanceId);
             await _manager.OnConnectionArrivedAsync(conn, helloData, ct);
 
             // --- 持续消息循环 ---
@@ -234,8 +235,8 @@ public sealed class OcBranchListener : IDisposable
         }
         finally
         {
-            // 连接关闭时通知 manager
-            if (!string.IsNullOrEmpty(instanceId))
+            // 连接关闭时通知 manager（只限会话当前持有的连接：被拒绝或已被替换的连接不影响会话）
+            if (conn is not null && ReferenceEquals(_manager.GetSession(instanceId)?.Connection, conn))
                 await _manager.OnConnectionClosedAsync(instanceId, "ws_closed");
 
             try { ws?.Dispose(); } catch { }

@@ -10,6 +10,7 @@ using BRINOTRO.TrayTool.TTNet.Plus.Firewall;
 using BRINOTRO.TrayTool.TTNet.Pro.Authority;
 using BRINOTRO.TrayTool.TTNet.Pro.Co;
 using BRINOTRO.TrayTool.TTNet.Pro.Connection;
+using BRINOTRO.TrayTool.TTNet.Pro.Discovery;
 using BRINOTRO.TrayTool.TTNet.Registry;
 using BRINOTRO.TrayTool.TTNet.Security;
 using BRINOTRO.TrayTool.TTNet.Social;
@@ -124,7 +125,11 @@ public sealed class TTNetFacade : IAsyncDisposable
 
             _ = TTNetPlusFirewallGuard.Instance.CheckAsync(_cts.Token);
             if (_cfg.Pro.Enabled)
+            {
                 _ = TTNetProUpnpMapper.Instance.RunAsync(ListenPort, _cfg.Discovery.BeaconPort, _cfg.Pro.Connection, _cts.Token);
+                TTNetProCandidatePool.Instance.Initialize(_cfg.Pro.Connection, _cfg.Pro.ConnExt);
+                _ = TTNetProDiscoveryEngine.Instance.StartAsync(LocalTtid, ListenPort, _cfg.Pro.Discovery, _cts.Token);
+            }
 
             _status = TTNetStatus.Ready;
             TTNetLogger.Info(TTNetTag.Facade, $"[Facade] Started ttid={LocalTtid} port={ListenPort}");
@@ -177,6 +182,7 @@ public sealed class TTNetFacade : IAsyncDisposable
         EnvironmentParamSyncService.Instance.Start(LocalTtid);
         MultiInstanceLauncher.Instance.Start(LocalTtid);
         router.Register(TTNetMessageType.ScenePresetActivate, EnvironmentParamSyncService.Instance.HandleScenePresetActivateAsync);
+        router.Register(TTNetMessageType.InstanceShutdownRequest, MultiInstanceLauncher.Instance.HandleShutdownRequestAsync);
         router.Register(TTNetMessageType.SocialInteraction, SocialInteractionService.Instance.HandleRemoteSocialEventAsync);
 
         TTCoordinatorService.Instance.Start(LocalTtid);

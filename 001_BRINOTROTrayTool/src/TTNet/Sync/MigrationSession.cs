@@ -49,7 +49,7 @@ public void SetPhase(MigrationPhase phase)
     finally { _lock.Release(); }
 }
 
-public void CancelTimeout() => _timeoutCts?.Cancel();
+public void CancelTimeout() => _timeoutCts?.CancelAfter(Timeout.Infinite);
 
 public void Dispose()
 {
