@@ -161,6 +161,17 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task EnvChangeRequest_FromSecondary_IsAppliedAndBroadcastByThePrimary()
+    {
+        var env = EnvironmentParamSyncService.Instance;
+        Assert.True(env.IAmPrimary()); // the lowest ttid leads; the peer's "peer-b-..." sorts after a hex id
+        await _peer.SendAsync(73, new { Background = "forest", TimeOfDay = "night", WeatherEffect = "rain", RequesterTtid = PeerTtid, RequestId = "r1" });
+        var items = (await _peer.WaitForAsync(102)).GetProperty("body").GetProperty("items");
+        Assert.Equal("forest", items.GetProperty(EnvironmentParamSyncService.KeyBackground).GetString());
+        Assert.Equal(("forest", "night", "rain"), (env.GetCurrent().Background, env.GetCurrent().TimeOfDay, env.GetCurrent().WeatherEffect));
+    }
+
+    [Fact]
     public async Task Authority_LocalLock_YieldsToNewerPeerClaim_AndClearsOnPeerRelease()
     {
         var auth = TTAuthorityManager.Instance;

@@ -182,6 +182,7 @@ public sealed class TTNetFacade : IAsyncDisposable
         EnvironmentParamSyncService.Instance.Start(LocalTtid);
         MultiInstanceLauncher.Instance.Start(LocalTtid);
         router.Register(TTNetMessageType.ScenePresetActivate, EnvironmentParamSyncService.Instance.HandleScenePresetActivateAsync);
+        router.Register(TTNetMessageType.EnvChangeRequest, EnvironmentParamSyncService.Instance.HandleEnvChangeRequestAsync);
         router.Register(TTNetMessageType.InstanceShutdownRequest, MultiInstanceLauncher.Instance.HandleShutdownRequestAsync);
         router.Register(TTNetMessageType.SocialInteraction, SocialInteractionService.Instance.HandleRemoteSocialEventAsync);
 

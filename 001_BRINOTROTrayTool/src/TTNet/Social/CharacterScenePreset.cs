@@ -569,6 +569,30 @@ public sealed class EnvironmentParamSyncService : IAsyncDisposable
     }
 
     /// <summary>
+    /// Primary 侧：处理 Secondary 发来的 EnvChangeRequest（SendChangeRequestToPrimaryAsync 的对端），
+    /// 以当前参数为底改写三项后应用并广播。
+    /// </summary>
+    public async Task HandleEnvChangeRequestAsync(string srcTtid, string rawJson, CancellationToken ct)
+    {
+        if (!_running) return;
+        try
+        {
+            using var doc = JsonDocument.Parse(rawJson);
+            if (!doc.RootElement.TryGetProperty("body", out var body)) return;
+            var req = body.Deserialize<EnvChangeRequestBody>();
+            if (req == null) return;
+
+            SpryLogger.Instance.Info(Tag, $"收到 EnvChangeRequest reqId={req.RequestId} from [{SafeShort(srcTtid)}]");
+            var preset = GetCurrent();
+            preset.Background = req.Background;
+            preset.TimeOfDay = req.TimeOfDay;
+            preset.WeatherEffect = req.WeatherEffect;
+            await ApplyEnvironmentPresetAsync(preset, ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) { SpryLogger.Warning(Tag, $"HandleEnvChangeRequestAsync error: {ex.Message}"); }
+    }
+
+    /// <summary>
     /// Shortens ids to at most 8 characters for logs; shorter ids are kept whole and null prints as
     /// "null".
     /// </summary>
