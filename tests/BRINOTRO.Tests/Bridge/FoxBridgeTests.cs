@@ -37,7 +37,7 @@ public class FoxBridgeTests
     {
         var svc = FoxBridgeService.Instance;
         var config = FoxBridgeConfig.Default();
-        config.Port = McpServerTests.FreePort();
+        config.Port = Loopback.FreePort();
         config.AutoRegisterOnInstall = false;
         config.Auth.Token = "fox-test-token";
         var chromeIn = new Pipe();
@@ -92,7 +92,7 @@ public class FoxBridgeTests
     {
         var svc = FoxBridgeService.Instance;
         var config = FoxBridgeConfig.Default();
-        config.Port = McpServerTests.FreePort();
+        config.Port = Loopback.FreePort();
         config.AutoRegisterOnInstall = false;
         await svc.StartAsync(config);
         try

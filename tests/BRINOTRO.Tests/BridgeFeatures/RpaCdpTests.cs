@@ -26,18 +26,10 @@ public sealed class RpaCdpTests : IAsyncLifetime
     private int _cdpPort;
     private string _url = string.Empty;
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     public async Task InitializeAsync()
     {
-        _url = $"http://127.0.0.1:{FreePort()}/";
+        _url = $"http://127.0.0.1:{Loopback.FreePort()}/";
         _http.Prefixes.Add(_url);
         _http.Start();
         _ = Task.Run(async () =>
@@ -51,7 +43,7 @@ public sealed class RpaCdpTests : IAsyncLifetime
                 ctx.Response.Close();
             }
         });
-        _cdpPort = FreePort();
+        _cdpPort = Loopback.FreePort();
         _chromium = Process.Start(new ProcessStartInfo("chromium",
             $"--headless --no-sandbox --disable-gpu --disable-dev-shm-usage --no-first-run --remote-debugging-address=127.0.0.1 " +
             $"--remote-debugging-port={_cdpPort} --user-data-dir={_profile} {_url}") { RedirectStandardError = true });

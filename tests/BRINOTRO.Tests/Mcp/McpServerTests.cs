@@ -16,14 +16,6 @@ namespace BRINOTRO.Tests.Mcp;
 [Collection("Mcp")]
 public class McpServerTests
 {
-    internal static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     private static string PickTool(IEnumerable<string> names) =>
         names.Contains("status") ? "status" : names.First(n => n.StartsWith("alias.list", StringComparison.Ordinal));
@@ -66,7 +58,7 @@ public class McpServerTests
         var dir = Directory.CreateTempSubdirectory("mcp-http-");
         var oldStore = McpTokenStore.StorePath;
         McpTokenStore.StorePath = Path.Combine(dir.FullName, "tokens.json");
-        var port = FreePort();
+        var port = Loopback.FreePort();
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var serverTask = McpHttpServer.RunHttpAsync(["--mcp-http-serve", "--port", port.ToString()], cts.Token);
         try

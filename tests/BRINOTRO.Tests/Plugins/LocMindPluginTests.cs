@@ -22,10 +22,7 @@ public sealed class LocMindPluginTests
         // test may have initialised with models, so its config is set in memory and on disk, then restored.
         var svc = LocMindService.Instance;
         var (root, port) = (svc.Config.ModelsRoot, svc.Config.Port);
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        svc.Config.Port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        svc.Config.Port = Loopback.FreePort();
         svc.Config.ModelsRoot = Directory.CreateTempSubdirectory("locmind-empty-").FullName;
         await LocMindConfigStore.SaveAsync(svc.Config);
         if (svc.IsInitialized) await svc.RefreshLibraryAsync(force: true);

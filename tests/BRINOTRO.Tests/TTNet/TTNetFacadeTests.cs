@@ -36,7 +36,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         {
             await TTNetConfigStore.Instance.UpdateAsync(c =>
             {
-                c.Advanced.ListenPort = FreePort();
+                c.Advanced.ListenPort = Loopback.FreePort();
                 c.Discovery.MdnsEnabled = false;
                 c.Security.AutoTrustLanPeers = false;
                 // Pro parts start, but none sends multicast/SSDP, scans a subnet or races a fixed address.
@@ -81,7 +81,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
     [Fact]
     public async Task Connect_ToClosedPort_Fails()
     {
-        await Assert.ThrowsAsync<IOException>(() => F.ConnectAsync("closed", "127.0.0.1", FreePort()));
+        await Assert.ThrowsAsync<IOException>(() => F.ConnectAsync("closed", "127.0.0.1", Loopback.FreePort()));
         Assert.DoesNotContain("closed", F.GetConnectedPeers());
     }
 
@@ -252,14 +252,6 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         [TTNetProCoCohortSyncBroadcaster.ParamKey] = JsonSerializer.Serialize(new CohortStateDeltaBody { SrcTtid = PeerTtid, SeqNo = seqNo, Authority = claim }),
     });
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
 
     /// <summary>The other instance: accepts the facade's WebSocket on 127.0.0.1 and records what it sends.</summary>
     private sealed class LoopbackPeer : IAsyncDisposable
@@ -268,7 +260,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         private readonly HttpListener _http = new();
         private readonly List<JsonElement> _seen = new();
         private WebSocket? _ws;
-        public int Port { get; } = FreePort();
+        public int Port { get; } = Loopback.FreePort();
 
         public LoopbackPeer(string ttid) { _ttid = ttid; _http.Prefixes.Add($"http://127.0.0.1:{Port}/ttnet/"); }
 
