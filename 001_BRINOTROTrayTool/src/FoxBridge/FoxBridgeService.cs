@@ -54,7 +54,14 @@ public sealed class FoxBridgeService : IAsyncDisposable
     /// <summary>Called on every status change (from a background thread).</summary>
     public Action<FoxBridgeStatus>? StatusChangedCallback { get; set; }
 
-    public Task StartAsync(ConfigurationManager config) => StartAsync(config.Current.FoxBridge ?? FoxBridgeConfig.Default());
+    /// <summary>Starts on the loaded config's section (a missing one is added to it); a token generated at start is saved.</summary>
+    public async Task StartAsync(ConfigurationManager config)
+    {
+        var section = config.Current.FoxBridge ??= FoxBridgeConfig.Default();
+        var token = section.Auth.Token;
+        await StartAsync(section).ConfigureAwait(false);
+        if (section.Auth.Token != token) await config.SaveAsync().ConfigureAwait(false);
+    }
 
     /// <summary>Starts pipe server and HTTP endpoint; failures end in <see cref="FoxBridgeStatus.Error"/>, never throw.</summary>
     public async Task StartAsync(FoxBridgeConfig config)
@@ -135,6 +142,7 @@ public sealed class FoxBridgeService : IAsyncDisposable
     private static void TryRegisterHost(FoxBridgeConfig config)
     {
         if (!config.AutoRegisterOnInstall) return;
+        new ClaudeDesktopIntegration().WriteOrUpdate(config.Port, config.Auth.Token ?? "");
         try
         {
             var registrar = new NativeHostRegistrar(config);

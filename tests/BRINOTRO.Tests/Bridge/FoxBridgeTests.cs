@@ -5,6 +5,8 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using BRINOTRO.Tests.Mcp;
+using BRINOTRO.TrayTool.Config;
+using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.FoxBridge;
 using Xunit;
 
@@ -106,5 +108,54 @@ public class FoxBridgeTests
             Assert.Equal(0, await relay.WaitAsync(TimeSpan.FromSeconds(30)));
         }
         finally { await svc.StopAsync().WaitAsync(TimeSpan.FromSeconds(20)); }
+    }
+
+    [Fact]
+    public async Task StartedAsTheAppStartsIt_WithNoSection_SavesItsToken_WritesTheClientConfig_AndLetsTheTokenIn()
+    {
+        var cm = ConfigurationManager.Instance;
+        var svc = FoxBridgeService.Instance;
+        Directory.CreateDirectory(Path.GetDirectoryName(Constants.ConfigFile)!);
+        await File.WriteAllTextAsync(Constants.ConfigFile, """{ "version": "3.4", "foxBridge": null }""");
+        await cm.LoadAsync();
+        await svc.StartAsync(cm);   // the section's default port; whether it binds does not matter here
+        await svc.StopAsync();
+        var token = JsonDocument.Parse(File.ReadAllText(Constants.ConfigFile)).RootElement.GetProperty("foxBridge").GetProperty("auth").GetProperty("token").GetString();
+        Assert.StartsWith("fbt_", token);
+
+        // The next start reads the saved token; a client sends it to the port set in the config.
+        var port = Loopback.FreePort();
+        cm.Current.FoxBridge!.Port = port;
+        await cm.SaveAsync();
+        await cm.LoadAsync();
+        var chromeIn = new Pipe();
+        var chromeOut = new Pipe();
+        await svc.StartAsync(cm);
+        var relay = FoxBridgeRelayEntry.RunRelayAsync(CancellationToken.None, chromeIn.Reader.AsStream(), chromeOut.Writer.AsStream());
+        try
+        {
+            Assert.Equal(token, cm.Current.FoxBridge!.Auth.Token);
+            var claude = File.ReadAllText(new ClaudeDesktopIntegration().ConfigPath);
+            Assert.Contains($"http://127.0.0.1:{port}/mcp", claude);
+            Assert.Contains($"Bearer {token}", claude);
+
+            await WriteFrameAsync(chromeIn.Writer.AsStream(), """{"type":"hello"}""");
+            using var http = new HttpClient();
+            var pending = http.SendAsync(new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{port}/mcp")
+            {
+                Content = new StringContent("""{"jsonrpc":"2.0","id":1,"method":"tools/list"}""", Encoding.UTF8, "application/json"),
+                Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) },
+            });
+            var requestId = JsonDocument.Parse(await ReadFrameAsync(chromeOut.Reader.AsStream())).RootElement.GetProperty("requestId").GetString();
+            await WriteFrameAsync(chromeIn.Writer.AsStream(), JsonSerializer.Serialize(new { requestId, status = 200, body = new { jsonrpc = "2.0", id = 1, result = new { } } }));
+            using var answer = await pending;
+            Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+        }
+        finally
+        {
+            chromeIn.Writer.Complete();
+            await relay.WaitAsync(TimeSpan.FromSeconds(10));
+            await svc.StopAsync().WaitAsync(TimeSpan.FromSeconds(20));
+        }
     }
 }

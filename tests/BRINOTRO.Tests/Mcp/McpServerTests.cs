@@ -2,7 +2,9 @@ using System.IO.Pipelines;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Runtime.Loader;
 using System.Text;
+using System.Text.Json;
 using BRINOTRO.TrayTool.Bridge.Mcp;
 using BRINOTRO.TrayTool.CLI.Core;
 using BRINOTRO.TrayTool.CLI.Tools;
@@ -21,7 +23,7 @@ public class McpServerTests
         names.Contains("status") ? "status" : names.First(n => n.StartsWith("alias.list", StringComparison.Ordinal));
 
     [Fact]
-    public async Task McpServe_OverStreamPair_ListsAndRunsCliTools_AndRejectsUnknownTool()
+    public async Task McpServe_OverStreamPair_ListsAndRunsCliTools_AndRejectsBadArgumentsAndUnknownTool()
     {
         CliBootstrap.Initialize(appVersion: null);
         var toServer = new Pipe();
@@ -43,6 +45,14 @@ public class McpServerTests
             var text = Assert.IsType<TextContentBlock>(Assert.Single(result.Content)).Text;
             Assert.Contains("\"ok\": true", text);
             Assert.Contains($"\"command\": \"{name}\"", text);
+
+            // Arguments are checked as the text route checks them: missing, out of range, unknown.
+            foreach (var (tool, args, code) in new[] { ("alias.show", "{}", 102), ("config.get", """{"key":"bogus"}""", 103), ("config.get", """{"nope":1}""", 103) })
+            {
+                var bad = await client.CallToolAsync(tool, JsonSerializer.Deserialize<Dictionary<string, object?>>(args)!, cancellationToken: cts.Token);
+                Assert.True(bad.IsError);
+                Assert.Contains($"\"code\": {code}", Assert.IsType<TextContentBlock>(Assert.Single(bad.Content)).Text);
+            }
 
             var ex = await Assert.ThrowsAsync<McpProtocolException>(() =>
                 client.CallToolAsync("no.such.tool", new Dictionary<string, object?>(), cancellationToken: cts.Token).AsTask());
@@ -75,6 +85,7 @@ public class McpServerTests
             {
                 var tools = await client.ListToolsAsync(cancellationToken: cts.Token);
                 Assert.Contains(tools, t => t.Name == PickTool(tools.Select(x => x.Name)));
+                Assert.True((await client.CallToolAsync("config.get", new Dictionary<string, object?> { ["key"] = "bogus" }, cancellationToken: cts.Token)).IsError);
             }
             Assert.NotNull(McpTokenStore.List().Single().LastUsedAt);
 
@@ -129,6 +140,38 @@ public class McpServerTests
         }
         finally
         {
+            McpTokenStore.StorePath = oldStore;
+            dir.Delete(true);
+        }
+    }
+
+    [Fact]
+    public async Task TokenStore_IssuingWhileAnotherProcessValidates_LosesNoToken()
+    {
+        var dir = Directory.CreateTempSubdirectory("mcp-tok-");
+        var oldStore = McpTokenStore.StorePath;
+        McpTokenStore.StorePath = Path.Combine(dir.FullName, "tokens.json");
+        // A second copy of the program's assembly has its own statics and lock, as the HTTP server process has.
+        var process2 = new AssemblyLoadContext("mcp-http-serve", isCollectible: true);
+        try
+        {
+            var store2 = process2.LoadFromAssemblyPath(typeof(McpTokenStore).Assembly.Location).GetType(typeof(McpTokenStore).FullName!)!;
+            store2.GetProperty(nameof(McpTokenStore.StorePath))!.SetValue(null, McpTokenStore.StorePath);
+            var (_, secret, _) = McpTokenStore.Issue("http-client", 0);
+            using var stop = new CancellationTokenSource();
+            var requests = Task.Run(() =>
+            {
+                while (!stop.IsCancellationRequested)
+                    Assert.NotNull(store2.GetMethod(nameof(McpTokenStore.Validate))!.Invoke(null, [secret]));
+            });
+            for (var i = 0; i < 30; i++) Assert.Null(McpTokenStore.Issue($"agent-{i:00}", 1).Error);
+            stop.Cancel();
+            await requests;
+            Assert.Equal(31, McpTokenStore.List().Count);
+        }
+        finally
+        {
+            process2.Unload();
             McpTokenStore.StorePath = oldStore;
             dir.Delete(true);
         }

@@ -66,24 +66,8 @@ public static class McpServerHost
         var tool = CliToolCatalog.For(CliToolExposure.External)
             .FirstOrDefault(t => t.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
             ?? throw new McpProtocolException($"未知工具：{name}", McpErrorCode.InvalidParams);
-        var values = new Dictionary<string, object?>(StringComparer.Ordinal);
-        foreach (var (key, value) in arguments ?? new Dictionary<string, JsonElement>())
-            values[key] = value.ValueKind switch
-            {
-                JsonValueKind.String => value.GetString(),
-                JsonValueKind.Null or JsonValueKind.Undefined => null,
-                JsonValueKind.True or JsonValueKind.False => value.GetBoolean(),
-                _ => value.GetRawText(),
-            };
-        var inv = new CliInvocation
-        {
-            CommandId = tool.Name,
-            Args = new CliArgs(values),
-            Source = CliSource.McpExternal,
-            Json = true,
-            RawInput = tool.Name,
-        };
-        var result = await CliCommandRegistry.Instance.ExecuteInvocationAsync(inv, ct);
+        var outcome = CommandParser.BuildInvocation(tool.Name, tool.Parameters, arguments?.ToDictionary(), CliSource.McpExternal, json: true);
+        var result = outcome.Success ? await CliCommandRegistry.Instance.ExecuteInvocationAsync(outcome.Invocation!, ct) : outcome.Error!;
         return new CallToolResult
         {
             Content = [new TextContentBlock { Text = result.ToJson() }],

@@ -28,7 +28,7 @@ public static class McpTokenStore
 
     public static bool IsValidName(string? name) => name != null && NameRule.IsMatch(name);
 
-    public static List<McpTokenEntry> List() { lock (_lock) return Read(); }
+    public static List<McpTokenEntry> List() { lock (_lock) using (FileLock()) return Read(); }
 
     /// <summary>Issues a token (days 0 = no expiry); a name already active is refused, a revoked one is replaced.</summary>
     public static (McpTokenEntry? Entry, string? Secret, string? Error) Issue(string name, int days)
@@ -37,6 +37,7 @@ public static class McpTokenStore
         if (days < 0) return (null, null, "有效期天数不能为负");
         lock (_lock)
         {
+            using var held = FileLock();
             var all = Read();
             if (all.Any(t => t.Name == name && !t.Revoked)) return (null, null, $"令牌 {name} 已存在（先 revoke 再签发）");
             var secret = "ttk_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
@@ -59,6 +60,7 @@ public static class McpTokenStore
     {
         lock (_lock)
         {
+            using var held = FileLock();
             var all = Read();
             var e = all.FirstOrDefault(t => t.Name == name);
             if (e == null) return $"未找到令牌：{name}";
@@ -75,6 +77,7 @@ public static class McpTokenStore
         var hash = HashOf(secret);
         lock (_lock)
         {
+            using var held = FileLock();
             var all = Read();
             var e = all.FirstOrDefault(t => CryptographicOperations.FixedTimeEquals(
                 Encoding.ASCII.GetBytes(t.Hash), Encoding.ASCII.GetBytes(hash)));
@@ -97,6 +100,16 @@ public static class McpTokenStore
     private static void Write(List<McpTokenEntry> all)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
-        File.WriteAllText(StorePath, JsonSerializer.Serialize(all, JsonOptions.Pretty));
+        File.WriteAllText(StorePath + ".tmp", JsonSerializer.Serialize(all, JsonOptions.Pretty));
+        File.Move(StorePath + ".tmp", StorePath, overwrite: true);
+    }
+
+    /// <summary>Held while the file is read and changed: the HTTP server and the CLI that issues tokens are separate processes.</summary>
+    private static FileStream FileLock()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
+        for (var i = 0; ; i++)
+            try { return new FileStream(StorePath + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+            catch (IOException) when (i < 500) { Thread.Sleep(10); }
     }
 }
