@@ -1,6 +1,6 @@
 // Base of the loopback stand-in servers in stubs/ (model server, licence server, AIRI): an
 // HttpListener on a free 127.0.0.1 port that hands each request, or WebSocket, to the subclass.
-// Start() picks the port; BaseUrl names it; Stop()/Dispose() end it.
+// Start() picks the port (a restart after Stop() keeps it); BaseUrl names it; Stop()/Dispose() end it.
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -21,10 +21,13 @@ public abstract class LoopbackServer : IDisposable
     public void Start()
     {
         if (_listener is not null) return;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        if (Port == 0)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
         _listener = new HttpListener();
         _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
         _listener.Start();

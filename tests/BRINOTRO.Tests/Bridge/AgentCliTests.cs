@@ -1,6 +1,7 @@
 using System.Text.Json;
 using BRINOTRO.TrayTool.Bridge;
 using BRINOTRO.TrayTool.Bridge.Skills;
+using BRINOTRO.TrayTool.Bridge.Workflow;
 using BRINOTRO.TrayTool.CLI.Contracts;
 using BRINOTRO.TrayTool.CLI.Core;
 using BRINOTRO.TrayTool.Config;
@@ -49,5 +50,40 @@ public class AgentCliTests
             Assert.Equal("Cancelled", state);
         }
         finally { SkillRegistry.Instance.Unregister(skill.SkillId); }
+    }
+
+    private static async Task<JsonElement> FinalAsync(string input)
+    {
+        var id = (await Run($"agent.run \"{input}\" --yes")).TaskId!;
+        for (int i = 0; i < 50; i++, await Task.Delay(100))
+        {
+            var data = JsonSerializer.SerializeToElement((await Run($"agent.status {id}")).Data);
+            if (data.GetProperty("state").GetString() is not ("Pending" or "Planning" or "Executing")) return data;
+        }
+        throw new TimeoutException(input);
+    }
+
+    // The skill and workflow fast paths end the task themselves; a workflow that cannot start fails with its note as the error.
+    [Fact]
+    public async Task Skill_and_workflow_routed_tasks_reach_a_final_state()
+    {
+        CliBootstrap.Initialize(appVersion: null);
+        ConfigurationManager.Instance.Current.Agent = new AgentConfig { EnableOmniAssistant = true };
+        await BRINOTROBridge.Instance.InitializeAsync();
+        var skill = new SkillScript { SkillId = "test.agent-quick", Title = "quick", TriggerPhrases = { "zzagent qqquick" },
+            Steps = { new SkillStep { StepId = "s1", Type = "delay", Value = "10", TimeoutSec = 5 } } };
+        SkillRegistry.Instance.Register(skill);
+        var wf = new WorkflowDefinition { Id = "wfx.only-routed", Name = "wfx",
+            Parameters = { new WorkflowParam { Name = "need", Required = true } }, Steps = { new WorkflowStep { Id = "list", Command = "workflow.list" } } };
+        Assert.True(WorkflowStore.Instance.Register(wf));
+        try
+        {
+            Assert.Equal("Completed", (await FinalAsync("zzagent qqquick")).GetProperty("state").GetString());
+            Assert.Equal("Completed", (await FinalAsync(wf.Id + " need=1")).GetProperty("state").GetString());
+            var failed = await FinalAsync(wf.Id);
+            Assert.Equal("Failed", failed.GetProperty("state").GetString());
+            Assert.Contains(wf.Name, failed.GetProperty("error").GetString());
+        }
+        finally { SkillRegistry.Instance.Unregister(skill.SkillId); WorkflowStore.Instance.Remove(wf.Id); }
     }
 }

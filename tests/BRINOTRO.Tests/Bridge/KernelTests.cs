@@ -19,6 +19,10 @@ public class KernelTests
         await BRINOTROBridge.Instance.InitializeAsync();
         await UnifiedAiRouter.Instance.ApplyNewConfigAsync(new RouterSection { ProbeIntervalSec = 0 }); // no background probe left for later tests
 
+        // The kernel opened the agent memory (memoryDbPath unset: its default file), so a saved note is read back.
+        await AgentMemoryService.Instance.SaveAsync("kernel-mem", "omni-assistant", "kernel-note");
+        Assert.Contains("kernel-note", await AgentMemoryService.Instance.GetContextAsync("kernel-mem"));
+
         var routed = await BRINOTROBridge.Instance.ExecuteAsync("omni-assistant", "kernel-ping");
         Assert.Equal("omni-assistant", BRINOTROBridge.Instance.GetTaskStatus(routed)?.OrchestratorId);
         for (int i = 0; i < 50 && BRINOTROBridge.Instance.GetTaskStatus(routed)!.State < AgentTaskState.Completed; i++) await Task.Delay(100);

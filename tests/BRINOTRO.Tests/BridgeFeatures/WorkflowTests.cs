@@ -110,6 +110,16 @@ public sealed class WorkflowTests : IDisposable
     }
 
     [Fact]
+    public async Task A_step_raised_to_high_risk_waits_for_confirmation()
+    {
+        var run = await WaitAsync(WorkflowEngine.Instance.Start(Define(
+            new WorkflowStep { Id = "risky", Command = "workflow.list", RiskOverride = "high" }), null, CliSource.Internal));
+        Assert.Equal(WorkflowRunState.Failed, run.State);
+        Assert.Equal(WorkflowStepState.PendingConfirmation, run.Steps[0].State);
+        Assert.Contains("[risky] 待确认", run.Error);
+    }
+
+    [Fact]
     public void Param_pairs_keep_quoted_spaces_and_ignore_plain_words()
     {
         var p = WorkflowModel.ParseParamPairs("体检一下 section=all;apply=on msg=\"a b\"");

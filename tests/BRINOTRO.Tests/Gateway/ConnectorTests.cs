@@ -64,6 +64,20 @@ public class ConnectorTests
     }
 
     [Fact]
+    public async Task Airi_reconnects_when_the_server_comes_back_on_its_port()
+    {
+        using var server = new AiriServer();
+        await using var airi = new AiriConnector(new AiriConfig { Enabled = true, BaseUrl = server.BaseUrl, ReconnectMaxDelaySec = 1, ConnectTimeoutMs = 3000 });
+        await airi.ConnectAsync();
+        Assert.Equal(ConnectorStatus.Ready, airi.Status);
+        server.Stop();
+        await Until(() => airi.Status == ConnectorStatus.Error);
+        server.Start();
+        await Until(() => airi.Status == ConnectorStatus.Ready);
+        Assert.Equal(2, server.Announced.Count);
+    }
+
+    [Fact]
     public async Task Airi_with_a_wrong_token_ends_in_error()
     {
         using var server = new AiriServer { Token = "airi-token" };

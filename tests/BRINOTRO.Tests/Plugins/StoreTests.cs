@@ -150,4 +150,20 @@ public class BrinotroTermTests
         }
         finally { await svc.RemoveNodeAsync(node.Id); }
     }
+
+    [Fact]
+    public async Task HealthScan_OnALocalPosixNode_ReadsItsFields()
+    {
+        var svc = BrinotroTermService.Instance;
+        await svc.InitializeAsync();
+        var node = new TerminalNodeProfile { Kind = TerminalNodeKind.Local, LocalShell = TerminalShellKind.Posix, TimeoutMs = 10_000 };
+        await svc.AddNodeAsync(node);
+        try
+        {
+            var h = await svc.ScanAsync(node.Id);
+            Assert.True(h.Ok, h.Error);
+            Assert.StartsWith("Linux", h.Fields["OS"]);
+        }
+        finally { await svc.RemoveNodeAsync(node.Id); }
+    }
 }

@@ -173,6 +173,13 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
             }
         }
 
+        // 打开 Agent 短期记忆库（OCGroupManager / MemoryPlugin 经它读写）
+        try { await AgentMemoryService.Instance.InitializeAsync(AutoTutorialOrchestrator.MemoryDbPath(cfg.Agent), ct); }
+        catch (Exception ex)
+        {
+            Logger.Warning($"[KernelBootstrap] AgentMemoryService 初始化失败（非阻断）: {ex.Message}", source: nameof(InitializeAsync));
+        }
+
         // 启动性能监控（全局资源预警）
         if (cfg.Agent?.EnablePerfMonitor ?? true)
         {

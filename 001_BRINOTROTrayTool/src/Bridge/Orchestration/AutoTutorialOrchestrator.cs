@@ -45,7 +45,7 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
     {
         // 初始化 TutorialProgressStore（使用主记忆数据库路径）
         var cfg = ConfigurationManager.Instance.Current.Agent;
-        var dbPath = cfg?.MemoryDbPath ?? GetDefaultMemoryDbPath();
+        var dbPath = MemoryDbPath(cfg);
 
         // A failed progress store does not stop initialisation; the tutorial still runs, but saves
         // and resume may fail later.
@@ -71,8 +71,10 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
         }
     }
 
-    private static string GetDefaultMemoryDbPath()
+    /// <summary>The config's memoryDbPath, or memory_short.db under ApplicationData when it is empty.</summary>
+    internal static string MemoryDbPath(AgentConfig? cfg)
     {
+        if (!string.IsNullOrEmpty(cfg?.MemoryDbPath)) return cfg.MemoryDbPath;
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         return System.IO.Path.Combine(appData, "BRINOTRO", "TrayTool", "memory_short.db");
     }

@@ -114,8 +114,9 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
                 taskCt.ThrowIfCancellationRequested(); // the plugin turns a cancel into text: report it as Cancelled
                 AgentEventEmitter.Instance.EmitTaskComplete(taskId, true,
                     skillMatch.Steps.Count, skillMatch.Steps.Count, skillResult, 3, "");
-                // Both fast paths return before the shared completion code, so the status stays at
-                // Planning and the completed count and affection totals are not updated for them.
+                UpdateStatus(taskId, AgentTaskState.Completed, skillMatch.Steps.Count, skillMatch.Steps.Count, null);
+                AppState.Instance.AgentCompletedTaskCount++;
+                AppState.Instance.AgentTotalAffectionEarned += 3;
                 return;
             }
 
@@ -133,6 +134,8 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
                 var wfOk = !string.IsNullOrEmpty(wfRunId);
                 AgentEventEmitter.Instance.EmitTaskComplete(
                     taskId, wfOk, 1, 1, (wfOk ? wfMatch.Note + "（runId=" + wfRunId + "，workflow.status 可查）" : wfMatch.Note), 3, "");
+                UpdateStatus(taskId, wfOk ? AgentTaskState.Completed : AgentTaskState.Failed, wfOk ? 1 : 0, 1, null, wfOk ? null : wfMatch.Note);
+                if (wfOk) { AppState.Instance.AgentCompletedTaskCount++; AppState.Instance.AgentTotalAffectionEarned += 3; }
                 return;
             }
 
@@ -194,7 +197,7 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
         catch (OperationCanceledException) when (taskCts.IsCancellationRequested && !ct.IsCancellationRequested)
         {
             Logger.Warning($"[OmniAssistant] 任务超时（>{taskTimeoutSec}s）taskId={taskId}", "RunOmniTaskAsync");
-            UpdateStatus(taskId, AgentTaskState.Failed, 0, 0, $"任务超时（>{taskTimeoutSec}s）");
+            UpdateStatus(taskId, AgentTaskState.Failed, 0, 0, null, $"任务超时（>{taskTimeoutSec}s）");
             AgentEventEmitter.Instance.EmitTaskComplete(taskId, false, 0, 0,
                 $"任务执行超时（{taskTimeoutSec}s）", 0, "");
         }
@@ -206,7 +209,7 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
         catch (Exception ex)
         {
             Logger.Warning($"[OmniAssistant] 任务失败 taskId={taskId}: {ex.Message}", "RunOmniTaskAsync");
-            UpdateStatus(taskId, AgentTaskState.Failed, 0, 0, ex.Message);
+            UpdateStatus(taskId, AgentTaskState.Failed, 0, 0, null, ex.Message);
             AgentEventEmitter.Instance.EmitTaskComplete(taskId, false, 0, 0,
                 ex.Message.Length > 200 ? ex.Message[..200] : ex.Message, 0, "");
         }
@@ -427,13 +430,13 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
         return Task.CompletedTask;
     }
 
-    private void UpdateStatus(string taskId, AgentTaskState state, int done, int total, string? desc)
+    private void UpdateStatus(string taskId, AgentTaskState state, int done, int total, string? desc, string? error = null)
     {
         // StartedAt carries over from the first record; a missing entry falls back to now.
         _tasks.TryGetValue(taskId, out var existing);
         _tasks[taskId] = new AgentTaskStatus(
             taskId, OrchestratorId, state, done, total, desc,
-            existing?.StartedAt ?? DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, null);
+            existing?.StartedAt ?? DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, error);
     }
 
     public ValueTask DisposeAsync()

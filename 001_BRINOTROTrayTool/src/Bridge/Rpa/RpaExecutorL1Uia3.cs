@@ -105,7 +105,7 @@ public sealed class RpaExecutorL1Uia3 : IRpaExecutor
                 ct.ThrowIfCancellationRequested();
                 var e = AutomationElement.RootElement.FindFirst(TreeScope.Descendants, BuildCondition(selector));
                 if (e != null) return Ok(act(e));
-                if (DateTime.UtcNow >= deadline) return Fail("未找到元素：" + selector.Name ?? selector.AutomationId ?? selector.ClassName);
+                if (DateTime.UtcNow >= deadline) return Fail("未找到元素：" + (selector.Name ?? selector.AutomationId ?? selector.ClassName));
                 Thread.Sleep(200);
             }
         });

@@ -216,13 +216,23 @@ public sealed class WorkflowEngine
     private static async Task RunStepAsync(WorkflowStep step, WorkflowStepRun sr, CliSource source, bool confirmed, CancellationToken ct)
     {
         var line = confirmed ? sr.Command + " --yes" : sr.Command;
+        // 步骤级 RiskOverride 高于命令自身风险时，先按该风险走 CLI 闸门的确认提供者
+        var words = (sr.Command.Trim() + " ").Split(' ');
+        var cap = CliCommandRegistry.Instance.AllCapabilities().FirstOrDefault(c => c.CommandId.Equals(words[0], StringComparison.OrdinalIgnoreCase)
+            || c.CommandId.Equals(words[0] + "." + words[1], StringComparison.OrdinalIgnoreCase));
+        CliResult? refused = null;
+        if (Enum.TryParse<CliRiskLevel>(step.RiskOverride, true, out var raised) && cap?.RiskLevel < raised
+            && !await CliCommandRegistry.Instance.SecurityGate.ConfirmProvider.RequestConfirmAsync(
+                new CliInvocation { CommandId = cap.CommandId, RawInput = line, Source = source, AssumeYes = confirmed }, raised, new[] { line }, ct))
+            refused = CliResult.Fail(confirmed ? CliCode.ConfirmRejected : CliCode.ConfirmRequired, cap.CommandId,
+                $"{raised} 风险步骤未获确认" + (confirmed ? "" : "（需 --yes 或交互确认）"));
         for (int attempt = 1; attempt <= 1 + Math.Max(0, step.MaxRetries); attempt++)
         {
             sr.Attempt = attempt;
             using var stepCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             if (step.TimeoutMs > 0) stepCts.CancelAfter(step.TimeoutMs);
             CliResult result;
-            try { result = await CliCommandRegistry.Instance.ExecuteAsync(line, source, stepCts.Token); }
+            try { result = refused ?? await CliCommandRegistry.Instance.ExecuteAsync(line, source, stepCts.Token); }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             { result = CliResult.Fail(CliCode.Timeout, step.Command, $"步骤超时（>{step.TimeoutMs}ms）"); }
             ct.ThrowIfCancellationRequested();

@@ -30,6 +30,8 @@ public sealed class AiriConnector : IExternalConnector
     private AiriConfig _cfg;
     private AiriWsClient? _client;
     private readonly SemaphoreSlim _lock = new(1, 1);
+    private CancellationTokenSource _retryCts = new();
+    private int _retrySec = 1, _retrying;
 
     public AiriConnector(AiriConfig cfg) => _cfg = cfg ?? AiriConfig.Default();
 
@@ -56,6 +58,7 @@ public sealed class AiriConnector : IExternalConnector
             _client = client;
             await client.ConnectAndRegisterAsync(CancellationToken.None);
             LastError = string.Empty;
+            _retrySec = 1;
             SetStatus(ConnectorStatus.Ready);
         }
         catch (Exception ex)
@@ -68,6 +71,8 @@ public sealed class AiriConnector : IExternalConnector
 
     public async Task DisconnectAsync()
     {
+        _retryCts.Cancel();
+        _retryCts = new();
         await _lock.WaitAsync();
         try { await CloseClientAsync(); }
         finally { _lock.Release(); }
@@ -138,6 +143,17 @@ public sealed class AiriConnector : IExternalConnector
     {
         LastError = error;
         SetStatus(ConnectorStatus.Error);
+        if (Interlocked.Exchange(ref _retrying, 1) == 0) _ = RetryAsync(_retryCts.Token);
+    }
+
+    /// <summary>Reconnects after a drop or a failed connect: 2 s doubling up to reconnectMaxDelaySec (60 when unset), as the SAP connector.</summary>
+    private async Task RetryAsync(CancellationToken ct)
+    {
+        _retrySec = Math.Min(_retrySec * 2, _cfg.ReconnectMaxDelaySec > 0 ? _cfg.ReconnectMaxDelaySec : 60);
+        try { await Task.Delay(TimeSpan.FromSeconds(_retrySec), ct); }
+        catch (OperationCanceledException) { return; }
+        finally { _retrying = 0; }
+        await ConnectAsync();
     }
 
     private async Task CloseClientAsync()

@@ -246,7 +246,7 @@ public sealed class BrinotroTermService
     public async Task<NodeHealth> ScanAsync(string nodeId, CancellationToken ct = default)
     {
         var node = FindNode(nodeId) ?? throw new InvalidOperationException("节点不存在");
-        var script = HealthProbe.Build(node.Kind);
+        var script = HealthProbe.Build(node);
 
         var buffer = new StringBuilder();
         // Registered before the run so RaiseOutput diverts every output line of this node into the

@@ -89,8 +89,11 @@ public sealed class NodeHealth
 /// <summary>巡检脚本：每项输出一行 KEY=VALUE；Parse 读回这些行。</summary>
 public static class HealthProbe
 {
-    public static string Build(TerminalNodeKind kind) => kind == TerminalNodeKind.Local
-        ? "'HOST=' + $env:COMPUTERNAME; 'OS=' + [Environment]::OSVersion.VersionString; 'CPU=' + [Environment]::ProcessorCount; " +
+    public static string Build(TerminalNodeProfile node) => node.Kind == TerminalNodeKind.Local && node.LocalShell != TerminalShellKind.Posix
+        ? node.LocalShell == TerminalShellKind.Cmd
+        ? "echo HOST=%COMPUTERNAME%\nfor /f \"tokens=*\" %v in ('ver') do @echo OS=%v\necho CPU=%NUMBER_OF_PROCESSORS%\n" +
+          "for %t in (git python node docker ssh) do @where %t >nul 2>&1 && echo TOOL=%t"
+        : "'HOST=' + $env:COMPUTERNAME; 'OS=' + [Environment]::OSVersion.VersionString; 'CPU=' + [Environment]::ProcessorCount; " +
           "'DISK=' + [math]::Round((Get-PSDrive -Name ($env:SystemDrive.TrimEnd(':'))).Free/1GB,1) + 'GB free'; " +
           "foreach($t in 'git','python','node','docker','ssh'){ if(Get-Command $t -ErrorAction SilentlyContinue){ 'TOOL=' + $t } }"
         : "echo HOST=$(hostname); echo OS=$(uname -sr); echo CPU=$(nproc 2>/dev/null); " +
