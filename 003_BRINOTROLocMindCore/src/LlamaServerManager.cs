@@ -84,6 +84,7 @@ public sealed class LlamaServerManager : IDisposable
             while (true)
             {
                 if (ct.IsCancellationRequested) { await StopCoreAsync().ConfigureAwait(false); ct.ThrowIfCancellationRequested(); }
+                if (proc.HasExited) await proc.WaitForExitAsync(ct).ConfigureAwait(false);   // 等重定向输出读完再取日志
                 if (proc.HasExited) Fail("LM-S001", $"llama-server 启动失败（退出码 {proc.ExitCode}）：{LastLog()}", new InvalidOperationException("llama-server 已退出：" + LastLog()));
                 if (DateTime.UtcNow > deadline)
                 {

@@ -1,7 +1,9 @@
 // Stand-in for the OC (OpenClaw) gateway, which can't be had here: a WebSocket server on a free
 // loopback port speaking protocol v3 frames ({"type":"req"|"res"|"event"}). It sends
-// connect.challenge, checks the token of the connect request, and answers chat.send (chat events
-// built from the message sent, kept in the history), chat.history, chat.abort and channels.status.
+// connect.challenge, checks the token of the connect request, and answers chat.send (the message is
+// kept as the user turn; the reply, "echo: " and the message, is streamed as chat events and kept),
+// chat.history, chat.abort (a live run by runId, or a session's live runs; unknown ones are refused)
+// and channels.status.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.WebSockets;
@@ -16,6 +18,7 @@ public sealed class OcGatewayStub : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _clients = new();
     private readonly ConcurrentDictionary<string, List<JsonObject>> _history = new();
+    private readonly ConcurrentDictionary<string, string> _liveRuns = new();   // runId -> sessionKey
     private long _seq;
 
     public OcGatewayStub(string token)
@@ -46,7 +49,9 @@ public sealed class OcGatewayStub : IAsyncDisposable
         var msg = Message("user", text);
         Store(sessionKey, msg);
         await BroadcastAsync("chat.message_received", new JsonObject { ["sessionKey"] = sessionKey, ["message"] = msg });
-        await BroadcastAsync("chat", new JsonObject { ["sessionKey"] = sessionKey, ["runId"] = NextId("run"), ["state"] = "started" });
+        var runId = NextId("run");
+        _liveRuns[runId] = sessionKey;
+        await BroadcastAsync("chat", new JsonObject { ["sessionKey"] = sessionKey, ["runId"] = runId, ["state"] = "started" });
     }
 
     public IReadOnlyList<JsonObject> History(string sessionKey)
@@ -116,13 +121,14 @@ public sealed class OcGatewayStub : IAsyncDisposable
             case "chat.send":
             {
                 var text = (string?)p?["message"] ?? "";
-                var msg = Message("assistant", text);
-                Store(sessionKey, msg);
+                Store(sessionKey, Message("user", text));
+                var reply = Message("assistant", "echo: " + text);
+                Store(sessionKey, reply);
                 var runId = NextId("run");
                 _ = Task.Run(async () =>
                 {
-                    await BroadcastAsync("chat", new JsonObject { ["sessionKey"] = sessionKey, ["runId"] = runId, ["state"] = "delta", ["chunk"] = text });
-                    await BroadcastAsync("chat", new JsonObject { ["sessionKey"] = sessionKey, ["runId"] = runId, ["state"] = "final", ["message"] = msg.DeepClone() });
+                    await BroadcastAsync("chat", new JsonObject { ["sessionKey"] = sessionKey, ["runId"] = runId, ["state"] = "delta", ["chunk"] = (string?)reply["content"] });
+                    await BroadcastAsync("chat", new JsonObject { ["sessionKey"] = sessionKey, ["runId"] = runId, ["state"] = "final", ["message"] = reply.DeepClone() });
                 });
                 return Res(id, new JsonObject { ["runId"] = runId, ["status"] = "ok" });
             }
@@ -133,8 +139,17 @@ public sealed class OcGatewayStub : IAsyncDisposable
                 return Res(id, new JsonObject { ["sessionKey"] = sessionKey, ["messages"] = arr });
             }
             case "chat.abort":
-                await BroadcastAsync("chat", new JsonObject { ["sessionKey"] = sessionKey, ["state"] = "aborted" });
-                return Res(id, new JsonObject { ["aborted"] = true });
+            {
+                var runId = (string?)p?["runId"];
+                var runs = _liveRuns.Where(r => runId is null ? r.Value == (string?)p?["sessionKey"] : r.Key == runId).ToList();
+                if (runs.Count == 0) return Res(id, null, "INVALID_REQUEST", $"no live run {runId ?? (string?)p?["sessionKey"]}");
+                foreach (var (run, key) in runs)
+                {
+                    _liveRuns.TryRemove(run, out _);
+                    await BroadcastAsync("chat", new JsonObject { ["sessionKey"] = key, ["runId"] = run, ["state"] = "aborted" });
+                }
+                return Res(id, new JsonObject { ["aborted"] = true, ["runIds"] = new JsonArray(runs.Select(r => (JsonNode)r.Key).ToArray()) });
+            }
             case "channels.status":
                 return Res(id, new JsonObject { ["accounts"] = new JsonArray(Accounts.Select(a => (JsonNode)a.DeepClone()).ToArray()) });
             default:

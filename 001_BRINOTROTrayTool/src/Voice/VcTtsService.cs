@@ -52,7 +52,7 @@ public sealed class VcTtsService : IDisposable
     }
 
     private static ITtsEngine? BuildEngine(VcRouterConfig cfg) =>
-        cfg.TtsEngine is "none" or "" ? null : TtsOutputService.CreateEngineFromConfig(cfg.TtsEngine, new TtsConfig());
+        cfg.TtsEngine is "none" or "" ? null : TtsOutputService.CreateEngineFromConfig(cfg.TtsEngine, TtsConfigStore.Instance.Current);
 
     public void Dispose()
     {

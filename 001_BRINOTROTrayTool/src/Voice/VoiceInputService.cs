@@ -564,7 +564,6 @@ namespace BRINOTRO.TrayTool.Voice
         /// <summary>处理 Unity 发来的 mic_stop_request。</summary>
         private void HandleMicStopRequest(MicStopRequestPayload req)
         {
-            _pttCts?.Cancel();
             AppState.Instance.IsPttHeld = false;
 
             var session = _sessions.ActiveSession;
@@ -580,6 +579,7 @@ namespace BRINOTRO.TrayTool.Voice
                 return;
             }
 
+            _pttCts?.Cancel();
             if (req.Cancel)
             {
                 HandleCancelledSession(session.SessionId, "ptt_cancel");

@@ -1,5 +1,7 @@
 using System.IO;
 using BRINOTRO.LocMind.Core;
+using BRINOTRO.LocMind.Hardware;
+using BRINOTRO.LocMind.Server;
 using Xunit;
 
 namespace BRINOTRO.Tests.LocMind;
@@ -41,5 +43,28 @@ public sealed class LocMindLibraryTests
         Assert.Contains("运行时", ex.Message);
         Assert.False(svc.Server.IsRunning);
         Assert.Equal(LocMindState.RuntimeMissing, svc.GetStatus().State);
+    }
+
+    [Fact]
+    public async Task Server_ThatExitsAtStart_ReportsWhatItPrinted()
+    {
+        // A runtime that exits at once with code 3; its two lines reach the pipe a moment after the exit.
+        var dir = Directory.CreateTempSubdirectory("llama-rt-").FullName;
+        var exe = Path.Combine(dir, "llama-server");
+        File.WriteAllText(exe, "#!/bin/sh\n(sleep 1; echo 'main: loading model'; echo 'error: unknown model architecture') &\nexit 3\n");
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var model = Path.Combine(dir, "m.gguf");
+        LocMindTestData.WriteGguf(model, "M", 4096, 24, 15);
+        using var server = new LlamaServerManager();
+        try
+        {
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => server.StartAsync(model, new RuntimeInfo { ServerExe = exe },
+                new HardwareProfile { Cores = 1 }, new LocMindConfig { Port = Loopback.FreePort() }, "key", "M"));
+            var st = server.GetStatus();
+            Assert.Equal(("LM-S001", "llama-server 启动失败（退出码 3）：error: unknown model architecture"), (st.ErrorCode, st.ErrorMessage));
+            Assert.Equal(["main: loading model", "error: unknown model architecture"], st.RecentLogs);
+            Assert.EndsWith("error: unknown model architecture", ex.Message);
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }

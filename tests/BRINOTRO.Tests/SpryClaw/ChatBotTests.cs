@@ -4,6 +4,8 @@ using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.SpryClaw;
 using BRINOTRO.TrayTool.SpryClaw.Channel;
 using BRINOTRO.TrayTool.SpryClaw.Config;
+using BRINOTRO.TrayTool.SpryClaw.Hub;
+using BRINOTRO.TrayTool.SpryClaw.MultiOc;
 using BRINOTRO.TrayTool.SpryClaw.Orchestration;
 using BRINOTRO.TrayTool.SpryClaw.Protocol;
 using BRINOTRO.TrayTool.SpryClaw.Session;
@@ -91,16 +93,35 @@ public class ChatBotTests
             Assert.True((await OCWebSocketTransport.Instance.CallAsync("chat.send", new JsonObject { ["sessionKey"] = key, ["message"] = "second" })).IsSuccess);
             var session = SessionManager.Instance.GetOrCreate("telegram", "carol");
             Assert.True(await Loopback.WaitUntilAsync(() => session.MessageCount == 2));
-            long t1 = (long)gw.History(key)[0]["timestamp"]!, t2 = (long)gw.History(key)[1]["timestamp"]!;
+            long t1 = (long)gw.History(key)[1]["timestamp"]!, t2 = (long)gw.History(key)[2]["timestamp"]!;
             session.AppendMessage(new OcRawMessage { Role = OcChatRole.User, Content = "between", Timestamp = (t1 + t2) / 2 });
             session.AppendMessage(new OcRawMessage { Id = "local-only", Role = OcChatRole.Assistant, Content = "gone", Timestamp = t2 });
             session.OnRunStarted("run-x");
             session.AppendMessage(new OcRawMessage { Role = OcChatRole.User, Content = "just sent", Timestamp = 1 });
 
             Assert.True(await HistoryLoader.Instance.LoadAsync(key, forceRefresh: true));
-            Assert.Equal(new[] { "first", "between", "second", "just sent" }, session.GetHistory().Select(m => m.Content as string));
+            Assert.Equal(new[] { "first", "echo: first", "between", "second", "echo: second", "just sent" }, session.GetHistory().Select(m => m.Content as string));
             Assert.False(await HistoryLoader.Instance.LoadAsync(key));   // within 4 s
         }
         finally { await SpryClawXOrchestrator.Instance.StopAsync(); }
+    }
+
+    [Fact]
+    public async Task BridgeRule_RelaysAWholeChannelMessageToItsTargetSession()
+    {
+        await using var gw = new OcGatewayStub("");
+        await StartKernelAsync(gw);
+        await MultiOcManager.Instance.InitializeAsync(ConfigurationManager.Instance.Current.SpryClawX!);
+        string from = SessionManager.BuildSessionKey("telegram", "dave"), to = SessionManager.BuildSessionKey("discord", "erin");
+        var rule = new BridgeRule { SourceInstanceId = MultiOcManager.PrimaryInstanceId, SessionKeyPattern = $"^{from}$",
+                                    TargetInstanceId = MultiOcManager.PrimaryInstanceId, TargetSessionKey = to };
+        Assert.True(OcSessionBridge.Instance.AddRule(rule, out var error), error);
+        try
+        {
+            // chat.message_received carries the user's whole message, its content a plain string.
+            await gw.InboundAsync(from, "relay this whole message");
+            Assert.True(await Loopback.WaitUntilAsync(() => gw.History(to).Any(m => (string?)m["content"] == "relay this whole message")));
+        }
+        finally { OcSessionBridge.Instance.RemoveRule(rule.RuleId); await SpryClawXOrchestrator.Instance.StopAsync(); }
     }
 }

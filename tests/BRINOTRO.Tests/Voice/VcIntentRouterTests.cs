@@ -1,7 +1,9 @@
+using System.Reflection;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.IPC;
 using BRINOTRO.TrayTool.Voice;
+using BRINOTRO.TrayTool.Voice.Tts;
 using Xunit;
 using static BRINOTRO.Tests.Voice.VoiceTestKit;
 
@@ -73,5 +75,16 @@ public sealed class VcIntentRouterTests
             Assert.Equal(VcRouteCategory.L2Inject, r.Category);
             Assert.DoesNotContain(Sent<VcCommandPayload>("vc_command"), c => c.SessionId == sid);
         }
+    }
+
+    [Fact]
+    public async Task Tts_engine_of_the_router_takes_the_users_tts_config()
+    {
+        await TtsConfigStore.Instance.UpdateAsync(c => c.BaiduTtsSpeaker = 4);
+        using var router = new VcIntentRouter(IpcClient.Instance, new VcRouterConfig { TtsEngine = "baidu" });
+        object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+        var engine = Assert.IsType<BaiduTtsEngine>(Field(Field(router, "_tts"), "_engine"));
+        Assert.Equal(4, engine.Speaker);
     }
 }

@@ -74,4 +74,21 @@ public sealed class VoiceInputPipelineTests
         Assert.True(await WaitFor(() => Sent<VoiceInputErrorPayload>("voice_input_error").Any(e => e.ErrorCode == "LOW_CONFIDENCE")));
         Assert.DoesNotContain(Sent<UserVoiceInputPayload>("user_voice_input"), p => p.Text == "听不清的一句话");
     }
+
+    [Fact]
+    public async Task Stop_request_for_a_stale_session_leaves_the_live_ptt_session_recording()
+    {
+        using var svc = await StartHardStartAsync(new ScriptedStt("不会被识别", 0.9f));   // HardStart holds the microphone
+        FromUnity("mic_start_request", new MicStartRequestPayload { MaxSecs = 30 });
+        Assert.True(svc.IsRecording);
+        var sid = AppState.Instance.ActiveVoiceSessionId;
+
+        FromUnity("mic_stop_request", new MicStopRequestPayload { SessionId = "stale-" + sid });
+        await Task.Delay(300);
+        Assert.True(svc.IsRecording);
+        Assert.DoesNotContain(Sent<VoiceInputEndPayload>("voice_input_end"), e => e.SessionId == sid);
+
+        FromUnity("mic_stop_request", new MicStopRequestPayload { SessionId = sid, Cancel = true });
+        Assert.False(svc.IsRecording);
+    }
 }

@@ -302,9 +302,10 @@ public sealed class OcSessionBridge : IDisposable
 
     private static string ExtractText(OcChatMessageEvent evt)
     {
-        // OcRawMessage 包含 content blocks
+        // OcRawMessage 的内容为字符串或 content blocks
         if (evt.Message is Protocol.OcRawMessage raw)
         {
+            if (raw.Content is string s && s.Length > 0) return s;
             // Only the first non-empty text block is forwarded. Later text blocks and non-text
             // blocks are ignored.
             foreach (var block in raw.Content as Protocol.OcContentBlock[] ?? [])
