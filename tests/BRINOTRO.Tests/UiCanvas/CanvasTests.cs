@@ -94,11 +94,16 @@ public sealed class CanvasTests
     }
 
     [Fact]
-    public void Removing_a_node_undoes_and_redoes()
+    public void Adding_and_removing_a_node_undoes_and_redoes()
     {
         var router = new CanvasNodeVm { NodeId = "router-" + Guid.NewGuid().ToString("N"), NodeType = CanvasNodeType.Router };
         bool Present() => Vm.GetNodes().Any(n => n.NodeId == router.NodeId);
         Vm.AddRouterNode(router);
+        Assert.True(Vm.Undo());
+        Assert.False(Present());
+        Assert.True(Vm.Redo());
+        Assert.True(Present());
+
         Vm.RemoveNode(router.NodeId);
         Assert.False(Present());
 
@@ -108,6 +113,30 @@ public sealed class CanvasTests
         Assert.True(Vm.Redo());
         Assert.False(Present());
         Vm.ClearHistory();
+    }
+
+    [Fact]
+    public void Adding_and_removing_an_edge_undoes_and_redoes()
+    {
+        var edge = new OcCanvasEdge { EdgeType = EdgeType.DataFlow, SourceNodeId = "a" + Guid.NewGuid().ToString("N"), TargetNodeId = "b" };
+        bool Present() => Vm.GetEdges().Any(e => e.EdgeId == edge.EdgeId);
+        try
+        {
+            Vm.AddEdge(edge);
+            Assert.True(Vm.Undo());
+            Assert.False(Present());
+            Assert.True(Vm.Redo());
+            Assert.True(Present());
+
+            Vm.RemoveEdge(edge.EdgeId);
+            Assert.True(Vm.Undo());
+            Assert.True(Present());
+        }
+        finally
+        {
+            Vm.RemoveEdge(edge.EdgeId);
+            Vm.ClearHistory();
+        }
     }
 
     [Fact]

@@ -83,6 +83,7 @@ public sealed class OcCanvasViewModel
             edges = _edges.ToList();
         }
 
+        _undoHistory.Push(new AddEdgeOperation(edge, this));
         // Handlers get a copy taken inside the lock, so they may call back into this class without
         // deadlocking.
         EdgesChanged?.Invoke(edges);
@@ -94,14 +95,17 @@ public sealed class OcCanvasViewModel
     public void RemoveEdge(string edgeId)
     {
         IReadOnlyList<OcCanvasEdge> edges;
+        OcCanvasEdge? removed;
 
         lock (_lock)
         {
+            removed = _edges.FirstOrDefault(e => e.EdgeId == edgeId);
             _edges.RemoveAll(e => e.EdgeId == edgeId);
             _doc.Edges = _edges.ToList();
             edges = _edges.ToList();
         }
 
+        if (removed != null) _undoHistory.Push(new RemoveEdgeOperation(removed, this));
         EdgesChanged?.Invoke(edges);
     }
 
@@ -269,7 +273,7 @@ public sealed class OcCanvasViewModel
         }
 
         // Undo entries are pushed only after a real add, outside the lock.
-        _undoHistory.Push(new AddNodeOperation(routerNode.NodeId, this));
+        _undoHistory.Push(new AddNodeOperation(routerNode, this));
         NodesRefreshed?.Invoke(nodes);
     }
 
@@ -843,17 +847,17 @@ internal sealed class RemoveEdgeOperation : ICanvasOperation
 /// <summary>Concrete undo operation for node addition.</summary>
 internal sealed class AddNodeOperation : ICanvasOperation
 {
-    private readonly string _nodeId;
+    private readonly CanvasNodeVm _node;
     private readonly OcCanvasViewModel _vm;
 
-    public AddNodeOperation(string nodeId, OcCanvasViewModel vm)
+    public AddNodeOperation(CanvasNodeVm node, OcCanvasViewModel vm)
     {
-        _nodeId = nodeId;
+        _node = node;
         _vm = vm;
     }
 
-    public void Do() { /* Already added via originating method */ }
-    public void Undo() => _vm.RemoveNode(_nodeId);
+    public void Do() => _vm.AddRouterNode(_node);
+    public void Undo() => _vm.RemoveNode(_node.NodeId);
 }
 
 /// <summary>Concrete undo operation for node removal.</summary>
