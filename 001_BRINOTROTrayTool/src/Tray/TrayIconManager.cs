@@ -1087,6 +1087,8 @@ namespace BRINOTRO.TrayTool.Tray
                             InvokeOnWpfThread(() => (System.Windows.Application.Current as BRINOTRO.TrayTool.App.BRINOTROTrayApp)?.OpenLanTestPanel());
                         });
                     ttMore.DropDownItems.Add(cmdTest);
+                    ttMore.DropDownItems.Add(UI.MenuFactory.Item(I18n.L10n.T("menu.ttnet.peer_manager"),
+                        (_, _) => InvokeOnWpfThread(UI.TTPeerManagerWindow.ShowWindow)));
 
                     // 3) 多实例场景预设（仅已连接/已认证时展示）+ 预设管理
                     if (tt.Status is TTNet.Facade.TTNetStatus.Connected or TTNet.Facade.TTNetStatus.Authenticated)
@@ -1435,6 +1437,8 @@ namespace BRINOTRO.TrayTool.Tray
                         });
                     });
                     menu.Items.Add(cubitItem);
+                    menu.Items.Add(UI.MenuFactory.Item(I18n.L10n.T("menu.cubitbar.toggle_bar"),
+                        (_, _) => InvokeOnWpfThread(BRINOTRO.TrayTool.Plugins.CubitBar.CubitBarPlugin.Instance.ToggleBar)));
                     menu.Items.Add(UI.MenuFactory.Separator());
                 }
             }

@@ -1018,6 +1018,9 @@ public partial class OcHubWindow : Window
     private void BtnOpenBranch_Click(object sender, RoutedEventArgs e)
         => OcBranchWindow.OpenAndFocus();
 
+    private void BtnOpenSessions_Click(object sender, RoutedEventArgs e)
+        => new ConnectionSessionWindow { Owner = this }.Show();
+
     // ── 新建会话 ──────────────────────────────────────────────────────────
     private void BtnNewSession_Click(object sender, RoutedEventArgs e)
     {

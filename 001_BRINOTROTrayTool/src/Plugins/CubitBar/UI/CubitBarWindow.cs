@@ -3,11 +3,12 @@ using System.Windows.Controls;
 using BRINOTRO.TrayTool.Plugins.CubitBar.Models;
 using BRINOTRO.TrayTool.Plugins.CubitBar.Services;
 using BRINOTRO.TrayTool.Plugins.CubitBar.Skin;
+using BRINOTRO.TrayTool.Plugins.CubitBar.UI.Controls;
 using BRINOTRO.TrayTool.Plugins.CubitBar.UI.Views;
 
 namespace BRINOTRO.TrayTool.Plugins.CubitBar.UI;
 
-/// <summary>Cubit.bar 主窗口：XMP Play / xTV / 3P Live / 设置 四个标签页与状态栏。</summary>
+/// <summary>Cubit.bar 主窗口：XMP Play / xTV / 3P Live / 设置 / 诊断 五个标签页与状态栏。</summary>
 internal sealed class CubitBarWindow : Window
 {
     private readonly CubitBarSettingsStore _settingsStore = new();
@@ -28,6 +29,9 @@ internal sealed class CubitBarWindow : Window
         MainTabs.Items.Add(new TabItem { Header = "xTV", Content = new XtvWallView() });
         MainTabs.Items.Add(new TabItem { Header = "3P Live", Content = new Game3pLiveView() });
         MainTabs.Items.Add(new TabItem { Header = "设置", Content = new CubitSettingsView(_settings, _settingsStore, store) });
+        var diag = new CubitBarDiagPanel();
+        MainTabs.Items.Add(new TabItem { Header = "诊断", Content = diag });
+        Closed += (_, _) => diag.Dispose();
         var root = new DockPanel();
         DockPanel.SetDock(_status, Dock.Bottom);
         root.Children.Add(_status);
