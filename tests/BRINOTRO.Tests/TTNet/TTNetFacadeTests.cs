@@ -38,6 +38,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
             {
                 c.Advanced.ListenPort = Loopback.FreePort();
                 c.Discovery.MdnsEnabled = false;
+                c.Discovery.LocalPipeEnabled = false;
                 c.Security.AutoTrustLanPeers = false;
                 // Pro parts start, but none sends multicast/SSDP, scans a subnet or races a fixed address.
                 c.Pro.Connection.UpnpMappingEnabled = false;

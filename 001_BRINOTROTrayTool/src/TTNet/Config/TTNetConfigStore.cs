@@ -256,6 +256,7 @@ public sealed class TTNetConfigStore
         // file yields a new TTID and empties the trusted list.
         var newCfg = new TTNetConfig
         {
+            ConfigVersion = CurrentVersion,
             LocalTtid   = Guid.NewGuid().ToString(),
             DisplayName = Environment.MachineName,
         };

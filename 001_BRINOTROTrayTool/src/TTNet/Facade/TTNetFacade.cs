@@ -6,7 +6,10 @@ using BRINOTRO.TrayTool.TTNet.Config;
 using BRINOTRO.TrayTool.TTNet.Diagnostics;
 using BRINOTRO.TrayTool.TTNet.Discovery;
 using BRINOTRO.TrayTool.TTNet.Events;
+using BRINOTRO.TrayTool.TTNet.Plus.Arbiter;
 using BRINOTRO.TrayTool.TTNet.Plus.Firewall;
+using BRINOTRO.TrayTool.TTNet.Plus.Relay;
+using BRINOTRO.TrayTool.TTNet.Plus.Signal;
 using BRINOTRO.TrayTool.TTNet.Pro.Authority;
 using BRINOTRO.TrayTool.TTNet.Pro.Co;
 using BRINOTRO.TrayTool.TTNet.Pro.Connection;
@@ -40,7 +43,10 @@ public sealed class TTNetFacade : IAsyncDisposable
     private CancellationTokenSource? _cts;
     private TTHeartbeatManager? _heartbeat;
     private TTMdnsService? _mdns;
-    private IDisposable? _discoveredSub;
+    private TTLocalPipeDiscovery? _pipe;
+    private readonly List<IDisposable> _subs = new();
+    /// <summary>The services started with the facade and disposed when it stops.</summary>
+    private readonly List<IAsyncDisposable> _services = new();
     private TTNetConfig _cfg = new();
     private volatile TTNetStatus _status = TTNetStatus.Disabled;
 
@@ -95,6 +101,7 @@ public sealed class TTNetFacade : IAsyncDisposable
         {
             _cfg = await TTNetConfigStore.Instance.GetAsync(ct).ConfigureAwait(false);
             if (!_cfg.Enabled) { _status = TTNetStatus.Disabled; return; }
+            TTNetLogger.Instance.Initialize();
             LocalTtid = _cfg.LocalTtid;
             LocalName = string.IsNullOrWhiteSpace(_cfg.DisplayName) ? Environment.MachineName : _cfg.DisplayName;
             ListenPort = _cfg.Advanced.ListenPort > 0 ? _cfg.Advanced.ListenPort : DefaultListenPort;
@@ -110,13 +117,13 @@ public sealed class TTNetFacade : IAsyncDisposable
             await _heartbeat.StartAsync(_cfg.Sync, _cts.Token).ConfigureAwait(false);
             await TTManualPeerConnector.Instance.StartAsync(_cfg.Discovery, _cts.Token).ConfigureAwait(false);
             // Discovered peers (mDNS, pairing wizard, cohort) are dialled unless a session exists.
-            _discoveredSub = TTNetEventBus.Instance.Subscribe<NodeDiscoveredEvent>(e =>
+            _subs.Add(TTNetEventBus.Instance.Subscribe<NodeDiscoveredEvent>(e =>
             {
                 if (e.Ttid == LocalTtid || e.Port <= 0 || string.IsNullOrEmpty(e.IpAddress) || FindTransport(e.Ttid) != null) return;
                 _ = ConnectAsync(e.Ttid, e.IpAddress, e.Port).ContinueWith(t =>
                     TTNetLogger.Warning(TTNetTag.Facade, $"[Facade] Dial {e.IpAddress}:{e.Port} failed: {t.Exception?.InnerException?.Message}"),
                     TaskContinuationOptions.OnlyOnFaulted);
-            });
+            }));
             if (_cfg.Discovery.MdnsEnabled)
             {
                 _mdns = new TTMdnsService(LocalTtid, ListenPort, LocalName, LocalCapabilityFlags);
@@ -130,6 +137,7 @@ public sealed class TTNetFacade : IAsyncDisposable
                 TTNetProCandidatePool.Instance.Initialize(_cfg.Pro.Connection, _cfg.Pro.ConnExt);
                 _ = TTNetProDiscoveryEngine.Instance.StartAsync(LocalTtid, ListenPort, _cfg.Pro.Discovery, _cts.Token);
             }
+            await StartServicesAsync(_cts.Token).ConfigureAwait(false);
 
             _status = TTNetStatus.Ready;
             TTNetLogger.Info(TTNetTag.Facade, $"[Facade] Started ttid={LocalTtid} port={ListenPort}");
@@ -149,6 +157,7 @@ public sealed class TTNetFacade : IAsyncDisposable
     {
         var router = TTMessageRouter.Instance;
         router.Initialize(LocalTtid, LocalName);
+        router.ListenPort = ListenPort;
         router.SendAsync = SendDirectAsync;
         if (_cfg.Security.AutoTrustLanPeers)
             router.OnBrinotroNodeDiscoveredAsync = (ttid, name, ct) =>
@@ -195,6 +204,87 @@ public sealed class TTNetFacade : IAsyncDisposable
         TTNetProCoCohortManager.Instance.Start(LocalTtid, LocalName);
 
         TTLanTestService.Instance.IsSessionConnected = ttid => FindTransport(ttid)?.IsConnected == true;
+
+        // Peer states as TTPeerRegistry's table allows: a paired peer with an open session is Online;
+        // a closed session takes it Offline.
+        var events = TTNetEventBus.Instance;
+        _subs.Add(events.Subscribe<PeerConnectedEvent>(e => _ = GoOnlineAsync(e.Ttid)));
+        _subs.Add(events.Subscribe<NodeStateChangedEvent>(e => { if (e.NewState == TTNodeState.Paired) _ = GoOnlineAsync(e.Ttid); }));
+        _subs.Add(events.Subscribe<PeerDisconnectedEvent>(e => _ = TTPeerRegistry.Instance.SessionEndedAsync(e.Ttid, e.Reason ?? "disconnect")));
+    }
+
+    private Task GoOnlineAsync(string ttid) =>
+        FindTransport(ttid)?.IsConnected == true && TTPeerRegistry.Instance.GetByTtid(ttid)?.State == TTNodeState.Paired
+            ? TTPeerRegistry.Instance.TransitionStateAsync(ttid, TTNodeState.Online, "session open")
+            : Task.CompletedTask;
+
+    /// <summary>
+    /// Starts the services that run with TT-Net, each under the config flag it is shown with, and hands
+    /// them the facade's hooks. None scans or dials by itself: they act on the peers the facade connects.
+    /// </summary>
+    private async Task StartServicesAsync(CancellationToken ct)
+    {
+        var bus = TTNetEventBus.Instance;
+        TTNetNotificationService.Instance.Start(_cfg);
+        await TTNetHealthService.Instance.StartAsync(ct).ConfigureAwait(false);
+        TTNetPeerStatusService.Instance.Start();
+        TTCoordinatorHeartbeat.Instance.Start(LocalTtid);
+        TTPositionTracker.Instance.Start();
+        TTNetCohortParamSyncService.Instance.Start();
+        _services.AddRange(new IAsyncDisposable[] { TTNetNotificationService.Instance, TTNetHealthService.Instance,
+            TTNetPeerStatusService.Instance, TTCoordinatorHeartbeat.Instance });
+        if (_cfg.Discovery.LocalPipeEnabled)
+        {
+            _pipe = new TTLocalPipeDiscovery(LocalTtid, ListenPort);
+            await _pipe.StartAsync(ct).ConfigureAwait(false);
+        }
+        if (_cfg.Plus.ArbiterEnabled)
+        {
+            await TTNetPlusHandshakeMonitor.Instance.StartAsync(SendHelloAsync, DisconnectAsync, ConnectAsync,
+                _cfg.Plus.HelloTimeoutSec, _cfg.Plus.HelloMaxRetries, _cfg.Plus.DeadConnectionProbeIntervalMin, ct).ConfigureAwait(false);
+            _services.Add(TTNetPlusHandshakeMonitor.Instance);
+        }
+        if (!_cfg.Pro.Enabled) return;
+
+        // Cohort: a connected peer joins, and the session leader stands in for the coordinator.
+        var bridge = TTNetProCoCohortEventBridge.Instance;
+        bridge.SendHelloAsync = SendHelloAsync;
+        bridge.HasOutboundTransport = ttid => FindTransport(ttid)?.IsConnected == true; // one duplex session a peer
+        bridge.SendFullSyncAsync = TTParamSyncBus.Instance.SendFullSyncAsync;
+        bridge.RequestFullSyncFromAsync = TTParamSyncBus.Instance.RequestFullSyncFrom;
+        bridge.Start();
+        TTNetProCoCohortSessionLeaderBridge.Instance.OverrideCoordinator = ttid => TTCoordinatorService.Instance.ForceCoordinator(ttid!);
+        TTNetProCoCohortSessionLeaderBridge.Instance.Start();
+        TTNetProCoCohortPersistenceService.Instance.Configure(_cfg.Pro.Co, LocalTtid);
+        TTNetProCoCohortPersistenceService.Instance.Start();
+        TTNetAqcService.Instance.Start(_cfg.Pro.Aqc);
+
+        // Path health (Pro.PathHealth.Enabled, read by the monitor): probes each peer on the address and port of its session.
+        var health = TTNetProPathHealthMonitor.Instance;
+        await health.StartAsync(LocalTtid, _cfg.Pro.PathHealth, _cfg.Pro.Health, ConnectAsync, ct).ConfigureAwait(false);
+        _subs.Add(bus.Subscribe<PeerConnectedEvent>(e => health.RegisterPeer(e.Ttid, FindTransport(e.Ttid)?.RemoteIp ?? e.IpAddress, e.Port)));
+        _subs.Add(bus.Subscribe<PeerDisconnectedEvent>(e => health.UnregisterPeer(e.Ttid)));
+
+        // Signal hub (Pro.SignalHub.Enabled, read by the hub): the session leader serves it, the others are its clients.
+        var hub = TTNetSignalHub.Instance;
+        hub.Configure(ListenPort, _cfg.Pro.SignalHub, LocalTtid);
+        _subs.Add(bus.Subscribe<CohortSessionLeaderChangedEvent>(e => _ = e.IsLocalNode
+            ? hub.SwitchToServerAsync(ct)
+            : hub.SwitchToClientAsync(FindTransport(e.NewLeaderTtid)?.RemoteIp ?? "", TTPeerRegistry.Instance.GetByTtid(e.NewLeaderTtid)?.Port ?? 0, ct)));
+
+        // Relay (Pro.Relay.Enabled, read by the service).
+        var relay = TTNetRelayService.Instance;
+        relay.SendAsync = SendDirectAsync;
+        relay.GetLocalTtid = () => LocalTtid;
+        relay.GetIsSessionLeader = () => IsLocalSessionLeader;
+        relay.Configure(ListenPort, _cfg.Pro.Relay);
+        var router = TTMessageRouter.Instance;
+        router.Register(TTNetMessageType.RelayRequest, relay.HandleRelayRequestAsync);
+        router.Register(TTNetMessageType.RelayAccept, (s, raw, _) => { relay.HandleRelayAccept(s, raw); return Task.CompletedTask; });
+        router.Register(TTNetMessageType.RelayReject, (s, raw, _) => { relay.HandleRelayReject(s, raw); return Task.CompletedTask; });
+        await relay.StartAsync(LocalTtid, ct).ConfigureAwait(false);
+        _services.AddRange(new IAsyncDisposable[] { bridge, TTNetProCoCohortSessionLeaderBridge.Instance,
+            TTNetProCoCohortPersistenceService.Instance, TTNetAqcService.Instance, health, hub, relay });
     }
 
     public async Task StopAsync()
@@ -206,7 +296,14 @@ public sealed class TTNetFacade : IAsyncDisposable
         _cts?.Cancel();
         try { _listener?.Close(); } catch { }
         _listener = null;
-        _discoveredSub?.Dispose();
+        foreach (var sub in _subs) sub.Dispose();
+        _subs.Clear();
+        TTNetCohortParamSyncService.Instance.Stop();
+        TTPositionTracker.Instance.Stop();
+        if (_pipe != null) _services.Add(_pipe);
+        _pipe = null;
+        foreach (var service in _services) await service.DisposeAsync().ConfigureAwait(false);
+        _services.Clear();
         if (_mdns != null) await _mdns.DisposeAsync().ConfigureAwait(false);
         _mdns = null;
         if (_heartbeat != null) await _heartbeat.DisposeAsync().ConfigureAwait(false);
@@ -241,13 +338,18 @@ public sealed class TTNetFacade : IAsyncDisposable
         }
         t.SetMaxRetries(-1);
         TTNetDiagStore.Instance.RecordConnEvent(ttid, ttid, TTNetConnEventType.Connected, uri);
-        await t.SendDirectAsync(BuildMessage(TTNetMessageType.Hello, "", new HelloBody
-        {
-            Ttid = LocalTtid, DisplayName = LocalName, HostName = Environment.MachineName,
-            IpAddresses = LocalIPv4(), TtNetPort = ListenPort, AppSignature = "brinotro-traytool-v1",
-            Capabilities = new NodeCapabilityManifest { CapabilityFlags = LocalCapabilityFlags },
-        }), ct).ConfigureAwait(false);
+        await t.SendDirectAsync(Hello(), ct).ConfigureAwait(false);
     }
+
+    /// <summary>Sends Hello again on an open session (cohort and handshake monitor hook).</summary>
+    private Task SendHelloAsync(string ttid, CancellationToken ct) => SendDirectAsync(ttid, Hello(), ct);
+
+    private string Hello() => BuildMessage(TTNetMessageType.Hello, "", new HelloBody
+    {
+        Ttid = LocalTtid, DisplayName = LocalName, HostName = Environment.MachineName,
+        IpAddresses = LocalIPv4(), TtNetPort = ListenPort, AppSignature = "brinotro-traytool-v1",
+        Capabilities = new NodeCapabilityManifest { CapabilityFlags = LocalCapabilityFlags },
+    });
 
     public Task DisconnectNodeAsync(string ttid) => DisconnectAsync(ttid);
 
@@ -255,7 +357,7 @@ public sealed class TTNetFacade : IAsyncDisposable
     {
         var t = FindTransport(ttid);
         if (t == null) return;
-        foreach (var kv in _transports.Where(kv => kv.Value == t).ToList()) _transports.TryRemove(kv.Key, out _);
+        Detach(t);
         try { await t.SendDirectAsync(BuildMessage(TTNetMessageType.Goodbye, ttid, new GoodbyeBody())).ConfigureAwait(false); }
         catch { }
         await t.DisposeAsync().ConfigureAwait(false);
@@ -323,6 +425,9 @@ public sealed class TTNetFacade : IAsyncDisposable
     private TTTransport? FindTransport(string ttid) =>
         _transports.TryGetValue(ttid, out var t) ? t : _transports.Values.FirstOrDefault(x => x.PeerTtid == ttid);
 
+    /// <summary>Drops every key of <paramref name="t"/>; false when it was already dropped.</summary>
+    private bool Detach(TTTransport t) => _transports.Where(kv => kv.Value == t).ToList().Count(kv => _transports.TryRemove(kv)) > 0;
+
     private void Attach(string key, TTTransport t)
     {
         _transports[key] = t;
@@ -352,6 +457,13 @@ public sealed class TTNetFacade : IAsyncDisposable
                 var ws = await ctx.AcceptWebSocketAsync(null).ConfigureAwait(false);
                 var t = new TTTransport(LocalTtid, ws.WebSocket) { RemoteIp = ctx.Request.RemoteEndPoint?.Address.ToString() ?? "" };
                 Attach("in-" + Guid.NewGuid().ToString("N")[..8], t);
+                // The peer closed the socket: the session ends on this side too.
+                t.StateChanged += (_, s) =>
+                {
+                    if (s != TTTransportState.Stopped || !Detach(t) || t.PeerTtid.Length == 0) return;
+                    TTNetDiagStore.Instance.RecordConnEvent(t.PeerTtid, t.PeerTtid, TTNetConnEventType.Disconnected);
+                    TTNetEventBus.Instance.Publish(new PeerDisconnectedEvent(t.PeerTtid, false, "remote closed"));
+                };
                 _ = t.StartAsync(ct);
             }
             catch (Exception ex) { TTNetLogger.Warning(TTNetTag.Facade, $"[Facade] Accept failed: {ex.Message}"); }

@@ -861,11 +861,11 @@ namespace BRINOTRO.TrayTool.TTNet.Pro
                 bool cfgVersionOk = CompareConfigVersion(cfg?.ConfigVersion, "2.3") >= 0;
 
                 var sh = cfg?.Pro?.SignalHub;
-                // Port must be above 1024 and at most 65535, and the heartbeat timeout must be
-                // strictly longer than the interval, e.g. 5 s interval with a 15 s timeout passes,
-                // 5/5 fails.
+                // Port must be 0 (the default: listen port + 1) or above 1024 and at most 65535, and
+                // the heartbeat timeout must be strictly longer than the interval, e.g. 5 s interval
+                // with a 15 s timeout passes, 5/5 fails.
                 bool shOk = sh != null
-                    && sh.HubPort > 1024 && sh.HubPort <= 65535
+                    && (sh.HubPort == 0 || sh.HubPort > 1024) && sh.HubPort <= 65535
                     && sh.HeartbeatIntervalSec > 0
                     && sh.HeartbeatTimeoutSec > sh.HeartbeatIntervalSec
                     && sh.MaxHubConnections >= 2

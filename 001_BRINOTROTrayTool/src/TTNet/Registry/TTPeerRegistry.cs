@@ -187,6 +187,14 @@ public sealed class TTPeerRegistry
 
         return true;
     }
+    /// <summary>A session ended (Goodbye or a closed socket): Online goes Offline through Degraded, as the table allows.</summary>
+    public async Task SessionEndedAsync(string ttid, string reason, CancellationToken ct = default)
+    {
+        if (GetByTtid(ttid)?.State == TTNodeState.Online)
+            await TransitionStateAsync(ttid, TTNodeState.Degraded, reason, ct).ConfigureAwait(false);
+        if (GetByTtid(ttid)?.State == TTNodeState.Degraded)
+            await TransitionStateAsync(ttid, TTNodeState.Offline, reason, ct).ConfigureAwait(false);
+    }
     /// <summary>強制狀態轉移（忽略 transition 檢查）。用於內部清理。</summary>
     public async Task ForceStateAsync(string ttid, TTNodeState newState,
         string? reason = null, CancellationToken ct = default)

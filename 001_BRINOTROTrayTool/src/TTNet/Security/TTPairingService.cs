@@ -96,6 +96,7 @@ public sealed class TTPairingService
             State        = PairingSessionState.WaitingForPin,
         };
         _sessions[peerTtid] = session;
+        await TTPeerRegistry.Instance.TransitionStateAsync(peerTtid, TTNodeState.Pairing, "pairing started", ct).ConfigureAwait(false);
 
         SpryLogger.Instance.Info(Tag, $"Initiating pairing with {SafeShort(peerTtid)}… autoTrust={autoTrust}");
 
@@ -234,6 +235,7 @@ public sealed class TTPairingService
         };
         session.Timeout.CancelAfter(T_USER_CONFIRM);
         _sessions[srcTtid] = session;
+        await TTPeerRegistry.Instance.TransitionStateAsync(srcTtid, TTNodeState.Pairing, "pairing requested", ct).ConfigureAwait(false);
 
         var pinBody = new PairingPinBody
         {

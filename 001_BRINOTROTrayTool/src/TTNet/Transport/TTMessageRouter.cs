@@ -64,6 +64,8 @@ public sealed class TTMessageRouter
     // ── Local identity ─────────────────────────────────────────
     public string LocalTtid { get; set; } = string.Empty;
     public string LocalName { get; set; } = string.Empty;
+    /// <summary>The port this node listens on, announced in HelloAck (set by the facade).</summary>
+    public int ListenPort { get; set; }
 
     /// <summary>
     /// Callback invoked when a BRINOTRO peer is detected via Hello.
@@ -347,7 +349,7 @@ public sealed class TTMessageRouter
             DisplayName = LocalName,
             HostName = Environment.MachineName,
             AppSignature = "brinotro-traytool-v1",
-            TtNetPort = 0, // Server-side: not needed in ack
+            TtNetPort = ListenPort,
             TtNetProtocolVersion = 1,
         });
 
@@ -438,8 +440,7 @@ public sealed class TTMessageRouter
     {
         SpryLogger.Instance.Info(Tag, $"Goodbye from {SafeShort(srcTtid)}…");
 
-        await TTPeerRegistry.Instance.TransitionStateAsync(
-            srcTtid, TTNodeState.Offline, "Goodbye received", ct).ConfigureAwait(false);
+        await TTPeerRegistry.Instance.SessionEndedAsync(srcTtid, "Goodbye received", ct).ConfigureAwait(false);
 
         // Looked up after the transition, so the display name comes from the registry if the peer
         // is still known, falling back to the TTID.

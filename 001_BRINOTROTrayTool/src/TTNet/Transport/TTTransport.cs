@@ -123,9 +123,15 @@ public sealed class TTTransport : IAsyncDisposable
         _mainCts   = CancellationTokenSource.CreateLinkedTokenSource(ct);
         if (_isConnector)
             return Task.Run(() => ConnectorLoopAsync(_mainCts.Token), _mainCts.Token);
-        // An accepted socket is already open, so a server transport is connected from the start.
+        // An accepted socket is already open, so a server transport is connected from the start,
+        // and stopped once its socket closes.
         SetState(TTTransportState.Connected);
-        return Task.Run(() => StartIoLoopsAsync(_mainCts.Token), _mainCts.Token);
+        _connCts = CancellationTokenSource.CreateLinkedTokenSource(_mainCts.Token);
+        return Task.Run(async () =>
+        {
+            await StartIoLoopsAsync(_connCts.Token).ConfigureAwait(false);
+            SetState(TTTransportState.Stopped);
+        }, _mainCts.Token);
     }
 
     /// <summary>

@@ -52,7 +52,7 @@ public sealed class TTNetRelayService : IAsyncDisposable
 
     private TTNetRelayService() { }
 
-    // ── Hooks（由 TTNetMesh 注入）──────────────────────────────────────────
+    // ── Hooks（由 TTNetFacade 注入）──────────────────────────────────────────
 
     /// <summary>发送信令报文（JSON）到指定 peer TTID</summary>
     public Func<string, string, CancellationToken, Task>? SendAsync { get; set; }

@@ -67,7 +67,7 @@ public sealed class TTNetSignalHub : IAsyncDisposable
     // 公开属性
     // ────────────────────────────────────────────────
 
-    /// <summary>由宿主 (PeerDiscoveryManager) 设置，用于响应 TTNet.Plus.Signal.Node.Joined。</summary>
+    /// <summary>由宿主 (TTNetFacade) 设置，用于响应 TTNet.Plus.Signal.Node.Joined。</summary>
     public Func<string, int, string?, CancellationToken, Task>? OnNodeJoined { get; set; }
     /// <summary>由宿主设置，用于响应 TTNet.Plus.Signal.Node.Left。</summary>
     public Action<string>? OnNodeLeft { get; set; }
@@ -113,7 +113,7 @@ public sealed class TTNetSignalHub : IAsyncDisposable
     }
 
     /// <summary>
-    /// 由 PeerDiscoveryManager 启动 TCP 监听后调用，配置 Hub 参数。
+    /// 由 TTNetFacade 启动监听后调用，配置 Hub 参数。
     /// 未配置 HubPort 时使用 listenPort + 1。
     /// </summary>
     public void Configure(int listenPort, TTNetSignalHubConfig cfg, string localTtid)
