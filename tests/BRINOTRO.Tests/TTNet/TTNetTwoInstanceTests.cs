@@ -45,11 +45,11 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
 
     public async Task InitializeAsync()
     {
-        await _p.A.RunAsync(static async port =>
+        Assert.True(await _p.A.RunAsync(static async port =>
         {
             await F.ConnectAsync("b", "127.0.0.1", port).WaitAsync(TimeSpan.FromSeconds(10));
             return await Loopback.WaitUntilAsync(() => F.GetConnectedPeers().Contains(TtidB));
-        }, _p.PortB);
+        }, _p.PortB));
         Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() => F.GetConnectedPeers().Contains(TtidA)), 0));
     }
 
@@ -94,15 +94,14 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
         Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidA) == TTNodeState.Pairing), 0));
 
         // Each side saves the session key with DPAPI (Windows only) and then marks the peer Paired, as done here.
-        var primaries = new List<bool>();
+        var onlineAndPrimary = new List<(bool, bool)>();
         foreach (var (side, peer) in new[] { (_p.A, TtidB), (_p.B, TtidA) })
-            primaries.Add(await side.RunAsync(static async peer =>
+            onlineAndPrimary.Add(await side.RunAsync(static async peer =>
             {
                 await TTPeerRegistry.Instance.TransitionStateAsync(peer, TTNodeState.Paired, "pairing complete");
-                await Loopback.WaitUntilAsync(() => State(peer) == TTNodeState.Online);
-                return EnvironmentParamSyncService.Instance.IAmPrimary();
+                return (await Loopback.WaitUntilAsync(() => State(peer) == TTNodeState.Online), EnvironmentParamSyncService.Instance.IAmPrimary());
             }, peer));
-        Assert.Equal(new[] { true, false }, primaries);
+        Assert.Equal(new[] { (true, true), (true, false) }, onlineAndPrimary);
 
         await _p.A.RunAsync(static async _ => { await F.DisconnectAsync(TtidB); return 0; }, 0);
         Assert.True(await _p.A.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidB) == TTNodeState.Offline), 0));
@@ -131,6 +130,7 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
         await _p.A.RunAsync(static async _ =>
         {
             Assert.True(await Loopback.WaitUntilAsync(() => F.IsCohortActive));
+            await Task.Delay(1000); // past the full syncs both sides send half a second after joining
             // As the settings window does: the config changes, then the cohort is told.
             ConfigurationManager.Instance.Current.UnityUserSettings.GlobalClickThrough = true;
             TTNetCohortParamSyncService.Instance.NotifyClickThroughChanged(true);

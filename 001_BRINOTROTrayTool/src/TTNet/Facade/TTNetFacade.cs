@@ -275,7 +275,6 @@ public sealed class TTNetFacade : IAsyncDisposable
         // Relay (Pro.Relay.Enabled, read by the service).
         var relay = TTNetRelayService.Instance;
         relay.SendAsync = SendDirectAsync;
-        relay.GetLocalTtid = () => LocalTtid;
         relay.GetIsSessionLeader = () => IsLocalSessionLeader;
         relay.Configure(ListenPort, _cfg.Pro.Relay);
         var router = TTMessageRouter.Instance;
