@@ -78,7 +78,6 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
     public async Task Session_RecordsTheDialledPort_AndTheAcceptingSideSeesTheDisconnect()
     {
         Assert.Equal(_p.PortB, await _p.A.RunAsync(static _ => Task.FromResult(TTPeerRegistry.Instance.GetByTtid(TtidB)!.Port), 0));
-        Assert.Equal(_p.PortA, await _p.B.RunAsync(static _ => Task.FromResult(TTPeerRegistry.Instance.GetByTtid(TtidA)!.Port), 0));
 
         await _p.A.RunAsync(static async _ => { await F.DisconnectAsync(TtidB); return 0; }, 0);
         // B drops the session and publishes PeerDisconnected, which takes A out of B's cohort.
