@@ -34,18 +34,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
     {
         if (F.Status != TTNetStatus.Ready)
         {
-            await TTNetConfigStore.Instance.UpdateAsync(c =>
-            {
-                c.Advanced.ListenPort = Loopback.FreePort();
-                c.Discovery.MdnsEnabled = false;
-                c.Discovery.LocalPipeEnabled = false;
-                c.Security.AutoTrustLanPeers = false;
-                // Pro parts start, but none sends multicast/SSDP, scans a subnet or races a fixed address.
-                c.Pro.Connection.UpnpMappingEnabled = false;
-                c.Pro.Connection.CandidatePoolEnabled = false;
-                c.Pro.Discovery.SsdpEnabled = false;
-                c.Pro.Discovery.AdaptiveScanEnabled = false;
-            }).WaitAsync(TimeSpan.FromSeconds(10));
+            await TTNetConfigStore.Instance.UpdateAsync(KeepToLoopback).WaitAsync(TimeSpan.FromSeconds(10));
             await F.StartAsync().WaitAsync(TimeSpan.FromSeconds(10));
         }
         Assert.Equal(TTNetStatus.Ready, F.Status);
@@ -55,6 +44,19 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         Assert.Equal(F.LocalTtid, hello.GetProperty("srcTtid").GetString());
         await _peer.SendAsync(2, new { ttid = PeerTtid, displayName = "Peer B", ttNetPort = _peer.Port, ttNetVer = 1 });
         for (int i = 0; i < 50 && !F.GetConnectedPeers().Contains(PeerTtid); i++) await Task.Delay(50);
+    }
+
+    /// <summary>A free loopback port; LAN discovery off. Pro parts start, but none sends multicast/SSDP, scans a subnet or races a fixed address.</summary>
+    internal static void KeepToLoopback(TTNetConfig c)
+    {
+        c.Advanced.ListenPort = Loopback.FreePort();
+        c.Discovery.MdnsEnabled = false;
+        c.Discovery.LocalPipeEnabled = false;
+        c.Security.AutoTrustLanPeers = false;
+        c.Pro.Connection.UpnpMappingEnabled = false;
+        c.Pro.Connection.CandidatePoolEnabled = false;
+        c.Pro.Discovery.SsdpEnabled = false;
+        c.Pro.Discovery.AdaptiveScanEnabled = false;
     }
 
     public async Task DisposeAsync()
@@ -261,12 +263,15 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         private readonly HttpListener _http = new();
         private readonly List<JsonElement> _seen = new();
         private WebSocket? _ws;
-        public int Port { get; } = Loopback.FreePort();
+        public int Port { get; private set; }
 
-        public LoopbackPeer(string ttid) { _ttid = ttid; _http.Prefixes.Add($"http://127.0.0.1:{Port}/ttnet/"); }
+        public LoopbackPeer(string ttid) => _ttid = ttid;
 
         public void Start()
         {
+            // The port is taken just before listening: the facade's own start binds free ports too.
+            Port = Loopback.FreePort();
+            _http.Prefixes.Add($"http://127.0.0.1:{Port}/ttnet/");
             _http.Start();
             _ = Task.Run(async () =>
             {

@@ -162,14 +162,7 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
         await TTNetConfigStore.Instance.UpdateAsync(c =>
         {
             c.LocalTtid = ttid;
-            c.Advanced.ListenPort = Loopback.FreePort();
-            c.Discovery.MdnsEnabled = false;
-            c.Discovery.LocalPipeEnabled = false;
-            c.Security.AutoTrustLanPeers = false;
-            c.Pro.Connection.UpnpMappingEnabled = false;
-            c.Pro.Connection.CandidatePoolEnabled = false;
-            c.Pro.Discovery.SsdpEnabled = false;
-            c.Pro.Discovery.AdaptiveScanEnabled = false;
+            TTNetFacadeTests.KeepToLoopback(c);
             c.Pro.Health.HealthProbeIntervalMs = 1000;
         });
         await F.StartAsync();

@@ -432,9 +432,9 @@ public sealed class TTNetFacade : IAsyncDisposable
         _transports[key] = t;
         t.MessageReceived += (sender, e) =>
         {
-            if (!string.IsNullOrEmpty(e.SrcTtid) && !_transports.ContainsKey(e.SrcTtid))
+            // Re-keyed only while it still holds its key: a detached (disconnected) transport is never put back.
+            if (!string.IsNullOrEmpty(e.SrcTtid) && !_transports.ContainsKey(e.SrcTtid) && _transports.TryRemove(new(key, t)))
             {
-                _transports.TryRemove(key, out _);
                 _transports[e.SrcTtid] = t;
                 key = e.SrcTtid;
             }
