@@ -690,6 +690,8 @@ public partial class SettingsWindow : Window
 
         // 发送预设
         UnitySettingsBridge.Instance.PushResolutionPreset(entry);
+        if (AppState.Instance.ResolutionPresetIndex != entry.Index)
+            BRINOTRO.TrayTool.TTNet.Sync.TTNetCohortParamSyncService.Instance.NotifyResolutionChanged(entry.Index);
 
         // 超时兜底：5 秒内未收到 ACK 则恢复按钮，不阻塞 UI
         var timer = new System.Windows.Threading.DispatcherTimer

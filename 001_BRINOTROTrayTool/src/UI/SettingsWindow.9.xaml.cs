@@ -287,6 +287,11 @@ namespace BRINOTRO.TrayTool.UI
             // detected afterwards.
             int prevIpcPort = cfg.Unity.IpcPort;
             bool prevUsePipe = cfg.Unity.UseNamedPipe;
+            // The values the cohort is told of when this save changes them.
+            var (hk, us) = (cfg.Hotkeys, cfg.UnityUserSettings);
+            var prevHotkeys = (hk.BossKey, hk.MuteKey, hk.NextSkinKey, hk.SettingsKey, hk.PassThroughKey);
+            bool prevClickThrough = us.GlobalClickThrough;
+            var prevDisplay = (us.CharacterScale, us.CharacterOffsetX, us.CharacterOffsetY, us.MouseFollowMode);
 
             await ConfigurationManager.Instance.UpdateAsync(newCfg =>
             {
@@ -330,6 +335,16 @@ namespace BRINOTRO.TrayTool.UI
                 Logger.Info($"[Settings] IPC 端点已变更  port: {prevIpcPort}→{newPort}  pipe: {prevUsePipe}→{newUsePipe}", nameof(ApplyAndSaveAsync));
                 IpcClient.Instance.UpdateEndpoint(newEndpoint);
             }
+
+            // 告知 Cohort 其他实例
+            var sync = BRINOTRO.TrayTool.TTNet.Sync.TTNetCohortParamSyncService.Instance;
+            (hk, us) = (updatedCfg.Hotkeys, updatedCfg.UnityUserSettings);
+            if ((hk.BossKey, hk.MuteKey, hk.NextSkinKey, hk.SettingsKey, hk.PassThroughKey) != prevHotkeys)
+                sync.NotifyHotkeysChanged(hk);
+            if (us.GlobalClickThrough != prevClickThrough)
+                sync.NotifyClickThroughChanged(us.GlobalClickThrough);
+            if ((us.CharacterScale, us.CharacterOffsetX, us.CharacterOffsetY, us.MouseFollowMode) != prevDisplay)
+                sync.NotifyCharacterDisplayChanged(us);
 
             // 推送设置到 Unity
             if (_unityDirty)
