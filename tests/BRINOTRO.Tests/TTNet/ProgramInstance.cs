@@ -6,12 +6,12 @@ namespace BRINOTRO.Tests.TTNet;
 /// <summary>
 /// Another instance of the program inside this process: the tray assembly and these tests loaded once more
 /// in their own load context, so its singletons (facade, config store, registry, cohort...) are its own.
-/// The tests' module initializer runs again there and gives the instance its own config folders; they are
+/// The tests' module initializer runs again there and gives the instance its own config and temp folders; they are
 /// the process's folders while the instance runs a step (tests run one at a time).
 /// </summary>
 public sealed class ProgramInstance : AssemblyLoadContext
 {
-    private static readonly string[] FolderVars = { "XDG_DATA_HOME", "XDG_CONFIG_HOME" };
+    private static readonly string[] FolderVars = { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "TMPDIR" };
     private readonly Assembly _tests;
     private string?[]? _folders;
 

@@ -2,12 +2,15 @@ using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.TTNet;
 using BRINOTRO.TrayTool.TTNet.Config;
+using BRINOTRO.TrayTool.TTNet.Events;
 using BRINOTRO.TrayTool.TTNet.Facade;
+using BRINOTRO.TrayTool.TTNet.Plus.Relay;
 using BRINOTRO.TrayTool.TTNet.Plus.Signal;
 using BRINOTRO.TrayTool.TTNet.Pro;
 using BRINOTRO.TrayTool.TTNet.Pro.Authority;
 using BRINOTRO.TrayTool.TTNet.Pro.Connection;
 using BRINOTRO.TrayTool.TTNet.Registry;
+using BRINOTRO.TrayTool.TTNet.Security;
 using BRINOTRO.TrayTool.TTNet.Social;
 using BRINOTRO.TrayTool.TTNet.Sync;
 using Xunit;
@@ -32,8 +35,8 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
 
         public async Task InitializeAsync()
         {
-            PortA = await A.RunAsync(StartAsync, TtidA);
-            PortB = await B.RunAsync(StartAsync, TtidB);
+            PortA = await A.RunAsync(StartAsync, (TtidA, false));
+            PortB = await B.RunAsync(StartAsync, (TtidB, false));
         }
 
         public async Task DisposeAsync()
@@ -60,34 +63,52 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
     }
 
     [Fact]
-    public async Task FirstStart_PassesItsConfigChecks_AndKeepsTheUserSettingOnRestart()
+    public async Task FirstStart_PassesItsConfigChecks_TheLeaderRunsTheRelay_AndKeepsTheUserSettingOnRestart()
     {
-        var (core03, core04, autoTrustAfterRestart) = await _p.B.RunAsync(static async _ =>
+        var (core03, core04, relayOnLeader, autoTrustAfterRestart) = await _p.A.RunAsync(static async _ =>
         {
+            Assert.True(await Loopback.WaitUntilAsync(() => F.IsLocalSessionLeader && F.GetCohortMemberCount() == 2));
             var report = await TTNetProSelfTest.Instance.RunAllAsync().WaitAsync(TimeSpan.FromSeconds(60));
             await TTNetConfigStore.Instance.ReloadAsync(); // what the next start loads
-            return (report.Items.Single(i => i.TestId == "CORE-03").Passed, report.Items.Single(i => i.TestId == "CORE-04").Passed,
-                (await TTNetConfigStore.Instance.GetAsync()).Security.AutoTrustLanPeers);
+            bool Passed(string id) => report.Items.Single(i => i.TestId == id).Passed;
+            return (Passed("CORE-03"), Passed("CORE-04"), Passed("S2-05"), (await TTNetConfigStore.Instance.GetAsync()).Security.AutoTrustLanPeers);
         }, 0);
         Assert.True(core03);
         Assert.True(core04);
+        Assert.True(relayOnLeader); // elected after start, the leader starts its relay server
         Assert.False(autoTrustAfterRestart);
     }
 
     [Fact]
-    public async Task Session_RecordsTheDialledPort_AndTheAcceptingSideSeesTheDisconnect()
+    public async Task Session_RecordsTheDialledPort_AndTheAcceptingSideSeesTheDisconnect_TheRelayServerFollowsTheLead()
     {
         Assert.Equal(_p.PortB, await _p.A.RunAsync(static _ => Task.FromResult(TTPeerRegistry.Instance.GetByTtid(TtidB)!.Port), 0));
 
         await _p.A.RunAsync(static async _ => { await F.DisconnectAsync(TtidB); return 0; }, 0);
-        // B drops the session and publishes PeerDisconnected, which takes A out of B's cohort.
+        // B drops the session and publishes PeerDisconnected, which takes A out of B's cohort: alone, B leads.
         Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() =>
-            F.GetConnectedPeers().Count == 0 && F.GetCohortMemberCount() == 1), 0));
+            F.GetConnectedPeers().Count == 0 && F.GetCohortMemberCount() == 1 && TTNetRelayService.Instance.IsRelayServerRunning), 0));
+        await InitializeAsync(); // A is back and leads again
+        Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() =>
+            F.SessionLeaderTtid == TtidA && !TTNetRelayService.Instance.IsRelayServerRunning), 0));
     }
 
     [Fact]
     public async Task Pairing_MovesPeersThroughTheirStates_AndExactlyOneInstanceIsPrimary()
     {
+        // A wrong PIN typed on A ends the first pairing: each side takes the other back to Discovered.
+        Assert.True(await _p.A.RunAsync(static async _ =>
+        {
+            var asked = new TaskCompletionSource();
+            using var sub = TTNetEventBus.Instance.Subscribe<PairingRequestedEvent>(e => asked.TrySetResult());
+            Assert.True(await F.InitiatePairingAsync(TtidB, "B"));
+            await asked.Task.WaitAsync(TimeSpan.FromSeconds(10)); // A shows the PIN and waits for the user
+            var pin = TTPairingService.Instance.GetDisplayPin(TtidB);
+            await F.ConfirmPairingAsync(TtidB, true, pin == "000000" ? "111111" : "000000");
+            return await Loopback.WaitUntilAsync(() => State(TtidB) == TTNodeState.Discovered);
+        }, 0));
+        Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidA) == TTNodeState.Discovered), 0));
+
         Assert.True(await _p.A.RunAsync(static _ => F.InitiatePairingAsync(TtidB, "B"), 0));
         Assert.True(await _p.A.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidB) == TTNodeState.Pairing), 0));
         Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidA) == TTNodeState.Pairing), 0));
@@ -151,18 +172,38 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
             TTNetProPathHealthMonitor.Instance.GetSnapshot(TtidB)?.LastRttMs >= 0, 30_000), 0));
     }
 
+    [Fact]
+    public async Task LocalPipe_TheInstanceStartedSecond_DialsTheFirst()
+    {
+        // Two more instances with the local pipe on (a socket under this run's temp folder) and every other discovery off.
+        var (c, d) = (new ProgramInstance(), new ProgramInstance());
+        try
+        {
+            await c.RunAsync(StartAsync, (TtidA, true));
+            await d.RunAsync(StartAsync, (TtidB, true));
+            Assert.True(await d.RunAsync(static _ => Loopback.WaitUntilAsync(() => F.GetConnectedPeers().Contains(TtidA)), 0));
+            Assert.True(await c.RunAsync(static _ => Loopback.WaitUntilAsync(() => F.GetConnectedPeers().Contains(TtidB)), 0));
+        }
+        finally
+        {
+            await d.RunAsync(StopAsync, 0);
+            await c.RunAsync(StopAsync, 0);
+        }
+    }
+
     private static TTNetFacade F => TTNetFacade.Instance;
 
     private static TTNodeState? State(string ttid) => TTPeerRegistry.Instance.GetByTtid(ttid)?.State;
 
     /// <summary>A first start: the config file is created, set as the user would, and the facade started.</summary>
-    private static async Task<int> StartAsync(string ttid)
+    private static async Task<int> StartAsync((string Ttid, bool LocalPipe) me)
     {
         _ = Constants.AppDataDir; // this instance's folders are resolved now, while they are the process's
         await TTNetConfigStore.Instance.UpdateAsync(c =>
         {
-            c.LocalTtid = ttid;
+            c.LocalTtid = me.Ttid;
             TTNetFacadeTests.KeepToLoopback(c);
+            c.Discovery.LocalPipeEnabled = me.LocalPipe;
             c.Pro.Health.HealthProbeIntervalMs = 1000;
         });
         await F.StartAsync();

@@ -116,13 +116,12 @@ public sealed class TTNetFacade : IAsyncDisposable
             _heartbeat = new TTHeartbeatManager(LocalTtid, TTPeerRegistry.Instance, FindTransport);
             await _heartbeat.StartAsync(_cfg.Sync, _cts.Token).ConfigureAwait(false);
             await TTManualPeerConnector.Instance.StartAsync(_cfg.Discovery, _cts.Token).ConfigureAwait(false);
-            // Discovered peers (mDNS, pairing wizard, cohort) are dialled unless a session exists.
-            _subs.Add(TTNetEventBus.Instance.Subscribe<NodeDiscoveredEvent>(e =>
+            // Discovered peers (mDNS, pairing wizard, cohort) are dialled unless a session exists; an instance
+            // on this machine found over the local pipe is dialled by the one that registered with it.
+            _subs.Add(TTNetEventBus.Instance.Subscribe<NodeDiscoveredEvent>(e => Dial(e.Ttid, e.IpAddress, e.Port)));
+            _subs.Add(TTNetEventBus.Instance.Subscribe<LocalInstanceDiscoveredEvent>(e =>
             {
-                if (e.Ttid == LocalTtid || e.Port <= 0 || string.IsNullOrEmpty(e.IpAddress) || FindTransport(e.Ttid) != null) return;
-                _ = ConnectAsync(e.Ttid, e.IpAddress, e.Port).ContinueWith(t =>
-                    TTNetLogger.Warning(TTNetTag.Facade, $"[Facade] Dial {e.IpAddress}:{e.Port} failed: {t.Exception?.InnerException?.Message}"),
-                    TaskContinuationOptions.OnlyOnFaulted);
+                if (!e.IAmPrimary) Dial(e.LocalTtid, "127.0.0.1", e.ListenPort);
             }));
             if (_cfg.Discovery.MdnsEnabled)
             {
@@ -282,8 +281,19 @@ public sealed class TTNetFacade : IAsyncDisposable
         router.Register(TTNetMessageType.RelayAccept, (s, raw, _) => { relay.HandleRelayAccept(s, raw); return Task.CompletedTask; });
         router.Register(TTNetMessageType.RelayReject, (s, raw, _) => { relay.HandleRelayReject(s, raw); return Task.CompletedTask; });
         await relay.StartAsync(LocalTtid, ct).ConfigureAwait(false);
+        // The relay server runs on the session leader only: when that changes, the relay starts again and reads it anew.
+        _subs.Add(bus.Subscribe<CohortSessionLeaderChangedEvent>(e =>
+        {
+            if (e.IsLocalNode != relay.IsRelayServerRunning) _ = RestartRelayAsync(ct);
+        }));
         _services.AddRange(new IAsyncDisposable[] { bridge, TTNetProCoCohortSessionLeaderBridge.Instance,
             TTNetProCoCohortPersistenceService.Instance, TTNetAqcService.Instance, health, hub, relay });
+    }
+
+    private async Task RestartRelayAsync(CancellationToken ct)
+    {
+        await TTNetRelayService.Instance.DisposeAsync().ConfigureAwait(false);
+        if (!ct.IsCancellationRequested) await TTNetRelayService.Instance.StartAsync(LocalTtid, ct).ConfigureAwait(false);
     }
 
     public async Task StopAsync()
@@ -338,6 +348,14 @@ public sealed class TTNetFacade : IAsyncDisposable
         t.SetMaxRetries(-1);
         TTNetDiagStore.Instance.RecordConnEvent(ttid, ttid, TTNetConnEventType.Connected, uri);
         await t.SendDirectAsync(Hello(), ct).ConfigureAwait(false);
+    }
+
+    private void Dial(string ttid, string ip, int port)
+    {
+        if (ttid == LocalTtid || port <= 0 || string.IsNullOrEmpty(ip) || FindTransport(ttid) != null) return;
+        _ = ConnectAsync(ttid, ip, port).ContinueWith(t =>
+            TTNetLogger.Warning(TTNetTag.Facade, $"[Facade] Dial {ip}:{port} failed: {t.Exception?.InnerException?.Message}"),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>Sends Hello again on an open session (cohort and handshake monitor hook).</summary>

@@ -551,6 +551,9 @@ public sealed class TTPairingService
     {
         if (_sessions.TryRemove(peerTtid, out var session))
             session.Dispose();
+        // A pairing that ended without success hands the peer back to Discovered (a paired one is past Pairing).
+        if (TTPeerRegistry.Instance.GetByTtid(peerTtid)?.State == TTNodeState.Pairing)
+            _ = TTPeerRegistry.Instance.TransitionStateAsync(peerTtid, TTNodeState.Discovered, "pairing ended");
     }
 
     private static string GenerateNonce()

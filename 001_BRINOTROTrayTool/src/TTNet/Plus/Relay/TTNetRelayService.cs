@@ -828,6 +828,7 @@ public sealed class TTNetRelayService : IAsyncDisposable
         _pending.Clear();
 
         try { _listener?.Stop(); } catch { }
+        _listener = null; // a later start as a non-leader must not report this one as running
         if (_acceptLoopTask != null)
         {
             try
