@@ -63,7 +63,8 @@ public class AgentCliTests
         throw new TimeoutException(input);
     }
 
-    // The skill and workflow fast paths end the task themselves; a workflow that cannot start fails with its note as the error.
+    // The skill and workflow fast paths end the task themselves; a skill whose step fails, or a workflow that cannot
+    // start, fails with its message as the error.
     [Fact]
     public async Task Skill_and_workflow_routed_tasks_reach_a_final_state()
     {
@@ -73,17 +74,23 @@ public class AgentCliTests
         var skill = new SkillScript { SkillId = "test.agent-quick", Title = "quick", TriggerPhrases = { "zzagent qqquick" },
             Steps = { new SkillStep { StepId = "s1", Type = "delay", Value = "10", TimeoutSec = 5 } } };
         SkillRegistry.Instance.Register(skill);
+        var broken = new SkillScript { SkillId = "test.agent-broken", Title = "broken", TriggerPhrases = { "zzagent qqbroken" },
+            Steps = { new SkillStep { StepId = "s1", Type = "launch", TimeoutSec = 5 } } };
+        SkillRegistry.Instance.Register(broken);
         var wf = new WorkflowDefinition { Id = "wfx.only-routed", Name = "wfx",
             Parameters = { new WorkflowParam { Name = "need", Required = true } }, Steps = { new WorkflowStep { Id = "list", Command = "workflow.list" } } };
         Assert.True(WorkflowStore.Instance.Register(wf));
         try
         {
             Assert.Equal("Completed", (await FinalAsync("zzagent qqquick")).GetProperty("state").GetString());
+            var skillFailed = await FinalAsync("zzagent qqbroken");
+            Assert.Equal("Failed", skillFailed.GetProperty("state").GetString());
+            Assert.Contains("launch: target 为空", skillFailed.GetProperty("error").GetString());
             Assert.Equal("Completed", (await FinalAsync(wf.Id + " need=1")).GetProperty("state").GetString());
             var failed = await FinalAsync(wf.Id);
             Assert.Equal("Failed", failed.GetProperty("state").GetString());
             Assert.Contains(wf.Name, failed.GetProperty("error").GetString());
         }
-        finally { SkillRegistry.Instance.Unregister(skill.SkillId); WorkflowStore.Instance.Remove(wf.Id); }
+        finally { SkillRegistry.Instance.Unregister(skill.SkillId); SkillRegistry.Instance.Unregister(broken.SkillId); WorkflowStore.Instance.Remove(wf.Id); }
     }
 }

@@ -112,11 +112,12 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
                 skillPlugin.SetContext(taskId);
                 var skillResult = await skillPlugin.ExecuteSkillAsync(skillMatch.SkillId, "{}", taskCt);
                 taskCt.ThrowIfCancellationRequested(); // the plugin turns a cancel into text: report it as Cancelled
-                AgentEventEmitter.Instance.EmitTaskComplete(taskId, true,
-                    skillMatch.Steps.Count, skillMatch.Steps.Count, skillResult, 3, "");
-                UpdateStatus(taskId, AgentTaskState.Completed, skillMatch.Steps.Count, skillMatch.Steps.Count, null);
-                AppState.Instance.AgentCompletedTaskCount++;
-                AppState.Instance.AgentTotalAffectionEarned += 3;
+                var skillOk = skillPlugin.LastResult?.Success == true;
+                var skillDone = skillPlugin.LastResult?.CompletedSteps ?? 0;
+                AgentEventEmitter.Instance.EmitTaskComplete(taskId, skillOk,
+                    skillDone, skillMatch.Steps.Count, skillResult, skillOk ? 3 : 0, "");
+                UpdateStatus(taskId, skillOk ? AgentTaskState.Completed : AgentTaskState.Failed, skillDone, skillMatch.Steps.Count, null, skillOk ? null : skillResult);
+                if (skillOk) { AppState.Instance.AgentCompletedTaskCount++; AppState.Instance.AgentTotalAffectionEarned += 3; }
                 return;
             }
 

@@ -36,6 +36,9 @@ namespace BRINOTRO.TrayTool.Bridge.Plugins
             _currentTaskId = taskId;
         }
 
+        /// <summary>The executor's result of the last ExecuteSkill on this instance; null when the skill did not run to an end.</summary>
+        public SkillExecutionResult? LastResult { get; private set; }
+
         // ================================================================
         // ListSkills
         // ================================================================
@@ -136,6 +139,7 @@ namespace BRINOTRO.TrayTool.Bridge.Plugins
             CancellationToken cancellationToken = default)
         {
             Logger.Info($"[SkillsPlugin] ExecuteSkill  skillId={skillId}  taskId={_currentTaskId}", nameof(ExecuteSkillAsync));
+            LastResult = null;
 
             // 查找技能
             var skill = await SkillRegistry.Instance.FindByIdAsync(skillId, cancellationToken);
@@ -197,6 +201,7 @@ namespace BRINOTRO.TrayTool.Bridge.Plugins
                     paramValues,
                     _currentTaskId,
                     cancellationToken);
+                LastResult = result;
             }
             catch (OperationCanceledException)
             {
