@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using BRINOTRO.Stubs;
 using BRINOTRO.TrayTool.Connectors;
 using BRINOTRO.TrayTool.Connectors.Airi;
@@ -75,6 +77,27 @@ public class ConnectorTests
         server.Start();
         await Until(() => airi.Status == ConnectorStatus.Ready);
         Assert.Equal(2, server.Announced.Count);
+    }
+
+    [Fact]
+    public async Task Airi_told_to_disconnect_while_connecting_stays_disabled()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);   // the backlog accepts; nothing ever answers
+        silent.Start();
+        try
+        {
+            var url = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}";
+            await using var airi = new AiriConnector(new AiriConfig { Enabled = true, BaseUrl = url, ReconnectMaxDelaySec = 1, ConnectTimeoutMs = 1000 });
+            var seen = new List<ConnectorStatus>();
+            airi.StatusChanged += s => { lock (seen) seen.Add(s); };
+            var connecting = airi.ConnectAsync();
+            await Until(() => airi.Status == ConnectorStatus.Connecting);
+            await airi.DisconnectAsync();
+            await connecting.WaitAsync(TimeSpan.FromSeconds(5));
+            await Task.Delay(2500);   // past the first retry's 1 s back-off and its connect timeout
+            lock (seen) Assert.Equal(new[] { ConnectorStatus.Connecting, ConnectorStatus.Error, ConnectorStatus.Disabled }, seen);
+        }
+        finally { silent.Stop(); }
     }
 
     [Fact]

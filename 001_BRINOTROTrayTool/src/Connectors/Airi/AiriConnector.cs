@@ -42,12 +42,16 @@ public sealed class AiriConnector : IExternalConnector
         _cfg = newCfg;
     }
 
-    public async Task ConnectAsync()
+    public Task ConnectAsync() => ConnectAsync(null);
+
+    /// <summary>A retry passes its token: a disconnect taken before the retry got the lock cancels it.</summary>
+    private async Task ConnectAsync(CancellationToken? retry)
     {
         if (!_cfg.Enabled) { SetStatus(ConnectorStatus.Disabled); return; }
         await _lock.WaitAsync();
         try
         {
+            if (retry?.IsCancellationRequested == true) return;
             await CloseClientAsync();
             SetStatus(ConnectorStatus.Connecting);
             // Token mode uses the stored token; e-mail mode uses the session token cached beside it.
@@ -71,10 +75,9 @@ public sealed class AiriConnector : IExternalConnector
 
     public async Task DisconnectAsync()
     {
-        _retryCts.Cancel();
-        _retryCts = new();
+        // Cancelled under the lock, after the close: a retry that a connect in flight or the close started ends here.
         await _lock.WaitAsync();
-        try { await CloseClientAsync(); }
+        try { await CloseClientAsync(); _retryCts.Cancel(); _retryCts = new(); }
         finally { _lock.Release(); }
         SetStatus(ConnectorStatus.Disabled);
     }
@@ -153,7 +156,7 @@ public sealed class AiriConnector : IExternalConnector
         try { await Task.Delay(TimeSpan.FromSeconds(_retrySec), ct); }
         catch (OperationCanceledException) { return; }
         finally { _retrying = 0; }
-        await ConnectAsync();
+        await ConnectAsync(ct);
     }
 
     private async Task CloseClientAsync()
