@@ -109,14 +109,17 @@ public sealed class WorkflowTests : IDisposable
         Assert.False(WorkflowModel.Validate(def).Valid);
     }
 
+    // The command is the one the CLI resolves the line to (a leading flag, the "module action" form), and the refusal is
+    // audited as the gate's own are.
     [Fact]
     public async Task A_step_raised_to_high_risk_waits_for_confirmation()
     {
         var run = await WaitAsync(WorkflowEngine.Instance.Start(Define(
-            new WorkflowStep { Id = "risky", Command = "workflow.list", RiskOverride = "high" }), null, CliSource.Internal));
+            new WorkflowStep { Id = "risky", Command = "-q workflow list", RiskOverride = "high" }), null, CliSource.Internal));
         Assert.Equal(WorkflowRunState.Failed, run.State);
         Assert.Equal(WorkflowStepState.PendingConfirmation, run.Steps[0].State);
         Assert.Contains("[risky] 待确认", run.Error);
+        Assert.Contains(CliAuditLogger.Instance.ReadRecent(500), l => l.Contains("\"phase\":\"Denied\"") && l.Contains("\"cmd\":\"workflow.list\"") && l.Contains("High"));
     }
 
     [Fact]

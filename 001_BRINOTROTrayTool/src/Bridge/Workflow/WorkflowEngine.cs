@@ -216,16 +216,21 @@ public sealed class WorkflowEngine
     private static async Task RunStepAsync(WorkflowStep step, WorkflowStepRun sr, CliSource source, bool confirmed, CancellationToken ct)
     {
         var line = confirmed ? sr.Command + " --yes" : sr.Command;
-        // 步骤级 RiskOverride 高于命令自身风险时，先按该风险走 CLI 闸门的确认提供者
-        var words = (sr.Command.Trim() + " ").Split(' ');
-        var cap = CliCommandRegistry.Instance.AllCapabilities().FirstOrDefault(c => c.CommandId.Equals(words[0], StringComparison.OrdinalIgnoreCase)
-            || c.CommandId.Equals(words[0] + "." + words[1], StringComparison.OrdinalIgnoreCase));
+        // 步骤级 RiskOverride 高于命令自身风险时，先按该风险走 CLI 闸门的确认提供者；命令按 CLI 自己的解析认定，裁决如闸门一样记入审计
+        var inv = CommandParser.Parse(line, source, CliCommandRegistry.Instance.ResolveCommand).Invocation;
+        var cap = CliCommandRegistry.Instance.AllCapabilities().FirstOrDefault(c => c.CommandId == inv?.CommandId);
         CliResult? refused = null;
-        if (Enum.TryParse<CliRiskLevel>(step.RiskOverride, true, out var raised) && cap?.RiskLevel < raised
-            && !await CliCommandRegistry.Instance.SecurityGate.ConfirmProvider.RequestConfirmAsync(
-                new CliInvocation { CommandId = cap.CommandId, RawInput = line, Source = source, AssumeYes = confirmed }, raised, new[] { line }, ct))
-            refused = CliResult.Fail(confirmed ? CliCode.ConfirmRejected : CliCode.ConfirmRequired, cap.CommandId,
-                $"{raised} 风险步骤未获确认" + (confirmed ? "" : "（需 --yes 或交互确认）"));
+        if (Enum.TryParse<CliRiskLevel>(step.RiskOverride, true, out var raised) && cap?.RiskLevel < raised)
+        {
+            var allowed = await CliCommandRegistry.Instance.SecurityGate.ConfirmProvider.RequestConfirmAsync(inv!, raised, new[] { line }, ct);
+            CliAuditLogger.Instance.LogDecision(inv!, raised, allowed, allowed ? "confirmed" : "confirm-denied");
+            if (!allowed)
+            {
+                refused = CliResult.Fail(inv!.AssumeYes ? CliCode.ConfirmRejected : CliCode.ConfirmRequired, cap.CommandId,
+                    $"{raised} 风险步骤未获确认" + (inv.AssumeYes ? "" : "（需 --yes 或交互确认）"));
+                CliAuditLogger.Instance.LogResult(inv, refused);
+            }
+        }
         for (int attempt = 1; attempt <= 1 + Math.Max(0, step.MaxRetries); attempt++)
         {
             sr.Attempt = attempt;

@@ -311,7 +311,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
 
         // --------------------------- 解析辅助 ---------------------------
 
-        private (string id, int consumed, IReadOnlyList<ParamSpec> specs)? ResolveCommand(IReadOnlyList<string> tokens)
+        internal (string id, int consumed, IReadOnlyList<ParamSpec> specs)? ResolveCommand(IReadOnlyList<string> tokens)
         {
             if (tokens.Count == 0) return null;
             var t0 = tokens[0].ToLowerInvariant();
