@@ -621,6 +621,7 @@ public sealed partial class BRINOTROTrayApp : Application
                     BRINOTRO.TrayTool.IPC.IpcClient.Instance, cfg.VcRouter, cfg.Gateway);
                 _voiceInputService.RegisterVcRouter(vcRouter);
                 AppState.Instance.VcRouter = vcRouter;
+                vcRouter.FollowSettings();
 
                 // 注册 WT 命令钩子：先走 WT 路由，无匹配时交回对话通路
                 _voiceInputService.RegisterWtCommandHook(

@@ -267,6 +267,19 @@ public sealed class VcIntentRouter : IDisposable
             $"· ttsEngine={newConfig.TtsEngine} · actionPlan={newConfig.ActionPlanEnabled}");
     }
 
+    /// <summary>
+    /// The running router (the tray's, AppState.VcRouter) follows settings: a tray config change and a tts_config.json
+    /// reload (its TTS engine reads the speaker and keys from there) reconfigure it. Dispose stops it.
+    /// </summary>
+    public void FollowSettings()
+    {
+        ConfigurationManager.Instance.ConfigChanged += OnSettingsChanged;
+        TtsConfigStore.Instance.ConfigReloaded += OnTtsConfigReloaded;
+    }
+
+    private void OnSettingsChanged(TrayConfig cfg) => Reconfigure(cfg.VcRouter, cfg.Gateway);
+    private void OnTtsConfigReloaded(object? sender, TtsConfig _) => OnSettingsChanged(ConfigurationManager.Instance.Current);
+
     // ── Phase 1 命中矩阵 ────────────────────────────────────────────────
 
     /// <summary>
@@ -642,6 +655,8 @@ public sealed class VcIntentRouter : IDisposable
         // Set first so new routes discard immediately; routes already running can still send
         // through the IPC client.
         _disposed = true;
+        ConfigurationManager.Instance.ConfigChanged -= OnSettingsChanged;
+        TtsConfigStore.Instance.ConfigReloaded -= OnTtsConfigReloaded;
         _semantic.Dispose();
         _confirmTracker.Dispose();
         _tts.Dispose();

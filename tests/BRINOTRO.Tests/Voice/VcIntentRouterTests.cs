@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.Json;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.IPC;
@@ -77,14 +78,46 @@ public sealed class VcIntentRouterTests
         }
     }
 
+    private static BaiduTtsEngine BaiduEngineOf(VcIntentRouter router)
+    {
+        object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+        return Assert.IsType<BaiduTtsEngine>(Field(Field(router, "_tts"), "_engine"));
+    }
+
     [Fact]
     public async Task Tts_engine_of_the_router_takes_the_users_tts_config()
     {
         await TtsConfigStore.Instance.UpdateAsync(c => c.BaiduTtsSpeaker = 4);
         using var router = new VcIntentRouter(IpcClient.Instance, new VcRouterConfig { TtsEngine = "baidu" });
-        object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+        Assert.Equal(4, BaiduEngineOf(router).Speaker);
+    }
 
-        var engine = Assert.IsType<BaiduTtsEngine>(Field(Field(router, "_tts"), "_engine"));
-        Assert.Equal(4, engine.Speaker);
+    // The tray's router follows a change of its config section and a reload of tts_config.json.
+    [Fact]
+    public async Task Running_router_follows_a_settings_change_and_a_tts_config_reload()
+    {
+        var cfg = ConfigurationManager.Instance.Current;
+        var before = cfg.VcRouter;
+        using var router = new VcIntentRouter(IpcClient.Instance, cfg.VcRouter, cfg.Gateway);   // as the tray starts it
+        router.FollowSettings();
+        try
+        {
+            var rules = router.RuleCount;
+            await ConfigurationManager.Instance.UpdateAsync(c => c.VcRouter = new VcRouterConfig { TtsEngine = "baidu",
+                CustomRules = [new CustomVcRule { Id = "user.spin", CmdType = "action", CmdName = "spin", Keywords = ["转个圈"] }] });
+            Assert.Equal(rules + 1, router.RuleCount);
+
+            await TtsConfigStore.Instance.LoadAsync();   // watches tts_config.json, as the tray's TTS start does
+            var tts = JsonSerializer.Deserialize<TtsConfig>(JsonSerializer.Serialize(TtsConfigStore.Instance.Current))!;
+            tts.BaiduTtsSpeaker++;
+            var reloaded = new TaskCompletionSource();
+            EventHandler<TtsConfig> onReload = (_, c) => { if (c.BaiduTtsSpeaker == tts.BaiduTtsSpeaker) reloaded.TrySetResult(); };
+            TtsConfigStore.Instance.ConfigReloaded += onReload;
+            File.WriteAllText(Path.Combine(Constants.AppDataDir, "tts_config.json"), JsonSerializer.Serialize(tts));
+            await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            TtsConfigStore.Instance.ConfigReloaded -= onReload;
+            Assert.Equal(tts.BaiduTtsSpeaker, BaiduEngineOf(router).Speaker);
+        }
+        finally { await ConfigurationManager.Instance.UpdateAsync(c => c.VcRouter = before); }
     }
 }
