@@ -107,21 +107,37 @@ public class ChatBotTests
     }
 
     [Fact]
-    public async Task BridgeRule_RelaysAWholeChannelMessageToItsTargetSession()
+    public async Task BridgeRules_RelayAWholeMessageOnce_AndUserOnlyRulesRelayOnlyUserMessages()
     {
         await using var gw = new OcGatewayStub("");
         await StartKernelAsync(gw);
         await MultiOcManager.Instance.InitializeAsync(ConfigurationManager.Instance.Current.SpryClawX!);
-        string from = SessionManager.BuildSessionKey("telegram", "dave"), to = SessionManager.BuildSessionKey("discord", "erin");
+        string from = SessionManager.BuildSessionKey("telegram", "dave"), to = SessionManager.BuildSessionKey("discord", "erin"),
+               userTo = SessionManager.BuildSessionKey("discord", "gina");
         var rule = new BridgeRule { SourceInstanceId = MultiOcManager.PrimaryInstanceId, SessionKeyPattern = $"^{from}$",
                                     TargetInstanceId = MultiOcManager.PrimaryInstanceId, TargetSessionKey = to };
+        var userRule = new BridgeRule { SourceInstanceId = MultiOcManager.PrimaryInstanceId, SessionKeyPattern = $"^{from}$",
+                                        TargetInstanceId = MultiOcManager.PrimaryInstanceId, TargetSessionKey = userTo, UserMessagesOnly = true };
         Assert.True(OcSessionBridge.Instance.AddRule(rule, out var error), error);
+        Assert.True(OcSessionBridge.Instance.AddRule(userRule, out error), error);
+        List<string> Sent(string key) => gw.History(key).Where(m => (string?)m["role"] == "user").Select(m => (string?)m["content"] ?? "").ToList();
         try
         {
             // chat.message_received carries the user's whole message, its content a plain string.
             await gw.InboundAsync(from, "relay this whole message");
-            Assert.True(await Loopback.WaitUntilAsync(() => gw.History(to).Any(m => (string?)m["content"] == "relay this whole message")));
+            Assert.True(await Loopback.WaitUntilAsync(() => Sent(to).Contains("relay this whole message") && Sent(userTo).Count == 1));
+
+            // A reply streams a delta chunk, then its whole final message: relayed once, and not by the user-only rule.
+            Assert.True((await OCWebSocketTransport.Instance.CallAsync("chat.send", new JsonObject { ["sessionKey"] = from, ["message"] = "reply to gina" })).IsSuccess);
+            Assert.True(await Loopback.WaitUntilAsync(() => Sent(to).Contains("echo: reply to gina")));
+            await Task.Delay(1000);
+            Assert.Single(Sent(to), "echo: reply to gina");
+            Assert.Equal(new[] { "relay this whole message" }, Sent(userTo));
         }
-        finally { OcSessionBridge.Instance.RemoveRule(rule.RuleId); await SpryClawXOrchestrator.Instance.StopAsync(); }
+        finally
+        {
+            OcSessionBridge.Instance.RemoveRule(rule.RuleId); OcSessionBridge.Instance.RemoveRule(userRule.RuleId);
+            await SpryClawXOrchestrator.Instance.StopAsync();
+        }
     }
 }

@@ -31,6 +31,8 @@ public sealed class OcSessionBridge : IDisposable
 
     // ---- 最近中继日志（环形缓冲，最多 200 条）----
     private readonly ConcurrentQueue<BridgeRelayLog> _recentLogs = new();
+    // Chunks streamed so far, by source instance and run.
+    private readonly ConcurrentDictionary<string, string> _runChunks = new();
     private const int MaxLogEntries = 200;
 
     // ---- 统计 ----
@@ -154,6 +156,16 @@ public sealed class OcSessionBridge : IDisposable
 
         if (matched.Length == 0) return;
 
+        // A run is relayed once: its whole final message, or the chunks it streamed when the
+        // event that ends it brings no message.
+        var runKey = $"{sourceInstanceId}/{evt.RunId ?? effectiveSessionKey}";
+        if (evt.State == "delta")
+        {
+            if (evt.Chunk != null) _runChunks.AddOrUpdate(runKey, evt.Chunk, (_, s) => s + evt.Chunk);
+            return;
+        }
+        if (evt.IsComplete && _runChunks.TryRemove(runKey, out var streamed)) evt = evt with { Chunk = streamed + evt.Chunk };
+
         // 异步转发（fire-and-forget，不阻塞 EventBus 发布者）
         foreach (var rule in matched)
         {
@@ -195,8 +207,8 @@ public sealed class OcSessionBridge : IDisposable
     private async Task RelayAsync(BridgeRule rule, OcChatMessageEvent evt,
         string sourceInstanceId, string effectiveSessionKey)
     {
-        // 若规则只转发用户消息，过滤掉流式增量事件
-        if (rule.UserMessagesOnly && evt.State != "started")
+        // 若规则只转发用户消息，只留下角色为 user 的整条消息
+        if (rule.UserMessagesOnly && (evt.Message as Protocol.OcRawMessage)?.Role != Protocol.OcChatRole.User)
             return;
 
         try

@@ -357,8 +357,9 @@ namespace BRINOTRO.TrayTool.SpryClaw.Intent
         private void OnChatMessageEventAsync(OcChatMessageEvent e)
         {
             // Only the "started" state is handled. Later states of the same message would
-            // otherwise route it a second time.
-            if (e.State != "started") return; // 只处理消息开始事件
+            // otherwise route it a second time. Replies go out through the primary transport, so
+            // runs of added instances are left to their own gateway.
+            if (e.State != "started" || e.SourceInstanceId != null) return; // 只处理消息开始事件
 
             // 取得会话
             var session = SessionManager.Instance.Get(e.SessionKey ?? "agent:main:main");

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using BRINOTRO.TrayTool.SpryClaw.Infrastructure;
 using BRINOTRO.TrayTool.SpryClaw.Orchestration;
@@ -400,13 +401,14 @@ public sealed class OcInstanceConnector : IAsyncDisposable
                 var chunk = payload?["chunk"]?.GetValue<string>();
                 var runId = payload?["runId"]?.GetValue<string>();
                 var error = payload?["error"]?.GetValue<string>();
+                var message = payload?["message"] is JsonObject m ? m.Deserialize<OcRawMessage>(JsonRpcSerializer.Options) : null;
                 // final, aborted and error all end a run. Any other or missing state is treated as
                 // a partial chunk.
                 var isComplete = state == "final" || state == "aborted" || state == "error";
                 // The instance id is attached so subscribers can tell remote streams apart from
                 // the primary one.
                 EventBus.Instance.Publish(new OcChatMessageEvent(
-                    sessionKey, runId, chunk, null, isComplete, state, error, null, SourceInstanceId: Config.InstanceId));
+                    sessionKey, runId, chunk, message, isComplete, state, error, null, SourceInstanceId: Config.InstanceId));
             }
             catch (Exception ex)
             {
