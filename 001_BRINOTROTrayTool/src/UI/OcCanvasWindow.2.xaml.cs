@@ -362,9 +362,10 @@ public partial class OcCanvasWindow : Window
             return;
         }
 
-        OcCanvasViewModel.Instance.RemoveEdge(edgeId);
+        OcCanvasViewModel.Instance.RemoveEdge(edgeId, record: true);
         _selectedEdgeId = null;
         BtnDeleteEdge.IsEnabled = false;
+        UpdateUndoRedoButtons();
         OcCanvasViewModel.Instance.SaveLayoutAsync(
             CanvasTranslate.X, CanvasTranslate.Y, CanvasScale.ScaleX);
         TxtStatusBar.Text = $"连线已删除  Ctrl+Z 可撤销";

@@ -446,7 +446,8 @@ public partial class OcCanvasWindow
             Condition      = condition,
         };
 
-        OcCanvasViewModel.Instance.AddEdge(edge);
+        OcCanvasViewModel.Instance.AddEdge(edge, record: true);
+        UpdateUndoRedoButtons();
         OcCanvasViewModel.Instance.SaveLayoutAsync(
             CanvasTranslate.X, CanvasTranslate.Y, CanvasScale.ScaleX);
 

@@ -112,29 +112,54 @@ public sealed class CanvasTests
         Assert.True(Vm.CanRedo);
         Assert.True(Vm.Redo());
         Assert.False(Present());
-        Vm.ClearHistory();
+
+        // A remote-instance node (placed as the window syncs them) comes back too.
+        var remote = new CanvasNodeVm { NodeId = "remote-" + Guid.NewGuid().ToString("N"), NodeType = CanvasNodeType.RemoteOcInstance };
+        try
+        {
+            Vm.SyncSpecialNodes(new[] { remote }, CanvasNodeType.RemoteOcInstance);
+            Vm.RemoveNode(remote.NodeId);
+            Assert.True(Vm.Undo());
+            Assert.Contains(Vm.GetNodes(), n => n.NodeId == remote.NodeId);
+        }
+        finally
+        {
+            Vm.SyncSpecialNodes(Array.Empty<CanvasNodeVm>(), CanvasNodeType.RemoteOcInstance);
+            Vm.ClearHistory();
+        }
     }
 
     [Fact]
-    public void Adding_and_removing_an_edge_undoes_and_redoes()
+    public void Only_the_users_edge_edits_undo_and_redo()
     {
+        Vm.ClearHistory();
         var edge = new OcCanvasEdge { EdgeType = EdgeType.DataFlow, SourceNodeId = "a" + Guid.NewGuid().ToString("N"), TargetNodeId = "b" };
-        bool Present() => Vm.GetEdges().Any(e => e.EdgeId == edge.EdgeId);
+        // The window's own edge, as a spawned session or the demo canvas adds it.
+        var own = new OcCanvasEdge { EdgeType = EdgeType.BelongsTo, SourceNodeId = "c" + Guid.NewGuid().ToString("N"), TargetNodeId = "session-c" };
+        bool Present(OcCanvasEdge e) => Vm.GetEdges().Any(x => x.EdgeId == e.EdgeId);
         try
         {
-            Vm.AddEdge(edge);
+            Vm.AddEdge(edge, record: true);
+            Vm.AddEdge(own);
             Assert.True(Vm.Undo());
-            Assert.False(Present());
+            Assert.False(Present(edge));
+            Assert.True(Present(own));
+            Vm.RemoveEdge(own.EdgeId);
             Assert.True(Vm.Redo());
-            Assert.True(Present());
+            Assert.True(Present(edge));
 
-            Vm.RemoveEdge(edge.EdgeId);
+            Vm.RemoveEdge(edge.EdgeId, record: true);
             Assert.True(Vm.Undo());
-            Assert.True(Present());
+            Assert.True(Present(edge));
+            // Only the user's add is left to undo.
+            Assert.True(Vm.Undo());
+            Assert.False(Present(edge));
+            Assert.False(Vm.CanUndo);
         }
         finally
         {
             Vm.RemoveEdge(edge.EdgeId);
+            Vm.RemoveEdge(own.EdgeId);
             Vm.ClearHistory();
         }
     }

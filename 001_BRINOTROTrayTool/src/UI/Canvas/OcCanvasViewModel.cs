@@ -63,9 +63,9 @@ public sealed class OcCanvasViewModel
 
     /// <summary>
     /// Adds an edge. Prevents duplicate (same source + target + type).
-    /// Fires <see cref="EdgesChanged"/> after single-pass.
+    /// Fires <see cref="EdgesChanged"/> after single-pass. Only the user's own edits pass record.
     /// </summary>
-    public void AddEdge(OcCanvasEdge edge)
+    public void AddEdge(OcCanvasEdge edge, bool record = false)
     {
         IReadOnlyList<OcCanvasEdge> edges;
 
@@ -83,16 +83,16 @@ public sealed class OcCanvasViewModel
             edges = _edges.ToList();
         }
 
-        _undoHistory.Push(new AddEdgeOperation(edge, this));
+        if (record) _undoHistory.Push(new AddEdgeOperation(edge, this));
         // Handlers get a copy taken inside the lock, so they may call back into this class without
         // deadlocking.
         EdgesChanged?.Invoke(edges);
     }
 
     /// <summary>
-    /// Removes an edge by its unique ID.
+    /// Removes an edge by its unique ID. Only the user's own edits pass record.
     /// </summary>
-    public void RemoveEdge(string edgeId)
+    public void RemoveEdge(string edgeId, bool record = false)
     {
         IReadOnlyList<OcCanvasEdge> edges;
         OcCanvasEdge? removed;
@@ -105,7 +105,7 @@ public sealed class OcCanvasViewModel
             edges = _edges.ToList();
         }
 
-        if (removed != null) _undoHistory.Push(new RemoveEdgeOperation(removed, this));
+        if (removed != null && record) _undoHistory.Push(new RemoveEdgeOperation(removed, this));
         EdgesChanged?.Invoke(edges);
     }
 
@@ -247,12 +247,12 @@ public sealed class OcCanvasViewModel
     public event Action<IReadOnlyList<CanvasNodeVm>>? TempNodesChanged;
 
     /// <summary>
-    /// Adds a router node to the canvas.
+    /// Adds a router node to the canvas; anyType re-adds a removed node of any type (undo).
     /// </summary>
-    public void AddRouterNode(CanvasNodeVm routerNode)
+    public void AddRouterNode(CanvasNodeVm routerNode, bool anyType = false)
     {
-        // Non-router nodes are ignored without an event or an undo entry.
-        if (routerNode.NodeType != CanvasNodeType.Router) return;
+        // Otherwise non-router nodes are ignored without an event or an undo entry.
+        if (!anyType && routerNode.NodeType != CanvasNodeType.Router) return;
 
         IReadOnlyList<CanvasNodeVm> nodes;
 
@@ -873,5 +873,5 @@ internal sealed class RemoveNodeOperation : ICanvasOperation
     }
 
     public void Do() => _vm.RemoveNode(_node.NodeId);
-    public void Undo() => _vm.AddRouterNode(_node);
+    public void Undo() => _vm.AddRouterNode(_node, anyType: true);
 }
