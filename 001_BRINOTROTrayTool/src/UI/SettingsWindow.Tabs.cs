@@ -127,17 +127,24 @@ public partial class SettingsWindow
 
     private void BtnRefreshCalibStatus_Click(object sender, RoutedEventArgs e) => LoadCalibTab();
 
-    // The Cubit.bar settings page, on the plug-in's own settings file and library database.
-    private void AddCubitBarTab()
+    // The Cubit.bar settings page, on the plug-in's own settings file and library database; its content
+    // is filled in once both are loaded, without blocking the UI thread (the tab is taken out if they fail).
+    private async void AddCubitBarTab()
     {
         var settingsStore = new CubitBarSettingsStore();
         var store = new CubitBarStore();
-        store.InitializeAsync().GetAwaiter().GetResult();
         Closed += (_, _) => store.Dispose();
-        MainTabs.Items.Add(new TabItem
+        var tab = new TabItem { Header = "Cubit.bar" };
+        MainTabs.Items.Add(tab);
+        try
         {
-            Header = "Cubit.bar",
-            Content = new CubitSettingsView(settingsStore.LoadAsync().GetAwaiter().GetResult(), settingsStore, store),
-        });
+            await store.InitializeAsync();
+            tab.Content = new CubitSettingsView(await settingsStore.LoadAsync(), settingsStore, store);
+        }
+        catch (Exception ex)
+        {
+            MainTabs.Items.Remove(tab);
+            Utils.Logger.Warning($"[Settings] Cubit.bar Tab 添加失败（非致命）: {ex.Message}");
+        }
     }
 }

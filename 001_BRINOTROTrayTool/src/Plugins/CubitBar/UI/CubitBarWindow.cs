@@ -23,10 +23,13 @@ internal sealed class CubitBarWindow : Window
         Title = "Cubit.bar";
         Width = CubitBarConstants.DefaultWidth; Height = CubitBarConstants.DefaultHeight;
         MinWidth = CubitBarConstants.MinWidth; MinHeight = CubitBarConstants.MinHeight;
-        _settings = _settingsStore.LoadAsync().GetAwaiter().GetResult();
+        // Loaded on the thread pool: the store's awaits would otherwise wait for this blocked UI thread.
+        _settings = Task.Run(_settingsStore.LoadAsync).GetAwaiter().GetResult();
         XmpView = new XmpPlayView(library, store, _settings);
         MainTabs.Items.Add(new TabItem { Header = "XMP Play", Content = XmpView });
-        MainTabs.Items.Add(new TabItem { Header = "xTV", Content = new XtvWallView() });
+        var xtv = new XtvWallView();
+        xtv.GameLaunchRequested += (_, gameId) => _ = CubitBarPlugin.Instance.LaunchGameFromBarAsync(gameId);
+        MainTabs.Items.Add(new TabItem { Header = "xTV", Content = xtv });
         MainTabs.Items.Add(new TabItem { Header = "3P Live", Content = new Game3pLiveView() });
         MainTabs.Items.Add(new TabItem { Header = "设置", Content = new CubitSettingsView(_settings, _settingsStore, store) });
         var diag = new CubitBarDiagPanel();

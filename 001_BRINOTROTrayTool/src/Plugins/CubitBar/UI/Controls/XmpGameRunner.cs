@@ -49,6 +49,7 @@ internal sealed class XmpGameRunner : UserControl
         _paramsHost.Content = _params;
         core.Navigate(game.PlayUrl);
         RecordingService.Instance.AttachWebView(core);
+        CubitBarDiagSink.SetWebView(core);
     }
 
     /// <summary>浮层打开时暂停游戏并隐藏 WebView（HWND 盖住浮层），关闭时恢复。</summary>
