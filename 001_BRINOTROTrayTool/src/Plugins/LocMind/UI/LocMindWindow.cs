@@ -2,13 +2,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Media;
 using BRINOTRO.LocMind.Core;
 using BRINOTRO.LocMind.Models;
 using BRINOTRO.LocMind.Persona;
 
 namespace BRINOTRO.LocMind.UI;
 
-/// <summary>本地模型中枢窗口：左侧页签（NavItems 经 NavigateCommand 切页），右侧页标题、状态与一键部署 / 启停，下方为当前页（总览推荐、模型库、发现与下载、试聊、设置）。</summary>
+/// <summary>本地模型中枢窗口：左侧页签（NavItems 经 NavigateCommand 切页），右侧页标题、状态、错误与提示、一键部署 / 启停，下方为当前页（总览推荐、模型库、发现与下载、试聊、设置与运行时）；整体按界面缩放。</summary>
 public sealed class LocMindWindow : Window
 {
     private static LocMindWindow? _current;
@@ -35,9 +36,17 @@ public sealed class LocMindWindow : Window
         body.Children.Add(Bound(nameof(LocalMindViewModel.StatusLabel), 14));
         body.Children.Add(Bound(nameof(LocalMindViewModel.StatusDetail), 12));
         body.Children.Add(Bound(nameof(LocalMindViewModel.EndpointText), 12));
-        body.Children.Add(Bound(nameof(LocalMindViewModel.ErrorMessage), 12));
+        var error = Bound(nameof(LocalMindViewModel.ErrorMessage), 12);
+        error.Foreground = Brushes.OrangeRed;
+        body.Children.Add(Page(nameof(LocalMindViewModel.HasError), new UIElement[] { error }, Buttons(null, ("关闭", ViewModel.DismissErrorCommand))));
+        body.Children.Add(Page(nameof(LocalMindViewModel.HasInitError), new UIElement[] { Bound(nameof(LocalMindViewModel.InitError), 12) }, Buttons(null, ("重试", ViewModel.RetryInitCommand))));
+        var toast = Bound(nameof(LocalMindViewModel.ToastText), 12);
+        var toastIsError = new DataTrigger { Binding = new Binding(nameof(LocalMindViewModel.ToastIsError)), Value = true };
+        toastIsError.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.OrangeRed));
+        toast.Style = new Style(typeof(TextBlock)) { Triggers = { toastIsError } };
+        body.Children.Add(Page(nameof(LocalMindViewModel.ToastVisible), Array.Empty<UIElement>(), toast));
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
-        foreach (var (label, cmd) in new[] { ("一键部署", ViewModel.OneClickCommand), ("停止", ViewModel.StopServerCommand), ("刷新", ViewModel.RefreshCommand) })
+        foreach (var (label, cmd) in new[] { ("一键部署", ViewModel.OneClickCommand), ("停止", ViewModel.StopServerCommand), ("重启", ViewModel.RestartServerCommand), ("取消启动", ViewModel.CancelServerCommand), ("复制连接信息", ViewModel.CopyConnectionCommand), ("刷新", ViewModel.RefreshCommand) })
             actions.Children.Add(new Button { Content = label, Command = cmd, Margin = new Thickness(0, 0, 6, 0), Padding = new Thickness(8, 2, 8, 2) });
         body.Children.Add(actions);
 
@@ -109,13 +118,22 @@ public sealed class LocMindWindow : Window
         pages.Children.Add(Page(nameof(LocalMindViewModel.IsChat), Array.Empty<UIElement>(), chat,
             Buttons(null, ("发送", ViewModel.SendChatCommand), ("停止", ViewModel.StopChatCommand), ("清空", ViewModel.ClearChatCommand)),
             Input(nameof(LocalMindViewModel.ChatInput), live: true)));
-        pages.Children.Add(Page(nameof(LocalMindViewModel.IsSettings), Array.Empty<UIElement>(),
+        pages.Children.Add(Page(nameof(LocalMindViewModel.IsSettings), new UIElement[]
+            {
+                Bound(nameof(LocalMindViewModel.RuntimeTitle), 14),
+                Bound(nameof(LocalMindViewModel.RuntimeDetail), 12),
+                Bound(nameof(LocalMindViewModel.RuntimeInstallText), 12),
+                Bound(nameof(LocalMindViewModel.RuntimeUpdateText), 12),
+                Buttons(null, ("安装运行时", ViewModel.InstallRuntimeCommand), ("检查更新", ViewModel.CheckRuntimeUpdateCommand), ("打开运行时目录", ViewModel.OpenRuntimeFolderCommand)),
+                Buttons(null, ("复制诊断信息", ViewModel.CopyDiagnosticsCommand), ("打开日志目录", ViewModel.OpenLogsFolderCommand)),
+            },
             new ScrollViewer { Content = settings }, Buttons(null, ("保存设置", ViewModel.SaveSettingsCommand))));
 
         var root = new DockPanel();
         DockPanel.SetDock(nav, Dock.Left);
         DockPanel.SetDock(body, Dock.Top);
         root.Children.Add(nav); root.Children.Add(body); root.Children.Add(pages);
+        root.SetBinding(LayoutTransformProperty, new Binding(nameof(LocalMindViewModel.UiLayoutTransform)));
         Content = root;
         Loaded += async (_, _) =>
         {
@@ -125,7 +143,7 @@ public sealed class LocMindWindow : Window
         Closed += (_, _) => { ViewModel.Dispose(); _current = null; };
     }
 
-    /// <summary>一页：top 依次靠上，bottom 依次靠下，fill 占满其余；仅在 flag 为 true 时显示。</summary>
+    /// <summary>一页（或一条提示）：top 依次靠上，bottom 依次靠下，fill 占满其余；仅在 flag 为 true 时显示。</summary>
     private static DockPanel Page(string flag, UIElement[] top, UIElement fill, params UIElement[] bottom)
     {
         var page = new DockPanel();
