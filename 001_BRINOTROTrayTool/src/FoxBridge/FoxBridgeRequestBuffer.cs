@@ -115,6 +115,8 @@ internal sealed class RequestBuffer : IDisposable
         _queue.Enqueue(req);
         Interlocked.Increment(ref _enqueueCount);
         FoxBridgeLogger.HttpInfo($"请求已加入缓冲队列（共 {_queue.Count} 条）  path={path}");
+        // The channel may have connected, and found this queue empty, after the caller saw it not ready.
+        if (_router.IsChannelReady) _ = Task.Run(() => FlushAsync());
 
         try
         {

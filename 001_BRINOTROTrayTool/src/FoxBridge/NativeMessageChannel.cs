@@ -255,6 +255,8 @@ internal sealed class NativeMessageChannel : IAsyncDisposable
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
+                // Left open, the waiting instance would still take a relay after this channel stops.
+                pipe?.Dispose();
                 break;
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)

@@ -15,27 +15,27 @@ namespace BRINOTRO.Tests.Bridge;
 [Collection("FoxBridge")]
 public class FoxBridgeTests
 {
-    private static async Task WriteFrameAsync(Stream s, string json)
+    private static async Task WriteFrameAsync(Stream s, string json, CancellationToken ct)
     {
         var payload = Encoding.UTF8.GetBytes(json);
         var head = new byte[4];
         BinaryPrimitives.WriteUInt32LittleEndian(head, (uint)payload.Length);
-        await s.WriteAsync(head);
-        await s.WriteAsync(payload);
-        await s.FlushAsync();
+        await s.WriteAsync(head, ct);
+        await s.WriteAsync(payload, ct);
+        await s.FlushAsync(ct);
     }
 
-    private static async Task<string> ReadFrameAsync(Stream s)
+    private static async Task<string> ReadFrameAsync(Stream s, CancellationToken ct)
     {
         var head = new byte[4];
-        await s.ReadExactlyAsync(head);
+        await s.ReadExactlyAsync(head, ct);
         var payload = new byte[BinaryPrimitives.ReadUInt32LittleEndian(head)];
-        await s.ReadExactlyAsync(payload);
+        await s.ReadExactlyAsync(payload, ct);
         return Encoding.UTF8.GetString(payload);
     }
 
     [Fact]
-    public async Task HttpMcpRequest_TravelsThroughPipeAndRelay_AndTheExtensionAnswerComesBack()
+    public async Task HttpMcpRequest_TravelsThroughPipeAndRelay_AndTheExtensionAnswerComesBack_AndAStoppedServiceTakesNoRelay()
     {
         var svc = FoxBridgeService.Instance;
         var config = FoxBridgeConfig.Default();
@@ -44,15 +44,15 @@ public class FoxBridgeTests
         config.Auth.Token = "fox-test-token";
         var chromeIn = new Pipe();
         var chromeOut = new Pipe();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-        await svc.StartAsync(config);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        await svc.StartAsync(config).WaitAsync(cts.Token);
         Task<int>? relay = null;
         try
         {
             Assert.True(svc.IsStarted, svc.Reporter.GetStatusSummary().ErrorMessage);
             relay = FoxBridgeRelayEntry.RunRelayAsync(cts.Token, chromeIn.Reader.AsStream(), chromeOut.Writer.AsStream());
             // The extension speaks first once its native port opens.
-            await WriteFrameAsync(chromeIn.Writer.AsStream(), """{"type":"hello"}""");
+            await WriteFrameAsync(chromeIn.Writer.AsStream(), """{"type":"hello"}""", cts.Token);
 
             using var http = new HttpClient();
             var url = $"http://127.0.0.1:{config.Port}/mcp";
@@ -66,19 +66,29 @@ public class FoxBridgeTests
                 Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
 
             var pending = http.SendAsync(Request("fox-test-token"), cts.Token);
-            var frame = JsonDocument.Parse(await ReadFrameAsync(chromeOut.Reader.AsStream())).RootElement;
+            var frame = JsonDocument.Parse(await ReadFrameAsync(chromeOut.Reader.AsStream(), cts.Token)).RootElement;
             Assert.Equal("http_request", frame.GetProperty("type").GetString());
             Assert.Equal("/mcp", frame.GetProperty("path").GetString());
             Assert.Equal("tools/call", frame.GetProperty("body").GetProperty("method").GetString());
             var requestId = frame.GetProperty("requestId").GetString();
             await WriteFrameAsync(chromeIn.Writer.AsStream(),
-                JsonSerializer.Serialize(new { requestId, status = 200, body = new { jsonrpc = "2.0", id = 7, result = new { content = new[] { new { type = "text", text = "page body" } } } } }));
+                JsonSerializer.Serialize(new { requestId, status = 200, body = new { jsonrpc = "2.0", id = 7, result = new { content = new[] { new { type = "text", text = "page body" } } } } }), cts.Token);
 
             using var answer = await pending;
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
             Assert.Contains("page body", await answer.Content.ReadAsStringAsync(cts.Token));
             var summary = svc.Reporter.GetStatusSummary();
             Assert.Equal((1, 1, 0), (summary.ToolCallCount, summary.ToolSuccessCount, summary.ToolFailCount));
+
+            // The extension's worker sleeps: its relay ends and the service waits for the next one.
+            chromeIn.Writer.Complete();
+            Assert.Equal(0, await relay.WaitAsync(cts.Token));
+            Assert.True(await Loopback.WaitUntilAsync(() => svc.Status == FoxBridgeStatus.SwAsleep, 10_000));
+            // Stopped, as a restart first stops it, the service leaves no pipe: a relay started then finds no main
+            // instance, instead of attaching to a pipe that the next start does not serve.
+            await svc.StopAsync().WaitAsync(cts.Token);
+            using var gap = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+            Assert.Equal(1, await FoxBridgeRelayEntry.RunRelayAsync(gap.Token, new Pipe().Reader.AsStream(), Stream.Null).WaitAsync(cts.Token));
         }
         finally
         {
@@ -96,16 +106,18 @@ public class FoxBridgeTests
         var config = FoxBridgeConfig.Default();
         config.Port = Loopback.FreePort();
         config.AutoRegisterOnInstall = false;
-        await svc.StartAsync(config);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        await svc.StartAsync(config).WaitAsync(cts.Token);
         try
         {
             var chromeIn = new Pipe();
-            var relay = FoxBridgeRelayEntry.RunRelayAsync(CancellationToken.None, chromeIn.Reader.AsStream(), Stream.Null);
+            var relay = FoxBridgeRelayEntry.RunRelayAsync(cts.Token, chromeIn.Reader.AsStream(), Stream.Null);
             var head = new byte[4];
             BinaryPrimitives.WriteUInt32LittleEndian(head, 10 * 1024 * 1024 + 1);
-            await chromeIn.Writer.WriteAsync(head);
-            // The input stays open: only the size bound can end the relay.
-            Assert.Equal(0, await relay.WaitAsync(TimeSpan.FromSeconds(30)));
+            await chromeIn.Writer.WriteAsync(head, cts.Token);
+            // The input stays open: only the size bound can end the relay before cts does.
+            Assert.Equal(0, await relay.WaitAsync(cts.Token));
+            Assert.False(cts.IsCancellationRequested);
         }
         finally { await svc.StopAsync().WaitAsync(TimeSpan.FromSeconds(20)); }
     }
@@ -115,23 +127,24 @@ public class FoxBridgeTests
     {
         var cm = ConfigurationManager.Instance;
         var svc = FoxBridgeService.Instance;
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         Directory.CreateDirectory(Path.GetDirectoryName(Constants.ConfigFile)!);
-        await File.WriteAllTextAsync(Constants.ConfigFile, """{ "version": "3.4", "foxBridge": null }""");
-        await cm.LoadAsync();
-        await svc.StartAsync(cm);   // the section's default port; whether it binds does not matter here
-        await svc.StopAsync();
+        await File.WriteAllTextAsync(Constants.ConfigFile, """{ "version": "3.4", "foxBridge": null }""", cts.Token);
+        await cm.LoadAsync().WaitAsync(cts.Token);
+        await svc.StartAsync(cm).WaitAsync(cts.Token);   // the section's default port; whether it binds does not matter here
+        await svc.StopAsync().WaitAsync(cts.Token);
         var token = JsonDocument.Parse(File.ReadAllText(Constants.ConfigFile)).RootElement.GetProperty("foxBridge").GetProperty("auth").GetProperty("token").GetString();
         Assert.StartsWith("fbt_", token);
 
         // The next start reads the saved token; a client sends it to the port set in the config.
         var port = Loopback.FreePort();
         cm.Current.FoxBridge!.Port = port;
-        await cm.SaveAsync();
-        await cm.LoadAsync();
+        await cm.SaveAsync().WaitAsync(cts.Token);
+        await cm.LoadAsync().WaitAsync(cts.Token);
         var chromeIn = new Pipe();
         var chromeOut = new Pipe();
-        await svc.StartAsync(cm);
-        var relay = FoxBridgeRelayEntry.RunRelayAsync(CancellationToken.None, chromeIn.Reader.AsStream(), chromeOut.Writer.AsStream());
+        await svc.StartAsync(cm).WaitAsync(cts.Token);
+        var relay = FoxBridgeRelayEntry.RunRelayAsync(cts.Token, chromeIn.Reader.AsStream(), chromeOut.Writer.AsStream());
         try
         {
             Assert.Equal(token, cm.Current.FoxBridge!.Auth.Token);
@@ -139,15 +152,17 @@ public class FoxBridgeTests
             Assert.Contains($"http://127.0.0.1:{port}/mcp", claude);
             Assert.Contains($"Bearer {token}", claude);
 
-            await WriteFrameAsync(chromeIn.Writer.AsStream(), """{"type":"hello"}""");
+            // Sent at once after the relay's first frame, the request may come before the channel connects: it then
+            // waits in the buffer and is replayed when the channel connects.
+            await WriteFrameAsync(chromeIn.Writer.AsStream(), """{"type":"hello"}""", cts.Token);
             using var http = new HttpClient();
             var pending = http.SendAsync(new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{port}/mcp")
             {
                 Content = new StringContent("""{"jsonrpc":"2.0","id":1,"method":"tools/list"}""", Encoding.UTF8, "application/json"),
                 Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) },
-            });
-            var requestId = JsonDocument.Parse(await ReadFrameAsync(chromeOut.Reader.AsStream())).RootElement.GetProperty("requestId").GetString();
-            await WriteFrameAsync(chromeIn.Writer.AsStream(), JsonSerializer.Serialize(new { requestId, status = 200, body = new { jsonrpc = "2.0", id = 1, result = new { } } }));
+            }, cts.Token);
+            var requestId = JsonDocument.Parse(await ReadFrameAsync(chromeOut.Reader.AsStream(), cts.Token)).RootElement.GetProperty("requestId").GetString();
+            await WriteFrameAsync(chromeIn.Writer.AsStream(), JsonSerializer.Serialize(new { requestId, status = 200, body = new { jsonrpc = "2.0", id = 1, result = new { } } }), cts.Token);
             using var answer = await pending;
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
         }
