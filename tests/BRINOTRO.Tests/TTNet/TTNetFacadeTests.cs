@@ -13,6 +13,7 @@ using BRINOTRO.TrayTool.TTNet.Pro;
 using BRINOTRO.TrayTool.TTNet.Pro.Authority;
 using BRINOTRO.TrayTool.TTNet.Pro.Co;
 using BRINOTRO.TrayTool.TTNet.Pro.Discovery;
+using BRINOTRO.TrayTool.TTNet.Registry;
 using BRINOTRO.TrayTool.TTNet.Security;
 using BRINOTRO.TrayTool.TTNet.Social;
 using Xunit;
@@ -46,7 +47,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         for (int i = 0; i < 50 && !F.GetConnectedPeers().Contains(PeerTtid); i++) await Task.Delay(50);
     }
 
-    /// <summary>A free loopback port; LAN discovery off. Pro parts start, but none sends multicast/SSDP, scans a subnet or races a fixed address.</summary>
+    /// <summary>A free loopback port; LAN discovery off. Pro parts start, but none sends multicast/SSDP or scans a subnet; the self-test races a closed loopback port.</summary>
     internal static void KeepToLoopback(TTNetConfig c)
     {
         c.Advanced.ListenPort = Loopback.FreePort();
@@ -54,7 +55,8 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         c.Discovery.LocalPipeEnabled = false;
         c.Security.AutoTrustLanPeers = false;
         c.Pro.Connection.UpnpMappingEnabled = false;
-        c.Pro.Connection.CandidatePoolEnabled = false;
+        c.Pro.Connection.SelfTestUnreachableIp = "127.0.0.1";
+        c.Pro.Connection.SelfTestUnreachablePort = Loopback.FreePort();
         c.Pro.Discovery.SsdpEnabled = false;
         c.Pro.Discovery.AdaptiveScanEnabled = false;
     }
@@ -117,6 +119,20 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         Assert.Equal(rightPin, confirm.GetProperty("confirmed").GetBoolean());
         if (!rightPin)
             Assert.Equal("USER_REJECTED", (await failed.Task.WaitAsync(TimeSpan.FromSeconds(5))).ReasonCode);
+    }
+
+    [Fact]
+    public async Task Pairing_LeftUnanswered_FailsAfterItsTimeout_AndThePeerIsDiscoveredAgain()
+    {
+        var failed = new TaskCompletionSource<PairingFailedEvent>();
+        using var sub = TTNetEventBus.Instance.Subscribe<PairingFailedEvent>(e => failed.TrySetResult(e));
+
+        Assert.True(await F.InitiatePairingAsync(PeerTtid, "Peer B"));
+        await _peer.WaitForAsync(30); // Peer B never sends its PIN
+        Assert.Equal(TTNodeState.Pairing, TTPeerRegistry.Instance.GetByTtid(PeerTtid)?.State);
+
+        Assert.Equal("TIMEOUT", (await failed.Task.WaitAsync(TimeSpan.FromSeconds(40))).ReasonCode); // 30 s to get the PIN
+        Assert.True(await Loopback.WaitUntilAsync(() => TTPeerRegistry.Instance.GetByTtid(PeerTtid)?.State == TTNodeState.Discovered));
     }
 
     [Fact]
@@ -237,6 +253,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         // The loopback probe reaches the facade's own listener; the RTT window keeps its rules.
         Assert.Contains("connected=True", report.Items.Single(i => i.TestId == "S2-03").Detail);
         Assert.True(report.Items.Single(i => i.TestId == "S3-02").Passed);
+        Assert.True(report.Items.Single(i => i.TestId == "S2-06").Passed); // the loopback candidate wins the race
     }
 
     [Fact]

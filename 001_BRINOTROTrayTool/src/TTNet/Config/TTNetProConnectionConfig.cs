@@ -17,6 +17,14 @@ public sealed class TTNetProConnectionConfig
     [JsonPropertyName("candidatePoolEnabled")]
     public bool CandidatePoolEnabled { get; set; } = true;
 
+    /// <summary>自检 S2-06 竞速中永不应答的候选地址（默认 192.0.2.1，RFC 5737 TEST-NET-1）</summary>
+    [JsonPropertyName("selfTestUnreachableIp")]
+    public string SelfTestUnreachableIp { get; set; } = "192.0.2.1";
+
+    /// <summary>自检 S2-06 竞速中永不应答的候选端口（默认 57891）</summary>
+    [JsonPropertyName("selfTestUnreachablePort")]
+    public int SelfTestUnreachablePort { get; set; } = 57891;
+
     /// <summary>LAN-Direct 单路径连接超时（ms，默认 2000）</summary>
     [JsonPropertyName("lanConnectTimeoutMs")]
     public int LanConnectTimeoutMs

@@ -1018,7 +1018,7 @@ namespace BRINOTRO.TrayTool.TTNet.Pro
         /// [S2 值] CandidatePool 竞速模拟（不触及真实 P2P，使用 loopback 模拟）。
         ///
         /// 验证目标：
-        /// ① 向池中注入一个会超时的假地址（192.0.2.1，TEST-NET-1）和一个真实 loopback 地址；
+        /// ① 向池中注入一个不应答的假地址（配置 pro.connection.selfTestUnreachableIp/Port，默认 192.0.2.1 TEST-NET-1）和一个真实 loopback 地址；
         /// ② 调用 RaceConnectAsync，期望 2 秒内返回非 null（loopback 先应到）；
         /// ③ 验证统计计数器单调递增（RaceStarted / RaceSucceeded）；
         /// ④ 验证获胜 IP 为 loopback（而非超时的 TEST-NET）。
@@ -1061,7 +1061,8 @@ namespace BRINOTRO.TrayTool.TTNet.Pro
                 int baseSucceeded = pool.RaceSucceeded;
                 int baseFailed    = pool.RaceFailed;
 
-                // ③ 注入两个候选：一个真实（loopback）、一个假 IP（TEST-NET-1，必然超时）
+                // ③ 注入两个候选：一个真实（loopback）、一个假地址（取自配置，不应答）
+                var conn = (await TTNetConfigStore.Instance.GetAsync(ct).ConfigureAwait(false)).Pro.Connection;
                 var realEntry = new CandidateEntry
                 {
                     Ttid      = fakeTtid,
@@ -1072,8 +1073,8 @@ namespace BRINOTRO.TrayTool.TTNet.Pro
                 var fakeEntry = new CandidateEntry
                 {
                     Ttid      = fakeTtid,
-                    IpAddress = "192.0.2.1",   // RFC 5737 TEST-NET-1，永不可达
-                    Port      = 57891,
+                    IpAddress = conn.SelfTestUnreachableIp,
+                    Port      = conn.SelfTestUnreachablePort,
                     Source    = CandidateSource.Ssdp
                 };
 

@@ -113,7 +113,7 @@ public sealed class TTPairingService
 
         // Gửi PairingRequest
         var request = BuildMessage(TTNetMessageType.PairingRequest, peerTtid, requestBody);
-        session.Timeout.CancelAfter(T_WAIT_PIN);
+        ArmTimeout(session, T_WAIT_PIN);
 
         try
         {
@@ -233,7 +233,7 @@ public sealed class TTPairingService
             InitiatorPubKey = body.PubKeyBase64,
             InitiatorNonce  = body.Nonce,
         };
-        session.Timeout.CancelAfter(T_USER_CONFIRM);
+        ArmTimeout(session, T_USER_CONFIRM);
         _sessions[srcTtid] = session;
         await TTPeerRegistry.Instance.TransitionStateAsync(srcTtid, TTNodeState.Pairing, "pairing requested", ct).ConfigureAwait(false);
 
@@ -293,7 +293,8 @@ public sealed class TTPairingService
         }
         if (body == null) return;
 
-        try { session.Timeout.Cancel(); } catch (ObjectDisposedException) { }
+        // The PIN came in time: the wait-PIN timeout stops (the user's answer has its own below).
+        try { session.Timeout.CancelAfter(Timeout.InfiniteTimeSpan); } catch (ObjectDisposedException) { }
         session.State = PairingSessionState.WaitingForUserConfirm;
 
         // ── BƯỚC 1: Derive shared secret ──
@@ -545,6 +546,22 @@ public sealed class TTPairingService
             new PairingRejectBody { RejectCode = code });
         await (SendAsync?.Invoke(peerTtid, msg, ct) ?? Task.CompletedTask)
             .ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Arms the step's timeout: if it fires while the session is still the peer's current one, the pairing
+    /// fails as the other failure paths do. A session already cleaned up or replaced is left alone.
+    /// </summary>
+    private void ArmTimeout(PairingSession session, TimeSpan after)
+    {
+        session.Timeout.Token.Register(() =>
+        {
+            if (!_sessions.TryGetValue(session.PeerTtid, out var current) || current != session) return;
+            SpryLogger.Warning(Tag, $"Pairing with {SafeShort(session.PeerTtid)}… timed out ({session.State}).");
+            TTNetEventBus.Instance.Publish(new PairingFailedEvent(session.PeerTtid, session.PeerName, "TIMEOUT"));
+            CleanupSession(session.PeerTtid);
+        });
+        session.Timeout.CancelAfter(after);
     }
 
     private void CleanupSession(string peerTtid)
