@@ -155,9 +155,12 @@ namespace BRINOTRO.TrayTool.UI
             {
                 // Settings are collected and saved before the push, so the bridge sends what is
                 // already on disk. If the save throws, nothing is pushed and the finally block
-                // still re-enables both buttons.
+                // still re-enables both buttons. The cohort is told of a click-through or character
+                // display change here, as a later Save no longer sees it.
+                var prevUnity = CohortUnityValues();
                 CollectUnitySettings();
                 await ConfigurationManager.Instance.SaveAsync();
+                NotifyCohortUnityChanges(prevUnity);
                 var pushingTxt = L10n.T("push.status.pushing");
                 SetPushStatus(PushStatusText, pushingTxt, "#F5A623");
                 SetPushStatus(AudioPushStatusText, pushingTxt, "#F5A623");

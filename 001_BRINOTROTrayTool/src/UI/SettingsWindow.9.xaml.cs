@@ -288,10 +288,9 @@ namespace BRINOTRO.TrayTool.UI
             int prevIpcPort = cfg.Unity.IpcPort;
             bool prevUsePipe = cfg.Unity.UseNamedPipe;
             // The values the cohort is told of when this save changes them.
-            var (hk, us) = (cfg.Hotkeys, cfg.UnityUserSettings);
+            var hk = cfg.Hotkeys;
             var prevHotkeys = (hk.BossKey, hk.MuteKey, hk.NextSkinKey, hk.SettingsKey, hk.PassThroughKey);
-            bool prevClickThrough = us.GlobalClickThrough;
-            var prevDisplay = (us.CharacterScale, us.CharacterOffsetX, us.CharacterOffsetY, us.MouseFollowMode);
+            var prevUnity = CohortUnityValues();
 
             await ConfigurationManager.Instance.UpdateAsync(newCfg =>
             {
@@ -337,14 +336,10 @@ namespace BRINOTRO.TrayTool.UI
             }
 
             // 告知 Cohort 其他实例
-            var sync = BRINOTRO.TrayTool.TTNet.Sync.TTNetCohortParamSyncService.Instance;
-            (hk, us) = (updatedCfg.Hotkeys, updatedCfg.UnityUserSettings);
+            hk = updatedCfg.Hotkeys;
             if ((hk.BossKey, hk.MuteKey, hk.NextSkinKey, hk.SettingsKey, hk.PassThroughKey) != prevHotkeys)
-                sync.NotifyHotkeysChanged(hk);
-            if (us.GlobalClickThrough != prevClickThrough)
-                sync.NotifyClickThroughChanged(us.GlobalClickThrough);
-            if ((us.CharacterScale, us.CharacterOffsetX, us.CharacterOffsetY, us.MouseFollowMode) != prevDisplay)
-                sync.NotifyCharacterDisplayChanged(us);
+                BRINOTRO.TrayTool.TTNet.Sync.TTNetCohortParamSyncService.Instance.NotifyHotkeysChanged(hk);
+            NotifyCohortUnityChanges(prevUnity);
 
             // 推送设置到 Unity
             if (_unityDirty)
@@ -367,6 +362,23 @@ namespace BRINOTRO.TrayTool.UI
                 voiceCfgForCheck.Save();
             }
             Logger.Info("[Settings] 配置已保存并推送", nameof(ApplyAndSaveAsync));
+        }
+
+        // The click-through and character display values the cohort is told of when a save changes them.
+        private static (bool ClickThrough, (float, float, float, int) Display) CohortUnityValues()
+        {
+            var us = ConfigurationManager.Instance.Current.UnityUserSettings;
+            return (us.GlobalClickThrough, (us.CharacterScale, us.CharacterOffsetX, us.CharacterOffsetY, us.MouseFollowMode));
+        }
+
+        private static void NotifyCohortUnityChanges((bool ClickThrough, (float, float, float, int) Display) prev)
+        {
+            var now = CohortUnityValues();
+            var sync = BRINOTRO.TrayTool.TTNet.Sync.TTNetCohortParamSyncService.Instance;
+            if (now.ClickThrough != prev.ClickThrough)
+                sync.NotifyClickThroughChanged(now.ClickThrough);
+            if (now.Display != prev.Display)
+                sync.NotifyCharacterDisplayChanged(ConfigurationManager.Instance.Current.UnityUserSettings);
         }
 
         private void OnClose(object sender, RoutedEventArgs e)
