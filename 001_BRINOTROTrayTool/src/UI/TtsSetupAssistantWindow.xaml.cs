@@ -1550,6 +1550,9 @@ namespace BRINOTRO.TrayTool.UI
             // 重建运行时引擎
             if (AppState.Instance.TtsOutputServiceRef is TtsOutputService svc)
                 svc.Reconfigure(TtsConfigStore.Instance.Current);
+            // UpdateAsync raises no ConfigReloaded, so the voice-control router's TTS engine is rebuilt here, as a reload does.
+            var trayCfg = Config.ConfigurationManager.Instance.Current;
+            AppState.Instance.VcRouter?.Reconfigure(trayCfg.VcRouter, trayCfg.Gateway);
 
             // Only the engine tag, voice and rate are logged. Keys, plain or encrypted, never go
             // into this line.

@@ -244,6 +244,7 @@ public sealed class VcIntentRouter : IDisposable
     /// <summary>配置热更新：重建规则引擎与同义词扩展器，并下发至各子组件。</summary>
     public void Reconfigure(VcRouterConfig newConfig, GatewaySection? gateway = null)
     {
+        newConfig ??= new VcRouterConfig();   // a null section is the defaults, as in the constructor
         var ruleEngine = VcRuleEngine.Build(newConfig);
         var expander   = newConfig.SynonymExpansionEnabled
             ? VcSynonymExpander.Build(newConfig)

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BRINOTRO.TrayTool.Config;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.IPC;
@@ -119,5 +120,24 @@ public sealed class VcIntentRouterTests
             Assert.Equal(tts.BaiduTtsSpeaker, BaiduEngineOf(router).Speaker);
         }
         finally { await ConfigurationManager.Instance.UpdateAsync(c => c.VcRouter = before); }
+    }
+
+    // A config whose vcRouter is null is the defaults to the running router, so it and later changes still save.
+    [Fact]
+    public async Task A_null_router_section_does_not_stop_saving_the_config()
+    {
+        var cm = ConfigurationManager.Instance;
+        var before = await cm.ExportJsonAsync();
+        using var router = new VcIntentRouter(IpcClient.Instance, cm.Current.VcRouter, cm.Current.Gateway);
+        router.FollowSettings();
+        try
+        {
+            var json = JsonNode.Parse(before)!;
+            json["vcRouter"] = null;
+            await cm.ImportJsonAsync(json.ToJsonString());
+            await cm.UpdateAsync(c => c.General.Language = "en-US");   // what config.lang en-US does
+            Assert.Equal("en-US", JsonNode.Parse(File.ReadAllText(Constants.ConfigFile))!["general"]!["language"]!.GetValue<string>());
+        }
+        finally { await cm.ImportJsonAsync(before); }
     }
 }
