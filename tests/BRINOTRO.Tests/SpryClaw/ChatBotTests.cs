@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using BRINOTRO.Stubs.OcGateway;
 using BRINOTRO.TrayTool.Config;
@@ -18,7 +20,7 @@ namespace BRINOTRO.Tests.SpryClaw;
 /// answers channel users through chat.send, the channel monitor and history loader read the gateway.</summary>
 public class ChatBotTests
 {
-    private static async Task StartKernelAsync(OcGatewayStub gw, int maxPerSecond = 10)
+    internal static async Task StartKernelAsync(OcGatewayStub gw, int maxPerSecond = 10)
     {
         ConfigurationManager.Instance.Current.SpryClawX = new SpryClawXConfig
         { Enabled = true, OcWsUrl = gw.WsUrl, MaxMessagesPerSecondPerChannel = maxPerSecond };
@@ -137,6 +139,53 @@ public class ChatBotTests
         finally
         {
             OcSessionBridge.Instance.RemoveRule(rule.RuleId); OcSessionBridge.Instance.RemoveRule(userRule.RuleId);
+            await SpryClawXOrchestrator.Instance.StopAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Bridge_LetsGoOfARunsChunksWhenItEnds_MatchedOrNot_AndWhenStopped()
+    {
+        await using var gw = new OcGatewayStub("");
+        await StartKernelAsync(gw);
+        string from = SessionManager.BuildSessionKey("telegram", "hank");
+        var rule = new BridgeRule { SourceInstanceId = MultiOcManager.PrimaryInstanceId, SessionKeyPattern = $"^{from}$",
+                                    TargetInstanceId = MultiOcManager.PrimaryInstanceId, TargetSessionKey = SessionManager.BuildSessionKey("discord", "ivan") };
+        Assert.True(OcSessionBridge.Instance.AddRule(rule, out var error), error);
+        // The chunks the bridge keeps are private to it: read by reflection.
+        var chunks = (ConcurrentDictionary<string, string>)typeof(OcSessionBridge)
+            .GetField("_runChunks", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(OcSessionBridge.Instance)!;
+        // Handlers run in subscription order on the transport's thread: this one sees a delta after the bridge kept it.
+        var ended = new TaskCompletionSource<string>();
+        Action onDelta = () => OcSessionBridge.Instance.ToggleRule(rule.RuleId, false);
+        var token = EventBus.Instance.Subscribe<OcChatMessageEvent>(e =>
+        {
+            if (e.SessionKey != from) return;
+            if (e.State == "delta") onDelta();
+            if (e.IsComplete) ended.TrySetResult(e.RunId!);
+        });
+        async Task<string> RunAsync()
+        {
+            Assert.True((await OCWebSocketTransport.Instance.CallAsync("chat.send", new JsonObject { ["sessionKey"] = from, ["message"] = "hi" })).IsSuccess);
+            return await ended.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        }
+        try
+        {
+            // The run streams while the rule is on and ends after it is switched off.
+            var run = await RunAsync();
+            Assert.DoesNotContain($"{MultiOcManager.PrimaryInstanceId}/{run}", chunks.Keys);
+
+            // The bridge stops while a run is streaming: that run never ends for it.
+            ended = new TaskCompletionSource<string>();
+            OcSessionBridge.Instance.ToggleRule(rule.RuleId, true);
+            onDelta = OcSessionBridge.Instance.Stop;
+            await RunAsync();
+            Assert.Empty(chunks);
+        }
+        finally
+        {
+            EventBus.Instance.Unsubscribe(token);
+            OcSessionBridge.Instance.RemoveRule(rule.RuleId);
             await SpryClawXOrchestrator.Instance.StopAsync();
         }
     }

@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using BRINOTRO.Stubs.OcGateway;
+using BRINOTRO.Tests.SpryClaw;
 using BRINOTRO.TrayTool.SpryClaw.Orchestration;
 using BRINOTRO.TrayTool.SpryClaw.Session;
 using BRINOTRO.TrayTool.UI.Canvas;
@@ -90,6 +92,44 @@ public sealed class CanvasTests
             EventBus.Instance.Unsubscribe(token);
             foreach (var e in edges) Vm.RemoveEdge(e.EdgeId);
             Vm.SyncSpecialNodes(Array.Empty<CanvasNodeVm>(), CanvasNodeType.ChannelAccount);
+        }
+    }
+
+    [Fact]
+    public async Task Route_engine_forwards_the_channel_users_message_from_the_gateway()
+    {
+        await using var gw = new OcGatewayStub("");
+        await ChatBotTests.StartKernelAsync(gw);
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var src = Node("telegram", "alice" + tag);
+        var desk = Node("slack", "desk" + tag);
+        var ops = Node("discord", "ops" + tag);
+        Vm.SyncSpecialNodes(new[] { src, desk, ops }, CanvasNodeType.ChannelAccount);
+        var edges = new[]
+        {
+            Route(src.NodeId, desk.NodeId, new RouteConditionSpec { Type = "keyword", Value = "refund", Priority = 10 }),
+            Route(src.NodeId, ops.NodeId, new RouteConditionSpec { Type = "always", Priority = 200 }),
+        };
+        foreach (var e in edges) Vm.AddEdge(e);
+        List<string> Sent(CanvasNodeVm n) => gw.History(n.NodeId).Where(m => (string?)m["role"] == "user").Select(m => (string?)m["content"] ?? "").ToList();
+        using var engine = NewEngine();
+        engine.Start();
+        try
+        {
+            // chat.message_received brings the user's message, then the run's "started" event, which holds no text.
+            await gw.InboundAsync(src.NodeId, "I want a refund please");
+            Assert.True(await Loopback.WaitUntilAsync(() => Sent(ops).Count == 1));
+            await gw.InboundAsync(src.NodeId, "hello there");
+            Assert.True(await Loopback.WaitUntilAsync(() => Sent(ops).Count == 2));
+            Assert.Equal(new[] { "I want a refund please", "hello there" }, Sent(ops));
+            // The keyword edge comes first by priority, so it has forwarded by now if it fired.
+            Assert.Equal(new[] { "I want a refund please" }, Sent(desk));
+        }
+        finally
+        {
+            foreach (var e in edges) Vm.RemoveEdge(e.EdgeId);
+            Vm.SyncSpecialNodes(Array.Empty<CanvasNodeVm>(), CanvasNodeType.ChannelAccount);
+            await SpryClawXOrchestrator.Instance.StopAsync();
         }
     }
 

@@ -56,6 +56,7 @@ public sealed class OcSessionBridge : IDisposable
         if (_eventToken < 0) return;
         EventBus.Instance.Unsubscribe(_eventToken);
         _eventToken = -1;
+        _runChunks.Clear();
         SpryLogger.Instance.Info(Tag, "OcSessionBridge 已停止。");
     }
 
@@ -154,17 +155,18 @@ public sealed class OcSessionBridge : IDisposable
                 .ToArray();
         }
 
-        if (matched.Length == 0) return;
-
         // A run is relayed once: its whole final message, or the chunks it streamed when the
-        // event that ends it brings no message.
+        // event that ends it brings no message. Its chunks go when it ends, matched or not.
         var runKey = $"{sourceInstanceId}/{evt.RunId ?? effectiveSessionKey}";
+        string? streamed = null;
+        if (evt.IsComplete) _runChunks.TryRemove(runKey, out streamed);
+        if (matched.Length == 0) return;
         if (evt.State == "delta")
         {
             if (evt.Chunk != null) _runChunks.AddOrUpdate(runKey, evt.Chunk, (_, s) => s + evt.Chunk);
             return;
         }
-        if (evt.IsComplete && _runChunks.TryRemove(runKey, out var streamed)) evt = evt with { Chunk = streamed + evt.Chunk };
+        if (streamed != null) evt = evt with { Chunk = streamed + evt.Chunk };
 
         // 异步转发（fire-and-forget，不阻塞 EventBus 发布者）
         foreach (var rule in matched)

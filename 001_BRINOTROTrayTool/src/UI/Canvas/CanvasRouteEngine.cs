@@ -110,6 +110,11 @@ public sealed class CanvasRouteEngine : IDisposable
             }
         }
 
+        // A channel run's "started" event brings no text: the user's message came before it, in
+        // chat.message_received, and the session keeps it as its newest message.
+        if (ExtractMessageText(ev).Length == 0)
+            ev = ev with { Chunk = NewestUserText(ev.SessionKey) };
+
         // Routing runs on the thread pool so the event bus publisher is never blocked by network
         // forwarding. The task is not awaited, and its failures are logged inside
         // EvaluateRoutesAsync.
@@ -329,6 +334,10 @@ public sealed class CanvasRouteEngine : IDisposable
 
         return string.Empty;
     }
+
+    /// <summary>会话中最新一条 user 消息的文本（同 IntentRouter）；没有则为 null。</summary>
+    private static string? NewestUserText(string sessionKey)
+        => SessionManager.Instance.Get(sessionKey)?.GetContextWindow(1) is [{ Role: OcChatRole.User, Content: string s }] ? s : null;
 
     /// <summary>从 session key 中提取 senderId（最后一个冒号之后的部分，去掉首个连字符及其之前的前缀）。</summary>
     private static string ExtractSenderId(string sessionKey)
