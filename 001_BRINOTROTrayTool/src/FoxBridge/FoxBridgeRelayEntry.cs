@@ -104,9 +104,9 @@ public static class FoxBridgeRelayEntry
 
         // 一方退出直接中断整体
         relayCts.Cancel();
-        // Both tasks are awaited after cancellation so the pipe is not disposed while a read or
-        // write is still running on it.
-        try { await Task.WhenAll(directionA, directionB).ConfigureAwait(false); }
+        // Only the pipe side is awaited after cancellation: the stdin read does not honour the cancel, so
+        // awaiting it would keep a relay whose main instance stopped alive until the extension's next frame.
+        try { await directionB.ConfigureAwait(false); }
         catch { /* 忽略二次异常 */ }
 
         pipe.Dispose();

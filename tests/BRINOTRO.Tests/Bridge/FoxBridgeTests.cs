@@ -123,6 +123,34 @@ public class FoxBridgeTests
     }
 
     [Fact]
+    public async Task Relay_EndsWhenTheServiceRestarts_ThoughTheExtensionWritesNothingMore()
+    {
+        var svc = FoxBridgeService.Instance;
+        var config = FoxBridgeConfig.Default();
+        config.Port = Loopback.FreePort();
+        config.AutoRegisterOnInstall = false;
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var chromeIn = new Pipe();
+        // Read as the console's stdin is (Stream.ReadAsync over a blocking Read): a read once started ignores the cancel.
+        var stdin = Stream.Synchronized(chromeIn.Reader.AsStream());
+        await svc.StartAsync(config).WaitAsync(cts.Token);
+        try
+        {
+            var relay = FoxBridgeRelayEntry.RunRelayAsync(cts.Token, stdin, Stream.Null);
+            await WriteFrameAsync(chromeIn.Writer.AsStream(), """{"type":"hello"}""", cts.Token);
+            Assert.True(await Loopback.WaitUntilAsync(() => svc.Status == FoxBridgeStatus.Connected, 10_000));
+            // The status panel's restart: the relay ends with its pipe, so the extension can start the next one.
+            await svc.RestartAsync().WaitAsync(cts.Token);
+            Assert.Equal(0, await relay.WaitAsync(TimeSpan.FromSeconds(5)));
+        }
+        finally
+        {
+            chromeIn.Writer.Complete();   // EOF ends the read still waiting on the silent stdin
+            await svc.StopAsync().WaitAsync(TimeSpan.FromSeconds(20));
+        }
+    }
+
+    [Fact]
     public async Task StartedAsTheAppStartsIt_WithNoSection_SavesItsToken_WritesTheClientConfig_AndLetsTheTokenIn()
     {
         var cm = ConfigurationManager.Instance;
