@@ -93,11 +93,37 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task Pairing_ConfirmsWithRightPin_RejectsWrongPin(bool rightPin)
+    public async Task Pairing_ConfirmsWithRightPin_RejectsWrongPin_AndFailsWhenNoCompleteComes(bool rightPin)
     {
         var failed = new TaskCompletionSource<PairingFailedEvent>();
         using var sub = TTNetEventBus.Instance.Subscribe<PairingFailedEvent>(e => failed.TrySetResult(e));
 
+        var pin = await StartPairingAndAnswerPinAsync();
+        var typed = rightPin ? pin : (pin == "000000" ? "111111" : "000000");
+        await F.ConfirmPairingAsync(PeerTtid, true, typed);
+        var confirm = (await _peer.WaitForAsync(32)).GetProperty("body");
+        Assert.Equal(rightPin, confirm.GetProperty("confirmed").GetBoolean());
+        // Peer B never sends PairingComplete: 10 s after the accepted confirm, that pairing fails too.
+        var reason = (await failed.Task.WaitAsync(TimeSpan.FromSeconds(rightPin ? 15 : 5))).ReasonCode;
+        Assert.Equal(rightPin ? "TIMEOUT" : "USER_REJECTED", reason);
+    }
+
+    [Fact]
+    public async Task Pairing_RefusedAfterTheSessionDropped_StillFails_AndThePeerIsDiscoveredAgain()
+    {
+        var failed = new TaskCompletionSource<PairingFailedEvent>();
+        using var sub = TTNetEventBus.Instance.Subscribe<PairingFailedEvent>(e => failed.TrySetResult(e));
+
+        await StartPairingAndAnswerPinAsync();
+        await F.DisconnectAsync(PeerTtid); // the refusal below can no longer be sent
+        await F.ConfirmPairingAsync(PeerTtid, false);
+        Assert.Equal("USER_REJECTED", (await failed.Task.WaitAsync(TimeSpan.FromSeconds(5))).ReasonCode);
+        Assert.True(await Loopback.WaitUntilAsync(() => TTPeerRegistry.Instance.GetByTtid(PeerTtid)?.State == TTNodeState.Discovered));
+    }
+
+    /// <summary>The facade starts a pairing and peer B answers; returns the PIN the facade shows.</summary>
+    private async Task<string> StartPairingAndAnswerPinAsync()
+    {
         Assert.True(await F.InitiatePairingAsync(PeerTtid, "Peer B"));
         var request = (await _peer.WaitForAsync(30)).GetProperty("body");
 
@@ -112,13 +138,7 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         var pin = TTKeyExchange.DerivePin(sessionKey);
         for (int i = 0; i < 50 && TTPairingService.Instance.GetDisplayPin(PeerTtid) == null; i++) await Task.Delay(20);
         Assert.Equal(pin, TTPairingService.Instance.GetDisplayPin(PeerTtid));
-
-        var typed = rightPin ? pin : (pin == "000000" ? "111111" : "000000");
-        await F.ConfirmPairingAsync(PeerTtid, true, typed);
-        var confirm = (await _peer.WaitForAsync(32)).GetProperty("body");
-        Assert.Equal(rightPin, confirm.GetProperty("confirmed").GetBoolean());
-        if (!rightPin)
-            Assert.Equal("USER_REJECTED", (await failed.Task.WaitAsync(TimeSpan.FromSeconds(5))).ReasonCode);
+        return pin;
     }
 
     [Fact]

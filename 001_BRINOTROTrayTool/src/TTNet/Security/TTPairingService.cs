@@ -424,6 +424,7 @@ public sealed class TTPairingService
     {
         if (!_sessions.TryGetValue(peerTtid, out var session)) return;
         session.State = PairingSessionState.WaitingForComplete;
+        if (accepted) ArmTimeout(session, T_WAIT_COMPLETE);
 
         var confirmBody = new PairingConfirmBody
         {
@@ -431,9 +432,16 @@ public sealed class TTPairingService
             RejectCode = accepted ? null : "USER_REJECTED",
         };
         var msg = BuildMessage(TTNetMessageType.PairingConfirm, peerTtid, confirmBody);
-        await (SendAsync?.Invoke(peerTtid, msg, ct) ?? Task.CompletedTask)
-            .ConfigureAwait(false);
-        SpryLogger.Instance.Info(Tag, $"PairingConfirm → {SafeShort(peerTtid)}… accepted={accepted}");
+        try
+        {
+            await (SendAsync?.Invoke(peerTtid, msg, ct) ?? Task.CompletedTask)
+                .ConfigureAwait(false);
+            SpryLogger.Instance.Info(Tag, $"PairingConfirm → {SafeShort(peerTtid)}… accepted={accepted}");
+        }
+        catch (Exception ex) when (!accepted)
+        {
+            SpryLogger.Instance.Error(Tag, $"PairingConfirm → {SafeShort(peerTtid)}… accepted=False not sent: {ex.Message}");
+        }
 
         if (!accepted)
         {
