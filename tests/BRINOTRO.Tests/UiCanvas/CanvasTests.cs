@@ -2,10 +2,14 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using BRINOTRO.Stubs.OcGateway;
 using BRINOTRO.Tests.SpryClaw;
+using BRINOTRO.TrayTool.SpryClaw.MultiOc;
 using BRINOTRO.TrayTool.SpryClaw.Orchestration;
+using BRINOTRO.TrayTool.SpryClaw.Protocol;
 using BRINOTRO.TrayTool.SpryClaw.Session;
+using BRINOTRO.TrayTool.SpryClaw.Transport;
 using BRINOTRO.TrayTool.UI.Canvas;
 using Xunit;
 
@@ -129,6 +133,59 @@ public sealed class CanvasTests
         {
             foreach (var e in edges) Vm.RemoveEdge(e.EdgeId);
             Vm.SyncSpecialNodes(Array.Empty<CanvasNodeVm>(), CanvasNodeType.ChannelAccount);
+            await SpryClawXOrchestrator.Instance.StopAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Route_engine_routes_no_run_without_text_nor_an_added_instances_run()
+    {
+        await using var gw = new OcGatewayStub("");
+        await ChatBotTests.StartKernelAsync(gw);
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var src = Node("telegram", "alice" + tag);
+        var desk = Node("slack", "desk" + tag);
+        var ops = Node("discord", "ops" + tag);
+        Vm.SyncSpecialNodes(new[] { src, desk, ops }, CanvasNodeType.ChannelAccount);
+        var edges = new[]
+        {
+            Route(src.NodeId, desk.NodeId, new RouteConditionSpec { Type = "keyword", Value = "refund", Priority = 10 }),
+            Route(src.NodeId, ops.NodeId, new RouteConditionSpec { Type = "always", Priority = 200 }),
+        };
+        foreach (var e in edges) Vm.AddEdge(e);
+        List<string> Sent(CanvasNodeVm n) => gw.History(n.NodeId).Where(m => (string?)m["role"] == "user").Select(m => (string?)m["content"] ?? "").ToList();
+        // An instance added as the program adds one. Its token can't be read here (DPAPI), so it never connects: its
+        // gateway's events are handed to the connector as its transport hands them.
+        var lab = await MultiOcManager.Instance.AddRemoteInstanceAsync(new OcInstanceConfig { InstanceId = "lab-" + tag, Label = "lab",
+            WsUrl = $"ws://127.0.0.1:{Loopback.FreePort()}/", ConnectionMode = OcConnectionMode.ActiveRemote, ConnectTimeoutSec = 1 });
+        void Lab(string method, JsonNode p) => typeof(OcInstanceConnector).GetMethod("OnRemoteNotificationReceived", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(lab, [lab.Transport, new InstanceTransportMessageArgs { InstanceId = lab.Config.InstanceId, Method = method, Params = p }]);
+        // The stand-in sends plain-string content only: content blocks go through the dispatcher the kernel joins to the transport.
+        var primary = new OcEventDispatcher(EventBus.Instance, false);
+        JsonNode Received(JsonNode content) => new JsonObject { ["sessionKey"] = src.NodeId, ["message"] = new JsonObject { ["role"] = "user", ["content"] = content } };
+        JsonNode Started(string run) => new JsonObject { ["sessionKey"] = src.NodeId, ["runId"] = run + tag, ["state"] = "started" };
+        using var engine = NewEngine();
+        engine.Start();
+        try
+        {
+            // A message received as content blocks: its run has no text, and nothing is routed.
+            primary.Dispatch("chat.message_received", Received(JsonNode.Parse("""[{"type":"text","text":"refund as a text block"}]""")!));
+            primary.Dispatch("chat", Started("blocks"));
+            // The added instance's telegram/alice, which shares the session key: its run is left to its own gateway.
+            Lab("chat.message_received", Received("lab: refund my order"));
+            Lab("chat", Started("lab"));
+            await gw.InboundAsync(src.NodeId, "hello there");
+            Assert.True(await Loopback.WaitUntilAsync(() => Sent(ops).Contains("hello there")));
+            // Each run's routing runs on its own: time for any forward of the earlier runs to land.
+            await Task.Delay(1000);
+            Assert.Equal(new[] { "hello there" }, Sent(ops));
+            Assert.Empty(Sent(desk));
+        }
+        finally
+        {
+            foreach (var e in edges) Vm.RemoveEdge(e.EdgeId);
+            Vm.SyncSpecialNodes(Array.Empty<CanvasNodeVm>(), CanvasNodeType.ChannelAccount);
+            await MultiOcManager.Instance.RemoveAsync(lab.Config.InstanceId);
             await SpryClawXOrchestrator.Instance.StopAsync();
         }
     }

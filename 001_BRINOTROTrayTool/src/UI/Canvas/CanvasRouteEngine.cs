@@ -82,7 +82,8 @@ public sealed class CanvasRouteEngine : IDisposable
     private void OnChatMessage(OcChatMessageEvent ev)
     {
         // 只处理 started 阶段的消息
-        if (ev.State != "started")
+        // Runs of added instances are left to their own gateway, as IntentRouter does.
+        if (ev.State != "started" || ev.SourceInstanceId != null)
             return;
 
         // 去重：用 run_id 标识同一轮用户交互（chat.send runId），而非 messageSeq
@@ -111,9 +112,12 @@ public sealed class CanvasRouteEngine : IDisposable
         }
 
         // A channel run's "started" event brings no text: the user's message came before it, in
-        // chat.message_received, and the session keeps it as its newest message.
+        // chat.message_received, and the session keeps it as its newest message. Without text
+        // there, nothing is routed, as IntentRouter drops it.
         if (ExtractMessageText(ev).Length == 0)
             ev = ev with { Chunk = NewestUserText(ev.SessionKey) };
+        if (ExtractMessageText(ev).Length == 0)
+            return;
 
         // Routing runs on the thread pool so the event bus publisher is never blocked by network
         // forwarding. The task is not awaited, and its failures are logged inside
