@@ -15,7 +15,7 @@ namespace BRINOTRO.TrayTool.TTNet.Security;
 /// QUY TẮC (không vi phạm):
 ///   • Nếu AUTO TRUST bật ở CẢ I & R trước pairing → PIN không hiện → auto accept.
 ///   • PIN derived từ session key, không gửi plain qua mạng.
-///   • Timeout từng bước: WAIT_PIN 30s, USER_CONFIRM 120s.
+///   • Timeout từng bước: WAIT_PIN 30s, USER_CONFIRM 120s, WAIT_COMPLETE 10s.
 ///
 /// FLOW:
 ///   Initiator.InitiatePairing() → PairingRequest(+autoTrust) →
@@ -424,7 +424,7 @@ public sealed class TTPairingService
     {
         if (!_sessions.TryGetValue(peerTtid, out var session)) return;
         session.State = PairingSessionState.WaitingForComplete;
-        if (accepted) ArmTimeout(session, T_WAIT_COMPLETE);
+        if (accepted) session.Timeout.CancelAfter(T_WAIT_COMPLETE); // the timeout armed at the request ends it
 
         var confirmBody = new PairingConfirmBody
         {
