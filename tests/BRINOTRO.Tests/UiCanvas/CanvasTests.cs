@@ -100,45 +100,7 @@ public sealed class CanvasTests
     }
 
     [Fact]
-    public async Task Route_engine_forwards_the_channel_users_message_from_the_gateway()
-    {
-        await using var gw = new OcGatewayStub("");
-        await ChatBotTests.StartKernelAsync(gw);
-        var tag = Guid.NewGuid().ToString("N")[..8];
-        var src = Node("telegram", "alice" + tag);
-        var desk = Node("slack", "desk" + tag);
-        var ops = Node("discord", "ops" + tag);
-        Vm.SyncSpecialNodes(new[] { src, desk, ops }, CanvasNodeType.ChannelAccount);
-        var edges = new[]
-        {
-            Route(src.NodeId, desk.NodeId, new RouteConditionSpec { Type = "keyword", Value = "refund", Priority = 10 }),
-            Route(src.NodeId, ops.NodeId, new RouteConditionSpec { Type = "always", Priority = 200 }),
-        };
-        foreach (var e in edges) Vm.AddEdge(e);
-        List<string> Sent(CanvasNodeVm n) => gw.History(n.NodeId).Where(m => (string?)m["role"] == "user").Select(m => (string?)m["content"] ?? "").ToList();
-        using var engine = NewEngine();
-        engine.Start();
-        try
-        {
-            // chat.message_received brings the user's message, then the run's "started" event, which holds no text.
-            await gw.InboundAsync(src.NodeId, "I want a refund please");
-            Assert.True(await Loopback.WaitUntilAsync(() => Sent(ops).Count == 1));
-            await gw.InboundAsync(src.NodeId, "hello there");
-            Assert.True(await Loopback.WaitUntilAsync(() => Sent(ops).Count == 2));
-            Assert.Equal(new[] { "I want a refund please", "hello there" }, Sent(ops));
-            // The keyword edge comes first by priority, so it has forwarded by now if it fired.
-            Assert.Equal(new[] { "I want a refund please" }, Sent(desk));
-        }
-        finally
-        {
-            foreach (var e in edges) Vm.RemoveEdge(e.EdgeId);
-            Vm.SyncSpecialNodes(Array.Empty<CanvasNodeVm>(), CanvasNodeType.ChannelAccount);
-            await SpryClawXOrchestrator.Instance.StopAsync();
-        }
-    }
-
-    [Fact]
-    public async Task Route_engine_routes_no_run_without_text_nor_an_added_instances_run()
+    public async Task Route_engine_forwards_the_channel_users_message_but_no_run_without_text_nor_an_added_instances()
     {
         await using var gw = new OcGatewayStub("");
         await ChatBotTests.StartKernelAsync(gw);
@@ -168,6 +130,9 @@ public sealed class CanvasTests
         engine.Start();
         try
         {
+            // chat.message_received brings the user's message, then the run's "started" event, which holds no text.
+            await gw.InboundAsync(src.NodeId, "I want a refund please");
+            Assert.True(await Loopback.WaitUntilAsync(() => Sent(ops).Count == 1));
             // A message received as content blocks: its run has no text, and nothing is routed.
             primary.Dispatch("chat.message_received", Received(JsonNode.Parse("""[{"type":"text","text":"refund as a text block"}]""")!));
             primary.Dispatch("chat", Started("blocks"));
@@ -178,8 +143,8 @@ public sealed class CanvasTests
             Assert.True(await Loopback.WaitUntilAsync(() => Sent(ops).Contains("hello there")));
             // Each run's routing runs on its own: time for any forward of the earlier runs to land.
             await Task.Delay(1000);
-            Assert.Equal(new[] { "hello there" }, Sent(ops));
-            Assert.Empty(Sent(desk));
+            Assert.Equal(new[] { "I want a refund please", "hello there" }, Sent(ops));
+            Assert.Equal(new[] { "I want a refund please" }, Sent(desk));
         }
         finally
         {
