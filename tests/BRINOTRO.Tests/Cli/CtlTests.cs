@@ -16,18 +16,15 @@ namespace BRINOTRO.Tests.Cli;
 [Collection("Cli")]
 public sealed class CtlTests : IDisposable
 {
-    private readonly CtlServer _server = new();
     private readonly string _alias = "c" + Guid.NewGuid().ToString("N")[..8];
 
     public CtlTests()
     {
         CliBootstrap.Initialize(appVersion: null);
-        _server.Start();
     }
 
     public void Dispose()
     {
-        _server.Dispose();
         CliAliasStore.Instance.Remove(_alias);
         // On Linux the pipe is a Unix socket that outlives the server.
         try { File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_brinotro-traytool-ctl")); } catch { }
@@ -40,6 +37,10 @@ public sealed class CtlTests : IDisposable
     [Fact]
     public async Task Ctl_client_gets_status_commands_unknown_and_alias_round_trip()
     {
+        // The class's only server: one started right after another's dispose may take over that one's listening
+        // socket while it closes, whose file Dispose deletes, and then no client reaches it.
+        using var server = new CtlServer();
+        server.Start();
         using var status = JsonDocument.Parse(await CtlClient.SendAsync("status", 10000));
         Assert.True(status.RootElement.GetProperty("ok").GetBoolean());
         Assert.Equal(ConfigurationManager.Instance.Current.General.Template,
