@@ -115,9 +115,10 @@ public sealed class CanvasRouteEngine : IDisposable
         // chat.message_received, and the session keeps it as its newest message. Without text
         // there, nothing is routed, as IntentRouter drops it.
         if (ExtractMessageText(ev).Length == 0)
-            ev = ev with { Chunk = NewestUserText(ev.SessionKey) };
-        if (ExtractMessageText(ev).Length == 0)
-            return;
+        {
+            if (NewestUserText(ev.SessionKey) is not { Length: > 0 } text) return;
+            ev = ev with { Chunk = text };
+        }
 
         // Routing runs on the thread pool so the event bus publisher is never blocked by network
         // forwarding. The task is not awaited, and its failures are logged inside
