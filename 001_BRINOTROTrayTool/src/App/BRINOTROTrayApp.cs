@@ -1066,10 +1066,8 @@ public sealed partial class BRINOTROTrayApp : Application
             Logger.Info("[App] 打开 Cron 任务简化对话框");
             try
             {
-                var dlg = new UI.CronTaskSimpleDialog
-                {
-                    Owner = System.Windows.Application.Current.Windows.OfType<Window>().FirstOrDefault()
-                };
+                var dlg = new UI.CronTaskSimpleDialog();
+                dlg.Owner = System.Windows.Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w != dlg);
                 dlg.ShowDialog();
                 Logger.Info("[App] CronTaskSimpleDialog 已关闭");
             }
