@@ -82,7 +82,7 @@ public partial class QrPanel : UserControl
 
             // 4. 重置倒计时（不自动刷新）
             StartCountdown();
-            SetQrStateOnDispatcher(QrState.Pending);
+            await Dispatcher.InvokeAsync(() => SetQrState(QrState.Pending));
 
             // 5. 轮询状态
             while (!ct.IsCancellationRequested && _state is QrState.Pending or QrState.Scanned)
@@ -213,7 +213,7 @@ public partial class QrPanel : UserControl
         {
             // 完整圆
             CountdownArc.Data = System.Windows.Media.Geometry.Parse(
-                $"M {105},{3} A {102},{102} 0 1 1 {104.999},{3} Z");
+                FormattableString.Invariant($"M {105},{3} A {102},{102} 0 1 1 {104.999},{3} Z"));
             return;
         }
 
@@ -223,7 +223,7 @@ public partial class QrPanel : UserControl
         int large = angle > 180 ? 1 : 0;
 
         CountdownArc.Data = System.Windows.Media.Geometry.Parse(
-            $"M {105},{3} A {102},{102} 0 {large} 1 {cx:F2},{cy:F2}");
+            FormattableString.Invariant($"M {105},{3} A {102},{102} 0 {large} 1 {cx:F2},{cy:F2}"));
     }
 
     // ── UI 状态切换 ─────────────────────────────────────────────
