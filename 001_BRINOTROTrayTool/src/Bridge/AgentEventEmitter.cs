@@ -94,6 +94,7 @@ public sealed class AgentEventEmitter : IDisposable
     private string _tokenTaskId = string.Empty;
     private readonly System.Text.StringBuilder _tokenBuffer = new System.Text.StringBuilder();
     private DateTime _tokenLastFlush = DateTime.MinValue;
+    private System.Threading.Tasks.Task _tokenSendChain = System.Threading.Tasks.Task.CompletedTask;
 
     /// <summary>
     /// 流式发送 LLM 生成的 token。
@@ -142,7 +143,7 @@ public sealed class AgentEventEmitter : IDisposable
         _tokenLastFlush = DateTime.UtcNow;
 
         // IPC 异步执行，避免阻塞 LLM 回调线程
-        System.Threading.Tasks.Task.Run(() =>
+        _tokenSendChain = _tokenSendChain.ContinueWith(_ =>
         {
             try
             {
@@ -153,7 +154,7 @@ public sealed class AgentEventEmitter : IDisposable
             {
                 Logger.Warning($"[AgentEventEmitter] TokenStream flush failed: {ex.Message}");
             }
-        });
+        }, System.Threading.Tasks.TaskScheduler.Default);
     }
 
     // ------------------------------------------------------------------ //
