@@ -202,8 +202,8 @@ public sealed class ClawXBridge : IAsyncDisposable
                 // This returns when a Close frame arrives and throws when the socket is aborted,
                 // for example by a heartbeat timeout. Both paths fall through to the reconnect
                 // step.
-                await ReceiveLoopAsync(_ws, ct);
-                heartbeatCts.Cancel();
+                try { await ReceiveLoopAsync(_ws, ct); }
+                finally { heartbeatCts.Cancel(); }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
@@ -372,7 +372,7 @@ public sealed class ClawXBridge : IAsyncDisposable
                 if (doc["error"] != null)
                     tcs.TrySetException(new Exception(doc["error"]?["message"]?.ToString() ?? "RPC error"));
                 else
-                    tcs.TrySetResult(doc.AsObject());
+                    tcs.TrySetResult(doc["result"] as JsonObject ?? new JsonObject());
             }
             return;
         }
