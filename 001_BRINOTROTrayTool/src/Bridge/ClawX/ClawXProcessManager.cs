@@ -141,9 +141,9 @@ public sealed class ClawXProcessManager
         try
         {
             // Arguments go through ArgumentList so each is escaped by the runtime; the quoted join
-            // below is only for the log line.
+            // below is only for the log line, with the token value masked.
             var argList = options.ToArguments().ToList();
-            var args = string.Join(" ", argList.Select(QuoteArg));
+            var args = string.Join(" ", argList.Select((a, i) => i > 0 && argList[i - 1] == "--token" ? "***" : QuoteArg(a)));
             Logger.Info($"[ClawXProcessManager] 启动 ClawX: {options.ExePath} {args}", nameof(LaunchAsync));
 
             AppState.Instance.ClawXStatus = ClawXStatus.Starting;
@@ -326,6 +326,8 @@ public sealed class ClawXProcessManager
         int exitCode;
         lock (_lock)
         {
+            // An exit from a process that is no longer tracked (replaced by a relaunch) is ignored.
+            if (!ReferenceEquals(sender, _process)) return;
             // Falls back to -1 when the field was already cleared.
             exitCode = _process?.ExitCode ?? -1;
             // Clearing under the lock lets IsRunning and ProcessId report not running right away.
