@@ -38,8 +38,8 @@ public sealed class AgentMemoryService : IAsyncDisposable
         _conn = new SqliteConnection($"Data Source={dbPath};Mode=ReadWriteCreate;Cache=Shared");
         await _conn.OpenAsync(ct);
 
-        // WAL lets readers run while a write is in progress; GetContextAsync reads without taking
-        // the write lock.
+        // WAL lets readers run while a write is in progress; GetContextAsync still takes the write
+        // lock because the connection is shared.
         await ExecuteNonQueryAsync("PRAGMA journal_mode=WAL;", ct);
         await ExecuteNonQueryAsync("PRAGMA synchronous=NORMAL;", ct);
 
@@ -116,41 +116,46 @@ public sealed class AgentMemoryService : IAsyncDisposable
         string? orchestratorId = null, CancellationToken ct = default)
     {
         if (!_initialized) return string.Empty;
-        using var cmd = _conn!.CreateCommand();
-        // A null orchestratorId matches notes from every orchestrator in the session; an empty
-        // string matches only rows saved with an empty id.
-        cmd.CommandText = orchestratorId is null
-            ? """
-              SELECT content FROM memory_items
-              WHERE  session_id = $sid
-                AND  expires_at > $now
-              ORDER BY importance DESC, id DESC
-              LIMIT $limit;
-              """
-            : """
-              SELECT content FROM memory_items
-              WHERE  session_id = $sid
-                AND  orchestrator_id = $oid
-                AND  expires_at > $now
-              ORDER BY importance DESC, id DESC
-              LIMIT $limit;
-              """;
-        cmd.Parameters.AddWithValue("$sid",   sessionId);
-        if (orchestratorId is not null) cmd.Parameters.AddWithValue("$oid", orchestratorId);
-        cmd.Parameters.AddWithValue("$now",   DateTimeOffset.UtcNow.ToString("O"));
-        cmd.Parameters.AddWithValue("$limit", MaxContextItems);
-        cmd.CommandTimeout = DbTimeoutSec;
+        await _writeLock.WaitAsync(ct);
+        try
+        {
+            using var cmd = _conn!.CreateCommand();
+            // A null orchestratorId matches notes from every orchestrator in the session; an empty
+            // string matches only rows saved with an empty id.
+            cmd.CommandText = orchestratorId is null
+                ? """
+                  SELECT content FROM memory_items
+                  WHERE  session_id = $sid
+                    AND  expires_at > $now
+                  ORDER BY importance DESC, id DESC
+                  LIMIT $limit;
+                  """
+                : """
+                  SELECT content FROM memory_items
+                  WHERE  session_id = $sid
+                    AND  orchestrator_id = $oid
+                    AND  expires_at > $now
+                  ORDER BY importance DESC, id DESC
+                  LIMIT $limit;
+                  """;
+            cmd.Parameters.AddWithValue("$sid",   sessionId);
+            if (orchestratorId is not null) cmd.Parameters.AddWithValue("$oid", orchestratorId);
+            cmd.Parameters.AddWithValue("$now",   DateTimeOffset.UtcNow.ToString("O"));
+            cmd.Parameters.AddWithValue("$limit", MaxContextItems);
+            cmd.CommandTimeout = DbTimeoutSec;
 
-        var items = new List<string>();
-        using var reader = await cmd.ExecuteReaderAsync(ct);
-        while (await reader.ReadAsync(ct))
-            items.Add(reader.GetString(0));
+            var items = new List<string>();
+            using var reader = await cmd.ExecuteReaderAsync(ct);
+            while (await reader.ReadAsync(ct))
+                items.Add(reader.GetString(0));
 
-        if (items.Count == 0) return string.Empty;
-        var sb = new StringBuilder();
-        sb.AppendLine("[记忆上下文]");
-        foreach (var i in items) sb.AppendLine($"• {i}");
-        return sb.ToString();
+            if (items.Count == 0) return string.Empty;
+            var sb = new StringBuilder();
+            sb.AppendLine("[记忆上下文]");
+            foreach (var i in items) sb.AppendLine($"• {i}");
+            return sb.ToString();
+        }
+        finally { _writeLock.Release(); }
     }
 
     public async Task SummarizeAndSaveAsync(string sessionId, string orchestratorId,
