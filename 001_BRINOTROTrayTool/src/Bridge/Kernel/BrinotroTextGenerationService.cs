@@ -132,7 +132,7 @@ public sealed class BrinotroTextGenerationService : IChatClient
                 Logger.Debug($"[TextGenSvc][非流式] SAP 响应完成，字符数={sapReply.Length}", nameof(GetResponseAsync));
                 return AssistantResponse(sapReply, options);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
             catch (Exception sapEx)
             {
                 Logger.Warning($"[TextGenSvc][非流式] SAP 路由失败，回退到标准网关: {sapEx.Message}", nameof(GetResponseAsync));
@@ -148,10 +148,9 @@ public sealed class BrinotroTextGenerationService : IChatClient
 
             // EndpointInfo.Url 已非空且不是 Offline 哨兵槽
             var url = ResolveEndpoint(out var model, out var isOllama, out var ep);
-            // A null endpoint counts as offline here. This also covers the fallback paths in
-            // ResolveEndpoint, which always set endpointInfo to null, so a fallback URL never gets
-            // past this check.
-            if (string.IsNullOrEmpty(url) || (ep?.IsOffline ?? true))
+            // An empty URL counts as offline here. The fallback paths in ResolveEndpoint always set
+            // endpointInfo to null, so a null endpoint is not treated as offline.
+            if (string.IsNullOrEmpty(url) || (ep?.IsOffline ?? false))
             {
                 Logger.Warning($"[TextGenSvc][非流式] 无可用后端  attempt={attempt}  所有槽位离线或不可达，返回降级回复", nameof(GetResponseAsync));
                 return AssistantResponse("当前无法连接到 AI 服务，请检查 OpenClaw 或 Ollama 是否运行。", options);
@@ -197,7 +196,7 @@ public sealed class BrinotroTextGenerationService : IChatClient
 
                 return AssistantResponse(reply, options);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 // Returns 0 when no status can be found, for example on a DNS failure or a
@@ -360,7 +359,7 @@ public sealed class BrinotroTextGenerationService : IChatClient
             cancellationToken.ThrowIfCancellationRequested();
 
             var url = ResolveEndpoint(out var model, out var isOllama, out var ep);
-            if (string.IsNullOrEmpty(url) || (ep?.IsOffline ?? true))
+            if (string.IsNullOrEmpty(url) || (ep?.IsOffline ?? false))
             {
                 Logger.Warning($"[TextGenSvc][流式] 无可用后端  attempt={attempt}  所有槽位离线或不可达，返回降级回复", nameof(ConnectStreamWithRetryAsync));
                 return new StreamConnectResult(null, false,
@@ -406,7 +405,7 @@ public sealed class BrinotroTextGenerationService : IChatClient
 
                 return new StreamConnectResult(response, isOllama, null);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 req.Dispose();
@@ -622,7 +621,7 @@ public sealed class BrinotroTextGenerationService : IChatClient
         if (ep == null || ep.Kind is BackendKind.OcWs or BackendKind.OcHttpApi)
         {
             var probe = GatewayIntegrationService.Instance.LastResult;
-            if (!string.IsNullOrEmpty(probe?.Token))
+            if (!string.IsNullOrEmpty(probe?.Token) && !req.Headers.Contains("Authorization"))
                 req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + probe.Token);
             if (!string.IsNullOrEmpty(probe?.ClientId))
                 req.Headers.TryAddWithoutValidation("X-Client-Id", probe.ClientId);
