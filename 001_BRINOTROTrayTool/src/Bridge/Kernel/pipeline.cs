@@ -126,8 +126,8 @@ public sealed class BRINOTROInvocationPipeline
 
         // ── 反射调用 ──────────────────────────────────────────────
         Exception? invokeError = null;
-        // Only the synchronous part of the call runs inside this try; a faulted Task is thrown
-        // later by the unwrap step, bypassing OnInvoked filters.
+        // Only the synchronous part of the call runs inside this try; a faulted Task is caught
+        // by the unwrap step and likewise reaches OnInvoked filters.
         object? raw;
 
         try
@@ -160,7 +160,15 @@ public sealed class BRINOTROInvocationPipeline
         // finished.
         if (invokeError is null)
         {
-            result = await UnwrapResultAsync(raw).ConfigureAwait(false);
+            try
+            {
+                result = await UnwrapResultAsync(raw).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                invokeError = ex;
+                result = null;
+            }
         }
 
         ctx.Result = result;
@@ -318,12 +326,13 @@ public sealed class BRINOTROInvocationPipeline
 
             // Task<T> → 取 Result
             var taskType = task.GetType();
-            // The Result lookup also covers async methods whose runtime Task type is generic even
-            // when declared as plain Task.
+            // Async methods declared as plain Task may have a generic runtime Task type whose
+            // Result is an internal void placeholder; that case yields null.
             if (taskType.IsGenericType)
             {
                 var resultProp = taskType.GetProperty("Result");
-                if (resultProp is not null)
+                if (resultProp is not null &&
+                    resultProp.PropertyType.FullName != "System.Threading.Tasks.VoidTaskResult")
                     return resultProp.GetValue(task);
             }
 
