@@ -190,7 +190,10 @@ public sealed class McpToolCapability : CliCapabilityBase
             while (!used.Add(cleanName)) { cleanName = $"{cleanName}_{suffix}"; suffix++; }
             nameMap[cleanName] = origName;
 
-            var jsonType = prop?["type"]?.GetValue<string>();
+            var jsonType = prop?["type"] is JsonArray ta
+                ? ta.OfType<JsonValue>().Select(tv => tv.TryGetValue<string>(out var ts) ? ts : null)
+                    .FirstOrDefault(ts => ts != null && ts != "null")
+                : prop?["type"]?.GetValue<string>();
             var desc = prop?["description"]?.GetValue<string>() ?? string.Empty;
             IReadOnlyList<string>? enumValues = null;
             CliParamType paramType;
