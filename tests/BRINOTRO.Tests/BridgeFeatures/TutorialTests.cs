@@ -1,3 +1,5 @@
+using BRINOTRO.TrayTool.Bridge;
+using BRINOTRO.TrayTool.Bridge.Orchestration;
 using BRINOTRO.TrayTool.Bridge.Tutorial;
 using Xunit;
 
@@ -42,5 +44,34 @@ public sealed class TutorialTests : IDisposable
         Assert.Equal((1, false), (saved!.LastCompletedStep, saved.IsCompleted));
         await store.SaveProgressAsync(script.TutorialId, 2, 2, true, 4);
         Assert.True((await store.GetProgressAsync(script.TutorialId))!.IsCompleted);
+    }
+
+    [Fact]
+    public async Task Resumed_tutorial_runs_to_completion()
+    {
+        File.WriteAllText(Path.Combine(_dir, "resume.yaml"), """
+            tutorial_id: resume-basics
+            title: 续传教程
+            steps:
+              - title: 第一步
+                auto_advance_delay: 0
+              - title: 第二步
+                auto_advance_delay: 0
+            """);
+        Assert.Equal(1, await TutorialRegistry.Instance.ScanDirectoryAsync(_dir));
+        var store = TutorialProgressStore.Instance;
+        await store.InitializeAsync(Path.Combine(_dir, "memory.db"));
+        var orch = new AutoTutorialOrchestrator();
+        var resume = new Dictionary<string, string> { ["tutorial_id"] = "resume-basics", ["resume"] = "true" };
+
+        // Stopped after step 1 of 2; then a run whose last step was done but an earlier one was skipped.
+        foreach (var saved in new[] { 1, 2 })
+        {
+            await store.SaveProgressAsync("resume-basics", saved, 2, false, 0);
+            var task = await orch.ExecuteAsync("resume-basics", resume);
+            for (int i = 0; i < 100 && orch.GetStatus(task)!.State < AgentTaskState.Completed; i++) await Task.Delay(100);
+            Assert.Equal(AgentTaskState.Completed, orch.GetStatus(task)!.State);
+            Assert.True((await store.GetProgressAsync("resume-basics"))!.IsCompleted);
+        }
     }
 }

@@ -141,7 +141,7 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
             {
                 var record = await TutorialProgressStore.Instance.GetProgressAsync(script.TutorialId, taskCt)
                     .ConfigureAwait(false);
-                if (record != null && !record.IsCompleted && record.LastCompletedStep > 0)
+                if (record != null && !record.IsCompleted && record.LastCompletedStep > 0 && record.LastCompletedStep < total)
                 {
                     resumeFromStep = record.LastCompletedStep;
                     Utils.Logger.Info($"[AutoTutorial] 断点续传  id={script.TutorialId}  resumeFrom={resumeFromStep}",
@@ -149,9 +149,8 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
                 }
             }
 
-            // On resume this reads the step after the last completed one, so LastCompletedStep
-            // must stay below the step count; a stored value equal to total would index past the
-            // end and land in the general failure handler.
+            // On resume this reads the step after the last completed one, so only a LastCompletedStep
+            // below the step count is used to resume.
             UpdateStatus(taskId, AgentTaskState.Executing, resumeFromStep, total, script.Steps[resumeFromStep].Title);
 
             // 新教程开始时保存初始进度
@@ -209,9 +208,9 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
             // 奖励
             int affectionDelta = Math.Min(completedSteps * 2, script.AffectionReward);
             // Steps skipped by timeout do not count, so any skipped step makes the run report
-            // Cancelled rather than Completed; after a resume, completedSteps only counts steps
-            // run this time, so a resumed run cannot be a full completion.
-            bool isFullComplete = completedSteps == total;
+            // Cancelled rather than Completed; after a resume, the steps completed before it are
+            // added to the steps run this time.
+            bool isFullComplete = resumeFromStep + completedSteps == total;
 
             if (isFullComplete)
             {
