@@ -34,6 +34,9 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
     // 当前激活的 Agent 列表（InitializeAsync 从配置加载，可被 MCP 工具动态修改）
     private GroupAgentConfig[] _activeAgents = _builtinAgents;
 
+    // 最近一次按话题选取的专家组（用于识别 _activeAgents 仍处于自动选取状态）
+    private GroupAgentConfig[]? _topicSelectedAgents;
+
     // S09-M4：Reviewer 滑动窗口（用于检测审核者共识以提前结束讨论）
     // 结构：最近 3 次 Reviewer 发言文本的队列（FIFO，超过 3 条则移除最旧的）
     private readonly Queue<string> _reviewerWindow = new(3);
@@ -122,7 +125,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
         CancellationToken ct)
     {
         // 内置默认组时，按话题动态选取专家（S04）
-        if (_activeAgents == _builtinAgents)
+        if (_activeAgents == _builtinAgents || _activeAgents == _topicSelectedAgents)
             await SelectExpertsForTopicAsync(input);
 
         // The total is read after topic selection, because SelectExpertsForTopicAsync can replace
@@ -522,8 +525,8 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
     private async Task SelectExpertsForTopicAsync(string topic)
     {
         var selected = ExpertAgentRegistry.SelectForTopic(topic, maxCount: 3);
-        // This overwrites the shared _activeAgents, so later runs reuse this selection instead of
-        // selecting again by topic.
+        // This overwrites the shared _activeAgents and records the result, so later runs recognise
+        // it and select again by topic.
         _activeAgents = selected.Select(e => new GroupAgentConfig
         {
             AgentId        = e.AgentId,
@@ -534,6 +537,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
             MaxReplies     = 1,
             CanSkip        = false,
         }).ToArray();
+        _topicSelectedAgents = _activeAgents;
         Logger.Info($"[GroupManager] S04 自动选取专家组（{_activeAgents.Length} 个）：" +
                     $"{string.Join("、", _activeAgents.Select(a => a.AgentName))}  " +
                     $"topic='{topic[..Math.Min(30, topic.Length)]}'",
