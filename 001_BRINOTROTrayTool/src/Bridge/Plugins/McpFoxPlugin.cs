@@ -159,7 +159,7 @@ public sealed class McpFoxPlugin
         if (bytes == null || bytes.Length == 0)
             return "截图失败，无法获取页面图像。";
 
-        return $"[截图已获取，大小 {bytes.Length / 1024}KB，可用于视觉分析]";
+        return Convert.ToBase64String(bytes);
     }
 
     // ════════════════════════════════════════════════════════
