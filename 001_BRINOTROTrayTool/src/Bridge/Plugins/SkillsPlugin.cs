@@ -160,10 +160,10 @@ namespace BRINOTRO.TrayTool.Bridge.Plugins
             }
             catch (JsonException ex)
             {
-                // Bad JSON is not fatal. It falls back to no parameters, so the required-parameter
-                // check below reports what is missing.
+                // Bad JSON is fatal. The call fails with the parse error rather than running with
+                // defaults in place of the caller's values.
                 Logger.Warning($"[SkillsPlugin] 参数 JSON 解析失败: {ex.Message}", nameof(ExecuteSkillAsync));
-                paramValues = new();
+                return $"执行失败：参数 JSON 解析失败（{ex.Message}）。参数值须为字符串，格式 {{\"param_name\":\"value\"}}。";
             }
 
             // 填充默认值
