@@ -134,13 +134,13 @@ public sealed class BRINOTRORpaManager : IAsyncDisposable
         // This is a lock-free fast path. The same check is repeated inside the semaphore, so
         // concurrent callers that queued behind a successful start return true without launching a
         // second process.
-        if (State == RpaManagerState.Ready) return true;
+        if (State == RpaManagerState.Ready || State == RpaManagerState.Running) return true;
         if (State == RpaManagerState.NotInstalled) return false;
 
         await _startSemaphore.WaitAsync(ct);
         try
         {
-            if (State == RpaManagerState.Ready) return true;
+            if (State == RpaManagerState.Ready || State == RpaManagerState.Running) return true;
             return await StartRpaProcessAsync(ct);
         }
         finally
@@ -158,9 +158,9 @@ public sealed class BRINOTRORpaManager : IAsyncDisposable
             return new RpaTaskResult(task.TaskId, false, null,
                 "OpenRPA 子进程未就绪或未安装", 0);
 
-        // Running is set for the whole task and always reset to Ready afterwards. Because the
-        // first check in EnsureStartedAsync only short-circuits on Ready, a second task arriving
-        // during Running takes the semaphore, and StartRpaProcessAsync launches a new process.
+        // Running is set for the whole task and reset to Ready afterwards, unless the exit handler
+        // changed the state meanwhile. EnsureStartedAsync also short-circuits on Running, so a
+        // second task arriving during Running reuses the current process.
         State = RpaManagerState.Running;
         IpcClient.Instance.Send("rpa_task_start",
             new RpaTaskStartPayload(task.TaskId, task.WorkflowId));
@@ -176,13 +176,13 @@ public sealed class BRINOTRORpaManager : IAsyncDisposable
             else
                 IpcClient.Instance.Send("rpa_task_failed",
                     new RpaTaskFailedPayload(task.TaskId, result.ErrorMessage ?? "未知错误", task.WorkflowId));
-            State = RpaManagerState.Ready;
+            if (State == RpaManagerState.Running) State = RpaManagerState.Ready;
             return result;
         }
         catch (Exception ex)
         {
             Logger.Warning($"[RpaManager] RunTaskAsync 异常: {ex.Message}");
-            State = RpaManagerState.Ready;
+            if (State == RpaManagerState.Running) State = RpaManagerState.Ready;
             IpcClient.Instance.Send("rpa_task_failed",
                 new RpaTaskFailedPayload(task.TaskId, ex.Message, task.WorkflowId));
             return new RpaTaskResult(task.TaskId, false, null, ex.Message, 0);
@@ -269,6 +269,8 @@ public sealed class BRINOTRORpaManager : IAsyncDisposable
             if (!connected)
             {
                 Logger.Warning("[RpaManager] Named Pipe 连接超时");
+                _rpaProcess.Exited -= OnRpaProcessExited;
+                try { _rpaProcess.Kill(entireProcessTree: true); } catch { }
                 State = RpaManagerState.Stopped;
                 return false;
             }
@@ -304,7 +306,7 @@ public sealed class BRINOTRORpaManager : IAsyncDisposable
             await _pipe.ConnectAsync(timeoutCts.Token);
             // AutoFlush makes every WriteLine reach the pipe immediately. The child reads one JSON
             // message per line.
-            _pipeWriter = new StreamWriter(_pipe, Encoding.UTF8) { AutoFlush = true };
+            _pipeWriter = new StreamWriter(_pipe, new UTF8Encoding(false)) { AutoFlush = true };
             _pipeReader = new StreamReader(_pipe, Encoding.UTF8);
             return true;
         }
