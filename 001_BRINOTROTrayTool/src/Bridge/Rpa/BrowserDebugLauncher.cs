@@ -147,7 +147,7 @@ public static class BrowserDebugLauncher
                 {
                     return new BrowserDebugLaunchResult(
                         ProbeOk: true,
-                        Launched: false,
+                        Launched: true,
                         BrowserPath: browserPath,
                         StatusLine: $"调试浏览器已就绪（{Path.GetFileNameWithoutExtension(browserPath)} · {host}:{port}）");
                 }
