@@ -3,8 +3,8 @@ using System.Collections.Concurrent;
 namespace BRINOTRO.TrayTool.Bridge.Rpa;
 
 /// <summary>
-/// A pool entry; InUse and LastUsedAt are set without locking by Acquire, Release and the
-/// heartbeat.
+/// A pool entry; Acquire claims it under a lock on the entry, while Release and the heartbeat
+/// set InUse and LastUsedAt without locking.
 /// </summary>
 public sealed class PooledConnection
 {
@@ -63,17 +63,18 @@ public sealed class CdpConnectionPool : IAsyncDisposable
     {
         if (!_initialized || _disposed) return null;
 
-        // Reuse is tried most recently used first and without the pool lock, so two callers can
-        // both see the same idle connection as free.
+        // Reuse is tried most recently used first and without the pool lock; each idle connection
+        // is claimed under a lock on the entry, so only one caller can take it.
         foreach (var conn in _connections.Values.OrderByDescending(c => c.LastUsedAt))
         {
-            if (!conn.InUse && conn.Protocol.IsConnected)
+            lock (conn)
             {
+                if (conn.InUse || !conn.Protocol.IsConnected) continue;
                 conn.InUse = true;
-                conn.LastUsedAt = DateTime.UtcNow;
-                RpaLogger.Debug(RpaLogTag.Cdp, $"连接复用: {conn.Key} (browser={conn.BrowserType})");
-                return conn;
             }
+            conn.LastUsedAt = DateTime.UtcNow;
+            RpaLogger.Debug(RpaLogTag.Cdp, $"连接复用: {conn.Key} (browser={conn.BrowserType})");
+            return conn;
         }
 
         // The 3s limit covers both waiting for the lock and creating the connection; when it
