@@ -83,6 +83,13 @@ public sealed class RpaCdpTests : IAsyncLifetime
         Assert.False(missing.Success);
         var shot = await l2.CaptureScreenAsync();
         Assert.True(shot.Success && Convert.FromBase64String(shot.Value!).Length > 100);
+
+        // The connection pool's CDP protocol, dialled as the pool dials it, reads the same page.
+        await using var cdp = new ChromiumCdpProtocol();
+        Assert.True(await cdp.ConnectAsync(_cdpPort, "127.0.0.1"));
+        Assert.True(await cdp.WaitForSelectorAsync("#msg"));
+        Assert.Contains("你好 RPA", await cdp.GetPageHtmlAsync());
+        Assert.True(Convert.FromBase64String((await cdp.CaptureScreenshotBase64Async())!).Length > 100);
     }
 
     [Fact]

@@ -25,6 +25,7 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
     // CDP 命令默认超时
     private static readonly TimeSpan DefaultCmdTimeout = TimeSpan.FromSeconds(8);
     private static readonly TimeSpan NavTimeout = TimeSpan.FromSeconds(20);
+    private static readonly AsyncLocal<TimeSpan?> CmdTimeoutOverride = new();
 
     public bool IsConnected => _ws?.State == WebSocketState.Open;
 
@@ -117,10 +118,11 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
     public async Task<JsonElement?> EvaluateAsync(string expression, string? targetId = null, CancellationToken ct = default)
     {
         var result = await SendCommandAsync("Runtime.evaluate",
-            new { expression, returnByValue = true, awaitPromise = false },
+            new { expression, returnByValue = true, awaitPromise = true },
             ct);
         if (result is null) return null;
-        if (result.Value.TryGetProperty("result", out var resEl) &&
+        if (result.Value.TryGetProperty("result", out var outerEl) &&
+            outerEl.TryGetProperty("result", out var resEl) &&
             resEl.TryGetProperty("value", out var valEl))
             return valEl;
         return null;
@@ -139,10 +141,11 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
     public async Task<string?> CaptureScreenshotBase64Async(string? targetId = null, bool fullPage = false, CancellationToken ct = default)
     {
         var result = await SendCommandAsync("Page.captureScreenshot",
-            new { format = "png", fromSurface = fullPage },
+            new { format = "png", fromSurface = true, captureBeyondViewport = fullPage },
             ct);
         if (result is null) return null;
-        if (result.Value.TryGetProperty("data", out var dataEl))
+        if (result.Value.TryGetProperty("result", out var resEl) &&
+            resEl.TryGetProperty("data", out var dataEl))
             return dataEl.GetString();
         return null;
     }
@@ -164,6 +167,7 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
             "obs.observe(document.body, { childList: true, subtree: true });" +
             $"setTimeout(() => {{ obs.disconnect(); resolve(false); }}, {(int)(deadline - DateTime.UtcNow).TotalMilliseconds});" +
             "})";
+        CmdTimeoutOverride.Value = deadline - DateTime.UtcNow + DefaultCmdTimeout;
         var result = await EvaluateAsync(script, targetId, ct);
         return result.HasValue && result.Value.ValueKind == JsonValueKind.True;
     }
@@ -203,9 +207,9 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
 
             // 用内置超时，避免无限挂起
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            // Every command waits at most 8 seconds for its reply, or less if the caller's token
-            // fires first.
-            timeoutCts.CancelAfter(DefaultCmdTimeout);
+            // Every command waits at most 8 seconds for its reply, unless a longer wait was set
+            // for the current flow, or less if the caller's token fires first.
+            timeoutCts.CancelAfter(CmdTimeoutOverride.Value ?? DefaultCmdTimeout);
             return await tcs.Task.WaitAsync(timeoutCts.Token);
         }
         catch (Exception ex)
