@@ -102,11 +102,29 @@ public sealed class FirefoxRdpProtocol : IBrowserProtocol
 
         if (resp is null) return null;
 
+        // The request is acknowledged first; the actual result arrives later as an evaluationResult packet.
+        if (resp.Value.TryGetProperty("resultID", out var ackId))
+        {
+            try
+            {
+                var id = ackId.GetString();
+                do resp = await ReceiveSingleMessageAsync(ct);
+                while (resp is not null && !(resp.Value.TryGetProperty("type", out var pt) && pt.GetString() == "evaluationResult"
+                    && resp.Value.TryGetProperty("resultID", out var rid) && rid.GetString() == id));
+            }
+            catch (Exception ex)
+            {
+                RpaLogger.Error(RpaLogTag.Cdp, "Firefox RDP 通信失败", ex);
+                return null;
+            }
+            if (resp is null) return null;
+        }
+
         // When the result object carries a value property, that unwrapped value is returned.
         // Otherwise the whole result object is returned.
         if (resp.Value.TryGetProperty("result", out var result))
         {
-            if (result.TryGetProperty("value", out var value)) return value;
+            if (result.ValueKind == JsonValueKind.Object && result.TryGetProperty("value", out var value)) return value;
             return result;
         }
         return null;
