@@ -458,7 +458,7 @@ public sealed class SkillExecutor : IAsyncDisposable
             case "condition":
             {
                 var condResult = await EvaluateConditionAsync(step, ct);
-                var jumpId = condResult ? step.OnSuccess : step.OnFail;
+                var jumpId = condResult ? step.OnSuccess : (step.OnFail ?? "next");
                 Logger.Debug($"[SkillExecutor] condition  id={step.StepId}" +
                              $"  result={condResult}  next={jumpId ?? "(none)"}");
                 // Condition steps always report success; the branch taken is carried only in the
