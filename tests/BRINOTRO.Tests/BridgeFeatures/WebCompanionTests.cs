@@ -1,3 +1,4 @@
+using System.Net;
 using BRINOTRO.TrayTool.Bridge.Web;
 using Xunit;
 
@@ -33,6 +34,23 @@ public sealed class WebCompanionTests : IDisposable
         Assert.True(await cron.ResumeTaskAsync(id));
         Assert.True(await cron.DeleteTaskAsync(id));
         Assert.DoesNotContain(cron.GetAllTasks(), t => t.TaskId == id);
+
+        // A monitor paused while its run is in progress stays paused when the run ends.
+        using var page = new HttpListener();
+        var url = $"http://127.0.0.1:{Loopback.FreePort()}/";
+        page.Prefixes.Add(url);
+        page.Start();
+        var slow = await cron.AddTaskAsync(new CronTaskDefinition
+        {
+            TaskName = "价格", TargetUrl = url, CronExpression = "*/5 * * * *", Keywords = { "降价" },
+        }, runBaselineNow: false);
+        var run = cron.ExecuteTaskNowAsync(slow);
+        var request = await page.GetContextAsync();
+        Assert.True(await cron.PauseTaskAsync(slow));
+        await request.Response.OutputStream.WriteAsync("<html><body>今日价格不变</body></html>"u8.ToArray());
+        request.Response.Close();
+        Assert.True(await run);
+        Assert.Equal(CronTaskStatus.Paused, cron.GetAllTasks().Single(t => t.TaskId == slow).Status);
         Assert.Equal("0 */2 * * *", WebCronScheduler.MapHumanSchedule("每两个小时看一次"));
     }
 

@@ -183,16 +183,17 @@ public sealed class WebCronScheduler : IAsyncDisposable
             }
 
             // The next occurrence is computed from the current time, so it is always in the
-            // future. The overdue check below can only pass if GetNextOccurrence returned an
-            // earlier time.
+            // future. The overdue check below uses the stored next run from before this
+            // recomputation.
             var nowUtc          = DateTime.UtcNow;
+            var storedNextRunAt = entry.NextRunAt;
             entry.NextRunAt     = cronExpr!.GetNextOccurrence(nowUtc, TimeZoneInfo.Utc);
 
             // 缺执行检测：上次执行 + 当前为过去（守护进程重启期间错过了一次）
-            if (_cronCompensateMissedRuns && entry.LastRunAt != null && entry.NextRunAt != null
-                && entry.NextRunAt.Value < nowUtc)
+            if (_cronCompensateMissedRuns && entry.LastRunAt != null && storedNextRunAt != null
+                && storedNextRunAt.Value < nowUtc)
             {
-                var overdueMinutes = (nowUtc - entry.NextRunAt.Value).TotalMinutes;
+                var overdueMinutes = (nowUtc - storedNextRunAt.Value).TotalMinutes;
                 RpaLogger.Info(RpaLogTag.Rpa, $"任务 {entry.Definition.TaskName} 补偿执行（已过期 {overdueMinutes:F1} 分钟）", entry.Definition.TargetUrl);
                 // Compensation runs in the background with CancellationToken.None and without the
                 // 300-second limit that ticks apply. It still shares the two execution slots.
@@ -539,8 +540,8 @@ public sealed class WebCronScheduler : IAsyncDisposable
 
         try
         {
-            // The heartbeat runs until the token is cancelled or disposal is seen. Any other
-            // exception ends the loop for good, and the instance stays initialized.
+            // The heartbeat runs until the token is cancelled or disposal is seen. Other
+            // exceptions from a tick are logged and the loop waits for the next tick.
             while (await _heartbeatTimer.WaitForNextTickAsync(ct))
             {
                 if (_disposed)
@@ -548,7 +549,14 @@ public sealed class WebCronScheduler : IAsyncDisposable
                     break;
                 }
 
-                await TickAsync(ct);
+                try
+                {
+                    await TickAsync(ct);
+                }
+                catch (Exception tickEx) when (tickEx is not OperationCanceledException)
+                {
+                    Logger.Warning($"[WebCronScheduler] 心跳执行异常: {tickEx.Message}", nameof(RunHeartbeatLoopAsync));
+                }
             }
         }
         catch (OperationCanceledException) { }
@@ -889,7 +897,10 @@ public sealed class WebCronScheduler : IAsyncDisposable
         // across separate ticks.
         if (entry.RetryCount >= MaxRetryCount)
         {
-            entry.Status = CronTaskStatus.Suspended;
+            if (entry.Status == CronTaskStatus.Running)
+            {
+                entry.Status = CronTaskStatus.Suspended;
+            }
             await SaveTaskAsync(entry, ct);
             Logger.Warning($"[WebCronScheduler] 任务已挂起（连续失败 {MaxRetryCount} 次）: {entry.TaskId}",
                            nameof(RetryOrSuspendAsync));
@@ -911,7 +922,10 @@ public sealed class WebCronScheduler : IAsyncDisposable
             // and the second after 2 minutes. The third failure reaches MaxRetryCount and suspends
             // the task, so no wait is scheduled for it.
             entry.NextRunAt = DateTime.UtcNow.AddMinutes(delayMin);
-            entry.Status    = CronTaskStatus.Scheduled;
+            if (entry.Status == CronTaskStatus.Running)
+            {
+                entry.Status = CronTaskStatus.Scheduled;
+            }
             await SaveTaskAsync(entry, ct);
             Logger.Info($"[WebCronScheduler] 任务重试 #{entry.RetryCount}，{delayMin}min 后重试: {entry.TaskId}",
                         nameof(RetryOrSuspendAsync));
@@ -926,10 +940,13 @@ public sealed class WebCronScheduler : IAsyncDisposable
     {
         if (TryParseCron(entry.Definition.CronExpression, out var cronExpr))
         {
-            // The next run is always computed from now, so it never falls in the past. Reading the
-            // cron expression again also puts back a task that retry had made Scheduled.
+            // The next run is always computed from now, so it never falls in the past. A running
+            // task returns to Scheduled, while a task paused or deleted meanwhile keeps its status.
             entry.NextRunAt = cronExpr!.GetNextOccurrence(DateTime.UtcNow, TimeZoneInfo.Utc);
-            entry.Status    = CronTaskStatus.Scheduled; // 重置重试状态
+            if (entry.Status == CronTaskStatus.Running)
+            {
+                entry.Status = CronTaskStatus.Scheduled; // 重置重试状态
+            }
         }
         // The save happens even when the expression can no longer be parsed. In that case
         // NextRunAt and Status stay as they were.
