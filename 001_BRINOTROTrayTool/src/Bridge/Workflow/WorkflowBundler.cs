@@ -227,7 +227,8 @@ public static class ImportReassessor
             string? note = null;
             CliRiskLevel parsedDeclared;
             if (!string.IsNullOrEmpty(step.RiskOverride) &&
-                System.Enum.TryParse(step.RiskOverride, ignoreCase: true, out parsedDeclared))
+                System.Enum.TryParse(step.RiskOverride, ignoreCase: true, out parsedDeclared) &&
+                System.Enum.IsDefined(typeof(CliRiskLevel), parsedDeclared))
             {
                 // A declared override can only raise the risk: "high" on a low command raises it
                 // to high, while "low" on a high command stays high and gets a note. An override
