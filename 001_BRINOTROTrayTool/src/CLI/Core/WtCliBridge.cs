@@ -201,7 +201,7 @@ public sealed class WtCliBridge
             foreach (var filler in _leadFillers)
             {
                 // The filler list is scanned again after each strip, so "请帮我" loses both "请" and
-                // "帮我"; order matters because "请" is listed before "请你".
+                // "帮我"; order matters because "请你" is listed before "请".
                 if (result.StartsWith(filler, StringComparison.OrdinalIgnoreCase))
                 {
                     result = result[filler.Length..].TrimStart('，', ',', ' ', '：', ':');
@@ -218,7 +218,7 @@ public sealed class WtCliBridge
 
     private static readonly string[] _leadFillers =
     [
-        "请", "帮我", "帮", "麻烦", "给我", "我要", "我想", "可以", "能不能", "请你",
+        "请你", "请", "帮我", "帮", "麻烦", "给我", "我要", "我想", "可以", "能不能",
         "please", "could you", "can you", "help me",
     ];
 
