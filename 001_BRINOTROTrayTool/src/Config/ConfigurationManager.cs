@@ -65,9 +65,9 @@ public sealed class ConfigurationManager
             return;
         }
 
-        // Any exception in this block sends control to the catch, including a failed SaveAsync
-        // after migration. The catch then overwrites config.json with defaults, so an unreadable
-        // file is replaced and the user's settings are lost.
+        // An IO failure (locked file, failed SaveAsync after migration) keeps config.json as it is
+        // on disk. Any other exception sends control to the last catch, which overwrites
+        // config.json with defaults, so an unparsable file is replaced.
         try
         {
             var json = await File.ReadAllTextAsync(Constants.ConfigFile);
@@ -100,6 +100,10 @@ public sealed class ConfigurationManager
             }
 
             Logger.Info($"[Config] 配置加载成功，模板={_config.General.Template}，语言={_config.General.Language}");
+        }
+        catch (IOException ex)
+        {
+            Logger.Warning($"[Config] 配置文件读写失败，保留磁盘上的配置: {ex.Message}");
         }
         catch (Exception ex)
         {
