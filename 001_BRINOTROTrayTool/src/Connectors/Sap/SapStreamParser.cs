@@ -28,7 +28,7 @@ internal static class SapStreamParser
             (new Regex(@"哈哈|😄|😊|开心|太棒了|好棒|高兴|haha|hehe|great|wonderful|awesome|yay|hooray", opt), "happy"),
             (new Regex(@"哇|惊喜|太好了|超级|amazing|exciting|so cool|incredible|!{2,}", opt), "excited"),
             (new Regex(@"难过|伤心|哭|😢|😭|可惜|遗憾|sad|sorry|unfortunately|:\(|crying", opt), "sad"),
-            (new Regex(@"生气|愤怒|讨厌|烦死了|angry|annoyed|frustrated|ugh|grrr", opt), "angry"),
+            (new Regex(@"生气|愤怒|讨厌|烦死了|angry|annoyed|frustrated|\bugh\b|grrr", opt), "angry"),
             (new Regex(@"咦|？！|哦？|真的吗|不会吧|seriously\?|really\?|oh my|wow|whoa|surprised", opt), "surprised"),
             (new Regex(@"不好意思|羞|呃|哎呀|blush|embarrassed|shy|uwu", opt), "shy"),
             (new Regex(@"\bhmm\b|嗯|不确定|不太懂|confused|unclear|let me think|\bmaybe\b|\bperhaps\b", opt), "thinking"),
