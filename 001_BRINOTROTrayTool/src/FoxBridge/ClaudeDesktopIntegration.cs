@@ -95,7 +95,7 @@ public sealed class ClaudeDesktopIntegration
             string json = root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
             // The write is not atomic; a failure partway leaves a truncated config, recoverable
             // only from the .bak file.
-            File.WriteAllText(ConfigFilePath, json, Encoding.UTF8);
+            File.WriteAllText(ConfigFilePath, json, new UTF8Encoding(false));
 
             FoxBridgeLogger.Info(
                 $"Claude Desktop 配置已写入 → {ConfigFilePath}\n" +

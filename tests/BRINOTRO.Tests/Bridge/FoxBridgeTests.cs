@@ -179,6 +179,7 @@ public class FoxBridgeTests
             var claude = File.ReadAllText(new ClaudeDesktopIntegration().ConfigPath);
             Assert.Contains($"http://127.0.0.1:{port}/mcp", claude);
             Assert.Contains($"Bearer {token}", claude);
+            Assert.Equal((byte)'{', File.ReadAllBytes(new ClaudeDesktopIntegration().ConfigPath)[0]);   // no byte-order mark before the JSON
 
             // Sent at once after the relay's first frame, the request may come before the channel connects: it then
             // waits in the buffer and is replayed when the channel connects.
