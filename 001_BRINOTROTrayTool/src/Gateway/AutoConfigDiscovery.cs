@@ -89,15 +89,22 @@ namespace BRINOTRO.TrayTool.Gateway
 
             // 把组合策略拆成单项并行跑
             var tasks = new List<Task<AutoConfigResult>>();
+            var parts = new List<List<string>>();
+            Task<AutoConfigResult> RunPart(AutoDiscoverStrategy flag, Func<List<string>, Task<AutoConfigResult>> work)
+            {
+                var part = new List<string>();
+                parts.Add(part);
+                return RunWithCooldownAsync(flag, () => work(part), part);
+            }
 
             if ((strategy & AutoDiscoverStrategy.FileHints) != 0)
-                tasks.Add(RunWithCooldownAsync(AutoDiscoverStrategy.FileHints, () => RunFileHintsAsync(diag, ct), diag));
+                tasks.Add(RunPart(AutoDiscoverStrategy.FileHints, l => RunFileHintsAsync(l, ct)));
             if ((strategy & AutoDiscoverStrategy.ProcessPort) != 0)
-                tasks.Add(RunWithCooldownAsync(AutoDiscoverStrategy.ProcessPort, () => RunProcessPortAsync(diag, ct), diag));
+                tasks.Add(RunPart(AutoDiscoverStrategy.ProcessPort, l => RunProcessPortAsync(l, ct)));
             if ((strategy & AutoDiscoverStrategy.LocalScan) != 0)
-                tasks.Add(RunWithCooldownAsync(AutoDiscoverStrategy.LocalScan, () => RunLocalScanAsync(diag, ct), diag));
+                tasks.Add(RunPart(AutoDiscoverStrategy.LocalScan, l => RunLocalScanAsync(l, ct)));
             if ((strategy & AutoDiscoverStrategy.UnityIpc) != 0)
-                tasks.Add(RunWithCooldownAsync(AutoDiscoverStrategy.UnityIpc, () => RunUnityIpcAsync(diag, ct), diag));
+                tasks.Add(RunPart(AutoDiscoverStrategy.UnityIpc, l => RunUnityIpcAsync(l, ct)));
 
             // Flags outside the four known strategies add no task. A value made only of such flags
             // returns empty without raising DiscoveryCompleted.
@@ -108,6 +115,7 @@ namespace BRINOTRO.TrayTool.Gateway
             // cancellation into empty results. WhenAll therefore never throws for a single failed
             // strategy.
             var results = await Task.WhenAll(tasks);
+            foreach (var part in parts) diag.AddRange(part);
             // The results are in the fixed order FileHints, ProcessPort, LocalScan, UnityIpc. That
             // order decides which value wins for each field in MergeResults.
             var merged  = MergeResults(results, strategy, sw.Elapsed, diag);
@@ -609,7 +617,7 @@ namespace BRINOTRO.TrayTool.Gateway
             string? ollamaBest  = results.Select(r => r.OllamaBestModel).FirstOrDefault(s => !string.IsNullOrEmpty(s))
                                   ?? PickBestOllamaModel(ollamaModels);
 
-            foreach (var r in results) diag.AddRange(r.Diagnostics);
+            foreach (var r in results) diag.AddRange(r.Diagnostics.Where(l => !diag.Contains(l)).ToList());
 
             return new AutoConfigResult
             {
@@ -835,7 +843,7 @@ namespace BRINOTRO.TrayTool.Gateway
                 var r = await worker();
                 // Taken after the worker returns, so the cooldown is measured from completion, not
                 // from start.
-                _lastRun[singleFlag] = DateTime.UtcNow;
+                lock (_lastRun) _lastRun[singleFlag] = DateTime.UtcNow;
                 return r;
             }
             catch (OperationCanceledException)
