@@ -42,6 +42,9 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
     /// <summary>最近一次全量探活时间（UTC）。</summary>
     private DateTimeOffset _lastFullProbeTime = DateTimeOffset.MinValue;
 
+    /// <summary>最近一次注入的 OC 探活结果（重建槽位后恢复 OC 槽状态用）。</summary>
+    private OpenClawProbeResult? _lastOcProbe;
+
     private System.Threading.Timer? _probeTimer;
     private readonly SemaphoreSlim _switchLock = new(1, 1);
 
@@ -95,7 +98,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
     {
         // BuildSlots resets the whole list and the offline slot, and it is also the rebuild path
         // used by ApplyNewConfigAsync.
-        _slots.Clear();
+        var slots = new List<BackendSlot>();
         var r = _routerCfg;
 
         // 主槽位：OC WS（对话路径，优先级 10）
@@ -112,7 +115,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 probeTimeoutMs:    r.OcWs.ProbeTimeoutMs,
                 enabled:           true,
                 wsUrl:             "");
-            _slots.Add(slot);
+            slots.Add(slot);
             RouterDiagLog.Info("oc-ws", "BUILD", "槽位已建立  priority=10  host=" + r.OcWs.Host);
         }
 
@@ -132,7 +135,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 wsUrl:             "",
                 true,
                 r.OcHttpApi.VerifyWithModelList);
-            _slots.Add(slot);
+            slots.Add(slot);
             RouterDiagLog.Info("oc-http-api", "BUILD",
                 "槽位已建立  priority=20  url=" + r.OcHttpApi.BaseUrl + "  model=" + r.OcHttpApi.Model);
         }
@@ -162,7 +165,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 wsUrl:              "",
                 extraHeaders:       custom.ExtraHeaders,
                 enabledForAgent:    custom.EnabledForAgent);
-            _slots.Add(slot);
+            slots.Add(slot);
             RouterDiagLog.Info(custom.Id, "BUILD",
                 $"自定义槽位  priority={custom.Priority}  type={custom.Type}  url={custom.BaseUrl}");
         }
@@ -182,7 +185,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 enabled:           true,
                 wsUrl:             "",
                 r.Ollama.VerifyModelExists);
-            _slots.Add(slot);
+            slots.Add(slot);
             RouterDiagLog.Info("ollama-local", "BUILD",
                 "槽位已建立  priority=30  url=" + r.Ollama.BaseUrl + "  model=" + r.Ollama.Model);
         }
@@ -207,7 +210,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 probeTimeoutMs:    8000,
                 enabled:           true,
                 wsUrl:             "");
-            _slots.Add(slot);
+            slots.Add(slot);
             RouterDiagLog.Info("official-relay", "BUILD",
                 "官方中转兜底槽位已建立  priority=50  url=TDC  tokenPool=20");
         }
@@ -233,8 +236,9 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
         // slot: they walk _slots in order and return the first match. Custom slots take their
         // priority from config, so they can land before or after the fixed ones (10, 20, 30, 50).
         // List.Sort is not stable, so two slots with equal priority may come out in either order.
-        _slots.Sort((a, b) => a.Priority.CompareTo(b.Priority));
-        RouterDiagLog.Info("router", "BUILD", $"共构建 {_slots.Count} 个可用槽位（+1 离线兜底）");
+        slots.Sort((a, b) => a.Priority.CompareTo(b.Priority));
+        _slots = slots;
+        RouterDiagLog.Info("router", "BUILD", $"共构建 {slots.Count} 个可用槽位（+1 离线兜底）");
     }
 
     // ── 路由出口（同步，读内存 _active，不发任何探活） ─────────────────────────
@@ -334,6 +338,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
     public async Task InjectOcProbeResultAsync(OpenClawProbeResult result)
     {
         RouterDiagLog.Info("router", "INJECT", $"注入 OC 探活结果  isAlive={result.IsAlive}  httpApiAlive={result.HttpApiAlive}");
+        _lastOcProbe = result;
 
         var ocWsSlot   = _slots.FirstOrDefault(s => s.Kind == BackendKind.OcWs);
         var ocHttpSlot = _slots.FirstOrDefault(s => s.Kind == BackendKind.OcHttpApi);
@@ -385,7 +390,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
 
             // Any pathType other than "agent", "chat" or "both" changes neither path, yet still
             // returns true and fires the event.
-            if (pathType == "agent" || pathType == "both")
+            if ((pathType == "agent" || pathType == "both") && IsAgentCapable(slot))
                 _activeAgentSlot = slot;
             if (pathType == "chat" || pathType == "both")
                 _activeChatSlot = slot;
@@ -702,8 +707,11 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
         ollama?.UpdateConfig(newConfig.Ollama.BaseUrl, newConfig.Ollama.Model,
             string.Empty, newConfig.Ollama.ProbeTimeoutMs, newConfig.Ollama.Enabled, true);
 
-        // CustomSlot：ID 集合变化时完整重建，否则只更新参数
-        if (HasCustomSlotsChanged(newConfig.CustomSlots))
+        // CustomSlot ID 集合变化或新启用内置槽位时完整重建，否则只更新参数
+        if (HasCustomSlotsChanged(newConfig.CustomSlots)
+            || (ocWs is null && newConfig.OcWs.Enabled)
+            || (ocHttp is null && newConfig.OcHttpApi.Enabled)
+            || (ollama is null && newConfig.Ollama.Enabled))
         {
             RouterDiagLog.Info("router", "RECONFIG", "自定义槽位配置已变更，重建槽位列表");
             // 释放旧 CustomSlot
@@ -720,6 +728,9 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
                 // null, no rebuild happens, and the custom slots just disposed stay in _slots.
                 _trayCfg.Router = newConfig;
                 BuildSlots(_trayCfg);
+                if (_lastOcProbe is { } lastOc)
+                    foreach (var s in _slots.Where(s => s.Kind == BackendKind.OcWs || s.Kind == BackendKind.OcHttpApi))
+                        s.InjectOcProbeResult(lastOc);
             }
         }
         else
@@ -729,7 +740,7 @@ public sealed class UnifiedAiRouter : IAsyncDisposable
             {
                 _slots.FirstOrDefault(s => s.SlotId == customCfg.Id)?.UpdateConfig(
                     customCfg.BaseUrl, customCfg.Model, customCfg.ApiKey,
-                    customCfg.ProbeTimeoutMs, customCfg.Enabled, true);
+                    customCfg.ProbeTimeoutMs, customCfg.Enabled, customCfg.EnabledForAgent);
             }
         }
 

@@ -63,6 +63,13 @@ public class RouterTests
         await router.ApplyNewConfigAsync(Section(Slot("third", 41, third)));
         Assert.Equal("third", router.GetEndpointForChat().SlotId);
         Assert.DoesNotContain(router.GetCurrentStatus().Slots, s => s.SlotId == "first");
+
+        // Saved again with the same slot, now chat-only: the agent path leaves it.
+        var chatOnly = Slot("third", 41, third);
+        chatOnly.EnabledForAgent = false;
+        await router.ApplyNewConfigAsync(Section(chatOnly));
+        Assert.Equal("third", router.GetEndpointForChat().SlotId);
+        Assert.True(router.GetEndpointForAgent().IsOffline);
     }
 
     [Fact]
