@@ -25,7 +25,7 @@ internal sealed class NamedPipeTransport : IIpcTransport, IAsyncDisposable
         // CloseAsync.
         _reader = new StreamReader(_pipe, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true);
         // AutoFlush pushes each write to the pipe at once.
-        _writer = new StreamWriter(_pipe, Encoding.UTF8, bufferSize: -1, leaveOpen: true) { AutoFlush = true };
+        _writer = new StreamWriter(_pipe, new UTF8Encoding(false), bufferSize: -1, leaveOpen: true) { AutoFlush = true };
     }
 
     public async Task SendFrameAsync(string frame, CancellationToken ct)
