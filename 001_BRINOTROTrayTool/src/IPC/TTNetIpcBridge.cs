@@ -25,6 +25,8 @@ namespace BRINOTRO.TrayTool.IPC
 
         private (float X, float Y) _localCharacterPosition;
         private readonly object    _posLock = new();
+        private readonly object    _dispatchLock = new();
+        private Task               _dispatchTail = Task.CompletedTask;
         private bool               _initialized;
         private bool               _disposed;
         private IDisposable?       _authoritySub;                   // [v2.1.5c] 合并为单次广播
@@ -167,9 +169,13 @@ namespace BRINOTRO.TrayTool.IPC
             TTNetLogger.Debug(TTNetTag.IpcBridge, $"← Unity {msg.Type}");
             TTNetDiagStore.Instance.IncrementMsgIn();
 
-            // Handling moves off the receive callback; messages run concurrently and in no
-            // guaranteed order, so a late position update can overwrite a newer one.
-            _ = Task.Run(() => DispatchTtMessageAsync(msg));
+            // Handling moves off the receive callback; messages are chained so they run one at a
+            // time in arrival order, and an older position update cannot overwrite a newer one.
+            lock (_dispatchLock)
+            {
+                _dispatchTail = _dispatchTail.ContinueWith(_ => DispatchTtMessageAsync(msg),
+                    TaskScheduler.Default).Unwrap();
+            }
         }
 
         /// <summary>
