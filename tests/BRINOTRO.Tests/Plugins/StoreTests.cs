@@ -152,6 +152,24 @@ public class BrinotroTermTests
     }
 
     [Fact]
+    public async Task Cancel_EndsARunWithoutTimeout()
+    {
+        // A node timeout of 0 waits without limit, so only the caller's token ends the run.
+        var svc = BrinotroTermService.Instance;
+        await svc.InitializeAsync();
+        var node = new TerminalNodeProfile { Kind = TerminalNodeKind.Local, LocalShell = TerminalShellKind.Posix, TimeoutMs = 0 };
+        await svc.AddNodeAsync(node);
+        try
+        {
+            Assert.True((await svc.RunAsync(node.Id, "true")).Success);
+            using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+            var r = await svc.RunAsync(node.Id, "sleep 30", cts.Token).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.False(r.Success);
+        }
+        finally { await svc.RemoveNodeAsync(node.Id); }
+    }
+
+    [Fact]
     public async Task HealthScan_OnALocalPosixNode_ReadsItsFields()
     {
         var svc = BrinotroTermService.Instance;

@@ -36,6 +36,7 @@ public abstract class TerminalSessionBase : ITerminalSession, IAsyncDisposable
     /// single set of capture buffers.
     /// </summary>
     private readonly SemaphoreSlim _runGate = new(1, 1);
+    private readonly SemaphoreSlim _startGate = new(1, 1);
     private CancellationTokenSource? _pumpCts;
     private Task? _stdoutPump;
     private Task? _stderrPump;
@@ -83,8 +84,8 @@ public abstract class TerminalSessionBase : ITerminalSession, IAsyncDisposable
 
     public async Task StartAsync(CancellationToken ct)
     {
-        // Calling this again while the process is alive does nothing; there is no guard against
-        // two starts racing each other.
+        // Calling this again while the process is alive does nothing. RunAsync holds _startGate
+        // around its start, so two runs cannot start two processes.
         if (IsRunning) return;
 
         string? preflight = ValidateBeforeStart();
@@ -158,7 +159,16 @@ public abstract class TerminalSessionBase : ITerminalSession, IAsyncDisposable
         {
             try
             {
-                await StartAsync(ct).ConfigureAwait(false);
+                await _startGate.WaitAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    if (!IsRunning)
+                        await StartAsync(ct).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _startGate.Release();
+                }
             }
             catch (Exception ex)
             {
@@ -222,7 +232,7 @@ public abstract class TerminalSessionBase : ITerminalSession, IAsyncDisposable
                 }
             }
 
-            int code = await pending.Task.ConfigureAwait(false);
+            int code = await pending.Task.WaitAsync(ct).ConfigureAwait(false);
             // int.MinValue is the internal signal, set in SafeKillAsync and WatchExitAsync, that
             // the process ended before the sentinel appeared.
             if (code == int.MinValue)
@@ -249,6 +259,7 @@ public abstract class TerminalSessionBase : ITerminalSession, IAsyncDisposable
         }
         catch (OperationCanceledException)
         {
+            lock (_sync) { ClearPendingLocked(); }
             SetState(TerminalState.Ready);
             return TerminalRunResult.Fail("已取消。", sw.Elapsed);
         }
@@ -462,5 +473,6 @@ public abstract class TerminalSessionBase : ITerminalSession, IAsyncDisposable
         _disposed = true;
         await StopAsync().ConfigureAwait(false);
         _runGate.Dispose();
+        _startGate.Dispose();
     }
 }
