@@ -106,7 +106,10 @@ internal sealed class WebViewNavigationGuard : IDisposable
             // An unparsable or relative URI throws here and counts as not allowed. Example: host
             // "cdn.example.org" matches domain "example.org" through the "." suffix rule, while
             // "badexample.org" does not.
-            var host = new Uri(uri).Host.ToLowerInvariant();
+            var parsed = new Uri(uri);
+            if (parsed.Scheme != Uri.UriSchemeHttps && parsed.Scheme != Uri.UriSchemeHttp)
+                return false;
+            var host = parsed.Host.ToLowerInvariant();
             foreach (var domain in CubitBarConstants.AllowedDomains)
             {
                 if (host == domain || host.EndsWith("." + domain))
