@@ -378,8 +378,9 @@ internal sealed class XmpBridgeHandler : IDisposable
                 _send(data);
             }
         };
+        var _realParent = window.parent;
         Object.defineProperty(window, 'parent', {
-            get: function() { return window === window.top ? _proxy : window.parent; },
+            get: function() { return window === window.top ? _proxy : _realParent; },
             configurable: false,
             enumerable:   true
         });
