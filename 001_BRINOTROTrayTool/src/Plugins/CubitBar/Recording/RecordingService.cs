@@ -452,8 +452,7 @@ internal sealed class RecordingService : IDisposable
         StopCaptureTimer();
 
         string? savedPath = null;
-        if (_settings.Format == RecordingFormat.JpegSequence ||
-            _settings.Format == RecordingFormat.PngSequence)
+        if (_seqFolder is not null)
         {
             // 序列图模式无需额外 finalize — 文件已逐帧写入
             var folder = _seqFolder;
