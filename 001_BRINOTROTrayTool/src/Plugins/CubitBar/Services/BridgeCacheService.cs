@@ -72,7 +72,8 @@ internal sealed class BridgeCacheService : IDisposable
             if (again is not null) return again;
 
             var result = await DownloadOrLoadAsync(ct);
-            Volatile.Write(ref _cachedBridgeJs, result);
+            if (result != MinimalBridgeFallback)
+                Volatile.Write(ref _cachedBridgeJs, result);
             return result;
         }
         finally
