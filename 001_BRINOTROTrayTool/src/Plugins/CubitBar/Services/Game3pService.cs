@@ -364,7 +364,7 @@ namespace BRINOTRO.TrayTool.Plugins.CubitBar.Services
                     // 正常断开— 重置退避
                     delayMs = SseReconnectBaseMs;
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     break; // 用户主动停止
                 }
