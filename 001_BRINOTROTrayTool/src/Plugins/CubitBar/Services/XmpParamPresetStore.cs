@@ -133,11 +133,26 @@ internal sealed class XmpParamPresetStore
         string tmpPath = path + ".tmp";
         try
         {
+            // 同一文件可能被多个 gameId 共用：保留其他 gameId 的预设，只替换本 gameId 的部分
+            var merged = new List<XmpPreset>();
+            if (File.Exists(path))
+            {
+                try
+                {
+                    await using var rs = File.OpenRead(path);
+                    var existing = await JsonSerializer.DeserializeAsync<List<XmpPreset>>(rs, _opts);
+                    if (existing != null)
+                        merged.AddRange(existing.Where(p => p.GameId != gameId));
+                }
+                catch (JsonException) { }
+            }
+            merged.AddRange(presets);
+
             // The stream is disposed before the move, otherwise the open handle on the .tmp file
             // would make the rename fail.
             await using (var fs = File.Create(tmpPath))
             {
-                await JsonSerializer.SerializeAsync(fs, presets, _opts);
+                await JsonSerializer.SerializeAsync(fs, merged, _opts);
                 await fs.FlushAsync();
             }
             // 原子替换：覆盖同名文件
