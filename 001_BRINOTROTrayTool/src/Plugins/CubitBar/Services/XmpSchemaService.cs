@@ -275,7 +275,7 @@ internal sealed class XmpSchemaService : IDisposable
                 ParamPreview = paramDefs,
             });
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not HttpRequestException and not OperationCanceledException)
         {
             CubitBarLogger.Schema.Warning($"HTML @xmp-params 解析失败: {game.Id} → {ex.Message}");
             return XmpGameSchema.Empty(game.Id, game.XmpVersion);
