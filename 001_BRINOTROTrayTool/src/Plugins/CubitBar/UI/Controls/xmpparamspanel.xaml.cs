@@ -308,6 +308,9 @@ public sealed partial class XmpParamsPanel : UserControl
                     var idx = items.FindIndex(i => i.Content?.ToString() == value);
                     if (idx >= 0) combo.SelectedIndex = idx;
                     return;
+                case TextBox tb when tb.Tag as string == key:
+                    tb.Text = value;
+                    return;
             }
         }
     }
@@ -353,7 +356,14 @@ public sealed partial class XmpParamsPanel : UserControl
 
         // The in-memory list is updated before the store write, so the button still appears if the
         // write throws.
-        await _presetStore.SavePresetAsync(preset);
+        try
+        {
+            await _presetStore.SavePresetAsync(preset);
+        }
+        catch (Exception ex)
+        {
+            CubitBarLogger.Xmp.Exception(ex, "XmpParamsPanel.BtnConfirmSave_Click");
+        }
         RebuildPresetButtons();
         SavePresetForm.Visibility = Visibility.Collapsed;
         TxtPresetName.Text = "我的预设";
@@ -663,6 +673,7 @@ public sealed partial class XmpParamsPanel : UserControl
 
             // 保存当前参数值，切换游戏后尽量恢复
             var savedValues = new Dictionary<string, string>(_currentValues);
+            _currentValues.Clear();
 
             BuildParamControls();
 
