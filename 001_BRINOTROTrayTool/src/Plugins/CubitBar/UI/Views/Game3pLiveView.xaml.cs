@@ -45,8 +45,14 @@ namespace BRINOTRO.TrayTool.Plugins.CubitBar.UI.Views
 
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
-            // Loaded fires again each time the control is re-added to the visual tree. This flag
+            // Loaded fires again each time the control is re-added to the visual tree. The service
+            // subscription that OnUnloaded released is restored on every load, while the flag
             // keeps initialization to the first load.
+            if (_service != null)
+            {
+                _service.StateChanged -= OnG3pStateChanged;
+                _service.StateChanged += OnG3pStateChanged;
+            }
             if (_initialized) return;
             _initialized = true;
             CubitBarLogger.G3p.Info("Game3pLiveView 已加载，开始初始化");
