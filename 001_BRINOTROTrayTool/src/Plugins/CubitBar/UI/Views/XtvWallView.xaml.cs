@@ -97,7 +97,7 @@ public sealed partial class XtvWallView : UserControl, IDisposable
     private async System.Threading.Tasks.Task InitWebViewAsync()
     {
         // Set before the first await, so a second visibility change during creation cannot start
-        // another WebView2. Retry clears the flag only when _webView is still null.
+        // another WebView2. Retry clears the flag only when no WebView2 core is ready.
         if (_initialized) return;
         _initialized = true;
 
@@ -282,14 +282,16 @@ public sealed partial class XtvWallView : UserControl, IDisposable
         FallbackPanel.Visibility = Visibility.Collapsed;
         LoadingPanel.Visibility  = Visibility.Visible;
 
-        // If a WebView2 already exists, only navigate again. If creation failed before _webView
-        // was set, clear the flag so InitWebViewAsync runs from the start.
-        if (_webView is not null)
+        // If a WebView2 with a ready core already exists, only navigate again. If creation failed
+        // before the core was ready, clear the flag so InitWebViewAsync runs from the start.
+        if (_webView?.CoreWebView2 is not null)
         {
             _webView.CoreWebView2.Navigate("https://cubit-tv.example/xtv");
         }
         else
         {
+            _webView?.Dispose();
+            _webView = null;
             _initialized = false;
             await InitWebViewAsync();
         }
