@@ -244,14 +244,14 @@ internal sealed class YunjieHarvestBridge : IDisposable
             // 脚本内全程接住异常并返回字符串；失败、非 200、非 JSON 都据实回传，
             // 绝不吞成"空书目"。
             const string js = """
-                (async () => {
+                (() => {
                   try {
-                    const r = await fetch('/internal/yunjie/books', {
-                      credentials: 'same-origin',
-                      headers: { 'accept': 'application/json' }
-                    });
-                    if (!r.ok) return JSON.stringify({ ok: false, status: r.status });
-                    const j = await r.json();
+                    const r = new XMLHttpRequest();
+                    r.open('GET', '/internal/yunjie/books', false);
+                    r.setRequestHeader('accept', 'application/json');
+                    r.send();
+                    if (r.status < 200 || r.status > 299) return JSON.stringify({ ok: false, status: r.status });
+                    const j = JSON.parse(r.responseText);
                     return JSON.stringify({ ok: true, data: j });
                   } catch (e) {
                     return JSON.stringify({ ok: false, error: String(e) });
@@ -422,13 +422,13 @@ internal sealed class YunjieHarvestBridge : IDisposable
                 // 路径经 JSON 序列化后再嵌入脚本，防御脚本注入
                 var path = $"/internal/yunjie/books/{book.Id}/export?format={apiFmt}";
                 var js = $$"""
-(async () => {
+(() => {
   try {
-    const r = await fetch({{System.Text.Json.JsonSerializer.Serialize(path)}}, {
-      credentials: 'same-origin'
-    });
-    if (!r.ok) return JSON.stringify({ ok: false, status: r.status });
-    const t = await r.text();
+    const r = new XMLHttpRequest();
+    r.open('GET', {{System.Text.Json.JsonSerializer.Serialize(path)}}, false);
+    r.send();
+    if (r.status < 200 || r.status > 299) return JSON.stringify({ ok: false, status: r.status });
+    const t = r.responseText;
     return JSON.stringify({ ok: true, text: t });
   } catch (e) {
     return JSON.stringify({ ok: false, error: String(e) });
@@ -443,7 +443,7 @@ internal sealed class YunjieHarvestBridge : IDisposable
                     YunjieLogger.Harvest.Warning($"《{book.Title}》{apiFmt} 导出失败");
                     continue;     // 单格式失败不阻断另一种
                 }
-                // The stored bytes are the UTF-8 encoding of the text decoded by r.text(), not the
+                // The stored bytes are the UTF-8 encoding of the text decoded by r.responseText, not the
                 // original response bytes.
                 lastOutcome = Services.YunjieHarvestStore.Instance.Write(
                     book.Id, book.Title, fmt,
