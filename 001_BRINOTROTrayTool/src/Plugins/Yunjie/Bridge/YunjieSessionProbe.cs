@@ -64,11 +64,11 @@ internal sealed class YunjieSessionProbe
                 return new(YunjieSessionState.SignedOut, null);
             }
 
-            // Expires == DateTime.MinValue 表示会话级 Cookie（无过期）
+            // IsSession 或 Expires == DateTime.MinValue 表示会话级 Cookie（无过期）
             var expires = sid.Expires;
-            // MinValue marks a session cookie, which is treated as signed in and reported with a
+            // IsSession or MinValue marks a session cookie, which is treated as signed in and reported with a
             // null expiry.
-            var sessionLevel = expires == DateTime.MinValue;
+            var sessionLevel = sid.IsSession || expires == DateTime.MinValue;
             // A cookie expiring exactly now counts as expired, because the comparison is
             // less-than-or-equal.
             if (!sessionLevel && expires <= DateTime.UtcNow)
