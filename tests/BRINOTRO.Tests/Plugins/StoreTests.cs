@@ -1,6 +1,7 @@
 using System.Text;
 using BRINOTRO.TrayTool.Plugins.BrinotroTerm.Core;
 using BRINOTRO.TrayTool.Plugins.BrinotroTerm.Core.Terminal;
+using BRINOTRO.TrayTool.Plugins.Yunjie;
 using BRINOTRO.TrayTool.Plugins.Yunjie.Models;
 using BRINOTRO.TrayTool.Plugins.Yunjie.Services;
 using BRINOTRO.TrayTool.Plugins.Zallador.Models;
@@ -71,6 +72,20 @@ public class YunjieStoreTests
         Assert.True(del.Success);
         Assert.Equal(3, del.FilesDeleted);
         Assert.False(store.IsHarvested("bk_moon01"));
+    }
+
+    [Fact]
+    public void CorruptIndex_IsCopiedAside_BeforeTheNextSaveReplacesIt()
+    {
+        var store = YunjieHarvestStore.Instance;
+        var dir = YunjieConstants.HarvestDir;
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(YunjieConstants.HarvestIndexPath, "{ not json");
+        store.Load();
+        Assert.True(store.Write("bk_after01", "After", HarvestFormat.PlainText, Encoding.UTF8.GetBytes("x"), YChannel.LocalSeed, new YunjieSettings()).Success);
+        var kept = Assert.Single(Directory.GetFiles(dir, "index.json.corrupt-*"));
+        Assert.Equal("{ not json", File.ReadAllText(kept));
+        Assert.True(store.Delete("bk_after01").Success);
     }
 
     [Fact]

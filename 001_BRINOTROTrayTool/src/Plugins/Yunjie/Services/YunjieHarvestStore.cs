@@ -69,7 +69,17 @@ internal sealed class YunjieHarvestStore
         }
         catch (Exception ex)
         {
-            // 原文件不动（用户可人工排查），重建空索引
+            // 原文件另存副本（用户可人工排查，下次保存不会覆盖副本），重建空索引
+            try
+            {
+                var src = YunjieConstants.HarvestIndexPath;
+                if (File.Exists(src))
+                    File.Copy(src, $"{src}.corrupt-{DateTime.Now:yyyyMMddHHmmss}", overwrite: true);
+            }
+            catch (Exception copyEx)
+            {
+                YunjieLogger.Harvest.Warning($"成果索引副本保存失败: {copyEx.Message}");
+            }
             lock (_lock) _index = new HarvestIndex();
             YunjieLogger.Harvest.Warning($"成果索引损坏，已重建为空（原文件保留）: {ex.Message}");
         }
