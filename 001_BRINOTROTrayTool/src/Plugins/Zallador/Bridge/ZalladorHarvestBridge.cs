@@ -106,7 +106,7 @@ internal sealed class ZalladorHarvestBridge
                 return;
             }
 
-            // 落地目标：先暂落到故事目录下的固定文件名，避免阻塞下载；完成后再解析处理。
+            // 落地目标：先暂落到故事目录下的唯一文件名（同类下载并发时互不覆盖），避免阻塞下载；完成后再解析处理。
             var storyId = ActiveStoryId;
             // With no valid active story, the id is derived from the suggested path plus the
             // current ticks, so two unbound downloads of the same file get distinct story folders.
@@ -114,7 +114,7 @@ internal sealed class ZalladorHarvestBridge
                 storyId = HarvestedStory.SanitizeStoryId(null, suggested + DateTime.UtcNow.Ticks);
 
             var storyDir = ZalladorConstants.StoryDir(storyId);
-            var target = Path.Combine(storyDir, "download" + ext);
+            var target = Path.Combine(storyDir, "download-" + Guid.NewGuid().ToString("N") + ext);
             // The items root gets a trailing separator before the prefix test, so a sibling folder
             // whose name merely starts with the same text does not count as inside.
             if (!IsInsideItems(target))
@@ -177,7 +177,11 @@ internal sealed class ZalladorHarvestBridge
                 var bytes = File.ReadAllBytes(path);
                 // 按内容嗅探真实扩展名，保证扩展名与内容一致；嗅探不出时沿用下载扩展名。
                 var actual = DetectAudioExtension(bytes) ?? ext;
-                ZalladorStoryStore.Instance.SaveAudio(storyId, bytes, actual, 0, cid);
+                if (ZalladorStoryStore.Instance.SaveAudio(storyId, bytes, actual, 0, cid) == null)
+                {
+                    Notice?.Invoke("音频未能落地", true);
+                    return;
+                }
                 // The staging file is removed only after SaveAudio has the bytes; a failed delete
                 // just leaves the file behind.
                 try { File.Delete(path); } catch { }   // 已转为命名文件，清掉暂存
