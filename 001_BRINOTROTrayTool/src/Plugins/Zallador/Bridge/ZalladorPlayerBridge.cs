@@ -92,7 +92,11 @@ internal sealed class ZalladorPlayerBridge
             var m = __zalladorPickMedia();
             if (!m) return JSON.stringify({ ok: false, reason: 'no-media' });
             var p = m.play();
-            if (p && typeof p.catch === 'function') { p.catch(function(){}); }
+            window.__zalladorPlayRes = 'ok';
+            if (p && typeof p.then === 'function') {
+              window.__zalladorPlayRes = 'pending';
+              p.then(function () { window.__zalladorPlayRes = 'ok'; }, function (e) { window.__zalladorPlayRes = String(e && e.message || e) || 'play-rejected'; });
+            }
             return JSON.stringify({ ok: true });
           } catch (e) { return JSON.stringify({ ok: false, reason: String(e && e.message || e) }); }
         })()
@@ -189,7 +193,49 @@ internal sealed class ZalladorPlayerBridge
     }
 
     /// <summary>远端播放 —— 脚本内 m.play()。</summary>
-    public Task<(bool Ok, string? Reason)> PlayAsync(string cid) => RunAsync(PlayScript, "play", cid);
+    public async Task<(bool Ok, string? Reason)> PlayAsync(string cid)
+    {
+        var res = await RunAsync(PlayScript, "play", cid);
+        return res.Ok ? await AwaitPlayOutcomeAsync("play", cid) : res;
+    }
+
+    /// <summary>等待 play() 的 Promise 落定：成功才上报成功，拒绝或超时一律上报失败（铁律 E3）。</summary>
+    private async Task<(bool Ok, string? Reason)> AwaitPlayOutcomeAsync(string what, string cid)
+    {
+        const string poll = "(function(){ var r = window.__zalladorPlayRes; return typeof r === 'string' ? r : 'ok'; })()";
+        var deadline = Environment.TickCount64 + 5000;
+        while (true)
+        {
+            string? state;
+            try
+            {
+                var exec = _core.ExecuteScriptAsync(poll);
+                if (await Task.WhenAny(exec, Task.Delay(5000)) != exec)
+                {
+                    ZalladorLogger.Player.RemoteFailed(what, "脚本求值超时", cid);
+                    return (false, "超时");
+                }
+                state = JsonSerializer.Deserialize<string>(await exec);
+            }
+            catch (Exception ex)
+            {
+                ZalladorLogger.Player.RemoteFailed(what, ex.Message, cid);
+                return (false, ex.Message);
+            }
+            if (state == "ok") return (true, null);
+            if (state != "pending")
+            {
+                ZalladorLogger.Player.RemoteFailed(what, state ?? "未知", cid);
+                return (false, state ?? "未知");
+            }
+            if (Environment.TickCount64 >= deadline)
+            {
+                ZalladorLogger.Player.RemoteFailed(what, "播放超时", cid);
+                return (false, "超时");
+            }
+            await Task.Delay(50);
+        }
+    }
 
     /// <summary>远端暂停 —— 脚本内 m.pause()。</summary>
     public Task<(bool Ok, string? Reason)> PauseAsync(string cid) => RunAsync(PauseScript, "pause", cid);
@@ -322,12 +368,17 @@ internal sealed class ZalladorPlayerBridge
     el.src = '" + url + @"';
     el.volume = " + v + @";
     var p = el.play();
-    if (p && typeof p.catch === 'function') { p.catch(function(){}); }
+    window.__zalladorPlayRes = 'ok';
+    if (p && typeof p.then === 'function') {
+      window.__zalladorPlayRes = 'pending';
+      p.then(function () { window.__zalladorPlayRes = 'ok'; }, function (e) { window.__zalladorPlayRes = String(e && e.message || e) || 'play-rejected'; });
+    }
     return JSON.stringify({ ok: true });
   } catch (e) { return JSON.stringify({ ok: false, reason: String(e && e.message || e) }); }
 })()";
         // The injected script reuses one hidden audio element by id, so repeated calls replace its
         // source rather than adding elements.
-        return await RunAsync(script, "play-local", cid);
+        var res = await RunAsync(script, "play-local", cid);
+        return res.Ok ? await AwaitPlayOutcomeAsync("play-local", cid) : res;
     }
 }
