@@ -94,7 +94,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.Services
         /// <summary>
         /// 决策热路径（每次导航/请求）：
         ///   1) about:blank 直接放行
-        ///   2) 缓存键 = scheme + host + 前 4 段路径
+        ///   2) 缓存键 = scheme + host + 规范化完整路径
         ///   3) 缓存命中直接返回
         ///   4) 未命中 → DecideCore(uri) → 写入缓存 → 返回
         /// </summary>
@@ -193,14 +193,13 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.Services
             return NavigationDecision.Allow($"{host}{path} 命中白名单");
         }
 
-        /// <summary>缓存键：scheme + host + 规范化路径的前 4 段。</summary>
+        /// <summary>缓存键：scheme + host + 规范化完整路径。</summary>
         private static string BuildCacheKey(Uri uri)
         {
-            string[] segments = ZalladorPathNormalizer.Normalize(uri.AbsolutePath).Split('/', StringSplitOptions.RemoveEmptyEntries);
-            // Empty segments are removed first, so the root path yields a key ending in "/" and
-            // repeated slashes collapse into one segment.
-            string head = string.Join('/', segments.Take(4));
-            return $"{uri.Scheme}://{uri.Host}/{head}";
+            string path = ZalladorPathNormalizer.Normalize(uri.AbsolutePath);
+            // The whole normalized path is kept, including any trailing slash, because prefix
+            // matching in DecideCore depends on it.
+            return $"{uri.Scheme}://{uri.Host}|{path}";
         }
 
         /// <summary>
