@@ -44,15 +44,15 @@ internal static class YunjieLogger
             if (!System.Uri.TryCreate(uri, System.UriKind.Absolute, out var u))
                 return Truncate(MaskQueryStringRaw(uri));
 
+            // Scheme, host, port and path only: user info, query and fragment are left out.
+            var path = u.GetComponents(System.UriComponents.SchemeAndServer | System.UriComponents.Path, System.UriFormat.UriEscaped);
             if (string.IsNullOrEmpty(u.Query))
             {
-                // With no query, the fragment is dropped too, because GetLeftPart(Path) stops
-                // before both '?' and '#'.
-                safe = u.GetLeftPart(System.UriPartial.Path);
+                safe = path;
             }
             else
             {
-                var sb = new StringBuilder(u.GetLeftPart(System.UriPartial.Path));
+                var sb = new StringBuilder(path);
                 sb.Append('?');
                 // Uri.Query keeps its leading '?', so slicing from index 1 avoids a doubled "??"
                 // in the output.

@@ -26,7 +26,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador
         private static readonly Queue<ZalladorDiagEvent> _ring = new Queue<ZalladorDiagEvent>(500);
         private static readonly ConcurrentDictionary<string, long> _counters = new ConcurrentDictionary<string, long>();
 
-        private static readonly BlockingCollection<string> _writeQueue = new BlockingCollection<string>(new ConcurrentQueue<string>(), 4096);
+        private static BlockingCollection<string> _writeQueue = new BlockingCollection<string>(new ConcurrentQueue<string>(), 4096);
         private static System.Threading.Tasks.Task _writerTask;
         private static readonly object _writerLock = new object();
         private static volatile bool _fileLoggingEnabled;
@@ -49,9 +49,10 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador
                 // A string that is not an absolute URI is still cut at the first '?' by hand, so a
                 // query never reaches the log even when parsing fails.
                 if (!Uri.TryCreate(uri, UriKind.Absolute, out var u)) return Truncate(StripQueryRaw(uri));
-                var path = u.GetLeftPart(UriPartial.Path);
-                // GetLeftPart(Path) drops query and fragment. A non-empty query is marked with
-                // "?···" so readers can tell a query existed without seeing it.
+                var path = u.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.UriEscaped);
+                // Scheme, host, port and path are kept; user info, query and fragment are dropped.
+                // A non-empty query is marked with "?···" so readers can tell a query existed
+                // without seeing it.
                 return Truncate(string.IsNullOrEmpty(u.Query) ? path : path + "?···");
             }
             catch { return Truncate(StripQueryRaw(uri)); }
@@ -65,8 +66,9 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador
                 // Relative or unparsable input takes the raw masking path, which finds the query
                 // by the first '?' rather than by URI rules.
                 if (!Uri.TryCreate(uri, UriKind.Absolute, out var u)) return Truncate(MaskQueryRaw(uri));
-                if (string.IsNullOrEmpty(u.Query)) return Truncate(u.GetLeftPart(UriPartial.Path));
-                var sb = new System.Text.StringBuilder(u.GetLeftPart(UriPartial.Path));
+                var path = u.GetComponents(UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.UriEscaped);
+                if (string.IsNullOrEmpty(u.Query)) return Truncate(path);
+                var sb = new System.Text.StringBuilder(path);
                 sb.Append('?');
                 // u.Query starts with '?'. Slicing from 1 skips it because the '?' was already
                 // appended above.
@@ -221,6 +223,8 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador
                 try
                 {
                     System.IO.Directory.CreateDirectory(ZalladorConstants.LogsDir);
+                    if (_writeQueue.IsAddingCompleted)
+                        _writeQueue = new BlockingCollection<string>(new ConcurrentQueue<string>(), 4096);
                     // Rolling happens only once per enable, before the writer starts. The file can
                     // grow past 8 MB within a session and is rolled at the next enable.
                     RollIfNeeded();
