@@ -419,9 +419,9 @@ namespace BRINOTRO.TrayTool.SpryClaw.Auth
                         var sv = s.GetString();
                         if (sv != null) list.Add(sv);
                     }
-                    // An empty or all-null scopes array leaves scopes null, which later defaults
-                    // to operator.admin.
-                    if (list.Count > 0) scopes = list.ToArray();
+                    // An empty or all-null scopes array yields an empty scopes array, which means
+                    // a read-only device.
+                    scopes = list.ToArray();
                 }
 
                 if (root.TryGetProperty("authProtocol", out var protoProp))
