@@ -350,9 +350,9 @@ public sealed class OcSessionBridge : IDisposable
             // still strips. Snake_case words between underscores lose their underscores too.
             result = System.Text.RegularExpressions.Regex.Replace(result, @"\*{1,3}(.+?)\*{1,3}", "$1");
             result = System.Text.RegularExpressions.Regex.Replace(result, @"_{1,3}(.+?)_{1,3}", "$1");
-            // Backticks are stripped before code folding, so with StripMarkdown set, the ```
-            // fences may already be altered when folding runs.
-            result = System.Text.RegularExpressions.Regex.Replace(result, @"`(.+?)`", "$1");
+            // Backticks are stripped before code folding, so only single backticks are matched
+            // and the ``` fences stay intact when folding runs.
+            result = System.Text.RegularExpressions.Regex.Replace(result, @"(?<!`)`([^`\n]+?)`(?!`)", "$1");
         }
 
         // 折叠代码块
