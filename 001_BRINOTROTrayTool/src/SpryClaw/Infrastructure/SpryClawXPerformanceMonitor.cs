@@ -215,8 +215,8 @@ public sealed class SpryClawXPerformanceMonitor : IDisposable
                 }
                 _lastRingTick = now;
             }
-            // The ring only rolls when a message arrives, so with no new messages a snapshot still
-            // sums the last minute of activity however old it is.
+            // The ring also rolls when a snapshot is taken, so a snapshot after a quiet spell does
+            // not count old activity.
             _throughputRing[_throughputRingHead]++;
         }
     }
@@ -260,6 +260,18 @@ public sealed class SpryClawXPerformanceMonitor : IDisposable
         double messagesPerMin;
         lock (_throughputLock)
         {
+            var now = DateTime.UtcNow;
+            var elapsedSec = (int)(now - _lastRingTick).TotalSeconds;
+            if (elapsedSec > 0)
+            {
+                var rolls = Math.Min(elapsedSec, _throughputRing.Length);
+                for (int i = 0; i < rolls; i++)
+                {
+                    _throughputRingHead = (_throughputRingHead + 1) % _throughputRing.Length;
+                    _throughputRing[_throughputRingHead] = 0;
+                }
+                _lastRingTick = now;
+            }
             long sum = 0;
             for (int i = 0; i < _throughputRing.Length; i++)
                 sum += _throughputRing[i];
