@@ -399,8 +399,8 @@ public sealed class ActiveTunnelRegistry : IAsyncDisposable
                 // 使用独立超时地重试连接
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 // Each attempt gets its own 30 s limit on top of the loop token; a timeout
-                // surfaces as OperationCanceledException and ends the whole reconnect run, not
-                // just this attempt.
+                // counts as a failed attempt, and only cancellation of the loop token ends the
+                // whole reconnect run.
                 cts.CancelAfter(ReconnectTimeoutMs);
 
                 var newResult = await ConnectionOrchestrator.Instance
@@ -429,7 +429,7 @@ public sealed class ActiveTunnelRegistry : IAsyncDisposable
                 SpryLogger.Instance.Warn(LogTag,
                     $"Reconnect attempt {attempt + 1} returned failure: {attemptSummary}");
             }
-            catch (OperationCanceledException) { return; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
             catch (Exception ex)
             {
                 session.LastError = ex.Message;
