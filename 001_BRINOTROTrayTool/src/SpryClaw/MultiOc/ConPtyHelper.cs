@@ -94,6 +94,9 @@ internal static class ConPtyHelper
         // bytes needed for one attribute.
         ConPtyNative.InitializeProcThreadAttributeList(IntPtr.Zero, 1, 0, ref attrListSize);
         nint attrListMem = Marshal.AllocHGlobal(attrListSize);
+        Process? createdProc = null;
+        SafeFileHandle? safeIn = null;
+        SafeFileHandle? safeOut = null;
 
         try
         {
@@ -178,6 +181,7 @@ internal static class ConPtyHelper
             try
             {
                 proc = Process.GetProcessById(pi.dwProcessId);
+                createdProc = proc;
             }
             catch (Exception ex)
             {
@@ -194,8 +198,8 @@ internal static class ConPtyHelper
             ConPtyNative.CloseHandle(pi.hProcess); // Process 持有自己的句柄
 
             // 用 SafeFileHandle 包装管道
-            var safeIn  = SafePipeHandle.Create(hPipeInWrite,  ownsHandle: true);
-            var safeOut = SafePipeHandle.Create(hPipeOutRead,  ownsHandle: true);
+            safeIn  = SafePipeHandle.Create(hPipeInWrite,  ownsHandle: true);
+            safeOut = SafePipeHandle.Create(hPipeOutRead,  ownsHandle: true);
 
             // From here the session owns hPCon and both pipe handles; this method must not close
             // them.
@@ -207,9 +211,14 @@ internal static class ConPtyHelper
         {
             log?.LogError(ex, "{tag} CreateSession 意外异常", LogTag);
             try { Marshal.FreeHGlobal(attrListMem); } catch { }
+            if (createdProc != null)
+            {
+                try { createdProc.Kill(); } catch { }
+                createdProc.Dispose();
+            }
             ConPtyNative.ClosePseudoConsole(hPCon);
-            ConPtyNative.CloseHandle(hPipeInWrite);
-            ConPtyNative.CloseHandle(hPipeOutRead);
+            if (safeIn != null) safeIn.Dispose(); else ConPtyNative.CloseHandle(hPipeInWrite);
+            if (safeOut != null) safeOut.Dispose(); else ConPtyNative.CloseHandle(hPipeOutRead);
             return (null!, "ConPTY 创建异常: " + ex.Message);
         }
     }
