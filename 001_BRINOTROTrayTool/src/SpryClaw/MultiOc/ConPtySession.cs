@@ -76,11 +76,11 @@ internal sealed class ConPtySession : IAsyncDisposable
 
         // 对进程而言：pipeIn 是子进程 stdin（写），pipeOut 是子进程 stdout+stderr（读）
         _writer = new StreamWriter(
-            new FileStream(pipeIn, FileAccess.Write, bufferSize: 4096, isAsync: true),
-            Encoding.UTF8, bufferSize: 1024, leaveOpen: false) { AutoFlush = false };
+            new FileStream(pipeIn, FileAccess.Write, bufferSize: 4096, isAsync: false),
+            new UTF8Encoding(false), bufferSize: 1024, leaveOpen: false) { AutoFlush = false };
 
         _reader = new StreamReader(
-            new FileStream(pipeOut, FileAccess.Read, bufferSize: 4096, isAsync: true),
+            new FileStream(pipeOut, FileAccess.Read, bufferSize: 4096, isAsync: false),
             Encoding.UTF8, detectEncodingFromByteOrderMarks: false,
             bufferSize: 1024, leaveOpen: false);
     }
