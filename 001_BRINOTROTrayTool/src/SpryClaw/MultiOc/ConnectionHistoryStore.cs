@@ -92,6 +92,7 @@ public sealed class ConnectionHistoryStore : System.IAsyncDisposable
                 existing.AvgConnectMs     = newTotal / existing.SuccessCount;
                 existing.LastSuccessAt    = DateTimeOffset.UtcNow;
                 existing.LastSshBackend   = backend;
+                existing.AuthType         = authType;
                 existing.KeyPath          = keyPath;
                 existing.LocalPort        = localPort;
                 existing.AgentPort        = agentPort;
