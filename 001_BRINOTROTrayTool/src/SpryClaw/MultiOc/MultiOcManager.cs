@@ -370,10 +370,10 @@ public sealed class OcBranchDiscoveryService : IDisposable
 
         foreach (var (host, port) in candidates)
         {
-            // When the overall timeout fires here, OperationCanceledException escapes ScanAsync
-            // and results gathered so far are discarded; only cancellation during WhenAll returns
-            // partial results.
-            await sem.WaitAsync(timeoutCts.Token).ConfigureAwait(false);
+            // When the overall timeout fires here, no further probes are started and the results
+            // gathered so far are still returned as partial results.
+            try { await sem.WaitAsync(timeoutCts.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) { break; }
             var capturedHost = host;
             var capturedPort = port;
             tasks.Add(Task.Run(async () =>
