@@ -59,6 +59,9 @@ public class MultiOcInstanceTests
         var report = OcInstanceValidator.Validate(cfg);
         Assert.True(report.HasBlockingErrors);
         Assert.True(report.GetField("WsUrl").IsError);
+        // An address not yet filled in (null) is reported the same way.
+        cfg.WsUrl = null!;
+        Assert.True(OcInstanceValidator.Validate(cfg).GetField("WsUrl").IsError);
         cfg.WsUrl = "ws://127.0.0.1:18789";
         Assert.True(cfg.IsValid(out _));
     }

@@ -32,6 +32,7 @@ public static class OcInstanceValidator
         switch (cfg.ConnectionMode)
         {
             case OcConnectionMode.ActiveRemote:
+                if (string.IsNullOrWhiteSpace(cfg.WsUrl)) break;
                 CheckTlsForRemote(cfg, diags);
                 CheckRemoteUrlIsPublic(cfg, diags);
                 break;
