@@ -59,10 +59,11 @@ public sealed class OcSshConfig
     /// <summary>加密密码并清空明文（写入前调用）。</summary>
     public void EncryptAndClearPassword()
     {
-        // An empty or null plaintext stores an empty string, not null, so a save after clearing
-        // the password wipes any previously encrypted value. The plaintext is left as it was in
-        // that case.
-        if (string.IsNullOrEmpty(SshPassPlaintext)) { SshPassEncrypted = string.Empty; return; }
+        // A null plaintext keeps the stored encrypted value. An empty plaintext stores an empty
+        // string, not null, so a save after clearing the password wipes any previously encrypted
+        // value. The plaintext is left as it was in those cases.
+        if (SshPassPlaintext == null) return;
+        if (SshPassPlaintext.Length == 0) { SshPassEncrypted = string.Empty; return; }
         // UTF-8 here must match the GetString call in DecryptPassword, or a round trip changes
         // non-ASCII passwords.
         var bytes = System.Text.Encoding.UTF8.GetBytes(SshPassPlaintext);
