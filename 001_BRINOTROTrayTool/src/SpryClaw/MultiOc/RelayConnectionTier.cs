@@ -65,9 +65,10 @@ internal sealed class RelayConnectionTier : IConnectionTier
             Tier = Kind
         });
 
-        // The client is disposed in the finally block, including on success, once the result has
-        // been built.
+        // The client is disposed in the finally block on failure; on success it stays open so the
+        // local proxy keeps serving the returned URL.
         var client = new BrinotroRelayClient();
+        var keepClient = false;
         try
         {
             var relayParams = new RelayConnectionParams
@@ -131,6 +132,7 @@ internal sealed class RelayConnectionTier : IConnectionTier
             SpryLogger.Instance.Info("[Orchestrator]",
                 $"Relay tier succeeded: proxyUrl={relayResult.LocalProxyUrl}  {sw.ElapsedMilliseconds}ms");
 
+            keepClient = true;
             return new TierAttemptResult
             {
                 Success = true,
@@ -143,7 +145,8 @@ internal sealed class RelayConnectionTier : IConnectionTier
         }
         finally
         {
-            await client.DisposeAsync().ConfigureAwait(false);
+            if (!keepClient)
+                await client.DisposeAsync().ConfigureAwait(false);
         }
     }
 
