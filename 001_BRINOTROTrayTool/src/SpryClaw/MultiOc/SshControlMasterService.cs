@@ -260,8 +260,8 @@ public sealed class SshControlMasterService : IAsyncDisposable
             catch (Exception ex)
             {
                 _state = ControlMasterState.None;
-                // On every failed start the token files are deleted at once, because the delayed
-                // cleanup below is only scheduled after a successful start.
+                // On every failed start the token files are deleted at once, because the cleanup
+                // after the socket wait below is only reached after a successful start.
                 if (askpassToken != null) _DeleteAskpassToken(askpassToken);
                 return (false, "无法启动 ssh.exe: " + ex.Message);
             }
@@ -273,18 +273,8 @@ public sealed class SshControlMasterService : IAsyncDisposable
                 return (false, "ssh.exe 进程启动失败");
             }
 
-            // Delete askpass temp files shortly after the master has authenticated
-            // (ControlMaster keeps the session alive; files are no longer needed).
-            if (askpassToken != null)
-            {
-                var capturedToken = askpassToken;
-                // The delay is a fixed 5 s, not tied to whether authentication has finished. A
-                // slow sign-in may find the files already gone.
-                _ = Task.Delay(5_000).ContinueWith(_ =>
-                {
-                    _DeleteAskpassToken(capturedToken);
-                }, TaskScheduler.Default);
-            }
+            // Askpass temp files are deleted once the socket wait below ends, i.e. after the
+            // master has authenticated or failed (ControlMaster keeps the session alive).
 
             proc.ErrorDataReceived += (_, ev) =>
             {
@@ -298,7 +288,9 @@ public sealed class SshControlMasterService : IAsyncDisposable
             _masterProcess = proc;
 
             // Wait up to 12 s for the ControlPath socket to appear.
-            bool sockOk = await _WaitForSocketAsync(timeoutMs: 12_000, ct).ConfigureAwait(false);
+            bool sockOk;
+            try { sockOk = await _WaitForSocketAsync(timeoutMs: 12_000, ct).ConfigureAwait(false); }
+            finally { if (askpassToken != null) _DeleteAskpassToken(askpassToken); }
             if (!sockOk)
             {
                 // The exit code is read before _KillMaster, which disposes the process.
@@ -417,10 +409,10 @@ public sealed class SshControlMasterService : IAsyncDisposable
             };
         }
 
-        // WaitForExit has no effect on the result if the process is still running, and ExitCode
-        // then throws InvalidOperationException, which escapes this method.
-        proc.WaitForExit(5_000);
-        seExit = proc.ExitCode;
+        // A process still running after the wait is killed and counted as a failed forward.
+        bool exited = proc.WaitForExit(5_000);
+        if (!exited) { try { proc.Kill(); } catch { } }
+        seExit = exited ? proc.ExitCode : -1;
         proc.Dispose();
 
         if (seExit != 0)
