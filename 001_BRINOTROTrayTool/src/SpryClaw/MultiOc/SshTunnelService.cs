@@ -48,7 +48,7 @@ public sealed class SshTunnelService : IAsyncDisposable
                 return (false, LastError);
             }
             SpryLogger.Instance.Info(Tag, $"ssh.exe = {sshExe} | 隧道: {Config.ToDisplayString()}");
-            KillSshProcess();
+            await StopInternalAsync().ConfigureAwait(false);
             var psi = BuildProcessStartInfo(sshExe);
             string? askpassScript = null;
             if (Config.AuthType == SshAuthType.Password)
@@ -91,6 +91,13 @@ public sealed class SshTunnelService : IAsyncDisposable
                 _runCts = new CancellationTokenSource();
                 _monitorTask = Task.Run(() => MonitorLoopAsync(_runCts.Token), _runCts.Token);
                 return (true, null);
+            }
+            catch (Exception ex)
+            {
+                KillSshProcess();
+                LastError = ex.Message;
+                SetState(SshTunnelState.Failed, LastError);
+                throw;
             }
             finally
             {
