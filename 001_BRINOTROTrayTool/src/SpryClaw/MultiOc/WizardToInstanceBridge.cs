@@ -170,7 +170,7 @@ public static class WizardToInstanceBridge
         try
         {
             var uri  = new Uri(agentApiUrl);
-            string scheme = uri.Scheme.ToLowerInvariant() == "https" ? "wss" : "ws";
+            string scheme = uri.Scheme.ToLowerInvariant() is "https" or "wss" ? "wss" : "ws";
             return $"{scheme}://{uri.Host}:{uri.Port}";
         }
         catch
