@@ -115,7 +115,7 @@ public sealed class SpryClawXOrchestrator : IAsyncDisposable
             // Fire-and-forget, because awaiting here would re-enter StartAsync while this call
             // still holds _lifecycleSem. The retry waits out its delay and only then competes for
             // the semaphore.
-            _ = TryAutoRestartAsync(ex, ct);
+            _ = TryAutoRestartAsync(ex, ct, _cts?.Token ?? CancellationToken.None);
         }
         finally
         {
@@ -130,7 +130,7 @@ public sealed class SpryClawXOrchestrator : IAsyncDisposable
         await _lifecycleSem.WaitAsync().ConfigureAwait(false);
         try
         {
-            if (_status is SpryClawXStatus.Stopped or SpryClawXStatus.Disabled)
+            if (_status is SpryClawXStatus.Stopped or SpryClawXStatus.Disabled && _dispatcher is null && _registry is null)
                 return;
 
             SpryLogger.Instance.Info(Tag, "SpryClawX 内核停止中...");
@@ -213,8 +213,9 @@ public sealed class SpryClawXOrchestrator : IAsyncDisposable
     {
         var newCfg = GetConfig();
 
-        // Stop returns early when the status is already Stopped or Disabled. Forcing Disabled
-        // afterwards makes the UI show the config reason rather than Stopped.
+        // Stop returns early when the status is already Stopped or Disabled and nothing is left
+        // running. Forcing Disabled afterwards makes the UI show the config reason rather than
+        // Stopped.
         if (!newCfg.Enabled && IsRunning)
         {
             SpryLogger.Instance.Info(Tag, "配置变更：Enabled=false，停止内核。");
@@ -321,6 +322,7 @@ public sealed class SpryClawXOrchestrator : IAsyncDisposable
         HealthMonitor.Instance.Report("SessionManager", ComponentHealth.Healthy, null);
 
         // 创建并注册消息分发器
+        _dispatcher?.Unregister(Transport.OCWebSocketTransport.Instance);
         _dispatcher = new OcEventDispatcher(EventBus.Instance, cfg.TraceRpcMessages);
         _dispatcher.Register(Transport.OCWebSocketTransport.Instance);
         HealthMonitor.Instance.Report("EventDispatcher", ComponentHealth.Healthy, null);
@@ -445,7 +447,7 @@ public sealed class SpryClawXOrchestrator : IAsyncDisposable
 
     // ─── 自动重启（带指数退避） ────────────────────────────────────────────────
 
-    private async Task TryAutoRestartAsync(Exception originalEx, CancellationToken ct)
+    private async Task TryAutoRestartAsync(Exception originalEx, CancellationToken ct, CancellationToken stopToken)
     {
         // At most 3 automatic retries per failure chain. The counter is not reset by the failed
         // starts in between.
@@ -464,10 +466,12 @@ public sealed class SpryClawXOrchestrator : IAsyncDisposable
 
         try
         {
-            await Task.Delay(delay, ct).ConfigureAwait(false);
+            // StopAsync cancels the failed start's _cts, which also cancels this pending retry.
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, stopToken);
+            await Task.Delay(delay, linked.Token).ConfigureAwait(false);
             // A failure inside this StartAsync is caught there and schedules the next attempt
             // itself, so the chain continues through StartAsync's own catch.
-            await StartAsync(ct).ConfigureAwait(false);
+            await StartAsync(linked.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
