@@ -67,6 +67,20 @@ public class KernelTests
 
             Assert.NotNull(JsonNode.Parse(plugin.ListActiveSessions()));
             Assert.Equal("Connected", (string?)JsonNode.Parse(plugin.GetKernelStatus())!["status"]);
+
+            // The gateway's side of the connection goes away: the transport connects again.
+            int accepted = gw.AcceptedConnects;
+            var clients = (System.Collections.IDictionary)typeof(OcGatewayStub)
+                .GetField("_clients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(gw)!;
+            foreach (System.Collections.DictionaryEntry c in clients)
+            {
+                var (ws, sendLock) = ((System.Net.WebSockets.WebSocket)c.Key, (SemaphoreSlim)c.Value!);
+                await sendLock.WaitAsync();
+                try { await ws.CloseOutputAsync(System.Net.WebSockets.WebSocketCloseStatus.NormalClosure, "restart", default); }
+                finally { sendLock.Release(); }
+                ws.Abort();
+            }
+            Assert.True(await Loopback.WaitUntilAsync(() => gw.AcceptedConnects > accepted && OCWebSocketTransport.Instance.IsConnected));
         }
         finally { await orch.StopAsync(); }
     }

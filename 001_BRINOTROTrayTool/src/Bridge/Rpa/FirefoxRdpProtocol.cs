@@ -212,15 +212,17 @@ public sealed class FirefoxRdpProtocol : IBrowserProtocol
     private async Task<JsonElement?> ReceiveSingleMessageAsync(CancellationToken ct)
     {
         if (_ws is null) return null;
-        // Fragments are decoded separately, so a multi-byte UTF-8 character split across two 64 KB
-        // reads would decode incorrectly.
+        // One decoder reads all fragments, so a multi-byte UTF-8 character split across two 64 KB
+        // reads is kept whole.
         var buf      = new byte[65536];
         var rawData  = new StringBuilder();
+        var decoder  = Encoding.UTF8.GetDecoder();
+        var chars    = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
         WebSocketReceiveResult result;
         do
         {
             result = await _ws.ReceiveAsync(buf, ct);
-            rawData.Append(Encoding.UTF8.GetString(buf, 0, result.Count));
+            rawData.Append(chars, 0, decoder.GetChars(buf, 0, result.Count, chars, 0, result.EndOfMessage));
         }
         while (!result.EndOfMessage);
 

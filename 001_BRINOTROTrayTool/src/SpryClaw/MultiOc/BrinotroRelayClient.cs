@@ -237,10 +237,12 @@ public sealed class BrinotroRelayClient : IAsyncDisposable
 
     private async Task<string?> _ReceiveTextAsync(CancellationToken ct)
     {
-        // A message can arrive in several 16 KiB frames. Each frame is decoded by itself, so a
-        // multi-byte UTF-8 character split across frames comes out garbled.
+        // A message can arrive in several 16 KiB frames. The decoder carries a multi-byte UTF-8
+        // character split across frames.
         var buf    = new ArraySegment<byte>(new byte[16 * 1024]);
         var sb     = new StringBuilder();
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars  = new char[Encoding.UTF8.GetMaxCharCount(buf.Count)];
         WebSocketReceiveResult result;
         do
         {
@@ -252,7 +254,8 @@ public sealed class BrinotroRelayClient : IAsyncDisposable
             }
             catch (WebSocketException) { return null; }
             if (result.MessageType == WebSocketMessageType.Close) return null;
-            sb.Append(Encoding.UTF8.GetString(buf.Array!, 0, result.Count));
+            int charCount = decoder.GetChars(buf.Array!, 0, result.Count, chars, 0, result.EndOfMessage);
+            sb.Append(chars, 0, charCount);
         } while (!result.EndOfMessage);
         return sb.ToString();
     }

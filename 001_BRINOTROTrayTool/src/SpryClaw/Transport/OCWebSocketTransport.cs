@@ -306,11 +306,11 @@ namespace BRINOTRO.TrayTool.SpryClaw.Transport
                 try
                 {
                     attempt++;
-                    // A normal return ends the loop below; only an exception leads to another
-                    // attempt.
+                    // A normal return ends the loop only when stopping; otherwise the connection
+                    // was lost and another attempt follows.
                     await ConnectAndRunAsync(ct).ConfigureAwait(false);
                     // 正常退出（用户停止）
-                    break;
+                    if (ct.IsCancellationRequested) break;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
@@ -829,6 +829,8 @@ namespace BRINOTRO.TrayTool.SpryClaw.Transport
             // One message may span several 16 KB receives; they are joined until EndOfMessage.
             var buffer    = new byte[16 * 1024];   // 每次接收 16KB
             var sb        = new StringBuilder();
+            var decoder   = Encoding.UTF8.GetDecoder();
+            var chars     = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
             try
             {
@@ -845,7 +847,8 @@ namespace BRINOTRO.TrayTool.SpryClaw.Transport
                         return null;
                     }
 
-                    sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    int charCount = decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                    sb.Append(chars, 0, charCount);
 
                     // 防止超大帧导致内存问题
                     if (sb.Length > 2048 * 1024)
@@ -900,6 +903,10 @@ namespace BRINOTRO.TrayTool.SpryClaw.Transport
                             ct).ConfigureAwait(false);
 
                         HealthMonitor.Instance.RecordMessageSent();
+                    }
+                    catch (Exception ex) when (!ct.IsCancellationRequested)
+                    {
+                        SpryLogger.Instance.Warn(Tag, $"发送失败: {ex.GetType().Name}: {ex.Message}");
                     }
                     finally { _sendSem.Release(); }
                 }

@@ -297,6 +297,8 @@ public sealed class TTTransport : IAsyncDisposable
         var ws = _isConnector ? (WebSocket?)_ws : _accepted;
         if (ws == null) return;
         var buffer = new byte[65536];
+        var decoder = Encoding.UTF8.GetDecoder();
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
         try
         {
@@ -313,7 +315,8 @@ public sealed class TTTransport : IAsyncDisposable
                         SpryLogger.Instance.Info(_tag, "Remote closed WebSocket.");
                         return;
                     }
-                    sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    int charCount = decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                    sb.Append(chars, 0, charCount);
                 }
                 while (!result.EndOfMessage);
 
