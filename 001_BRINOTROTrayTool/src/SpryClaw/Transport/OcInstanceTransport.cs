@@ -308,7 +308,7 @@ public sealed class OcInstanceTransport : IAsyncDisposable
             }
 
             // ConnectAndRunAsync 正常退出
-            break;
+            continue;
         }
 
         if (_state != TransportState.Stopped)
@@ -337,7 +337,7 @@ public sealed class OcInstanceTransport : IAsyncDisposable
         _ws.Options.SetRequestHeader("Origin", origin);
         SpryLogger.Instance.Info(_tag, $"正在连接 {uri}  (Origin={origin}  TLS={_useTls})");
 
-        using var connTimeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(_config.ConnectTimeoutSec));
+        using var connTimeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(_config_ConnectTimeoutSec(_config)));
         using var connLinked = CancellationTokenSource.CreateLinkedTokenSource(connToken, connTimeoutCts.Token);
 
         await _ws.ConnectAsync(uri, connLinked.Token).ConfigureAwait(false);
@@ -751,6 +751,10 @@ public sealed class OcInstanceTransport : IAsyncDisposable
                     await _ws.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, ct)
                               .ConfigureAwait(false);
                 }
+                catch (Exception sendEx) when (!ct.IsCancellationRequested)
+                {
+                    SpryLogger.Instance.Warn(_tag, $"发送失败（帧已丢弃）: {sendEx.Message}");
+                }
                 finally { _sendSem.Release(); }
             }
         }
@@ -981,14 +985,14 @@ public sealed class OcInstanceTransport : IAsyncDisposable
             var uri = new Uri(NormalizeWsUrl(config.WsUrl));
             ws.Options.SetRequestHeader("Origin", $"http://{uri.Host}:{uri.Port}");
 
-            // A non-positive ConnectTimeoutSec falls back to 15 s here. StartAsync and
-            // ConnectAndRunAsync use the raw value instead.
+            // A non-positive ConnectTimeoutSec falls back to 15 s here, as in
+            // ConnectAndRunAsync. StartAsync uses the raw value instead.
             using var timeoutCts = new CancellationTokenSource(_config_ConnectTimeoutSec(config) * 1_000);
             using var linked     = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
             await ws.ConnectAsync(uri, linked.Token).ConfigureAwait(false);
 
             // 等待 connect.challenge
-            string? challengeNonce = await WaitForChallengeStaticAsync(ws, ct).ConfigureAwait(false);
+            string? challengeNonce = await WaitForChallengeStaticAsync(ws, linked.Token).ConfigureAwait(false);
 
             await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "Test complete", ct);
             sw.Stop();
@@ -1056,6 +1060,10 @@ public sealed class OcInstanceTransport : IAsyncDisposable
             // Connected must be set by hand because CallAsync refuses to send unless IsConnected
             // is true.
             probe.SetState(TransportState.Connected);
+            probe._mainCts = CancellationTokenSource.CreateLinkedTokenSource(linked.Token);
+            var loopToken = probe._mainCts.Token;
+            _ = Task.Run(() => probe.SendLoopAsync(loopToken));
+            _ = Task.Run(() => probe.ReceiveLoopAsync(loopToken));
 
             // 发一个轻量 RPC 验证 healthCheck
             var result = await probe.CallAsync("channels.status", null, 8, linked.Token).ConfigureAwait(false);
