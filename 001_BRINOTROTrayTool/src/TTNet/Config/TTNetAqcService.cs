@@ -98,7 +98,7 @@ public sealed class TTNetAqcService : IAsyncDisposable
         try
         {
             // Starting from Offline means an Offline level on the first tick is treated as already
-            // applied and triggers no strategy.
+            // applied and triggers no strategy unless the relay throttle is due.
             PeerStatusLevel lastApplied = PeerStatusLevel.Offline;
 
             while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(false))
@@ -117,15 +117,15 @@ public sealed class TTNetAqcService : IAsyncDisposable
                 else
                     Interlocked.Exchange(ref _degradedCycles, 0);
 
-                // The cycle counter keeps counting above, but the strategy is applied only when
-                // the level changes, so reaching the hysteresis count while the level stays the
-                // same does not throttle by itself.
-                if (current == lastApplied) continue;
-
                 int intervalMs = LevelToIntervalMs(current);
                 bool shouldThrottle = _aqcCfg.RelayThrottleOnDegraded &&
                                       isDegraded &&
                                       Volatile.Read(ref _degradedCycles) >= _aqcCfg.RelayThrottleHysteresisCycles;
+
+                // The strategy is applied when the level changes or when the throttle decision
+                // differs from the current throttle state, so reaching the hysteresis count while
+                // the level stays the same still throttles.
+                if (current == lastApplied && shouldThrottle == IsRelayThrottled) continue;
 
                 await ApplyStrategyAsync(current, intervalMs, shouldThrottle, ct).ConfigureAwait(false);
 
