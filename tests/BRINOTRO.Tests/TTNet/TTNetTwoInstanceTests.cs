@@ -191,6 +191,21 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
         }
     }
 
+    [Fact]
+    public async Task ConfigFile_WhoseUpgradeCannotBeWritten_KeepsItsTtidForTheNextStart()
+    {
+        Assert.Equal(TtidA, await new ProgramInstance().RunAsync(static async _ =>
+        {
+            // An older file, as an earlier version left it; its upgrade is written back, and that write fails once.
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRINOTRO", "TrayTool", "ttnet_config.json");
+            Directory.CreateDirectory(path + ".tmp");
+            await File.WriteAllTextAsync(path, $$"""{ "configVersion": "1.0", "localTtid": "{{TtidA}}" }""");
+            await Assert.ThrowsAnyAsync<Exception>(() => TTNetConfigStore.Instance.GetAsync());
+            Directory.Delete(path + ".tmp");
+            return (await TTNetConfigStore.Instance.GetAsync()).LocalTtid;
+        }, 0));
+    }
+
     private static TTNetFacade F => TTNetFacade.Instance;
 
     private static TTNodeState? State(string ttid) => TTPeerRegistry.Instance.GetByTtid(ttid)?.State;

@@ -64,7 +64,8 @@ public sealed class TTNetConfigStore
     private          TTNetConfig? _config;
     private          bool         _loaded;
     /// <summary>
-    /// Set only inside EnsureLoadedAsync, so every write path assumes a load has already happened.
+    /// Set only by a load (EnsureLoadedAsync or ReloadAsync), so every write path assumes a load has
+    /// already happened.
     /// </summary>
     private          string       _filePath = string.Empty;
 
@@ -152,15 +153,17 @@ public sealed class TTNetConfigStore
         await _lock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            _loaded = false;
-            _config = null;
+            _filePath = GetFilePath();
+            var fresh = await LoadOrCreateAsync(ct).ConfigureAwait(false);
+            _config   = fresh;
+            _loaded   = true;
         }
         finally
         {
             _lock.Release();
         }
-        // Runs outside the lock; another caller may load first, in which case the check inside
-        // EnsureLoadedAsync skips the second load.
+        // The reload above already ran under the lock, so the check inside EnsureLoadedAsync
+        // skips a second load.
         await EnsureLoadedAsync(ct).ConfigureAwait(false);
     }
 
@@ -213,7 +216,8 @@ public sealed class TTNetConfigStore
                 cfg.Pro?.SignalHub?.ValidateAndRepair();
                 return cfg;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException && ex is not IOException
+                                       && ex is not UnauthorizedAccessException)
             {
                 SpryLogger.Instance.Error(Tag, "TTNet config parse failed, attempting partial recovery: " + ex.Message);
                 // Recovery must read the file before the move below renames it away.
