@@ -384,10 +384,17 @@ public sealed class TTLanTestService
                 // timer; both land in the OperationCanceledException branch and are reported as a
                 // timeout.
                 await ws.ConnectAsync(peerUri, cts.Token).ConfigureAwait(false);
-                // CloseAsync uses None so a handshake that finished just before the timer fires
-                // still closes cleanly and counts as reachable.
-                await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "probe", CancellationToken.None)
-                        .ConfigureAwait(false);
+                // CloseAsync gets its own timer so a handshake that finished just before the connect
+                // timer fires still closes cleanly and counts as reachable, while a peer that never
+                // answers the close frame cannot hold the probe past TcpTimeoutMs.
+                using var closeCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                closeCts.CancelAfter(TcpTimeoutMs);
+                try
+                {
+                    await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "probe", closeCts.Token)
+                            .ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) { /* handshake already succeeded */ }
                 tcpOk = true;
                 TTNetLogger.Trace(TTNetTag.Discovery, $"{Tag} TCP probe OK for {name} @ {ip}:{port}");
             }

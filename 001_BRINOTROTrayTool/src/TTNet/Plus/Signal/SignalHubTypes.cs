@@ -41,8 +41,9 @@ public sealed class HubServerSession : IAsyncDisposable
     {
         try
         {
+            using var closeCts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
             if (Ws.State == WebSocketState.Open)
-                await Ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).ConfigureAwait(false);
+                await Ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", closeCts.Token).ConfigureAwait(false);
         }
         catch { }
         Ws.Dispose();

@@ -237,8 +237,9 @@ public sealed class TTNetSignalHub : IAsyncDisposable
         {
             try
             {
+                using var closeCts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 if (ws.State == WebSocketState.Open)
-                    await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "stop", CancellationToken.None)
+                    await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "stop", closeCts.Token)
                              .ConfigureAwait(false);
             }
             catch { }
@@ -666,9 +667,10 @@ public sealed class TTNetSignalHub : IAsyncDisposable
                 lock (_clientWsLock) { if (_clientWs == ws) _clientWs = null; }
                 try
                 {
+                    using var closeCts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                     if (ws?.State == WebSocketState.Open)
                         await ws.CloseAsync(WebSocketCloseStatus.NormalClosure,
-                            "reconnect", CancellationToken.None).ConfigureAwait(false);
+                            "reconnect", closeCts.Token).ConfigureAwait(false);
                 }
                 catch { }
                 ws?.Dispose();
@@ -885,8 +887,9 @@ public sealed class TTNetSignalHub : IAsyncDisposable
         if (ws == null) return;
         try
         {
+            using var closeCts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
             if (ws.State == WebSocketState.Open)
-                await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "force_reconnect", CancellationToken.None).ConfigureAwait(false);
+                await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "force_reconnect", closeCts.Token).ConfigureAwait(false);
         }
         catch { }
     }
