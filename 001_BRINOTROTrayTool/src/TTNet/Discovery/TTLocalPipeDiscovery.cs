@@ -144,21 +144,18 @@ public sealed class TTLocalPipeDiscovery : IAsyncDisposable
         {
             try
             {
-                if (_serverPipe == null) break;
+                _serverPipe ??= new NamedPipeServerStream(
+                    PipeName,
+                    PipeDirection.InOut,
+                    MaxPipeInstances,
+                    PipeTransmissionMode.Byte,
+                    PipeOptions.Asynchronous);
 
                 await _serverPipe.WaitForConnectionAsync(ct).ConfigureAwait(false);
 
                 // Take ownership of the accepted pipe; create a fresh one for next waiter
                 var pipe = _serverPipe;
                 _serverPipe = null;
-                // Counts toward MaxPipeInstances together with pipes still being handled. If too
-                // many are open, this throws and the catch below retries after 500 ms.
-                _serverPipe = new NamedPipeServerStream(
-                    PipeName,
-                    PipeDirection.InOut,
-                    MaxPipeInstances,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous);
 
                 var handlingTask = Task.Run(() => HandleSecondaryAsync(pipe, ct), ct);
                 lock (_acceptedLock) { _acceptedTasks.Add(handlingTask); }
@@ -169,6 +166,15 @@ public sealed class TTLocalPipeDiscovery : IAsyncDisposable
                 {
                     lock (_acceptedLock) { _acceptedTasks.Remove(handlingTask); }
                 }, TaskContinuationOptions.ExecuteSynchronously);
+
+                // Counts toward MaxPipeInstances together with pipes still being handled. If too
+                // many are open, this throws and the catch below retries after 500 ms.
+                _serverPipe = new NamedPipeServerStream(
+                    PipeName,
+                    PipeDirection.InOut,
+                    MaxPipeInstances,
+                    PipeTransmissionMode.Byte,
+                    PipeOptions.Asynchronous);
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex)
