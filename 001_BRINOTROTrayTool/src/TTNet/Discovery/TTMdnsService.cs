@@ -412,8 +412,8 @@ public sealed class TTMdnsService : IAsyncDisposable
     // ── DNS packet parsing ─────────────────────────────────────────────
 
     /// <summary>
-    /// Parses a minimal DNS packet body (after header) and returns all answer/authoritative/additional
-    /// RRs as (type, name, rdata) tuples.
+    /// Parses a minimal DNS packet body (after header) and returns the answer/authoritative/additional
+    /// RRs with a nonzero TTL as (type, name, rdata) tuples. TTL-zero (goodbye) records are skipped.
     /// </summary>
     private static List<(ushort Type, string Name, byte[] RData)> ParseDnsPacket(byte[] data)
     {
@@ -454,6 +454,7 @@ public sealed class TTMdnsService : IAsyncDisposable
 
             var rdata = data[offset..(offset + rdLen)];
             offset += rdLen;
+            if (ttl == 0) continue;
 
             records.Add((type, name, rdata));
         }
