@@ -142,7 +142,7 @@ public sealed class TTNetRelayService : IAsyncDisposable
             return false;
         }
 
-        string sessionId = Guid.NewGuid().ToString("N");
+        string sessionId = Guid.NewGuid().ToString("D");
 
         TTNetLogger.Info(TTNetTag.Plus,
             $"{Tag} Requesting relay: initiator={SafeShort(_localTtid)} " +
@@ -161,6 +161,9 @@ public sealed class TTNetRelayService : IAsyncDisposable
         using var relayTimeoutCts = new CancellationTokenSource(_cfg.RelayConnectTimeoutMs);
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(relayTimeoutCts.Token, ct);
 
+        var acceptTcs = new TaskCompletionSource<RelayAcceptBody?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _pendingClientAccepts[sessionId] = acceptTcs;
+
         try
         {
             if (SendAsync != null)
@@ -170,13 +173,11 @@ public sealed class TTNetRelayService : IAsyncDisposable
         {
             TTNetLogger.Warning(TTNetTag.Plus,
                 $"[TTNetRelayService] Failed to send RelayRequest: {ex.Message}");
+            _pendingClientAccepts.TryRemove(sessionId, out _);
             return false;
         }
 
         // 2. 等待 RelayAccept
-        var acceptTcs = new TaskCompletionSource<RelayAcceptBody?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _pendingClientAccepts[sessionId] = acceptTcs;
-
         RelayAcceptBody? accepted;
         try
         {
@@ -291,6 +292,7 @@ public sealed class TTNetRelayService : IAsyncDisposable
             TargetTtid     = req.TargetTtid,
             Token          = token,
             EstablishedAt  = DateTime.UtcNow,
+            LastActivityAt = DateTime.UtcNow,
             State          = RelaySessionState.Waiting,
             Cts            = CancellationTokenSource.CreateLinkedTokenSource(
                                  _cts?.Token ?? CancellationToken.None),
