@@ -160,7 +160,7 @@ public sealed class TTNetSignalHub : IAsyncDisposable
 
     /// <summary>
     /// 切换到 Client 模式，连接指定 leader 的 Hub 端口。
-    /// leaderListenPort = leader 的 TCP 监听端口；Hub 端口 = leaderListenPort + 1。
+    /// leaderListenPort = leader 的 TCP 监听端口；Hub 端口 = 配置的 HubPort，未配置时为 leaderListenPort + 1。
     /// 已是 Client 且目标相同时为 no-op。
     /// </summary>
     public async Task SwitchToClientAsync(string leaderIp, int leaderListenPort, CancellationToken externalCt = default)
@@ -181,7 +181,7 @@ public sealed class TTNetSignalHub : IAsyncDisposable
         {
             if (_role == SignalHubRole.Client && IsRunning
                 && _clientLeaderIp == leaderIp
-                && _clientLeaderPort == leaderListenPort + 1)
+                && _clientLeaderPort == (_cfg.HubPort > 0 ? _cfg.HubPort : leaderListenPort + 1))
             {
                 TTNetLogger.Info(TTNetTag.SignalHub, $"SwitchToClient: already Client to {leaderIp}, no-op.");
                 return;
@@ -287,7 +287,7 @@ public sealed class TTNetSignalHub : IAsyncDisposable
     private void StartClientInternal(string leaderIp, int leaderListenPort, CancellationToken externalCt)
     {
         _clientLeaderIp   = leaderIp;
-        _clientLeaderPort = leaderListenPort + 1;
+        _clientLeaderPort = _cfg.HubPort > 0 ? _cfg.HubPort : leaderListenPort + 1;
         var cts = CancellationTokenSource.CreateLinkedTokenSource(externalCt);
         Volatile.Write(ref _cts, cts);
         _role = SignalHubRole.Client;
@@ -402,8 +402,8 @@ public sealed class TTNetSignalHub : IAsyncDisposable
         {
             if (session != null)
             {
-                _sessions.TryRemove(session.Ttid, out _);
-                if (!string.IsNullOrEmpty(session.Ttid))
+                _sessions.TryRemove(new KeyValuePair<string, HubServerSession>(session.Ttid, session));
+                if (!string.IsNullOrEmpty(session.Ttid) && !_sessions.ContainsKey(session.Ttid))
                 {
                     AppendEvent("ClientLeft", $"ttid={Short(session.Ttid)} ep={remoteEp}");
                     // 通知其余 client 该节点掉线
