@@ -288,11 +288,22 @@ public sealed class TTNetProCoCohortManager : IAsyncDisposable
         }
 
         // 把所有遠端成員設為 Left
+        bool anyLeft = false;
         foreach (var kvp in _members)
         {
             if (!kvp.Value.IsLocal && kvp.Value.State != CohortMemberState.Left)
+            {
                 kvp.Value.State = CohortMemberState.Left;
+                anyLeft = true;
+            }
         }
+
+        string prevLeader = _sessionLeaderTtid;
+        string newLeader = ElectSessionLeader();
+        if (anyLeft)
+            Interlocked.Increment(ref _viewVersion);
+        if (newLeader != prevLeader)
+            PublishLeaderChanged(newLeader);
 
         TTNet.Diagnostics.TTNetLogger.Warning(
             TTNet.Diagnostics.TTNetTag.Facade,
