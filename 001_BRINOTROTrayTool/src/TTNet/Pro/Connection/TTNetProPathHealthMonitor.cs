@@ -197,7 +197,11 @@ public sealed class TTNetProPathHealthMonitor : IAsyncDisposable
                     $"[TTNetProHealth] RegisterPeer called after Dispose, skip probe loop for {Safe(ttid)}.");
                 return;
             }
-            state.ProbeLoopTask = RunProbeLoopAsync(state, globalCt.Value);
+            lock (state.Lock)
+            {
+                if (state.ProbeLoopTask is null || state.ProbeLoopTask.IsCompleted)
+                    state.ProbeLoopTask = RunProbeLoopAsync(state, globalCt.Value);
+            }
         }
     }
 
@@ -525,16 +529,17 @@ public sealed class TTNetProPathHealthMonitor : IAsyncDisposable
         var best = probeResults.MinBy(r => r.RttMs);
 
         // ⑤ 引入迟滞条件：新路径 RTT 须比当前路径好至少 SwitchHysteresisPercent%
-        // [N3-FIX] 手动切换或断连时跳过迟滞检查
+        // [N3-FIX] 手动切换、断连或连接超时时跳过迟滞检查
         double currentAvgRtt = state.RttWindow.AverageMs;
         // The backup must beat the current average by the hysteresis share. With avg 200 ms and 20
         // %, the threshold is 200 × 0.8 = 160 ms, so a backup at 160 ms or more is rejected. With
         // an empty window the average may be 0, and then no automatic switch passes.
         double hysteresisThreshold = currentAvgRtt * (1.0 - _cfg.SwitchHysteresisPercent / 100.0);
 
-        // Manual and Disconnected switches ignore hysteresis. The user or a lost link asks for a
-        // move even when the backup is not faster.
-        if (best.RttMs >= hysteresisThreshold && reason != PathSwitchReason.Manual && reason != PathSwitchReason.Disconnected)
+        // Manual, Disconnected and ConnectionTimeout switches ignore hysteresis. The user or a lost
+        // link asks for a move even when the backup is not faster.
+        if (best.RttMs >= hysteresisThreshold && reason != PathSwitchReason.Manual && reason != PathSwitchReason.Disconnected
+            && reason != PathSwitchReason.ConnectionTimeout)
         {
             TTNetLogger.Info(TTNetTag.Pro,
                 $"{Tag} Backup RTT {best.RttMs}ms not better enough vs current {currentAvgRtt:F0}ms " +
