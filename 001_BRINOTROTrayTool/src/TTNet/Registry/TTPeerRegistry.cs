@@ -284,11 +284,13 @@ public sealed class TTPeerRegistry
     public async Task UnblockNodeAsync(string ttid, CancellationToken ct = default)
     {
         await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+        TTNodeState oldState;
         try
         {
             if (!_nodes.TryGetValue(ttid, out var node))
                 return;
 
+            oldState = node.State;
             node.IsBlocked = false;
 
             // 回到 Discovered（需要重新配對）
@@ -300,6 +302,12 @@ public sealed class TTPeerRegistry
         }
 
         SpryLogger.Instance.Info(Tag, $"Node unblocked: {SafeShort(ttid)}…");
+
+        if (oldState != TTNodeState.Discovered)
+        {
+            TTNetEventBus.Instance.Publish(new NodeStateChangedEvent(ttid,
+                oldState, TTNodeState.Discovered, Reason: "User unblocked"));
+        }
     }
     /// <summary>移除幽靈節點（未 paired、非 online、非 degraded、非 blocked）。</summary>
     public async Task RemovePhantomAsync(string ttid, CancellationToken ct = default)
