@@ -208,7 +208,8 @@ public sealed class EnvironmentParamSyncService : IAsyncDisposable
     public static EnvironmentParamSyncService Instance => _instance.Value;
 
     // ── 本地状态（ReaderWriterLockSlim 并发保护）──
-    private readonly ReaderWriterLockSlim _envLock = new();
+    private ReaderWriterLockSlim _envLock = new();
+    private bool _envLockDisposed;
     private EnvironmentPreset _current = new();
     private string _localTtid = string.Empty;
     private string? _primaryTtid;
@@ -242,6 +243,11 @@ public sealed class EnvironmentParamSyncService : IAsyncDisposable
         // A second Start is ignored, so the local id cannot be changed after startup without
         // disposing.
         if (_running) return;
+        if (_envLockDisposed)
+        {
+            _envLock = new ReaderWriterLockSlim();
+            _envLockDisposed = false;
+        }
         _localTtid = localTtid;
         _running = true;
 
@@ -260,8 +266,9 @@ public sealed class EnvironmentParamSyncService : IAsyncDisposable
         _running = false;
         foreach (var sub in _subs) sub.Dispose();
         _subs.Clear();
-        // After this the lock is unusable; any later call that takes it throws.
+        // After this the lock is unusable until the next Start; any call that takes it before then throws.
         _envLock.Dispose();
+        _envLockDisposed = true;
         await Task.CompletedTask.ConfigureAwait(false);
     }
 
