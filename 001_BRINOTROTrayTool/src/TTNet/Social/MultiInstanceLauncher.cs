@@ -166,6 +166,7 @@ public sealed class MultiInstanceLauncher : IAsyncDisposable
             // ExtractSlotRoles yields exactly delta empty strings, so every helper launched here
             // gets an empty role.
             var rolesToLaunch = ExtractSlotRoles(preset, currentCount - 1, delta);
+            var usedPorts = new HashSet<int>();
 
             for (int i = 0; i < delta; i++)
             {
@@ -177,7 +178,7 @@ public sealed class MultiInstanceLauncher : IAsyncDisposable
                 string roleId = (i < rolesToLaunch.Count) ? rolesToLaunch[i] : string.Empty;
                 // Each helper is started only after a port is found, so a port is probed per
                 // launch.
-                int port = FindAvailablePort();
+                int port = FindAvailablePort(usedPorts);
 
                 // Running out of ports stops further launches, but the flow still waits and
                 // broadcasts with whatever came online.
@@ -190,6 +191,7 @@ public sealed class MultiInstanceLauncher : IAsyncDisposable
                 var ok = TryLaunchChildInstance(roleId, port, slotIndex, out string? childTtid);
                 if (ok)
                 {
+                    usedPorts.Add(port);
                     NotifyProgress($"副实例 [{roleId}] 已启动 (port={port})", InstanceProgressKind.Info);
                 }
                 else
@@ -479,13 +481,14 @@ public sealed class MultiInstanceLauncher : IAsyncDisposable
         => Enumerable.Repeat(string.Empty, count).ToList();
 
     /// <summary>在 57891-57910 范围内找未占用端口。</summary>
-    private static int FindAvailablePort()
+    private static int FindAvailablePort(ISet<int> exclude)
     {
         // The first port that can be bound on loopback is returned. The listener is closed at
         // once, so another process could take the port before the child binds it. Twenty ports are
-        // tried, 57891 through 57910.
+        // tried, 57891 through 57910; those already given to helpers of this pass are skipped.
         for (int p = 57891; p <= 57910; p++)
         {
+            if (exclude.Contains(p)) continue;
             try
             {
                 var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, p);
