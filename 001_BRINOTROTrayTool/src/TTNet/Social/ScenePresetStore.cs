@@ -265,10 +265,13 @@ public sealed class ScenePresetStore
             _file = loaded ?? new ScenePresetFile();
             SpryLogger.Instance.Info(Tag, $"已加载 {_file.UserPresets.Count} 个用户预设，激活: [{_file.ActivePresetId ?? "无"}]");
         }
-        catch (System.Exception ex)
+        catch (System.Exception ex) when (ex is not System.OperationCanceledException
+                                          and not IOException
+                                          and not System.UnauthorizedAccessException)
         {
-            // Any read or parse error, including cancellation, is logged and swallowed. The store
-            // then starts with no user presets and no active ID instead of failing.
+            // A parse error is logged and swallowed. The store then starts with no user presets
+            // and no active ID instead of failing. Cancellation and read errors propagate, so the
+            // store stays unloaded and a later call retries.
             SpryLogger.Instance.Error(Tag, $"加载 scene_presets.json 失败: {ex.Message}，使用空列表。");
             _file = new ScenePresetFile();
         }
