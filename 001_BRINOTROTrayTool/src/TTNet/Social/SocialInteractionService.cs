@@ -346,14 +346,15 @@ public sealed class SocialInteractionService : IAsyncDisposable
         // Event types without a default, such as SideBySide and Follow, are never put on cooldown.
         if (!DefaultCooldownSec.TryGetValue(eventType, out var baseSec)) return;
         var effective = baseSec * _cooldownMultiplier;
-        var until     = DateTime.UtcNow.AddSeconds(effective);
+        var now       = DateTime.UtcNow;
+        var until     = effective >= (DateTime.MaxValue - now).TotalSeconds ? DateTime.MaxValue : now.AddSeconds(effective);
         _cooldowns[CooldownKey(eventType, srcTtid, dstTtid)] = until;
     }
 
     private float GetEffectiveCooldown(string eventType)
     {
         if (DefaultCooldownSec.TryGetValue(eventType, out var baseSec))
-            return baseSec * _cooldownMultiplier;
+            return MathF.Min(baseSec * _cooldownMultiplier, float.MaxValue);
         return 0f;
     }
 
