@@ -232,7 +232,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
                 $"Migration proposal received: migId={SafeShort(migId)} from {SafeShort(srcTtid)}");
 
             // Validate: accept only one active migration at a time (receiver side)
-            if (Interlocked.CompareExchange(ref _activeMigrations, _activeMigrations + 1, _activeMigrations) >= 1)
+            if (Interlocked.CompareExchange(ref _activeMigrations, 1, 0) != 0)
             {
                 await SendNackAsync(srcTtid, migId, "busy",
                     "Already handling a migration", ct).ConfigureAwait(false);
