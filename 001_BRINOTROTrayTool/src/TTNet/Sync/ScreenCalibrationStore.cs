@@ -84,10 +84,11 @@ public sealed class ScreenCalibrationStore
                 _cache = loaded;
                 SpryLogger.Instance.Info(Tag, $"Loaded: {loaded.Pairs.Count} pair(s), version={loaded.Version}");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException and not IOException)
             {
-                // Any read, parse or migration failure replaces the cached profile with an empty
-                // one. The bad file stays on disk until the next write overwrites it.
+                // A parse or migration failure replaces the cached profile with an empty one;
+                // cancellation and read errors propagate without caching. The bad file stays on
+                // disk until the next write overwrites it.
                 SpryLogger.Warning(Tag, $"Load failed ({ex.Message}), starting fresh.");
                 _cache = new CalibrationProfile
                 {
