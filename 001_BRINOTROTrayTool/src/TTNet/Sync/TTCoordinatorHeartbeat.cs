@@ -230,6 +230,7 @@ public sealed class TTCoordinatorHeartbeat : IAsyncDisposable
                 TTNetLogger.Warning(TTNetTag.General,
                     $"{Tag} Coordinator conflict: remote reports {SafeShort(reportedCoordinatorTtid)} term={theirTerm} " +
                     $"> local term={CurrentTerm}. Triggering re-election.");
+                Interlocked.Exchange(ref _term, theirTerm);
                 _ = Task.Run(async () =>
                 {
                     if (Volatile.Read(ref _disposed) != 0) return;
