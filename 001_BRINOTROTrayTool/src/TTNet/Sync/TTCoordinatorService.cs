@@ -244,12 +244,13 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
             // wins only when no peer reaches 3000 or ties it with a larger TTID.
             candidates.Add((_localTtid, "（本机）", localScore));
 
-            // Only Connected, Paired and Verified peers can stand. Trusted and Active peers are
-            // left out, even though a change to those states triggers an election.
+            // Connected, Paired, Verified, Trusted and Active peers can stand.
             var peers = TTPeerRegistry.Instance.GetAll()
                                       .Where(n => n.State == TTNodeState.Connected ||
                                                   n.State == TTNodeState.Paired    ||
-                                                  n.State == TTNodeState.Verified)
+                                                  n.State == TTNodeState.Verified  ||
+                                                  n.State == TTNodeState.Trusted   ||
+                                                  n.State == TTNodeState.Active)
                                       .ToList();
 
             foreach (var peer in peers)
@@ -391,8 +392,11 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
                 // The fields are cleared only after the loop has ended, so a later StartBroadcast
                 // sees no source and starts a new loop.
                 cts.Dispose();
-                _broadcastCts  = null;
-                _broadcastTask = null;
+                if (ReferenceEquals(_broadcastCts, cts))
+                {
+                    _broadcastCts  = null;
+                    _broadcastTask = null;
+                }
             }
             finally
             {
