@@ -158,6 +158,24 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
         }, 0);
         Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() =>
             ConfigurationManager.Instance.Current.UnityUserSettings.GlobalClickThrough), 0));
+
+        // Under the majority policy, in a cohort of two, A's change is the one vote there is.
+        var policy = await _p.B.RunAsync(static policy =>
+        {
+            var old = ConfigurationManager.Instance.Current.CohortSync.SyncPolicy;
+            ConfigurationManager.Instance.Current.CohortSync.SyncPolicy = policy;
+            return Task.FromResult(old);
+        }, "majority");
+        await _p.A.RunAsync(static _ =>
+        {
+            ConfigurationManager.Instance.Current.UnityUserSettings.GlobalClickThrough = false;
+            TTNetCohortParamSyncService.Instance.NotifyClickThroughChanged(false);
+            return Task.FromResult(0);
+        }, 0);
+        bool appliedByMajority = await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() =>
+            !ConfigurationManager.Instance.Current.UnityUserSettings.GlobalClickThrough, 5000), 0);
+        await _p.B.RunAsync(static policy => { ConfigurationManager.Instance.Current.CohortSync.SyncPolicy = policy; return Task.FromResult(0); }, policy);
+        Assert.True(appliedByMajority);
     }
 
     [Fact]

@@ -369,14 +369,14 @@ public sealed class TTNetCohortParamSyncService : IDisposable
     private bool PassesMajorityVote(string key, string valueStr, string srcTtid, TrayConfig cfg)
     {
         int totalMembers;
-        // If the member count cannot be read, this assumes a two-member cohort, so a value still
-        // needs two distinct senders to pass.
+        // If the member count cannot be read, this assumes a two-member cohort, so a value
+        // needs the one remote sender to pass.
         try { totalMembers = TTNetFacade.Instance.GetCohortMemberCount(); }
         catch { totalMembers = 2; } // conservative fallback
 
-        // Strict majority of the member count. For example, 5 members need 3 votes, 4 members need
-        // 3, and the fallback of 2 needs both.
-        int majorityThreshold = (totalMembers / 2) + 1;
+        // Strict majority of the remote members, since the local member never votes here. For
+        // example, 5 members need 3 votes, 4 members need 2, and the fallback of 2 needs 1.
+        int majorityThreshold = ((totalMembers - 1) / 2) + 1;
 
         lock (_voteLock)
         {
