@@ -97,6 +97,8 @@ public sealed class TTScreenCalibrationService : IDisposable
     private bool          _isInitiator     = false;
     /// <summary>当前会话已收集的锚点列表</summary>
     private readonly List<CalibrationAnchor> _pendingAnchors = new();
+    /// <summary>对端在会话确认时上报的主屏分辨率（"宽x高"，未知时为空）</summary>
+    private string        _activePeerRes   = "";
 
     // ── 对外事件 ────────────────────────────────────────────────────
 
@@ -145,6 +147,7 @@ public sealed class TTScreenCalibrationService : IDisposable
             _currentAnchorIdx = 0;
             _isInitiator     = true;
             _pendingAnchors.Clear();
+            _activePeerRes   = "";
 
             SetState(CalibrationState.Connecting, remoteTtid, "正在向邻机发送校准请求…");
         }
@@ -635,6 +638,8 @@ public sealed class TTScreenCalibrationService : IDisposable
         {
             var snap = TTScreenTopology.DeserializeSnapshot(pay.SnapJson);
             if (snap != null) TTScreenTopology.Instance.UpdatePeerTopology(senderTtid, snap);
+            if (snap != null && snap.Screens.Count > 0 && snap.Screens[0] != null)
+                _activePeerRes = $"{snap.Screens[0].PixelWidth}x{snap.Screens[0].PixelHeight}";
         }
 
         SetState(CalibrationState.AnchorCollection, senderTtid, "对端已就绪，请选择第一个锚点…");
@@ -717,6 +722,17 @@ public sealed class TTScreenCalibrationService : IDisposable
             SpryLogger.Instance.Info(Tag,
                 $"Received calibration from {SafeShort(senderTtid)}… " +
                 $"quality={mirror.CalibrationQuality:P0}");
+        }
+
+        lock (_sessionLock)
+        {
+            if (!_isInitiator && _state == CalibrationState.AnchorCollection && _activePeerTtid == senderTtid)
+            {
+                SetState(CalibrationState.Idle, senderTtid, "校准数据已同步");
+                _activeSessionId = "";
+                _activePeerTtid  = "";
+                _pendingAnchors.Clear();
+            }
         }
     }
 
@@ -817,10 +833,10 @@ public sealed class TTScreenCalibrationService : IDisposable
         {
             if (ep.RemoteTtid == remoteTtid)
             {
-                // Records "unknown" when an edge pair exists for this peer and an empty string
-                // otherwise. An empty value disables the resolution check in
-                // OnPeerTopologyChanged.
-                remoteResSnap = "unknown";
+                // Records the peer resolution reported with the session Ack when an edge pair
+                // exists for this peer and an empty string otherwise. An empty value disables the
+                // resolution check in OnPeerTopologyChanged.
+                remoteResSnap = _activePeerRes;
                 break;
             }
         }
