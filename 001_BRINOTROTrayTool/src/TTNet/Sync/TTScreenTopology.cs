@@ -203,7 +203,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
         }
 
         public IReadOnlyList<ScreenEdgePair> GetEdgePairs()
-        { lock (_lock) return _edgePairs.AsReadOnly(); }
+        { lock (_lock) return _edgePairs.ToArray(); }
 
         #endregion
 
@@ -224,17 +224,16 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
                 ? GetLocalSnapshot()
                 : _peerSnapshots.GetValueOrDefault(dstTtid);
 
-            // A missing snapshot on either side maps to the centre of the target screen at scale
-            // 1, so callers still get a usable position.
-            if (srcSnap is null || dstSnap is null)
+            // A missing snapshot, or one without screens, on either side maps to the centre of
+            // the target screen at scale 1, so callers still get a usable position.
+            if (srcSnap is null || dstSnap is null || srcSnap.Screens.Count == 0 || dstSnap.Screens.Count == 0)
             {
                 SpryLogger.Warning(Tag,
                     $"MapToRemoteScreen: snapshot missing for {SafeShort(srcTtid)} or {SafeShort(dstTtid)}");
                 return new CrossScreenCoord(0.5f, 0.5f, 1f, dstScreenIndex);
             }
 
-            // Out-of-range screen indexes are clamped to the nearest valid screen. An empty
-            // Screens list makes the upper bound -1, and indexing then throws.
+            // Out-of-range screen indexes are clamped to the nearest valid screen.
             var srcScr = srcSnap.Screens[Math.Clamp(srcScreenIndex, 0, srcSnap.Screens.Count - 1)];
             var dstScr = dstSnap.Screens[Math.Clamp(dstScreenIndex, 0, dstSnap.Screens.Count - 1)];
 
