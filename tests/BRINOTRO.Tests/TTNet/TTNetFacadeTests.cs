@@ -77,6 +77,11 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         var direct = await _peer.WaitForAsync(70);
         Assert.Equal("there", direct.GetProperty("body").GetProperty("hi").GetString());
 
+        // Peer B says Hello, listing a virtual adapter's address beside its own: the address the session runs on is kept.
+        await _peer.SendAsync(1, new { ttid = PeerTtid, displayName = "Peer B", ttNetPort = _peer.Port, ipAddresses = new[] { "10.0.4.211", "127.0.0.1" } });
+        await _peer.WaitForAsync(2); // HelloAck
+        Assert.Equal("127.0.0.1", BRINOTRO.TrayTool.TTNet.Registry.TTPeerRegistry.Instance.GetByTtid(PeerTtid)?.IpAddress);
+
         await F.DisconnectAsync(PeerTtid);
         await _peer.WaitForAsync(3); // Goodbye
         Assert.DoesNotContain(PeerTtid, F.GetConnectedPeers());

@@ -299,9 +299,11 @@ public sealed class TTMessageRouter
         // body.ipAddresses, which the peer fills from its own NetworkInterface enumeration
         // and may include VMnet/vEthernet/VPN addresses unreachable from here.
         _pendingRemoteIp.TryGetValue(srcTtid, out var inboundRemoteIp);
-        // The body list wins whenever it holds any acceptable address; the connection IP is used
-        // only when none survives filtering.
-        string peerIp = SelectBestPeerIp(body.IpAddresses, inboundRemoteIp);
+        // The connection IP wins whenever it parses; the body list is used only when it is
+        // missing or unusable.
+        string peerIp = System.Net.IPAddress.TryParse(inboundRemoteIp, out _)
+            ? inboundRemoteIp!
+            : SelectBestPeerIp(body.IpAddresses, inboundRemoteIp);
 
         // ── Peer TT Net port (parsed from body.ttNetPort, default 57891) ──
         const int DefaultTtNetPort = 57891;
