@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace BRINOTRO.TrayTool.Tray;
 
@@ -10,6 +11,9 @@ namespace BRINOTRO.TrayTool.Tray;
 internal sealed class BitmapIconSet : IDisposable
 {
     private const int IconPx = 16;
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr hIcon);
 
     private readonly Bitmap[] _bitmaps;
     private readonly Icon[] _icons;
@@ -36,7 +40,9 @@ internal sealed class BitmapIconSet : IDisposable
             // The bitmap is kept in _bitmaps for the whole life of the icon and disposed only
             // after it in Dispose.
             var hIcon = _bitmaps[f].GetHicon();
-            _icons[f] = Icon.FromHandle(hIcon);
+            using (var tmp = Icon.FromHandle(hIcon))
+                _icons[f] = (Icon)tmp.Clone();
+            DestroyIcon(hIcon);
         }
     }
 
