@@ -161,8 +161,8 @@ namespace BRINOTRO.TrayTool.UI
                                        ? null : TxtPreferredChatId.Text.Trim(),
                 EnableAvatarControl  = ChkEnableAvatarControl.IsChecked == true,
                 EnableTaskEvents     = ChkEnableTaskEvents.IsChecked == true,
-                EnableAudioOutput    = existing.EnableAudioOutput,
-                EnableMultiDeviceSync= existing.EnableMultiDeviceSync,
+                EnableAudioOutput    = ChkEnableAudio.IsChecked == true,
+                EnableMultiDeviceSync= ChkEnableMultiDevice.IsChecked == true,
                 // Advanced 字段保留现有值
                 EmotionMode          = existing.EmotionMode,
                 PluginId             = existing.PluginId,
