@@ -90,6 +90,15 @@ public sealed class CanvasTests
             EventBus.Instance.Publish(new OcChatMessageEvent(src.NodeId, "r2" + tag, "hello there", null, false, "started", null, null));
             Assert.True(await done.WaitAsync(5000));
             Assert.Equal(new[] { other.NodeId }, seen.Select(x => x.TargetNodeId));
+
+            // A run without a RunId is keyed by its session: once that key is older than the 5-minute TTL, the
+            // session's next run is routed again.
+            var runIds = (ConcurrentDictionary<string, long>)typeof(CanvasRouteEngine).GetField("_processedRunIds", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(engine)!;
+            runIds[src.NodeId] = Environment.TickCount64 - 300_001;
+            seen.Clear();
+            EventBus.Instance.Publish(new OcChatMessageEvent(src.NodeId, null, "hello again", null, false, "started", null, null));
+            Assert.True(await done.WaitAsync(5000));
+            Assert.Equal(new[] { other.NodeId }, seen.Select(x => x.TargetNodeId));
         }
         finally
         {

@@ -94,7 +94,12 @@ public sealed class CanvasRouteEngine : IDisposable
         // (or SessionKey when RunId is null) is dropped even if the first evaluation is still
         // running.
         if (!_processedRunIds.TryAdd(runKey, now))
-            return;
+        {
+            // 已存在但超过 TTL 的条目视为过期，原子地重新占用
+            if (!_processedRunIds.TryGetValue(runKey, out var seen) || now - seen < _runIdTtlMs
+                || !_processedRunIds.TryUpdate(runKey, now, seen))
+                return;
+        }
 
         // 容量超限时清理过期条目
         if (_processedRunIds.Count > _runIdMaxCount)
