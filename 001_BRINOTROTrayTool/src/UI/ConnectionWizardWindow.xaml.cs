@@ -327,7 +327,7 @@ namespace BRINOTRO.TrayTool.UI
                 : Color.FromRgb(68, 68, 102));
 
             // Buttons
-            BtnBack.IsEnabled = step > 1 && !_connectDone;
+            BtnBack.IsEnabled = step > 1 && !(_connectDone && _lastResult?.Success == true);
             BtnNext.Visibility   = step < 3 && !_connectDone ? Visibility.Visible : Visibility.Collapsed;
             BtnFinish.Visibility = _connectDone && (_lastResult?.Success ?? false) ? Visibility.Visible : Visibility.Collapsed;
             // A null result counts as not successful, so a cancelled run or an internal error with
