@@ -280,7 +280,7 @@ public partial class DiagnosticsWindow
                 {
                     using var doc = JsonDocument.Parse(paramsJson);
                     foreach (var prop in doc.RootElement.EnumerateObject())
-                        parameters[prop.Name] = prop.Value.GetString() ?? "";
+                        parameters[prop.Name] = prop.Value.ValueKind == JsonValueKind.String ? prop.Value.GetString() ?? "" : prop.Value.GetRawText();
                 }
                 catch
                 {
