@@ -439,7 +439,7 @@ namespace BRINOTRO.TrayTool.UI
             try
             {
                 var result = await CompositeRpaExecutor.Instance
-                    .CaptureScreenAsync().ConfigureAwait(false);
+                    .CaptureScreenAsync().ConfigureAwait(true);
                 // The timer stops right after the call, so only the capture itself is measured,
                 // not logging or UI updates.
                 sw.Stop();
@@ -465,7 +465,7 @@ namespace BRINOTRO.TrayTool.UI
             {
                 var result = await CompositeRpaExecutor.Instance.GetTextAsync(
                     RpaSelector.ByCss("title"), TimeSpan.FromSeconds(5))
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(true);
                 sw.Stop();
                 var line = result.Success
                     ? $"✓ L2 CDP 正常  '{(result.Value?.Length > 40 ? result.Value[..40] + "…" : result.Value)}'  {sw.ElapsedMilliseconds}ms"
@@ -487,7 +487,7 @@ namespace BRINOTRO.TrayTool.UI
             try
             {
                 var client = McpFoxBridgeClient.Instance;
-                await client.CheckHealthAsync().ConfigureAwait(false);
+                await client.CheckHealthAsync().ConfigureAwait(true);
                 sw.Stop();
                 var line = client.IsAvailable
                     ? $"✓ McpFOX 已连接  v{client.FoxVersion}  {sw.ElapsedMilliseconds}ms"
@@ -519,7 +519,7 @@ namespace BRINOTRO.TrayTool.UI
             try
             {
                 var snapshot = await PerformanceMonitor.Instance
-                    .GetSnapshotAsync().ConfigureAwait(false);
+                    .GetSnapshotAsync().ConfigureAwait(true);
                 var dlg = new Microsoft.Win32.SaveFileDialog
                 {
                     Filter = "JSON 文件|*.json",
@@ -633,10 +633,14 @@ namespace BRINOTRO.TrayTool.UI
         private async void BtnTask_Pause_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(_selectedCronTaskId)) return;
-            await BRINOTRO.TrayTool.Bridge.Web.WebCronScheduler.Instance
-                .PauseTaskAsync(_selectedCronTaskId).ConfigureAwait(false);
-            AppendRpaActionLog("⏸ Cron 已暂停");
-            _ = Dispatcher.InvokeAsync(RefreshRpaTaskCronList);
+            try
+            {
+                await BRINOTRO.TrayTool.Bridge.Web.WebCronScheduler.Instance
+                    .PauseTaskAsync(_selectedCronTaskId).ConfigureAwait(false);
+                AppendRpaActionLog("⏸ Cron 已暂停");
+                _ = Dispatcher.InvokeAsync(RefreshRpaTaskCronList);
+            }
+            catch (Exception ex) { AppendRpaActionLog($"✗ 异常: {ex.Message}"); }
         }
     }
 }
