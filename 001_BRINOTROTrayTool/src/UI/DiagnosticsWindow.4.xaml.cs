@@ -523,8 +523,8 @@ public partial class DiagnosticsWindow
                     // Hours are not wrapped at 24, e.g. 7,384 s gives h = 2. The D2 format only
                     // pads, so 100+ hours print as three digits.
                     var h = uptime / 3600;
-                    var m = (uptime % 3600) / Pro13EventLogMax;
-                    var sec = uptime % Pro13EventLogMax;
+                    var m = (uptime % 3600) / 60;
+                    var sec = uptime % 60;
                     TxtH_Uptime.Text = $"{h:D2}:{m:D2}:{sec:D2}";
 
                     // The reported version is written back to config only when the Clawx section
