@@ -274,11 +274,12 @@ namespace BRINOTRO.TrayTool.UI
 
             // Status changes can be raised off the UI thread, so the dot is refreshed through the
             // dispatcher instead of being touched directly.
-            AppState.Instance.PropertyChanged += (_, args) =>
+            System.ComponentModel.PropertyChangedEventHandler onSpryStatusChanged = (_, args) =>
             {
                 if (args.PropertyName == nameof(AppState.SpryClawXStatus))
                     Dispatcher.InvokeAsync(RefreshSpryChatConnectionDot, DispatcherPriority.Background);
             };
+            AppState.Instance.PropertyChanged += onSpryStatusChanged;
 
             // 订阅 EventBus 的 OcChatMessageEvent，把收到的聊天事件实时弹成气泡；窗口关闭时退订。
             _spryChatBusToken = EventBus.Instance.Subscribe<OcChatMessageEvent>(SpryChat_OnBusChatMessage);
@@ -286,6 +287,7 @@ namespace BRINOTRO.TrayTool.UI
             // already gone.
             Closed += (_, _) =>
             {
+                AppState.Instance.PropertyChanged -= onSpryStatusChanged;
                 // A negative token is taken to mean no subscription was made, so unsubscribing is
                 // skipped in that case.
                 if (_spryChatBusToken >= 0)
@@ -532,6 +534,11 @@ namespace BRINOTRO.TrayTool.UI
         /// <summary>收到 EventBus 的 OcChatMessageEvent 时，若属于当前选中会话则弹成气泡。</summary>
         private void SpryChat_OnBusChatMessage(OcChatMessageEvent evt)
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.InvokeAsync(() => SpryChat_OnBusChatMessage(evt), DispatcherPriority.Normal);
+                return;
+            }
             // With no session selected, or only the placeholder item with no Tag, every incoming
             // event is dropped.
             var selectedKey = (CmbI_ChatSession.SelectedItem as ComboBoxItem)?.Tag as string;
