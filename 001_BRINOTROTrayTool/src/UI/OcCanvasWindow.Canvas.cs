@@ -196,14 +196,16 @@ public partial class OcCanvasWindow
         var targetTx  = vpW / 2 - cardCenterX * ts;
         var targetTy  = vpH / 2 - cardCenterY * ts;
 
-        var aX = new System.Windows.Media.Animation.DoubleAnimation(targetTx, TimeSpan.FromMilliseconds(280))
-            { EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut } };
-        var aY = new System.Windows.Media.Animation.DoubleAnimation(targetTy, TimeSpan.FromMilliseconds(280))
-            { EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut } };
-        // These animations hold their end values (HoldEnd). While they hold, the animated value
-        // wins over later local assignments to X and Y.
+        var aX = new System.Windows.Media.Animation.DoubleAnimation(CanvasTranslate.X, targetTx, TimeSpan.FromMilliseconds(280))
+            { EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut }, FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop };
+        var aY = new System.Windows.Media.Animation.DoubleAnimation(CanvasTranslate.Y, targetTy, TimeSpan.FromMilliseconds(280))
+            { EasingFunction = new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut }, FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop };
+        // These animations stop at their end (FillBehavior.Stop), leaving the local X and Y,
+        // set to the targets, in effect for later assignments.
         CanvasTranslate.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, aX);
         CanvasTranslate.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, aY);
+        CanvasTranslate.X = targetTx;
+        CanvasTranslate.Y = targetTy;
 
         _selectedNode = node;
         _selectedNodeId = node.NodeId;
