@@ -432,22 +432,24 @@ namespace BRINOTRO.TrayTool.UI.PluginCenter
             // new Activating status.
             _entry.Status    = PluginStatus.Activating;
             _entry.LastError = null;
+            var entry  = _entry;
+            var plugin = _entry.Plugin;
 
             try
             {
-                await _entry.Plugin.ActivateAsync();
+                await plugin.ActivateAsync();
                 // Status is only overwritten if it is still Activating. This way a status that
                 // something else changed during the await is not replaced. If ActivateAsync
                 // returns but IsActivated is false, the entry falls back to Inactive, not Error.
-                if (_entry.Status == PluginStatus.Activating)
-                    _entry.Status = _entry.Plugin.IsActivated
+                if (entry.Status == PluginStatus.Activating)
+                    entry.Status = plugin.IsActivated
                         ? PluginStatus.Active : PluginStatus.Inactive;
             }
             catch (Exception ex)
             {
-                Logger.Warning($"[PluginCenter] 激活失败: {_entry.Descriptor.Id}  {ex.Message}");
-                _entry.Status    = PluginStatus.Error;
-                _entry.LastError = ex.Message;
+                Logger.Warning($"[PluginCenter] 激活失败: {entry.Descriptor.Id}  {ex.Message}");
+                entry.Status    = PluginStatus.Error;
+                entry.LastError = ex.Message;
             }
         }
 
@@ -476,20 +478,22 @@ namespace BRINOTRO.TrayTool.UI.PluginCenter
 
             Logger.Info($"[PluginCenter] 停用插件: {_entry.Descriptor.Id}");
             _entry.Status = PluginStatus.Deactivating;
+            var entry  = _entry;
+            var plugin = _entry.Plugin;
 
             try
             {
-                await _entry.Plugin.DeactivateAsync();
+                await plugin.DeactivateAsync();
                 // This has the same guard as activation: Inactive is only written if nothing moved
                 // Status away from Deactivating during the await.
-                if (_entry.Status == PluginStatus.Deactivating)
-                    _entry.Status = PluginStatus.Inactive;
+                if (entry.Status == PluginStatus.Deactivating)
+                    entry.Status = PluginStatus.Inactive;
             }
             catch (Exception ex)
             {
-                Logger.Warning($"[PluginCenter] 停用失败: {_entry.Descriptor.Id}  {ex.Message}");
-                _entry.Status    = PluginStatus.Error;
-                _entry.LastError = ex.Message;
+                Logger.Warning($"[PluginCenter] 停用失败: {entry.Descriptor.Id}  {ex.Message}");
+                entry.Status    = PluginStatus.Error;
+                entry.LastError = ex.Message;
             }
         }
 
