@@ -222,13 +222,12 @@ namespace BRINOTRO.TrayTool.UI
 
                 // 将完整回复写入历史
                 var fullText = accum.ToString().Trim();
-                // This also runs after a break on cancellation, so a partial reply cut short by
-                // the cancel check is still saved as an assistant turn.
-                if (!string.IsNullOrEmpty(fullText))
-                    _history.Add(new SapChatEntry("assistant", fullText));
-
+                // The history is written on the UI thread, and a reply cut short by a cancel is
+                // not saved as an assistant turn.
                 await Dispatcher.InvokeAsync(() =>
                 {
+                    if (!ct.IsCancellationRequested && !string.IsNullOrEmpty(fullText))
+                        _history.Add(new SapChatEntry("assistant", fullText));
                     if (_isClosed) return;
                     FinalizeStreamingBubble();
                     StatusBar.Visibility = Visibility.Collapsed;
