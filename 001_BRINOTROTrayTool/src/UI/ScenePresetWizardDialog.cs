@@ -331,8 +331,17 @@ namespace BRINOTRO.TrayTool.UI
                     BtnWizNext.Content = "关闭";
                     BtnWizNext.IsEnabled = true;
                     BtnWizNext.Click -= BtnWizNext_Click;
-                    // Here the step handler stays unhooked, so the button only closes the dialog.
-                    BtnWizNext.Click += (_, _) => DialogResult = false;
+                    // At step 4 the button only closes the dialog; after going back it puts the
+                    // step handler back and runs the normal step logic.
+                    RoutedEventHandler? close = null;
+                    close = (s, a) =>
+                    {
+                        if (_step == 4) { DialogResult = false; return; }
+                        BtnWizNext.Click -= close;
+                        BtnWizNext.Click += BtnWizNext_Click;
+                        BtnWizNext_Click(s, a);
+                    };
+                    BtnWizNext.Click += close;
                 });
             }
             finally
