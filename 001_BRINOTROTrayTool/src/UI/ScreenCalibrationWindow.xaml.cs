@@ -347,7 +347,7 @@ public partial class ScreenCalibrationWindow : Window
         // return to disabled here.
         BtnStartQuick.IsEnabled = !string.IsNullOrEmpty(_selectedPeerTtid);
         BtnStartManual.IsEnabled = !string.IsNullOrEmpty(_selectedPeerTtid);
-        BtnSendMarkers.IsEnabled = !string.IsNullOrEmpty(_selectedPeerTtid);
+        BtnSendMarkers.IsEnabled = false;
         BtnAlignDone.IsEnabled = false;
         BtnSkipAnchor.IsEnabled = false;
         BtnCancelManual.IsEnabled = false;
