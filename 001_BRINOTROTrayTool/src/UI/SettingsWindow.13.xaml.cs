@@ -1077,7 +1077,7 @@ public partial class SettingsWindow : Window
         // Title bar
         var dragArea = new Border();
         dragArea.MouseLeftButtonDown += OnTitleBarDrag;
-        var closeButton = new Button();
+        var closeButton = new Button { HorizontalAlignment = HorizontalAlignment.Right };
         closeButton.Click += OnClose;
         Fill(TitleBar, dragArea, TitleLabel, TitleIpcDot, TitleIpcLabel, TitleIpcDetail, closeButton);
 
@@ -1653,7 +1653,7 @@ public partial class SettingsWindow : Window
         // with two parents.
         var linkButton = new Button();
         linkButton.Click += OnOpenProviderLink;
-        var addButton = new Button();
+        var addButton = new Button { HorizontalAlignment = HorizontalAlignment.Right };
         addButton.Click += onAddPreset;
         // The two buttons are added after anything already in the row, and no Grid row or column
         // is set on them.
