@@ -289,7 +289,9 @@ public partial class SettingsWindow : Window
         if ((Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != 0)   parts.Add("Shift");
 
         // 只记录字母、数字以及 F1-F12 功能键，并统一转大写
-        var keyName = key.ToString().ToUpper();
+        var keyName = key is >= InputKeys.D0 and <= InputKeys.D9 ? (key - InputKeys.D0).ToString()
+            : key is >= InputKeys.NumPad0 and <= InputKeys.NumPad9 ? (key - InputKeys.NumPad0).ToString()
+            : key.ToString().ToUpper();
         // Keys other than letters, digits and F1 to F12 add nothing, so modifiers plus such a key
         // fall below two parts and are ignored. Example: Ctrl+Shift+Space gives only "Ctrl",
         // "Shift", two parts, and is recorded as "Ctrl+Shift".
