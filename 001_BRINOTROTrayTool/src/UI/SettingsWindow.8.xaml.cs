@@ -493,7 +493,8 @@ namespace BRINOTRO.TrayTool.UI
         {
             CollectGatewaySettings();
             // Any exception from the save ends the handler before the push.
-            await ConfigurationManager.Instance.SaveAsync();
+            try { await ConfigurationManager.Instance.SaveAsync(); }
+            catch (Exception ex) { Logger.Warning($"[Settings] 保存配置失败: {ex.Message}", nameof(OnPushGatewayConfig)); return; }
             SetPushStatus(GatewayPushStatusText, L10n.T("push.gateway.pushing"), "#F5A623");
             UnitySettingsBridge.Instance.PushGatewayConfig();
             _gatewayDirty = false;
