@@ -118,13 +118,14 @@ public partial class SettingsWindow
 
         try
         {
-            // On success the button is left disabled; the refresh that follows collapses the
-            // download button and shows delete instead, so no re-enable is needed.
+            // On success the refresh that follows collapses the download button and shows delete
+            // instead; the button is re-enabled after it so it works again once the model is deleted.
             var ok = await Voice.ModelManager.Instance.DownloadModelAsync(lang);
 
             if (ok)
             {
                 await RefreshModelStatusAsync();
+                btn.IsEnabled = true;
             }
             else
             {
