@@ -76,7 +76,7 @@ namespace BRINOTRO.TrayTool.UI
             _subPairingCompleted = TTNetEventBus.Instance.Subscribe<PairingCompletedEvent>(OnPairingCompleted);
             _subPairingFailed    = TTNetEventBus.Instance.Subscribe<PairingFailedEvent>(OnPairingFailed);
 
-            UpdateStepVisibility(1);
+            UpdateStepVisibility(_currentStep);
             _ = StartScanAsync();
         }
 
@@ -220,6 +220,7 @@ namespace BRINOTRO.TrayTool.UI
             Dispatcher.InvokeAsync(() =>
             {
                 if (Volatile.Read(ref _isWindowAlive) == 0) return;
+                if (_activePeerTtid != null && e.Ttid != _activePeerTtid) return;
 
                 StopPinTimer();
 
