@@ -313,7 +313,8 @@ namespace BRINOTRO.TrayTool.UI.WorkflowCenter
                         ChkStepContinueOnError.IsChecked = _selStep.ContinueOnError;
                         // SelectCombo matches without regard to case and leaves the current
                         // selection unchanged when no item matches.
-                        SelectCombo(CmbStepRisk, string.IsNullOrEmpty(_selStep.RiskOverride) ? "" : _selStep.RiskOverride);
+                        if (string.IsNullOrEmpty(_selStep.RiskOverride)) CmbStepRisk.SelectedItem = RiskInheritItem;
+                        else SelectCombo(CmbStepRisk, _selStep.RiskOverride);
                         FldStepUndo.Text = _selStep.UndoCommand ?? "";
                     }
                     break;
@@ -363,7 +364,7 @@ namespace BRINOTRO.TrayTool.UI.WorkflowCenter
                         _selStep.MaxRetries = ParseNonNegative(FldStepMaxRetries.Text, _selStep.MaxRetries, "maxRetries");
                         _selStep.RetryDelayMs = ParseNonNegative(FldStepRetryDelayMs.Text, _selStep.RetryDelayMs, "retryDelayMs");
                         _selStep.ContinueOnError = ChkStepContinueOnError.IsChecked == true;
-                        var risk = ComboValue(CmbStepRisk, "");
+                        var risk = ReferenceEquals(CmbStepRisk.SelectedItem, RiskInheritItem) ? "" : ComboValue(CmbStepRisk, "");
                         _selStep.RiskOverride = risk.Length == 0 ? null : risk;
                         _selStep.UndoCommand = NullIfEmpty(FldStepUndo.Text);
                         // id 改名：连带更新流程内 dependsOn / condition / 引用
