@@ -208,9 +208,8 @@ namespace BRINOTRO.TrayTool.UI
                 // about 39 messages survive a trim.
                 _diagLog.AppendLine(string.Join('\n', lines[^40..]));
             }
-            // If the panel is already open, its text is replaced with the raw log; otherwise only
-            // its visibility changes here.
-            if (_diagPanelOpen && TxtDiagLog != null)
+            // The panel text is replaced with the raw log, and the panel is shown.
+            if (TxtDiagLog != null)
                 TxtDiagLog.Text = _diagLog.ToString();
             DiagPanel.Visibility = Visibility.Visible;
             _diagPanelOpen       = true;
