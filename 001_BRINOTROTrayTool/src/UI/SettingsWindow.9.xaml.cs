@@ -160,6 +160,10 @@ namespace BRINOTRO.TrayTool.UI
             if (Enum.TryParse<PreferredSttEngine>(sttTag, out var e)) voiceCfg.PreferredEngine = e;
 
             voiceCfg.BaiduAppId = BaiduAppIdBox.Text.Trim();
+            // A token cached on disk for other Baidu keys would be reused until it expires, so
+            // the cache is dropped when the keys change.
+            if (voiceCfg.BaiduApiKey != BaiduApiKeyBox.Text.Trim() || voiceCfg.BaiduSecretKey != BaiduSecretKeyBox.Password)
+                try { File.Delete(Constants.BaiduTokenCacheFile); } catch { /* 删除失败不影响保存 */ }
             voiceCfg.BaiduApiKey = BaiduApiKeyBox.Text.Trim();
             // The secret key is read from a password box, so it is taken as typed without
             // trimming.

@@ -218,6 +218,7 @@ public sealed class BaiduSttEngine : ISttEngine
                 {
                     Logger.Warning($"[BaiduSTT] 认证失败（errNo={resp.ErrNo}），触发降级", "RecognizeAsync");
                     IsAvailable = false;
+                    try { File.Delete(Constants.BaiduTokenCacheFile); } catch { /* 删除失败不影响主流程 */ }
                 }
                 else
                 {
