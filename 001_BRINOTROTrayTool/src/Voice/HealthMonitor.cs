@@ -129,8 +129,9 @@ public sealed class HealthMonitor : IDisposable
 
                 if (_ipc.State != IpcConnectionState.Connected)
                 {
-                    // While disconnected, no pings are recorded and no offline check runs, so the
-                    // online state stays unchanged until a connection returns.
+                    // While disconnected, no pings are recorded, but the offline check still runs so
+                    // a lost connection is reported once the timeout passes.
+                    CheckOfflineTimeout();
                     continue;
                 }
 

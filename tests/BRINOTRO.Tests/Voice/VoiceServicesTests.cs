@@ -48,6 +48,13 @@ public sealed class VoiceServicesTests
             // no further pongs: the next pings find the last pong older than the timeout
             Assert.True(await WaitFor(() => offline == 1, 6000));
             Assert.False(health.IsUnityOnline);
+
+            // back online on a pong; a dropped connection goes offline once the timeout passes
+            FromUnity("service_health_pong", new ServiceHealthPongPayload { PingId = ping.PingId, OriginalSentMs = ping.SentAtMs });
+            Assert.Equal(2, online);
+            SetConnected(false);
+            Assert.True(await WaitFor(() => offline == 2, 6000));
+            Assert.False(health.IsUnityOnline);
         }
         finally { SetConnected(false); }
     }
