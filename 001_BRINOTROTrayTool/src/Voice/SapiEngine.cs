@@ -195,7 +195,20 @@ public sealed class SapiEngine : ISttEngine, IDisposable
             // Single mode stops after the first phrase. Any result beyond that is not collected.
             capturedEngine.RecognizeAsync(RecognizeMode.Single);
 
-            bool got = await done.WaitAsync(TimeSpan.FromSeconds(15), ct).ConfigureAwait(false);
+            bool got;
+            try
+            {
+                got = await done.WaitAsync(TimeSpan.FromSeconds(15), ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                try { capturedEngine.RecognizeAsyncStop(); }
+                catch { }
+                capturedEngine.SpeechRecognized -= onRecog;
+                capturedEngine.SpeechRecognitionRejected -= onReject;
+                capturedEngine.RecognizeCompleted -= onComplete;
+                throw;
+            }
 
             // Stopping is always attempted, even after a timeout, so the engine does not keep
             // reading the stream that is about to be closed.
@@ -384,14 +397,13 @@ public sealed class SapiEngine : ISttEngine, IDisposable
 
         var eng = _persistedEngine;
         _persistedEngine = null;
-        // Engine disposal is deferred for the same reason as in a rebuild. The lock is disposed
-        // immediately, so a recognition that is still running will throw when it releases it.
+        // The engine and the lock are disposed only once a running recognition has released the
+        // lock.
         _ = Task.Run(async () =>
         {
-            await Task.Delay(200).ConfigureAwait(false);
+            await _engineLock.WaitAsync().ConfigureAwait(false);
             try { eng?.Dispose(); } catch { }
+            _engineLock.Dispose();
         });
-
-        _engineLock.Dispose();
     }
 }
