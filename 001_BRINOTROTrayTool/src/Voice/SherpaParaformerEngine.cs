@@ -256,12 +256,12 @@ public sealed class SherpaParaformerEngine : ISttEngine, IDisposable
         _recognizer = null;
         _ = Task.Run(async () =>
         {
-            // 200ms 缓冲让进行中的推理调用完成
-            await Task.Delay(200).ConfigureAwait(false);
+            // 等待进行中的推理调用释放锁后再释放
+            await _lock.WaitAsync().ConfigureAwait(false);
             try { recognizerToDispose?.Dispose(); } catch { /* ignore */ }
+            // The semaphore is disposed only after the recognizer, once any running decode has
+            // released it.
+            _lock.Dispose();
         });
-        // The semaphore is disposed right away, while the recognizer is only disposed after a 200
-        // ms delay.
-        _lock.Dispose();
     }
 }
