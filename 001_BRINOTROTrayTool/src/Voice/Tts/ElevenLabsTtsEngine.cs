@@ -123,10 +123,11 @@ public sealed class ElevenLabsTtsEngine : ITtsEngine
             return TtsSynthesisResult.Failure("文本为空");
 
         var sw      = System.Diagnostics.Stopwatch.StartNew();
-        // The shared default VoiceName, "zh-CN-XiaoxiaoNeural", has exactly 20 characters, so it
-        // passes this length check and is sent as the voice id. Only shorter or empty names fall
-        // back to VoiceId.
+        // The shared default VoiceName, "zh-CN-XiaoxiaoNeural", has exactly 20 characters, but its
+        // hyphens mark it as another engine's name, so it falls back to VoiceId, as do shorter or
+        // empty names.
         var voiceId = !string.IsNullOrEmpty(opts.VoiceName) && opts.VoiceName.Length >= 20
+                      && !opts.VoiceName.Contains('-')
                       ? opts.VoiceName   // 长 ID → 视为自定义声线 ID
                       : VoiceId;
 
@@ -201,7 +202,7 @@ public sealed class ElevenLabsTtsEngine : ITtsEngine
                 LatencyMs   = sw.ElapsedMilliseconds,
             };
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             Utils.Logger.Warning($"[ElevenLabs] 合成异常: {ex.Message}", nameof(SynthesizeAsync));
