@@ -138,7 +138,7 @@ public sealed class TtsEngineSelector : IAsyncDisposable
     public async Task ReconfigureAsync(TtsConfig newConfig)
     {
         // Rebuild runs under the semaphore. Health records are recreated, so all counters and
-        // Failed states start over. Only old engines whose name is absent from the new chain are
+        // Failed states start over. Old engine instances that are not reused in the new chain are
         // disposed.
         await _lock.WaitAsync();
         try
@@ -153,7 +153,7 @@ public sealed class TtsEngineSelector : IAsyncDisposable
             // 清理被替换的引擎
             foreach (var old in oldEngines)
             {
-                if (!_chain.Any(e => e.Name == old.Name))
+                if (!_chain.Any(e => ReferenceEquals(e, old)))
                 {
                     await old.DisposeAsync();
                 }
