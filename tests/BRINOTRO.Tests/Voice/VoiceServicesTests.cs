@@ -71,6 +71,10 @@ public sealed class VoiceServicesTests
             await tts.HandleTtsRequestAsync(new TtsRequestPayload { SessionId = "tts-test-1", Text = "今天也请多指教" });
             Assert.True(await WaitFor(() => Sent<VcTtsRequestPayload>("vc_tts_request").Any(r => r.Text == "今天也请多指教")));
             Assert.True(await WaitFor(() => tts.CurrentSessionStatus == new TtsSessionStatus("tts-test-1", TtsLifecycleState.Completed)));
+
+            // a session id shorter than eight characters is spoken the same way
+            await tts.HandleTtsRequestAsync(new TtsRequestPayload { SessionId = "tts-2", Text = "短会话号" });
+            Assert.True(await WaitFor(() => tts.CurrentSessionStatus == new TtsSessionStatus("tts-2", TtsLifecycleState.Completed)));
         }
         finally { SetConnected(false); }
 

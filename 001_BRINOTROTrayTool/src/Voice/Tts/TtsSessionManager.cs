@@ -27,14 +27,26 @@ public sealed class TtsSessionManager : IAsyncDisposable
 
     private readonly object _activeLock = new();
     /// <summary>
-    /// The channel holds 16 items and DropOldest silently evicts the oldest queued item. An evicted
-    /// item's Tcs is never completed here, and its entry stays in _sessions.
+    /// The channel holds 16 items and DropOldest evicts the oldest queued item. An evicted
+    /// item's Tcs is completed with "dropped", and its entry is removed from _sessions.
     /// </summary>
-    private readonly Channel<TtsQueueItem> _queue = Channel.CreateBounded<TtsQueueItem>(new BoundedChannelOptions(16)
+    private readonly Channel<TtsQueueItem> _queue;
+
+    public TtsSessionManager()
     {
-        FullMode = BoundedChannelFullMode.DropOldest,   // 队列满时丢弃最老请求
-        SingleReader = true
-    });
+        _queue = Channel.CreateBounded<TtsQueueItem>(new BoundedChannelOptions(16)
+        {
+            FullMode = BoundedChannelFullMode.DropOldest,   // 队列满时丢弃最老请求
+            SingleReader = true
+        }, dropped =>
+        {
+            dropped.Session.State = TtsSessionState.Cancelled;
+            _sessions.TryRemove(new KeyValuePair<string, TtsSession>(dropped.Session.SessionId, dropped.Session));
+            dropped.Tcs.TrySetResult(new TtsSynthesisResult { EngineUsed = "dropped" });
+        });
+    }
+
+    private static string ShortId(string id) => id.Length > 8 ? id[..8] : id;
 
     private TtsSession? _activeSession;
     private Task? _consumerTask;
@@ -81,9 +93,9 @@ public sealed class TtsSessionManager : IAsyncDisposable
         // the newest session with that ID.
         _sessions[session.SessionId] = session;
 
-        // The [..8] slice throws if SessionId is shorter than 8 characters. This applies to every
-        // log line in this class that uses it.
-        Logger.Info($"{Tag} 新请求入队  sessionId={session.SessionId[..8]}  priority={session.Priority}  text_len={session.Text.Length}");
+        // ShortId keeps at most the first 8 characters of SessionId for every log line in this
+        // class.
+        Logger.Info($"{Tag} 新请求入队  sessionId={ShortId(session.SessionId)}  priority={session.Priority}  text_len={session.Text.Length}");
 
         switch (session.Priority)
         {
@@ -105,7 +117,7 @@ public sealed class TtsSessionManager : IAsyncDisposable
                 }
                 else
                 {
-                    Logger.Debug($"[TtsSession] 后台请求丢弃（当前繁忙）sessionId={session.SessionId[..8]}");
+                    Logger.Debug($"[TtsSession] 后台请求丢弃（当前繁忙）sessionId={ShortId(session.SessionId)}");
                     session.State = TtsSessionState.Cancelled;
                     // A dropped request completes immediately with "dropped", is never processed,
                     // and raises no SessionCompleted event.
@@ -131,7 +143,7 @@ public sealed class TtsSessionManager : IAsyncDisposable
         if (!_sessions.TryGetValue(sessionId, out var session))
             return false;
 
-        Logger.Info($"{Tag} 取消会话  sessionId={sessionId[..8]}  reason={reason}");
+        Logger.Info($"{Tag} 取消会话  sessionId={ShortId(sessionId)}  reason={reason}");
         // Cancelling a queued session does not remove it from the queue. ProcessItemAsync later
         // finds it already cancelled and skips it.
         session.Cts.Cancel();
@@ -150,7 +162,7 @@ public sealed class TtsSessionManager : IAsyncDisposable
         lock (_activeLock) { session = _activeSession; }
         if (session is null) return;
 
-        Logger.Info($"{Tag} 取消活跃会话  sessionId={session.SessionId[..8]}  reason={reason}");
+        Logger.Info($"{Tag} 取消活跃会话  sessionId={ShortId(session.SessionId)}  reason={reason}");
         session.Cts.Cancel();
     }
 
@@ -239,7 +251,7 @@ public sealed class TtsSessionManager : IAsyncDisposable
 
         session.State = TtsSessionState.Active;
 
-        Logger.Debug($"{Tag} 开始处理  sessionId={session.SessionId[..8]}  engine=待定");
+        Logger.Debug($"{Tag} 开始处理  sessionId={ShortId(session.SessionId)}  engine=待定");
 
         var result = new TtsSynthesisResult { EngineUsed = "unknown" };
         try
@@ -249,7 +261,7 @@ public sealed class TtsSessionManager : IAsyncDisposable
             session.EngineUsed = result.EngineUsed;
             Interlocked.Increment(ref _totalCompleted);
 
-            Logger.Info($"{Tag} 会话完成  sessionId={session.SessionId[..8]}  engine={result.EngineUsed}  elapsed={session.ElapsedMs}ms");
+            Logger.Info($"{Tag} 会话完成  sessionId={ShortId(session.SessionId)}  engine={result.EngineUsed}  elapsed={session.ElapsedMs}ms");
         }
         catch (OperationCanceledException)
         {
@@ -262,7 +274,7 @@ public sealed class TtsSessionManager : IAsyncDisposable
             else
             {
                 result = new TtsSynthesisResult { EngineUsed = "cancelled" };
-                Logger.Info($"{Tag} 会话已取消  sessionId={session.SessionId[..8]}  elapsed={session.ElapsedMs}ms");
+                Logger.Info($"{Tag} 会话已取消  sessionId={ShortId(session.SessionId)}  elapsed={session.ElapsedMs}ms");
             }
 
             session.State = TtsSessionState.Cancelled;
@@ -273,7 +285,7 @@ public sealed class TtsSessionManager : IAsyncDisposable
             session.State = TtsSessionState.Error;
             result = new TtsSynthesisResult { EngineUsed = "error" };
             Interlocked.Increment(ref _totalErrors);
-            Logger.Warning($"{Tag} 会话异常  sessionId={session.SessionId[..8]}  {ex.GetType().Name}: {ex.Message}");
+            Logger.Warning($"{Tag} 会话异常  sessionId={ShortId(session.SessionId)}  {ex.GetType().Name}: {ex.Message}");
         }
         finally
         {

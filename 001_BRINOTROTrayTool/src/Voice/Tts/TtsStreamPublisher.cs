@@ -79,7 +79,7 @@ public sealed class TtsStreamPublisher
                 if (frame.Seq == 0)
                 {
                     session.FirstFrameAt = DateTimeOffset.UtcNow;
-                    Logger.Info($"{Tag} 首帧已发送  sessionId={session.SessionId[..8]}  latency={session.ElapsedMs}ms");
+                    Logger.Info($"{Tag} 首帧已发送  sessionId={session.SessionId[..Math.Min(8, session.SessionId.Length)]}  latency={session.ElapsedMs}ms");
                 }
             }
         }
@@ -98,7 +98,7 @@ public sealed class TtsStreamPublisher
             });
         }
 
-        Logger.Debug($"{Tag} 流式发布完成  sessionId={session.SessionId[..8]}  frames={frameCount}");
+        Logger.Debug($"{Tag} 流式发布完成  sessionId={session.SessionId[..Math.Min(8, session.SessionId.Length)]}  frames={frameCount}");
     }
 
     // ═══════════════════ 伪流式降级 ═══════════════════
@@ -149,7 +149,7 @@ public sealed class TtsStreamPublisher
             if (seq == 1)
             {
                 session.FirstFrameAt = DateTimeOffset.UtcNow;
-                Logger.Info($"{Tag} 伪流式首帧  sessionId={session.SessionId[..8]}  latency={session.ElapsedMs}ms");
+                Logger.Info($"{Tag} 伪流式首帧  sessionId={session.SessionId[..Math.Min(8, session.SessionId.Length)]}  latency={session.ElapsedMs}ms");
             }
 
             // Yielding between chunks lets cancellation and other work run. If cancellation stops
@@ -157,7 +157,7 @@ public sealed class TtsStreamPublisher
             await Task.Yield();
         }
 
-        Logger.Debug($"{Tag} 伪流式发布完成  sessionId={session.SessionId[..8]}  chunks={seq}  total={total}B");
+        Logger.Debug($"{Tag} 伪流式发布完成  sessionId={session.SessionId[..Math.Min(8, session.SessionId.Length)]}  chunks={seq}  total={total}B");
     }
 
     // ═══════════════════ 降级包 ═══════════════════
@@ -191,7 +191,7 @@ public sealed class TtsStreamPublisher
             Phonemes = phonemeEvents
         });
 
-        Logger.Debug($"{Tag} vc_tts_audio 已发送  sessionId={session.SessionId[..8]}  {result.Audio.Length / 1024}KB  phonemes={result.Phonemes.Length}");
+        Logger.Debug($"{Tag} vc_tts_audio 已发送  sessionId={session.SessionId[..Math.Min(8, session.SessionId.Length)]}  {result.Audio.Length / 1024}KB  phonemes={result.Phonemes.Length}");
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ public sealed class TtsStreamPublisher
             RefMsgId = session.RefMsgId
         });
 
-        Logger.Debug($"{Tag} vc_tts_request 已发送（降级模式，无音频）  sessionId={session.SessionId[..8]}");
+        Logger.Debug($"{Tag} vc_tts_request 已发送（降级模式，无音频）  sessionId={session.SessionId[..Math.Min(8, session.SessionId.Length)]}");
     }
 }
 
