@@ -226,30 +226,24 @@ public sealed class WindowsSapiEngine : ITtsEngine
         1  => "ae",
         2  => "aa",
         3  => "ao",
-        4  => "ey",
-        5  => "eh",
-        6  => "ih",
-        7  => "iy",
-        8  => "uw",
-        9  => "uh",
-        10 => "ow",
-        11 => "aw",
-        12 => "ay",
-        13 => "oy",
-        14 => "uh2",
-        15 => "er",
-        16 or 17 => "r",
-        18 => "y",
-        19 or 20 => "ww",
+        4  => "eh",
+        5  => "er",
+        6  => "iy",
+        7  => "uw",
+        8  => "ow",
+        9  => "aw",
+        10 => "oy",
+        11 => "ay",
+        12 => "h",
+        13 => "r",
+        14 => "d",
+        15 => "s",
+        16 => "sh",
+        17 => "th",
+        18 => "f",
+        19 => "d",
+        20 => "g",
         21 => "m",
-        22 => "f",
-        23 => "th",
-        24 => "d",
-        25 => "s",
-        26 or 27 => "sh",
-        28 => "g",
-        29 => "h",
-        30 or 31 => "ng",
         _ => "_",
     };
 
@@ -309,11 +303,12 @@ public sealed class WindowsSapiEngine : ITtsEngine
         if (_disposed) return ValueTask.CompletedTask;
         _disposed = true;
         _available = false;
-        // Disposing the lock while a SynthesizeAsync holds it makes its Release throw
-        // ObjectDisposedException.
-        _lock.Dispose();
+        // Waits for a running SynthesizeAsync to finish before the synthesizer is disposed; the
+        // lock stays undisposed so queued requests can still release it.
+        _lock.Wait();
         try { _synth?.Dispose(); } catch { }
         _synth = null;
+        _lock.Release();
         Logger.Info($"{Tag} 已释放");
         return ValueTask.CompletedTask;
     }
