@@ -227,11 +227,16 @@ public sealed class VcIntentRouter : IDisposable
     {
         // 触发异步路由，不等待其结果
         var task = RouteAsync(text, confidence, sessionId);
-        // The result is fixed as L1Command before routing finishes, so callers cannot tell what
-        // actually happened, and any exception from the task goes unobserved.
+        // Routing that finished at once returns its real outcome, or rethrows its exception.
+        // Routing still waiting (for a confirmation or the semantic classifier) is reported as
+        // pending, and a later failure is logged.
+        if (task.IsCompleted)
+            return task.GetAwaiter().GetResult();
+        _ = task.ContinueWith(t => Log($"路由异常：{t.Exception!.GetBaseException().Message}"),
+            TaskContinuationOptions.OnlyOnFaulted);
         return new VcRouteResult
         {
-            Category   = VcRouteCategory.L1Command,
+            Category   = VcRouteCategory.PendingConfirm,
             Text       = text,
             Confidence = confidence,
         };
