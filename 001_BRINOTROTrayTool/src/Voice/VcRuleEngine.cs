@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using BRINOTRO.TrayTool.Config;
 
 namespace BRINOTRO.TrayTool.Voice;
@@ -165,7 +166,7 @@ public sealed class VcRuleEngine
                     VcMatchMode.Exact     => lower == kw,
                     VcMatchMode.StartsWith=> lower.StartsWith(kw, StringComparison.Ordinal),
                     VcMatchMode.EndsWith  => lower.EndsWith(kw, StringComparison.Ordinal),
-                    VcMatchMode.Regex     => lower.Contains(kw, StringComparison.Ordinal),
+                    VcMatchMode.Regex     => RegexMatches(lower, keyword, kw),
                     _                     => lower.Contains(kw, StringComparison.Ordinal),
                 };
 
@@ -189,6 +190,13 @@ public sealed class VcRuleEngine
 
         // No rule matched, or the text was not blank but no keyword appeared in it.
         return VcRuleMatch.None;
+    }
+
+    /// <summary>正则匹配；无效的正则按普通文本包含匹配。</summary>
+    private static bool RegexMatches(string text, string pattern, string literal)
+    {
+        try { return Regex.IsMatch(text, pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant); }
+        catch (ArgumentException) { return text.Contains(literal, StringComparison.Ordinal); }
     }
 
     /// <summary>把当前规则表导出为只读摘要快照。</summary>
