@@ -150,13 +150,13 @@ namespace BRINOTRO.TrayTool.Voice
             }
             else if (!enabled && _hardStartListening)
             {
-                _hardStartListening = false;
-                _hardStartPaused    = false;
                 var activeSession = _sessions.ActiveSession;
                 // Only a session that HardStart created is cancelled; a PTT or wakeword session in
                 // progress keeps running.
                 if (activeSession?.TriggerMode == "hardstart")
                     HandleCancelledSession(activeSession.SessionId, "hardstart_disabled");
+                _hardStartListening = false;
+                _hardStartPaused    = false;
                 // The microphone stays open when wakeword listening still needs it, that is when
                 // the trigger mode is Wakeword or Both and KWS is available.
                 if (!((_config.TriggerMode == VoiceTriggerMode.Wakeword || _config.TriggerMode == VoiceTriggerMode.Both) && _kws.IsAvailable))
@@ -665,11 +665,11 @@ namespace BRINOTRO.TrayTool.Voice
             {
                 Log($"STT 开始 session={Short(sessionId)} engine={_activeEngine.EngineName} samples={pcm.Length}");
                 var result = await _activeEngine.RecognizeAsync(pcm, _config.SampleRate);
-                var ended = _sessions.EndSession();
+                var ended = _sessions.ActiveSession?.SessionId == sessionId ? _sessions.EndSession() : null;
 
-                // A null result means the session was cancelled or ended elsewhere while
-                // recognition was running (mic error, IPC disconnect, Unity offline), and that
-                // path has already published voice_input_end, so nothing more is sent here.
+                // A null result means the session was cancelled, ended or replaced by a newer
+                // session while recognition was running (mic error, IPC disconnect, Unity offline,
+                // a new PTT press), so nothing more is sent here.
                 if (ended == null) return;   // 取消了
 
                 // When the VAD reported no duration it is derived from the sample count: 32000
@@ -765,7 +765,7 @@ namespace BRINOTRO.TrayTool.Voice
                 // EndSession is repeated in the catch because the exception may come from
                 // RecognizeAsync before the session was ended; the reported duration here is the
                 // raw durationMs, not the derived one.
-                _sessions.EndSession();
+                if (_sessions.ActiveSession?.SessionId == sessionId) _sessions.EndSession();
                 _publisher.PublishVoiceInputError(sessionId, "STT_ENGINE_CRASH", ex.Message, retryable: true);
                 _publisher.PublishVoiceInputEnd(sessionId, durationMs, false, null);
                 Log($"STT 异常 session={Short(sessionId)}：{ex.Message}");
@@ -774,8 +774,8 @@ namespace BRINOTRO.TrayTool.Voice
             {
                 // ResetActiveSessionState runs on every path, including early returns and the
                 // cancelled case, which resumes HardStart after a PTT or wakeword session has
-                // paused it.
-                ResetActiveSessionState();
+                // paused it; a newer session that began meanwhile keeps its state.
+                if (_sessions.ActiveSession == null) ResetActiveSessionState();
             }
         }
 
@@ -821,6 +821,9 @@ namespace BRINOTRO.TrayTool.Voice
                 Log("唤醒词触发忽略：已在录音中");
                 return;
             }
+
+            // 唤醒词会话开始时暂停 HardStart（如已激活），会话结束时恢复
+            PauseHardStart();
 
             var session = _sessions.BeginSession(_config.Language, "wakeword");
             _vad.Reset();

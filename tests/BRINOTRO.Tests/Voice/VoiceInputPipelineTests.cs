@@ -91,4 +91,26 @@ public sealed class VoiceInputPipelineTests
         FromUnity("mic_stop_request", new MicStopRequestPayload { SessionId = sid, Cancel = true });
         Assert.False(svc.IsRecording);
     }
+
+    [Fact]
+    public async Task Ptt_pressed_again_while_the_last_segment_is_recognised_keeps_the_new_session()
+    {
+        var stt = new TaskCompletionSource();
+        using var svc = await StartHardStartAsync(new ScriptedStt("上一段话", 0.9f, stt.Task));
+        FromUnity("mic_start_request", new MicStartRequestPayload { MaxSecs = 30 });
+        var first = AppState.Instance.ActiveVoiceSessionId;
+        SpeakInto(svc);
+        FromUnity("mic_stop_request", new MicStopRequestPayload { SessionId = first });
+        FromUnity("mic_start_request", new MicStartRequestPayload { MaxSecs = 30 });
+        var second = AppState.Instance.ActiveVoiceSessionId;
+        Assert.NotEqual(first, second);
+
+        stt.SetResult();   // the first segment's text arrives while the second session records
+        await Task.Delay(300);
+        Assert.True(svc.IsRecording);
+        Assert.False(svc.IsHardStartActive);   // HardStart stays paused for the PTT session
+        Assert.DoesNotContain(Sent<VoiceInputEndPayload>("voice_input_end"), e => e.SessionId == second);
+
+        FromUnity("mic_stop_request", new MicStopRequestPayload { SessionId = second, Cancel = true });
+    }
 }

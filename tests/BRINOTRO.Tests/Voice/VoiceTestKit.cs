@@ -38,18 +38,20 @@ internal static class VoiceTestKit
     }
 }
 
-/// <summary>The device's part of the engine chain: returns the text and confidence it is given, for the samples it hears.</summary>
-internal sealed class ScriptedStt(string text, float confidence) : ISttEngine
+/// <summary>The device's part of the engine chain: returns the text and confidence it is given, for the samples it hears
+/// (once <paramref name="gate"/>, if given, completes).</summary>
+internal sealed class ScriptedStt(string text, float confidence, Task? gate = null) : ISttEngine
 {
     public int HeardSamples;
     public string EngineName => "test-stt";
     public bool IsAvailable => true;
     public string[] SupportedLanguages => ["zh-CN"];
     public Task InitializeAsync(string language, string modelPath = "", CancellationToken ct = default) => Task.CompletedTask;
-    public Task<SttResult> RecognizeAsync(float[] pcm, int sampleRate, CancellationToken ct = default)
+    public async Task<SttResult> RecognizeAsync(float[] pcm, int sampleRate, CancellationToken ct = default)
     {
         HeardSamples = pcm.Length;
-        return Task.FromResult(new SttResult { Text = text, Confidence = confidence, EngineName = EngineName });
+        if (gate != null) await gate;
+        return new SttResult { Text = text, Confidence = confidence, EngineName = EngineName };
     }
     public Task<SttResult> RecognizeStreamAsync(Func<CancellationToken, Task<float[]>> frameSource, Action<SttInterimResult> onInterim, CancellationToken ct = default)
         => throw new NotSupportedException();
