@@ -195,8 +195,7 @@ public sealed class WakewordDetector : System.IDisposable
             {
                 lock (_kwsGate)
                 {
-                    // Feed may still hold the previous stream reference; FeedSherpa catches
-                    // ObjectDisposedException for this case.
+                    // FeedSherpa decodes while holding _kwsGate, so the stream is not in use here.
                     _kwsStream?.Dispose();
                     _kwsStream = null;
                 }
@@ -214,8 +213,8 @@ public sealed class WakewordDetector : System.IDisposable
     /// </summary>
     public void Feed(float[] samples)
     {
-        // Unlocked check: one chunk may still be processed right after StopListening, which is why
-        // the Sherpa path tolerates a disposed stream.
+        // Unlocked check: one chunk may still arrive right after StopListening, which is why
+        // FeedSherpa checks the stream again under _kwsGate.
         if (!_isListening || _disposed) return;
 
         if (_activeFallback == "sapi")
@@ -356,31 +355,36 @@ public sealed class WakewordDetector : System.IDisposable
     {
         SherpaOnnx.KeywordSpotter spotter;
         SherpaOnnx.OnlineStream stream;
-        lock (_kwsGate)
-        {
-            spotter = _kws;
-            stream  = _kwsStream;
-        }
-        // A null stream means listening is off or a reload is in progress, so the audio chunk is
-        // dropped.
-        if (spotter == null || stream == null) return;
-
+        string keyword = null;
         try
         {
-            // The audio is assumed to be 16 kHz mono, matching FeatConfig.SampleRate.
-            stream.AcceptWaveform(16000, samples);
-            // Decode until the stream is drained, so one large chunk cannot leave frames waiting
-            // for the next call.
-            while (spotter.IsReady(stream))
-                spotter.Decode(stream);
-            var result = spotter.GetResult(stream);
-            if (!string.IsNullOrEmpty(result.Keyword))
+            lock (_kwsGate)
+            {
+                spotter = _kws;
+                stream  = _kwsStream;
+                // A null stream means listening is off or a reload is in progress, so the audio chunk is
+                // dropped.
+                if (spotter == null || stream == null) return;
+
+                // The audio is assumed to be 16 kHz mono, matching FeatConfig.SampleRate.
+                stream.AcceptWaveform(16000, samples);
+                // Decode until the stream is drained, so one large chunk cannot leave frames waiting
+                // for the next call.
+                while (spotter.IsReady(stream))
+                    spotter.Decode(stream);
+                var result = spotter.GetResult(stream);
+                if (!string.IsNullOrEmpty(result.Keyword))
+                {
+                    keyword = result.Keyword;
+                    // Reset after a hit, so the same utterance does not trigger again on the next
+                    // chunk.
+                    spotter.Reset(stream);
+                }
+            }
+            if (keyword != null)
             {
                 // KWS reports no score, so the configured threshold is used as the confidence.
-                RaiseDetected(result.Keyword, _config.WakewordConfidence);
-                // Reset after a hit, so the same utterance does not trigger again on the next
-                // chunk.
-                spotter.Reset(stream);
+                RaiseDetected(keyword, _config.WakewordConfidence);
             }
         }
         catch (System.ObjectDisposedException)
