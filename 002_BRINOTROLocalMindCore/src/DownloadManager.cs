@@ -117,7 +117,7 @@ public sealed class DownloadManager : IDisposable
                 // Items are taken in insertion order, one at a time. The loop ends when no Queued
                 // item remains.
                 item = _items.FirstOrDefault(i => i.Status == DownloadStatus.Queued);
-                if (item is null) break;
+                if (item is null) { _worker = null; break; }
                 _active = item;
             }
 
@@ -191,7 +191,17 @@ public sealed class DownloadManager : IDisposable
         // 续传位置已经等于期望大小：不再发 Range 请求（HF 会返回 416），直接做完整性校验
         if (item.ExpectedBytes > 0 && resumeFrom == item.ExpectedBytes)
         {
-            await VerifyAndFinishAsync(item, part, null, ct).ConfigureAwait(false);
+            using var fullHash = item.Sha256 is null ? null : IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            if (fullHash is not null)
+            {
+                await using var whole = new FileStream(part, FileMode.Open, FileAccess.Read,
+                    FileShare.Read, 128 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
+                var fullBuf = new byte[128 * 1024];
+                int got;
+                while ((got = await whole.ReadAsync(fullBuf, ct).ConfigureAwait(false)) > 0)
+                    fullHash.AppendData(fullBuf, 0, got);
+            }
+            await VerifyAndFinishAsync(item, part, fullHash, ct).ConfigureAwait(false);
             return;
         }
 
