@@ -211,6 +211,14 @@ public static class LocalMindConfigStore
                 }
             }
         }
+        catch (Exception ex) when (ex is OperationCanceledException or IOException)
+        {
+            // 读取被取消或暂时无法访问时保留原文件，仅返回内存中的默认配置。
+            LmLog.Warn("配置读取失败，暂用默认配置且不覆盖原文件", ex);
+            var transient = CreateDefault();
+            transient.Normalize();
+            return transient;
+        }
         catch (Exception ex)
         {
             LmLog.Warn("配置解析失败，使用默认配置并备份原文件", ex);

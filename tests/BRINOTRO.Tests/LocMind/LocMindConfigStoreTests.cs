@@ -42,4 +42,17 @@ public sealed class LocMindConfigStoreTests
         Assert.Equal("{ \"Port\": ", await File.ReadAllTextAsync(backup));
         Assert.Equal(18231, (await LocMindConfigStore.LoadOrCreateAsync()).Port);
     }
+
+    [Fact]
+    public async Task Load_WhileAnotherProcessHoldsTheFile_KeepsTheUsersConfig()
+    {
+        var cfg = LocMindConfigStore.CreateDefault();
+        cfg.Persona = "assistant";
+        await LocMindConfigStore.SaveAsync(cfg);
+
+        using (new FileStream(LocMindPaths.ConfigFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await LocMindConfigStore.LoadOrCreateAsync();
+
+        Assert.Equal("assistant", (await LocMindConfigStore.LoadOrCreateAsync()).Persona);
+    }
 }
