@@ -242,14 +242,17 @@ public sealed class ModelLibrary
             var target = Path.Combine(modelsRoot, LocMindPaths.SafeFileName(Path.GetFileName(source)));
             // Equality here means the same length and the same last-write time. If both match, the
             // existing file is kept and no copy is made.
-            if (File.Exists(target) && !FilesEqual(source, target))
-                target = UniquePath(target);
+            var renamed = File.Exists(target) && !FilesEqual(source, target);
+            if (renamed)
+                target = FirstSplitRegex.IsMatch(target) ? UniqueSplitPath(target) : UniquePath(target);
 
             if (!File.Exists(target))
                 await CopyFileAsync(source, target, null, ct).ConfigureAwait(false);
 
             // 复制同批次的后续分片
-            if (FirstSplitRegex.IsMatch(source))
+            if (FirstSplitRegex.IsMatch(source) && renamed)
+                await CopyRenamedSplitsAsync(source, target, ct).ConfigureAwait(false);
+            else if (FirstSplitRegex.IsMatch(source))
                 await CopyRemainingSplitsAsync(source, modelsRoot, ct).ConfigureAwait(false);
 
             // 携带 sidecar
@@ -278,11 +281,42 @@ public sealed class ModelLibrary
             var part = Path.Combine(dir, $"{prefix}-{i:00000}-of-{count:00000}.gguf");
             if (!File.Exists(part)) continue;
             var target = Path.Combine(modelsRoot, LocMindPaths.SafeFileName(Path.GetFileName(part)));
-            // Later parts go under their own names even when the first part got a unique name. A
+            // Later parts go under their own names. A
             // part already present with that name is not copied again.
             if (!File.Exists(target))
                 await CopyFileAsync(part, target, null, ct).ConfigureAwait(false);
         }
+    }
+
+    private static async Task CopyRenamedSplitsAsync(string firstPart, string targetFirst, CancellationToken ct)
+    {
+        const string pattern = @"^(.*)-00001-of-(\d{5})\.gguf$";
+        var src = Regex.Match(Path.GetFileName(firstPart), pattern, RegexOptions.IgnoreCase);
+        var dst = Regex.Match(Path.GetFileName(targetFirst), pattern, RegexOptions.IgnoreCase);
+        if (!src.Success || !dst.Success) return;
+        var count = int.Parse(src.Groups[2].Value);
+        for (var i = 2; i <= count; i++)
+        {
+            var part = Path.Combine(Path.GetDirectoryName(firstPart)!, $"{src.Groups[1].Value}-{i:00000}-of-{count:00000}.gguf");
+            if (!File.Exists(part)) continue;
+            var target = Path.Combine(Path.GetDirectoryName(targetFirst)!, $"{dst.Groups[1].Value}-{i:00000}-of-{count:00000}.gguf");
+            if (!File.Exists(target))
+                await CopyFileAsync(part, target, null, ct).ConfigureAwait(false);
+        }
+    }
+
+    private static string UniqueSplitPath(string target)
+    {
+        var dir = Path.GetDirectoryName(target)!;
+        var m = Regex.Match(Path.GetFileName(target), @"^(.*)-00001-of-(\d{5})\.gguf$", RegexOptions.IgnoreCase);
+        var count = int.Parse(m.Groups[2].Value);
+        for (var i = 2; i < 1000; i++)
+        {
+            var prefix = $"{m.Groups[1].Value} ({i})";
+            if (!Enumerable.Range(1, count).Any(p => File.Exists(Path.Combine(dir, $"{prefix}-{p:00000}-of-{count:00000}.gguf"))))
+                return Path.Combine(dir, $"{prefix}-00001-of-{count:00000}.gguf");
+        }
+        return Path.Combine(dir, $"{m.Groups[1].Value}-{Guid.NewGuid():N}-00001-of-{count:00000}.gguf");
     }
 
     private static async Task CopyFileAsync(string source, string target, IProgress<double>? progress, CancellationToken ct)
@@ -311,6 +345,7 @@ public sealed class ModelLibrary
             // existing file.
             if (File.Exists(target)) File.Delete(target);
             File.Move(tmp, target);
+            File.SetLastWriteTimeUtc(target, File.GetLastWriteTimeUtc(source));
         }
         catch
         {

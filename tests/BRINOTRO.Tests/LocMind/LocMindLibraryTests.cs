@@ -46,6 +46,25 @@ public sealed class LocMindLibraryTests
     }
 
     [Fact]
+    public async Task Importing_a_folder_again_keeps_one_copy_of_its_model()
+    {
+        var folder = Directory.CreateTempSubdirectory("lm-import-").FullName;
+        LocMindTestData.WriteGguf(Path.Combine(folder, "imported-Q4_K_M.gguf"), "Imported", 4096, 24, 15, 600 * 1024);
+        try
+        {
+            await LocMindService.Instance.ImportModelFolderAsync(folder, copyIntoLibrary: true);
+            await LocMindService.Instance.ImportModelFolderAsync(folder, copyIntoLibrary: true);
+
+            Assert.Equal(["imported-Q4_K_M.gguf"], Directory.GetFiles(LocMindPaths.ModelsDir, "imported*").Select(Path.GetFileName));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+            foreach (var f in Directory.GetFiles(LocMindPaths.ModelsDir, "imported*")) File.Delete(f);
+        }
+    }
+
+    [Fact]
     public async Task Server_ThatExitsAtStart_ReportsWhatItPrinted()
     {
         // A runtime that exits at once with code 3; its two lines reach the pipe a moment after the exit.
