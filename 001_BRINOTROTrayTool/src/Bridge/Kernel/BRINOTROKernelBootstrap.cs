@@ -83,7 +83,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         var cfg = ConfigurationManager.Instance.Current;
         Logger.Info("[KernelBootstrap] 开始构建函数调用管线...", source: nameof(InitializeAsync));
 
-        // Step 20：初始化统一 AI 路由器（OpenClaw + Ollama fallback）
+        // 初始化统一 AI 路由器（OpenClaw + Ollama fallback）
         try
         {
             // Router failure is logged and swallowed, so the pipeline below is still built and
@@ -99,7 +99,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                 source: nameof(InitializeAsync));
         }
 
-        // Step 22：基于 UnifiedAiRouter 状态构建真实路由服务注入管线。
+        // 基于 UnifiedAiRouter 状态构建真实路由服务注入管线。
         var textGenerationService = new BrinotroTextGenerationService(cfg);
         // Pipeline is assigned before any filter or plugin is added, because every later step
         // reads it and several use the null-forgiving operator on it.
@@ -154,7 +154,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                 await VectorMemoryService.Instance.InitializeAsync(dbPath, ct);
                 Logger.Info("[KernelBootstrap] VectorMemoryService 初始化完成", source: nameof(InitializeAsync));
 
-                // Step22：装载技能使用频次 → SkillRegistry（ranked 检索权重）
+                // 装载技能使用频次 → SkillRegistry（ranked 检索权重）
                 var snapshot = await VectorMemoryService.Instance.GetSkillUsageSnapshotAsync(ct);
                 // An empty snapshot leaves the registry's existing usage counts untouched rather
                 // than clearing them.
@@ -197,7 +197,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
             }
         }
 
-        // ── Step33～36：自动教程 + 聊天辅助 + Web 辅助 ──────
+        // ── 自动教程 + 聊天辅助 + Web 辅助 ──────
         // Web Companion 初始化（条件执行）
         if (cfg.Agent?.EnableWebCompanion ?? false)
         {
@@ -211,7 +211,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         // 注册 Orchestrators（Tutorial/OmniAi/GroupManager/Workflow）
         await RegisterOrchestratorsAsync(cfg, ct);
 
-        // Step 22：根据开关恢复 Cron 与各类跟踪器
+        // 根据开关恢复 Cron 与各类跟踪器
         if ((cfg.Agent?.EnableWebCompanion ?? false))
         {
             // Recovery runs only when the flag is true. Inside this branch the first Configure
@@ -234,25 +234,25 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                 cfg.Agent?.FormFieldLearningMinCount ?? 3);
         }
 
-        // Step 25/26：注册聊天伴侣插件（微信/QQ读取 + 回复辅助）
+        // 注册聊天伴侣插件（微信/QQ读取 + 回复辅助）
         await RegisterChatMateAsync(cfg, ct);
 
-        // Step 31：初始化 CDP 连接池（L2 RPA）
+        // 初始化 CDP 连接池（L2 RPA）
         await RegisterCdpConnectionPoolAsync(cfg, ct);
 
-        // Step 31：注入 L3 视觉层
+        // 注入 L3 视觉层
         await RegisterL3VisionAsync(cfg, ct);
 
-        // Step 31：注册动态 RPA 编排器
+        // 注册动态 RPA 编排器
         await RegisterDynamicRpaAsync(cfg, ct);
 
-        // Step 31：注册 OfficePlugin（Office 辅助操作）
+        // 注册 OfficePlugin（Office 辅助操作）
         await RegisterOfficePluginAsync(cfg, ct);
 
-        // ── Step 42：McpFOX ↔ TrayTool 深度整合 ─────────
+        // ── McpFOX ↔ TrayTool 深度整合 ─────────
         await RegisterMcpFoxIntegrationAsync(cfg, ct);
 
-        // ── Step 43：RpaStateSync — RPA 状态统一通知/感知层 ──
+        // ── RpaStateSync — RPA 状态统一通知/感知层 ──
         await RegisterRpaStateSyncAsync(cfg, ct);
 
         // Every step above catches its own errors, so reaching this line does not mean each
@@ -262,7 +262,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                     source: nameof(InitializeAsync));
     }
 
-    // ── Step 25/26：聊天伴侣插件注册 ─────────────────
+    // ── 聊天伴侣插件注册 ─────────────────
 
     private async Task RegisterChatMateAsync(TrayConfig cfg, CancellationToken ct)
     {
@@ -316,7 +316,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         }
     }
 
-    // ── Step 31：L2 CDP 连接池注册 ─────────────────
+    // ── L2 CDP 连接池注册 ─────────────────
 
     private Task RegisterCdpConnectionPoolAsync(TrayConfig cfg, CancellationToken ct)
     {
@@ -345,7 +345,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    // ── Step 31：L3 Vision 注入 ────────────────────
+    // ── L3 Vision 注入 ────────────────────
 
     private Task RegisterL3VisionAsync(TrayConfig cfg, CancellationToken ct)
     {
@@ -369,7 +369,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    // ── Step 31：DynamicRPA 编排器注册 ────────────
+    // ── DynamicRPA 编排器注册 ────────────
 
     private Task RegisterDynamicRpaAsync(TrayConfig cfg, CancellationToken ct)
     {
@@ -406,7 +406,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    // ── Step 31：Office 插件注册 ──────────────────
+    // ── Office 插件注册 ──────────────────
 
     private Task RegisterOfficePluginAsync(TrayConfig cfg, CancellationToken ct)
     {
@@ -429,7 +429,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         return Task.CompletedTask;
     }
 
-    // ── Step 42：McpFOX ↔ TrayTool 深度整合 ─────────────────────
+    // ── McpFOX ↔ TrayTool 深度整合 ─────────────────────
 
     /// <summary>
     /// 初始化 McpFOX 整合：启动健康检查 + 注册降级包装。
@@ -453,7 +453,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                 baseUrl:        cfg.Rpa?.McpFoxBaseUrl      ?? "http://localhost:7431",
                 bearerToken:    cfg.Rpa?.McpFoxBearerToken  ?? string.Empty);
 
-            // Step 42-A：首次健康检查（非阻塞，失败不影响正常流程）
+            // 首次健康检查（非阻塞，失败不影响正常流程）
             _ = foxClient.CheckHealthAsync(ct).ContinueWith(t =>
             {
                 if (foxClient.IsAvailable)
@@ -464,7 +464,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                                    source: nameof(RegisterMcpFoxIntegrationAsync));
             }, TaskContinuationOptions.None);
 
-            // Step 42-C：注册 McpFoxPlugin（运行时是否可用以 foxClient.IsAvailable 为准）
+            // 注册 McpFoxPlugin（运行时是否可用以 foxClient.IsAvailable 为准）
             if (cfg.Rpa?.EnableMcpFoxPlugin ?? false)
             {
                 // The plugin is registered even if McpFOX is down right now. Each call relies on
@@ -478,7 +478,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                             source: nameof(RegisterMcpFoxIntegrationAsync));
             }
 
-            // Step 42-D：替换 WebRPA 采集后端（配置驱动）
+            // 替换 WebRPA 采集后端（配置驱动）
             if (cfg.Rpa?.McpFoxAsWebBackend ?? false)
             {
                 // 此处仅记录一条日志
@@ -486,7 +486,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                             source: nameof(RegisterMcpFoxIntegrationAsync));
             }
 
-            // Step 42-E：启动健康轮询（每 30 秒探测一次）
+            // 启动健康轮询（每 30 秒探测一次）
             _mcpFoxHealthCts  = new CancellationTokenSource();
             // Ticks come every 30 seconds after creation. The first periodic probe happens 30
             // seconds in, on top of the one-off check above.
@@ -516,10 +516,10 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         }
     }
 
-    // ── Step 43：RpaStateSync 注册 ──────────────────────────────────────
+    // ── RpaStateSync 注册 ──────────────────────────────────────
 
     /// <summary>
-    /// 初始化 RpaStateSync：在 Step22 Cron 就绪后启动摘要/告警刷新循环，
+    /// 初始化 RpaStateSync：在 Cron 就绪后启动摘要/告警刷新循环，
     /// 并同步 McpFOX 初始可用状态。
     /// 放在 RegisterMcpFoxIntegrationAsync 之后调用，确保 Cron 已可用。
     /// </summary>
@@ -529,7 +529,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         {
             var sync = BRINOTRO.TrayTool.Bridge.Rpa.RpaStateSync.Instance;
 
-            // Step43-A：Web Companion 启动后立即拉取一次 Cron 状态并启动刷新循环
+            // Web Companion 启动后立即拉取一次 Cron 状态并启动刷新循环
             if (cfg.Agent?.EnableWebCompanion ?? false)
             {
                 // The refresh loop starts only when Web Companion is enabled at startup.
@@ -541,7 +541,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
                             source: nameof(RegisterRpaStateSyncAsync));
             }
 
-            // Step43-B：McpFOX 可用时立即同步一次状态
+            // McpFOX 可用时立即同步一次状态
             if (cfg.Rpa?.EnableMcpFoxIntegration ?? false)
             {
                 // This reads the client state at this moment. The first health check may not have
@@ -561,7 +561,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         }
     }
 
-    /// <summary>初始化 Web Companion 所有服务（S01-S04）。</summary>
+    /// <summary>初始化 Web Companion 所有服务。</summary>
     private async Task InitWebCompanionServicesAsync(TrayConfig cfg, CancellationToken ct)
     {
         // If WebCompanionDbPath is empty, the vector memory database path is used instead. If both
@@ -578,7 +578,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         await ProfileCardStore.Instance.InitializeAsync(ct);
         await FormMateService.Instance.InitializeAsync(webDbPath, ct);
 
-        // S05-D：WebPageCapture CDP 参数 + 截图缓存
+        // WebPageCapture CDP 参数 + 截图缓存
         var cdpPort   = cfg.Rpa?.CdpPort         > 0 ? cfg.Rpa.CdpPort         : 9222;
         var cdpHost   = !string.IsNullOrEmpty(cfg.Rpa?.CdpHost)
                         ? cfg.Rpa.CdpHost                                    : "127.0.0.1";
@@ -778,7 +778,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
             }
         }
 
-        // Step 36：WebCompanion WebSkillPlugin
+        // WebCompanion WebSkillPlugin
         if (cfg.Agent?.EnableWebCompanion ?? false)
         {
             try
@@ -816,14 +816,14 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         return count;
     }
 
-    // ── Step 33～34：Orchestrator 注册 ───────────────
+    // ── Orchestrator 注册 ───────────────
 
     private async Task RegisterOrchestratorsAsync(TrayConfig cfg, CancellationToken ct)
     {
         var pipeline = Pipeline;
         if (pipeline is null) return;
 
-        // AutoTutorialOrchestrator（Step33）
+        // AutoTutorialOrchestrator
         if (cfg.Agent?.EnableTutorial ?? false)
         {
             try
@@ -843,7 +843,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
             }
         }
 
-        // OmniAssistantOrchestrator（Step34）
+        // OmniAssistantOrchestrator
         if (cfg.Agent?.EnableOmniAssistant ?? false)
         {
             try
@@ -907,7 +907,7 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
         try { await UnifiedAiRouter.Instance.DisposeAsync(); }
         catch (Exception ex) { Logger.Warning($"[KernelBootstrap] UnifiedAiRouter.DisposeAsync: {ex.Message}", source: nameof(DisposeAsync)); }
 
-        // 停止聊天检测（Step37：优雅关闭，非 Abort）
+        // 停止聊天检测（优雅关闭，非 Abort）
         if (_chatDetector != null)
         {
             // The detector is stopped before the connection pool and the McpFOX client are
@@ -916,20 +916,20 @@ public sealed class BRINOTROKernelBootstrap : IAsyncDisposable
             catch (Exception ex) { Logger.Warning($"[KernelBootstrap] ChatDetector.StopAsync: {ex.Message}", source: nameof(DisposeAsync)); }
         }
 
-        // 释放 Step42 McpFOX 资源
+        // 释放 McpFOX 资源
         _mcpFoxHealthCts.Cancel();
         _mcpFoxHealthTimer?.Dispose();
         _mcpFoxHealthCts.Dispose();
 
-        // 释放 Step38 CDP 连接池
+        // 释放 CDP 连接池
         try { await BRINOTRO.TrayTool.Bridge.Rpa.CdpConnectionPool.Instance.DisposeAsync(); }
         catch (Exception ex) { Logger.Warning($"[KernelBootstrap] CdpConnectionPool.DisposeAsync: {ex.Message}", source: nameof(DisposeAsync)); }
 
-        // Step42 McpFOX 客户端释放
+        // McpFOX 客户端释放
         try { await BRINOTRO.TrayTool.Bridge.Rpa.McpFox.McpFoxBridgeClient.Instance.DisposeAsync(); }
         catch (Exception ex) { Logger.Warning($"[KernelBootstrap] McpFoxBridgeClient.DisposeAsync: {ex.Message}", source: nameof(DisposeAsync)); }
 
-        // Step43 RpaStateSync 释放
+        // RpaStateSync 释放
         try { await BRINOTRO.TrayTool.Bridge.Rpa.RpaStateSync.Instance.DisposeAsync(); }
         catch (Exception ex) { Logger.Warning($"[KernelBootstrap] RpaStateSync.DisposeAsync: {ex.Message}", source: nameof(DisposeAsync)); }
 
