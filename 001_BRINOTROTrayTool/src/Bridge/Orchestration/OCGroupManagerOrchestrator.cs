@@ -11,7 +11,7 @@ using Microsoft.Extensions.AI;
 namespace BRINOTRO.TrayTool.Bridge.Orchestration;
 
 /// <summary>
-/// OCGroupManager Agent 协调器（S02-B06 双向闭环版）
+/// OCGroupManager Agent 协调器（双向闭环版）
 /// 模拟多 Agent 讨论组，将 Agent 间对话转发到 TrayTool 桌宠气泡
 /// </summary>
 public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDisposable
@@ -21,9 +21,9 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
     private const int AgentReplyTimeoutSec = 60;   // 单 Agent 回复超时
     private const int MaxAgentReplyChars = 500;   // 单 Agent 回复截断上限
     private const int DialogDelayMs = 1200;       // 相邻发言间隔
-    // S08 T1：上下文压缩参数
+    // 上下文压缩参数
     private const int ContextCompressionThreshold = 20;  // dialogLines 超过此条数触发压缩
-    // S11 G1：最大轮次软上限（防止 Agent 列表过长导致超长讨论）
+    // 最大轮次软上限（防止 Agent 列表过长导致超长讨论）
     private const int MaxTurns = 30;  // 超过此轮次强制结束讨论（防止 Agent 列表过长导致超长讨论）
 
     public string OrchestratorId => "oc-group-manager";
@@ -37,7 +37,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
     // 最近一次按话题选取的专家组（用于识别 _activeAgents 仍处于自动选取状态）
     private GroupAgentConfig[]? _topicSelectedAgents;
 
-    // S09-M4：Reviewer 滑动窗口（用于检测审核者共识以提前结束讨论）
+    // Reviewer 滑动窗口（用于检测审核者共识以提前结束讨论）
     // 结构：最近 3 次 Reviewer 发言文本的队列（FIFO，超过 3 条则移除最旧的）
     private readonly Queue<string> _reviewerWindow = new(3);
 
@@ -48,7 +48,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
 
     public async Task InitializeAsync(CancellationToken ct = default)
     {
-        // O1：从配置 Agent.GroupAgentConfigs 加载 Agent 组
+        // 从配置 Agent.GroupAgentConfigs 加载 Agent 组
         var agentConfig = ConfigurationManager.Instance.Current.Agent;
         if (agentConfig?.GroupAgentConfigs is { Count: > 0 })
         {
@@ -93,7 +93,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
             DateTimeOffset.UtcNow, DateTimeOffset.UtcNow);
         _tasks[taskId] = status;
 
-        // S05 Stage2：设置运行时 Agent 上下文（供子 Agent 随口吐槽触发用）
+        // 设置运行时 Agent 上下文（供子 Agent 随口吐槽触发用）
         AgentEventEmitter.Instance.SetContext(taskId, OrchestratorId, stepIndex: 0);
 
         // AS.01 铺设：群聊开始事件
@@ -124,7 +124,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
         IReadOnlyDictionary<string, string>? context,
         CancellationToken ct)
     {
-        // 内置默认组时，按话题动态选取专家（S04）
+        // 内置默认组时，按话题动态选取专家
         if (_activeAgents == _builtinAgents || _activeAgents == _topicSelectedAgents)
             await SelectExpertsForTopicAsync(input);
 
@@ -133,7 +133,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
         // total.
         UpdateStatus(taskId, AgentTaskState.Executing, 0, _activeAgents.Length, "开始讨论...");
 
-        // S13 T6：整体超时（优先从配置读取，默认 300 秒）
+        // 整体超时（优先从配置读取，默认 300 秒）
         var taskTimeoutSec = ConfigurationManager.Instance.Current.Agent?.TaskTimeoutSec ?? 300;
         using var taskCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         taskCts.CancelAfter(TimeSpan.FromSeconds(taskTimeoutSec));
@@ -153,7 +153,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
             .ToList();
 
         // 早退门控：预先确定 reviewerAgentId（优先匹配 AgentId 含 reviewer/expert- 的 Agent）
-        // S09 G3：补充 "expert-" 覆盖（ExpertAgent 的 AgentId 前缀）；兜底为最后一个 Agent
+        // 补充 "expert-" 覆盖（ExpertAgent 的 AgentId 前缀）；兜底为最后一个 Agent
         string? reviewerAgentId =
             orderedAgents.FirstOrDefault(a =>
                 a.AgentId.Contains("reviewer", StringComparison.OrdinalIgnoreCase)
@@ -162,7 +162,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
             ?? orderedAgents.LastOrDefault()?.AgentId
             ?? string.Empty;
 
-        // S09-M4：清空 Reviewer 滑动窗口（每次对话开始时重置）
+        // 清空 Reviewer 滑动窗口（每次对话开始时重置）
         lock (_reviewerWindow) { _reviewerWindow.Clear(); }
 
         try {
@@ -183,7 +183,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                 // AS.01 铺设：轮次进度事件
                 AgentEventEmitter.Instance.EmitPlanStep(taskId, i, orderedAgents.Count, $"{agent.AgentName} 发言", "Character");
 
-                // S08 T1：上下文压缩——dialogLines 超过阈值时压缩旧消息，保留最近 5 条
+                // 上下文压缩——dialogLines 超过阈值时压缩旧消息，保留最近 5 条
                 // 先快照 dialogLines，异常时回滚
                 if (dialogLines.Count > ContextCompressionThreshold)
                 {
@@ -248,7 +248,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                     // placeholder.
                     agentReply = resp.Text ?? string.Empty;
                 }
-                // S13 T5：子 Agent 超时只影响本轮发言，不中断整个任务
+                // 子 Agent 超时只影响本轮发言，不中断整个任务
                 catch (OperationCanceledException) when (agentCts.IsCancellationRequested && !taskCt.IsCancellationRequested)
                 {
                     // A per-agent timeout is caught only when this agent's own token fired and the
@@ -259,7 +259,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                     Logger.Warning($"[GroupManager] {agent.AgentName} 回复超时  taskId={taskId}", nameof(RunGroupChatAsync));
                 }
 
-                // P2：空回复兜底
+                // 空回复兜底
                 if (string.IsNullOrWhiteSpace(agentReply))
                     agentReply = $"[{agent.AgentName}：无回复]";
 
@@ -340,7 +340,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                     $"[GroupManager] {agent.AgentName} 已发言  len={agentReply.Length}",
                     nameof(RunGroupChatAsync));
 
-                // S09-M4：滑动窗口 - 检测到 Reviewer 同意则提前终止（减少无效 Round）
+                // 滑动窗口 - 检测到 Reviewer 同意则提前终止（减少无效 Round）
                 // 在发言成功后检查（失败发言不计入窗口）
                 if (agent.AgentId == reviewerAgentId)
                 {
@@ -380,7 +380,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
                 turn++;
             }
 
-            // S07 B1-3：群聊正常完成后写群组记忆（摘要）
+            // 群聊正常完成后写群组记忆（摘要）
             if (completedAgents > 0 && dialogLines.Count > 1)
             {
                 // Example: a 100-char topic keeps its first 40 chars, while a shorter topic is
@@ -402,13 +402,13 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
 
             UpdateStatus(taskId, AgentTaskState.Completed, completedAgents, orderedAgents.Count, null);
 
-            // S17 数据采集：任务成功，更新 AppState 统计
+            // 数据采集：任务成功，更新 AppState 统计
             AppState.Instance.AgentCompletedTaskCount++;
             AppState.Instance.AgentTotalAffectionEarned += credits;
         }
         catch (OperationCanceledException) when (taskCts.IsCancellationRequested && !ct.IsCancellationRequested)
         {
-            // S13 T6：整体超时（taskCts 超时触发，父 ct 未取消）
+            // 整体超时（taskCts 超时触发，父 ct 未取消）
             // 注意：必须放在 user-cancel 分支之前，否则 taskCts 超时也会被误判为用户主动取消
             Logger.Warning($"[GroupManager] 任务超时（>{taskTimeoutSec}s）taskId={taskId}", nameof(RunGroupChatAsync));
             // This branch is reached only when the linked task source fired while the caller token
@@ -451,7 +451,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
     }
 
     /// <summary>
-    /// S07 B1-4：动态加入专家 Agent（OCGroupManager 专家合流支持）
+    /// 动态加入专家 Agent（OCGroupManager 专家合流支持）
     /// 追加到当前 _activeAgents 列表，下次 ExecuteAsync 立即生效
     /// </summary>
     public async Task AddExpertAsync(ExpertRole role, CancellationToken ct = default)
@@ -491,7 +491,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
     }
 
     /// <summary>
-    /// S07：动态移除专家成员（OCGroupManager 专家退出）
+    /// 动态移除专家成员（OCGroupManager 专家退出）
     /// 从 _activeAgents 中移除指定 AgentId，并通知 Pet 退出动画
     /// </summary>
     public async Task RemoveExpertAsync(string agentId)
@@ -520,7 +520,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
     }
 
     /// <summary>
-    /// S07 B1-5：S04 规则引擎——根据任务特征自动选取专家组（返回 Task）
+    /// 规则引擎——根据任务特征自动选取专家组（返回 Task）
     /// </summary>
     private async Task SelectExpertsForTopicAsync(string topic)
     {
@@ -545,7 +545,7 @@ public sealed class OCGroupManagerOrchestrator : IAgentOrchestrator, IAsyncDispo
         await Task.CompletedTask;
     }
 
-    /// <summary>O1：将用户配置的 AgentGroupMemberConfig 映射为 GroupAgentConfig（含特质向量）</summary>
+    /// <summary>将用户配置的 AgentGroupMemberConfig 映射为 GroupAgentConfig（含特质向量）</summary>
     private static GroupAgentConfig MapConfigToGroupAgent(AgentGroupMemberConfig cfg)
     {
         // 根据 agentId 推断特质向量（与内置 Agent 口径一致）
