@@ -74,7 +74,7 @@ public sealed class BRINOTROBridge : IAsyncDisposable
 
         try
         {
-            // ── 先初始化新插件管线内核（B-6）──────────────────────────────────
+            // ── 先初始化新插件管线内核 ──────────────────────────────────
             await BRINOTROKernelBootstrap.Instance.InitializeAsync(ct);
             Utils.Logger.Info("[BRINOTROBridge] BRINOTRO 管线初始化完成");
 
@@ -290,7 +290,7 @@ public sealed class BRINOTROBridge : IAsyncDisposable
     }
 
     // ══════════════════════════════════════════════════════════════════════════
-    // Phase 18 行为感知引擎接口（B-7）
+    // 行为感知引擎接口
     // ══════════════════════════════════════════════════════════════════════════
 
     /// <summary>

@@ -3,7 +3,7 @@ using BRINOTRO.TrayTool.Bridge.OpenClaw;
 namespace BRINOTRO.TrayTool.Bridge.ClawX;
 
 /// <summary>
-/// ClawX G5 启动参数构造器。
+/// ClawX 启动参数构造器。
 /// </summary>
 public sealed class ClawXLaunchOptions
 {

@@ -10,11 +10,11 @@ namespace BRINOTRO.TrayTool.Bridge.Mcp;
 /// <summary>
 /// 把一个已缓存的 MCP 工具（<see cref="McpClientTool"/>）装配为本工具箱的一个 <see cref="CliCapabilityBase"/>，
 /// 经本工具箱统一的 <see cref="CliCapabilityRegistry"/> 注册、被命令面路由器解析后执行 —— 复用命令面已有的参数校验、
-/// 风险门控、执行→校验→报告闭环，不另起一套调度（方案 §4.2，设计 §3）。
+/// 风险门控、执行→校验→报告闭环，不另起一套调度。
 /// 命令标识 <c>mcp.&lt;服务器名&gt;.&lt;工具名&gt;</c>（<see cref="M:BRINOTRO.TrayTool.Bridge.Mcp.McpToolCapability.SanitizeName(System.String)"/> 清洗非法字符）；
-/// 拿到 JsonSchema 并清洗参数名（设计 §3.2.1 方案 B：Parameters 由 JsonSchema 驱动、对模型/场景是一等公民，
+/// 拿到 JsonSchema 并清洗参数名（方案 B：Parameters 由 JsonSchema 驱动、对模型/场景是一等公民，
 /// 方案 C InvokeAsync 只做运行时字典透传不改；清洗名 + 真实映射二者兼得）；
-/// 调用用 CallAsync；结果取 ContentBlock 的 Text（非文本块序列化为 JSON 兜底）（设计 §3.2.2）。
+/// 调用用 CallAsync；结果取 ContentBlock 的 Text（非文本块序列化为 JSON 兜底）。
 /// </summary>
 public sealed class McpToolCapability : CliCapabilityBase
 {
@@ -249,7 +249,7 @@ public sealed class McpToolCapability : CliCapabilityBase
         return null;
     }
 
-    // ── 内容块 → 文本（设计 §3.2.2）──────────────────────────────────
+    // ── 内容块 → 文本 ──────────────────────────────────
 
     private static string ExtractText(CallToolResult result)
     {

@@ -10,7 +10,7 @@ using BRINOTRO.TrayTool.Bridge.Rpa;
 using BRINOTRO.TrayTool.Utils;
 
 /// <summary>
-/// U2-A Skeleton — OfficePlugin：Office 自动化插件（骨架版）。
+/// Skeleton — OfficePlugin：Office 自动化插件（骨架版）。
 /// 
 /// 工具列表：
 ///   - ReadWordDocument    — 读取 Word 文档内容

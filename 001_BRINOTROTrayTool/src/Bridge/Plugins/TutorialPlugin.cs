@@ -13,7 +13,7 @@ using BRINOTRO.TrayTool.Utils;
 namespace BRINOTRO.TrayTool.Bridge.Plugins
 {
     /// <summary>
-    /// 教程执行插件（ARCH-06）。
+    /// 教程执行插件。
     /// 提供 LLM 工具调用所需的 [BrinotroFunction] 方法集。
     /// 通过 IPC 将指令推送至 Unity HUD，OC 角色实时响应。
     /// </summary>

@@ -29,7 +29,7 @@ public sealed class BrowserDetector : IDisposable
     private readonly string _host;
     private bool _disposed;
 
-    // S3-A 加固：枚举结果缓存 5s TTL
+    // 加固：枚举结果缓存 5s TTL
     private readonly TimeSpan _cacheTtl = TimeSpan.FromSeconds(5);
     private IReadOnlyList<BrowserSession> _cachedSessions = Array.Empty<BrowserSession>();
     private DateTime _cacheExpiry = DateTime.MinValue;

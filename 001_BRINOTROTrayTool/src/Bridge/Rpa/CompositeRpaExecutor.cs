@@ -28,7 +28,7 @@ public sealed class CompositeRpaExecutor : IRpaExecutor, IAsyncDisposable
 
     public bool CanHandle(RpaSelector selector) => true;
 
-    /// <summary>配置 L3 视觉识别层（Phase 3 注入）</summary>
+    /// <summary>配置 L3 视觉识别层</summary>
     public void ConfigureL3(RpaExecutorL3Vision l3Vision)
     {
         // Replaces any earlier L3. Until this is called, image-template selectors run on L1.
@@ -125,7 +125,7 @@ public sealed class CompositeRpaExecutor : IRpaExecutor, IAsyncDisposable
             RpaLogger.LogFallback(fromLayer, RpaLayer.L1.ToString().ToLowerInvariant(), errMsg);
             Bridge.Kernel.PerformanceMonitor.Instance.RecordRpaFallback(fromLayer, RpaLayer.L1.ToString().ToLowerInvariant());
             RpaAuditLog.Record(RpaAuditEntry.ForFallback(fromLayer, RpaLayer.L1.ToString().ToLowerInvariant(), errMsg));
-                // WP5.2: RPA layer fallback event
+                // RPA layer fallback event
                 _ = Task.Run(() =>
                 {
                     // Fire-and-forget so event emission cannot delay the retry; exceptions thrown

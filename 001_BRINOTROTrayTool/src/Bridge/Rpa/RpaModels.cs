@@ -28,7 +28,7 @@ public sealed class RpaSelector
     /// <summary>按钮/链接文本</summary>
     public string? Text { get; init; }
 
-    /// <summary>视觉定位模板路径（Phase 3 预留）</summary>
+    /// <summary>视觉定位模板路径（预留）</summary>
     public string? ImageTemplate { get; init; }
 
     /// <summary>

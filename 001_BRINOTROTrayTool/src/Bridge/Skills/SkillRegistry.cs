@@ -188,7 +188,7 @@ public sealed class SkillRegistry
         return await ScanDirectoryAsync(builtinDir, ct);
     }
 
-    // ── 模糊触发搜索（trigram 相似度 - P2-05 升级）──────────────
+    // ── 模糊触发搜索（trigram 相似度）──────────────
 
     /// <summary>
     /// 在所有技能中搜索最匹配输入文本的技能（模糊匹配）。
@@ -240,7 +240,7 @@ public sealed class SkillRegistry
             var score = ComputeTrigramSimilarity(
                 inputNorm, BuildSearchText(skill).ToLowerInvariant());
 
-            // Usage-boosted retrieval (P3-06):
+            // Usage-boosted retrieval:
             // 原始片段分数（0-1 区间）× 使用频次系数
             // freqBoost = 1 + 0.1 × log(1 + count)。
 
@@ -270,9 +270,9 @@ public sealed class SkillRegistry
         return Task.FromResult(best);
     }
 
-    // ── 使用频次统计（P3-06: 基于使用频次的自进化）─────────────────
+    // ── 使用频次统计（基于使用频次的自进化）─────────────────
     //
-    // 为实现「基于使用频次的自进化」（P3-06）提供基础记录：
+    // 为实现「基于使用频次的自进化」提供基础记录：
     // - 记录技能被触发/执行的次数（全内存，会话级别）
     // - FindByTriggerAsync 按频次加权后返回更高分的命中
     //
@@ -363,7 +363,7 @@ public sealed class SkillRegistry
     /// <summary>
     /// 精简 tokenize：连续英文/数字作为一个 token；
     /// 中文每字符作为独立 token（处理 2-char 以上后续会按 trigram 重叠）。
-    /// 用于 P1-06 的关键词预过滤，把候选集从 N 缩小到 M（M << N 常见）。
+    /// 用于关键词预过滤，把候选集从 N 缩小到 M（M << N 常见）。
     /// </summary>
     private static IReadOnlyList<string> Tokenize(string text)
     {

@@ -398,7 +398,7 @@ namespace BRINOTRO.TrayTool.Bridge.Web
             }
         }
 
-        /// <summary>S03.1: 实际执行表单填写（用户确认后触发）。</summary>
+        /// <summary>实际执行表单填写（用户确认后触发）。</summary>
         [BrinotroFunction("ExecuteFormFill")]
         [Description("S03：在用户确认预览后，通过浏览器自动化（CDP/UIA3）实际执行表单字段填写，并截图验证结果。需要先调用 FillFormNow 生成预览。")]
         public async Task<string> ExecuteFormFillAsync(
@@ -458,7 +458,7 @@ namespace BRINOTRO.TrayTool.Bridge.Web
             return FormMateExecutor.BuildOcSummary(execResult);
         }
 
-        /// <summary>S03.2: 导出个人信息档案（加密 .feaiaprofile 文件）。</summary>
+        /// <summary>导出个人信息档案（加密 .feaiaprofile 文件）。</summary>
         [BrinotroFunction("ExportProfile")]
         [Description("S03：将个人信息档案导出为加密的 .feaiaprofile 文件，支持跨机迁移和备份。需要设置一个保护密码。")]
         public async Task<string> ExportProfileAsync(
@@ -516,7 +516,7 @@ namespace BRINOTRO.TrayTool.Bridge.Web
                    $"请妥善保存密码，没有密码将无法导入这个文件。";
         }
 
-        /// <summary>S03.3: 导入个人信息档案（从 .feaiaprofile 文件）。</summary>
+        /// <summary>导入个人信息档案（从 .feaiaprofile 文件）。</summary>
         [BrinotroFunction("ImportProfile")]
         [Description("S03：从 .feaiaprofile 加密文件导入个人信息档案。支持跨机迁移和备份恢复。")]
         public async Task<string> ImportProfileAsync(
@@ -563,7 +563,7 @@ namespace BRINOTRO.TrayTool.Bridge.Web
             return resultSb.ToString().TrimEnd();
         }
 
-        /// <summary>S03.4: 截取当前页面截图（CDP 优先，GDI 备选）。</summary>
+        /// <summary>截取当前页面截图（CDP 优先，GDI 备选）。</summary>
         [BrinotroFunction("CaptureCurrentPage")]
         [Description("S03：截取当前浏览器页面截图，发送到 Unity 画布展示。支持全页截图或指定元素区域截图。")]
         public async Task<string> CaptureCurrentPageAsync(
@@ -605,9 +605,9 @@ namespace BRINOTRO.TrayTool.Bridge.Web
             return $"截图完成！{typeHint}已发送到画布，你可以在 Unity 界面查看。\n当前页面：{pageUrl}";
         }
 
-        // ── S04 能力 ──────────────────────────────────────────────────────────────
+        // ── 能力 ──────────────────────────────────────────────────────────────
 
-        /// <summary>S04.1: 监控面板——列出所有网页监控任务的当前状态。</summary>
+        /// <summary>监控面板——列出所有网页监控任务的当前状态。</summary>
         [BrinotroFunction("WebMonitorDashboard")]
         [Description("S04：查询所有网页监控任务的当前状态，返回面板摘要（任务名称/URL/运行状态/最近结果）。")]
         public async Task<string> WebMonitorDashboardAsync(
@@ -685,7 +685,7 @@ namespace BRINOTRO.TrayTool.Bridge.Web
             return resultText;
         }
 
-        /// <summary>S04.2: 更新/暂停/恢复/删除网页监控任务。</summary>
+        /// <summary>更新/暂停/恢复/删除网页监控任务。</summary>
         [BrinotroFunction("UpdateWebMonitor")]
         [Description("S04：更新、暂停、恢复或删除已有的网页监控任务。支持修改监控频率（Cron 表达式）。")]
         public async Task<string> UpdateWebMonitorAsync(

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace BRINOTRO.TrayTool.Bridge.Workflow;
 
-/// <summary>官方内置流程模板 · 开箱新手流水线 (PROP-001 P1b)。
+/// <summary>官方内置流程模板 · 开箱新手流水线。
 /// 单一代码所有权扩展点：仅本静态类 + 下方 CreateXxx 产出官方内置成员，
 /// 新增官方模板时在本类追加 CreateXxx() 并在 CreateAll 中产出。
 /// 模板只是"方便打开正确工作流的入口"，不是特权通道。</summary>
@@ -36,7 +36,7 @@ internal static class OfficialTemplates
 
     // ═══════════════════════════ 效率 ═══════════════════════════
 
-    /// <summary>专注模式 · mode∈{enter,exit}（默认 enter，一键静音+隐藏桌宠）（PROP-001 P1b）。
+    /// <summary>专注模式 · mode∈{enter,exit}（默认 enter，一键静音+隐藏桌宠）。
     /// 场景：开会/结对时切换干扰最低的呈现状态。
     ///   enter(默认)：静音(ui.mute) → 隐藏桌宠(ui.hide)
     ///   exit：恢复声音(ui.unmute) → 唤出桌宠(ui.show) → 回归问候(ui.emotion happy)
@@ -102,7 +102,7 @@ internal static class OfficialTemplates
         Meta = new() { Source = "template", Confidence = WorkflowConfidence.Exact }
     };
 
-    /// <summary>全局速览 · net∈{on,off}（默认 on；仅 on 与 off 两个值）（PROP-001 P1b）。
+    /// <summary>全局速览 · net∈{on,off}（默认 on；仅 on 与 off 两个值）。
     /// 场景：早会/开工前 10 秒掌握全局状况。
     ///   概览 + 网关 状态为基线；net==on 附加 TTNet 平台状态。
     /// 全只读：无副作用，风险低危。
@@ -156,7 +156,7 @@ internal static class OfficialTemplates
     // ═══════════════════════════ 娱乐 ═══════════════════════════
 
     /// <summary>表情轮播 · m1(默认 happy)/m2(默认 surprise)/m3(默认 think)
-    ///   /intensity(默认 0.9) 均为现有枚举/数值域（PROP-001 P1b）。
+    ///   /intensity(默认 0.9) 均为现有枚举/数值域。
     /// 场景：演示/逗趣。唤出后连续三个表情再自动平静：迎宾 → 反差 → 沉思 → 落回 neutral。
     /// 唤出步骤 ContinueOnError=true：Unity 未连接时唤出失败不中断后续表情步骤。
     /// 本模板无副作用。</summary>
@@ -239,7 +239,7 @@ internal static class OfficialTemplates
 
     // ═══════════════════════════ 直播 ═══════════════════════════
 
-    /// <summary>开播准备 · mood(默认 happy)/volume(默认 60) 均为现有枚举/数值域（PROP-001 P1b）。
+    /// <summary>开播准备 · mood(默认 happy)/volume(默认 60) 均为现有枚举/数值域。
     /// 场景：直播开播前节奏脚本。依次递进：
     ///   唤出(ui.show) → 迎宾情绪(ui.emotion) → 声音就位(ui.unmute) → 音量就位(ui.volume)。
     /// 全部现有原语。</summary>
@@ -301,7 +301,7 @@ internal static class OfficialTemplates
     };
 
     /// <summary>下播收尾 · mood∈{neutral,happy,sad,angry,think,surprise,react,talking}（默认 neutral）
-    ///   均为现有枚举值域（PROP-001 P1b）。
+    ///   均为现有枚举值域。
     /// 场景：直播收工。三步：静音(ui.mute) → 收播表情(ui.emotion) → 隐藏(ui.hide)。</summary>
     private static WorkflowDefinition CreateOffStage() => new()
     {
@@ -349,7 +349,7 @@ internal static class OfficialTemplates
 
     // ═══════════════════════════ 开发 ═══════════════════════════
 
-    /// <summary>MCP 能力检查 · 无参数（PROP-001 P1b）。
+    /// <summary>MCP 能力检查 · 无参数。
     /// 场景：开发联调第一件事——盘点本端 MCP 服务状态与暴露工具清单。
     ///   mcp.status(状态) → mcp.tools(名册)。两步均为无参命令，链式顺序读。
     /// 全只读：无副作用，风险低危。</summary>
@@ -381,7 +381,7 @@ internal static class OfficialTemplates
         Meta = new() { Source = "template", Confidence = WorkflowConfidence.Exact }
     };
 
-    /// <summary>联网拓扑巡检 · refresh∈{on,off}（默认 off）（PROP-001 P1b）。
+    /// <summary>联网拓扑巡检 · refresh∈{on,off}（默认 off）。
     /// 场景：开发巡检联网拓扑——当前平台状态 + 已发现节点 + 可选触发一次刷新扫描。
     ///   ttnet.status(状态) → ttnet.peers(名册) → ttnet.scan(可选刷新)。
     /// ttnet.scan 是唯一非只读步：refresh==on 时触发一次主动发现扫描，不改配置。</summary>
@@ -431,7 +431,7 @@ internal static class OfficialTemplates
 
     // ═══════════════════════════ 系统维护 ═══════════════════════════
 
-    /// <summary>能力面盘点 · 无参数（PROP-001 P1b）。
+    /// <summary>能力面盘点 · 无参数。
     /// 场景：新手/接入者一键了解 TT 精灵可用能力面 = 命令 + 模板 + 快捷键三件套。
     ///   diag.commands(命令选项清单) → alias.list(命令模板) → hotkey.list(快捷键绑定)。
     /// 模板/绑定两步都依赖 diag.commands，保证清单先产出。

@@ -11,7 +11,7 @@ using BRINOTRO.TrayTool.Interop;
 
 namespace BRINOTRO.TrayTool.Bridge.Workflow;
 
-/// <summary>流程包 .t8flow（PROP-001 P2b.3）：把一条工作流自包含地打成可一键导入的
+/// <summary>流程包 .t8flow：把一条工作流自包含地打成可一键导入的
 /// 单文件包——包内只放实际被步骤引用的友伴（仅含 id + 展示名 + subcommands 元数据；
 /// 不含 cmd/args 可执行细节）。友伴本体仍需导入方本机安装/登记。
 /// 包无签名——真正的鉴权是导入时的命令风险重估 + 确认。

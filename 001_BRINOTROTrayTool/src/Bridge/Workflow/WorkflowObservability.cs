@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace BRINOTRO.TrayTool.Bridge.Workflow
 {
-    /// <summary>§5-P3.5：工作流可观测投影（snapshot E2E）。
+    /// <summary>工作流可观测投影（snapshot E2E）。
     /// 把 <see cref="WorkflowRun"/> 渲染成时间线/编排派发卡所需的霓虹色视图行。
     /// 纯计算（不触 UI）：CLI E2E 可断言，状态分类/耗时/编排派发文案均为纯函数。</summary>
     public static class WorkflowObservability

@@ -9,9 +9,9 @@ using BRINOTRO.TrayTool.Utils;
 namespace BRINOTRO.TrayTool.Bridge.Workflow
 {
     /// <summary>
-    /// §5-P3.5：<see cref="IAgentOrchestrator"/> 的工作流实现。
+    /// <see cref="IAgentOrchestrator"/> 的工作流实现。
     /// 按 workflowId 查找已存储的 Definition 并驱动
-    /// <see cref="WorkflowEngine"/>（交接物 2；复用现有 Agent 状态 UI，不建平行编排栈）。
+    /// <see cref="WorkflowEngine"/>（复用现有 Agent 状态 UI，不建平行编排栈）。
     /// 输入约定：input=workflowId，或 context["workflowId"]。
     /// </summary>
     public sealed class WorkflowOrchestrator : IAgentOrchestrator
