@@ -81,7 +81,7 @@ public static class IpcMessageTypes
     public const string GroupChatCompressed = "group_chat_compressed";
     public const string MemorySummaryReady = "memory_summary_ready";
     /// <summary>
-    /// The same two strings are also defined in IpcMessageTypesS04; if one copy changes, the other
+    /// The same two strings are also defined in PerfIpcMessageTypes; if one copy changes, the other
     /// must change with it.
     /// </summary>
     public const string PerfReport = "perf_report";

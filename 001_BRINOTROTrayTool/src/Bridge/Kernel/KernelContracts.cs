@@ -13,7 +13,7 @@ public interface IBrinotroFunctionFilter
 /// <summary>
 /// This duplicates two constants from IpcMessageTypes, so both copies must stay identical.
 /// </summary>
-public static class IpcMessageTypesS04
+public static class PerfIpcMessageTypes
 {
     public const string PerfReport = "perf_report";
     public const string PerfReportRequest = "perf_report_request";
