@@ -34,7 +34,7 @@ public sealed class TutorialTests : IDisposable
         var script = TutorialRegistry.Instance.FindBestMatch("记事本入门")!;
         Assert.Equal("notepad-basics", script.TutorialId);
         Assert.Equal(TutorialDemoType.Launch, script.Steps[0].Demo!.Type);
-        Assert.Equal(("hello", 10, "做得好"), (script.Steps[1].Validation!.ExpectedText, script.Steps[1].Validation!.TimeoutSeconds, script.Steps[1].SuccessPhruse));
+        Assert.Equal(("hello", 10, "做得好"), (script.Steps[1].Validation!.ExpectedText, script.Steps[1].Validation!.TimeoutSeconds, script.Steps[1].SuccessPhrase));
 
         var store = TutorialProgressStore.Instance;
         await store.InitializeAsync(Path.Combine(_dir, "memory.db"));

@@ -335,7 +335,7 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
         }
 
         // 完成本步：情绪 + 成功语
-        await _tutorialPlugin.StepCompleteAsync(step.SuccessPhruse, "react_positive", ct).ConfigureAwait(false);
+        await _tutorialPlugin.StepCompleteAsync(step.SuccessPhrase, "react_positive", ct).ConfigureAwait(false);
     }
 
     private static TutorialScript? ResolveScript(

@@ -29,7 +29,7 @@ public sealed class TutorialStep
     /// <summary>纯演示步骤自动推进前的等待秒数。</summary>
     public float AutoAdvanceDelay { get; set; } = 2f;
     [YamlMember(Alias = "success_phrase")]
-    public string SuccessPhruse { get; set; } = string.Empty;
+    public string SuccessPhrase { get; set; } = string.Empty;
 }
 
 /// <summary>演示操作；Type 取 <see cref="TutorialDemoType"/>。</summary>
