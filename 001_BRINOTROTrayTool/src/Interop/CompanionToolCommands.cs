@@ -92,14 +92,14 @@ public sealed class CompanionRunCommand : CliCapabilityBase
         // Missing arguments give code 102, an unregistered id or missing executable gives 300, and
         // a non-whitelisted subcommand gives 200.
         if (string.IsNullOrWhiteSpace(id))
-            return Task.FromResult<CliResult?>(Err(102, "缺少友伴标识 id"));
+            return Task.FromResult<CliResult?>(Err(CliCode.MissingParam, "缺少友伴标识 id"));
         if (string.IsNullOrWhiteSpace(sub))
-            return Task.FromResult<CliResult?>(Err(102, "缺少子命令 sub"));
+            return Task.FromResult<CliResult?>(Err(CliCode.MissingParam, "缺少子命令 sub"));
 
         var spec = CompanionRunner.Get(id);
         if (spec is null)
         {
-            int code = 300; // 设备/对象级错误
+            int code = CliCode.TargetUnavailable; // 设备/对象级错误
             return Task.FromResult<CliResult?>(
                 Err(code, $"友伴未登记：{id}（可用：{string.Join(", ", CompanionRunner.List().Select(s => s.Id))}）"));
         }
@@ -107,7 +107,7 @@ public sealed class CompanionRunCommand : CliCapabilityBase
         if (!spec.AllowedSubcommands.Contains(sub, StringComparer.OrdinalIgnoreCase))
         {
             return Task.FromResult<CliResult?>(
-                Err(200, $"子命令不在白名单：{sub}（允许：{string.Join(", ", spec.AllowedSubcommands)}）"));
+                Err(CliCode.PermissionDenied, $"子命令不在白名单：{sub}（允许：{string.Join(", ", spec.AllowedSubcommands)}）"));
         }
 
         // The executable is checked only at validation. A file removed before InvokeAsync runs
@@ -115,7 +115,7 @@ public sealed class CompanionRunCommand : CliCapabilityBase
         if (!File.Exists(spec.ExecutablePath))
         {
             return Task.FromResult<CliResult?>(
-                Err(300, $"友伴可执行文件不存在，请检查配置：{id}"));
+                Err(CliCode.TargetUnavailable, $"友伴可执行文件不存在，请检查配置：{id}"));
         }
 
         // Null means validation passed.
@@ -177,7 +177,7 @@ public sealed class CompanionRunCommand : CliCapabilityBase
         return new CliResult
         {
             Success = result.Success,
-            Code    = result.Success ? 0 : (result.ExitCode == -2 ? 408 : 400),
+            Code    = result.Success ? 0 : (result.ExitCode == -2 ? CliCode.Timeout : CliCode.ExecutionFailed),
             Command = CommandId,
             Message = result.Success
                 ? $"「{id}」执行完成（{result.ElapsedMs}ms）"

@@ -30,7 +30,7 @@ public sealed class AgentRunCommand : AgentCommandBase
     public override Task<CliResult?> ValidateAsync(CliInvocation inv, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(inv.Args.GetString("task")))
-            return Task.FromResult<CliResult?>(CliResult.Fail(103, CommandId, "任务描述为空"));
+            return Task.FromResult<CliResult?>(CliResult.Fail(CliCode.InvalidParam, CommandId, "任务描述为空"));
         return Task.FromResult<CliResult?>(null);
     }
 
@@ -44,7 +44,7 @@ public sealed class AgentRunCommand : AgentCommandBase
         // as "agent not ready or orchestrator missing", with code 300 rather than the 103 used for
         // bad input.
         if (string.IsNullOrEmpty(taskId))
-            return CliResult.Fail(300, CommandId, $"Agent 未就绪或编排器不存在（orch={orch}）");
+            return CliResult.Fail(CliCode.TargetUnavailable, CommandId, $"Agent 未就绪或编排器不存在（orch={orch}）");
         return CliResult.Async(CommandId, taskId, $"任务已提交（orch={orch}），用 agent.status {taskId} 查询");
     }
 
@@ -75,7 +75,7 @@ public sealed class AgentStatusCommand : AgentCommandBase
         var taskId = inv.Args.GetString("taskId", "");
         var s = BRINOTROBridge.Instance.GetTaskStatus(taskId);
         if (s is null)
-            return Task.FromResult(CliResult.Fail(103, CommandId, $"未找到任务：{taskId}（可能已过期或 ID 错误）"));
+            return Task.FromResult(CliResult.Fail(CliCode.InvalidParam, CommandId, $"未找到任务：{taskId}（可能已过期或 ID 错误）"));
         // Timestamps are converted to Unix milliseconds and the state enum to its name, so the
         // JSON payload carries plain numbers and strings.
         object data = new
@@ -106,7 +106,7 @@ public sealed class AgentCancelCommand : AgentCommandBase
     /// </summary>
     public override Task<CliResult?> ValidateAsync(CliInvocation inv, CancellationToken ct = default)
         => Task.FromResult<CliResult?>(BRINOTROBridge.Instance.GetTaskStatus(inv.Args.GetString("taskId", "")) is null
-            ? CliResult.Fail(103, CommandId, $"未找到任务：{inv.Args.GetString("taskId", "")}")
+            ? CliResult.Fail(CliCode.InvalidParam, CommandId, $"未找到任务：{inv.Args.GetString("taskId", "")}")
             : null);
 
     /// <summary>

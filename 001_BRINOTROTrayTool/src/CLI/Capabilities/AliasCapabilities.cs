@@ -34,7 +34,7 @@ public sealed class AliasShowCommand : CliCapabilityBase
     public override Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
     {
         var tmpl = CliAliasStore.Instance.Resolve(inv.Args.GetString("name"));
-        if (tmpl is null) return Task.FromResult(CliResult.Fail(103, CommandId, $"未找到模板：{inv.Args.GetString("name")}（用 alias.list 查看）"));
+        if (tmpl is null) return Task.FromResult(CliResult.Fail(CliCode.InvalidParam, CommandId, $"未找到模板：{inv.Args.GetString("name")}（用 alias.list 查看）"));
         return Task.FromResult(CliResult.Ok(CommandId, $"{tmpl.Name}: {tmpl.Steps}", new { name = tmpl.Name, steps = tmpl.Steps, desc = tmpl.Desc, builtin = tmpl.Builtin }));
     }
 }
@@ -60,7 +60,7 @@ public sealed class AliasAddCommand : CliCapabilityBase
     {
         var steps = inv.Args.GetString("steps").ToLowerInvariant();
         if (steps.Contains("alias.run") || steps.Contains("alias run") || steps.Contains("batch"))
-            return Task.FromResult<CliResult?>(CliResult.Fail(200, CommandId, "模板步骤不可包含 alias.run / batch（防止模板递归）"));
+            return Task.FromResult<CliResult?>(CliResult.Fail(CliCode.PermissionDenied, CommandId, "模板步骤不可包含 alias.run / batch（防止模板递归）"));
         return Task.FromResult<CliResult?>(null);
     }
 
@@ -69,7 +69,7 @@ public sealed class AliasAddCommand : CliCapabilityBase
         // Upsert adds a new template or overwrites one with the same name. Its own rejections,
         // such as a bad name, come back as (false, msg) and are reported as 103.
         var (ok, msg) = CliAliasStore.Instance.Upsert(inv.Args.GetString("name"), inv.Args.GetString("steps"), inv.Args.GetString("desc"));
-        return Task.FromResult(ok ? CliResult.Ok(CommandId, $"模板已保存：{inv.Args.GetString("name")}") : CliResult.Fail(103, CommandId, msg ?? "保存失败"));
+        return Task.FromResult(ok ? CliResult.Ok(CommandId, $"模板已保存：{inv.Args.GetString("name")}") : CliResult.Fail(CliCode.InvalidParam, CommandId, msg ?? "保存失败"));
     }
 }
 
@@ -87,7 +87,7 @@ public sealed class AliasRemoveCommand : CliCapabilityBase
         // Remove reports its own refusal through msg, for example when the template is missing or
         // cannot be deleted.
         var (ok, msg) = CliAliasStore.Instance.Remove(inv.Args.GetString("name"));
-        return Task.FromResult(ok ? CliResult.Ok(CommandId, $"模板已删除：{inv.Args.GetString("name")}") : CliResult.Fail(103, CommandId, msg ?? "删除失败"));
+        return Task.FromResult(ok ? CliResult.Ok(CommandId, $"模板已删除：{inv.Args.GetString("name")}") : CliResult.Fail(CliCode.InvalidParam, CommandId, msg ?? "删除失败"));
     }
 }
 
@@ -110,14 +110,14 @@ public sealed class AliasRunCommand : CliCapabilityBase
     {
         var tmpl = CliAliasStore.Instance.Resolve(inv.Args.GetString("name"));
         return Task.FromResult<CliResult?>(tmpl is null
-            ? CliResult.Fail(103, CommandId, $"未找到模板：{inv.Args.GetString("name")}（用 alias.list 查看）")
+            ? CliResult.Fail(CliCode.InvalidParam, CommandId, $"未找到模板：{inv.Args.GetString("name")}（用 alias.list 查看）")
             : null);
     }
 
     public override async Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
     {
         var tmpl = CliAliasStore.Instance.Resolve(inv.Args.GetString("name"));
-        if (tmpl is null) return CliResult.Fail(103, CommandId, "模板不存在");
+        if (tmpl is null) return CliResult.Fail(CliCode.InvalidParam, CommandId, "模板不存在");
 
         // 用 batch 逐步执行：每步独立过安全门（白名单/确认/审计/节流），结构化返回
         var input = BuildBatchInput(tmpl.Steps, inv);
@@ -138,7 +138,7 @@ public sealed class AliasRunCommand : CliCapabilityBase
     public override Task<CliResult> DryRunAsync(CliInvocation inv, CancellationToken ct = default)
     {
         var tmpl = CliAliasStore.Instance.Resolve(inv.Args.GetString("name"));
-        if (tmpl is null) return Task.FromResult(CliResult.Fail(103, CommandId, "模板不存在"));
+        if (tmpl is null) return Task.FromResult(CliResult.Fail(CliCode.InvalidParam, CommandId, "模板不存在"));
         // Uses the same ';' split as the batch, with empty entries removed and entries trimmed.
         // For example, "a; ;b" previews as two steps.
         var steps = tmpl.Steps.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);

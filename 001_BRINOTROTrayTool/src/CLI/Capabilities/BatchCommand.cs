@@ -29,11 +29,11 @@ public sealed class BatchCommand : CliCapabilityBase
         // Both the check and the run split the script the same way, so the step count checked here
         // is the count that runs.
         var steps = SplitSteps(inv.Args.GetString("script", ""));
-        if (steps.Count == 0) return Task.FromResult<CliResult?>(CliResult.Fail(103, CommandId, "batch 脚本为空"));
+        if (steps.Count == 0) return Task.FromResult<CliResult?>(CliResult.Fail(CliCode.InvalidParam, CommandId, "batch 脚本为空"));
         // Steps past 32 are rejected outright rather than cut short, so a script never runs
         // partially because of the limit.
         if (steps.Count > MaxSteps) return Task.FromResult<CliResult?>(CliResult.Fail(
-            103, CommandId, $"步数过多：{steps.Count} > 上限 {MaxSteps}"));
+            CliCode.InvalidParam, CommandId, $"步数过多：{steps.Count} > 上限 {MaxSteps}"));
         foreach (var s in steps)
         {
             // Only the first word of each step is compared, case-insensitively. A nested batch
@@ -41,7 +41,7 @@ public sealed class BatchCommand : CliCapabilityBase
             // itself.
             var first = s.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.ToLowerInvariant();
             if (first == CommandId) return Task.FromResult<CliResult?>(CliResult.Fail(
-                200, CommandId, "batch 不可嵌套 batch（防递归）"));
+                CliCode.PermissionDenied, CommandId, "batch 不可嵌套 batch（防递归）"));
         }
         return Task.FromResult<CliResult?>(null);
     }
@@ -89,7 +89,7 @@ public sealed class BatchCommand : CliCapabilityBase
         // still reports 408, not 400.
         if (cancelled)  return new CliResult { Success = false, Code = 408, Command = CommandId, Message = $"批处理已取消：{executed}/{steps.Count} 步已执行（后续未运行）", Data = data };
         if (allOk)      return CliResult.Ok(CommandId, $"批处理完成：{executed}/{steps.Count} 步全部成功", data);
-        return new CliResult { Success = false, Code = 400, Command = CommandId, Message = $"批处理结束：{executed}/{steps.Count} 步执行，存在失败{(cont ? "（continue 模式）" : "（遇错即停）")}", Data = data };
+        return new CliResult { Success = false, Code = CliCode.ExecutionFailed, Command = CommandId, Message = $"批处理结束：{executed}/{steps.Count} 步执行，存在失败{(cont ? "（continue 模式）" : "（遇错即停）")}", Data = data };
     }
 
     public override Task<CliResult> DryRunAsync(CliInvocation inv, CancellationToken ct = default)

@@ -53,7 +53,7 @@ public sealed class ConfigSetCommand : CliCapabilityBase
             "loglevel" => IsValidLogLevel(val) ? null : "loglevel 需为 Debug|Info|Warning|Error",
             _ => "不支持的配置键：" + key
         };
-        return Task.FromResult(err is null ? null : CliResult.Fail(103, CommandId, err));
+        return Task.FromResult(err is null ? null : CliResult.Fail(CliCode.InvalidParam, CommandId, err));
     }
     public override async Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
     {
@@ -65,7 +65,7 @@ public sealed class ConfigSetCommand : CliCapabilityBase
             case "language":
                 // Invoke repeats the validation checks, so each case stays safe even if it is
                 // reached without ValidateAsync.
-                if (!IsValidLang(val)) return CliResult.Fail(103, CommandId, "language 需为 zh-CN|en-US|ja-JP|auto");
+                if (!IsValidLang(val)) return CliResult.Fail(CliCode.InvalidParam, CommandId, "language 需为 zh-CN|en-US|ja-JP|auto");
                 // The live language is switched before the new value is saved, and the tray menu
                 // is rebuilt last so it shows the new language's text.
                 LocalizationManager.Instance.SwitchLanguage(val);
@@ -73,28 +73,28 @@ public sealed class ConfigSetCommand : CliCapabilityBase
                 TrayIconManager.Instance.RebuildContextMenu();
                 return CliResult.Ok(CommandId, "language=" + val);
             case "template":
-                if (!ConfigTemplates.All.ContainsKey(val)) return CliResult.Fail(103, CommandId, $"未知模板：{val}（可用：{string.Join("|", ConfigTemplates.All.Keys)}）");
+                if (!ConfigTemplates.All.ContainsKey(val)) return CliResult.Fail(CliCode.InvalidParam, CommandId, $"未知模板：{val}（可用：{string.Join("|", ConfigTemplates.All.Keys)}）");
                 await cfg.ApplyTemplateAsync(val);
                 return CliResult.Ok(CommandId, "template=" + val);
             case "autostart":
-                if (!TryParseOnOff(val, out var on)) return CliResult.Fail(103, CommandId, "autostart 需为 on|off");
+                if (!TryParseOnOff(val, out var on)) return CliResult.Fail(CliCode.InvalidParam, CommandId, "autostart 需为 on|off");
                 // The registry write result is kept, but the config is updated either way. On
                 // failure the stored AutoStart can then differ from the registry.
                 var ok = cfg.SetAutoStart(on);
                 await cfg.UpdateAsync(c => c.General.AutoStart = on);
-                return ok ? CliResult.Ok(CommandId, "autostart=" + (on ? "on" : "off")) : CliResult.Fail(400, CommandId, "写入自启注册表失败");
+                return ok ? CliResult.Ok(CommandId, "autostart=" + (on ? "on" : "off")) : CliResult.Fail(CliCode.ExecutionFailed, CommandId, "写入自启注册表失败");
             case "checkupdates":
-                if (!TryParseOnOff(val, out var cu)) return CliResult.Fail(103, CommandId, "checkupdates 需为 on|off");
+                if (!TryParseOnOff(val, out var cu)) return CliResult.Fail(CliCode.InvalidParam, CommandId, "checkupdates 需为 on|off");
                 await cfg.UpdateAsync(c => c.General.CheckUpdates = cu);
                 return CliResult.Ok(CommandId, "checkUpdates=" + (cu ? "on" : "off"));
             case "loglevel":
-                if (!IsValidLogLevel(val)) return CliResult.Fail(103, CommandId, "loglevel 需为 Debug|Info|Warning|Error");
+                if (!IsValidLogLevel(val)) return CliResult.Fail(CliCode.InvalidParam, CommandId, "loglevel 需为 Debug|Info|Warning|Error");
                 // The level is saved in one fixed casing. For example, "WARNING" and "warning" are
                 // both stored as "Warning".
                 await cfg.UpdateAsync(c => c.General.LogLevel = NormalizeLogLevel(val));
                 return CliResult.Ok(CommandId, "logLevel=" + NormalizeLogLevel(val));
             default:
-                return CliResult.Fail(103, CommandId, "不支持的配置键：" + key);
+                return CliResult.Fail(CliCode.InvalidParam, CommandId, "不支持的配置键：" + key);
         }
     }
     public override Task<CliResult> DryRunAsync(CliInvocation inv, CancellationToken ct = default)
@@ -123,7 +123,7 @@ public sealed class ConfigTemplateCommand : CliCapabilityBase
     /// list the available templates.
     /// </summary>
     public override Task<CliResult?> ValidateAsync(CliInvocation inv, CancellationToken ct = default)
-        => Task.FromResult<CliResult?>(ConfigTemplates.All.ContainsKey(inv.Args.GetString("name","")) ? null : CliResult.Fail(103, CommandId, $"未知模板：{inv.Args.GetString("name","")}（可用：{string.Join("|", ConfigTemplates.All.Keys)}）"));
+        => Task.FromResult<CliResult?>(ConfigTemplates.All.ContainsKey(inv.Args.GetString("name","")) ? null : CliResult.Fail(CliCode.InvalidParam, CommandId, $"未知模板：{inv.Args.GetString("name","")}（可用：{string.Join("|", ConfigTemplates.All.Keys)}）"));
     public override async Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
     {
         var name = inv.Args.GetString("name", "");
@@ -152,7 +152,7 @@ public sealed class ConfigAutoStartCommand : CliCapabilityBase
         // The undo input is the opposite state. It is only offered when the registry write
         // succeeded.
         return ok ? CliResult.Undoable(CommandId, undoToken: on ? "off" : "on", message: "开机自启已" + (on ? "启用" : "禁用"))
-                  : CliResult.Fail(400, CommandId, "写入自启注册表失败");
+                  : CliResult.Fail(CliCode.ExecutionFailed, CommandId, "写入自启注册表失败");
     }
     public override Task<CliResult> DryRunAsync(CliInvocation inv, CancellationToken ct = default)
         => Task.FromResult(CliResult.DryRunResult(CommandId, new[] { "将" + (inv.Args.GetEnum("state","")=="on"?"启用":"禁用") + "开机自启（写 HKCU Run 注册表 + 持久化配置）" }));

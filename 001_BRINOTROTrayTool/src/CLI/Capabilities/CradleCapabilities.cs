@@ -83,7 +83,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             string id = inv.Args.GetString("workflowId");
             return Task.FromResult<CliResult?>(
                 WorkflowStore.Instance.Find(id) == null
-                    ? CliResult.Fail(103, CommandId, $"未找到工作流定义：{id}（用 workflow.list 查看可用流程）") : null);
+                    ? CliResult.Fail(CliCode.InvalidParam, CommandId, $"未找到工作流定义：{id}（用 workflow.list 查看可用流程）") : null);
         }
 
         public override async Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
@@ -103,7 +103,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             // definition or parameter check failure, such as a missing required parameter or a bad
             // enum value.
             if (string.IsNullOrEmpty(runId))
-                return CliResult.Fail(103, CommandId, $"工作流 {def.Id} 启动失败：定义或参数校验未通过" +
+                return CliResult.Fail(CliCode.InvalidParam, CommandId, $"工作流 {def.Id} 启动失败：定义或参数校验未通过" +
                     "（缺必填参数 / 枚举非法；用 workflow.show " + def.Id + " 查看参数声明）");
             return CliResult.Async(CommandId, runId,
                 $"工作流已启动（{WorkflowModel.Marker(def.Meta.Confidence)} {def.Name}），" +
@@ -121,7 +121,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             // A null plan means the definition or parameters failed the same checks Start applies.
             // The dry run therefore fails with the same code, 103, as a real start would.
             if (plan == null)
-                return Task.FromResult(CliResult.Fail(103, CommandId, "干跑失败：定义或参数校验未通过（详见 workflow.show）"));
+                return Task.FromResult(CliResult.Fail(CliCode.InvalidParam, CommandId, "干跑失败：定义或参数校验未通过（详见 workflow.show）"));
             return Task.FromResult(CliResult.DryRunResult(CommandId, plan, "干跑预览"));
         }
     }
@@ -145,7 +145,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             // A null result means no template matched and AI planning was unavailable. The planner
             // reports the failure this way, not by throwing.
             if (result == null)
-                return CliResult.Fail(103, CommandId, "规划失败：无模板命中且 AI 规划不可用（用 workflow.list 查看现有模板）");
+                return CliResult.Fail(CliCode.InvalidParam, CommandId, "规划失败：无模板命中且 AI 规划不可用（用 workflow.list 查看现有模板）");
             var def = result.Definition;
             var data = new
             {
@@ -165,7 +165,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
         {
             var result = await WorkflowPlanner.Instance.PlanAsync(inv.Args.GetString("input"), false, ct);
             if (result == null)
-                return CliResult.Fail(103, CommandId, "规划预览失败：无模板命中且 AI 规划不可用");
+                return CliResult.Fail(CliCode.InvalidParam, CommandId, "规划预览失败：无模板命中且 AI 规划不可用");
             var plan = new System.Collections.Generic.List<string>
             {
                 result.Note,
@@ -197,7 +197,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             string id = inv.Args.GetString("runId");
             var run = WorkflowEngine.Instance.GetRun(id);
             return Task.FromResult(run == null
-                ? CliResult.Fail(103, CommandId, $"未找到运行记录：{id}（可能已过期或 ID 错误）")
+                ? CliResult.Fail(CliCode.InvalidParam, CommandId, $"未找到运行记录：{id}（可能已过期或 ID 错误）")
                 : CliResult.Ok(CommandId, $"{WorkflowModel.Marker(run.Confidence)} {run.Name} [{run.State}] {run.CompletedSteps}/{run.Steps.Count}",
                     WorkflowObservability.ToDetailData(run)));
         }
@@ -248,7 +248,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             string id = inv.Args.GetString("workflowId");
             var def = WorkflowStore.Instance.Find(id);
             if (def == null)
-                return Task.FromResult(CliResult.Fail(103, CommandId, $"未找到工作流定义：{id}（用 workflow.list 查看可用流程）"));
+                return Task.FromResult(CliResult.Fail(CliCode.InvalidParam, CommandId, $"未找到工作流定义：{id}（用 workflow.list 查看可用流程）"));
             var data = new
             {
                 id = def.Id,
@@ -308,7 +308,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             string id = inv.Args.GetString("runId");
             return Task.FromResult<CliResult?>(
                 WorkflowEngine.Instance.GetRun(id) == null
-                    ? CliResult.Fail(103, CommandId, $"未找到运行记录：{id}") : null);
+                    ? CliResult.Fail(CliCode.InvalidParam, CommandId, $"未找到运行记录：{id}") : null);
         }
 
         public override Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
@@ -319,13 +319,13 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             // Running counts as still executing and is refused. Reordering the enum or adding a
             // state before Running changes which runs can be resumed.
             if (run.State <= WorkflowRunState.Running)
-                return Task.FromResult(CliResult.Fail(103, CommandId, $"运行 {id} 仍在执行中（{run.State}），无需续跑"));
+                return Task.FromResult(CliResult.Fail(CliCode.InvalidParam, CommandId, $"运行 {id} 仍在执行中（{run.State}），无需续跑"));
             // Resume returns a new runId rather than reusing the old one, so the message and the
             // follow-up status query point at newRun. An empty result is reported as code 300, not
             // 103, because the run exists but its definition is gone.
             string newRun = WorkflowEngine.Instance.Resume(id, inv.Source);
             if (string.IsNullOrEmpty(newRun))
-                return Task.FromResult(CliResult.Fail(300, CommandId,
+                return Task.FromResult(CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                     $"续跑失败：{run.DefinitionId} 定义已不存在（可能已被注销）"));
             return Task.FromResult(CliResult.Ok(CommandId,
                 $"检查点续跑已启动 {id} → {newRun}（已完成 {run.CompletedSteps}/{run.Steps.Count} 不重跑），用 workflow.status {newRun} 查询"));
@@ -364,7 +364,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             string id = inv.Args.GetString("runId");
             return Task.FromResult<CliResult?>(
                 WorkflowEngine.Instance.GetRun(id) == null
-                    ? CliResult.Fail(103, CommandId, $"未找到运行记录：{id}") : null);
+                    ? CliResult.Fail(CliCode.InvalidParam, CommandId, $"未找到运行记录：{id}") : null);
         }
 
         public override Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)

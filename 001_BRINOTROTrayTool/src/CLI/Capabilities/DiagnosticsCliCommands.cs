@@ -168,7 +168,7 @@ public sealed class DiagWorkflowCommand : CliCapabilityBase
         if (run == null)
         {
             return Task.FromResult(CliResult.Fail(
-                103, CommandId, $"未找到运行记录：{inv.Args.GetString("runId", "")}（无参调用列出最近运行）"));
+                CliCode.InvalidParam, CommandId, $"未找到运行记录：{inv.Args.GetString("runId", "")}（无参调用列出最近运行）"));
         }
 
         // A non-null failure line takes priority over the state and duration line. On failure, the

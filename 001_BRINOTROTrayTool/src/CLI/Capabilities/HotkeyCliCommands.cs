@@ -65,7 +65,7 @@ public sealed class HotkeyGetCommand : CliCapabilityBase
         // lookup in case the parser passes something through, such as the "" default.
         string name = inv.Args.GetEnum("name", "");
         if (!HotkeyMap.Table.TryGetValue(name, out var acc))
-            return Task.FromResult(CliResult.Fail(103, CommandId, "未知热键名：" + name));
+            return Task.FromResult(CliResult.Fail(CliCode.InvalidParam, CommandId, "未知热键名：" + name));
         // The value is returned exactly as stored in config, with no parsing or validation of the
         // key combination.
         string val = acc.Get(ConfigurationManager.Instance.Current.Hotkeys);

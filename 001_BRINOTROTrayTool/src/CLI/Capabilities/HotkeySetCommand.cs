@@ -33,11 +33,11 @@ public sealed class HotkeySetCommand : CliCapabilityBase
     {
         var name = inv.Args.GetEnum("name", "");
         if (!HotkeyMap.Table.ContainsKey(name))
-            return Task.FromResult<CliResult?>(CliResult.Fail(103, CommandId, $"未知热键名：{name}"));
+            return Task.FromResult<CliResult?>(CliResult.Fail(CliCode.InvalidParam, CommandId, $"未知热键名：{name}"));
 
         var combo = inv.Args.GetString("combo", "").Trim();
         if (!IsPlausibleCombo(combo))
-            return Task.FromResult<CliResult?>(CliResult.Fail(103, CommandId, $"热键格式不合规：{combo}（建议 修饰键+主键，如 Ctrl+Alt+M）"));
+            return Task.FromResult<CliResult?>(CliResult.Fail(CliCode.InvalidParam, CommandId, $"热键格式不合规：{combo}（建议 修饰键+主键，如 Ctrl+Alt+M）"));
         return Task.FromResult<CliResult?>(null);
     }
 
@@ -46,7 +46,7 @@ public sealed class HotkeySetCommand : CliCapabilityBase
         var name = inv.Args.GetEnum("name", "");
         var combo = inv.Args.GetString("combo", "").Trim();
         if (!HotkeyMap.Table.TryGetValue(name, out var acc))
-            return CliResult.Fail(103, CommandId, $"未知热键名：{name}");
+            return CliResult.Fail(CliCode.InvalidParam, CommandId, $"未知热键名：{name}");
 
         var cm = ConfigurationManager.Instance;
         var prev = acc.Get(cm.Current.Hotkeys);
@@ -68,7 +68,7 @@ public sealed class HotkeySetCommand : CliCapabilityBase
             // 注册失败回滚（主键非法或被占用）
             await cm.UpdateAsync(c => acc.Set(c.Hotkeys, prev));
             _ = await WpfDispatch.InvokeAsync(() => Hotkey.HotkeyService.Instance.UpdateHotkey(acc.Id, prev, name));
-            return CliResult.Fail(400, CommandId, $"热键 {combo} 注册失败（可能被占用或主键非法），已回滚为 {prev}");
+            return CliResult.Fail(CliCode.ExecutionFailed, CommandId, $"热键 {combo} 注册失败（可能被占用或主键非法），已回滚为 {prev}");
         }
         return CliResult.Undoable(CommandId, $"hotkey.set {name} {prev}",
             $"{name} = {combo}（已热重载）");

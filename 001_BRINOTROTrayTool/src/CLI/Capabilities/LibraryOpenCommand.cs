@@ -25,7 +25,7 @@ public sealed class LibraryOpenCommand : CliCapabilityBase
         }
         catch (DispatcherUnavailableException ex)
         {
-            return CliResult.Fail(300, CommandId, ex.Message);
+            return CliResult.Fail(CliCode.TargetUnavailable, CommandId, ex.Message);
         }
     }
 }
@@ -51,7 +51,7 @@ public sealed class LibraryListCommand : CliCapabilityBase
         var filter = inv.Args.GetEnum("filter", "all");
         System.Collections.Generic.IReadOnlyList<LibraryEntry> all;
         try { all = PluginLibraryCatalog.BuildAll(); }
-        catch (Exception ex) { return Task.FromResult(CliResult.Fail(400, CommandId, "读取插件库失败：" + ex.Message)); }
+        catch (Exception ex) { return Task.FromResult(CliResult.Fail(CliCode.ExecutionFailed, CommandId, "读取插件库失败：" + ex.Message)); }
 
         var selected = filter switch
         {

@@ -94,7 +94,7 @@ public sealed class McpDisconnectCommand : McpCommandBase
     {
         var id = inv.Args.GetString("serverId", "");
         return Task.FromResult<CliResult?>(McpToolManager.Instance.GetSessionState(id) == "stopped"
-            ? CliResult.Fail(301, CommandId, $"服务器 {id} 未连接（mcp.status 查看状态）") : null);
+            ? CliResult.Fail(CliCode.NotConnected, CommandId, $"服务器 {id} 未连接（mcp.status 查看状态）") : null);
     }
 
     public override async Task<CliResult> InvokeAsync(CliInvocation inv, System.Threading.CancellationToken ct = default)

@@ -67,7 +67,7 @@ public sealed class McpTokenIssueCommand : McpTokenCommandBase
         var name = inv.Args.GetString("name", "");
         return Task.FromResult(McpTokenStore.IsValidName(name)
             ? null
-            : CliResult.Fail(103, CommandId, $"令牌名非法：{name}（要求 3–32 位小写字母/数字/连字符，字母或数字开头）"));
+            : CliResult.Fail(CliCode.InvalidParam, CommandId, $"令牌名非法：{name}（要求 3–32 位小写字母/数字/连字符，字母或数字开头）"));
     }
 
     public override async Task<CliResult> InvokeAsync(CliInvocation inv, System.Threading.CancellationToken ct = default)
@@ -76,7 +76,7 @@ public sealed class McpTokenIssueCommand : McpTokenCommandBase
         var days = inv.Args.GetInt("days", 30);
         var (entry, secret, err) = McpTokenStore.Issue(name, days);
         if (entry == null)
-            return CliResult.Fail(400, CommandId, err ?? "签发失败");
+            return CliResult.Fail(CliCode.ExecutionFailed, CommandId, err ?? "签发失败");
         return CliResult.Ok(CommandId,
             $"令牌已签发：{entry.Name}（{entry.ExpiresAt ?? "永久"}）。原文仅此一次显示，请立即保存。",
             new { name = entry.Name, expires = entry.ExpiresAt ?? "(永久)", token = secret });
@@ -112,7 +112,7 @@ public sealed class McpTokenRevokeCommand : McpTokenCommandBase
         var name = inv.Args.GetString("name", "");
         var err = McpTokenStore.Revoke(name);
         return err != null
-            ? CliResult.Fail(400, CommandId, err)
+            ? CliResult.Fail(CliCode.ExecutionFailed, CommandId, err)
             : CliResult.Ok(CommandId, $"令牌已撤销：{name}（立即生效；该来源的后续请求将被拒并留痕）");
     }
 

@@ -23,7 +23,7 @@ public sealed class PluginCenterOpenCommand : CliCapabilityBase
         }
         catch (DispatcherUnavailableException ex)
         {
-            return CliResult.Fail(300, CommandId, ex.Message);
+            return CliResult.Fail(CliCode.TargetUnavailable, CommandId, ex.Message);
         }
     }
 }

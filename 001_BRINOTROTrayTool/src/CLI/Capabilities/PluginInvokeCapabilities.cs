@@ -38,7 +38,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             // Only a registry miss fails here; an entry without a behavior (Plugin null) is
             // returned and each command decides how to treat it.
             if (entry == null)
-                return (null, CliResult.Fail(103, CommandId,
+                return (null, CliResult.Fail(CliCode.InvalidParam, CommandId,
                     $"未找到插件：{id}（用 plugin.list 查看）"));
             return (entry, null);
         }
@@ -155,7 +155,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             if (fail != null) return Task.FromResult<CliResult?>(fail);
 
             if (entry!.Plugin == null)
-                return Task.FromResult<CliResult?>(CliResult.Fail(300, CommandId,
+                return Task.FromResult<CliResult?>(CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                     $"插件 {entry.Descriptor.Id} 不可控制（无行为实现 / 规划中 / 构建未启用：{entry.Status}）"));
 
             // Already active is reported as success during validation, so a repeated plugin.on is
@@ -171,7 +171,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             var (entry, fail) = Resolve(inv);
             if (fail != null) return fail;
             if (entry!.Plugin == null)
-                return CliResult.Fail(300, CommandId, "插件不可控制");
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, "插件不可控制");
 
             // 激活在 UI 线程（doc 04 §11.2）：激活可能启动窗口 / 定时器 / 语音引擎，必须显式调度
             try
@@ -183,12 +183,12 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             catch (DispatcherUnavailableException ex)
             {
                 // With no dispatcher the activation never started, so it fails with no undo entry.
-                return CliResult.Fail(300, CommandId, ex.Message);
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, ex.Message);
             }
 
             // 以插件原生状态验证结果（doc 04 §16）：不自造状态、不信日志
             if (entry.Status != PluginStatus.Active)
-                return CliResult.Fail(400, CommandId,
+                return CliResult.Fail(CliCode.ExecutionFailed, CommandId,
                     $"激活未成功（状态={entry.Status}{(entry.LastError != null ? "，" + entry.LastError : "")}）");
 
             // The undo command is the reverse operation keyed by plugin id, so undoing runs
@@ -218,7 +218,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             if (fail != null) return Task.FromResult<CliResult?>(fail);
 
             if (entry!.Plugin == null)
-                return Task.FromResult<CliResult?>(CliResult.Fail(300, CommandId,
+                return Task.FromResult<CliResult?>(CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                     "插件不可控制"));
 
             // 本来就没在运行 → 幂等成功（doc 05 §6.3 幂等性）
@@ -233,7 +233,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             var (entry, fail) = Resolve(inv);
             if (fail != null) return fail;
             if (entry!.Plugin == null)
-                return CliResult.Fail(300, CommandId, "插件不可控制");
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, "插件不可控制");
 
             // 真正的停用路径：DeactivateAsync 会释放窗口 / 定时器 / 后台资源并置 Status（doc 04 §11.5/§11.7）
             try
@@ -244,7 +244,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             }
             catch (DispatcherUnavailableException ex)
             {
-                return CliResult.Fail(300, CommandId, ex.Message);
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, ex.Message);
             }
 
             // Undo re-activates via plugin.on, which itself checks for Active, so a repeated undo
@@ -272,11 +272,11 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             var (entry, fail) = Resolve(inv);
             if (fail != null) return fail;
             if (entry!.Plugin == null)
-                return CliResult.Fail(300, CommandId, "插件不可控制");
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, "插件不可控制");
             // Opening a window requires an active plugin; the user is pointed to plugin.on rather
             // than having it activated implicitly.
             if (entry.Status != PluginStatus.Active)
-                return CliResult.Fail(300, CommandId,
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                     $"插件未激活（状态={entry.Status}），请先 plugin.on {entry.Descriptor.Id}");
 
             try
@@ -287,7 +287,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             }
             catch (DispatcherUnavailableException ex)
             {
-                return CliResult.Fail(300, CommandId, ex.Message);
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, ex.Message);
             }
             return CliResult.Ok(CommandId, "已打开 " + entry.Descriptor.DisplayName);
         }
@@ -310,12 +310,12 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             // The pattern test also rejects a null Plugin, so no separate behavior check is
             // needed.
             if (plugin is not IPluginConfigurable cfgHost)
-                return CliResult.Fail(300, CommandId,
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                     "插件 " + entry.Descriptor.Id + " 不支持配置窗口");
             // Configuration is refused only while Active and only when the plugin opts out;
             // inactive or errored plugins may always be configured.
             if (entry.Status == PluginStatus.Active && !cfgHost.CanConfigureWhileActive)
-                return CliResult.Fail(300, CommandId,
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                     "该插件在运行中不允许修改配置，请先 plugin.off");
 
             try
@@ -324,7 +324,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             }
             catch (DispatcherUnavailableException ex)
             {
-                return CliResult.Fail(300, CommandId, ex.Message);
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, ex.Message);
             }
             return CliResult.Ok(CommandId, "已打开 " + entry.Descriptor.DisplayName + " 配置窗口");
         }
@@ -360,7 +360,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             // Validation checks only the interface; whether the label exists and is enabled is
             // checked at execution time, on the UI thread.
             if (entry!.Plugin is not IPluginQuickActions)
-                return Task.FromResult<CliResult?>(CliResult.Fail(300, CommandId,
+                return Task.FromResult<CliResult?>(CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                     "插件 " + entry.Descriptor.Id + " 不提供快速操作"));
             return Task.FromResult<CliResult?>(null);
         }
@@ -370,7 +370,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             var (entry, fail) = Resolve(inv);
             if (fail != null) return fail;
             if (entry!.Plugin is not IPluginQuickActions host)
-                return CliResult.Fail(300, CommandId, "插件不提供快速操作");
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, "插件不提供快速操作");
 
             var label = inv.Args.GetString("action");
             try
@@ -388,11 +388,11 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
                         // Available labels are listed in the failure, e.g. "Resend | Clear", so
                         // the caller can retry without running plugin.info.
                         var avail = actions.Count > 0 ? string.Join(" | ", actions.Select(a => a.Label)) : "（无可用操作）";
-                        return CliResult.Fail(103, CommandId,
+                        return CliResult.Fail(CliCode.InvalidParam, CommandId,
                             "未找到操作「" + label + "」。可用：" + avail);
                     }
                     if (!act.GetIsEnabled())
-                        return CliResult.Fail(300, CommandId,
+                        return CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                             "操作「" + act.Label + "」当前不可用");
                     // Execute runs synchronously; any exception it throws is not caught here and
                     // propagates to the caller.
@@ -402,7 +402,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             }
             catch (DispatcherUnavailableException ex)
             {
-                return CliResult.Fail(300, CommandId, ex.Message);
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, ex.Message);
             }
         }
 

@@ -29,7 +29,7 @@ namespace BRINOTRO.TrayTool.CLI.Capabilities
             {
                 // The only handled failure is a missing dispatcher; this returns the common 300
                 // code with the exception message.
-                return CliResult.Fail(300, CommandId, ex.Message);
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, ex.Message);
             }
         }
     }

@@ -80,7 +80,7 @@ public sealed class TtnetScanCommand : TtnetCommandBase
     public override async Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
     {
         if (!IsReady)
-            return CliResult.Fail(300, CommandId, $"TTNet 未就绪（状态={TTNetFacade.Instance.Status}），请先启用联网");
+            return CliResult.Fail(CliCode.TargetUnavailable, CommandId, $"TTNet 未就绪（状态={TTNetFacade.Instance.Status}），请先启用联网");
         await TTNetFacade.Instance.TriggerDiscoveryScanAsync(ct);
         return CliResult.Ok(CommandId, "", null);
     }
@@ -103,10 +103,10 @@ public sealed class TtnetConnectCommand : TtnetCommandBase
     public override Task<CliResult> ValidateAsync(CliInvocation inv, CancellationToken ct = default)
     {
         if (!IsReady)
-            return Task.FromResult(CliResult.Fail(300, CommandId, $"TTNet 未就绪（状态={TTNetFacade.Instance.Status}），请先启用联网"));
+            return Task.FromResult(CliResult.Fail(CliCode.TargetUnavailable, CommandId, $"TTNet 未就绪（状态={TTNetFacade.Instance.Status}），请先启用联网"));
         var ip = inv.Args.GetString("ip");
         if (!IPAddress.TryParse(ip, out _))
-            return Task.FromResult(CliResult.Fail(103, CommandId, $"IP 格式非法：{ip}"));
+            return Task.FromResult(CliResult.Fail(CliCode.InvalidParam, CommandId, $"IP 格式非法：{ip}"));
         return Task.FromResult<CliResult>(null!);
     }
 
@@ -141,7 +141,7 @@ public sealed class TtnetDisconnectCommand : TtnetCommandBase
     public override async Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
     {
         if (!IsReady)
-            return CliResult.Fail(300, CommandId, $"TTNet 未就绪（状态={TTNetFacade.Instance.Status}）");
+            return CliResult.Fail(CliCode.TargetUnavailable, CommandId, $"TTNet 未就绪（状态={TTNetFacade.Instance.Status}）");
         var ttid = inv.Args.GetString("ttid");
         await TTNetFacade.Instance.DisconnectAsync(ttid);
         return CliResult.Ok(CommandId, "已断开 " + ttid);

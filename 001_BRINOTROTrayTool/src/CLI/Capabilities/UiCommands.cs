@@ -17,14 +17,14 @@ public abstract class IpcCommandBase : CliCapabilityBase
     public sealed override Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
     {
         if (!AppState.Instance.IpcConnected)
-            return Task.FromResult(CliResult.Fail(301, CommandId, "Unity 未连接（IPC 断开）"));
+            return Task.FromResult(CliResult.Fail(CliCode.NotConnected, CommandId, "Unity 未连接（IPC 断开）"));
         try
         {
             return Task.FromResult(BuildAndSend(inv));
         }
         catch (Exception ex)
         {
-            return Task.FromResult(CliResult.Fail(400, CommandId, ex.Message));
+            return Task.FromResult(CliResult.Fail(CliCode.ExecutionFailed, CommandId, ex.Message));
         }
     }
 
@@ -93,13 +93,13 @@ public sealed class UiSkinCommand : IpcCommandBase
     public override Task<CliResult> ValidateAsync(CliInvocation inv, CancellationToken ct = default)
     {
         var (_, err) = ResolveSkin(inv.Args.GetString("skin"));
-        return Task.FromResult(err is null ? null : CliResult.Fail(103, CommandId, err));
+        return Task.FromResult(err is null ? null : CliResult.Fail(CliCode.InvalidParam, CommandId, err));
     }
 
     protected override CliResult BuildAndSend(CliInvocation inv)
     {
         var (path, err) = ResolveSkin(inv.Args.GetString("skin"));
-        if (err is not null) return CliResult.Fail(103, CommandId, err);
+        if (err is not null) return CliResult.Fail(CliCode.InvalidParam, CommandId, err);
         IpcClient.Instance.Send("skin_change", new SkinChangePayload { Path = path! });
         return CliResult.Ok(CommandId, "皮肤已切换：" + path);
     }

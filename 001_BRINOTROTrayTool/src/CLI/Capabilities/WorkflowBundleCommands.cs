@@ -36,7 +36,7 @@ public sealed class WorkflowExportCommand : WorkflowCommandBase
         var id = inv.Args.GetString("workflowId", "");
         var def = WorkflowStore.Instance.Find(id);
         return Task.FromResult<CliResult?>(def == null
-            ? CliResult.Fail(103, CommandId, "未找到工作流定义：" + id + "（用 workflow.list 查看可用流程）")
+            ? CliResult.Fail(CliCode.InvalidParam, CommandId, "未找到工作流定义：" + id + "（用 workflow.list 查看可用流程）")
             : null);
     }
 
@@ -73,7 +73,7 @@ public sealed class WorkflowExportCommand : WorkflowCommandBase
         {
             // Any read, pack or write exception becomes code 300 instead of escaping to the CLI
             // host.
-            return Task.FromResult(CliResult.Fail(300, CommandId,
+            return Task.FromResult(CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                 "导出失败：" + ex.Message + "（检查输出路径与磁盘权限）"));
         }
     }
@@ -132,7 +132,7 @@ public sealed class WorkflowImportCommand : WorkflowCommandBase
         var file = inv.Args.GetString("file", "");
         return Task.FromResult<CliResult?>(File.Exists(file)
             ? null
-            : CliResult.Fail(103, CommandId, "流程包文件不存在：" + file));
+            : CliResult.Fail(CliCode.InvalidParam, CommandId, "流程包文件不存在：" + file));
     }
 
     public override async Task<CliResult> InvokeAsync(CliInvocation inv, CancellationToken ct = default)
@@ -141,7 +141,7 @@ public sealed class WorkflowImportCommand : WorkflowCommandBase
         try { json = File.ReadAllText(inv.Args.GetString("file", "")); }
         catch (Exception ex)
         {
-            return CliResult.Fail(300, CommandId, "读取流程包失败：" + ex.Message);
+            return CliResult.Fail(CliCode.TargetUnavailable, CommandId, "读取流程包失败：" + ex.Message);
         }
 
         // Save is on and high-risk steps count as confirmed up front, so the import-stage
@@ -156,7 +156,7 @@ public sealed class WorkflowImportCommand : WorkflowCommandBase
         try { json = File.ReadAllText(inv.Args.GetString("file", "")); }
         catch (Exception ex)
         {
-            return CliResult.Fail(300, CommandId, "读取流程包失败：" + ex.Message);
+            return CliResult.Fail(CliCode.TargetUnavailable, CommandId, "读取流程包失败：" + ex.Message);
         }
 
         // With save off and every confirmation refused, the dry run can only report the plan; a
@@ -175,7 +175,7 @@ public sealed class WorkflowImportCommand : WorkflowCommandBase
         {
             // A refused confirmation maps to 202 so callers can tell it apart from a malformed or
             // invalid package, which maps to 103.
-            var detail = o.ConfirmRejected ? 202 : 103;
+            var detail = o.ConfirmRejected ? CliCode.ConfirmRejected : CliCode.InvalidParam;
             // The risk report, when present, is appended so the user sees which steps caused the
             // failure.
             return CliResult.Fail(detail, commandId, o.Error + (o.Report == null ? string.Empty

@@ -93,7 +93,7 @@ public sealed class WtTriggerCommand : CliCapabilityBase
     {
         var text = inv.Args.GetString("text", "");
         return Task.FromResult<CliResult?>(string.IsNullOrWhiteSpace(text)
-            ? CliResult.Fail(103, CommandId, "指令文本为空")
+            ? CliResult.Fail(CliCode.InvalidParam, CommandId, "指令文本为空")
             : null);
     }
 
@@ -102,7 +102,7 @@ public sealed class WtTriggerCommand : CliCapabilityBase
         // Checked before anything is sent, so a disconnected pipe fails with 301 and no message id
         // is consumed.
         if (!AppState.Instance.IpcConnected)
-            return Task.FromResult(CliResult.Fail(301, CommandId, "Unity 未连接（IPC 断开），无法投递指令"));
+            return Task.FromResult(CliResult.Fail(CliCode.NotConnected, CommandId, "Unity 未连接（IPC 断开），无法投递指令"));
 
         var text = inv.Args.GetString("text", "").Trim();
         // "wt-cli-" is 7 characters plus a 32-hex GUID, so keeping 16 leaves the prefix and the
@@ -158,7 +158,7 @@ public sealed class WtExecCommand : CliCapabilityBase
     {
         var text = inv.Args.GetString("text", "");
         return Task.FromResult<CliResult?>(string.IsNullOrWhiteSpace(text)
-            ? CliResult.Fail(103, CommandId, "指令文本为空")
+            ? CliResult.Fail(CliCode.InvalidParam, CommandId, "指令文本为空")
             : null);
     }
 
@@ -168,7 +168,7 @@ public sealed class WtExecCommand : CliCapabilityBase
         var outcome = await WtCliBridge.Instance.RouteAndExecuteAsync(
             text, inv.Source, inv.AssumeYes, inv.DryRun, ct);
         if (outcome.Kind == WtRouteKind.NoMatch)
-            return CliResult.Fail(300, CommandId, $"未匹配到命令/模板：\"{text}\"（可改用 wt.trigger 转角色对话/Agent）");
+            return CliResult.Fail(CliCode.TargetUnavailable, CommandId, $"未匹配到命令/模板：\"{text}\"（可改用 wt.trigger 转角色对话/Agent）");
         var r = outcome.Result;
         // The routed command's result is copied field by field but relabelled with wt.exec, and
         // the message is prefixed with the match method and resolved command, e.g.

@@ -199,7 +199,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
             // Looked up again at execution time because the command can be unregistered between
             // parsing and execution; a missing id yields a 101 failure instead of an exception.
             if (!_commands.TryGetValue(inv.CommandId.ToLowerInvariant(), out var cap))
-                return CliResult.Fail(101, inv.CommandId, "命令在解析后已不可用（可能正在重载）");
+                return CliResult.Fail(CliCode.UnknownCommand, inv.CommandId, "命令在解析后已不可用（可能正在重载）");
 
             // 灯带事件（深度守卫只点亮真正入口，内部嵌套调用
             // 复用 ExecuteInvocationAsync 但不得点亮；AsyncLocal 天然隔离并发路由）
@@ -270,7 +270,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
                     }
                     catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested && !ct.IsCancellationRequested)
                     {
-                        result = CliResult.Fail(408, inv.CommandId, $"命令超时（>{inv.TimeoutMs}ms）");
+                        result = CliResult.Fail(CliCode.Timeout, inv.CommandId, $"命令超时（>{inv.TimeoutMs}ms）");
                     }
                 }
                 else
@@ -292,7 +292,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
             catch (Exception ex)
             {
                 Logger.Warning($"{Tag} 命令执行异常 {inv.CommandId}：{ex.Message}", "ExecuteInvocationAsync");
-                var failed = CliResult.Fail(500, inv.CommandId, "内部异常：" + ex.Message);
+                var failed = CliResult.Fail(CliCode.InternalError, inv.CommandId, "内部异常：" + ex.Message);
                 _audit.LogResult(inv, failed);
                 if (emit) _lights.OnCompleted(inv.Source, wtLed, false);
                 return failed;

@@ -42,13 +42,13 @@ namespace BRINOTRO.TrayTool.CLI.Core
             Func<IReadOnlyList<string>, (string commandId, int consumed, IReadOnlyList<ParamSpec> specs)?> resolveCommandId)
         {
             if (string.IsNullOrWhiteSpace(rawInput))
-                return ParseOutcome.Fail(CliResult.Fail(100, "(empty)", "空命令"));
+                return ParseOutcome.Fail(CliResult.Fail(CliCode.SyntaxError, "(empty)", "空命令"));
 
             // Input with only a pair of quotes still gives one empty token, so this check matters
             // only for inputs the tokenizer turns into nothing.
             var tokens = Tokenize(rawInput);
             if (tokens.Count == 0)
-                return ParseOutcome.Fail(CliResult.Fail(100, "(empty)", "空命令"));
+                return ParseOutcome.Fail(CliResult.Fail(CliCode.SyntaxError, "(empty)", "空命令"));
 
             // ── 1. 特殊控制 token（Shell 层，不下发引擎）────────────────────
             bool dryRun = false, json = false, yes = false, quiet = false;
@@ -78,9 +78,9 @@ namespace BRINOTRO.TrayTool.CLI.Core
                         continue;
                     case "--timeout":
                         if (i + 1 >= tokens.Count)
-                            return ParseOutcome.Fail(CliResult.Fail(100, "(timeout)", "--timeout 需要一个整数毫秒值"));
+                            return ParseOutcome.Fail(CliResult.Fail(CliCode.SyntaxError, "(timeout)", "--timeout 需要一个整数毫秒值"));
                         if (!int.TryParse(tokens[i + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var tmv))
-                            return ParseOutcome.Fail(CliResult.Fail(100, "(timeout)", $"--timeout 值非法（需整数毫秒）：{tokens[i + 1]}"));
+                            return ParseOutcome.Fail(CliResult.Fail(CliCode.SyntaxError, "(timeout)", $"--timeout 值非法（需整数毫秒）：{tokens[i + 1]}"));
                         // For example, "--timeout 900000" becomes 600000 and "--timeout -5"
                         // becomes 0.
                         timeoutMs = Math.Clamp(tmv, 0, 600000);
@@ -94,12 +94,12 @@ namespace BRINOTRO.TrayTool.CLI.Core
 
             // Fails when the line holds only control flags such as "--json -y".
             if (stripped.Count == 0)
-                return ParseOutcome.Fail(CliResult.Fail(100, "(empty)", "缺少命令名"));
+                return ParseOutcome.Fail(CliResult.Fail(CliCode.SyntaxError, "(empty)", "缺少命令名"));
 
             // ── 2. 命令名解析（最长前缀匹配）─────────────────────────────────
             var resolved = resolveCommandId(stripped);
             if (resolved is null)
-                return ParseOutcome.Fail(CliResult.Fail(101, stripped[0], $"未知命令：{stripped[0]}（输入 help 查看可用命令）"));
+                return ParseOutcome.Fail(CliResult.Fail(CliCode.UnknownCommand, stripped[0], $"未知命令：{stripped[0]}（输入 help 查看可用命令）"));
 
             var (commandId, consumed, specs) = resolved.Value;
             // Tokens taken by the command name are dropped; the rest are arguments.
@@ -157,7 +157,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
 
                 if (raw is null)
                 {
-                    if (spec.Required) return ParseOutcome.Fail(CliResult.Fail(102, commandId, $"缺少必填参数：" + (spec.Positional ? $"<{spec.Name}>" : $"--{spec.Name}")));
+                    if (spec.Required) return ParseOutcome.Fail(CliResult.Fail(CliCode.MissingParam, commandId, $"缺少必填参数：" + (spec.Positional ? $"<{spec.Name}>" : $"--{spec.Name}")));
                     // A missing optional argument with no default is left out of args entirely
                     // rather than stored as null.
                     if (spec.Default is not null) args[spec.Name] = spec.Default;
@@ -165,7 +165,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
                 }
 
                 var (converted, error) = Convert(spec, raw);
-                if (error is not null) return ParseOutcome.Fail(CliResult.Fail(103, commandId, error));
+                if (error is not null) return ParseOutcome.Fail(CliResult.Fail(CliCode.InvalidParam, commandId, error));
                 args[spec.Name] = converted;
             }
 
@@ -177,12 +177,12 @@ namespace BRINOTRO.TrayTool.CLI.Core
                 // Positional spec names are not in this set, so "--name" for a positional spec is
                 // rejected as unknown.
                 if (!namedSpecNames.Contains(k))
-                    return ParseOutcome.Fail(CliResult.Fail(103, commandId, $"未知参数：--{k}（输入 help {GroupOf(commandId)} 查看支持的参数）"));
+                    return ParseOutcome.Fail(CliResult.Fail(CliCode.InvalidParam, commandId, $"未知参数：--{k}（输入 help {GroupOf(commandId)} 查看支持的参数）"));
             }
             // 位置参数过多：消费完后 positional 仍有剩余 → 报错。
             if (positional.Count > posSpecs.Count)
             {
-                return ParseOutcome.Fail(CliResult.Fail(103, commandId,
+                return ParseOutcome.Fail(CliResult.Fail(CliCode.InvalidParam, commandId,
                     $"位置参数过多：期望 {posSpecs.Count} 个，实际 {positional.Count} 个"));
             }
 
@@ -219,7 +219,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
             int timeoutMs = 0)
         {
             if (string.IsNullOrWhiteSpace(commandId))
-                return ParseOutcome.Fail(CliResult.Fail(100, "(empty)", "空命令"));
+                return ParseOutcome.Fail(CliResult.Fail(CliCode.SyntaxError, "(empty)", "空命令"));
 
             // The structured entry accepts every spec name, positional ones included, as a named
             // key.
@@ -229,7 +229,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
                 foreach (var key in args.Keys)
                 {
                     if (!knownParamNames.Contains(key))
-                        return ParseOutcome.Fail(CliResult.Fail(103, commandId, $"未知参数：--{key}（输入 help {GroupOf(commandId)} 查看支持的参数）"));
+                        return ParseOutcome.Fail(CliResult.Fail(CliCode.InvalidParam, commandId, $"未知参数：--{key}（输入 help {GroupOf(commandId)} 查看支持的参数）"));
                 }
             }
 
@@ -250,13 +250,13 @@ namespace BRINOTRO.TrayTool.CLI.Core
 
                 if (raw is null)
                 {
-                    if (spec.Required) return ParseOutcome.Fail(CliResult.Fail(102, commandId, $"缺少必填参数：--{spec.Name}"));
+                    if (spec.Required) return ParseOutcome.Fail(CliResult.Fail(CliCode.MissingParam, commandId, $"缺少必填参数：--{spec.Name}"));
                     if (spec.Default is not null) resolved[spec.Name] = spec.Default;
                     continue;
                 }
 
                 var (converted, error) = Convert(spec, raw);
-                if (error is not null) return ParseOutcome.Fail(CliResult.Fail(103, commandId, error));
+                if (error is not null) return ParseOutcome.Fail(CliResult.Fail(CliCode.InvalidParam, commandId, error));
                 resolved[spec.Name] = converted;
             }
 
