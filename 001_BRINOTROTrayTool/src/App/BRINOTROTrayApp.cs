@@ -1966,7 +1966,6 @@ public sealed partial class BRINOTROTrayApp : Application
             Logger.Info("[App] 所有资源已释放");
 
             // 22. 根据宿主模式决定是否退出进程
-            var app = this;
             // Solo mode is true only when CubitBar reported it from HandleHostShutdownAsync
             // without throwing. In that case Shutdown is never called here, so the process keeps
             // running after every service above has been released. With ShutdownMode set to
@@ -1983,7 +1982,7 @@ public sealed partial class BRINOTROTrayApp : Application
                 // The cleanup runs on a thread-pool thread, so Shutdown has to be marshalled back
                 // to the UI dispatcher. Application.Shutdown must run on the thread that owns the
                 // Application.
-                await app.Dispatcher.InvokeAsync(() => app.Shutdown(0));
+                await Dispatcher.InvokeAsync(() => Shutdown(0));
             }
         });
     }

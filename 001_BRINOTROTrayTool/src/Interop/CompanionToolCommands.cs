@@ -99,9 +99,8 @@ public sealed class CompanionRunCommand : CliCapabilityBase
         var spec = CompanionRunner.Get(id);
         if (spec is null)
         {
-            int code = CliCode.TargetUnavailable; // 设备/对象级错误
             return Task.FromResult<CliResult?>(
-                Err(code, $"友伴未登记：{id}（可用：{string.Join(", ", CompanionRunner.List().Select(s => s.Id))}）"));
+                Err(CliCode.TargetUnavailable, $"友伴未登记：{id}（可用：{string.Join(", ", CompanionRunner.List().Select(s => s.Id))}）"));
         }
         // Subcommands match case-insensitively, so "Run" passes a whitelist that contains "run".
         if (!spec.AllowedSubcommands.Contains(sub, StringComparer.OrdinalIgnoreCase))
