@@ -304,9 +304,7 @@ namespace BRINOTRO.TrayTool.IPC
             var payload = msg.GetData<TtInputActivePayload>();
             if (payload == null) return;
 
-            // Round-trips the tag through int; the tag passed is unchanged.
-            int lvl = (int)TTNetTag.IpcBridge;
-            TTNetLogger.Debug((TTNetTag)lvl,
+            TTNetLogger.Debug(TTNetTag.IpcBridge,
                 $"← tt.input_active type={payload.InputType} " +
                 $"pos=({payload.NormX:F3},{payload.NormY:F3}) " +
                 $"active={payload.Active} event={payload.EventName ?? "—"}");
