@@ -13,20 +13,20 @@ using BRINOTRO.TrayTool.Voice.Tts;
 namespace BRINOTRO.TrayTool.App
 {
     /// <summary>
-    /// DM-V2-030（Release Gate R2/R5，G-07）：高危 CLI 操作的交互确认提供方 —— Agent弹窗确认（Gate-3）。
+    /// 高危 CLI 操作的交互确认提供方 —— Agent弹窗确认（Gate-3）。
     ///
     /// 通道（均不裸执行）：
     /// <list type="number">
     ///   <item>通道1·工具栏弹窗（主交互通道，Unity 在线）：经 IPC 下行 <c>agent_confirm_required</c>，
     ///         等待 Unity Editor 的确认/拒绝回应；同时联动 TTS 1 句。</item>
     ///   <item>（通道2·托盘 Toast：与确认无交互关系，**不**弹；中危快速通道仅静默放行，不弹）。</item>
-    ///   <item>通道3·Unity 离线降级保守拒绝 + 托盘 Toast 提示（DM-V2-022 边界矩阵）。</item>
+    ///   <item>通道3·Unity 离线降级保守拒绝 + 托盘 Toast 提示（边界矩阵）。</item>
     /// </list>
     ///
     /// 规范：
     /// <list type="bullet">
     ///   <item>Mid  风险：仅当 AssumeYes 且请求源受信才静默放行；否则与高危一样走确认。</item>
-    ///   <item>High 风险：走确认通道；TTS 播报 1 句（R3）。</item>
+    ///   <item>High 风险：走确认通道；TTS 播报 1 句。</item>
     /// </list>
     /// 遵循 "永不 throw" —— 故障一律按保守拒绝处理。
     /// </summary>
@@ -79,7 +79,7 @@ namespace BRINOTRO.TrayTool.App
 
         /// <summary>
         /// 通道1·Agent弹窗（Unity 在线，主链路）：下行 agent_confirm_required 携带 confirmId，
-        /// 等待该 confirmId 的确认结果（DM-V2-030）。
+        /// 等待该 confirmId 的确认结果。
         /// </summary>
         private async Task<bool> ConfirmViaAgentHilAsync(string commandId, string summary, CancellationToken ct)
         {
@@ -96,7 +96,7 @@ namespace BRINOTRO.TrayTool.App
                 riskLevel: RiskLevel.Red,
                 timeoutSeconds: _timeoutSec);
 
-            // 联动 TTS 1 句（R3）—— 与弹窗并行，不阻塞确认通道
+            // 联动 TTS 1 句 —— 与弹窗并行，不阻塞确认通道
             SpeakAsync("高危操作待确认，请在确认提示中批准或取消。");
 
             bool confirmed = await BRINOTROBridge.Instance
@@ -109,7 +109,7 @@ namespace BRINOTRO.TrayTool.App
             return confirmed;
         }
 
-        /// <summary>通道3·Unity 离线降级（R2）：保守拒绝 + 托盘 Toast 提示 TT精灵（issue 07）。</summary>
+        /// <summary>通道3·Unity 离线降级：保守拒绝 + 托盘 Toast 提示 TT精灵。</summary>
         private bool RejectOffline(string commandId, string summary)
         {
             Logger.Info(
@@ -130,13 +130,13 @@ namespace BRINOTRO.TrayTool.App
             return false;
         }
 
-        /// <summary>DM-V2-022 边界矩阵：Unity 在线 → HiL；离线 → 保守拒绝 + Toast 提示。</summary>
+        /// <summary>边界矩阵：Unity 在线 → HiL；离线 → 保守拒绝 + Toast 提示。</summary>
         private bool IsUnityOnline()
             => _unityOnlineOverride?.Invoke()
                ?? IpcClient.Instance.State == IpcConnectionState.Connected;
 
         /// <summary>
-        /// 联动 TTS 播报 1 句（R3）。
+        /// 联动 TTS 播报 1 句。
         /// 火焚忘（fire-and-forget）：10s 超时，失败仅记录日志。
         /// </summary>
         private void SpeakAsync(string text)

@@ -1,4 +1,4 @@
-// ConfigurationManager.cs — P0 配置读写寄宿
+// ConfigurationManager.cs — 配置读写寄宿
 
 using System;
 using System.Collections.Generic;
@@ -20,7 +20,7 @@ using BRINOTRO.TrayTool.Connectors.Airi;
 namespace BRINOTRO.TrayTool.Config;
 
 /// <summary>
-/// 配置管理器（C05 P0）
+/// 配置管理器
 /// 单例模式，负责 config.json 的加载、保存、迁移与校验
 /// </summary>
 public sealed class ConfigurationManager
@@ -535,7 +535,7 @@ public sealed class ConfigurationManager
             migrated = true;
         }
 
-        // ─────── v2.9 迁移：引入 OcInstances 列表（S04 多 OC 实例管理） ───────
+        // ─────── v2.9 迁移：引入 OcInstances 列表（多 OC 实例管理） ───────
         // 缺失时初始化为空列表。
         if (string.Compare(cfg.Version, "2.9", StringComparison.Ordinal) < 0)
         {
@@ -555,7 +555,7 @@ public sealed class ConfigurationManager
             Logger.Info("[Config] 迁移 v3.0：引入 LFV 本机备用验证配置节（默认 Enabled=true）");
         }
 
-        // ─────── v3.1 迁移：远程 OC 连接扩展字段初始化（Stage 07） ───────
+        // ─────── v3.1 迁移：远程 OC 连接扩展字段初始化 ───────
         // ConnectTimeoutSec 为 0 的实例修正为 15。
         if (string.Compare(cfg.Version, "3.1", StringComparison.Ordinal) < 0)
         {

@@ -220,7 +220,7 @@ public static class ChinaApiPresets
         };
     }
 
-    /// <summary>V2.1.8f.2 - 获全部 10 个国产 LLM API 模板的快捷工厂方法（空 Key，玩家自填）。</summary>
+    /// <summary>获全部 10 个国产 LLM API 模板的快捷工厂方法（空 Key，玩家自填）。</summary>
     public static IReadOnlyList<CustomSlotConfig> AllTemplates()
     {
         // Every template is built with an empty key, so all ten come back disabled with empty
@@ -241,7 +241,7 @@ public static class ChinaApiPresets
         };
     }
 
-    /// <summary>V2.1.8f.2 - Slot ID → 中文显示名映射。</summary>
+    /// <summary>Slot ID → 中文显示名映射。</summary>
     public static readonly IReadOnlyDictionary<string, string> DisplayNames =
         new Dictionary<string, string>
         {
@@ -258,7 +258,7 @@ public static class ChinaApiPresets
         };
 
     /// <summary>
-    /// V2.1.8d.2.2.6.4 - Slot ID → 厂商控制台 / API key 文档 URL + 品牌色 单一真源。
+    /// Slot ID → 厂商控制台 / API key 文档 URL + 品牌色 单一真源。
     /// 玩家开箱即用："获取 Key"按钮跳厂商控制台注册，无需自己查链接。
     /// </summary>
     public static readonly IReadOnlyDictionary<string, ApiProviderMeta> Meta =
@@ -308,7 +308,7 @@ public static class ChinaApiPresets
         };
 }
 
-// V2.1.8d.2.2.6.4 - provider 元数据：Slot ID、短名、控制台 / 文档 URL、品牌色、描述。
+// provider 元数据：Slot ID、短名、控制台 / 文档 URL、品牌色、描述。
 // 玩家开箱即用：单一"获取 Key"按钮跳厂商控制台，无需自己查文档。
 public sealed record ApiProviderMeta(
     string SlotId,

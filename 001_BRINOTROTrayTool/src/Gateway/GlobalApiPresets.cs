@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace BRINOTRO.TrayTool.Gateway;
 
 /// <summary>
-/// V2.1.5e A2 - 国际主流 LLM API 厂商预设（10 个）。
+/// V2.1.5e - 国际主流 LLM API 厂商预设（10 个）。
 /// 跟 ChinaApiPresets 10 个国内 API（DeepSeek/Qwen/GLM/百度/Kimi/豆包/MiniMax/商汤/百川/零一）
 /// 互补，玩家开箱即用接入全球主流 LLM。
 /// </summary>
@@ -253,7 +253,7 @@ public static class GlobalApiPresets
         };
     }
 
-    /// <summary>V2.1.8f.2 - 获全部 10 个国际主流 LLM API 模板的快捷工厂方法（空 Key，玩家自填）。</summary>
+    /// <summary>获全部 10 个国际主流 LLM API 模板的快捷工厂方法（空 Key，玩家自填）。</summary>
     public static IReadOnlyList<CustomSlotConfig> AllTemplates()
     {
         // Every template is built with an empty key, so every entry comes back with Enabled false
@@ -274,7 +274,7 @@ public static class GlobalApiPresets
         };
     }
 
-    /// <summary>V2.1.8f.2 - 全球厂商 Slot ID → 中文显示名映射（对齐 ChinaApiPresets.DisplayNames 模式）。</summary>
+    /// <summary>全球厂商 Slot ID → 中文显示名映射（对齐 ChinaApiPresets.DisplayNames 模式）。</summary>
     public static readonly IReadOnlyDictionary<string, string> DisplayNames = new Dictionary<string, string>
     {
         ["openai-gpt4o"] = "OpenAI GPT-4o",
@@ -289,7 +289,7 @@ public static class GlobalApiPresets
         ["fireworks-deepseek"] = "Fireworks AI（DeepSeek V3）",
     };
 
-    /// <summary>V2.1.8d.2.2.6.4 - 国际源 Slot ID → 厂商控制台 / API key 文档 URL + 品牌色 单一真源。</summary>
+    /// <summary>国际源 Slot ID → 厂商控制台 / API key 文档 URL + 品牌色 单一真源。</summary>
     public static readonly IReadOnlyDictionary<string, ApiProviderMeta> Meta = new Dictionary<string, ApiProviderMeta>
     {
         ["openai-gpt4o"] = new("openai-gpt4o", "OpenAI",

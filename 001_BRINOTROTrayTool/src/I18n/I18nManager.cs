@@ -268,7 +268,7 @@ public sealed class LocalizationManager
         {
             "zh-CN" or "zh" => "zh-CN",
             "en-US" or "en" => "en-US",
-            "ja-JP" or "ja" => "ja-JP",  // AC9：日本語言包
+            "ja-JP" or "ja" => "ja-JP",  // 日本語言包
             _ => "en-US"
         };
     }
@@ -301,11 +301,11 @@ public sealed class LocalizationManager
             ["status.recovering"]                 = "Recovering",
             ["status.error"]                      = "Error",
             ["status.shuttingdown"]               = "Exiting",
-            // AC8：Guardian 崩溃自动恢复气泡
+            // Guardian 崩溃自动恢复气泡
             ["toast.guardian.crash"]              = "BRINOTRO exited unexpectedly. Auto-recovering...",
             ["toast.guardian.give_up"]            = "BRINOTRO could not recover. Please restart manually.",
             ["toast.guardian.ok"]                 = "BRINOTRO is running again.",
-            // AC12：设置窗口
+            // 设置窗口
             ["settings.title"]                    = "BRINOTRO Settings",
             ["settings.tab.general"]              = "General",
             ["settings.tab.character"]            = "Character",
@@ -314,11 +314,11 @@ public sealed class LocalizationManager
             ["settings.tab.advanced"]             = "Advanced",
             ["settings.tab.license"]              = "License",
 
-            // AC17：语言设置
+            // 语言设置
             ["settings.language"]                 = "Interface Language",
             ["settings.language.auto"]            = "Auto (Follow System)",
 
-            // AC19：通用术语
+            // 通用术语
             ["settings.section.basic"]            = "Basic",
             ["settings.save"]                     = "Save",
             ["settings.cancel"]                   = "Cancel",

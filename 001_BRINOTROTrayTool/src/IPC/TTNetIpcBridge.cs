@@ -65,7 +65,7 @@ namespace BRINOTRO.TrayTool.IPC
             // [Hub v2] 将 Provider 委托注入 TTNetFacade
             facade.PeerPositionProvider = (peerTtid) => null;
 
-            // [Step 4] 订阅本地权威事件，发送给 Unity
+            // 订阅本地权威事件，发送给 Unity
             _authoritySub = TTNetEventBus.Instance.Subscribe<AuthorityClaimedEvent>(evt =>
             {
                 // Fire-and-forget; SendToUnityAsync catches send errors itself and completes
@@ -101,7 +101,7 @@ namespace BRINOTRO.TrayTool.IPC
                 catch { /* TTAuthorityManager may not be initialized during early startup */ }
             }, state: null, dueTime: 5000, period: 5000);
 
-            // [v2.1.5c-hotfix] Session-7: subscribe AppState.IpcConnected so Unity 趋势/角色/窗口
+            // [v2.1.5c-hotfix] subscribe AppState.IpcConnected so Unity 趋势/角色/窗口
             // 等本地缓存状态在掉线或重连时同速清空.
             AppState.Instance.PropertyChanged += OnAppStatePropertyChanged;
             // Seeds both flags from the current state so a link that is already up at Initialize
@@ -297,7 +297,7 @@ namespace BRINOTRO.TrayTool.IPC
             await Task.CompletedTask.ConfigureAwait(false);
         }
 
-        // ── [TT2 W-3.3] tt.input_active ───────────────────────────────────────
+        // ── tt.input_active ───────────────────────────────────────
 
         private void HandleInputActive(IpcMessage msg)
         {
@@ -326,7 +326,7 @@ namespace BRINOTRO.TrayTool.IPC
 
         // ── 发送接口 ──────────────────────────────────────────────────────────
 
-        /// <summary>[Hub v2 Step 4] 向 Unity 推送权威状态快照（角色通知层）。</summary>
+        /// <summary>[Hub v2] 向 Unity 推送权威状态快照（角色通知层）。</summary>
         public Task SendAuthorityStateAsync(string authorityTtid, long epoch, int reason, bool isLocal)
         {
             return SendToUnityAsync("tt.authority_state", new
@@ -426,7 +426,7 @@ namespace BRINOTRO.TrayTool.IPC
         public string? Reason { get; set; }
     }
 
-    // [TT2 W-3.3] Unity 侧输入事件 payload（Unity TTInputSource / TTInputCoordinator 推送）
+    // Unity 侧输入事件 payload（Unity TTInputSource / TTInputCoordinator 推送）
     internal sealed class TtInputActivePayload
     {
         [System.Text.Json.Serialization.JsonPropertyName("inputType")]

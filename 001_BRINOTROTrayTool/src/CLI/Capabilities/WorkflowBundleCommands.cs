@@ -10,7 +10,7 @@ using BRINOTRO.TrayTool.CLI.Core;
 
 namespace BRINOTRO.TrayTool.CLI.Capabilities;
 
-/// <summary>D.20 — 把一个工作流定义打包成 <c>.t8flow</c> 分享文件（含参数预设与友伴引用）。</summary>
+/// <summary>把一个工作流定义打包成 <c>.t8flow</c> 分享文件（含参数预设与友伴引用）。</summary>
 public sealed class WorkflowExportCommand : WorkflowCommandBase
 {
     public override string CommandId { get { return "workflow.export"; } }
@@ -96,7 +96,7 @@ public sealed class WorkflowExportCommand : WorkflowCommandBase
     }
 }
 
-/// <summary>D.20 — 导入 <c>.t8flow</c> 流程包：逐步骤风险重估；高危步骤在导入阶段强制确认。</summary>
+/// <summary>导入 <c>.t8flow</c> 流程包：逐步骤风险重估；高危步骤在导入阶段强制确认。</summary>
 public sealed class WorkflowImportCommand : WorkflowCommandBase
 {
     /// <summary>导入计划干跑时永不确认（只走预检）。</summary>

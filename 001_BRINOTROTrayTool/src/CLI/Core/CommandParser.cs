@@ -287,7 +287,7 @@ namespace BRINOTRO.TrayTool.CLI.Core
             return ParseOutcome.Ok(inv);
         }
 
-        // ── 类型转换（FR-68 CliParamType）───────────────────────────────────
+        // ── 类型转换（CliParamType）───────────────────────────────────
         private static (object? converted, string? error) Convert(ParamSpec spec, string raw)
         {
             switch (spec.Type)
