@@ -38,7 +38,7 @@ public interface IPluginDescriptor
 }
 
 /// <summary>
-/// 插件本次运行的绑定结果（SC-12）。
+/// 插件本次运行的绑定结果。
 /// </summary>
 public sealed class PluginCapabilityBindResult
 {

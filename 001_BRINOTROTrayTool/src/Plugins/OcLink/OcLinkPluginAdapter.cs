@@ -11,7 +11,7 @@ using BRINOTRO.TrayTool.Utils;
 namespace BRINOTRO.TrayTool.Plugins.OcLink
 {
     /// <summary>
-    /// ocLink / WpfSpryClaw 插件适配器（P16-06 / SPEC-108 MVP-108A）：
+    /// ocLink / WpfSpryClaw 插件适配器：
     ///   · 把 OpenClaw 中枢（OcHubWindow）+ SpryClawX 桥接状态接进插件管理
     ///   · 单一数据源 = AppState.Instance.SpryClawXStatus，避免插件自算一套状态机
     ///   · 不接管 SpryClawXHost 启停；只暴露「打开中枢」「对话」入口

@@ -10,7 +10,7 @@ using Microsoft.Web.WebView2.Core;
 namespace BRINOTRO.TrayTool.Plugins.Zallador.Bridge;
 
 /// <summary>
-/// 落地桥：把会话内容“截入本地库”的三条路之一（登记:阶段2 §六）。
+/// 落地桥：把会话内容“截入本地库”的三条路之一。
 ///
 ///   C1（首选）下载截获 —— 挂 CoreWebView2.DownloadStarting，把页面原生导出钮的产物
 ///       （含 MP3、ZIP）改落到故事目录。按 DownloadOperation 关联，
@@ -60,7 +60,7 @@ internal sealed class ZalladorHarvestBridge
     #region C1 下载截获
 
     /// <summary>
-    /// DownloadStarting 是 WebView2 的公开挂点（登记:§5.5.2：浏览器下载可控便利功能，
+    /// DownloadStarting 是 WebView2 的公开挂点（浏览器下载可控便利功能，
     /// 非逃逸，风险低）。设置落点并 Handled 后该下载不弹“另存为”窗口、不显示下载界面。
     /// </summary>
     private void OnDownloadStarting(object? sender, CoreWebView2DownloadStartingEventArgs e)
@@ -69,7 +69,7 @@ internal sealed class ZalladorHarvestBridge
         var op = e.DownloadOperation;
         try
         {
-            // 发起页 Origin 校验 —— 任何网页不可静默往本机落地（登记:§8.2）。
+            // 发起页 Origin 校验 —— 任何网页不可静默往本机落地。
             var initiator = _core.Source;
             if (Uri.TryCreate(initiator, UriKind.Absolute, out var initUri) &&
                 !ZalladorEndpointRegistry.Instance.Decide(initUri).IsAllowed)
@@ -223,14 +223,13 @@ internal sealed class ZalladorHarvestBridge
     #region C2 会话内 API
 
     /// <summary>
-    /// 经用户当前会话拉取同源 API（登记:补充设计 §4.3 ① 与 §8.1：fetch 体内置 cookie 自动随带、
-    /// 不改任何 header，避免破坏站点认证/CSRF；不加载 _next/bundle、不改防护，登记:§5.5.2 / 阶段1 §4.14.1）。
+    /// 经用户当前会话拉取同源 API（fetch 体内置 cookie 自动随带、
+    /// 不改任何 header，避免破坏站点认证/CSRF；不加载 _next/bundle、不改防护）。
     ///
     /// 【重要：必须双重 JSON 转义。】
     /// 响应体里嵌着 JSON 文本（\" 转义）。而 ExecuteScriptAsync 的返回值要再被 WebView2 编码一遍
     /// （\" → \\\"），把它当 JSON 文本再 parse 就会把那些嵌入转义吃掉 —— 解析出的字段体是半成品。
     /// 修正：只返回一个整体 JSON 字符串（双重编码），C# 再 JsonSerializer 反序列化一层完整还原。
-    /// 登记:阶段2 §2.4.3/§2.4.4。
     /// </summary>
     public async Task<string?> FetchViaSessionAsync(string relativeUrl, string? cid)
     {
@@ -242,7 +241,7 @@ internal sealed class ZalladorHarvestBridge
             return null;
         }
 
-        // 仅允许 ASCII URL 字符白名单（拒绝 ; backtick ' ( )），内联后无注入风险。登记:阶段2 §2.4.3。
+        // 仅允许 ASCII URL 字符白名单（拒绝 ; backtick ' ( )），内联后无注入风险。
         foreach (var ch in relativeUrl)
         {
             // The path is inlined into a single-quoted JavaScript literal in the script below.
@@ -260,7 +259,7 @@ internal sealed class ZalladorHarvestBridge
         try
         {
             // fetch 在页面上下文里执行：复用会话 cookie、不加任何篡改 header。返回值经最外层
-            // JSON.stringify 编码一次，由 C# 这边 JsonSerializer 解一次 —— 见上方【重要】与 §2.4.3。
+            // JSON.stringify 编码一次，由 C# 这边 JsonSerializer 解一次 —— 见上方【重要】。
             var script = $@"
 (async function () {{
   try {{
@@ -424,7 +423,7 @@ internal sealed class ZalladorHarvestBridge
 
             ZalladorLogger.Net.AudioResponse(uri, ct, bytes.Length, cid);
 
-            // 审计 P-7/H-1：落地前校验音频魔数，伪装/损坏响应不得污染存储。
+            // 落地前校验音频魔数，伪装/损坏响应不得污染存储。
             var ext = DetectAudioExtension(bytes);
             if (ext == null)
             {
@@ -516,7 +515,7 @@ internal sealed class ZalladorHarvestBridge
             lng ??= Num(root, "resolved_lon") ?? Num(root, "target_lon") ?? Num(root, "lng");
             place ??= Str(root, "resolved_place_name") ?? Str(root, "place");
 
-            // 坐标值域校验（审计 A-1）：越界坐标不得落地，防止污染地图。
+            // 坐标值域校验：越界坐标不得落地，防止污染地图。
             if (lat.HasValue && lng.HasValue &&
                 !ZalladorGeoIndex.IsValidCoordinate(lat.Value, lng.Value))
             {

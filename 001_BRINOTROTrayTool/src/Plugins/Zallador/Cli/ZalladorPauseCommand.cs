@@ -9,7 +9,7 @@ using BRINOTRO.TrayTool.Plugins.Zallador.Services;
 namespace BRINOTRO.TrayTool.Plugins.Zallador.Cli;
 
 /// <summary>
-/// <c>zallador.pause</c> —— 暂停。<b>可逆</b>（REQ-OW-08 §8.2）：恢复用 <c>zallador.play</c>。
+/// <c>zallador.pause</c> —— 暂停。<b>可逆</b>：恢复用 <c>zallador.play</c>。
 /// </summary>
 internal sealed class ZalladorPauseCommand : ZalladorCliCommandBase
 {
@@ -59,8 +59,7 @@ internal sealed class ZalladorStopCommand : ZalladorCliCommandBase
 }
 
 /// <summary>
-/// <c>zallador.template</c> —— 列出 / 查看场景模板。<b>只读</b>：模板是命名的 L1 偏好快照
-/// （REQ-OW-01 §2.2）。
+/// <c>zallador.template</c> —— 列出 / 查看场景模板。<b>只读</b>：模板是命名的 L1 偏好快照。
 /// </summary>
 internal sealed class ZalladorTemplateCommand : ZalladorCliCommandBase
 {
@@ -164,7 +163,7 @@ internal sealed class ZalladorViewCommand : ZalladorCliCommandBase
 }
 
 /// <summary>
-/// <c>zallador.selftest</c> —— 运行 <see cref="ZalladorSelfTest"/>（REQ-OW-08 §8.4）。
+/// <c>zallador.selftest</c> —— 运行 <see cref="ZalladorSelfTest"/>。
 /// 只读自检：覆盖导航守卫、硬拒绝、配置自愈；CORE-OW-08 会临时替换设置再还原。
 /// </summary>
 internal sealed class ZalladorSelfTestCommand : ZalladorCliCommandBase

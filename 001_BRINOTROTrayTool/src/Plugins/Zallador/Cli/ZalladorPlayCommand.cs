@@ -10,7 +10,7 @@ using BRINOTRO.TrayTool.Plugins.Zallador.Services;
 namespace BRINOTRO.TrayTool.Plugins.Zallador.Cli;
 
 /// <summary>
-/// <c>zallador.play [story] [--local]</c> —— 播放（REQ-OW-08 §8.2 / §8.3）。
+/// <c>zallador.play [story] [--local]</c> —— 播放。
 ///
 /// 已留存音频的本地故事可离线播放，其它情形使用云端页面播放器；
 /// 未指定 <c>story</c> 时恢复/继续当前播放。

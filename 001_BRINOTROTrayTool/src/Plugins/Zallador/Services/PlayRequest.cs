@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace BRINOTRO.TrayTool.Plugins.Zallador.Services;
 
-/// <summary>审计 #6 统一播放内核：播放指令。
+/// <summary>统一播放内核：播放指令。
 /// 字段命名与 MCP play_story 的参数习惯一致（LocalOnly ↔ local_only）。</summary>
 internal sealed record PlayRequest
 {

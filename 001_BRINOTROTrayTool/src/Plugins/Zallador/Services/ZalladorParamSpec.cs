@@ -44,8 +44,8 @@ internal static class ZalladorParamSpec
     /// <summary>注意力/社交模式。</summary>
     public static readonly string[] SocialMode = { "solo", "friends", "community", "creator" };
 
-    /// <summary>内容时长偏好（审计 #15，与 ZalladorEditorOptions.ContentDurationOptions 同步）。
-    /// UI 默认 mixed（审计 #14 两面已对齐）。</summary>
+    /// <summary>内容时长偏好（与 ZalladorEditorOptions.ContentDurationOptions 同步）。
+    /// UI 默认 mixed（两面已对齐）。</summary>
     public static readonly string[] ContentDuration = { "short", "medium", "long", "mixed" };
 
     /// <summary>地区偏好码（与 ZalladorEditorOptions.RegionOrder 同步的是 .Code 列）。</summary>
@@ -95,7 +95,7 @@ internal static class ZalladorParamSpec
             ["short"] = "short", ["medium"] = "medium", ["long"] = "long",
         };
 
-    /// <summary>mixed 的场景退化值（审计 #15）。
+    /// <summary>mixed 的场景退化值。
     /// 与 ZalladorEditorOptions.DurationSceneFallback 同表且同键集 {sleep, family, commute,
     /// research, browse}。
     /// 生成侧只认三档 short/medium/long。</summary>
@@ -162,7 +162,7 @@ internal static class ZalladorParamSpec
         public const string VisualTheme = "arctic";
         public const string SocialMode = "solo";
         public const string ContentDuration = "mixed";
-        /// <summary>推送窗口起止小时（默认 21:00 → 23:00，审计 #22 锁定）。</summary>
+        /// <summary>推送窗口起止小时（默认 21:00 → 23:00）。</summary>
         public const int PushWindowStart = 21, PushWindowEnd = 23;
     }
 
@@ -188,7 +188,7 @@ internal static class ZalladorParamSpec
         ["cyber"] = "赛博", ["watercolor"] = "水彩",
         // SocialMode
         ["solo"] = "独自", ["friends"] = "好友", ["community"] = "社区", ["creator"] = "创作者",
-        // ContentDuration（审计 #15）
+        // ContentDuration
         ["short"] = "短（约 3-5 分钟）", ["medium"] = "中（约 6-12 分钟）",
         ["long"] = "长（约 15 分钟+）", ["mixed"] = "混合（随场景）",
     };

@@ -3,7 +3,7 @@ using BRINOTRO.TrayTool.Plugins.Zallador.Models;
 namespace BRINOTRO.TrayTool.Plugins.Zallador.Services;
 
 /// <summary>
-/// 偏好优先级解析结果 —— <see cref="ZalladorPrefResolver.Resolve"/> 的返回（plan-S2 §3.1）。
+/// 偏好优先级解析结果 —— <see cref="ZalladorPrefResolver.Resolve"/> 的返回。
 /// <para>记录类型、值语义相等 —— 逐字段断言便于自检 <c>self-test-prefs</c>。</para>
 /// </summary>
 /// <param name="Prefs">各维度独立解析后的最终偏好快照；标量维度无来源时取 OPS 默认，
@@ -11,7 +11,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.Services;
 /// <param name="Origins">维度名 → 来源标签：命令行 / --like 快照 / 模板 / 用户默认 / OPS 默认。
 /// 维度名用中文业务名（叙事风格/视觉主题/内容时长/使用场景/内容题材）便于 U2 预览行直接 join。</param>
 /// <param name="Warnings">逐维度告知条（"模板 xx 不存在，已忽略"、
-/// "题材与屏蔽题材冲突，已从题材中移除"）。塞进 StatusText（复用 plan-S1 U6 #5 的通道），不弹窗。</param>
+/// "题材与屏蔽题材冲突，已从题材中移除"）。塞进 StatusText，不弹窗。</param>
 internal sealed record PrefResolveResult(
     ZalladorPrefSnapshot    Prefs,
     IReadOnlyDictionary<string, string> Origins,
@@ -48,16 +48,16 @@ internal sealed record PrefResolveResult(
 }
 
 /// <summary>
-/// 偏好优先级各层合成器 —— plan-S2 §2.1 P1（显式命令行 > <c>--like</c> 快照 > 模板 > 用户默认 > OPS 默认）。
+/// 偏好优先级各层合成器（显式命令行 > <c>--like</c> 快照 > 模板 > 用户默认 > OPS 默认）。
 /// <para>
-/// <b>确定性逐维独立</b>（plan-S2 §3.1 字面算法）：每维按层序查「非 null 且合法」的值即用、不跨层补齐——
+/// <b>确定性逐维独立</b>：每维按层序查「非 null 且合法」的值即用、不跨层补齐——
 /// 例：<c>--like</c> 只带视觉主题、用户默认有全量偏好 → 视觉主题取 Like、叙事风格取 UserDefault，二者并存。
 /// 内容题材按「非空集合」判定（<c>not null and not []</c>）——未显式传 <c>--type</c> 时 C# 传 <c>[]</c>、
 /// 走 Prefs.ContentTypes 快照 / 用户默认 / OPS 默认（OPS 默认 = 空 → 不注入 PROMPT）。
 /// </para>
 /// <para>
 /// <b>来源标签 = 实际出处，不硬编码"命令行"</b> —— CLI `--pref-source` 提示依赖此标签区分「你的命令行」vs
-/// 「模板「xx」」vs 「OPS 默认」，避免把模板偏好误当成显式命令行对用户说谎（plan-S2 §3.3 沉淀）。
+/// 「模板「xx」」vs 「OPS 默认」，避免把模板偏好误当成显式命令行对用户说谎。
 /// </para>
 /// <para>
 /// <b>屏蔽优先</b> —— 解析出的题材若与屏蔽题材冲突，在 <see cref="PrefResolveResult.Warnings"/>
@@ -65,13 +65,13 @@ internal sealed record PrefResolveResult(
 /// </para>
 /// <para>
 /// 纯函数无 IO 副作用（除读 <see cref="ZalladorTemplateStore.Instance"/> / <see cref="ZalladorStoryStore.Instance"/>）
-/// —— 可被自检 DLL 单元枚举覆盖（self-test-prefs，plan-S2 §7.1 可测性基线）。
+/// —— 可被自检 DLL 单元枚举覆盖（self-test-prefs）。
 /// </para>
 /// </summary>
 internal static class ZalladorPrefResolver
 {
     /// <summary>
-    /// 偏好优先级解析（plan-S2 §2.1）。<b>纯函数</b> —— 不读隐式外部状态以外的任何 IO，输出完全确定性。
+    /// 偏好优先级解析。<b>纯函数</b> —— 不读隐式外部状态以外的任何 IO，输出完全确定性。
     /// </summary>
     public static PrefResolveResult Resolve(PrefResolveInput input)
     {
@@ -133,11 +133,11 @@ internal static class ZalladorPrefResolver
         var lang    = ResolveScalar("语言",      ZalladorParamSpec.PrefLanguage,   input.Language,        like?.Language,        tpl?.Language,        userDef?.Language,        fallback: "zh-CN");
         var theme   = ResolveScalar("视觉主题",  ZalladorParamSpec.VisualTheme,    input.VisualTheme,     like?.VisualTheme,     tpl?.VisualTheme,     userDef?.VisualTheme,     fallback: "arctic");
 
-        // 内容题材 —— 集合维：非空集合优先（plan-S2 §2.1 表格「题材空时随确认卡直通」）
+        // 内容题材 —— 集合维：非空集合优先（「题材空时随确认卡直通」）
         var contentTypes = ResolveSets("内容题材",
             new[] { input.ContentTypes, like?.ContentTypes, tpl?.ContentTypes, userDef?.ContentTypes });
 
-        // 屏蔽题材 —— 仅 CLI（plan-S2 §3.1「屏蔽题材的偏好来源：仅 CLI 层」）
+        // 屏蔽题材 —— 仅 CLI（「屏蔽题材的偏好来源：仅 CLI 层」）
         var blocked = input.BlockedTypes?
             .Where(t => ZalladorParamSpec.IsValid(ZalladorParamSpec.ContentTypeId, t))
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -244,7 +244,7 @@ internal static class ZalladorPrefResolver
     }
 
     /// <summary>把已解析偏好映射为引擎生效值说明行 —— 供 U2 预览行内展开 /
-    /// CLI `--pref-source` 明细使用（plan-S2 §3.3）。
+    /// CLI `--pref-source` 明细使用。
     /// <para>
     /// <b>读法</b>：「引擎生效值」字段明示代入 PROMPT 的具体取值（含 language-fallback 状态）。
     /// <b>本方法纯函数</b> —— 无副作用、同输入恒同输出，覆盖 self-test-prefs。

@@ -454,7 +454,7 @@ internal static class ZalladorSelfTest
     }
 
     // ---------------- T-11：空间查询正确性（丝路真实坐标）----------------
-    // 坐标同步自后端 chronos-store.js（MAP-2）。设计纪要 T-11 验收点 2。
+    // 坐标同步自后端 chronos-store.js。设计纪要 T-11 验收点 2。
     private static (bool, string) Case11()
     {
         var idx = ZalladorGeoIndex.Instance;
@@ -691,7 +691,7 @@ internal static class ZalladorSelfTest
         if (occupiedIds.Contains(hotkeyId))
             problems.Add($"热键 ID 0x{hotkeyId:X} 已被占用");
 
-        // ②③ 数据与 WebView2 目录不得侵入兄弟插件目录（OWMS-14 / OWMS-23）
+        // ②③ 数据与 WebView2 目录不得侵入兄弟插件目录
         var self = Path.GetFullPath(ZalladorConstants.PluginDataRoot).TrimEnd(Path.DirectorySeparatorChar);
         foreach (var other in new[] { "cubit-bar", "yunjie-studio" })
         {
@@ -710,7 +710,7 @@ internal static class ZalladorSelfTest
         if (!wv2.StartsWith(self + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             problems.Add("WebView2 用户数据目录不在本插件数据根之下（会与其他插件串会话）");
 
-        // ④ 音频隔离（OWMS-17 / OWMS-27）：禁止引用进程级播放类型。
+        // ④ 音频隔离：禁止引用进程级播放类型。
         //    检查范围限定本插件命名空间，因宿主自身可能合法引用。
         var ownAssembly = typeof(ZalladorSelfTest).Assembly;
         var banned = new[] { "System.Windows.Media.MediaPlayer", "System.Media.SoundPlayer",
@@ -736,7 +736,7 @@ internal static class ZalladorSelfTest
 
     // ---------------- T-15：播放器相位与幂等（T-03/T-07 语义）----------------
     // 无播放器窗口时必须"可读且自洽"：宿主不应为状态查询而强启窗口，
-    // 且 stop/pause 须幂等（Agent 反复调用不可错）。OWM-12。
+    // 且 stop/pause 须幂等（Agent 反复调用不可错）。
     private static (bool, string) Case15()
     {
         var ps = ZalladorPlayerState.Instance;
@@ -748,7 +748,7 @@ internal static class ZalladorSelfTest
         if (snap.PositionMs < 0) problems.Add("位置为负");
         if (snap.Progress is < 0 or > 1) problems.Add($"进度越界：{snap.Progress}");
 
-        // 空操作必须幂等且标记 noop（OWM-12 判据 —— 非播放态 stop = 安静态，验收点 3）
+        // 空操作必须幂等且标记 noop（非播放态 stop = 安静态，验收点 3）
         var r1 = ps.StopAsync("selftest").GetAwaiter().GetResult();
         if (!r1.Ok) problems.Add("stop 返回失败：" + r1.Message);
         if (ps.Snapshot.Phase != PlayerPhase.Stopped)
@@ -764,7 +764,7 @@ internal static class ZalladorSelfTest
         if (!r3.Ok) problems.Add("非播放态 pause 返回失败（应幂等 ok）");
         if (!r3.Noop) problems.Add("非播放态 pause 未标记 noop");
 
-        // 无遥控通道时 play 必须返回可行动提示而非单纯 false（OWM-07 文风）
+        // 无遥控通道时 play 必须返回可行动提示而非单纯 false
         if (!ps.IsRemoteAvailable)
         {
             var r4 = ps.PlayAsync(new PlayRequest { CorrelationId = "selftest" }, default).GetAwaiter().GetResult();
@@ -855,7 +855,7 @@ internal static class ZalladorSelfTest
         if (!overridden.Origins.TryGetValue("叙事风格", out var src) || src != ZalladorParamSpec.SourceCli)
             problems.Add($"溯源错误：叙事风格来源应为「{ZalladorParamSpec.SourceCli}」，实得「{src}」");
 
-        // ⑤ 非法显式值不进内存配置、回落到模板值并产生告警（OPS-ECG 要求）
+        // ⑤ 非法显式值不进内存配置、回落到模板值并产生告警
         var invalid = ZalladorPrefResolver.Resolve(new PrefResolveInput
         {
             TemplateId = sleep.Id, NarrativeStyle = "不存在的风格", UseUserDefaults = false,
@@ -891,14 +891,14 @@ internal static class ZalladorSelfTest
         if ((manyR.Prefs.ContentTypes?.Count ?? 0) > ZalladorConstants.MaxContentTypes)
             problems.Add($"题材未截断到上限 {ZalladorConstants.MaxContentTypes}");
 
-        // ⑧ 缺项回落到规范默认值（OPS-DV-05）
+        // ⑧ 缺项回落到规范默认值
         var empty = ZalladorPrefResolver.Resolve(new PrefResolveInput { UseUserDefaults = false });
         if (string.IsNullOrEmpty(empty.Prefs.UsageScenario)
             || string.IsNullOrEmpty(empty.Prefs.Language)
             || string.IsNullOrEmpty(empty.Prefs.NarrativeStyle))
             problems.Add("零输入时未回落到 OPS 默认值");
 
-        // ⑨ L2 映射图：narrative_style 不得当作 contentType（踩 OPS-SP-04 / MAE2-06）
+        // ⑨ L2 映射图：narrative_style 不得当作 contentType
         var preview = ZalladorPrefResolver.ToGenerationPreview(fromTpl.Prefs);
         if (!preview.Any(l => l.Contains(ZalladorConstants.StyleLullaby, StringComparison.Ordinal)))
             problems.Add("L2 预览未按 MAP-1 把 whisper 翻译为 lullaby");
@@ -912,8 +912,8 @@ internal static class ZalladorSelfTest
             : (false, string.Join("；", problems));
     }
 
-    // ---------------- T-17：窗口几何收敛（OPS-UI / OWMS-34）----------------
-    // 用户在 2560×1392 工作区内拖窗遇到「抓不住 / 回弹」。INC-PK10F TC-002 实证
+    // ---------------- T-17：窗口几何收敛----------------
+    // 用户在 2560×1392 工作区内拖窗遇到「抓不住 / 回弹」。实证
     // (517, 742, 1440, 940) → (517, 452)，铁律一：对比可观测谓词，不绑定 UIA 标识。
     private static (bool, string) Case17()
     {
@@ -1030,8 +1030,8 @@ internal static class ZalladorSelfTest
             : (false, string.Join("；", problems));
     }
 
-    // ---------------- T-19：睡眠音乐音源链路（OWMS-42 / OWMS-43）----------------
-    // INC-PK10G：zallador-music/{Region}/{File} 三层叠落，任一层缺失即静音。
+    // ---------------- T-19：睡眠音乐音源链路----------------
+    // zallador-music/{Region}/{File} 三层叠落，任一层缺失即静音。
     //   L1 CDN    cdn.zallador.com，一旦启用 cdnHost 立刻静音
     //   L2 短链   dl.zallador.com/zallador-music/... 302 → L3 首跳
     //   L3 OSS    zallador-music-001.oss-cn-shanghai.aliyuncs.com（带鉴权 query，必须透传）
@@ -1061,14 +1061,14 @@ internal static class ZalladorSelfTest
                 problems.Add($"【{layer}】被拒 → {impact}");
         }
 
-        // ② 带签名的 OSS URL：签名就在 query 里，规整化会使返回 403（OWMS-43 见证步骤 4）
+        // ② 带签名的 OSS URL：签名就在 query 里，规整化会使返回 403
         if (Uri.TryCreate(
                 "https://zallador-music-001.oss-cn-shanghai.aliyuncs.com/musics/Africa/x.mp3?Expires=1789404914&OSSAccessKeyId=LTAI5tTEST&Signature=abc%2Bdef%3D",
                 UriKind.Absolute, out var signed)
             && reg.Decide(signed).Verdict != NavigationVerdict.Allow)
             problems.Add("带签名 query 的音频 URL 被拒 —— 签名必须原样透传");
 
-        // ③ 媒体请求对页面致命，必须走页面致命类别（OWMS-42 审查点 5）
+        // ③ 媒体请求对页面致命，必须走页面致命类别
         //    媒体被拦的证据只存在于 register() 回调里 —— 不可见 = 静默
         if (!Bridge.ZalladorNavigationGuard.IsPageBreakingResourceForTest(
                 Microsoft.Web.WebView2.Core.CoreWebView2WebResourceContext.Media,
@@ -1081,7 +1081,7 @@ internal static class ZalladorSelfTest
                 new Uri("https://dl.zallador.com/zallador-music/AF-01")))
             problems.Add("无扩展名短链未被判为音频 —— 上游短链正是这种形态");
 
-        // ④ 桌面端自动播放（OWMS-44）：无物理点击的 play() 在未授权时返回 rejected，
+        // ④ 桌面端自动播放：无物理点击的 play() 在未授权时返回 rejected，
         //    页面 onError 必然走 nextTrack()，症状 = 打开无声/进度条停在 0:00。
         var defaults = new ZalladorSettings();
         if (!defaults.AllowAutoplay)
@@ -1161,7 +1161,7 @@ internal static class ZalladorSelfTest
 
             var problems = new List<string>();
             // 自定义源被整条丢弃 = 用户改了却不知道改没改（坏消息比坏结果更伤信任）
-            // 必须是「修正而非丢弃」（OWMS-13）
+            // 必须是「修正而非丢弃」
             var evil = bad.CustomOrigins.FirstOrDefault(o =>
                 o.Host.Equals("attacker.example.com", StringComparison.OrdinalIgnoreCase));
             // A null here means repair removed the whole entry. This case counts that as a
