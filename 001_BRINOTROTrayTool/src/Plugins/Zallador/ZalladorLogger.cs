@@ -23,7 +23,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador
         };
 
         private static readonly object _ringLock = new object();
-        private static readonly Queue<ZalladorDiagEvent> _ring = new Queue<ZalladorDiagEvent>(500);
+        private static readonly Queue<ZalladorDiagEvent> _ring = new Queue<ZalladorDiagEvent>(ZalladorConstants.DiagRingCapacity);
         private static readonly ConcurrentDictionary<string, long> _counters = new ConcurrentDictionary<string, long>();
 
         private static BlockingCollection<string> _writeQueue = new BlockingCollection<string>(new ConcurrentQueue<string>(), 4096);
@@ -154,7 +154,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador
         /// Masking and stripping happen before the cut, so the cut never exposes more than the
         /// masked text.
         /// </summary>
-        private static string Truncate(string s) => s.Length > 160 ? s.Substring(0, 160) + "…" : s;
+        private static string Truncate(string s) => s.Length > ZalladorConstants.MaxUrlLogLength ? s.Substring(0, ZalladorConstants.MaxUrlLogLength) + "…" : s;
 
         // ---- 会话/相关 ID --------------------------------------------------
 
@@ -282,9 +282,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador
             try
             {
                 var info = new System.IO.FileInfo(ZalladorConstants.DiagLogPath);
-                // The rollover threshold is 8L * 1024 * 1024 = 8,388,608 bytes. The long literal
-                // keeps the product in 64-bit.
-                if (!info.Exists || info.Length < 8L * 1024 * 1024) return;
+                if (!info.Exists || info.Length < ZalladorConstants.DiagLogRollBytes) return;
                 var roll = ZalladorConstants.DiagLogPath + ".1";
                 // Only one backup is kept. An older ".1" is deleted first because File.Move will
                 // not overwrite it.
@@ -335,7 +333,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador
                 {
                     // The check uses >= and comes before Enqueue, so Count never exceeds 500 even
                     // briefly while the lock is held.
-                    if (_ring.Count >= 500) _ring.Dequeue();
+                    if (_ring.Count >= ZalladorConstants.DiagRingCapacity) _ring.Dequeue();
                     _ring.Enqueue(e);
                 }
                 // Counters only count events with a non-empty code. AddOrUpdate keeps increments

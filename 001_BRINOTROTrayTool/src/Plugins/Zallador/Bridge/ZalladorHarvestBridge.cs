@@ -93,7 +93,7 @@ internal sealed class ZalladorHarvestBridge
             // Audio may be up to 32 MiB (33554432 bytes); every other allowed type is limited to 2
             // MiB (2097152 bytes).
             long limit = ZalladorConstants.AllowedAudioExtensions.Contains(ext, StringComparer.OrdinalIgnoreCase)
-                ? 33554432L : 2097152L;
+                ? ZalladorConstants.MaxAudioBytes : ZalladorConstants.MaxStoryBytes;
             // TotalBytesToReceive is null or 0 when the size is unknown, so this check is skipped
             // then. The BytesReceivedChanged handler below still enforces the same limit while
             // bytes arrive.
@@ -275,10 +275,10 @@ internal sealed class ZalladorHarvestBridge
             // ExecuteScriptAsync has no timeout of its own, so it races a 15 s delay. On timeout
             // the script task is left running and its result is ignored; the caller gets null,
             // just as for any other failure.
-            if (await Task.WhenAny(task, Task.Delay(15000)) != task)
+            if (await Task.WhenAny(task, Task.Delay(ZalladorConstants.ApiCallTimeoutMs)) != task)
             {
                 sw.Stop();
-                ZalladorLogger.Net.Timeout("GET", relativeUrl, 15000, cid);
+                ZalladorLogger.Net.Timeout("GET", relativeUrl, ZalladorConstants.ApiCallTimeoutMs, cid);
                 return null;
             }
 
@@ -410,9 +410,9 @@ internal sealed class ZalladorHarvestBridge
                 total += read;
                 // The check runs before the chunk is written, so an oversized stream is dropped
                 // whole and no partial audio is saved.
-                if (total > 33554432L)
+                if (total > ZalladorConstants.MaxAudioBytes)
                 {
-                    ZalladorLogger.Harvest.Rejected(storyId, "audio-size", $"音频流超过上限 {33554432L}", cid);
+                    ZalladorLogger.Harvest.Rejected(storyId, "audio-size", $"音频流超过上限 {ZalladorConstants.MaxAudioBytes}", cid);
                     return;
                 }
                 ms.Write(buf, 0, read);
@@ -498,10 +498,10 @@ internal sealed class ZalladorHarvestBridge
             var id = Str(root, "id");
             // The title falls back to a placeholder when both fields are absent, so it is never
             // null.
-            var title = Trunc(Str(root, "title") ?? Str(root, "brewer_note") ?? "(无标题)", 200);
-            var excerpt = Trunc(Str(root, "excerpt"), 500);
+            var title = Trunc(Str(root, "title") ?? Str(root, "brewer_note") ?? "(无标题)", ZalladorConstants.MaxTitleChars);
+            var excerpt = Trunc(Str(root, "excerpt"), ZalladorConstants.MaxExcerptChars);
             var body = ExtractBody(root) ?? excerpt ?? string.Empty;
-            body = Trunc(body, 200000);
+            body = Trunc(body, ZalladorConstants.MaxBodyChars);
 
             double? lat = null, lng = null;
             string? place = null;
@@ -596,7 +596,7 @@ internal sealed class ZalladorHarvestBridge
 
     private static HarvestedStory? BuildFromPlainText(string text, string storyId, HarvestChannel ch)
     {
-        var body = Trunc(text, 200000);
+        var body = Trunc(text, ZalladorConstants.MaxBodyChars);
         // The first line becomes the title with leading '#' and spaces stripped, so a Markdown
         // heading gives a plain title.
         var firstLine = body.Split('\n').FirstOrDefault()?.Trim().TrimStart('#', ' ') ?? "(无标题)";
@@ -604,7 +604,7 @@ internal sealed class ZalladorHarvestBridge
         {
             StoryId = storyId,
             Channel = ch,
-            Title = Trunc(firstLine, 200),
+            Title = Trunc(firstLine, ZalladorConstants.MaxTitleChars),
             Body = body,
             WordCount = HarvestedStory.CountWords(body),
             OwnerHash = ZalladorAtlasPlugin.Instance.CurrentOwnerHash,

@@ -89,15 +89,14 @@ internal sealed class ZalladorSessionProbe
         try
         {
             // 铁律 P1：越权脚本 5s 强制超时。
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(ZalladorConstants.SessionProbeTimeoutMs));
             var scriptTask = _core.ExecuteScriptAsync(ProbeScript);
             // Completion is raced against a plain 5 s delay; the token source above is not passed
             // to either task.
-            var completed = await Task.WhenAny(scriptTask, Task.Delay(TimeSpan.FromSeconds(5), CancellationToken.None));
+            var completed = await Task.WhenAny(scriptTask, Task.Delay(TimeSpan.FromMilliseconds(ZalladorConstants.SessionProbeTimeoutMs), CancellationToken.None));
             if (completed != scriptTask)
             {
-                // The logged figure is the timeout in milliseconds, 5 × 1000 = 5000.
-                ZalladorLogger.Auth.ProbeFailed($"JS 求值超时（{(int)TimeSpan.FromSeconds(5).TotalSeconds * 1000}ms）", cid);
+                ZalladorLogger.Auth.ProbeFailed($"JS 求值超时（{ZalladorConstants.SessionProbeTimeoutMs}ms）", cid);
                 var timeout = ZalladorSessionProbeResult.Unknown("探测超时");
                 // Timeouts are published too, so subscribers see the state move to Unknown rather
                 // than keep a stale SignedIn.

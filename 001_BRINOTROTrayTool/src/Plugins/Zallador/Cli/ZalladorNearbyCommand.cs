@@ -27,7 +27,7 @@ internal sealed class ZalladorNearbyCommand : ZalladorCliCommandBase
         new ParamSpec { Name = "from", Type = CliParamType.Enum, EnumValues = new[] { "last", "playing", "home" },
                         Default = "last", Help = "中心来源：last=上次查询 / playing=正在播放 / home=设置中的主坐标" },
         new ParamSpec { Name = "radius", Type = CliParamType.Float, Default = 200.0,
-                        Min = 0, Max = 20015, Help = "半径（km）" },
+                        Min = 0, Max = ZalladorConstants.MaxNearbyRadiusKm, Help = "半径（km）" },
         new ParamSpec { Name = "limit", Type = CliParamType.Int, Default = 10, Min = 1, Max = 100,
                         Help = "返回条数上限" },
     };

@@ -38,7 +38,7 @@ internal sealed class ZalladorWhereCommand : ZalladorCliCommandBase
         new ParamSpec { Name = "q", Type = CliParamType.String,
                         Help = "地名 / 标题关键词（与 lat/lng 二选一）" },
         new ParamSpec { Name = "radius", Type = CliParamType.Float, Default = 50.0,
-                        Min = 0, Max = 20015, Help = "半径（km）" },
+                        Min = 0, Max = ZalladorConstants.MaxNearbyRadiusKm, Help = "半径（km）" },
         new ParamSpec { Name = "limit", Type = CliParamType.Int, Default = 10, Min = 1, Max = 100,
                         Help = "返回条数上限" },
     };

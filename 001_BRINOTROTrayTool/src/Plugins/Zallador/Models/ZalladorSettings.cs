@@ -20,8 +20,8 @@ internal sealed class ZalladorSettings
     /// </summary>
     [JsonPropertyName("windowLeft")]             public double? WindowLeft            { get; set; }
     [JsonPropertyName("windowTop")]              public double? WindowTop             { get; set; }
-    [JsonPropertyName("windowWidth")]            public double  WindowWidth           { get; set; } = 1440;
-    [JsonPropertyName("windowHeight")]           public double  WindowHeight          { get; set; } = 940;
+    [JsonPropertyName("windowWidth")]            public double  WindowWidth           { get; set; } = ZalladorConstants.DefaultWidth;
+    [JsonPropertyName("windowHeight")]           public double  WindowHeight          { get; set; } = ZalladorConstants.DefaultHeight;
 
     // —— 界面 ——
     [JsonPropertyName("storyPanelExpanded")]     public bool    StoryPanelExpanded    { get; set; } = true;
@@ -37,11 +37,7 @@ internal sealed class ZalladorSettings
     // —— 故事库 ——
     [JsonPropertyName("autoHarvest")]            public bool    AutoHarvest           { get; set; } = false;
     [JsonPropertyName("keepAudio")]              public bool    KeepAudio             { get; set; }
-    /// <summary>
-    /// 4L * 1024 * 1024 * 1024 is 4,294,967,296 bytes (4 GiB). That exceeds int, so the long suffix
-    /// on the first factor is what keeps the product from overflowing.
-    /// </summary>
-    [JsonPropertyName("libraryQuotaBytes")]      public long    LibraryQuotaBytes     { get; set; } = 4L * 1024 * 1024 * 1024;
+    [JsonPropertyName("libraryQuotaBytes")]      public long    LibraryQuotaBytes     { get; set; } = ZalladorConstants.DefaultLibraryQuotaBytes;
 
     // —— 进入世界参数：取值域见 ZalladorParamSpec ——
     [JsonPropertyName("filterByOwner")]          public bool    FilterByOwner         { get; set; } = true;
@@ -78,13 +74,13 @@ internal sealed class ZalladorSettings
         }
 
         // —— 窗口 ——
-        if (double.IsNaN(WindowWidth)  || WindowWidth  < 1180) { WindowWidth  = 1440; fixes++; }
+        if (double.IsNaN(WindowWidth)  || WindowWidth  < ZalladorConstants.MinWidth) { WindowWidth  = ZalladorConstants.DefaultWidth; fixes++; }
         // NaN must be tested explicitly, because NaN < 760 is false and would otherwise pass.
         // Below the minimum, the defaults 1440×940 are restored.
-        if (double.IsNaN(WindowHeight) || WindowHeight <  760) { WindowHeight =  940; fixes++; }
+        if (double.IsNaN(WindowHeight) || WindowHeight < ZalladorConstants.MinHeight) { WindowHeight = ZalladorConstants.DefaultHeight; fixes++; }
 
         // —— 库 ——
-        if (LibraryQuotaBytes <= 0) { LibraryQuotaBytes = 4L * 1024 * 1024 * 1024; fixes++; }
+        if (LibraryQuotaBytes <= 0) { LibraryQuotaBytes = ZalladorConstants.DefaultLibraryQuotaBytes; fixes++; }
 
         // —— 落点区段 ——
         if (string.IsNullOrWhiteSpace(DefaultSectionId)) { DefaultSectionId = "bedtime-main"; fixes++; }
@@ -98,7 +94,7 @@ internal sealed class ZalladorSettings
             .Where(o => o is not null && !string.IsNullOrWhiteSpace(o.Host))
             .GroupBy(o => o.Host.ToLowerInvariant())
             .Select(g => g.First())
-            .Take(16)                          // 自愈上限：防配置文件异常膨胀拖死启动
+            .Take(ZalladorConstants.MaxCustomOrigins)  // 自愈上限：防配置文件异常膨胀拖死启动
             .ToList();
         // The change is detected only by count. Nulls, blank hosts, case-insensitive duplicates
         // (the first one wins) and entries beyond 16 are all dropped together, and the whole batch

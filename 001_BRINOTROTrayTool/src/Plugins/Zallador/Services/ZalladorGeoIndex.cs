@@ -188,7 +188,7 @@ internal sealed class ZalladorGeoIndex
         if (!IsValidCoordinate(lat, lng)) return Array.Empty<GeoHit>();
         if (limit <= 0) return Array.Empty<GeoHit>();
         // 半径上界约为半个地球周长（km）。
-        radiusKm = Math.Clamp(radiusKm, 0, 20015.0);
+        radiusKm = Math.Clamp(radiusKm, 0, ZalladorConstants.MaxNearbyRadiusKm);
 
         var sw = Stopwatch.StartNew();
 

@@ -176,9 +176,9 @@ internal sealed class ZalladorStoryStore
         // 防护不吃配置：2MB 正文上限是 spec 冻结值，设置不可读写
         var bytes = Encoding.UTF8.GetByteCount(story.Body ?? string.Empty);
         // 2097152 bytes = 2 MB, measured as UTF-8 bytes, not chars. A null body counts as 0 bytes.
-        if (bytes > 2097152L)
+        if (bytes > ZalladorConstants.MaxStoryBytes)
         {
-            ZalladorLogger.Harvest.Rejected(story.StoryId, "size", $"正文 {bytes} 字节超过上限 {2097152L}", cid);
+            ZalladorLogger.Harvest.Rejected(story.StoryId, "size", $"正文 {bytes} 字节超过上限 {ZalladorConstants.MaxStoryBytes}", cid);
             return HarvestOutcome.Fail($"正文过大（{bytes / 1024}KB > 2MB）");
         }
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -282,9 +282,9 @@ internal sealed class ZalladorStoryStore
         if (!HarvestedStory.IsValidStoryId(storyId))
             return null;
         // 防护不吃配置：32MB 音频上限是 spec 冻结值，设置不可读写
-        if (bytes.Length > 33554432L)
+        if (bytes.Length > ZalladorConstants.MaxAudioBytes)
         {
-            ZalladorLogger.Harvest.Rejected(storyId, "audio-size", $"音频 {bytes.Length} 字节超过上限 {33554432L}", cid);
+            ZalladorLogger.Harvest.Rejected(storyId, "audio-size", $"音频 {bytes.Length} 字节超过上限 {ZalladorConstants.MaxAudioBytes}", cid);
             return null;
         }
         try

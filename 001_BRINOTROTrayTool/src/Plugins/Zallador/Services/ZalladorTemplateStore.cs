@@ -85,7 +85,7 @@ internal sealed class ZalladorTemplateStore
         {
             // At the 32 limit, saving an id that already exists still succeeds, because it
             // replaces that entry in place of adding a new one.
-            if (_custom.Count >= 32 && !_custom.Any(t => t.Id.Equals(id, StringComparison.OrdinalIgnoreCase)))
+            if (_custom.Count >= ZalladorConstants.MaxCustomTemplates && !_custom.Any(t => t.Id.Equals(id, StringComparison.OrdinalIgnoreCase)))
                 return (false, "自定义模板已达上限 32 个");
             // Removing before adding keeps ids unique; the updated template goes to the end of the
             // list, not back to its old position.

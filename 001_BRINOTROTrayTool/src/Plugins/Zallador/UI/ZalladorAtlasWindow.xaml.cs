@@ -80,13 +80,13 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.UI
                 var wa = SafeWorkArea();
 
                 // 尺寸优先（逻辑分辨率像素）；工作区小于 minW/minH 时钳制最小尺寸
-                double w = 1440, h = 940;
+                double w = ZalladorConstants.DefaultWidth, h = ZalladorConstants.DefaultHeight;
                 if (s.RememberWindowBounds)
                 {
                     // Stored sizes below the minimum are ignored and the default is used, so a
                     // stray tiny size never shrinks the window under MinWidth/MinHeight.
-                    if (s.WindowWidth >= 1180) w = s.WindowWidth;
-                    if (s.WindowHeight >= 760) h = s.WindowHeight;
+                    if (s.WindowWidth >= ZalladorConstants.MinWidth) w = s.WindowWidth;
+                    if (s.WindowHeight >= ZalladorConstants.MinHeight) h = s.WindowHeight;
                 }
 
                 // The 48 px margin keeps the window off the screen edges. Example: work area
@@ -99,8 +99,8 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.UI
 
                 // On a small screen the minimum is lowered to the usable size, so the window can
                 // still fit the work area.
-                MinWidth = Math.Min(1180, usableW);
-                MinHeight = Math.Min(760, usableH);
+                MinWidth = Math.Min(ZalladorConstants.MinWidth, usableW);
+                MinHeight = Math.Min(ZalladorConstants.MinHeight, usableH);
                 Width = w; Height = h;
 
                 // 位置：仅当能完整装进工作区时采纳记忆坐标；否则退回居中
@@ -120,7 +120,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.UI
 
                 // Only the story panel column is set here. The rail and status rows keep their
                 // XAML sizes until a mode change.
-                ColStoryPanel.Width = s.StoryPanelExpanded ? new GridLength(288) : new GridLength(0);
+                ColStoryPanel.Width = s.StoryPanelExpanded ? new GridLength(ZalladorConstants.StoryPanelWidth) : new GridLength(0);
 
                 ZalladorLogger.Ui.Debug($"窗口几何 ▸ {w:F0}×{h:F0} @ " +
                     (WindowStartupLocation == WindowStartupLocation.Manual ? $"({Left:F0},{Top:F0})" : "居中") +
@@ -131,7 +131,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.UI
                 ZalladorLogger.Ui.Exception(ex, "恢复窗口状态失败（回落默认尺寸并居中）");
                 // Fallback to the default size. MinWidth/MinHeight may be unset if the failure
                 // came before they were assigned.
-                Width = 1440; Height = 940; WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                Width = ZalladorConstants.DefaultWidth; Height = ZalladorConstants.DefaultHeight; WindowStartupLocation = WindowStartupLocation.CenterScreen;
             }
         }
 
@@ -657,11 +657,11 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.UI
 
             // 行列定义一并让出，内容顶到边
             RowToolbar.Height = normal ? new GridLength(40) : new GridLength(0);
-            RowStatus.Height = normal ? new GridLength(28) : new GridLength(0);
-            ColRail.Width = normal ? new GridLength(168) : new GridLength(0);
+            RowStatus.Height = normal ? new GridLength(ZalladorConstants.StatusBarHeight) : new GridLength(0);
+            ColRail.Width = normal ? new GridLength(ZalladorConstants.SectionRailWidth) : new GridLength(0);
             // 故事侧栏延续常规态的展开偏好
             ColStoryPanel.Width = normal && ZalladorSettingsStore.Instance.Current.StoryPanelExpanded
-                ? new GridLength(288) : new GridLength(0);
+                ? new GridLength(ZalladorConstants.StoryPanelWidth) : new GridLength(0);
 
             // 沉浸模式下才需要的顶部触发区与退出按钮
             ImmersiveOverlay.Visibility = normal ? Visibility.Collapsed : Visibility.Visible;
@@ -1166,7 +1166,7 @@ namespace BRINOTRO.TrayTool.Plugins.Zallador.UI
             // The toggle changes only the column. The preference is persisted by SaveWindowState
             // when the window closes.
             var expanded = ColStoryPanel.Width.Value > 0;
-            ColStoryPanel.Width = expanded ? new GridLength(0) : new GridLength(288);
+            ColStoryPanel.Width = expanded ? new GridLength(0) : new GridLength(ZalladorConstants.StoryPanelWidth);
             ZalladorLogger.Ui.Debug("故事库侧栏 " + (expanded ? "折叠" : "展开"));
         }
 
