@@ -141,7 +141,7 @@ internal sealed class YunjieHarvestBridge : IDisposable
             var info = new FileInfo(staging);
             // The limit is 64 MiB, 67,108,864 bytes, checked before ReadAllBytes so an oversized
             // file is never loaded into memory.
-            if (info.Length > 64L * 1024 * 1024)
+            if (info.Length > YunjieConstants.MaxHarvestFileBytes)
             {
                 YunjieLogger.Harvest.Warning(
                     $"暂存文件 {Services.YunjieHarvestStore.FormatSize(info.Length)} 超上限，落地放弃");

@@ -44,7 +44,7 @@ internal sealed class YunjieSettings
 
     /// <summary>收编库容量上限 —— 自检时 [64 MB, 512 GB] 钳制</summary>
     [JsonPropertyName("libraryQuotaBytes")]
-    public long LibraryQuotaBytes { get; set; } = 2L << 30;
+    public long LibraryQuotaBytes { get; set; } = YunjieConstants.DefaultLibraryQuotaBytes;
 
     /// <summary>
     /// 是否允许 localhost。
@@ -59,10 +59,10 @@ internal sealed class YunjieSettings
     public List<YunjieOriginPolicy> CustomOrigins { get; set; } = new();
 
     [JsonPropertyName("windowWidth")]
-    public double WindowWidth { get; set; } = 1760;
+    public double WindowWidth { get; set; } = YunjieConstants.DefaultWidth;
 
     [JsonPropertyName("windowHeight")]
-    public double WindowHeight { get; set; } = 1180;
+    public double WindowHeight { get; set; } = YunjieConstants.DefaultHeight;
 
     [JsonPropertyName("windowLeft")]
     public double? WindowLeft { get; set; }
@@ -133,10 +133,10 @@ internal sealed class YunjieSettings
         }
 
         // ⑥ 窗口尺寸下限
-        if (WindowWidth < 1180)  { WindowWidth = 1760;   repaired = true; }
+        if (WindowWidth < YunjieConstants.MinWidth)  { WindowWidth = YunjieConstants.DefaultWidth;   repaired = true; }
         // Below the minimum, width and height go back to the defaults 1760 and 1180 and not to the
         // minimum, with no log entry.
-        if (WindowHeight < 760)  { WindowHeight = 1180; repaired = true; }
+        if (WindowHeight < YunjieConstants.MinHeight)  { WindowHeight = YunjieConstants.DefaultHeight; repaired = true; }
 
         // ⑦ 过滤掉结构上无效的自定义起源 + 清除内置标记
         var original = CustomOrigins?.Count ?? 0;

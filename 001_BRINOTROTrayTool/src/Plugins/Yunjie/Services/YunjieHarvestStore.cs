@@ -601,7 +601,7 @@ internal sealed class YunjieHarvestStore
         if (sb.Length == 0) return null;
         // Filtering runs before truncation, so the 64-character cap counts only the characters
         // that survive. An input of 80 characters with 20 illegal ones is kept whole at 60.
-        return sb.Length <= 64 ? sb.ToString() : sb.ToString(0, 64);
+        return sb.Length <= YunjieConstants.MaxBookIdLength ? sb.ToString() : sb.ToString(0, YunjieConstants.MaxBookIdLength);
     }
 
     // ---------- 文件名 / 文件夹净化 ----------
@@ -644,7 +644,7 @@ internal sealed class YunjieHarvestStore
         // characters, and a 200-character title is cut to 117 plus ".md" for 120 in total. The
         // floor of 1 keeps the slice valid even if an extension were ever 120 characters or
         // longer.
-        var budget = 120 - ext.Length;
+        var budget = YunjieConstants.MaxFileNameLength - ext.Length;
         if (budget < 1) budget = 1;
         if (renamed.Length > budget) renamed = renamed[..budget];
         return renamed + ext;
