@@ -793,7 +793,7 @@ internal sealed class RecordingService : IDisposable
             await _webView.CapturePreviewAsync(
                 CoreWebView2CapturePreviewImageFormat.Png,
                 pngStream
-            ).WaitAsync(TimeSpan.FromMilliseconds(5000));
+            ).WaitAsync(TimeSpan.FromMilliseconds(RecordingConstants.CaptureTimeoutMs));
 
             // An empty stream is treated as "no frame" rather than passed to the decoder.
             if (pngStream.Length == 0)
@@ -833,7 +833,7 @@ internal sealed class RecordingService : IDisposable
             await _webView.CapturePreviewAsync(
                 CoreWebView2CapturePreviewImageFormat.Png,
                 pngStream
-            ).WaitAsync(TimeSpan.FromMilliseconds(5000));
+            ).WaitAsync(TimeSpan.FromMilliseconds(RecordingConstants.CaptureTimeoutMs));
             if (pngStream.Length == 0) return null;
 
             var pngBytes = pngStream.ToArray();

@@ -306,7 +306,7 @@ internal sealed class CubitBarSelfTest
         var age = DateTime.UtcNow - File.GetLastWriteTimeUtc(libCache);
         var sizeKb = new FileInfo(libCache).Length / 1024.0;
 
-        if (age.TotalHours > 24)
+        if (age.TotalHours > CubitBarConstants.LibraryCacheTtlHours)
         {
             item.Status = CubitTestStatus.Warn;
             item.Message = $"缓存已过期（{(int)age.TotalHours}小时前）{sizeKb:0.0}KB";

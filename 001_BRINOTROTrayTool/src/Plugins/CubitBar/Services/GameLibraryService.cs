@@ -16,7 +16,7 @@ namespace BRINOTRO.TrayTool.Plugins.CubitBar.Services
     {
         private static readonly HttpClient _http = new()
         {
-            Timeout = TimeSpan.FromMilliseconds(8000),
+            Timeout = TimeSpan.FromMilliseconds(CubitBarConstants.ApiTimeoutMs),
         };
 
         /// <summary>
@@ -240,7 +240,7 @@ namespace BRINOTRO.TrayTool.Plugins.CubitBar.Services
         {
             if (!File.Exists(_cacheFile)) return false;
             // Uses the file write time, so a copy or touch of the file restarts its 24 h window.
-            return (DateTime.UtcNow - File.GetLastWriteTimeUtc(_cacheFile)).TotalHours < 24;
+            return (DateTime.UtcNow - File.GetLastWriteTimeUtc(_cacheFile)).TotalHours < CubitBarConstants.LibraryCacheTtlHours;
         }
 
         // 尝试从磁盘加载（ignoreExpiry=true 时忽略 24h 过期，只要文件存在就读）

@@ -17,7 +17,7 @@ internal sealed class XmpSchemaService : IDisposable
     /// </summary>
     private static readonly HttpClient _http = new()
     {
-        Timeout = TimeSpan.FromMilliseconds(8000),
+        Timeout = TimeSpan.FromMilliseconds(CubitBarConstants.ApiTimeoutMs),
     };
 
     private static readonly JsonSerializerOptions _jsonOpts = new()
@@ -349,7 +349,7 @@ internal sealed class XmpSchemaService : IDisposable
         var age = DateTimeOffset.UtcNow - writeTimeUtc;
         // Uses the file's last write time; a file older than 60 minutes is ignored but not
         // deleted.
-        if (age.TotalMinutes > 60) return null;
+        if (age.TotalMinutes > CubitBarConstants.SchemaCacheTtlMinutes) return null;
 
         try
         {
