@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace BRINOTRO.TrayTool.Voice;
 
 /// <summary>
-/// Phase 1 · Render→TUI 确认回应追踪器。
+/// Render→TUI 确认回应追踪器。
 ///
 /// 流程：
 ///   1. RegisterAsync(msgId) → 返回 Task&lt;VcConfirmAction&gt; + 注册超时 CancellationToken

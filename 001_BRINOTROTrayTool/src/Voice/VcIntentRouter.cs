@@ -23,7 +23,7 @@ public sealed class VcRouteResult
 }
 
 /// <summary>
-/// Sprint 5 · 语音意图路由器 —— L1 快反射 + L2 兜底分发中心。
+/// 语音意图路由器 —— L1 快反射 + L2 兜底分发中心。
 ///
 /// RouteAsync()
 ///   ├── disabled         → L2Inject（直接注入）
@@ -36,8 +36,8 @@ public sealed class VcRouteResult
 ///   │      L1 其余情况 → L2Inject
 ///   │      L2Force → L2Inject
 ///   │      L3Tui → 预留，返回 L3Tui 结果
-///   │      NoMatch → Phase 2 / L2Inject / Discard（根据 SemanticEnabled、L2FallbackEnabled）
-///   └── Phase 2:
+///   │      NoMatch → 语义分级 / L2Inject / Discard（根据 SemanticEnabled、L2FallbackEnabled）
+///   └── 语义分级:
 ///         semantic_enabled=true  → VcSemanticClassifier.ClassifyAsync()
 ///           status=Success + combined conf ≥ direct_threshold → 直接执行
 ///           status=Success + combined conf ≥ confirm_threshold + bubble → 确认气泡
@@ -86,12 +86,12 @@ public sealed class VcIntentRouter : IDisposable
             ? VcSynonymExpander.Build(_config)
             : VcSynonymExpander.Empty;
 
-        // Phase 2/3 新增组件
+        // 新增组件
         _semantic       = new VcSemanticClassifier(gateway ?? new GatewaySection(), _config);
         _confirmTracker = new VcConfirmTracker();
         _tts            = new VcTtsService(ipc, _config);
-        _actionPlan     = new VcActionPlanEngine(_config, ipc, _expander);   // Phase 3
-        _personality    = new VcPersonalityLoader(ipc);                       // Phase 3
+        _actionPlan     = new VcActionPlanEngine(_config, ipc, _expander);
+        _personality    = new VcPersonalityLoader(ipc);
 
         Log($"初始化完成 · ruleSet={_config.ActiveRuleSet} · rules={_ruleEngine.RuleCount} " +
             $"· threshold={_config.ConfidenceThreshold:F2} · L2Fallback={_config.L2FallbackEnabled} " +
@@ -122,7 +122,7 @@ public sealed class VcIntentRouter : IDisposable
 
     /// <summary>
     /// 路由一条语音文本。
-    /// 同步路径（L1/L2/Discard）立即返回；Phase 2 异步路径在 Task 完成后返回。
+    /// 同步路径（L1/L2/Discard）立即返回；语义分级异步路径在 Task 完成后返回。
     /// </summary>
     public async Task<VcRouteResult> RouteAsync(
         string text,
@@ -167,7 +167,7 @@ public sealed class VcIntentRouter : IDisposable
         if (!ReferenceEquals(expanded, text))
             Log($"同义词扩展 · \"{Trunc(text, 30)}\" → \"{Trunc(expanded, 30)}\"");
 
-        // 3.5 Phase 3: ActionPlan 复合意图检测（优先于单动作匹配）
+        // 3.5 ActionPlan 复合意图检测（优先于单动作匹配）
         if (cfg.ActionPlanEnabled)
         {
             // Matching uses the expanded text, while the original text is passed along for
@@ -207,7 +207,7 @@ public sealed class VcIntentRouter : IDisposable
             return new VcRouteResult { Category = VcRouteCategory.L3Tui, Text = text, Confidence = confidence };
         }
 
-        // 5. 规则未命中 → Phase 2 / L2 兜底
+        // 5. 规则未命中 → 语义分级 / L2 兜底
         if (cfg.SemanticEnabled)
             return await HandlePhase2Async(text, confidence, sessionId, cfg, ct);
 
@@ -222,7 +222,7 @@ public sealed class VcIntentRouter : IDisposable
         return Discard(text, confidence, "no_match_fallback_off");
     }
 
-    /// <summary>同步包装（兼容 Phase 0 调用点）。</summary>
+    /// <summary>同步包装（兼容旧调用点）。</summary>
     public VcRouteResult Route(string text, float confidence, string sessionId = "")
     {
         // 触发异步路由，不等待其结果
@@ -286,7 +286,7 @@ public sealed class VcIntentRouter : IDisposable
     private void OnSettingsChanged(TrayConfig cfg) => Reconfigure(cfg.VcRouter, cfg.Gateway);
     private void OnTtsConfigReloaded(object? sender, TtsConfig _) => OnSettingsChanged(ConfigurationManager.Instance.Current);
 
-    // ── Phase 1 命中矩阵 ────────────────────────────────────────────────
+    // ── L1 命中矩阵 ────────────────────────────────────────────────
 
     /// <summary>
     /// L1 规则命中后的分支：
@@ -330,10 +330,10 @@ public sealed class VcIntentRouter : IDisposable
         return await FallToL2Async(text, confidence, sessionId, "l1_low_confidence");
     }
 
-    // ── Phase 2 语义分级 ────────────────────────────────────────────────
+    // ── 语义分级 ────────────────────────────────────────────────
 
     /// <summary>
-    /// NoMatch 后的 Phase 2 语义分类。
+    /// NoMatch 后的语义分类。
     ///   status=Success + combined conf ≥ direct → 直接执行
     ///   status=Success + combined conf ≥ confirm + bubble → 确认气泡
     ///   status≠Success / conf 不足 → L2Inject
@@ -485,7 +485,7 @@ public sealed class VcIntentRouter : IDisposable
         var phrase  = ResolveTtsPhrase(cfg, cmdType, cmdName);
         if (string.IsNullOrWhiteSpace(phrase)) return;
 
-        // Phase 3：人格化 — 合成前查 StyleMap / 追加 suffix
+        // 人格化 — 合成前查 StyleMap / 追加 suffix
         string style      = "confirm";
         string finalPhrase = phrase;
         if (cfg.VoicePersonalityEnabled)

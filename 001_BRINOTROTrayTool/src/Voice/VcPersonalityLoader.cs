@@ -11,7 +11,7 @@ using BRINOTRO.TrayTool.Utils;
 namespace BRINOTRO.TrayTool.Voice;
 
 /// <summary>
-/// 方向 C PR3：VC 人格加载器。
+/// VC 人格加载器。
 ///
 /// 配置文件路径：%APPDATA%/BRINOTRO/vc_personality.json
 /// 不存在时自动写入内置默认（brinotro_default + formal + cute + tsundere）。

@@ -8,7 +8,7 @@ using Logger = BRINOTRO.TrayTool.Utils.Logger;
 namespace BRINOTRO.TrayTool.Voice;
 
 /// <summary>
-/// Sprint 5 Phase 3 · 声音人格配置。
+/// 声音人格配置。
 ///
 /// 每个 <see cref="VcPersonalityProfile"/> 控制命令执行后的 TTS 人设：
 ///   <list type="bullet">

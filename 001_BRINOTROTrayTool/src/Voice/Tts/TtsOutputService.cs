@@ -24,8 +24,6 @@ namespace BRINOTRO.TrayTool.Voice.Tts;
 ///     engine.SynthesizeAsync() →
 ///     发送 tts_complete / stream_packet / audio_end 给 Unity →
 ///     Unity AudioManager 播放音频
-///
-/// PRD v4.1 P0-4
 /// </summary>
 public sealed class TtsOutputService : IAsyncDisposable
 {
@@ -48,12 +46,12 @@ public sealed class TtsOutputService : IAsyncDisposable
 
     public static TtsOutputService? Instance => _instance;
 
-    // ── 引擎状态变化事件（P3-4：UI 订阅事件 + 轮询双模式）───────────────────
+    // ── 引擎状态变化事件（UI 订阅事件 + 轮询双模式）───────────────────
 
-    /// <summary>引擎状态变化时触发，供 UI 订阅角标更新（P3-4）</summary>
+    /// <summary>引擎状态变化时触发，供 UI 订阅角标更新</summary>
     public event EventHandler<TtsStatusPayload>? EngineStatusChanged;
 
-    // ── 会话完成事件（V2-S3：供 VoiceServiceManager 感知 VPS 转发会话完成）─────
+    // ── 会话完成事件（供 VoiceServiceManager 感知 VPS 转发会话完成）─────
 
     /// <summary>
     /// 会话完成时触发（由 TtsSessionManager 的 SessionCompleted 转发）。
@@ -106,10 +104,10 @@ public sealed class TtsOutputService : IAsyncDisposable
         _sessionManager.Start(SynthesizeForSessionAsync);
         _sessionManager.SessionCompleted += OnSessionCompleted;
 
-        // 订阅配置热重载事件（P3-1）
+        // 订阅配置热重载事件
         _configStore.ConfigReloaded += OnConfigReloaded;
 
-        // 订阅 IPC 连接状态：Unity 连上时立即推送引擎就绪状态（P3-4）
+        // 订阅 IPC 连接状态：Unity 连上时立即推送引擎就绪状态
         _ipc.StateChanged += OnIpcStateChanged;
 
         // 引擎预热
@@ -150,7 +148,7 @@ public sealed class TtsOutputService : IAsyncDisposable
             return;
         }
 
-        // 情感配置（ADR-049: 情感标签驱动 TTS 参数）
+        // 情感配置（情感标签驱动 TTS 参数）
         string resolvedEmotion = req.ResolvedEmotion;
         var profile = cfg.GetEmotionProfile(resolvedEmotion);
 
@@ -271,7 +269,7 @@ public sealed class TtsOutputService : IAsyncDisposable
     }
 
     // ─────────────────────────────────────────────────────────────
-    // 引擎重配置（P3-1：热重载时调用）
+    // 引擎重配置（热重载时调用）
     // ─────────────────────────────────────────────────────────────
 
     /// <summary>
@@ -461,7 +459,7 @@ public sealed class TtsOutputService : IAsyncDisposable
     }
 
     // ─────────────────────────────────────────────────────────────
-    // 会话完成通知（V2-S3：VPS 转发场景）
+    // 会话完成通知（VPS 转发场景）
     // ─────────────────────────────────────────────────────────────
 
     /// <summary>
@@ -483,7 +481,7 @@ public sealed class TtsOutputService : IAsyncDisposable
     }
 
     // ─────────────────────────────────────────────────────────────
-    // 配置热重载（P3-1）
+    // 配置热重载
     // ─────────────────────────────────────────────────────────────
 
     private void OnConfigReloaded(object? sender, TtsConfig config)
@@ -493,7 +491,7 @@ public sealed class TtsOutputService : IAsyncDisposable
     }
 
     // ─────────────────────────────────────────────────────────────
-    // IPC 连接事件（P3-4：Unity 连上时立刻推状态）
+    // IPC 连接事件（Unity 连上时立刻推状态）
     // ─────────────────────────────────────────────────────────────
 
     private void OnIpcStateChanged(IpcConnectionState state)
@@ -569,7 +567,7 @@ public sealed class TtsOutputService : IAsyncDisposable
 
     /// <summary>
     /// 根据引擎名称创建具体引擎实例。
-    /// P4-3：注入各引擎所需的认证配置（API Key / ClientId 等）。
+    /// 注入各引擎所需的认证配置（API Key / ClientId 等）。
     /// </summary>
     internal static ITtsEngine? CreateEngineFromConfig(string engineName, TtsConfig cfg) =>
         engineName.ToLowerInvariant() switch
@@ -594,7 +592,7 @@ public sealed class TtsOutputService : IAsyncDisposable
             _ => ReturnNullLogged(engineName)
         };
 
-    /// <summary>解密 DPAPI 加密的配置字段（P4-1：凭据不再明文存储）。</summary>
+    /// <summary>解密 DPAPI 加密的配置字段（凭据不再明文存储）。</summary>
     internal static string DpapiDecrypt(string? encryptedBase64)
     {
         // A null, empty, malformed or undecryptable value all yield an empty string rather than an
@@ -651,7 +649,7 @@ public sealed class TtsOutputService : IAsyncDisposable
         _ipc.Send("tts_status", status);
         Logger.Debug($"{Tag} tts_status 已推送  engine={_engine.Name}  ready={_engine.IsAvailable}  chain=[{string.Join(",", status.AvailableEngines)}]");
 
-        // P3-4：触发 UI 状态变化事件，UI 层可订阅更新角标
+        // 触发 UI 状态变化事件，UI 层可订阅更新角标
         try { EngineStatusChanged?.Invoke(this, status); } catch { }
     }
 
