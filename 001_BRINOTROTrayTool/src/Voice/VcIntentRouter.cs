@@ -209,7 +209,7 @@ public sealed class VcIntentRouter : IDisposable
 
         // 5. 规则未命中 → 语义分级 / L2 兜底
         if (cfg.SemanticEnabled)
-            return await HandlePhase2Async(text, confidence, sessionId, cfg, ct);
+            return await HandleSemanticAsync(text, confidence, sessionId, cfg, ct);
 
         // Only reached when semantic classification is off; with it on, low results go to L2
         // regardless of this flag.
@@ -338,7 +338,7 @@ public sealed class VcIntentRouter : IDisposable
     ///   status=Success + combined conf ≥ confirm + bubble → 确认气泡
     ///   status≠Success / conf 不足 → L2Inject
     /// </summary>
-    private async Task<VcRouteResult> HandlePhase2Async(
+    private async Task<VcRouteResult> HandleSemanticAsync(
         string text, float confidence, string sessionId,
         VcRouterConfig cfg, CancellationToken ct)
     {
