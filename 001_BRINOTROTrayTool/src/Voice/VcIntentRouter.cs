@@ -173,8 +173,8 @@ public sealed class VcIntentRouter : IDisposable
             // Matching uses the expanded text, while the original text is passed along for
             // display; a non-null id means the plan was already dispatched, so no single rule
             // runs.
-            var apMsgId2 = _actionPlan.MatchAndDispatch(expanded, text, sessionId);
-            if (apMsgId2 != null)
+            var planMsgId = _actionPlan.MatchAndDispatch(expanded, text, sessionId);
+            if (planMsgId != null)
             {
                 Interlocked.Increment(ref _totalL1);
                 PushStatePush(cfg, "l1_action_plan");
