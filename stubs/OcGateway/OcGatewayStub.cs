@@ -135,7 +135,7 @@ public sealed class OcGatewayStub : IAsyncDisposable
             case "chat.history":
             {
                 int limit = (int?)p?["limit"] ?? 200;
-                var arr = new JsonArray(History(sessionKey).TakeLast(limit).Select(m => (JsonNode)m.DeepClone()).ToArray());
+                var arr = new JsonArray(History(sessionKey).TakeLast(limit).Select(m => m.DeepClone()).ToArray());
                 return Res(id, new JsonObject { ["sessionKey"] = sessionKey, ["messages"] = arr });
             }
             case "chat.abort":
@@ -151,7 +151,7 @@ public sealed class OcGatewayStub : IAsyncDisposable
                 return Res(id, new JsonObject { ["aborted"] = true, ["runIds"] = new JsonArray(runs.Select(r => (JsonNode)r.Key).ToArray()) });
             }
             case "channels.status":
-                return Res(id, new JsonObject { ["accounts"] = new JsonArray(Accounts.Select(a => (JsonNode)a.DeepClone()).ToArray()) });
+                return Res(id, new JsonObject { ["accounts"] = new JsonArray(Accounts.Select(a => a.DeepClone()).ToArray()) });
             default:
                 return Res(id, null, "INVALID_REQUEST", $"unknown method {method}");
         }

@@ -971,7 +971,7 @@ namespace BRINOTRO.TrayTool.Voice
             long nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             // RTT is the local clock minus Unity's timestamp, floored at 0 to absorb clock skew
             // between the two processes; a missing timestamp (0 or less) gives -1.
-            float rttMs = d.Ts > 0 ? Math.Max(0f, (float)(nowMs - d.Ts)) : -1f;
+            float rttMs = d.Ts > 0 ? Math.Max(0f, nowMs - d.Ts) : -1f;
             AppState.Instance.VoiceHandshakeRttMs = rttMs;
 
             // 4. TrayTool 语音服务状态
