@@ -232,7 +232,7 @@ public sealed class MicTestService : IDisposable
         _sttBusy = true;
         SetState(MicTestState.Recognizing, "正在识别…");
 
-        var durMs = pcm.Length * 1000.0 / 16000;
+        var durMs = pcm.Length * 1000.0 / SampleRate;
         Logger.Info($"[MicTest] STT 开始（samples={pcm.Length}，dur={durMs:F0}ms）", "RunSttAsync");
 
         try
