@@ -9,7 +9,7 @@ using BRINOTRO.TrayTool.Utils;
 namespace BRINOTRO.TrayTool.UI
 {
     /// <summary>
-    /// 连接器管理面板（TE-0006）
+    /// 连接器管理面板
     /// SAP + Airi 连接状态 / 连接 / 断开 / 测试
     /// </summary>
     public sealed partial class ConnectorsPanel : Window

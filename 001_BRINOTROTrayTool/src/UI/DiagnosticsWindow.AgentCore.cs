@@ -65,7 +65,7 @@ public partial class DiagnosticsWindow : Window
                 return;
             }
 
-            // P2-2-6-IC: 显示 Router 快照（看到 failover 过程）
+            // 显示 Router 快照（看到 failover 过程）
             AppendRouterSnapshot();
 
             // 直接调用 IChatClient，绕过 Agent 链路，先验证 Router / LLM 是否正常
@@ -104,7 +104,7 @@ public partial class DiagnosticsWindow : Window
         }
     }
 
-    // P2-2-6: 在日志中追加一次 Router 快照
+    // 在日志中追加一次 Router 快照
     private void AppendRouterSnapshot()
     {
         if (!UnifiedAiRouter.Instance.IsInitialized)
@@ -156,7 +156,7 @@ public partial class DiagnosticsWindow : Window
             AppendLog($"  BridgeState: {state}", isReady ? "PASS" : "WARN");
             AppendLog($"  IsBridgeReady: {AppState.Instance.IsBridgeReady}", "INFO");
 
-            // P2-2-6: 检查 EnableAgentRuntime 是否是 Bridge 未就绪的根因
+            // 检查 EnableAgentRuntime 是否是 Bridge 未就绪的根因
             if (!isReady)
             {
                 var trayCfg = ConfigurationManager.Instance.Current;
@@ -339,7 +339,7 @@ public partial class DiagnosticsWindow : Window
         finally { SetStatus("就绪", isLoading: false); }
     }
 
-    // P2-2-6: 一键抓取 + LLM 总结（页面抓取和总结）
+    // 一键抓取 + LLM 总结（页面抓取和总结）
     private async void BtnC_FetchAndSummarize_Click(object sender, RoutedEventArgs e)
     {
         AppendLog("一键抓取并总结…", "INFO");

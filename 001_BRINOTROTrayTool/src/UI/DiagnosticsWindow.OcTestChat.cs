@@ -29,7 +29,7 @@ namespace BRINOTRO.TrayTool.UI
     {
         #region ── OC 端到端连接测试 ────────────────────────────────────────
 
-        // ── G4-03 T2: 握手认证测试 ────────────────────────────────────────────
+        // ── T2: 握手认证测试 ────────────────────────────────────────────
         private async void BtnI_TestHandshake_Click(object sender, RoutedEventArgs e)
         {
             BtnI_TestHandshake.IsEnabled = false;
@@ -97,7 +97,7 @@ namespace BRINOTRO.TrayTool.UI
             }
         }
 
-        // ── G4-03 T3: 连接保活检测 ────────────────────────────────────────────────-
+        // ── T3: 连接保活检测 ────────────────────────────────────────────────-
         private async void BtnI_TestHeartbeat_Click(object sender, RoutedEventArgs e)
         {
             BtnI_TestHeartbeat.IsEnabled = false;
@@ -177,7 +177,7 @@ namespace BRINOTRO.TrayTool.UI
             }
         }
 
-        // ── G4-03 T4: 回显请求 ───────────────────────────────────────────────────
+        // ── T4: 回显请求 ───────────────────────────────────────────────────
         private async void BtnI_TestEcho_Click(object sender, RoutedEventArgs e)
         {
             BtnI_TestEcho.IsEnabled = false;

@@ -74,7 +74,7 @@ public partial class DiagnosticsWindow
                     TxtPro_ScanResult.Text = $"最近扫描：找到 {e.FoundCount} 节点，策略={e.Strategy}，耗时={e.DurationMs}ms";
             })));
 
-        // ── Phase 10：共生集群事件订阅 ──────────────────────────────────
+        // ── 共生集群事件订阅 ──────────────────────────────────
         _proSubs.Add(TTNetEventBus.Instance.Subscribe<CohortProgressEvent>(e =>
             Dispatcher.InvokeAsync(() => RefreshPro10Progress(e))));
 
@@ -129,7 +129,7 @@ public partial class DiagnosticsWindow
             Dispatcher.InvokeAsync(() =>
                 AppendPro10Event($"♡ KeepAlive  peers={e.ActivePeerCount}"))));
 
-        // ── Phase 11：Authority / Focus Arbitration 事件订阅 ─────────────
+        // ── Authority / Focus Arbitration 事件订阅 ─────────────
         _proSubs.Add(TTNetEventBus.Instance.Subscribe<AuthorityClaimedEvent>(e =>
             Dispatcher.InvokeAsync(() =>
             {
@@ -145,7 +145,7 @@ public partial class DiagnosticsWindow
                 AppendPro11Log(
                     $"输入活动  type={e.InputType}  ({e.NormX:F3},{e.NormY:F3})  active={e.Active}"))));
 
-        // ── Phase 12：CandidatePool 快照订阅 ─────────────────────────
+        // ── CandidatePool 快照订阅 ─────────────────────────
         _proSubs.Add(TTNetEventBus.Instance.Subscribe<CandidatePoolUpdatedEvent>(e =>
             Dispatcher.InvokeAsync(() =>
             {
@@ -155,7 +155,7 @@ public partial class DiagnosticsWindow
                     $"candidates={e.CandidateCount}  bestSrc={e.BestCandidateSource}");
             })));
 
-        // ── Phase 13：AQC / Remote Tick Throttling ────────────────────
+        // ── AQC / Remote Tick Throttling ────────────────────
         _proSubs.Add(TTNetEventBus.Instance.Subscribe<AqcLevelChangedEvent>(e =>
             Dispatcher.InvokeAsync(() =>
             {
@@ -165,7 +165,7 @@ public partial class DiagnosticsWindow
                     $"broadcastMs={e.BroadcastIntervalMs}  relayThrottled={e.RelayThrottled}");
             })));
 
-        // ── Phase 14：Cloudflare SignalHub 事件订阅 ───────────────────
+        // ── Cloudflare SignalHub 事件订阅 ───────────────────
         _proSubs.Add(TTNetEventBus.Instance.Subscribe<SignalHubEventReceivedEvent>(e =>
             Dispatcher.InvokeAsync(() =>
             {
@@ -191,7 +191,7 @@ public partial class DiagnosticsWindow
     }
 
     // ─────────────────────────────────────────────────────
-    // 刷新（Phase 9 覆盖）整个 Pro 标签页
+    // 刷新整个 Pro 标签页
     // ─────────────────────────────────────────────────────
     private void RefreshProTab()
     {
@@ -207,23 +207,23 @@ public partial class DiagnosticsWindow
             RefreshProSwitchHistory();
             RefreshPro9WindowSync();
 
-            // Phase 10：共生集群
+            // 共生集群
             RefreshPro10Summary();
             RefreshPro10Members();
             // Passing null asks the sync-stats section to refresh without a new stats event, as
             // opposed to the event-driven path that supplies one.
             RefreshPro10SyncStats(null);
 
-            // Phase 11：Authority
+            // Authority
             RefreshPro11Summary();
 
-            // Phase 12：CandidatePool
+            // CandidatePool
             RefreshPro12();
 
-            // Phase 13：AQC Throttling
+            // AQC Throttling
             RefreshPro13();
 
-            // Phase 14：Cloudflare
+            // Cloudflare
             RefreshPro14();
 
             // The stamp is written last, so it appears only when every section refreshed without

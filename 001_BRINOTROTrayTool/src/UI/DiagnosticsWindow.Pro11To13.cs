@@ -21,7 +21,7 @@ namespace BRINOTRO.TrayTool.UI
     public partial class DiagnosticsWindow : System.Windows.Window
     {
         // ============================================================
-        // S2-09  Pro11B — 模拟权位争夺
+        // Pro11B — 模拟权位争夺
         // ============================================================
 
         private void BtnPro11B_SimMechanics_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -365,7 +365,7 @@ namespace BRINOTRO.TrayTool.UI
 
 
         // ============================================================
-        // S2-09  Pro12 — 赛跑竞速实况
+        // Pro12 — 赛跑竞速实况
         // ============================================================
 
         private void BtnPro12_Refresh_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -541,7 +541,7 @@ namespace BRINOTRO.TrayTool.UI
 
 
         // ============================================================
-        // S2-09  Pro13 — ATE 感知采样精度实况
+        // Pro13 — ATE 感知采样精度实况
         // ============================================================
 
         private void RefreshPro13()

@@ -233,7 +233,7 @@ namespace BRINOTRO.TrayTool.UI
             // 3) 写入初始化日志
             AppendLog("[Diag/RPA] §RPA Tabs 初始化完成（BRINOTRO_FULL）");
 
-            // 3.5) 同步加载 Dashboard 数据（Fix-D02: 避免 Tab 切换前空白）
+            // 3.5) 同步加载 Dashboard 数据（避免 Tab 切换前空白）
             RefreshRpaDash();            // 异步更新 Metrics + CronCounter
             RefreshRpaTaskCronList();     // 同步加载 Cron 列表
             RefreshRpaLayerStatus();      // 立即更新 L1/L2/Fox 指示器
@@ -448,7 +448,7 @@ namespace BRINOTRO.TrayTool.UI
                     : $"✗ L1 UIA3 失败: {result.ErrorMessage}";
                 // The outcome is recorded in both the success and the failure case. The metric is
                 // keyed by the layer id "l1".
-                PerformanceMonitor.Instance.RecordRpaLayerOutcome("l1", result.Success, sw.ElapsedMilliseconds);   // PERF-1
+                PerformanceMonitor.Instance.RecordRpaLayerOutcome("l1", result.Success, sw.ElapsedMilliseconds);
                 AppendRpaActionLog(line);
                 SetRpaTestResult(line, result.Success ? "#4DCA65" : "#E74C3C");
                 if (TxtRpa_L1P50 != null) TxtRpa_L1P50.Text = $"P50: {sw.ElapsedMilliseconds}ms";
@@ -470,7 +470,7 @@ namespace BRINOTRO.TrayTool.UI
                 var line = result.Success
                     ? $"✓ L2 CDP 正常  '{(result.Value?.Length > 40 ? result.Value[..40] + "…" : result.Value)}'  {sw.ElapsedMilliseconds}ms"
                     : $"⚠ L2 CDP 无响应  {sw.ElapsedMilliseconds}ms";
-                PerformanceMonitor.Instance.RecordRpaLayerOutcome("l2", result.Success, sw.ElapsedMilliseconds);   // PERF-1
+                PerformanceMonitor.Instance.RecordRpaLayerOutcome("l2", result.Success, sw.ElapsedMilliseconds);
                 AppendRpaActionLog(line);
                 SetRpaTestResult(line, result.Success ? "#4DCA65" : "#F5A623");
                 // This label shows the latency of this single run, not a computed median.
@@ -492,7 +492,7 @@ namespace BRINOTRO.TrayTool.UI
                 var line = client.IsAvailable
                     ? $"✓ McpFOX 已连接  v{client.FoxVersion}  {sw.ElapsedMilliseconds}ms"
                     : $"✗ McpFOX 不可用  {sw.ElapsedMilliseconds}ms";
-                PerformanceMonitor.Instance.RecordMcpFoxCall(client.IsAvailable, sw.ElapsedMilliseconds);   // PERF-1
+                PerformanceMonitor.Instance.RecordMcpFoxCall(client.IsAvailable, sw.ElapsedMilliseconds);
                 AppendRpaActionLog(line);
                 SetRpaTestResult(line, client.IsAvailable ? "#4DCA65" : "#E74C3C");
                 // Writing AppState raises PropertyChanged, which queues a dashboard and layer

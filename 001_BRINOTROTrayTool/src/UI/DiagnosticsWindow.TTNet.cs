@@ -203,7 +203,7 @@ public partial class DiagnosticsWindow
         var peerCount = TTPositionTracker.Instance.GetAllPeerPositions().Count;
         if (K_PeerPositionCount != null) K_PeerPositionCount.Text = peerCount.ToString();
 
-        // Sprint-6 指标
+        // 指标
         // 心跳
         var alive = facade.IsCoordinatorHeartbeatAlive;
         if (K_HeartbeatDot != null)

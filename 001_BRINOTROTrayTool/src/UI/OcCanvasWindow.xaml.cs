@@ -13,10 +13,10 @@ using System.Linq;
 namespace BRINOTRO.TrayTool.UI
 {
     /// <summary>
-    /// US-5c / US-5d / US-5e 下一代画布主窗口。
-    /// US-5c: ZoomPanHandler 体系重建缩放/平移/快捷键；
-    /// US-5d: NodeLayer 渲染 + 节点拖拽；
-    /// US-5e: 详情面板 + 操作面板 + 验证按钮 + 边条件编辑 + OC 会话发现。
+    /// 下一代画布主窗口。
+    /// ZoomPanHandler 体系重建缩放/平移/快捷键；
+    /// NodeLayer 渲染 + 节点拖拽；
+    /// 详情面板 + 操作面板 + 验证按钮 + 边条件编辑 + OC 会话发现。
     /// </summary>
     public partial class OcCanvasWindow : Window
     {
@@ -27,13 +27,13 @@ namespace BRINOTRO.TrayTool.UI
 
         private static volatile OcCanvasWindow? _instance;
 
-        // ── US-5c: 平移 + 网格点 ───────────────────────────────────
+        // ── 平移 + 网格点 ───────────────────────────────────
         private bool _isPanning;
         private System.Windows.Point _panStart;
         private double _panStartX;
         private double _panStartY;
 
-        // ── US-5d: 节点拖拽 ────────────────────────────────────────
+        // ── 节点拖拽 ────────────────────────────────────────
         private CanvasNodeVm? _selectedNode;
         private bool _isDraggingNode;
         private CanvasNodeVm? _draggingNode;
@@ -41,16 +41,16 @@ namespace BRINOTRO.TrayTool.UI
         private System.Windows.Point _dragCanvasOffset; // mouse - card 位置 在 canvas 坐标系中的差值
         private System.Windows.Threading.DispatcherTimer? _dragSaveTimer;
 
-        // ── US-5d: 连线渲染 + 拖拽连线 ────────────────────────────
+        // ── 连线渲染 + 拖拽连线 ────────────────────────────
         private EdgeRenderer? _edgeRenderer;
         private CanvasNodeVm? _edgeSrcNode;   // 暂存"开始拖拽连线"时的源节点
         private System.Windows.Shapes.Path? _previewEdgePath; // 拖拽预览线
 
-        // ── US-6a: 端口高亮光点（悬浮节点边缘） ──────────────────
+        // ── 端口高亮光点（悬浮节点边缘） ──────────────────
         private CanvasNodeVm? _hoveredPortNode;
         private System.Windows.Shapes.Ellipse? _portHighlightDot;
 
-        // ── US-5e: 详情面板 + 操作 + 验证 ────────────────────────
+        // ── 详情面板 + 操作 + 验证 ────────────────────────
         private string? _selectedEdgeId;
         private CanvasNodeVm? _pendingEdgeSrc;
         private CanvasNodeVm? _pendingEdgeDst;
@@ -62,10 +62,10 @@ namespace BRINOTRO.TrayTool.UI
         private DispatcherTimer? _searchDebounceTimer;
         private const string ExportedByLabel = "BRINOTRO TrayTool v2.1.5.0";
 
-        // ── US-11: 加载 Phase 编排 ──
+        // ── 加载 Phase 编排 ──
         private CanvasLoadOrchestrator? _loadOrchestrator;
 
-        // ── US-8A.3: Detail 旁 Conditional 块当前详情节点类型 (Rebuttal M3) ──
+        // ── Detail 旁 Conditional 块当前详情节点类型 ──
         private CanvasNodeType _detailNodeType;
 
         // ── 二次确认删除 ──
@@ -107,7 +107,7 @@ namespace BRINOTRO.TrayTool.UI
             }
         }
 
-        /// <summary>TT 配对窗口单例（US-8A.4）</summary>
+        /// <summary>TT 配对窗口单例</summary>
         private static TTNetPairingWindow? _ttPairingWindow;
 
         // EventBus 订阅 token（用于 Closed 时取消）
@@ -136,7 +136,7 @@ namespace BRINOTRO.TrayTool.UI
             UpdateZoomLabel();
 
             SubscribeEvents();
-            // US-11 判定-6：NodesRefreshed + ≥2s 去抖，禁止在此构建 UI 卡片
+            // NodesRefreshed + ≥2s 去抖，禁止在此构建 UI 卡片
             OcCanvasViewModel.Instance.NodesRefreshed += OnNodesRefreshed;
             OcCanvasViewModel.Instance.EdgesChanged += OnEdgesChanged;
             OcCanvasViewModel.Instance.TempNodesChanged += OnTempNodesChanged;
@@ -174,7 +174,7 @@ namespace BRINOTRO.TrayTool.UI
             LogListBox.ItemTemplate = BuildLogItemTemplate();
 
             StartLoadOrchestrator();
-            // P0-4: 画布文档双向同步（与 BridgeEngine 规则、桥接石二向一致）
+            // 画布文档双向同步（与 BridgeEngine 规则、桥接石二向一致）
             CanvasDocumentSyncService.Instance.Start();
             // Fire-and-forget: the first full sync runs in the background and its result is not
             // awaited by the window.
@@ -182,7 +182,7 @@ namespace BRINOTRO.TrayTool.UI
         }
 
         // ─────────────────────────────────────────────────────────────────
-        //  US-11: 加载 Phase 编排 + 渲染判据
+        //  加载 Phase 编排 + 渲染判据
         // ─────────────────────────────────────────────────────────────────
 
         private void StartLoadOrchestrator()
@@ -198,7 +198,7 @@ namespace BRINOTRO.TrayTool.UI
             // 状态栏
             TxtStatusBar.Text = args.StatusText;
 
-            // 判据-2：loadingOverlay 仅在 Phase 0/1 显示
+            // loadingOverlay 仅在 Phase 0/1 显示
             if (FindName("LoadingOverlay") is FrameworkElement overlay)
             {
                 // The overlay is visible only while the phase is NotStarted or FastPathRendering;
@@ -224,7 +224,7 @@ namespace BRINOTRO.TrayTool.UI
         }
 
         /// <summary>
-        /// 判据-4：节点加载后，若视口内不可见则一次性 FitAll，禁止自动回退 origin。
+        /// 节点加载后，若视口内不可见则一次性 FitAll，禁止自动回退 origin。
         /// </summary>
         private bool TryFitAllIfViewportEmpty()
         {
@@ -362,7 +362,7 @@ namespace BRINOTRO.TrayTool.UI
 
             _eventTokens.Add(bus.Subscribe<BridgeRulesChangedEvent>(evt =>
             {
-                // P0-4: 桥接石/文档变更 → 与画布节点双向同步
+                // 桥接石/文档变更 → 与画布节点双向同步
                 _ = CanvasDocumentSyncService.Instance.RequestFullSyncAsync();
             }));
 
@@ -370,8 +370,8 @@ namespace BRINOTRO.TrayTool.UI
 
         private void OnNodesRefreshed(IReadOnlyList<CanvasNodeVm> nodes)
         {
-            // US-5d: 节点数量 / 位置变化时重绘；刷新到达后由 OnLoadPhaseChanged 推进 FullyReady
-            // US-11 判定-6：≥2s 去抖由 CanvasLoadOrchestrator 完成
+            // 节点数量 / 位置变化时重绘；刷新到达后由 OnLoadPhaseChanged 推进 FullyReady
+            // ≥2s 去抖由 CanvasLoadOrchestrator 完成
             _ = Dispatcher.InvokeAsync(() =>
             {
                 // The list passed in is ignored; GetAllNodes is re-read at render time so the

@@ -534,7 +534,7 @@ public partial class OcHubWindow : Window
         var text = InputBox.Text.Trim();
         if (string.IsNullOrEmpty(text)) return;
 
-        // I-C1 输入净化
+        // 输入净化
         try { InputSanitizer.ValidateChannelMessage(text); }
         catch (Exception vex) { SetStatus($"✕ {vex.Message}", isError: true); return; }
 
@@ -772,7 +772,7 @@ public partial class OcHubWindow : Window
     }
 
     /// <summary>
-    /// EV-1：QuickConnect 完成回调。
+    /// QuickConnect 完成回调。
     /// 无论成功还是失败，都为用户推送明确状态文案，并在成功时自动刷新实例列表。
     /// </summary>
     private void OnBusQuickConnect(QuickConnectCompletedEvent evt)
@@ -1149,7 +1149,7 @@ public partial class OcHubWindow : Window
 
         if (rules.Count == 0)
         {
-            // ── ED-1 空态卡片：引导用户添加第一条规则 ────────────────────
+            // ── 空态卡片：引导用户添加第一条规则 ────────────────────
             var emptyCard = new Border
             {
                 Background      = new SolidColorBrush(Color.FromRgb(0x0E, 0x0E, 0x1C)),
@@ -1672,7 +1672,7 @@ public partial class OcHubWindow : Window
     }
 
     /// <summary>
-    /// 打开实例编辑对话框，并对空缺/非法参数给出明确提示（T-SEC-1/2/3 强制校验）。
+    /// 打开实例编辑对话框，并对空缺/非法参数给出明确提示（强制校验）。
     /// 连接断开时：仍然打开对话框，用户可以先保存修复配置。
     /// </summary>
     internal void EditInstanceWithValidation(string instanceId)
@@ -1789,7 +1789,7 @@ public partial class OcHubWindow : Window
     private void BtnReconnectInstance_Click(object sender, RoutedEventArgs e)
         => StartReconnectWithLog(_activeInstanceId);
 
-    // ── R-N1 实时重连叙事日志 ──────────────────────────────────────────────
+    // ── 实时重连叙事日志 ──────────────────────────────────────────────
 
     private void StartReconnectWithLog(string instanceId)
     {
@@ -1952,7 +1952,7 @@ public partial class OcHubWindow : Window
     }
 
     // ══════════════════════════════════════════════════════════════════════
-    // B-2 桥接规则列表 — "?" 帮助弹窗
+    // 桥接规则列表 — "?" 帮助弹窗
     // ══════════════════════════════════════════════════════════════════════
 
     private void BtnBridgeHelp_Click(object sender, RoutedEventArgs e)

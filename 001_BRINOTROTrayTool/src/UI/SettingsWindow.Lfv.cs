@@ -19,7 +19,7 @@ namespace BRINOTRO.TrayTool.UI;
 
 public partial class SettingsWindow
 {
-    // ==================== V2.1 Phase 1: LFV 反盗版 UI ====================
+    // ==================== LFV 反盗版 UI ====================
 
     /// <summary>刷新顶部状态卡：读取 AuthService.LfvResult.</summary>
     private void UpdateLfvStatusCard()
@@ -282,7 +282,7 @@ public partial class SettingsWindow
         }
     }
 
-    // ==================== V2.1 Phase 3: CDKey UI ====================
+    // ==================== CDKey UI ====================
 
     private void UpdateLfvCdKeyStatus()
     {
@@ -396,7 +396,7 @@ public partial class SettingsWindow
     }
 
     // =====================================================================
-    // v7.2 Phase 5 (2026-05-17) — Web 助手独立 Tab logic (激活/停用 + 状态刷新 + Cron 管理).
+    // Web 助手独立 Tab logic (激活/停用 + 状态刷新 + Cron 管理).
     //
     // 设计要点:
     //  - AppState 实时刷新(ActiveCronTasks 变化自动刷 UI)

@@ -258,12 +258,12 @@ public partial class SettingsWindow : Window
 
     // ==================== TTNet Pro ====================
 
-    // T153: 订阅 NodeStateChangedEvent / PeerConnectedEvent 自动刷新校准 Tab
+    // 订阅 NodeStateChangedEvent / PeerConnectedEvent 自动刷新校准 Tab
 
     /// <summary>加载 TTNet Pro 设置 Tab — config load + PeerCache summary.</summary>
     private void LoadTTNetProTab()
     {
-        // T153: 订阅事件总线（只订阅一次，Window 生命周期内保持）
+        // 订阅事件总线（只订阅一次，Window 生命周期内保持）
         if (_calibSubs.Count == 0)
         {
             // Subscribe only while the list is empty, so opening this tab again never adds
@@ -281,7 +281,7 @@ public partial class SettingsWindow : Window
                 }));
             _calibSubs.Add(TTNetEventBus.Instance.Subscribe<BRINOTRO.TrayTool.TTNet.Events.PeerConnectedEvent>(
                 e => _ = Dispatcher.InvokeAsync(() => LoadCalibTab())));
-            // T154: 联邦成员加入时刷新校准 Tab
+            // 联邦成员加入时刷新校准 Tab
             _calibSubs.Add(TTNetEventBus.Instance.Subscribe<BRINOTRO.TrayTool.TTNet.Events.CohortMemberJoinedEvent>(
                 e => _ = Dispatcher.InvokeAsync(() => LoadCalibTab())));
         }
@@ -352,10 +352,10 @@ public partial class SettingsWindow : Window
 
                         // 权威确认
                         LoadAuthoritySettings(auth);
-                        // T154: 联邦成员管理
+                        // 联邦成员管理
                         LoadCohortSyncTab();
 
-                        // T153: 刷新校准 Tab
+                        // 刷新校准 Tab
                         LoadCalibTab();
                     }
                     finally { _suppressDirty = prevSuppress; }

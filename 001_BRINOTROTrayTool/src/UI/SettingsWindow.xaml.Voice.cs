@@ -15,7 +15,7 @@ namespace BRINOTRO.TrayTool.UI;
 public partial class SettingsWindow
 {
     // =========================================================
-    // 第十章：Volume Master 全局信号链
+    // Volume Master 全局信号链
     // =========================================================
 
     private void OnVolumeChanged(
@@ -36,7 +36,7 @@ public partial class SettingsWindow
         _unityDirty = true;
     }
 
-    // MP-8 —— TTS 速率 / 音调滑块变化时更新显示标签
+    // TTS 速率 / 音调滑块变化时更新显示标签
     private void OnTtsParamChanged(
         object sender,
         RoutedPropertyChangedEventArgs<double> e)
@@ -52,7 +52,7 @@ public partial class SettingsWindow
     }
 
     // =========================================================
-    // 第十一章：TTS 托盘端・健康与配置（TTS_IMPL_STATUS Phase B）
+    // TTS 托盘端・健康与配置
     // =========================================================
 
     /// <summary>从 TtsConfigStore 读取初始值到 TTS 区控件（必须在 UI 线程调用）。</summary>
@@ -191,7 +191,7 @@ public partial class SettingsWindow
                                        : elConfigured ? "已配置  声线=" + cfg.ElevenLabsVoiceId[..Math.Min(8, cfg.ElevenLabsVoiceId.Length)] + "…  模型=" + cfg.ElevenLabsModelId
                                        : "未配置 API Key";
 
-        // 活跃引擎摘要行（MP-8）
+        // 活跃引擎摘要行
         string activeLabel = activeEngine switch
         {
             "edge"       => "EdgeTTS（云端·微软）",
@@ -422,10 +422,10 @@ public partial class SettingsWindow
     }
 
     // ============================================================
-    // 第十二章-A：语音控制（Voice）页
+    // 语音控制（Voice）页
     // ============================================================
 
-    // ---- BV-4.5：总开关 / 硬编译开关联动（变更即时生效 —— 不可逆操作除外）----
+    // ---- 总开关 / 硬编译开关联动（变更即时生效 —— 不可逆操作除外）----
     // 总开关（Enabled）
     private void OnVoiceHardStartChanged(object sender, RoutedEventArgs e)
     {
@@ -513,11 +513,11 @@ public partial class SettingsWindow
                                           engine == BRINOTRO.TrayTool.Voice.PreferredSttEngine.BaiduCloud)
                 ? Visibility.Visible : Visibility.Collapsed;
 
-        // B 章节 Stage-7：官方 Key 注入徽章（只读单行）
+        // 官方 Key 注入徽章（只读单行）
         RefreshBaiduOfficialKeyBadge();
     }
 
-    /// <summary>B 章节 Stage-7：刷新官方 Key 徽章（只读单行）。</summary>
+    /// <summary>刷新官方 Key 徽章（只读单行）。</summary>
     private void RefreshBaiduOfficialKeyBadge()
     {
         if (BaiduOfficialKeyDot is null || BaiduOfficialKeyLabel is null) return;
@@ -534,7 +534,7 @@ public partial class SettingsWindow
                 ok ? "#5ACA6A" : "#E05050"));
     }
 
-    // ---- B 章节·Stage-8：用量进度条 ----
+    // ---- 用量进度条 ----
 
     /// <summary>刷新百度免费额度进度条。</summary>
     private void RefreshBaiduUsageBar()

@@ -63,7 +63,7 @@ namespace BRINOTRO.TrayTool.UI.Library
             try { cmds = PluginCapabilityBinder.CommandsOf(d.Id); }
             catch { cmds = Array.Empty<string>(); }
 
-            // B0：兜底——capability 未声明 CommandsProvided 时，从 CliCommandRegistry 按 pluginId 前缀反查（如 zallador.*、yunjie.*）
+            // 兜底——capability 未声明 CommandsProvided 时，从 CliCommandRegistry 按 pluginId 前缀反查（如 zallador.*、yunjie.*）
             if (cmds.Count == 0)
             {
                 try

@@ -16,7 +16,7 @@ namespace BRINOTRO.TrayTool.UI.PluginCenter
     ///   - 工具栏按钮组（打开插件库 / TT 精灵 / 模板中心）
     ///   - 搜索框
     ///   - 分组头："插件" + "规划中" 两组
-    ///   - 自定义最小化 / 关闭按钮（P1.4）
+    ///   - 自定义最小化 / 关闭按钮
     /// </summary>
     public partial class PluginCenterWindow : Window
     {
@@ -276,13 +276,13 @@ namespace BRINOTRO.TrayTool.UI.PluginCenter
             }
         }
 
-        /// <summary>最小化到任务栏（P1.4）</summary>
+        /// <summary>最小化到任务栏</summary>
         private void MinimizeBtn_Click(object sender, RoutedEventArgs e)
         {
             WindowState = WindowState.Minimized;
         }
 
-        /// <summary>关闭窗口（P1.4 自定义右上角按钮）</summary>
+        /// <summary>关闭窗口（自定义右上角按钮）</summary>
         private void CloseBtn_Click(object sender, RoutedEventArgs e)
         {
             Close();
