@@ -70,7 +70,7 @@ public partial class DiagnosticsWindow
                 // Stamp the time before queuing the refresh, so further events arriving in the
                 // same second are dropped instead of queuing more redraws.
                 _lastPositionRefresh = DateTime.UtcNow;
-                Dispatcher.InvokeAsync(() => RefreshK_Sprint6StatusRow());
+                Dispatcher.InvokeAsync(() => RefreshK_StatusRow());
             }
         }));
 
@@ -80,7 +80,7 @@ public partial class DiagnosticsWindow
         RefreshK_Status();
         RefreshK_PeerGrid();
         RefreshK_EventGrid();
-        RefreshK_Sprint6StatusRow();
+        RefreshK_StatusRow();
     }
 
     // --------------------------------------------------------
@@ -152,10 +152,10 @@ public partial class DiagnosticsWindow
         if (K_MigrationCount != null) K_MigrationCount.Text = snap.TotalMigrations.ToString();
         if (K_LogBuffer      != null) K_LogBuffer.Text      = $"{snap.LogBufferCount}/{ProRefreshIntervalMs}";
 
-        RefreshK_Sprint6StatusRow();
+        RefreshK_StatusRow();
     }
 
-    private void RefreshK_Sprint6StatusRow()
+    private void RefreshK_StatusRow()
     {
         var facade = TTNetFacade.Instance;
 
