@@ -179,7 +179,7 @@ public partial class DiagnosticsWindow
         // 定时刷新（每 1s 刷新整个标签页）
         _proRefreshTimer = new System.Windows.Threading.DispatcherTimer
         {
-            Interval = TimeSpan.FromMilliseconds(1000)
+            Interval = TimeSpan.FromMilliseconds(ProRefreshIntervalMs)
         };
         // The timer ticks on the UI thread, so the full refresh can touch controls directly
         // without a Dispatcher hop.

@@ -532,7 +532,7 @@ namespace BRINOTRO.TrayTool.UI
             // AppendLine writes Environment.NewLine, so splitting on '\n' leaves a trailing '\r'
             // on each piece that is trimmed when re-appending. Past 80 lines the buffer is cut to
             // the newest 40, so the box holds 41 to 80 lines and is not rebuilt on every call.
-            if (_pro11LogLines > 80)
+            if (_pro11LogLines > Pro11LogMaxLines)
             {
                 // 裁剪：保留最近 40 行
                 var lines = _pro11LogSb.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);

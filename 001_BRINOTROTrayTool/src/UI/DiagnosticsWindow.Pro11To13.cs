@@ -525,7 +525,7 @@ namespace BRINOTRO.TrayTool.UI
             // When the log passes 80 lines it is trimmed to the newest 40, keeping UI text
             // bounded; each entry must be a single line or the line count and the trim drift
             // apart.
-            if (this._pro12EventLogLines > 80)
+            if (this._pro12EventLogLines > Pro12EventLogMax)
             {
                 var lines = this._pro12EventLogSb.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
                 this._pro12EventLogSb.Clear();
@@ -666,7 +666,7 @@ namespace BRINOTRO.TrayTool.UI
             this._pro13EventLogSb.AppendLine(line);
             this._pro13EventLogLines++;
             // Same trimming scheme as the race log: above 60 lines only the newest 30 are kept.
-            if (this._pro13EventLogLines > 60)
+            if (this._pro13EventLogLines > Pro13EventLogMax)
             {
                 var lines = this._pro13EventLogSb.ToString()
                     .Split('\n', StringSplitOptions.RemoveEmptyEntries);

@@ -436,8 +436,8 @@ public partial class OcCanvasWindow
         var scaleX = CanvasContainer.ActualWidth / boxW;
         var scaleY = CanvasContainer.ActualHeight / boxH;
         // The 0.9 factor leaves about 10% of the viewport as border. The result is clamped between
-        // ZoomMin and 3. For example, an 800 viewport and a 400 box give 2 × 0.9 = 1.8.
-        var scale = Math.Max(ZoomMin, Math.Min(3.0, Math.Min(scaleX, scaleY) * 0.9));
+        // ZoomMin and ZoomMax. For example, an 800 viewport and a 400 box give 2 × 0.9 = 1.8.
+        var scale = Math.Max(ZoomMin, Math.Min(ZoomMax, Math.Min(scaleX, scaleY) * 0.9));
 
         CanvasScale.ScaleX = scale;
         CanvasScale.ScaleY = scale;

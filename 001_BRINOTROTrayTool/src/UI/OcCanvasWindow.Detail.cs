@@ -492,11 +492,7 @@ public partial class OcCanvasWindow : Window
     }
 
     private void BtnZoomIn_Click(object sender, RoutedEventArgs e)      => ApplyZoom(ZoomStep);
-    /// <summary>
-    /// Zoom-out uses a literal -0.1 rather than -ZoomStep, so the two directions match only if
-    /// ZoomStep is 0.1.
-    /// </summary>
-    private void BtnZoomOut_Click(object sender, RoutedEventArgs e)     => ApplyZoom(-0.1);
+    private void BtnZoomOut_Click(object sender, RoutedEventArgs e)     => ApplyZoom(-ZoomStep);
     private void BtnResetView_Click(object sender, RoutedEventArgs e)   => ResetView();
     private void BtnRefresh_Click(object sender, RoutedEventArgs e)
     {

@@ -26,9 +26,9 @@ public partial class OcCanvasWindow
             CanvasContainer.ActualHeight / 2.0);
 
         double oldScale = CanvasScale.ScaleX;
-        // The scale is clamped between ZoomMin and 3.0. Once it is already at a bound, a further
+        // The scale is clamped between ZoomMin and ZoomMax. Once it is already at a bound, a further
         // step yields the same value.
-        double newScale = Math.Max(ZoomMin, Math.Min(3.0, oldScale + delta));
+        double newScale = Math.Max(ZoomMin, Math.Min(ZoomMax, oldScale + delta));
         // The tolerance treats a step with no effect as a no-op, so the translate is not rewritten
         // and the label is not refreshed at a bound.
         if (Math.Abs(newScale - oldScale) < 0.000001) return;
