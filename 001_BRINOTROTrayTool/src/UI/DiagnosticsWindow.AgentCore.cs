@@ -504,7 +504,7 @@ public partial class DiagnosticsWindow : Window
         AppendLog($"[STUB] 归档检索: 「{query}」— 待实现 UI 结果列表展示", "WARN");
         try
         {
-            var results = await VectorMemoryService.Instance.SearchAsync(query, Pro11HistoryMax, 0f, null, categoryPrefix: "web_");
+            var results = await VectorMemoryService.Instance.SearchAsync(query, 10, 0f, null, categoryPrefix: "web_");
             AppendLog($"  VectorMemory 返回 {results.Count} 条（无 UI 列表）", results.Count > 0 ? "PASS" : "WARN");
         }
         catch (Exception ex) { AppendLog($"检索异常: {ex.Message}", "FAIL"); }
@@ -588,7 +588,7 @@ public partial class DiagnosticsWindow : Window
         {
             var profiles = await ProfileCardStore.Instance.GetAllProfilesAsync(CancellationToken.None);
             AppendLog($"  共 {profiles.Count} 个档案", "PASS");
-            foreach (var p in profiles.Take(Pro11HistoryMax))
+            foreach (var p in profiles.Take(10))
                 AppendLog($"    · [{p.ProfileId[..Math.Min(8, p.ProfileId.Length)]}…] {p.ProfileName} (Schema {p.SchemaVersion})", "INFO");
         }
         catch (Exception ex) { AppendLog($"列出档案失败: {ex.Message}", "FAIL"); }

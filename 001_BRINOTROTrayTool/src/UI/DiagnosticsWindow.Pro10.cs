@@ -28,7 +28,7 @@ namespace BRINOTRO.TrayTool.UI
             {
                 TxtPro10_State.Text = cohort.IsInCohort ? "● Active" : "○ Standalone";
                 TxtPro10_State.Foreground = cohort.IsInCohort
-                    ? new SolidColorBrush(Color.FromRgb(80, 200, (byte)Pro14EventLogMax))
+                    ? new SolidColorBrush(Color.FromRgb(80, 200, 100))
                     : new SolidColorBrush(Color.FromRgb(120, 120, 140));
             }
 
@@ -75,7 +75,7 @@ namespace BRINOTRO.TrayTool.UI
                 if (driftCount == 0)
                 {
                     TxtPro10_ClockDrift.Text = "— 无时钟漂移告警";
-                    TxtPro10_ClockDrift.Foreground = new SolidColorBrush(Color.FromRgb((byte)Pro14EventLogMax, 120, (byte)Pro14EventLogMax));
+                    TxtPro10_ClockDrift.Foreground = new SolidColorBrush(Color.FromRgb(100, 120, 100));
                 }
                 else
                 {
@@ -125,20 +125,20 @@ namespace BRINOTRO.TrayTool.UI
             if (PbPro10_Progress == null) return;
 
             // The progress percent from the event is clamped before it is given to the bar.
-            PbPro10_Progress.Value = Math.Clamp(e.ProgressPercent, 0, Pro14EventLogMax);
+            PbPro10_Progress.Value = Math.Clamp(e.ProgressPercent, 0, 100);
 
             var color = e.Phase switch
             {
                 CohortPhase.Idle          => Color.FromRgb(80,  80,  90),
                 CohortPhase.Discovering   => Color.FromRgb(80,  140, 210),
-                CohortPhase.Probing       => Color.FromRgb((byte)Pro13EventLogMax, 160, 200),
-                CohortPhase.Handshaking   => Color.FromRgb((byte)Pro13EventLogMax, 160, 200),
-                CohortPhase.Pairing       => Color.FromRgb((byte)Pro13EventLogMax, 180, 140),
-                CohortPhase.Joining       => Color.FromRgb(80,  200, (byte)Pro14EventLogMax),
-                CohortPhase.Ready         => Color.FromRgb((byte)Pro13EventLogMax, 210, 80),
-                CohortPhase.PartialReady  => Color.FromRgb(180, 200, (byte)Pro13EventLogMax),
-                CohortPhase.Reconnecting  => Color.FromRgb(210, 140, (byte)Pro13EventLogMax),
-                _                         => Color.FromRgb((byte)Pro14EventLogMax, (byte)Pro14EventLogMax, 120)
+                CohortPhase.Probing       => Color.FromRgb(60,  160, 200),
+                CohortPhase.Handshaking   => Color.FromRgb(60,  160, 200),
+                CohortPhase.Pairing       => Color.FromRgb(60,  180, 140),
+                CohortPhase.Joining       => Color.FromRgb(80,  200, 100),
+                CohortPhase.Ready         => Color.FromRgb(60,  210, 80),
+                CohortPhase.PartialReady  => Color.FromRgb(180, 200, 60),
+                CohortPhase.Reconnecting  => Color.FromRgb(210, 140, 60),
+                _                         => Color.FromRgb(100, 100, 120)
             };
             PbPro10_Progress.Foreground = new SolidColorBrush(color);
 
@@ -152,10 +152,10 @@ namespace BRINOTRO.TrayTool.UI
         {
             if (LbPro10_Events == null) return;
             string line = $"{DateTime.Now:HH:mm:ss}  {msg}";
-            // The newest entry goes first. Once the list is over RpaActionLogMaxLines, the entry
-            // at that index (the oldest) is dropped, so the list never grows past the cap.
+            // The newest entry goes first. Once the list is over 20 entries, the entry
+            // at index 20 (the oldest) is dropped, so the list never grows past the cap.
             _pro10EventLog.Insert(0, line);
-            if (_pro10EventLog.Count > RpaActionLogMaxLines) _pro10EventLog.RemoveAt(RpaActionLogMaxLines);
+            if (_pro10EventLog.Count > 20) _pro10EventLog.RemoveAt(20);
             // The ListBox only rebuilds its items when ItemsSource changes reference. Clearing it
             // to null first makes the same list instance show the new entries.
             LbPro10_Events.ItemsSource = null;

@@ -150,7 +150,7 @@ public partial class DiagnosticsWindow
             "PASS" => (System.Windows.Media.Color.FromRgb(110, 231, 183), "[PASS]"),
             "FAIL" => (System.Windows.Media.Color.FromRgb(252, 165, 165), "[FAIL]"),
             "WARN" => (System.Windows.Media.Color.FromRgb(252, 211, 77), "[WARN]"),
-            "SKIP" => (System.Windows.Media.Color.FromRgb(80, 80, (byte)Pro14EventLogMax), "[SKIP]"),
+            "SKIP" => (System.Windows.Media.Color.FromRgb(80, 80, 100), "[SKIP]"),
             "HEAD" => (System.Windows.Media.Color.FromRgb(167, 139, 250), ""),
             _ => (System.Windows.Media.Color.FromRgb(150, 180, 220), "[INFO]"),
         };
@@ -232,7 +232,7 @@ public partial class DiagnosticsWindow
             _ = Dispatcher.InvokeAsync(() =>
             {
                 TtsMCurrentState.Text = "完成";
-                AppendTtsMLog($"测试合成完成  emotion={emotion}  text={text.Substring(0, Math.Min(RpaActionLogMaxLines, text.Length))}…");
+                AppendTtsMLog($"测试合成完成  emotion={emotion}  text={text.Substring(0, Math.Min(20, text.Length))}…");
                 RefreshTtsMStatus();
             });
         }

@@ -150,7 +150,7 @@ public partial class DiagnosticsWindow
         // field grows beyond two digits.
         if (K_Uptime         != null) K_Uptime.Text         = $"{(int)uptime.TotalHours:D2}:{uptime.Minutes:D2}:{uptime.Seconds:D2}";
         if (K_MigrationCount != null) K_MigrationCount.Text = snap.TotalMigrations.ToString();
-        if (K_LogBuffer      != null) K_LogBuffer.Text      = $"{snap.LogBufferCount}/{ProRefreshIntervalMs}";
+        if (K_LogBuffer      != null) K_LogBuffer.Text      = $"{snap.LogBufferCount}/{TTNetDiagStore.MaxLogEntries}";
 
         RefreshK_StatusRow();
     }
