@@ -104,8 +104,8 @@ namespace BRINOTRO.TrayTool.UI
             // duplicates.
             for (int i = 0; i < frames; i++)
             {
-                float nx = (float)(i % 100) / 99f;
-                float ny = (float)(i % 50) / 49f;
+                float nx = (i % 100) / 99f;
+                float ny = (i % 50) / 49f;
                 fp.EnqueuePositionUpdate(nx, ny, false);
                 // Task.Delay(1) is bounded by the OS timer resolution, so the real spacing is
                 // often well above 1 ms; total elapsed time reflects that, not the send cost

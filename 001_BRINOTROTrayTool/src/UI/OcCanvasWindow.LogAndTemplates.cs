@@ -229,7 +229,7 @@ public partial class OcCanvasWindow : Window
             // Only the button whose tag matches is bolded. The All button compares against "all",
             // the same fallback used above.
             foreach (var child in panel.Children.OfType<System.Windows.Controls.Button>())
-                ((System.Windows.Controls.Control)child).FontWeight = child.Tag?.ToString() == tag
+                child.FontWeight = child.Tag?.ToString() == tag
                     ? System.Windows.FontWeights.Bold
                     : System.Windows.FontWeights.Normal;
         }
