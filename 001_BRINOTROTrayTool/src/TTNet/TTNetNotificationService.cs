@@ -10,7 +10,7 @@ using BRINOTRO.TrayTool.TTNet.Events;
 using BRINOTRO.TrayTool.TTNet.Pro.Co;
 using BRINOTRO.TrayTool.Tray;
 
-using TAVisibleToolTip = System.Windows.Forms.ToolTipIcon;
+using ToolTipIcon = System.Windows.Forms.ToolTipIcon;
 
 namespace BRINOTRO.TrayTool.TTNet;
 
@@ -93,7 +93,7 @@ public sealed class TTNetNotificationService : IAsyncDisposable
         ShowToast(
             "TTNet 配对请求",
             $"节点 「{evt.DisplayName}」 请求与本机配对。请在诊断面板确认 PIN。",
-            TAVisibleToolTip.Info,
+            ToolTipIcon.Info,
             durationMs: 5000);
     }
 
@@ -109,7 +109,7 @@ public sealed class TTNetNotificationService : IAsyncDisposable
         ShowToast(
             "TTNet 配对成功",
             $"已成功与 「{evt.DisplayName}」 建立信任。",
-            TAVisibleToolTip.Info,
+            ToolTipIcon.Info,
             durationMs: 3000);
     }
 
@@ -118,7 +118,7 @@ public sealed class TTNetNotificationService : IAsyncDisposable
         ShowToast(
             "TTNet 配对失败",
             $"与 「{evt.DisplayName}」 配对失败：{evt.ReasonCode}",
-            TAVisibleToolTip.Warning,
+            ToolTipIcon.Warning,
             durationMs: 3000);
     }
 
@@ -130,7 +130,7 @@ public sealed class TTNetNotificationService : IAsyncDisposable
         ShowToast(
             "TTNet 发现新节点",
             $"发现 「{evt.DisplayName}」（{evt.IpAddress}:{evt.Port}）",
-            TAVisibleToolTip.Info,
+            ToolTipIcon.Info,
             durationMs: 3000);
     }
 
@@ -143,7 +143,7 @@ public sealed class TTNetNotificationService : IAsyncDisposable
         ShowToast(
             "TTNet 节点离线",
             $"节点 TTID={SafeShort(evt.Ttid)}… 已离线。",
-            TAVisibleToolTip.Warning,
+            ToolTipIcon.Warning,
             durationMs: 3000);
     }
 
@@ -184,7 +184,7 @@ public sealed class TTNetNotificationService : IAsyncDisposable
             "TTNet 健康警报",
             $"网络健康状态：{evt.HealthLabel}（{evt.HealthScore:P0}）" +
             $"  在线 {evt.OnlinePeers}/{evt.TotalPeers} 节点",
-            TAVisibleToolTip.Warning,
+            ToolTipIcon.Warning,
             durationMs: 5000);
     }
 
@@ -200,7 +200,7 @@ public sealed class TTNetNotificationService : IAsyncDisposable
         ShowToast(
             "TTNet Coordinator 选出",
             $"本机已被选为局域网 Coordinator（Score={evt.Score}）",
-            TAVisibleToolTip.Info,
+            ToolTipIcon.Info,
             durationMs: 3000);
     }
 
@@ -209,7 +209,7 @@ public sealed class TTNetNotificationService : IAsyncDisposable
     private static void ShowToast(
         string title,
         string message,
-        TAVisibleToolTip icon     = TAVisibleToolTip.Info,
+        ToolTipIcon icon     = ToolTipIcon.Info,
         int durationMs            = 3000)
     {
         // A failing tray call is only logged. This keeps an exception out of the event bus
