@@ -7,7 +7,7 @@ using BRINOTRO.TrayTool.TTNet.Events;
 namespace BRINOTRO.TrayTool.TTNet.Config;
 
 /// <summary>
-/// 自适应质量控制服务（Stage 2 - S06）。
+/// 自适应质量控制服务。
 /// 单例启动后，持续订阅 TTNetPeerStatusChangedEvent，实时调整广播频率参数。
 ///
 /// 策略：
@@ -72,7 +72,7 @@ public sealed class TTNetAqcService : IAsyncDisposable
             $"relayThrottle={_aqcCfg.RelayThrottleOnDegraded}");
     }
 
-    /// <summary>更新配置（S04 热加载时同步推送）。</summary>
+    /// <summary>更新配置（热加载时同步推送）。</summary>
     public void UpdateConfig(TTNetAqcConfig aqcCfg)
     {
         _aqcCfg = aqcCfg;

@@ -20,7 +20,7 @@ namespace BRINOTRO.TrayTool.TTNet.Config;
 ///   - Graceful degradation: bad JSON → attempt partial recovery → if failed, regenerate minimal config
 ///   - Schema migration on version upgrade (v1.0 → v1.1 adds new fields with defaults)
 ///
-/// [S03] Added ConfigChanged event: raised after every successful UpdateAsync write.
+/// ConfigChanged event: raised after every successful UpdateAsync write.
 ///       Subscribers can push the new state to active P2P connections (e.g. SyncChannel).
 /// </summary>
 public sealed class TTNetConfigStore
@@ -204,9 +204,9 @@ public sealed class TTNetConfigStore
                 // Migration runs before the range checks, so values a migration step sets are
                 // clamped too.
                 await MigrateAsync(cfg, ct).ConfigureAwait(false);
-                // ── [S01] Authority 配置保护：反序列化后强制 Clamp 关键值域 ──
+                // ── Authority 配置保护：反序列化后强制 Clamp 关键值域 ──
                 cfg.Pro?.Authority?.ValidateAndRepair();
-                // ── [S04] Cohort/Health/ConnExt 配置保护 ──
+                // ── Cohort/Health/ConnExt 配置保护 ──
                 cfg.Pro?.Cohort?.ValidateAndRepair();
                 // Every Pro section is re-validated on each load, not only during migration, so
                 // hand-edited files are also clamped.
@@ -288,7 +288,7 @@ public sealed class TTNetConfigStore
             changed = true;
         }
 
-        // v1.0 → v1.1 migration: set explicit Sprint 8 defaults on new fields
+        // v1.0 → v1.1 migration: set explicit defaults on new fields
         if (cfg.ConfigVersion == "1.0")
         {
             cfg.Advanced.NotifyNewPeerDiscovery   = false;
@@ -334,7 +334,7 @@ public sealed class TTNetConfigStore
             changed = true;
         }
 
-        // v2.1 → v2.2 migration: S04 — add Cohort/Health/ConnExt/AQC config nodes.
+        // v2.1 → v2.2 migration: add Cohort/Health/ConnExt/AQC config nodes.
         // All new fields have safe defaults — no user fields overwritten.
         if (cfg.ConfigVersion == "2.1")
         {
@@ -347,7 +347,7 @@ public sealed class TTNetConfigStore
             changed = true;
         }
 
-        // v2.2 → v2.3 migration: S05 — add SignalHub config node.
+        // v2.2 → v2.3 migration: add SignalHub config node.
         // All new fields have safe defaults — no user fields overwritten.
         // Also migrates Mode=Disabled → Mode=Dynamic (权位系统已启用).
         if (cfg.ConfigVersion == "2.2")
@@ -366,7 +366,7 @@ public sealed class TTNetConfigStore
             changed = true;
         }
 
-        // S05: Mode=Disabled migration → Dynamic (权位系统已启用)
+        // Mode=Disabled migration → Dynamic (权位系统已启用)
         if (cfg.Pro.Authority.Mode == AuthorityMode.Disabled)
         {
             cfg.Pro.Authority.Mode = AuthorityMode.Dynamic;

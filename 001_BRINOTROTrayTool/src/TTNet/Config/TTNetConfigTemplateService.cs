@@ -7,7 +7,7 @@ using BRINOTRO.TrayTool.SpryClaw.Infrastructure;
 namespace BRINOTRO.TrayTool.TTNet.Config;
 
 /// <summary>
-/// [S04] 预设配置模板 — 一键应用最优参数集。
+/// 预设配置模板 — 一键应用最优参数集。
 /// 内置 4 个场景模板：家庭局域网 / 企业内网 / 低延迟竞技 / 调试模式。
 /// 应用后 <see cref="TTNetProConfig.ActiveTemplate"/> 记录当前模板名。
 /// </summary>

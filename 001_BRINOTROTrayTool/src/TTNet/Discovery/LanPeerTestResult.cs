@@ -1,7 +1,7 @@
 namespace BRINOTRO.TrayTool.TTNet.Discovery;
 
 /// <summary>
-/// LAN 对端可达性诊断测试结果（LPT-1）。
+/// LAN 对端可达性诊断测试结果。
 /// TCP SignalHub → UDP 广播 RTT → AssemblyCohort 心跳 → SessionHub WS 会话。
 /// </summary>
 public sealed class LanPeerTestResult

@@ -1,12 +1,12 @@
 namespace BRINOTRO.TrayTool.TTNet.Events;
 
-/// <summary>v2.1.5 / Step N2.4：LAN 互连测试开始事件</summary>
+/// <summary>v2.1.5：LAN 互连测试开始事件</summary>
 public sealed record LanTestStartedEvent(
     string TestBatchId,
     int PeerCount)
     : TTNetEvent;
 
-/// <summary>v2.1.5 / Step N2.4：单次 peer 测试结果事件</summary>
+/// <summary>v2.1.5：单次 peer 测试结果事件</summary>
 public sealed record LanTestPeerResultEvent(
     string TestBatchId,
     string PeerTtid,
@@ -17,7 +17,7 @@ public sealed record LanTestPeerResultEvent(
     string? ErrorDetail = null)
     : TTNetEvent;
 
-/// <summary>v2.1.5 / Step N2.4：LAN 互连测试完成事件</summary>
+/// <summary>v2.1.5：LAN 互连测试完成事件</summary>
 public sealed record LanTestCompletedEvent(
     string TestBatchId,
     int TestedCount,

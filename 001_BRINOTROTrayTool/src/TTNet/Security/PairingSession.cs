@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace BRINOTRO.TrayTool.TTNet.Security;
 
 /// <summary>
-/// 一次配对会话的内部状态容器（Task 4 配对引擎专用）。
+/// 一次配对会话的内部状态容器（配对引擎专用）。
 ///
 /// 生命周期：PairRequest 入站 → PairAccept/Reject 回复 → 双方互发 PairConfirmed。
 /// 超时或结束后经 Dispose 回收。

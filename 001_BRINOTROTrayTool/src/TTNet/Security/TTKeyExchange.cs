@@ -5,7 +5,7 @@ using System.Text;
 namespace BRINOTRO.TrayTool.TTNet.Security;
 
 /// <summary>
-/// TT 配对密钥交换的所有加密原语（Task 2 — ECDH P-256 + HKDF + HMAC-SHA256 + PIN）。
+/// TT 配对密钥交换的所有加密原语（ECDH P-256 + HKDF + HMAC-SHA256 + PIN）。
 ///
 /// 设计原则：
 ///   • 所有方法为 static，无状态字段，保证密钥生命周期最短化

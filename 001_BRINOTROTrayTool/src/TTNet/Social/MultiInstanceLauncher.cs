@@ -11,7 +11,7 @@ using System.Windows;
 namespace BRINOTRO.TrayTool.TTNet.Social;
 
 /// <summary>
-/// 主实例级多实例编排器（M4 单例）。
+/// 主实例级多实例编排器（单例）。
 ///
 /// 职责：
 /// ① 预设切换时，关闭 / 启动副实例以匹配目标角色数
@@ -123,7 +123,7 @@ public sealed class MultiInstanceLauncher : IAsyncDisposable
 
         // 目标实例数（整棵树 = 本地 + 副实例）
         int targetCount = Math.Max(1, preset.Positions.Count);
-        // 限制：最多 4 个实例（本地 + 3 个副实例，M4 内硬性上限）
+        // 限制：最多 4 个实例（本地 + 3 个副实例，硬性上限）
         targetCount = Math.Min(targetCount, 4);
 
         var currentOnline = TTPeerRegistry.Instance.GetAll()

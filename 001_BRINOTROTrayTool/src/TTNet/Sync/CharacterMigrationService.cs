@@ -45,13 +45,13 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
             Task>? SendAsync { get; set; }
 
         // ---- Unity bridge hooks (null until wired) ----
-        /// <summary>IPC-004: Initiator: collect current Unity character state for shipping.</summary>
+        /// <summary>Initiator: collect current Unity character state for shipping.</summary>
         public Func<Task<StateSnapshotBody?>>? UnitySnapshotCollector { get; set; }
 
-        /// <summary>IPC-004: Receiver: apply received Unity character state.</summary>
+        /// <summary>Receiver: apply received Unity character state.</summary>
         public Func<StateSnapshotBody, Task<bool>>? UnitySnapshotApplier { get; set; }
 
-        /// <summary>IPC-004: Initiator: hide the character from current device.</summary>
+        /// <summary>Initiator: hide the character from current device.</summary>
         public Func<string /*migId*/, Task>? UnityHideCharacter { get; set; }
 
         /// <summary>

@@ -8,7 +8,7 @@ using BRINOTRO.TrayTool.SpryClaw.Infrastructure;
 namespace BRINOTRO.TrayTool.TTNet.Sync;
 
 /// <summary>
-/// ScreenCalibrationStore — CalibrationProfile 读写 + 内存缓存 (C007 Phase 3)。
+/// ScreenCalibrationStore — CalibrationProfile 读写 + 内存缓存。
 ///
 /// 路径：%APPDATA%\BRINOTRO\TrayTool\screen_calibration.json
 ///

@@ -9,7 +9,7 @@ using BRINOTRO.TrayTool.TTNet.Social;
 namespace BRINOTRO.TrayTool.TTNet.Sync;
 
 /// <summary>
-/// TTCoordinatorHeartbeat — Coordinator 心跳广播 + 一致性维护 (C007 架构升级)
+/// TTCoordinatorHeartbeat — Coordinator 心跳广播 + 一致性维护
 ///
 /// 核心机制：
 ///   1. Coordinator 节点每 15s 广播心跳（包含 TTID + 当前 term + 当前预设名）

@@ -93,12 +93,12 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
         // ── Statistics (lock-free counters) ──────────────────────────────
         private long _broadcastCount;
         private long _suppressedCount;   // how many updates were skipped by dead-zone
-        private long _authSuppressedCount; // [Sprint A] how many dropped by Authority gate
+        private long _authSuppressedCount; // how many dropped by Authority gate
         public  long BroadcastCount    => System.Threading.Interlocked.Read(ref _broadcastCount);
         public  long SuppressedCount   => System.Threading.Interlocked.Read(ref _suppressedCount);
         public  long AuthSuppressedCount => System.Threading.Interlocked.Read(ref _authSuppressedCount);
 
-        /// <summary>[Sprint A / Task A.11] Reset suppression counter. Called from
+        /// <summary>Reset suppression counter. Called from
         /// TTNetService.OnUnityConnectionChanged so a fresh Unity session doesn't inherit
         /// stale suppression state.</summary>
         public void ResetAuthSuppressedCount()
@@ -129,8 +129,8 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
         private IDisposable? _paramSyncSub;
 
         // ───────────────────────────────────────────────────────────────────
-        // SBL-1: Public startup method — subscribes to ParamSyncDeltaReceivedEvent
-        // and begins tracking peer positions. IPC-002: local pos is NOT reset here.
+        // Public startup method — subscribes to ParamSyncDeltaReceivedEvent
+        // and begins tracking peer positions. Local pos is NOT reset here.
         // Call ResetLocalState() separately when Unity connection changes.
         // Safe to call multiple times (_started guards double-subscribe).
         // ───────────────────────────────────────────────────────────────────
@@ -155,7 +155,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
         }
 
         /// <summary>
-        /// [IPC-002] Clear locally-cached position state — called on Unity pipe disconnect/connect.
+        /// Clear locally-cached position state — called on Unity pipe disconnect/connect.
         /// The PEER position cache is preserved (peers are separate processes whose positions
         /// remain valid across this Unity's lifecycle). Only local tracker state is wiped so the
         /// dead-zone computation on the next SetLocalPosition starts from a clean baseline.
@@ -201,7 +201,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
 
             TTNetLogger.Trace(TTNetTag.Sync, $"{Tag} Local position updated → {pos}");
 
-            // ── [Sprint A / Task A.11] Authority gate ──────────────────────────────────
+            // ── Authority gate ──────────────────────────────────
             // If this machine is a follower under a remote-Unity session, suppress the
             // TX broadcast — the leader is the only source of truth and our writes would
             // produce a split-brain / race condition.

@@ -1,5 +1,5 @@
 // ═══════════════════════════════════════════════════════════════════════════════
-//  TTHeartbeatManager.cs — TT-Net heartbeat + LAN health management (Phase 4)
+//  TTHeartbeatManager.cs — TT-Net heartbeat + LAN health management
 //  Layer: TrayTool.TTNet/Transport
 //
 //  Tick-based loop (PeriodicTimer) that:
@@ -8,10 +8,10 @@
 //   3. Marks Degraded → Offline after DegradedToOfflineSec of silence
 //   4. Updates latency on PONG receipt
 //
-//  H1:  Outer try-catch on timer callback.
-//  M6:  No async void.
-//  O1:  Heartbeat path uses enqueue vs EnqueueAndFlush — ping is low priority.
-//  O4:  HEARTBEAT_TIMEOUT and DEGRADED_TO_OFFLINE are configurable via TTNetSyncConfig.
+//  Outer try-catch on timer callback.
+//  No async void.
+//  Heartbeat path uses enqueue vs EnqueueAndFlush — ping is low priority.
+//  HEARTBEAT_TIMEOUT and DEGRADED_TO_OFFLINE are configurable via TTNetSyncConfig.
 // ═══════════════════════════════════════════════════════════════════════════════
 
 using System;
@@ -254,7 +254,7 @@ public sealed class TTHeartbeatManager : IAsyncDisposable
                     _pending[pingId] = new PingState(ttid, DateTime.UtcNow);
 
                     string json = BuildHeartbeatJson(pingId, isPong: false);
-                    transport.Enqueue(json); // O1: ping is low priority
+                    transport.Enqueue(json); // ping is low priority
                     SpryLogger.Instance.Debug(Tag, "Ping → " + SafeShort(ttid) + "… pingId=" + pingId);
                 }
                 else if (transport is null)

@@ -13,7 +13,7 @@ using BRINOTRO.TrayTool.TTNet.Events;
 namespace BRINOTRO.TrayTool.TTNet.Plus.Signal;
 
 /// <summary>
-/// TTNetSignalHub — Plus S05 信令中心。
+/// TTNetSignalHub — Plus 信令中心。
 /// 在 leader 机启动 Hub.Server（HTTP + WebSocket 监听），
 /// 在 follower 机启动 Hub.Client（WebSocket 长连接 leader 的 Hub）。
 /// 协议：SignalHello/SignalHelloAck 握手，SignalPing/SignalPong 心跳，事件广播，

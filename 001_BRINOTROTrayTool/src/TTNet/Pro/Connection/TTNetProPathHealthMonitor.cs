@@ -11,7 +11,7 @@ namespace BRINOTRO.TrayTool.TTNet.Pro.Connection;
 
 /// <summary>TTNet Pro 路径健康监测器：对每个已连接的对端执行周期性 RTT 探测、滑动窗口评估质量、
 /// 在质量降级时自动触发路径切换。
-/// <para>状态流(S03)：
+/// <para>状态流：
 /// <code>
 ///                               探测调度（Probe Loop）
 ///  ┌──────────────────────────────────────────────────────────────────────┐
@@ -58,7 +58,7 @@ public sealed class TTNetProPathHealthMonitor : IAsyncDisposable
     /// backups.
     /// </summary>
     private const int  BackupProbeTimeoutMs = 1000;
-    /// <summary>[FIX-14] 连接建立后的预热期（ms）：
+    /// <summary>连接建立后的预热期（ms）：
     /// 探测循环在此期间仅等待，不产生 RTT 样本、不触发切换。
     /// 目的：覆盖打洞完成 + 握手完成 + DataChannel 初始化的全过程，
     /// 避免初始化期间的样本被误判为劣质路径。</summary>
@@ -71,7 +71,7 @@ public sealed class TTNetProPathHealthMonitor : IAsyncDisposable
     private int _started;
     private int _disposed;
 
-    // ── [S04] 可调度参数（由 StartAsync 注入，走 TTNetHealthConfig）──────────
+    // ── 可调度参数（由 StartAsync 注入，走 TTNetHealthConfig）──────────
     private int _rttWindowCapacity = 60;
     private int _probeIntervalMs = 3000;
     private int _switchCooldownSec = 30;
@@ -135,7 +135,7 @@ public sealed class TTNetProPathHealthMonitor : IAsyncDisposable
         _switchCallback = switchCallback;
         _cts            = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
-        // [S04] 应用调度参数（healthCfg 可为 null，回退硬编码）
+        // 应用调度参数（healthCfg 可为 null，回退硬编码）
         if (healthCfg is not null)
         {
             _rttWindowCapacity     = healthCfg.RttWindowSize;
@@ -275,7 +275,7 @@ public sealed class TTNetProPathHealthMonitor : IAsyncDisposable
         TTNetLogger.Debug(TTNetTag.Pro,
             $"{Tag} ProbeLoop started for {Safe(state.Ttid)} @ {state.ActiveIp}:{state.ActivePort} (warmup={ProbeWarmUpMs}ms)");
 
-        // [FIX-14] 预热等待：握手 + DataChannel 初始化期间不探测，
+        // 预热等待：握手 + DataChannel 初始化期间不探测，
         // 避免初始化期间的样本写入滑动窗口污染 RTT 均值导致误判劣质路径。
         try { await Task.Delay(ProbeWarmUpMs, ct).ConfigureAwait(false); }
         catch (OperationCanceledException) { return; }
@@ -529,7 +529,7 @@ public sealed class TTNetProPathHealthMonitor : IAsyncDisposable
         var best = probeResults.MinBy(r => r.RttMs);
 
         // ⑤ 引入迟滞条件：新路径 RTT 须比当前路径好至少 SwitchHysteresisPercent%
-        // [N3-FIX] 手动切换、断连或连接超时时跳过迟滞检查
+        // 手动切换、断连或连接超时时跳过迟滞检查
         double currentAvgRtt = state.RttWindow.AverageMs;
         // The backup must beat the current average by the hysteresis share. With avg 200 ms and 20
         // %, the threshold is 200 × 0.8 = 160 ms, so a backup at 160 ms or more is rejected. With

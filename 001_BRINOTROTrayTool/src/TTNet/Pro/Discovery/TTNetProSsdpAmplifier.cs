@@ -15,8 +15,7 @@ using BRINOTRO.TrayTool.TTNet.Events;
 namespace BRINOTRO.TrayTool.TTNet.Pro.Discovery
 {
     /// <summary>
-    /// SSDP 剑鱼雷达放大器（铁律 260501-22 §4 + 260502-26 §3 多播入职确认协议）。
-    /// [260501-TTAI-15][260502-TC-26]
+    /// SSDP 剑鱼雷达放大器（多播入职确认协议）。
     ///
     /// 职责：
     /// 1. 监听/发送 UDP 多播（239.255.255.250:1900）
@@ -276,7 +275,6 @@ namespace BRINOTRO.TrayTool.TTNet.Pro.Discovery
             // 不再提前写 PeerRegistry 或触发 IntroductionService。
             // TTNet.cs 的 SsdpNodeDiscoveredEvent 入口会鉴权后写 Registry（SSOT），
             // 再由 TTNetCoordinator 串行调用 IntroduceAsync，避免并发竞争问题
-            // [260502-TC-26] [260502-LM-11-SE-01]
             _discoveryCallback?.Invoke(new SsdpNodeDiscoveredEvent(ttid, ip, ttNetPort, "SSDP"));
         }
 
@@ -411,7 +409,7 @@ namespace BRINOTRO.TrayTool.TTNet.Pro.Discovery
 
         /// <summary>
         /// 绑定 UDP 1900 并加入多播组。
-        /// 铁律 T10：端口被占用时降级返回 false，不抛出异常。
+        /// 端口被占用时降级返回 false，不抛出异常。
         /// </summary>
         private bool TryBindSocket()
         {
