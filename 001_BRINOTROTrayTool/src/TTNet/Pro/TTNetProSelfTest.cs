@@ -87,9 +87,9 @@ namespace BRINOTRO.TrayTool.TTNet.Pro
                 items.Add(await RunSafe("CORE-02", "Core", "AutoTrust 配置有效性检查",
                     TestCoreAutoTrustConfigAsync, ct));
                 items.Add(await RunSafe("CORE-03", "Core", "S04 参数配置化完整性检查（v2.2+）",
-                    TestCoreS04ConfigIntegrityAsync, ct));
+                    TestCoreConfigIntegrityAsync, ct));
                 items.Add(await RunSafe("CORE-04", "Core", "S05 SignalHub 配置完整性检查（v2.3）",
-                    TestCoreS05SignalHubConfigAsync, ct));
+                    TestCoreSignalHubConfigAsync, ct));
 
                 // S1 发现层
                 items.Add(await RunSafe("S1-01", "S1 发现层", "DiscoveryEngine 已启动",
@@ -753,7 +753,7 @@ namespace BRINOTRO.TrayTool.TTNet.Pro
         /// ① TTNetConfigStore.MigrateAsync 已将 configVersion 升到 ≥ "2.2"；
         /// ② Pro.Cohort / Pro.Aqc / Pro.ConnExt / Pro.Health 默认值语法合法（句柄非空，数值在合理范围内）。
         /// </summary>
-        private async Task<(bool ok, string msg, string? detail)> TestCoreS04ConfigIntegrityAsync(CancellationToken ct)
+        private async Task<(bool ok, string msg, string? detail)> TestCoreConfigIntegrityAsync(CancellationToken ct)
         {
             try
             {
@@ -852,7 +852,7 @@ namespace BRINOTRO.TrayTool.TTNet.Pro
         /// ① TTNetConfigStore.MigrateAsync 已将 configVersion 升到 ≥ "2.3"；
         /// ② Pro.SignalHub 默认值语法合法（HubPort / 心跳 / 重连 / 去重窗口在合理范围内）。
         /// </summary>
-        private async Task<(bool ok, string msg, string? detail)> TestCoreS05SignalHubConfigAsync(CancellationToken ct)
+        private async Task<(bool ok, string msg, string? detail)> TestCoreSignalHubConfigAsync(CancellationToken ct)
         {
             try
             {
