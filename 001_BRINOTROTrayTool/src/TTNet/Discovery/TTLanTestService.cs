@@ -38,11 +38,11 @@ public sealed class TTLanTestService
 
     // ── Configuration ─────────────────────────────────────────────────────────
     /// <summary>TCP connection timeout per peer (ms). Default: 3 000 ms.</summary>
-    public int TcpTimeoutMs { get; set; } = 3_000;
+    public int TcpTimeoutMs { get; set; } = DefaultTcpTimeout;
     /// <summary>Number of ICMP echo requests per peer. Default: 5.</summary>
-    public int PingCount { get; set; } = 5;
+    public int PingCount { get; set; } = DefaultPingCount;
     /// <summary>Maximum parallel peer tests. Default: 4.</summary>
-    public int MaxConcurrency { get; set; } = 4;
+    public int MaxConcurrency { get; set; } = DefaultMaxConcurrency;
     /// <summary>Whether to perform TCP reachability tests. Default: true.</summary>
     public bool EnableTcp { get; set; } = true;
     /// <summary>Whether to perform ICMP ping tests. Default: true.</summary>

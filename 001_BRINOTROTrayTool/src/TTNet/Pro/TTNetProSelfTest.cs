@@ -474,7 +474,7 @@ namespace BRINOTRO.TrayTool.TTNet.Pro
             int probePort = TTNetFacade.Instance.ListenPort;
             // A non-positive listen port falls back to a fixed port so the probe still exercises
             // the TCP stack before the node has started listening.
-            if (probePort <= 0) probePort = 57891;
+            if (probePort <= 0) probePort = TTNetFacade.DefaultListenPort;
 
             var sw = System.Diagnostics.Stopwatch.StartNew();
             try

@@ -19,7 +19,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
         /// Each payload carries its own msgType constant (120–125). A receiver tells them apart by
         /// this field, so these defaults must stay unique.
         /// </summary>
-        [JsonPropertyName("msgType")]    public int MsgType        { get; set; } = 120;
+        [JsonPropertyName("msgType")]    public int MsgType        { get; set; } = TTScreenCalibrationService.MsgSessionStart;
         [JsonPropertyName("sessionId")]  public string SessionId   { get; set; } = "";
         [JsonPropertyName("initiator")]  public string InitiatorTtid { get; set; } = "";
         [JsonPropertyName("snapJson")]   public string SnapJson    { get; set; } = "";
@@ -33,7 +33,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
 
     internal sealed class CalibrationSessionAckPayload
     {
-        [JsonPropertyName("msgType")]    public int MsgType       { get; set; } = 121;
+        [JsonPropertyName("msgType")]    public int MsgType       { get; set; } = TTScreenCalibrationService.MsgSessionAck;
         [JsonPropertyName("sessionId")]  public string SessionId  { get; set; } = "";
         [JsonPropertyName("accepted")]   public bool Accepted     { get; set; }
         [JsonPropertyName("snapJson")]   public string SnapJson   { get; set; } = "";
@@ -42,7 +42,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
 
     internal sealed class CalibrationAnchorCollectPayload
     {
-        [JsonPropertyName("msgType")]    public int MsgType          { get; set; } = 122;
+        [JsonPropertyName("msgType")]    public int MsgType          { get; set; } = TTScreenCalibrationService.MsgAnchorCollect;
         [JsonPropertyName("sessionId")]  public string SessionId     { get; set; } = "";
         [JsonPropertyName("idx")]        public int AnchorIndex      { get; set; }
         [JsonPropertyName("total")]      public int TotalAnchors     { get; set; }
@@ -54,7 +54,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
 
     internal sealed class CalibrationAnchorReportPayload
     {
-        [JsonPropertyName("msgType")]    public int MsgType       { get; set; } = 123;
+        [JsonPropertyName("msgType")]    public int MsgType       { get; set; } = TTScreenCalibrationService.MsgAnchorReport;
         [JsonPropertyName("sessionId")]  public string SessionId  { get; set; } = "";
         [JsonPropertyName("idx")]        public int AnchorIndex   { get; set; }
         [JsonPropertyName("rx")]         public float ClickedNormX { get; set; }
@@ -68,13 +68,13 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
 
     internal sealed class CalibrationDataSyncPayload
     {
-        [JsonPropertyName("msgType")]  public int MsgType    { get; set; } = 124;
+        [JsonPropertyName("msgType")]  public int MsgType    { get; set; } = TTScreenCalibrationService.MsgDataSync;
         [JsonPropertyName("pairJson")] public string PairJson { get; set; } = "";
     }
 
     internal sealed class CalibrationDataQueryPayload
     {
-        [JsonPropertyName("msgType")]     public int MsgType       { get; set; } = 125;
+        [JsonPropertyName("msgType")]     public int MsgType       { get; set; } = TTScreenCalibrationService.MsgDataQuery;
         [JsonPropertyName("requester")]   public string RequesterTtid { get; set; } = "";
     }
 

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using BRINOTRO.TrayTool.TTNet.Config;
 using BRINOTRO.TrayTool.TTNet.Diagnostics;
 using BRINOTRO.TrayTool.TTNet.Events;
+using BRINOTRO.TrayTool.TTNet.Facade;
 
 namespace BRINOTRO.TrayTool.TTNet.Pro.Discovery
 {
@@ -257,7 +258,7 @@ namespace BRINOTRO.TrayTool.TTNet.Pro.Discovery
             var ip = ExtractHeader(message, "BRINOTRO-IP") ?? senderIp;
 
             // 提取 TTNet 端口（BRINOTRO-PORT 头；回退到 _ttNetPort）
-            var ttNetPort = _ttNetPort > 0 ? _ttNetPort : 57891;
+            var ttNetPort = _ttNetPort > 0 ? _ttNetPort : TTNetFacade.DefaultListenPort;
             var portHeader = ExtractHeader(message, "BRINOTRO-PORT");
             if (!string.IsNullOrEmpty(portHeader) && int.TryParse(portHeader, out var parsedPort) && parsedPort > 0)
             {
