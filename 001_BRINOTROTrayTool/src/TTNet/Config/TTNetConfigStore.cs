@@ -90,7 +90,7 @@ public sealed class TTNetConfigStore
         {
             // Callers get a copy, so edits to the returned object never reach the store;
             // UpdateAsync is the only way to persist.
-            return ShallowClone(_config!);
+            return DeepClone(_config!);
         }
         finally
         {
@@ -116,7 +116,7 @@ public sealed class TTNetConfigStore
             await WriteToFileAsync(_config!, ct).ConfigureAwait(false);
             // The copy is taken under the lock so listeners see exactly what was written, not
             // later edits.
-            snapshot = ShallowClone(_config!);
+            snapshot = DeepClone(_config!);
         }
         finally
         {
@@ -417,10 +417,10 @@ public sealed class TTNetConfigStore
     }
 
     /// <summary>
-    /// In spite of its name this is a deep copy by JSON round trip; members the serializer skips
+    /// A deep copy by JSON round trip; members the serializer skips
     /// are not copied.
     /// </summary>
-    private static TTNetConfig ShallowClone(TTNetConfig src)
+    private static TTNetConfig DeepClone(TTNetConfig src)
     {
         return JsonSerializer.Deserialize<TTNetConfig>(
             JsonSerializer.Serialize(src, JsonOpts), JsonOpts) ?? new TTNetConfig();

@@ -338,7 +338,7 @@ public sealed class SocialInteractionService : IAsyncDisposable
         var key    = CooldownKey(eventType, srcTtid, dstTtid);
         // The stored value is the time the cooldown ends, not the time of the last trigger. A
         // missing key means the event may fire.
-        return !_cooldowns.TryGetValue(key, out var last) || DateTime.UtcNow >= last;
+        return !_cooldowns.TryGetValue(key, out var until) || DateTime.UtcNow >= until;
     }
 
     private void SetCooldown(string eventType, string srcTtid, string dstTtid)

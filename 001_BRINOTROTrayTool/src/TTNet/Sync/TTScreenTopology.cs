@@ -344,19 +344,19 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
 
         private static ScreenEdgePair? TryBuildEdgePair(ScreenInfo local, ScreenInfo peer, string peerTtid)
         {
-            // Despite the names, lR is the local left edge and lRr the local right edge; pL and
-            // pRR are the peer's left and right edges.
-            float lR = local.GlobalOffsetXMm, lRr = local.GlobalOffsetXMm + local.PhysWidthMm;
+            // Edges in mm: lL, lR, lT and lB are the local screen's left, right, top and bottom;
+            // pL, pR, pT and pB the peer's.
+            float lL = local.GlobalOffsetXMm, lR = local.GlobalOffsetXMm + local.PhysWidthMm;
             float lT = local.GlobalOffsetYMm, lB = local.GlobalOffsetYMm + local.PhysHeightMm;
-            float pL = peer.GlobalOffsetXMm, pRR = peer.GlobalOffsetXMm + peer.PhysWidthMm;
-            float pTT = peer.GlobalOffsetYMm, pBB = peer.GlobalOffsetYMm + peer.PhysHeightMm;
+            float pL = peer.GlobalOffsetXMm, pR = peer.GlobalOffsetXMm + peer.PhysWidthMm;
+            float pT = peer.GlobalOffsetYMm, pB = peer.GlobalOffsetYMm + peer.PhysHeightMm;
 
             // Local right edge meets peer left edge when they lie within GapThreshMm; the edges
             // must also share more than OverlapThMm of vertical span. Example: local 0–508 mm,
             // peer starting at 520 mm gives a 12 mm gap, under the 40 mm default.
-            if (Math.Abs(lRr - pL) < GapThreshMm)
+            if (Math.Abs(lR - pL) < GapThreshMm)
             {
-                float ov = Math.Max(lT, pTT), ovEnd = Math.Min(lB, pBB), overlap = ovEnd - ov;
+                float ov = Math.Max(lT, pT), ovEnd = Math.Min(lB, pB), overlap = ovEnd - ov;
                 if (overlap > OverlapThMm)
                     return new ScreenEdgePair
                     {
@@ -366,15 +366,15 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
                         LocalEdge = "Right",
                         RemoteEdge = "Left",
                         OverlapMm = overlap,
-                        GapMm = Math.Abs(lRr - pL)
+                        GapMm = Math.Abs(lR - pL)
                     };
             }
 
             // The checks run in a fixed order (Right, Left, Bottom, Top), and only the first match
             // is returned, so a screen pair yields at most one edge pair.
-            if (Math.Abs(lR - pRR) < GapThreshMm)
+            if (Math.Abs(lL - pR) < GapThreshMm)
             {
-                float ov = Math.Max(lT, pTT), ovEnd = Math.Min(lB, pBB), overlap = ovEnd - ov;
+                float ov = Math.Max(lT, pT), ovEnd = Math.Min(lB, pB), overlap = ovEnd - ov;
                 if (overlap > OverlapThMm)
                     return new ScreenEdgePair
                     {
@@ -384,14 +384,14 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
                         LocalEdge = "Left",
                         RemoteEdge = "Right",
                         OverlapMm = overlap,
-                        GapMm = Math.Abs(lR - pRR)
+                        GapMm = Math.Abs(lL - pR)
                     };
             }
 
             // Vertical adjacency measures overlap along the horizontal span instead.
-            if (Math.Abs(lB - pTT) < GapThreshMm)
+            if (Math.Abs(lB - pT) < GapThreshMm)
             {
-                float ov = Math.Max(lR, pL), ovEnd = Math.Min(lRr, pRR), overlap = ovEnd - ov;
+                float ov = Math.Max(lL, pL), ovEnd = Math.Min(lR, pR), overlap = ovEnd - ov;
                 if (overlap > OverlapThMm)
                     return new ScreenEdgePair
                     {
@@ -401,13 +401,13 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
                         LocalEdge = "Bottom",
                         RemoteEdge = "Top",
                         OverlapMm = overlap,
-                        GapMm = Math.Abs(lB - pTT)
+                        GapMm = Math.Abs(lB - pT)
                     };
             }
 
-            if (Math.Abs(lT - pBB) < GapThreshMm)
+            if (Math.Abs(lT - pB) < GapThreshMm)
             {
-                float ov = Math.Max(lR, pL), ovEnd = Math.Min(lRr, pRR), overlap = ovEnd - ov;
+                float ov = Math.Max(lL, pL), ovEnd = Math.Min(lR, pR), overlap = ovEnd - ov;
                 if (overlap > OverlapThMm)
                     return new ScreenEdgePair
                     {
@@ -417,7 +417,7 @@ namespace BRINOTRO.TrayTool.TTNet.Sync
                         LocalEdge = "Top",
                         RemoteEdge = "Bottom",
                         OverlapMm = overlap,
-                        GapMm = Math.Abs(lT - pBB)
+                        GapMm = Math.Abs(lT - pB)
                     };
             }
 
