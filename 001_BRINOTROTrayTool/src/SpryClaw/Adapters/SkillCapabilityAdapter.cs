@@ -6,7 +6,7 @@ using BRINOTRO.TrayTool.SpryClaw.Orchestration;
 namespace BRINOTRO.TrayTool.SpryClaw.Adapters;
 
 /// <summary>
-/// 技能执行适配器（Wave 3 实现）。
+/// 技能执行适配器。
 /// 负责执行用户意图匹配到的技能：参数补全 → SkillExecutor → EventBus 进度推送 → 结果回复。
 /// </summary>
 public sealed class SkillCapabilityAdapter : ISpryCapabilityAdapter

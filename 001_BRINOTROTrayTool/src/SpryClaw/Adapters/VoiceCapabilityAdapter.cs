@@ -5,7 +5,7 @@ using BRINOTRO.TrayTool.SpryClaw.Protocol;
 namespace BRINOTRO.TrayTool.SpryClaw.Adapters;
 
 /// <summary>
-/// 语音播报适配器（Wave 2 主实现）。
+/// 语音播报适配器（主实现）。
 /// 通过 /tts 指令将文本送到现有 VcTtsService；
 /// 加锁（MaxDegreeOfParallelism=1）保证串行播出。
 /// </summary>

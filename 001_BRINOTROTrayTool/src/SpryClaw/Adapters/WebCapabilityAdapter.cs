@@ -6,7 +6,7 @@ using BRINOTRO.TrayTool.SpryClaw.Protocol;
 namespace BRINOTRO.TrayTool.SpryClaw.Adapters;
 
 /// <summary>
-/// Web 自动化适配器（Wave 3 实现）。
+/// Web 自动化适配器。
 /// 负责将用户意图映射到 WebPageCapture / FormMateService。
 /// 加锁保证同一浏览器实例串行访问。
 /// </summary>

@@ -297,7 +297,7 @@ public sealed class MultiOcManager
 }
 
 /// <summary>
-/// Branch 实例发现服务（M7-02 增强版）。
+/// Branch 实例发现服务（增强版）。
 /// 
 /// 策略：
 ///   向本机及所有本机 IPv4 /24 子网的主机并行发起 HTTP 探测（GET :18881/v1/health，
@@ -422,7 +422,7 @@ public sealed class OcBranchDiscoveryService : IDisposable
     }
 
     /// <summary>
-    /// 通过 SSH 隧道探测目标机上的 Branch（M8-07）。
+    /// 通过 SSH 隧道探测目标机上的 Branch。
     /// 使用较长超时（默认 20 秒），因为隧道建立本身需要时间。
     /// 
     /// 探测流程：
@@ -618,7 +618,7 @@ public sealed class OcBranchDiscoveryService : IDisposable
 }
 
 /// <summary>
-/// 单次 Branch 自动发现探测结果（M7-03）。
+/// 单次 Branch 自动发现探测结果。
 /// </summary>
 public sealed class BranchDiscoveredInstance
 {

@@ -17,7 +17,7 @@ using BRINOTRO.TrayTool.SpryClaw.Protocol;
 namespace BRINOTRO.TrayTool.SpryClaw.Transport
 {
     /// <summary>
-    /// WebSocket JSON-RPC 2.0 通信层（T9 正式实现）。
+    /// WebSocket JSON-RPC 2.0 通信层。
     ///
     /// 设计要点：
     ///   • 三协程结构：主循环（重连）/ 接收循环 / 保活循环
