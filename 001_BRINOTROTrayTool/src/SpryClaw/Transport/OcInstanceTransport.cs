@@ -337,7 +337,7 @@ public sealed class OcInstanceTransport : IAsyncDisposable
         _ws.Options.SetRequestHeader("Origin", origin);
         SpryLogger.Instance.Info(_tag, $"正在连接 {uri}  (Origin={origin}  TLS={_useTls})");
 
-        using var connTimeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(_config_ConnectTimeoutSec(_config)));
+        using var connTimeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(ConnectTimeoutSecOrDefault(_config)));
         using var connLinked = CancellationTokenSource.CreateLinkedTokenSource(connToken, connTimeoutCts.Token);
 
         await _ws.ConnectAsync(uri, connLinked.Token).ConfigureAwait(false);
@@ -987,7 +987,7 @@ public sealed class OcInstanceTransport : IAsyncDisposable
 
             // A non-positive ConnectTimeoutSec falls back to 15 s here, as in
             // ConnectAndRunAsync. StartAsync uses the raw value instead.
-            using var timeoutCts = new CancellationTokenSource(_config_ConnectTimeoutSec(config) * 1_000);
+            using var timeoutCts = new CancellationTokenSource(ConnectTimeoutSecOrDefault(config) * 1_000);
             using var linked     = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
             await ws.ConnectAsync(uri, linked.Token).ConfigureAwait(false);
 
@@ -1093,7 +1093,7 @@ public sealed class OcInstanceTransport : IAsyncDisposable
         }
     }
 
-    private static int _config_ConnectTimeoutSec(OcInstanceConfig config) =>
+    private static int ConnectTimeoutSecOrDefault(OcInstanceConfig config) =>
         config.ConnectTimeoutSec <= 0 ? 15 : config.ConnectTimeoutSec;
 
     // ── 兼容旧调用的简化静态方法 ──────────────────────────────────────────
