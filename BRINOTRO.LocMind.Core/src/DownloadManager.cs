@@ -193,14 +193,7 @@ public sealed class DownloadManager : IDisposable
         {
             using var fullHash = item.Sha256 is null ? null : IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             if (fullHash is not null)
-            {
-                await using var whole = new FileStream(part, FileMode.Open, FileAccess.Read,
-                    FileShare.Read, 128 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
-                var fullBuf = new byte[128 * 1024];
-                int got;
-                while ((got = await whole.ReadAsync(fullBuf, ct).ConfigureAwait(false)) > 0)
-                    fullHash.AppendData(fullBuf, 0, got);
-            }
+                await HashPartAsync(fullHash, part, resumeFrom, ct).ConfigureAwait(false);
             await VerifyAndFinishAsync(item, part, fullHash, ct).ConfigureAwait(false);
             return;
         }
@@ -239,20 +232,7 @@ public sealed class DownloadManager : IDisposable
         // The hash has to cover the whole file. On resume the bytes already on disk are fed in
         // first, in order, before new bytes are appended.
         if (hash is not null && resumeFrom > 0)
-        {
-            // 续传时把已下载部分喂进哈希
-            await using var prefix = new FileStream(part, FileMode.Open, FileAccess.Read,
-                FileShare.Read, 128 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
-            var buf = new byte[128 * 1024];
-            long left = resumeFrom;
-            while (left > 0)
-            {
-                int n = await prefix.ReadAsync(buf.AsMemory(0, (int)Math.Min(buf.Length, left)), ct).ConfigureAwait(false);
-                if (n <= 0) break;
-                hash.AppendData(buf, 0, n);
-                left -= n;
-            }
-        }
+            await HashPartAsync(hash, part, resumeFrom, ct).ConfigureAwait(false);
 
         await using (var fs = new FileStream(part,
                          append ? FileMode.Append : FileMode.Create, FileAccess.Write,
@@ -296,6 +276,23 @@ public sealed class DownloadManager : IDisposable
 
         item.Status = DownloadStatus.Verifying;
         await VerifyAndFinishAsync(item, part, hash, ct).ConfigureAwait(false);
+    }
+
+    // 续传时把已下载部分喂进哈希：.part 的前 length 字节
+    // (on resume, or for a .part already complete before its check).
+    private static async Task HashPartAsync(IncrementalHash hash, string part, long length, CancellationToken ct)
+    {
+        await using var prefix = new FileStream(part, FileMode.Open, FileAccess.Read,
+            FileShare.Read, 128 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
+        var buf = new byte[128 * 1024];
+        long left = length;
+        while (left > 0)
+        {
+            int n = await prefix.ReadAsync(buf.AsMemory(0, (int)Math.Min(buf.Length, left)), ct).ConfigureAwait(false);
+            if (n <= 0) break;
+            hash.AppendData(buf, 0, n);
+            left -= n;
+        }
     }
 
     private async Task VerifyAndFinishAsync(DownloadItem item, string part,

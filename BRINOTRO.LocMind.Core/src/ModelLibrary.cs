@@ -242,18 +242,15 @@ public sealed class ModelLibrary
             var target = Path.Combine(modelsRoot, LocMindPaths.SafeFileName(Path.GetFileName(source)));
             // Equality here means the same length and the same last-write time. If both match, the
             // existing file is kept and no copy is made.
-            var renamed = File.Exists(target) && !FilesEqual(source, target);
-            if (renamed)
+            if (File.Exists(target) && !FilesEqual(source, target))
                 target = FirstSplitRegex.IsMatch(target) ? UniqueSplitPath(target) : UniquePath(target);
 
             if (!File.Exists(target))
                 await CopyFileAsync(source, target, null, ct).ConfigureAwait(false);
 
             // 复制同批次的后续分片
-            if (FirstSplitRegex.IsMatch(source) && renamed)
-                await CopyRenamedSplitsAsync(source, target, ct).ConfigureAwait(false);
-            else if (FirstSplitRegex.IsMatch(source))
-                await CopyRemainingSplitsAsync(source, modelsRoot, ct).ConfigureAwait(false);
+            if (FirstSplitRegex.IsMatch(source))
+                await CopyRemainingSplitsAsync(source, target, ct).ConfigureAwait(false);
 
             // 携带 sidecar
             var sc = ReadSidecar(source);
@@ -265,7 +262,7 @@ public sealed class ModelLibrary
         return rescan.Models;
     }
 
-    private static async Task CopyRemainingSplitsAsync(string firstPart, string modelsRoot, CancellationToken ct)
+    private static async Task CopyRemainingSplitsAsync(string firstPart, string targetFirst, CancellationToken ct)
     {
         var dir = Path.GetDirectoryName(firstPart);
         if (string.IsNullOrEmpty(dir)) return;
@@ -280,26 +277,9 @@ public sealed class ModelLibrary
         {
             var part = Path.Combine(dir, $"{prefix}-{i:00000}-of-{count:00000}.gguf");
             if (!File.Exists(part)) continue;
-            var target = Path.Combine(modelsRoot, LocMindPaths.SafeFileName(Path.GetFileName(part)));
-            // Later parts go under their own names. A
-            // part already present with that name is not copied again.
-            if (!File.Exists(target))
-                await CopyFileAsync(part, target, null, ct).ConfigureAwait(false);
-        }
-    }
-
-    private static async Task CopyRenamedSplitsAsync(string firstPart, string targetFirst, CancellationToken ct)
-    {
-        const string pattern = @"^(.*)-00001-of-(\d{5})\.gguf$";
-        var src = Regex.Match(Path.GetFileName(firstPart), pattern, RegexOptions.IgnoreCase);
-        var dst = Regex.Match(Path.GetFileName(targetFirst), pattern, RegexOptions.IgnoreCase);
-        if (!src.Success || !dst.Success) return;
-        var count = int.Parse(src.Groups[2].Value);
-        for (var i = 2; i <= count; i++)
-        {
-            var part = Path.Combine(Path.GetDirectoryName(firstPart)!, $"{src.Groups[1].Value}-{i:00000}-of-{count:00000}.gguf");
-            if (!File.Exists(part)) continue;
-            var target = Path.Combine(Path.GetDirectoryName(targetFirst)!, $"{dst.Groups[1].Value}-{i:00000}-of-{count:00000}.gguf");
+            var target = FirstSplitRegex.Replace(targetFirst, $"-{i:00000}-of-{count:00000}.gguf");
+            // Later parts take the first part's target name with their own part number. A part
+            // already present with that name is not copied again.
             if (!File.Exists(target))
                 await CopyFileAsync(part, target, null, ct).ConfigureAwait(false);
         }

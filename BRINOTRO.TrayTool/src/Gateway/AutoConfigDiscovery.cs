@@ -617,8 +617,6 @@ namespace BRINOTRO.TrayTool.Gateway
             string? ollamaBest  = results.Select(r => r.OllamaBestModel).FirstOrDefault(s => !string.IsNullOrEmpty(s))
                                   ?? PickBestOllamaModel(ollamaModels);
 
-            foreach (var r in results) diag.AddRange(r.Diagnostics.Where(l => !diag.Contains(l)).ToList());
-
             return new AutoConfigResult
             {
                 OcWsUrl         = ocWs,

@@ -119,13 +119,13 @@ public partial class SettingsWindow
         try
         {
             // On success the refresh that follows collapses the download button and shows delete
-            // instead; the button is re-enabled after it so it works again once the model is deleted.
+            // instead; the button is re-enabled after it (in finally) so it works again once the
+            // model is deleted.
             var ok = await Voice.ModelManager.Instance.DownloadModelAsync(lang);
 
             if (ok)
             {
                 await RefreshModelStatusAsync();
-                btn.IsEnabled = true;
             }
             else
             {
@@ -133,7 +133,6 @@ public partial class SettingsWindow
                 statusLabel.Foreground = new SolidColorBrush(
                     (Color)ColorConverter.ConvertFromString("#E74C3C")!);
                 progressGrid.Visibility = Visibility.Collapsed;
-                btn.IsEnabled = true;
             }
         }
         catch (Exception ex)
@@ -142,10 +141,10 @@ public partial class SettingsWindow
             statusLabel.Foreground = new SolidColorBrush(
                 (Color)ColorConverter.ConvertFromString("#E74C3C")!);
             progressGrid.Visibility = Visibility.Collapsed;
-            btn.IsEnabled = true;
         }
         finally
         {
+            btn.IsEnabled = true;
             // Runs on success, failure and exception alike, so no handler outlives its download.
             Voice.ModelManager.Instance.OnProgress -= handler;
         }

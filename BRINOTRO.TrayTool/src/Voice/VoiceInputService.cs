@@ -665,7 +665,7 @@ namespace BRINOTRO.TrayTool.Voice
             {
                 Log($"STT 开始 session={Short(sessionId)} engine={_activeEngine.EngineName} samples={pcm.Length}");
                 var result = await _activeEngine.RecognizeAsync(pcm, _config.SampleRate);
-                var ended = _sessions.ActiveSession?.SessionId == sessionId ? _sessions.EndSession() : null;
+                var ended = _sessions.EndSession(sessionId);
 
                 // A null result means the session was cancelled, ended or replaced by a newer
                 // session while recognition was running (mic error, IPC disconnect, Unity offline,
@@ -765,7 +765,7 @@ namespace BRINOTRO.TrayTool.Voice
                 // EndSession is repeated in the catch because the exception may come from
                 // RecognizeAsync before the session was ended; the reported duration here is the
                 // raw durationMs, not the derived one.
-                if (_sessions.ActiveSession?.SessionId == sessionId) _sessions.EndSession();
+                _sessions.EndSession(sessionId);
                 _publisher.PublishVoiceInputError(sessionId, "STT_ENGINE_CRASH", ex.Message, retryable: true);
                 _publisher.PublishVoiceInputEnd(sessionId, durationMs, false, null);
                 Log($"STT 异常 session={Short(sessionId)}：{ex.Message}");

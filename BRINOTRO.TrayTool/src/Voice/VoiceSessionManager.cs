@@ -94,11 +94,12 @@ public sealed class VoiceSessionManager
         }
     }
 
-    /// <summary>结束当前会话（正常完成）。返回结束的会话。</summary>
-    public VoiceSession EndSession()
+    /// <summary>结束当前会话（正常完成）。返回结束的会话；给出 sessionId 而它已不是当前会话时返回 null。</summary>
+    public VoiceSession EndSession(string? sessionId = null)
     {
         lock (_lock)
         {
+            if (sessionId != null && _active?.SessionId != sessionId) return null;
             var session = _active;
             // The returned session keeps its last state (Recording or Processing); only
             // CancelSession sets it to Idle.

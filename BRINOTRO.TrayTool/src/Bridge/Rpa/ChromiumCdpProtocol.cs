@@ -25,7 +25,6 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
     // CDP 命令默认超时
     private static readonly TimeSpan DefaultCmdTimeout = TimeSpan.FromSeconds(8);
     private static readonly TimeSpan NavTimeout = TimeSpan.FromSeconds(20);
-    private static readonly AsyncLocal<TimeSpan?> CmdTimeoutOverride = new();
 
     public bool IsConnected => _ws?.State == WebSocketState.Open;
 
@@ -115,11 +114,14 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
             : string.Empty;
     }
 
-    public async Task<JsonElement?> EvaluateAsync(string expression, string? targetId = null, CancellationToken ct = default)
+    public Task<JsonElement?> EvaluateAsync(string expression, string? targetId = null, CancellationToken ct = default)
+        => EvaluateCoreAsync(expression, null, ct);
+
+    private async Task<JsonElement?> EvaluateCoreAsync(string expression, TimeSpan? timeout, CancellationToken ct)
     {
         var result = await SendCommandAsync("Runtime.evaluate",
             new { expression, returnByValue = true, awaitPromise = true },
-            ct);
+            ct, timeout);
         if (result is null) return null;
         if (result.Value.TryGetProperty("result", out var outerEl) &&
             outerEl.TryGetProperty("result", out var resEl) &&
@@ -167,8 +169,7 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
             "obs.observe(document.body, { childList: true, subtree: true });" +
             $"setTimeout(() => {{ obs.disconnect(); resolve(false); }}, {(int)(deadline - DateTime.UtcNow).TotalMilliseconds});" +
             "})";
-        CmdTimeoutOverride.Value = deadline - DateTime.UtcNow + DefaultCmdTimeout;
-        var result = await EvaluateAsync(script, targetId, ct);
+        var result = await EvaluateCoreAsync(script, deadline - DateTime.UtcNow + DefaultCmdTimeout, ct);
         return result.HasValue && result.Value.ValueKind == JsonValueKind.True;
     }
 
@@ -186,7 +187,7 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
 
     // ─── 内部实现 ───
 
-    private async Task<JsonElement?> SendCommandAsync(string method, object? @params, CancellationToken ct)
+    private async Task<JsonElement?> SendCommandAsync(string method, object? @params, CancellationToken ct, TimeSpan? timeout = null)
     {
         // Returns null instead of throwing when not connected; every caller treats null as
         // failure.
@@ -207,9 +208,9 @@ public sealed class ChromiumCdpProtocol : IBrowserProtocol, IAsyncDisposable
 
             // 用内置超时，避免无限挂起
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            // Every command waits at most 8 seconds for its reply, unless a longer wait was set
-            // for the current flow, or less if the caller's token fires first.
-            timeoutCts.CancelAfter(CmdTimeoutOverride.Value ?? DefaultCmdTimeout);
+            // Every command waits at most 8 seconds for its reply, unless the caller passes a
+            // longer timeout, or less if the caller's token fires first.
+            timeoutCts.CancelAfter(timeout ?? DefaultCmdTimeout);
             return await tcs.Task.WaitAsync(timeoutCts.Token);
         }
         catch (Exception ex)

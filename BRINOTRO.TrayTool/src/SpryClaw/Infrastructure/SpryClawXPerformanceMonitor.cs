@@ -199,25 +199,30 @@ public sealed class SpryClawXPerformanceMonitor : IDisposable
         // 每秒 roll 一次 ring
         lock (_throughputLock)
         {
-            var now = DateTime.UtcNow;
-            // Whole seconds only: 1.9 s since the last tick rolls one slot, and the leftover 0.9 s
-            // is lost because the tick is reset to now.
-            var elapsedSec = (int)(now - _lastRingTick).TotalSeconds;
-            if (elapsedSec > 0)
-            {
-                // After a gap of a minute or more, at most 60 rolls clear the whole ring, so old
-                // counts never survive a long idle period.
-                var rolls = Math.Min(elapsedSec, _throughputRing.Length);
-                for (int i = 0; i < rolls; i++)
-                {
-                    _throughputRingHead = (_throughputRingHead + 1) % _throughputRing.Length;
-                    _throughputRing[_throughputRingHead] = 0;
-                }
-                _lastRingTick = now;
-            }
+            RollThroughputRing(DateTime.UtcNow);
             // The ring also rolls when a snapshot is taken, so a snapshot after a quiet spell does
             // not count old activity.
             _throughputRing[_throughputRingHead]++;
+        }
+    }
+
+    /// <summary>每秒 roll 一次 ring（调用方持有 _throughputLock）。</summary>
+    private void RollThroughputRing(DateTime now)
+    {
+        // Whole seconds only: 1.9 s since the last tick rolls one slot, and the leftover 0.9 s
+        // is lost because the tick is reset to now.
+        var elapsedSec = (int)(now - _lastRingTick).TotalSeconds;
+        if (elapsedSec > 0)
+        {
+            // After a gap of a minute or more, at most 60 rolls clear the whole ring, so old
+            // counts never survive a long idle period.
+            var rolls = Math.Min(elapsedSec, _throughputRing.Length);
+            for (int i = 0; i < rolls; i++)
+            {
+                _throughputRingHead = (_throughputRingHead + 1) % _throughputRing.Length;
+                _throughputRing[_throughputRingHead] = 0;
+            }
+            _lastRingTick = now;
         }
     }
 
@@ -260,18 +265,7 @@ public sealed class SpryClawXPerformanceMonitor : IDisposable
         double messagesPerMin;
         lock (_throughputLock)
         {
-            var now = DateTime.UtcNow;
-            var elapsedSec = (int)(now - _lastRingTick).TotalSeconds;
-            if (elapsedSec > 0)
-            {
-                var rolls = Math.Min(elapsedSec, _throughputRing.Length);
-                for (int i = 0; i < rolls; i++)
-                {
-                    _throughputRingHead = (_throughputRingHead + 1) % _throughputRing.Length;
-                    _throughputRing[_throughputRingHead] = 0;
-                }
-                _lastRingTick = now;
-            }
+            RollThroughputRing(DateTime.UtcNow);
             long sum = 0;
             for (int i = 0; i < _throughputRing.Length; i++)
                 sum += _throughputRing[i];

@@ -162,9 +162,6 @@ public sealed class TTNetConfigStore
         {
             _lock.Release();
         }
-        // The reload above already ran under the lock, so the check inside EnsureLoadedAsync
-        // skips a second load.
-        await EnsureLoadedAsync(ct).ConfigureAwait(false);
     }
 
     // ── Private helpers ───────────────────────────────────────────────────────

@@ -144,6 +144,8 @@ public sealed class TTLocalPipeDiscovery : IAsyncDisposable
         {
             try
             {
+                // Counts toward MaxPipeInstances together with pipes still being handled. If too
+                // many are open, this throws and the catch below retries after 500 ms.
                 _serverPipe ??= new NamedPipeServerStream(
                     PipeName,
                     PipeDirection.InOut,
@@ -166,15 +168,6 @@ public sealed class TTLocalPipeDiscovery : IAsyncDisposable
                 {
                     lock (_acceptedLock) { _acceptedTasks.Remove(handlingTask); }
                 }, TaskContinuationOptions.ExecuteSynchronously);
-
-                // Counts toward MaxPipeInstances together with pipes still being handled. If too
-                // many are open, this throws and the catch below retries after 500 ms.
-                _serverPipe = new NamedPipeServerStream(
-                    PipeName,
-                    PipeDirection.InOut,
-                    MaxPipeInstances,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.Asynchronous);
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex)

@@ -298,18 +298,17 @@ public sealed class WindowsSapiEngine : ITtsEngine
         return $"[{Name}] available={IsAvailable}  voice={_selectedVoice}  requests={_totalRequests}  avgLatency={avg}ms";
     }
 
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
-        if (_disposed) return ValueTask.CompletedTask;
+        if (_disposed) return;
         _disposed = true;
         _available = false;
         // Waits for a running SynthesizeAsync to finish before the synthesizer is disposed; the
         // lock stays undisposed so queued requests can still release it.
-        _lock.Wait();
+        await _lock.WaitAsync().ConfigureAwait(false);
         try { _synth?.Dispose(); } catch { }
         _synth = null;
         _lock.Release();
         Logger.Info($"{Tag} 已释放");
-        return ValueTask.CompletedTask;
     }
 }

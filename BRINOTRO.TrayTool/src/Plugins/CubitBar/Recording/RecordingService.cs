@@ -418,7 +418,9 @@ internal sealed class RecordingService : IDisposable
                 CubitBarLogger.Recording.Error("无法创建序列文件夹 " + _seqFolder + ": " + ex.Message);
                 RecordingError?.Invoke(this, "无法创建序列文件夹: " + ex.Message);
                 // On failure IsDirectRecording stays false and the timer is not started. The ring
-                // buffer, already stopped above, is not restarted.
+                // buffer, already stopped above, is not restarted. The folder is forgotten, so a
+                // later AVI recording is not stopped as a sequence.
+                _seqFolder = null;
                 return;
             }
         }

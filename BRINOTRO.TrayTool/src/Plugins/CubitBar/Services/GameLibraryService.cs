@@ -41,9 +41,6 @@ namespace BRINOTRO.TrayTool.Plugins.CubitBar.Services
         // 线程安全 — 防止并发拉取导致重复请求
         private readonly SemaphoreSlim _fetchLock = new(1, 1);
 
-        // 强制刷新标记 — 下一次锁内拉取跳过磁盘缓存复查
-        private volatile bool _forceFetchPending;
-
         // 复用序列化选项 — API 返回 camelCase，JSON 文件用 PascalCase
         // 反序列化时统一用 PropertyNameCaseInsensitive 兜底
         private static readonly JsonSerializerOptions _jsonOpts = new()
@@ -118,18 +115,17 @@ namespace BRINOTRO.TrayTool.Plugins.CubitBar.Services
         // 强制刷新：忽略所有缓存，直接拉新并覆盖磁盘
         public async Task<List<XmpGameEntry>> ForceRefreshAsync(CancellationToken ct = default)
         {
-            // Clearing memory alone does not force a fetch, so the pending flag makes
-            // FetchAndCacheAsync skip the disk cache less than 24 h old.
+            // Clearing memory alone does not force a fetch, so force makes FetchAndCacheAsync
+            // skip the disk cache less than 24 h old.
             _memCache = null;
-            _forceFetchPending = true;
-            return await FetchAndCacheAsync(ct);
+            return await FetchAndCacheAsync(ct, force: true);
         }
 
         // ─── 拉取 + 写盘 ───────────────────────────────────────────────
 
         // 成功  → 写 JSON + 更新内存缓存 → 返回库数据
         // 失败  → 返回现有内存缓存 ?? 磁盘旧缓存 ?? 空列表
-        private async Task<List<XmpGameEntry>> FetchAndCacheAsync(CancellationToken ct)
+        private async Task<List<XmpGameEntry>> FetchAndCacheAsync(CancellationToken ct, bool force = false)
         {
             // 防止并发拉取导致重复请求 + 竞态覆盖 _memCache
             // 加超时防止无限阻塞
@@ -148,9 +144,7 @@ namespace BRINOTRO.TrayTool.Plugins.CubitBar.Services
                 }
 
                 // 锁内重新检查磁盘缓存 — 其他线程可能刚写入成功
-                var forceFetch = _forceFetchPending;
-                _forceFetchPending = false;
-                var diskAfterLock = forceFetch ? null : TryLoadDiskCache();
+                var diskAfterLock = force ? null : TryLoadDiskCache();
                 if (diskAfterLock != null)
                 {
                     _memCache = diskAfterLock;
