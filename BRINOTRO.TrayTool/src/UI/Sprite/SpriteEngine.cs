@@ -226,7 +226,7 @@ public static class SpriteEngine
         // other failure.
         if (candidate is null)
         {
-            return CliResult.Fail(103, "sprite", "候选为空");
+            return CliResult.Fail(CliCode.InvalidParam, "sprite", "候选为空");
         }
 
         // --dryrun and --yes are never sent together: userConfirmed only adds --yes on a real run.
@@ -258,7 +258,7 @@ public static class SpriteEngine
             TtLogChannel.Sprite.Exception(ex, $"精灵执行异常：{candidate.CommandId}", nameof(ExecuteAsync));
             // Exceptions map to code 500 using the command id as the source, unlike the 103
             // null-candidate case, which uses "sprite".
-            return CliResult.Fail(500, candidate.CommandId, ex.Message);
+            return CliResult.Fail(CliCode.InternalError, candidate.CommandId, ex.Message);
         }
     }
 

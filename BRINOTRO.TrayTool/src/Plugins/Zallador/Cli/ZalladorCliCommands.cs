@@ -19,7 +19,7 @@ internal abstract class ZalladorCliCommandBase : CliCapabilityBase
         if (RequiresActivation && !ZalladorAtlasPlugin.Instance.IsActivated)
         {
             ZalladorLogger.Cli.Rejected(CommandId, 300, "插件未激活", inv.RequestId);
-            return Task.FromResult(CliResult.Fail(300, CommandId, "寰舆台未激活。请先在插件中心装载，或执行 plugin.on zallador-atlas"));
+            return Task.FromResult(CliResult.Fail(CliCode.TargetUnavailable, CommandId, "寰舆台未激活。请先在插件中心装载，或执行 plugin.on zallador-atlas"));
         }
         // Returns null instead of a result envelope when the guard passes. Only a rejection
         // produces a CliResult.
@@ -51,7 +51,7 @@ internal abstract class ZalladorCliCommandBase : CliCapabilityBase
             // for failed calls.
             ZalladorLogger.Cli.Result(CommandId, 500, false, sw.ElapsedMilliseconds, cid);
             ZalladorLogger.Core.Exception(ex, $"CLI {CommandId} 执行异常", cid);
-            return CliResult.Fail(500, CommandId, $"执行异常：{ex.Message}");
+            return CliResult.Fail(CliCode.InternalError, CommandId, $"执行异常：{ex.Message}");
         }
     }
 }

@@ -46,7 +46,7 @@ internal sealed class ZalladorHarvestCommand : ZalladorCliCommandBase
             // save. Any failure maps to 400 with the plugin's own message.
             return outcome.Ok
                 ? CliResult.Ok(CommandId, outcome.Message, new { storyId = outcome.StoryId, duplicate = outcome.WasDuplicate })
-                : CliResult.Fail(400, CommandId, outcome.Message);
+                : CliResult.Fail(CliCode.ExecutionFailed, CommandId, outcome.Message);
         });
 
     public override Task<CliResult> DryRunAsync(CliInvocation inv, CancellationToken ct = default)

@@ -91,13 +91,13 @@ internal sealed class ZalladorOpenCommand : ZalladorCliCommandBase
             // Only absolute URLs get through, so that the guard below always judges a complete
             // origin.
             if (!System.Uri.TryCreate(sec.Url, System.UriKind.Absolute, out var uri))
-                return CliResult.Fail(400, CommandId, "区段 URL 无法解析");
+                return CliResult.Fail(CliCode.ExecutionFailed, CommandId, "区段 URL 无法解析");
             // 导航目标经导航守卫复核
             var decision = ZalladorEndpointRegistry.Instance.Decide(uri);
             // The guard's decision is checked again at invoke time, so a registry URL that the
             // guard rejects is never navigated to, even for an enabled section.
             if (!decision.IsAllowed)
-                return CliResult.Fail(200, CommandId,
+                return CliResult.Fail(CliCode.PermissionDenied, CommandId,
                     $"守卫拒绝：{decision.Reason}");
 
             // The window must be opened before NavigateTo, and both must run on the WPF dispatcher
@@ -185,7 +185,7 @@ internal sealed class ZalladorSessionClearCommand : ZalladorCliCommandBase
         ExecuteLogged(inv, async () =>
             await ZalladorAtlasPlugin.Instance.ClearLocalSessionAsync()
                 ? CliResult.Ok(CommandId, "本地会话已清除 —— 下次打开需重新登录", new { cleared = true })
-                : CliResult.Fail(400, CommandId, "清除失败（窗口未打开或承载内核未就绪）"));
+                : CliResult.Fail(CliCode.ExecutionFailed, CommandId, "清除失败（窗口未打开或承载内核未就绪）"));
 
     public override Task<CliResult> DryRunAsync(CliInvocation inv, CancellationToken ct = default) =>
         Task.FromResult(CliResult.DryRunResult(CommandId, new[]

@@ -49,7 +49,7 @@ internal sealed class ZalladorNearbyCommand : ZalladorCliCommandBase
                     "home" => "尚未设置主坐标 —— 可先 zallador.where <lat> <lng>",
                     _ => "还没有查询过坐标 —— 请先 zallador.where <lat> <lng>",
                 };
-                return Task.FromResult(CliResult.Fail(300, CommandId, reason));
+                return Task.FromResult(CliResult.Fail(CliCode.TargetUnavailable, CommandId, reason));
             }
 
             var (lat, lng) = center.Value;

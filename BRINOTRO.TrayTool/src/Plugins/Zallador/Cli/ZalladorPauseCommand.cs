@@ -31,7 +31,7 @@ internal sealed class ZalladorPauseCommand : ZalladorCliCommandBase
             return result.Ok
                 ? CliResult.Undoable(CommandId, "zallador.play", result.Message,
                     new { phase = snap.Phase.ToString(), story_id = snap.StoryId, noop = result.Noop })
-                : CliResult.Fail(400, CommandId, result.Message);
+                : CliResult.Fail(CliCode.ExecutionFailed, CommandId, result.Message);
         });
 }
 
@@ -54,7 +54,7 @@ internal sealed class ZalladorStopCommand : ZalladorCliCommandBase
             var snap = ZalladorAtlasPlugin.Instance.PlayerSnapshot;
             return result.Ok
                 ? CliResult.Ok(CommandId, result.Message, new { phase = snap.Phase.ToString(), noop = result.Noop })
-                : CliResult.Fail(400, CommandId, result.Message);
+                : CliResult.Fail(CliCode.ExecutionFailed, CommandId, result.Message);
         });
 }
 
@@ -87,7 +87,7 @@ internal sealed class ZalladorTemplateCommand : ZalladorCliCommandBase
                 // the same store used for the play command's template enum.
                 var t = store.Get(id);
                 if (t == null)
-                    return Task.FromResult(CliResult.Fail(103, CommandId,
+                    return Task.FromResult(CliResult.Fail(CliCode.InvalidParam, CommandId,
                         $"没有模板「{id}」。可用：{string.Join(", ", store.Ids)}"));
 
                 var preview = ZalladorPrefResolver.ToGenerationPreview(t.Prefs);
@@ -144,7 +144,7 @@ internal sealed class ZalladorViewCommand : ZalladorCliCommandBase
             // A null mode means the window is not open; unlike play, this command does not open
             // it.
             if (now == null)
-                return CliResult.Fail(300, CommandId, "窗口未打开 —— 请先 zallador.open bedtime-main");
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId, "窗口未打开 —— 请先 zallador.open bedtime-main");
             // The undo always returns to normal, whatever mode was active before this call.
             return CliResult.Undoable(CommandId, "zallador.view normal",
                 "观看模式：" + ZalladorViewModeInfo.Describe(now.Value),
@@ -199,7 +199,7 @@ internal sealed class ZalladorSelfTestCommand : ZalladorCliCommandBase
             // is then left out of the result, so only the message shows which ids failed.
             return Task.FromResult(failed.Count == 0
                 ? CliResult.Ok(CommandId, message, result)
-                : CliResult.Fail(400, CommandId, message));
+                : CliResult.Fail(CliCode.ExecutionFailed, CommandId, message));
         });
 
     /// <summary>

@@ -141,21 +141,21 @@ internal sealed class ZalladorPlayCommand : ZalladorCliCommandBase
             // The id format is checked before the store lookup, so a malformed id reports a format
             // error rather than "not found".
             if (!HarvestedStory.IsValidStoryId(story))
-                return CliResult.Fail(103, CommandId, "storyId 格式非法（应为 ^[A-Za-z0-9_-]{1,64}$）");
+                return CliResult.Fail(CliCode.InvalidParam, CommandId, "storyId 格式非法（应为 ^[A-Za-z0-9_-]{1,64}$）");
 
             var record = ZalladorStoryStore.Instance.Get(story);
             if (record == null)
-                return CliResult.Fail(103, CommandId,
+                return CliResult.Fail(CliCode.InvalidParam, CommandId,
                     $"本地库中没有故事 {story} —— 用 zallador.where 查看已有内容");
 
             // --local 但没有音频 → 直接拒绝
             if (inv.Args.GetBool("local", false) && !record.HasAudio)
-                return CliResult.Fail(300, CommandId,
+                return CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                     $"「{record.Title}」尚未留存音频；去掉 --local 可用云端播放器，或在设置中开启「留存音频」后重听一次即可离线播放");
         }
         else if (ZalladorStoryStore.Instance.Count == 0 && ZalladorAtlasPlugin.Instance.PlayerSnapshot.StoryId == null)
         {
-            return CliResult.Fail(300, CommandId,
+            return CliResult.Fail(CliCode.TargetUnavailable, CommandId,
                 "本地库为空且当前无播放 —— 请先在窗内浏览并「落地当前」");
         }
         return null;
@@ -185,7 +185,7 @@ internal sealed class ZalladorPlayCommand : ZalladorCliCommandBase
                 string.IsNullOrWhiteSpace(story) ? null : story, preferLocal, volume);
 
             if (!result.Ok)
-                return CliResult.Fail(400, CommandId, result.Message);
+                return CliResult.Fail(CliCode.ExecutionFailed, CommandId, result.Message);
 
             // The snapshot is read after PlayAsync finishes so the returned fields reflect the
             // state after this call, including a no-op.

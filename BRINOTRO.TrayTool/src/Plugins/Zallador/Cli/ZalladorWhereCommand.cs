@@ -61,15 +61,15 @@ internal sealed class ZalladorWhereCommand : ZalladorCliCommandBase
         // XOR catches exactly one of lat or lng given. For example, lat alone gives true ^ false,
         // which fails with 102.
         if (hasLat ^ hasLng)
-            return CliResult.Fail(102, CommandId, "lat 与 lng 必须成对给出");
+            return CliResult.Fail(CliCode.MissingParam, CommandId, "lat 与 lng 必须成对给出");
         if (!hasLat && !hasQ)
-            return CliResult.Fail(102, CommandId, "请给出坐标（lat lng）或关键词（--q）");
+            return CliResult.Fail(CliCode.MissingParam, CommandId, "请给出坐标（lat lng）或关键词（--q）");
         if (hasLat && hasQ)
-            return CliResult.Fail(103, CommandId, "坐标与关键词互斥，请只给其一");
+            return CliResult.Fail(CliCode.InvalidParam, CommandId, "坐标与关键词互斥，请只给其一");
         // The 0 fallbacks are never used here because hasLat together with the XOR check
         // guarantees both values exist.
         if (hasLat && !ZalladorGeoIndex.IsValidCoordinate(inv.Args.GetFloat("lat", 0), inv.Args.GetFloat("lng", 0)))
-            return CliResult.Fail(103, CommandId, "坐标超出有效范围");
+            return CliResult.Fail(CliCode.InvalidParam, CommandId, "坐标超出有效范围");
 
         return null;
     }
