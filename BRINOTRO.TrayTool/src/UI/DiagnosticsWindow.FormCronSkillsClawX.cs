@@ -283,7 +283,7 @@ public partial class DiagnosticsWindow
         AppendLog($"暂停任务: {taskId.Substring(0, Math.Min(8, taskId.Length))}…", "INFO");
         try
         {
-            await WebCronScheduler.Instance.RemoveTaskAsync(taskId);
+            await WebCronScheduler.Instance.PauseTaskAsync(taskId);
             AppendLog("任务已暂停", "PASS");
             await RefreshCronListAsync();
         }
