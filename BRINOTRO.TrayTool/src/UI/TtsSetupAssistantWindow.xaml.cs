@@ -827,14 +827,17 @@ namespace BRINOTRO.TrayTool.UI
                 {
                     using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
                     // Any HTTP response, including an error status, counts as reachable. Only
-                    // connection failures and the 6 second timeout count as failure; other
-                    // exceptions propagate.
+                    // connection failures, an endpoint that is no http(s) URL and the 6 second
+                    // timeout count as failure; other exceptions propagate.
                     using var res = await _http.GetAsync(url, cts.Token);
                     return true;
                 }
                 catch (Exception ex) when (ex is HttpRequestException
                                            or System.Net.Sockets.SocketException
-                                           or TaskCanceledException)
+                                           or TaskCanceledException
+                                           or InvalidOperationException
+                                           or NotSupportedException
+                                           or UriFormatException)
                 {
                     return false;
                 }
