@@ -194,6 +194,8 @@ public partial class OcQuickConnectDialog : Window
         // 回填现有字段
         WsUrlBox.Text = cfg.WsUrl;
         LabelBox.Text = cfg.Label;
+        TimeoutBox.Text = (cfg.ConnectTimeoutSec > 0 ? cfg.ConnectTimeoutSec : 15).ToString();
+        TokenBox.Password = cfg.DecryptToken() ?? "";
 
         // 根据连接方式设置模板下拉
         var templateId = cfg.ConnectionMode switch
