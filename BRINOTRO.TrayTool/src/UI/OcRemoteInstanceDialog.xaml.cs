@@ -254,7 +254,7 @@ public partial class OcRemoteInstanceDialog : Window
         };
         TestStepsPanel.ItemsSource = pendingSteps;
 
-        var config = BuildConfig();
+        var config = BuildConfig(copy: true);
 
         // Run tests asynchronously and update UI
         _ = System.Threading.Tasks.Task.Run(async () =>
@@ -543,10 +543,10 @@ public partial class OcRemoteInstanceDialog : Window
     }
 
     private void OnProfileSaveAsRequested(object? sender, ProfileSaveEventArgs e)
-        => e.SetConfig?.Invoke(BuildConfig());
+        => e.SetConfig?.Invoke(BuildConfig(copy: true));
 
     private void OnProfileUpdateRequested(object? sender, ProfileSaveEventArgs e)
-        => e.SetConfig?.Invoke(BuildConfig());
+        => e.SetConfig?.Invoke(BuildConfig(copy: true));
 
     // ── Helpers ──────────────────────────────────────────────────────────
 
@@ -590,7 +590,7 @@ public partial class OcRemoteInstanceDialog : Window
         return true;
     }
 
-    private OcInstanceConfig BuildConfig()
+    private OcInstanceConfig BuildConfig(bool copy = false)
     {
         var tag = GetSelectedModeTag();
         var (_, _, useTls, tlsMode, connMode) =
@@ -598,7 +598,10 @@ public partial class OcRemoteInstanceDialog : Window
 
         int timeout = int.TryParse(TimeoutBox.Text.Trim(), out int t) ? t : 15;
 
-        var cfg = _editTarget ?? new OcInstanceConfig
+        // Only Save changes the caller's config in place; a test or a profile builds on a copy.
+        var cfg = (copy && _editTarget != null
+            ? System.Text.Json.JsonSerializer.Deserialize<OcInstanceConfig>(System.Text.Json.JsonSerializer.Serialize(_editTarget))
+            : _editTarget) ?? new OcInstanceConfig
         {
             InstanceId     = Guid.NewGuid().ToString("N")[..12],
             ConnectionMode = OcConnectionMode.ActiveRemote,
