@@ -205,7 +205,7 @@ public partial class OcQuickConnectDialog : Window
             OcConnectionMode.ActiveRemote when cfg.EffectiveUseTls
                 => ConnectionTemplateId.PublicTls,
             OcConnectionMode.ActiveTunneled
-                => ConnectionTemplateId.SshTunnel,
+                => cfg.SshConfig != null ? ConnectionTemplateId.SshTunnel : ConnectionTemplateId.FrpProxy,
             _ => ConnectionTemplateId.LocalLan
         };
 

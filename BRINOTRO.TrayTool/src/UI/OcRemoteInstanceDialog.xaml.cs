@@ -680,7 +680,7 @@ public partial class OcRemoteInstanceDialog : Window
     {
         string tag;
         if (cfg.ConnectionMode == OcConnectionMode.ActiveTunneled)
-            tag = string.IsNullOrEmpty(cfg.ProxyUrl) ? "ActiveTunneled" : "ActiveTunneled_Proxy";
+            tag = cfg.SshConfig != null ? "ActiveTunneled" : "ActiveTunneled_Proxy";
         else if (cfg.EffectiveUseTls)
             tag = cfg.TlsMode == OcTlsMode.Permissive ? "ActiveRemote_SelfSigned" : "ActiveRemote_TLS";
         else
