@@ -51,7 +51,7 @@ public static class CtlClient
         }
     }
 
-    /// <summary>将传输行中的 \n（literal）还原为真实换行符。</summary>
+    /// <summary>将传输行中的 \n（literal）还原为真实换行符，\\ 还原为反斜杠。</summary>
     internal static string DecodeLine(string line) =>
-        line.Replace("\\n", "\n");
+        System.Text.RegularExpressions.Regex.Replace(line, @"\\([\\n])", m => m.Groups[1].Value == "n" ? "\n" : "\\");
 }

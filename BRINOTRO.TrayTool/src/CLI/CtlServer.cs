@@ -10,7 +10,7 @@ namespace BRINOTRO.TrayTool.CLI;
 /// 协议：
 ///   → 客户端写一行文本命令\n
 ///   ← 服务端回复一行文本响应\n
-///   换行符\n 用转义 \n（literal）传输，接收后还原 \n
+///   换行符\n 用转义 \n（literal）传输，反斜杠写作 \\，接收后还原
 ///   支持 \r\n 输入
 ///   支持 UTF-8 BOM 前缀（PowerShell 发送时附带）
 ///
@@ -110,11 +110,11 @@ public sealed class CtlServer : IDisposable
     }
 
     /// <summary>
-    /// 单行传输编码：将换行符转义为 \n（literal 两字符）。
+    /// 单行传输编码：先将反斜杠转义为 \\，再将换行符转义为 \n（literal 两字符）。
     /// 由 HandleConnectionAsync 编码，CtlClient.DecodeLine 解码。
     /// </summary>
     internal static string EncodeLine(string payload) =>
-        (payload ?? string.Empty).Replace("\r", "").Replace("\n", "\\n");
+        (payload ?? string.Empty).Replace("\\", "\\\\").Replace("\r", "").Replace("\n", "\\n");
 
     public void Dispose()
     {

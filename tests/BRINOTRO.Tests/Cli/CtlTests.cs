@@ -51,6 +51,8 @@ public sealed class CtlTests : IDisposable
         Assert.Contains("diag.report", commands);
 
         Assert.Equal(L10n.T("ctl.unknown_cmd", "nosuch"), await CtlClient.SendAsync("nosuch"));
+        // A backslash in the reply comes back as sent, even before an n (a Windows folder name).
+        Assert.Equal(L10n.T("ctl.unknown_cmd", @"c:\new"), await CtlClient.SendAsync(@"C:\new"));
 
         Assert.StartsWith("ok", await CtlClient.SendAsync($"alias.add {_alias} \"status ipc\""));
         // alias.run is Mid risk and the pipe is not an in-app source: the gate asks for confirmation.
