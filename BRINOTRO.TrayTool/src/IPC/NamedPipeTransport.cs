@@ -31,9 +31,8 @@ internal sealed class NamedPipeTransport : IIpcTransport, IAsyncDisposable
     public async Task SendFrameAsync(string frame, CancellationToken ct)
     {
         if (_writer == null || !(_pipe?.IsConnected ?? false)) return;
-        // No newline is added, while receiving reads by line, so frame has to carry its own
-        // terminator.
-        await _writer.WriteAsync(frame.AsMemory(), ct);
+        // One line is one frame, as the receiving side reads by line.
+        await _writer.WriteLineAsync(frame.AsMemory(), ct);
     }
 
     public async Task<string?> ReceiveFrameAsync(CancellationToken ct)

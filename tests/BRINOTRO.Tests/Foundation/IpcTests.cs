@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO.Pipes;
 using System.Net.WebSockets;
 using System.Reflection;
 using System.Text.Json;
@@ -77,6 +78,33 @@ public sealed class IpcTests
             await Task.WhenAny(send);
             await ((IAsyncDisposable)transport).DisposeAsync();
         }
+    }
+
+    [Fact]
+    public async Task A_named_pipe_session_sends_each_message_as_one_line()
+    {
+        string name = "brinotro-test-" + Guid.NewGuid().ToString("N")[..8];
+        await using var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var accept = server.WaitForConnectionAsync();
+        await using var transport = new NamedPipeTransport();
+        await transport.ConnectAsync(name, CancellationToken.None);
+        await accept;
+        var client = (IpcClient)Activator.CreateInstance(typeof(IpcClient), nonPublic: true)!;
+        using var cts = new CancellationTokenSource();
+        var send = Loop(client, "SendLoopAsync", transport, cts.Token);
+
+        client.Send("emotion", new EmotionPayload { Tag = "happy", Intensity = 0.8f });
+        client.Send("ping");
+        using var reader = new StreamReader(server);
+        foreach (var type in new[] { "emotion", "ping" })
+        {
+            var line = reader.ReadLineAsync();
+            Assert.Same(line, await Task.WhenAny(line, Task.Delay(5000)));
+            using var doc = JsonDocument.Parse((await line)!);
+            Assert.Equal(type, doc.RootElement.GetProperty("type").GetString());
+        }
+        cts.Cancel();
+        await Task.WhenAny(send);
     }
 
     [Fact]
