@@ -103,10 +103,12 @@ public sealed class GuardianService : IDisposable
             Logger.Info($"[Guardian] 开始监控进程 PID={processId}", nameof(WatchProcess));
 
             const uint SYNCHRONIZE = 0x00100000u;
+            const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x00001000u;
             var hProc = Win32Api.OpenProcess(
-                SYNCHRONIZE,
+                SYNCHRONIZE | PROCESS_QUERY_LIMITED_INFORMATION,
                 false,
                 processId);
+            int? handleExitCode = null;
 
             if (hProc != IntPtr.Zero)
             {
@@ -117,6 +119,9 @@ public sealed class GuardianService : IDisposable
                     Win32Api.WaitForSingleObject(hProc, Win32Api.INFINITE), ct)
                     .ConfigureAwait(false);
 
+                // The exit code is read while the handle still holds the exited process.
+                if (waitResult == Win32Api.WAIT_OBJECT_0 && GetExitCodeProcess(hProc, out int code))
+                    handleExitCode = code;
                 Win32Api.CloseHandle(hProc);
 
                 // Cancellation is checked before the exit code, so Stop/Configure never trigger a
@@ -139,7 +144,7 @@ public sealed class GuardianService : IDisposable
             }
             else
             {
-                // OpenProcess fails for processes already gone or not accessible with SYNCHRONIZE;
+                // OpenProcess fails for processes already gone or not accessible with these rights;
                 // polling by PID then decides exit instead.
                 int err = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                 Logger.Warning($"[Guardian] 句柄获取失败 PID={processId} err={err}，使用轮询监控", nameof(WatchProcess));
@@ -166,9 +171,10 @@ public sealed class GuardianService : IDisposable
                 return;
             }
 
-            // Returns -1 when the process object can no longer be opened, so an unknown exit code
-            // is treated as a crash and always triggers log collection.
-            int exitCode = TryGetExitCode(processId);
+            // Without the handle's code, the PID lookup returns -1 when the process object can no
+            // longer be opened, so an unknown exit code is treated as a crash and always triggers
+            // log collection.
+            int exitCode = handleExitCode ?? TryGetExitCode(processId);
             bool normalExit = exitCode == 0;
             Logger.Warning($"[Guardian] 进程 PID={processId} 已退出，exitCode={exitCode}，normalExit={normalExit}", nameof(WatchProcess));
 
@@ -209,6 +215,9 @@ public sealed class GuardianService : IDisposable
             catch (OperationCanceledException) { break; }
         }
     }
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool GetExitCodeProcess(nint hProcess, out int lpExitCode);
 
     private static int TryGetExitCode(int pid)
     {
