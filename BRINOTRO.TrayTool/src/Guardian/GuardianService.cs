@@ -328,7 +328,9 @@ public sealed class GuardianService : IDisposable
                 // 进程启动后立即开始进程监控，不阻塞等待 IPC 连接。
                 Logger.Info($"[Guardian] Unity PID={newPid}，立即启动进程监控（IPC 为可选增强，不阻塞守护）...", nameof(RunRestartLoopAsync));
                 // Must be called before the stabilize delay so a process that dies within the
-                // first 2 s is still caught and restarted.
+                // first 2 s is still caught and restarted; the reentry guard is released first, as
+                // the launch is done and the watcher's restart call would otherwise be ignored.
+                _isRestarting = false;
                 WatchProcess(newPid);  // 先开始监控，再延迟等待
 
                 // 启动稳定 2s 后退出本方法（监控已在 WatchProcess 中 Task.Run 运行）
