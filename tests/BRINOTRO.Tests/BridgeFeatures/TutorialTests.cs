@@ -73,5 +73,20 @@ public sealed class TutorialTests : IDisposable
             Assert.Equal(AgentTaskState.Completed, orch.GetStatus(task)!.State);
             Assert.True((await store.GetProgressAsync("resume-basics"))!.IsCompleted);
         }
+
+        // A step whose user action fails all three waits is not counted: the run is not complete.
+        File.WriteAllText(Path.Combine(_dir, "failing.yaml"), """
+            tutorial_id: failing-basics
+            title: 验证失败
+            steps:
+              - title: 等用户操作
+                user_action_required: true
+                validation: { type: screenshot_diff, timeout_seconds: 1 }
+            """);
+        await TutorialRegistry.Instance.ScanDirectoryAsync(_dir);
+        var failing = await orch.ExecuteAsync("failing-basics");
+        for (int i = 0; i < 100 && orch.GetStatus(failing)!.State < AgentTaskState.Completed; i++) await Task.Delay(100);
+        Assert.Equal(AgentTaskState.Cancelled, orch.GetStatus(failing)!.State);
+        Assert.False((await store.GetProgressAsync("failing-basics"))!.IsCompleted);
     }
 }

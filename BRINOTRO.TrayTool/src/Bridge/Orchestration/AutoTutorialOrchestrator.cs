@@ -181,8 +181,8 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
 
                 try
                 {
-                    await ExecuteStepAsync(taskId, script.TutorialId, i, total, step, stepCt)
-                        .ConfigureAwait(false);
+                    if (!await ExecuteStepAsync(taskId, script.TutorialId, i, total, step, stepCt)
+                        .ConfigureAwait(false)) continue;
                     completedSteps++;
 
                     await TutorialProgressStore.Instance.SaveProgressAsync(
@@ -207,9 +207,9 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
 
             // 奖励
             int affectionDelta = Math.Min(completedSteps * 2, script.AffectionReward);
-            // Steps skipped by timeout do not count, so any skipped step makes the run report
-            // Cancelled rather than Completed; after a resume, the steps completed before it are
-            // added to the steps run this time.
+            // Steps skipped by timeout or by failed validation do not count, so any skipped step
+            // makes the run report Cancelled rather than Completed; after a resume, the steps
+            // completed before it are added to the steps run this time.
             bool isFullComplete = resumeFromStep + completedSteps == total;
 
             if (isFullComplete)
@@ -272,7 +272,7 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
         }
     }
 
-    private async Task ExecuteStepAsync(
+    private async Task<bool> ExecuteStepAsync(
         string taskId, string tutorialId, int stepIndex, int totalSteps,
         TutorialStep step, CancellationToken ct)
     {
@@ -326,6 +326,9 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
 
                 attempt++;
             }
+
+            // 三次验证均失败：本步不算完成，不播报成功
+            if (!validated) return false;
         }
         else if (!step.UserActionRequired)
         {
@@ -336,6 +339,7 @@ public sealed class AutoTutorialOrchestrator : IAgentOrchestrator, IAsyncDisposa
 
         // 完成本步：情绪 + 成功语
         await _tutorialPlugin.StepCompleteAsync(step.SuccessPhrase, "react_positive", ct).ConfigureAwait(false);
+        return true;
     }
 
     private static TutorialScript? ResolveScript(
