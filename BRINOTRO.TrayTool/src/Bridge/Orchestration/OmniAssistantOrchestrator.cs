@@ -371,18 +371,19 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
                 $"迭代 {iteration}", "Character");
 
             var response = await _chatClient.GetResponseAsync(convMsgs, cancellationToken: ct);
-            var text = response.Text ?? "[无响应]";
+            var reply = response.Text ?? "[无响应]";
             // The truncated text is what goes back into the conversation, so the model sees its
-            // own reply cut at 400 chars in later rounds.
-            if (text.Length > 400) text = text[..400] + "…";
+            // own reply cut at 400 chars in later rounds; the completion marker is looked for in
+            // the whole reply.
+            var text = reply.Length > 400 ? reply[..400] + "…" : reply;
 
             resultBuilder.AppendLine($"\n**迭代 {iteration}：**");
             resultBuilder.AppendLine(text);
             convMsgs.Add(new ChatMessage(ChatRole.Assistant, text));
 
             // 检测完成信号
-            if (text.Contains("[DONE]", StringComparison.OrdinalIgnoreCase) ||
-                text.Contains("[完成]", StringComparison.Ordinal))
+            if (reply.Contains("[DONE]", StringComparison.OrdinalIgnoreCase) ||
+                reply.Contains("[完成]", StringComparison.Ordinal))
             {
                 done = true;
                 Logger.Info($"[OmniAssistant] Magentic 检测到 [DONE]  iter={iteration}  taskId={taskId}",
