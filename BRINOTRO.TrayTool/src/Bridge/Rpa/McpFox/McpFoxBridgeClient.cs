@@ -52,7 +52,7 @@ namespace BRINOTRO.TrayTool.Bridge.Rpa.McpFox
         /// </summary>
         private string _bearerToken;
 
-        private readonly HttpClient _http;
+        private readonly HttpClient _http = new();
         private readonly object _configureLock = new();
 
         /// <summary>McpFOX 是否可用（经过健康检查）</summary>

@@ -1,0 +1,51 @@
+using System.Net;
+using System.Text;
+using BRINOTRO.TrayTool.Bridge.Rpa.McpFox;
+using Xunit;
+
+namespace BRINOTRO.Tests.BridgeFeatures;
+
+/// <summary>
+/// The McpFOX client against a small MCP web-fetch service this test serves on 127.0.0.1: /health says
+/// healthy, fox_status answers at once, fox_extract never answers.
+/// </summary>
+public sealed class McpFoxTests : IDisposable
+{
+    private readonly HttpListener _http = new();
+    private readonly string _url = $"http://127.0.0.1:{Loopback.FreePort()}";
+
+    public McpFoxTests()
+    {
+        _http.Prefixes.Add(_url + "/");
+        _http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_http.IsListening)
+            {
+                var ctx = await _http.GetContextAsync();
+                _ = Task.Run(async () =>
+                {
+                    var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+                    if (body.Contains("fox_extract")) return; // held until the client gives up
+                    var reply = ctx.Request.Url!.AbsolutePath == "/health"
+                        ? """{"status":"healthy","version":"1.0"}"""
+                        : """{"jsonrpc":"2.0","id":"1","result":{"content":[{"type":"text","text":"{\"uptime\":1}"}]}}""";
+                    await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
+                    ctx.Response.Close();
+                });
+            }
+        });
+    }
+
+    public void Dispose() => _http.Stop();
+
+    [Fact]
+    public async Task Configured_client_turns_available_and_calls_a_tool()
+    {
+        var fox = McpFoxBridgeClient.Instance;
+        fox.Configure(_url);
+        await fox.CheckHealthAsync();
+        Assert.Equal((true, "1.0"), (fox.IsAvailable, fox.FoxVersion));
+        Assert.Contains("uptime", (await fox.GetFoxStatusAsync())!.Keys);
+    }
+}
