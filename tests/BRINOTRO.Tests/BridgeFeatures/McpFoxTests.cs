@@ -40,12 +40,20 @@ public sealed class McpFoxTests : IDisposable
     public void Dispose() => _http.Stop();
 
     [Fact]
-    public async Task Configured_client_turns_available_and_calls_a_tool()
+    public async Task Configured_client_calls_a_tool_and_a_callers_cancel_leaves_it_available()
     {
         var fox = McpFoxBridgeClient.Instance;
         fox.Configure(_url);
         await fox.CheckHealthAsync();
         Assert.Equal((true, "1.0"), (fox.IsAvailable, fox.FoxVersion));
         Assert.Contains("uptime", (await fox.GetFoxStatusAsync())!.Keys);
+
+        // A caller that gives up on its own call leaves the service available; a call that times out does not.
+        using (var cts = new CancellationTokenSource(200))
+            Assert.Null(await fox.ExtractCurrentPageAsync(ct: cts.Token));
+        Assert.True(fox.IsAvailable);
+        Assert.NotNull(await fox.GetFoxStatusAsync());
+        Assert.Null(await fox.ExtractCurrentPageAsync());
+        Assert.False(fox.IsAvailable);
     }
 }

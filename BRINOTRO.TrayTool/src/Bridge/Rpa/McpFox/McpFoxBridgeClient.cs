@@ -383,8 +383,8 @@ namespace BRINOTRO.TrayTool.Bridge.Rpa.McpFox
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 cts.CancelAfter(timeout);
 
-                // The timeout and the caller's token both cancel the post; a cancellation lands in
-                // the handler below and marks the service unavailable.
+                // The timeout and the caller's token both cancel the post; a timeout lands in the
+                // handler below and marks the service unavailable, a caller's cancel does not.
                 var response = await _http.PostAsync(BaseUrl + "/mcp", content, cts.Token);
 
                 if (!response.IsSuccessStatusCode)
@@ -429,10 +429,14 @@ namespace BRINOTRO.TrayTool.Bridge.Rpa.McpFox
 
                 return new MemoryStream(Encoding.UTF8.GetBytes(jsonText));
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                return null;
+            }
             catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
             {
-                // Network errors and timeouts, including caller cancellation, mark the service
-                // unavailable until the next successful health check.
+                // Network errors and timeouts mark the service unavailable until the next
+                // successful health check.
                 _isAvailable = false;
                 RpaLogger.Warn(RpaLogTag.McpFox, $"McpFOX 不可达: {toolName} → {ex.GetType().Name}");
                 return null;
