@@ -111,8 +111,8 @@ internal sealed class NativeMessageChannel : IAsyncDisposable
         _masterCts = new CancellationTokenSource();
         var ct = _masterCts.Token;
         SetState(NativeChannelState.WaitingForChrome, nameof(StartPipeServer));
-        // The send loop starts before any connection exists, so a frame queued early waits in the
-        // channel until a stream is set; WriteFrameAsync throws while _writeStream is null.
+        // The send loop starts before any connection exists; a frame it takes while _writeStream
+        // is null makes WriteFrameAsync throw, and the loop drops that frame and goes on.
         _sendLoopTask      = Task.Run(() => SendLoopAsync(ct),        ct);
         _pipeServerLoopTask = Task.Run(() => PipeServerLoopAsync(ct), ct);
         FoxBridgeLogger.ChannelInfo("Named Pipe 服务端已启动，等待中继进程连接...");
@@ -501,9 +501,9 @@ internal sealed class NativeMessageChannel : IAsyncDisposable
                     FramesSent++;
                     FoxBridgeLogger.ChannelDebug($"已发送帧 len={json.Length}  total={FramesSent}");
                 }
-                catch (IOException ex)
+                catch (Exception ex) when (ex is IOException or InvalidOperationException)
                 {
-                    FoxBridgeLogger.ChannelWarn($"发送帧 IO 错误（帧丢弃）: {ex.Message}");
+                    FoxBridgeLogger.ChannelWarn($"发送帧错误（帧丢弃）: {ex.Message}");
                 }
             }
         }

@@ -42,6 +42,7 @@ public class FoxBridgeTests
         config.Port = Loopback.FreePort();
         config.AutoRegisterOnInstall = false;
         config.Auth.Token = "fox-test-token";
+        config.RequestTimeoutSeconds = 5;
         var chromeIn = new Pipe();
         var chromeOut = new Pipe();
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
@@ -79,6 +80,18 @@ public class FoxBridgeTests
             Assert.Contains("page body", await answer.Content.ReadAsStringAsync(cts.Token));
             var summary = svc.Reporter.GetStatusSummary();
             Assert.Equal((1, 1, 0), (summary.ToolCallCount, summary.ToolSuccessCount, summary.ToolFailCount));
+
+            // A request too large for one frame never reaches the extension and times out; the next one still goes out.
+            (await http.SendAsync(new HttpRequestMessage(HttpMethod.Post, url)
+            {
+                Content = new StringContent($"\"{new string('x', 10 * 1024 * 1024)}\"", Encoding.UTF8, "application/json"),
+                Headers = { Authorization = new AuthenticationHeaderValue("Bearer", "fox-test-token") },
+            }, cts.Token)).Dispose();
+            pending = http.SendAsync(Request("fox-test-token"), cts.Token);
+            requestId = JsonDocument.Parse(await ReadFrameAsync(chromeOut.Reader.AsStream(), cts.Token)).RootElement.GetProperty("requestId").GetString();
+            await WriteFrameAsync(chromeIn.Writer.AsStream(), JsonSerializer.Serialize(new { requestId, status = 200, body = new { } }), cts.Token);
+            using (var next = await pending)
+                Assert.Equal(HttpStatusCode.OK, next.StatusCode);
 
             // The extension's worker sleeps: its relay ends and the service waits for the next one.
             chromeIn.Writer.Complete();
