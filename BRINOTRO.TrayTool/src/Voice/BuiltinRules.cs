@@ -22,13 +22,12 @@ internal static class BuiltinRules
         var rules = new List<VcRule>();
 
         // ---- 情绪类 (200/180) ----
+        // "不高兴" has to be checked before happy's "高兴" can match. Both sit at 200, so it is the
+        // list order that decides, and angry is listed first.
+        rules.Add(E("builtin.emotion.angry",    "angry",   200, "生气","不高兴","发火","愤怒","气死了","烦死了"));
         rules.Add(E("builtin.emotion.happy",    "happy",   200, "开心","高兴","笑一笑","笑笑","快乐","开心点","高兴高兴"));
         // Contains matching means "哭" also hits any text that contains it.
         rules.Add(E("builtin.emotion.sad",      "sad",     200, "难过","伤心","委屈","哭","哭了","好难过"));
-        // "不高兴" has to be checked before happy's "高兴" can match. Both sit at 200, so it is the
-        // list order that decides, and happy is listed first. For the text "不高兴" the happy rule
-        // therefore wins.
-        rules.Add(E("builtin.emotion.angry",    "angry",   200, "生气","不高兴","发火","愤怒","气死了","烦死了"));
         // Listed after angry, so at the same priority it is tried after the angry rule.
         rules.Add(E("builtin.emotion.think",    "think",   200, "想一想","思考","想想","考虑","想一下","好好想想"));
         // Short keywords such as "哇" match any text that contains them.

@@ -25,6 +25,9 @@ public sealed class VcIntentRouterTests
         Assert.Equal(VcRouteCategory.L1Command, r.Category);
         var cmd = Assert.Single(Sent<VcCommandPayload>("vc_command"), c => c.SessionId == sid);
         Assert.Equal(("emotion", "happy", "builtin.emotion.happy"), (cmd.CmdType, cmd.CmdName, cmd.RuleId));
+
+        // A phrase that holds another rule's keyword goes to its own rule: "不高兴" holds "高兴".
+        Assert.Equal("builtin.emotion.angry", (await router.RouteAsync("我不高兴", 0.95f, sid)).Match?.RuleId);
     }
 
     [Fact]
