@@ -13,7 +13,7 @@ internal static class BuiltinRules
 
     /// <summary>
     /// A rule's priority determines when it is tried relative to the others. Emotions at 200 are
-    /// tried before actions at 150 and properties at 120 to 130.
+    /// tried before actions at 150 and properties at 120 to 130; hide alone sits at 151.
     /// </summary>
     private static List<VcRule> BuildAll()
     {
@@ -52,14 +52,15 @@ internal static class BuiltinRules
         // "不是" and "不对" are broad. Any emotion keyword in the same text wins first.
         rules.Add(A("builtin.action.shake_head", "shake_head", 150, "摇头","不不不","不对","不是","不行","不同意"));
 
-        // ---- 属性类 (130/120) ----
+        // ---- 属性类 (151/130/120) ----
         rules.Add(P("builtin.prop.volume_up",    "volume",     "+20",   130,"大声点","声音大一点","音量上","开大声","大声一点"));
         // The Param value "-20" is passed through as a string.
         rules.Add(P("builtin.prop.volume_down",  "volume",     "-20",   130,"小声点","安静点","声音小一点","小声一点","轻一点"));
         // "mute" is a keyword Param value, not a number.
         rules.Add(P("builtin.prop.mute",         "volume",     "mute",  130,"静音","闭嘴","关声音","不要出声"));
-        // At 120 these are tried after the volume rules at 130.
-        rules.Add(P("builtin.prop.hide",         "visibility", "hide",  120,"关掉","消失","隐藏","躲起来","不要显示"));
+        // Hide at 151 is tried before stand at 150, whose "起来" would otherwise take "躲起来"; show
+        // at 120 is tried after the volume rules at 130.
+        rules.Add(P("builtin.prop.hide",         "visibility", "hide",  151,"关掉","消失","隐藏","躲起来","不要显示"));
         // Broad keywords such as "回来" and "出来" are the last rules to be tried.
         rules.Add(P("builtin.prop.show",         "visibility", "show",  120,"出现","回来","显示","出来","现身"));
 

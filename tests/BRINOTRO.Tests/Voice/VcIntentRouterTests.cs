@@ -26,8 +26,9 @@ public sealed class VcIntentRouterTests
         var cmd = Assert.Single(Sent<VcCommandPayload>("vc_command"), c => c.SessionId == sid);
         Assert.Equal(("emotion", "happy", "builtin.emotion.happy"), (cmd.CmdType, cmd.CmdName, cmd.RuleId));
 
-        // A phrase that holds another rule's keyword goes to its own rule: "不高兴" holds "高兴".
+        // A phrase that holds another rule's keyword goes to its own rule: "不高兴" holds "高兴", "躲起来" holds "起来".
         Assert.Equal("builtin.emotion.angry", (await router.RouteAsync("我不高兴", 0.95f, sid)).Match?.RuleId);
+        Assert.Equal("builtin.prop.hide", (await router.RouteAsync("快躲起来", 0.95f, sid)).Match?.RuleId);
     }
 
     [Fact]
