@@ -109,6 +109,26 @@ public sealed class TTNetTwoInstanceTests : IClassFixture<TTNetTwoInstanceTests.
         }, 0));
         Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidA) == TTNodeState.Discovered), 0));
 
+        // B's user turns the request down, then A's user types the right PIN: B refuses, and A is told so.
+        await _p.A.RunAsync(static async _ =>
+        {
+            var asked = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var sub = TTNetEventBus.Instance.Subscribe<PairingRequestedEvent>(e => asked.TrySetResult());
+            Assert.True(await F.InitiatePairingAsync(TtidB, "B"));
+            await asked.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            return 0;
+        }, 0);
+        await _p.B.RunAsync(static async _ => { await F.ConfirmPairingAsync(TtidA, false); return 0; }, 0);
+        Assert.Equal("REMOTE_REJECTED", await _p.A.RunAsync(static async _ =>
+        {
+            var failed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var sub = TTNetEventBus.Instance.Subscribe<PairingFailedEvent>(e => failed.TrySetResult(e.ReasonCode));
+            await F.ConfirmPairingAsync(TtidB, true, TTPairingService.Instance.GetDisplayPin(TtidB));
+            return await failed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }, 0));
+        Assert.True(await _p.A.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidB) == TTNodeState.Discovered), 0));
+        Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidA) == TTNodeState.Discovered), 0));
+
         Assert.True(await _p.A.RunAsync(static _ => F.InitiatePairingAsync(TtidB, "B"), 0));
         Assert.True(await _p.A.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidB) == TTNodeState.Pairing), 0));
         Assert.True(await _p.B.RunAsync(static _ => Loopback.WaitUntilAsync(() => State(TtidA) == TTNodeState.Pairing), 0));

@@ -22,7 +22,7 @@ namespace BRINOTRO.TrayTool.TTNet.Security;
 ///   Responder nhận Request → ECDH → gửi PairingPin(+pinHash, +autoTrust) →
 ///   Initiator nhận PairingPin → so PinHash → derive PIN →
 ///     autoTrust HOẶC UserConfirm → PairingConfirm.
-///   Responder nhận PairingConfirm → lưu key → gửi PairingComplete → XONG.
+///   Responder nhận PairingConfirm (+ UserConfirm nếu không autoTrust) → lưu key → gửi PairingComplete → XONG.
 ///
 /// Dependencies injected:
 ///   - SendAsync: Func&lt;string (ttid), string (json), CancellationToken, Task&gt;
@@ -232,6 +232,8 @@ public sealed class TTPairingService
             State           = PairingSessionState.RespondingPin,
             InitiatorPubKey = body.PubKeyBase64,
             InitiatorNonce  = body.Nonce,
+            // Without auto trust the local user answers the prompt published below.
+            UserConfirmTcs  = body.AutoTrust ? null : new(TaskCreationOptions.RunContinuationsAsynchronously),
         };
         ArmTimeout(session, T_USER_CONFIRM);
         _sessions[srcTtid] = session;
@@ -481,6 +483,23 @@ public sealed class TTPairingService
                 srcTtid, session.PeerName, body.RejectCode ?? "REJECTED"));
             CleanupSession(srcTtid);
             return;
+        }
+
+        // The local user's answer to the prompt is needed too, within the initiator's wait for the
+        // complete: a reject, or no answer by then, refuses the peer.
+        if (session.UserConfirmTcs != null)
+        {
+            bool approved;
+            try { approved = await session.UserConfirmTcs.Task.WaitAsync(T_WAIT_COMPLETE).ConfigureAwait(false); }
+            catch (TimeoutException) { approved = false; }
+            if (!approved)
+            {
+                await SendRejectAsync(srcTtid, "USER_REJECTED", CancellationToken.None).ConfigureAwait(false);
+                TTNetEventBus.Instance.Publish(new PairingFailedEvent(srcTtid, session.PeerName, "USER_REJECTED"));
+                CleanupSession(srcTtid);
+                return;
+            }
+            ct = CancellationToken.None; // the router's per-message timeout may have run out while the user answered
         }
 
         if (session.SessionKey == null)
