@@ -36,6 +36,8 @@ public sealed class OcBranchListener : IDisposable
     private readonly ConcurrentDictionary<string, Task> _connTasks = new();
 
     private const int RecvBufferSize = 16_384;
+    // A message past this is dropped and the link closed, as the other SpryClaw WebSocket reads do (2MB).
+    private const int MaxMessageBytes = 2 * 1024 * 1024;
     private const int HelloTimeoutMs = 10_000;
 
     // 签名允许的时间窗口（秒）
@@ -260,6 +262,7 @@ public sealed class OcBranchListener : IDisposable
 
             if (result.MessageType == WebSocketMessageType.Close) return null;
             ms.Write(buffer.Array!, buffer.Offset, result.Count);
+            if (ms.Length > MaxMessageBytes) return null;
         }
         while (!result.EndOfMessage);
 
