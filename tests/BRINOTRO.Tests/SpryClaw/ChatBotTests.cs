@@ -58,6 +58,15 @@ public class ChatBotTests
             await Task.Delay(1000);
             Assert.Equal(3, Replies(gw, a).Count);
             Assert.Contains("/status", Replies(gw, a)[2]);
+
+            // /history is answered once from the session's history; /confirm, which nothing here handles, is answered so.
+            await gw.InboundAsync(b, "/history");
+            Assert.True(await Loopback.WaitUntilAsync(() => Replies(gw, b).Count == 2));
+            Assert.Contains("会话历史摘要", Replies(gw, b)[1]);
+            await Task.Delay(1100);
+            await gw.InboundAsync(b, "/confirm");
+            Assert.True(await Loopback.WaitUntilAsync(() => Replies(gw, b).Count == 3));
+            Assert.Contains("暂无能力", Replies(gw, b)[2]);
         }
         finally { await SpryClawXOrchestrator.Instance.StopAsync(); }
     }

@@ -419,10 +419,17 @@ namespace BRINOTRO.TrayTool.SpryClaw.Intent
             if (ruleIntent.Category == IntentCategory.BuiltinCommand)
             {
                 // The names "history", "confirm" and "cancel" hit the default branch of
-                // HandleBuiltinCommand and get null, so for these nothing is sent back.
+                // HandleBuiltinCommand and get null. They go to the adapters, which answer /history
+                // and say when none handles a command; with no chunk callback the answer goes once.
                 string? reply = HandleBuiltinCommand(session, ruleIntent);
                 if (reply != null)
                     await SendReplyAsync(session.Key, reply).ConfigureAwait(false);
+                else
+                    await HandleCapabilityResult(session.Key, await _registry!.ExecuteAsync(new CapabilityRequest
+                    {
+                        Session = session, UserText = ruleIntent.Args ?? text, RawText = text,
+                        Intent = ruleIntent, CancellationToken = CancellationToken.None,
+                    }, null).ConfigureAwait(false)).ConfigureAwait(false);
                 return;
             }
 
