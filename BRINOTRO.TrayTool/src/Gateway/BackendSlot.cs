@@ -164,9 +164,10 @@ public sealed class BackendSlot : IDisposable
         old.Dispose();
 
         // Any config change drops a Ready slot to Unknown, so GetEndpointInfo returns null until
-        // the next successful probe or injection.
+        // the next successful probe or injection; the URL an earlier one verified goes as well.
         _status = enabled ? BackendStatus.Unknown : BackendStatus.Unavailable;
         _lastError = string.Empty;
+        _verifiedHttpApiUrl = string.Empty;
         RouterDiagLog.Info(SlotId, "CONFIG", $"配置已更新 url={baseUrl} model={model} enabled={enabled} agent={enabledForAgent}");
     }
 

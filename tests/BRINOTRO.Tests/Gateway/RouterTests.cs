@@ -70,6 +70,20 @@ public class RouterTests
         await router.ApplyNewConfigAsync(Section(chatOnly));
         Assert.Equal("third", router.GetEndpointForChat().SlotId);
         Assert.True(router.GetEndpointForAgent().IsOffline);
+
+        // The OC HTTP API slot saved and tested from Settings (the first save builds it and hands it the
+        // gateway probe's last result, if any), then saved with another URL and tested: the new URL is used.
+        using var fourth = new ModelServer();
+        BackendSlotSnapshot? oc = null;
+        foreach (var url in new[] { third.BaseUrl, third.BaseUrl, fourth.BaseUrl })
+        {
+            var withOcHttp = Section(chatOnly);
+            withOcHttp.OcHttpApi = new OcHttpApiSlotConfig { Enabled = true, BaseUrl = url, ProbeTimeoutMs = 2000 };
+            await router.ApplyNewConfigAsync(withOcHttp);
+            oc = await router.ProbeSlotAsync("oc-http-api");
+        }
+        Assert.Equal((BackendStatus.Ready, fourth.BaseUrl), (oc!.Status, oc.BaseUrl));
+        await router.ApplyNewConfigAsync(Section(chatOnly)); // the slot is switched off again
     }
 
     [Fact]
