@@ -191,7 +191,8 @@ public sealed class VectorMemoryService : IAsyncDisposable
             using var cmd = conn.CreateCommand();
             // The conflict key is (session_id, content_hash), so saving the same text in the same
             // session updates the row instead of failing. Importance keeps the higher value and
-            // tier keeps the lower number. expires_at and vector_blob take the new values, while
+            // tier the longer-lived one; expires_at follows the tier kept, and a row already expired
+            // (forgotten) takes the new tier and expiry. vector_blob takes the new value, while
             // content, created_at and access_count are left as they were.
             cmd.CommandText = """
                 INSERT INTO vector_memory
@@ -202,8 +203,11 @@ public sealed class VectorMemoryService : IAsyncDisposable
                      $imp, $cat, $created, $expires, 0)
                 ON CONFLICT(session_id, content_hash) DO UPDATE SET
                     importance   = MAX(excluded.importance, vector_memory.importance),
-                    tier         = MIN(excluded.tier, vector_memory.tier),
-                    expires_at   = excluded.expires_at,
+                    tier         = CASE WHEN vector_memory.expires_at <= $created THEN excluded.tier
+                                        ELSE MAX(excluded.tier, vector_memory.tier) END,
+                    expires_at   = CASE WHEN vector_memory.expires_at <= $created
+                                          OR excluded.tier >= vector_memory.tier THEN excluded.expires_at
+                                        ELSE vector_memory.expires_at END,
                     vector_blob  = excluded.vector_blob;
                 """;
             cmd.Parameters.AddWithValue("$sid", sessionId);
