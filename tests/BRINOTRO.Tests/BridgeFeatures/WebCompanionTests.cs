@@ -1,4 +1,7 @@
 using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
+using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.Bridge.Web;
 using Xunit;
 
@@ -79,5 +82,20 @@ public sealed class WebCompanionTests : IDisposable
         await store.InitializeAsync(filePath: Path.Combine(_dir, "profiles.json"));
         Assert.Equal("a@b.example", store.FindProfileByName("工作用")!.Contact.Email);
         Assert.Equal("a@b.example", ProfileCardStore.Flatten(store.FindProfileByName("工作用")!)["email"]);
+
+        // Each export salts its key: the key that every file of the older format shares (salt = the magic) opens
+        // no block of it, while a file written in that older format still imports.
+        var shared = Rfc2898DeriveBytes.Pbkdf2("correct horse", "FEAP"u8, ProfileExporter.Pbkdf2Iterations, HashAlgorithmName.SHA256, 32);
+        var bytes = File.ReadAllBytes(file);
+        Assert.ThrowsAny<CryptographicException>(() =>
+            new AesGcm(shared, 16).Decrypt(bytes[8..20], bytes[40..], bytes[20..36], new byte[bytes.Length - 40]));
+        (card.ProfileId, card.ProfileName) = ("old-file", "旧文件");
+        var plain = JsonSerializer.SerializeToUtf8Bytes(card, JsonOptions.Default);
+        var (nonce, tag, sealedJson) = (new byte[12], new byte[16], new byte[plain.Length]);
+        new AesGcm(shared, 16).Encrypt(nonce, plain, sealedJson, tag);
+        var old = Path.Combine(_dir, "old.feaiaprofile");
+        File.WriteAllBytes(old, [.. "FEAP"u8, 4, 0, 1, 0, .. nonce, .. tag, .. BitConverter.GetBytes(plain.Length), .. sealedJson]);
+        Assert.Equal(1, (await ProfileExporter.Instance.ImportProfileAsync(old, "correct horse")).ImportedCount);
+        Assert.Equal("a@b.example", store.FindProfileByName("旧文件")!.Contact.Email);
     }
 }

@@ -9,24 +9,26 @@ using BRINOTRO.TrayTool.Utils;
 namespace BRINOTRO.TrayTool.Bridge.Web;
 
 /// <summary>
-/// 档案导出/导入器（V4：新格式 0x46454150 FEAP + GCM + PBKDF2 密钥派生）。
+/// 档案导出/导入器（V5：新格式 0x46454150 FEAP + GCM + PBKDF2 密钥派生，每块随机 salt）。
 ///
 /// 导出格式：
 ///   Magic (4B): FEAP = 0x46454150
-///   FormatVer (2B): 4
+///   FormatVer (2B): 5
 ///   Count (2B): 档案数量
 ///   [for each] EncryptedBlock:
-///     Nonce (12B) | Tag (16B) | Length (4B) | Ciphertext (Length B)
-///   密钥：PBKDF2(password, salt=magic, 310K 次迭代, SHA-256) → AES-256 Key
+///     Salt (16B) | Nonce (12B) | Tag (16B) | Length (4B) | Ciphertext (Length B)
+///   密钥：PBKDF2(password, salt, 310K 次迭代, SHA-256) → AES-256 Key
 ///
 /// 从 ProfileCardStore 读取档案。
-/// 密码保护（PBKDF2 派生密钥 + AES-256 GCM）；导入兼容 v3（CBC）。
+/// 密码保护（PBKDF2 派生密钥 + AES-256 GCM）；导入兼容 v4（GCM，块内无 salt，salt=magic）与 v3（CBC）。
 /// </summary>
 public sealed class ProfileExporter
 {
     private static readonly byte[] Magic = { (byte)'F', (byte)'E', (byte)'A', (byte)'P' };  // 新格式 FEAP = 0x46454150
     private const ushort FormatV3 = 3;  // 旧格式 CBC（导入兼容）
-    private const ushort FormatV4 = 4;  // 新格式 GCM
+    private const ushort FormatV4 = 4;  // GCM，salt=magic（导入兼容）
+    private const ushort FormatV5 = 5;  // 新格式 GCM，每块随机 salt
+    private const int SaltBytes = 16;
     internal const int Pbkdf2Iterations = 310_000;
     private const int AesKeyBytes = 32;
     private const int GcmNonceBytes = 12;
@@ -56,7 +58,7 @@ public sealed class ProfileExporter
         {
             await using var fs = new FileStream(outputPath, FileMode.Create, FileAccess.Write);
             using var bw = new BinaryWriter(fs, Encoding.UTF8, leaveOpen: true);
-            WriteHeaderV4(bw, 1);
+            WriteHeaderV5(bw, 1);
             EncryptAndWriteBlockGcm(bw, profile, password);
             Logger.Info($"[ProfileExporter] GCM 导出成功: {profile.ProfileName} → {outputPath}",
                 nameof(ExportProfileAsync));
@@ -86,7 +88,7 @@ public sealed class ProfileExporter
         {
             await using var fs = new FileStream(outputPath, FileMode.Create, FileAccess.Write);
             using var bw = new BinaryWriter(fs, Encoding.UTF8, leaveOpen: true);
-            WriteHeaderV4(bw, (ushort)profiles.Count);
+            WriteHeaderV5(bw, (ushort)profiles.Count);
             foreach (var profile in profiles)
                 EncryptAndWriteBlockGcm(bw, profile, password);
             Logger.Info($"[ProfileExporter] GCM 批量导出: {profiles.Count} 个档案 → {outputPath}",
@@ -123,8 +125,8 @@ public sealed class ProfileExporter
                 return new ProfileImportResult(false, 0, 0, 0, "文件格式无效（非 FEAP 格式）");
 
             var formatVer = br.ReadUInt16();
-            if (formatVer != FormatV4 && formatVer != FormatV3)
-                return new ProfileImportResult(false, 0, 0, 0, $"文件版本不兼容（v{formatVer}，支持 v3/v4）");
+            if (formatVer != FormatV5 && formatVer != FormatV4 && formatVer != FormatV3)
+                return new ProfileImportResult(false, 0, 0, 0, $"文件版本不兼容（v{formatVer}，支持 v3/v4/v5）");
 
             int count = br.ReadUInt16();
             if (count > 10_000)
@@ -134,7 +136,7 @@ public sealed class ProfileExporter
             for (int i = 0; i < count; i++)
             {
                 ct.ThrowIfCancellationRequested();
-                var p = formatVer == FormatV4 ? TryDecryptBlockGcm(br, password) : TryDecryptBlockCbc(br, password);
+                var p = formatVer != FormatV3 ? TryDecryptBlockGcm(br, password, formatVer) : TryDecryptBlockCbc(br, password);
                 if (p == null) { skipped++; continue; }
 
                 // schema 迁移：旧 schema 档案自动升级到 v4（导入侧）
@@ -183,16 +185,16 @@ public sealed class ProfileExporter
 
     #endregion
 
-    #region 格式 V4（GCM + PBKDF2）
+    #region 格式 V5（GCM + PBKDF2，每块随机 salt）
 
-    private static void WriteHeaderV4(BinaryWriter bw, ushort count)
+    private static void WriteHeaderV5(BinaryWriter bw, ushort count)
     {
         bw.Write(Magic);
-        bw.Write(FormatV4);
+        bw.Write(FormatV5);
         bw.Write(count);
     }
 
-    /// <summary>GCM 加密块：Nonce(12) | Tag(16) | Length(4) | Ciphertext(N)。</summary>
+    /// <summary>GCM 加密块：Salt(16) | Nonce(12) | Tag(16) | Length(4) | Ciphertext(N)。</summary>
     private static void EncryptAndWriteBlockGcm(BinaryWriter bw, ProfileCard profile, string password)
     {
         var json = JsonSerializer.Serialize(profile, JsonOptions.Default);
@@ -202,10 +204,12 @@ public sealed class ProfileExporter
         var tag = new byte[GcmTagBytes];
         var ciphertext = new byte[plaintext.Length];
 
+        var salt = new byte[SaltBytes];
         using var rng = RandomNumberGenerator.Create();
+        rng.GetBytes(salt);
         rng.GetBytes(nonce);
 
-        var key = DeriveKey(password, Magic);
+        var key = DeriveKey(password, salt);
         try
         {
             using var gcm = new AesGcm(key, GcmTagBytes);
@@ -213,24 +217,26 @@ public sealed class ProfileExporter
         }
         finally { CryptographicOperations.ZeroMemory(key); }
 
+        bw.Write(salt);
         bw.Write(nonce);
         bw.Write(tag);
         bw.Write((uint)ciphertext.Length);
         bw.Write(ciphertext);
     }
 
-    /// <summary>GCM 解密块：Nonce(12) | Tag(16) | Length(4) | Ciphertext(N)，解密失败返回 null。</summary>
-    private static ProfileCard? TryDecryptBlockGcm(BinaryReader br, string password)
+    /// <summary>GCM 解密块：[Salt(16)，仅 v5] | Nonce(12) | Tag(16) | Length(4) | Ciphertext(N)，解密失败返回 null。</summary>
+    private static ProfileCard? TryDecryptBlockGcm(BinaryReader br, string password, ushort formatVer)
     {
         try
         {
+            var salt = formatVer == FormatV5 ? br.ReadBytes(SaltBytes) : Magic;
             var nonce = br.ReadBytes(GcmNonceBytes);
             var tag = br.ReadBytes(GcmTagBytes);
             var length = br.ReadUInt32();
             var ciphertext = br.ReadBytes((int)length);
             var plaintext = new byte[ciphertext.Length];
 
-            var key = DeriveKey(password, Magic);
+            var key = DeriveKey(password, salt);
             try
             {
                 using var gcm = new AesGcm(key, GcmTagBytes);
