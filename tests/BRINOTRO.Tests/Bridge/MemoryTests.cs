@@ -18,6 +18,18 @@ public class MemoryTests
             Assert.DoesNotContain("失败", await plugin.RememberFact("用户最喜欢的饮料是茉莉绿茶", "8", "mid"));
             await plugin.RememberFact("会议改到周五下午三点", "5", "short");
 
+            // Searches (each with its access-count update on the pool) and stats run side by side, as the agent's calls do.
+            var memory = VectorMemoryService.Instance;
+            await Task.WhenAll(Enumerable.Range(0, 16).Select(_ => Task.Run(async () =>
+            {
+                for (int i = 0; i < 1000; i++)
+                {
+                    Assert.NotEmpty(await memory.SearchAsync("会议", 5, 0.05f, "session-a"));
+                    var stats = await memory.GetStatsAsync("session-a");
+                    Assert.Equal((1, 1), (stats.ShortCount, stats.MidCount));
+                }
+            })));
+
             // A long-term fact saved again with the default tier stays long-term.
             await plugin.RememberFact("用户的生日是三月十四日", "6", "long");
             await plugin.RememberFact("用户的生日是三月十四日");

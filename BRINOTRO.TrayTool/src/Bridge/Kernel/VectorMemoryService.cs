@@ -20,7 +20,7 @@ namespace BRINOTRO.TrayTool.Bridge.Kernel;
 ///
 /// ── 线程安全 ────────────────────────────────────────────────────────────────
 ///  使用 SemaphoreSlim(1,1) 保护写操作, 确保单写者约束。
-///  读操作可并发。
+///  读操作也持有它：读写共用一个 SqliteConnection，而连接不能被多线程同时使用。
 /// </summary>
 public sealed class VectorMemoryService : IAsyncDisposable
 {
@@ -89,8 +89,7 @@ public sealed class VectorMemoryService : IAsyncDisposable
         _conn = new SqliteConnection($"Data Source={dbPath};Mode=ReadWriteCreate;Cache=Shared");
         await _conn.OpenAsync(ct);
 
-        // WAL lets readers proceed while a write is in progress, which the lock-free read paths
-        // rely on.
+        // WAL lets readers proceed while a write is in progress.
         await ExecAsync("PRAGMA journal_mode=WAL;", ct);
         await ExecAsync("PRAGMA synchronous=NORMAL;", ct);
         await ExecAsync("PRAGMA foreign_keys=ON;", ct);
@@ -255,62 +254,67 @@ public sealed class VectorMemoryService : IAsyncDisposable
         var queryVec = ComputeNgramVector(query);
         var candidates = new List<(int id, string content, float[] vec, MemoryTier tier, int importance, string category)>();
 
-        using var cmd = conn.CreateCommand();
-        // With a category prefix (the archive's web_* categories), rows of every session in those
-        // categories are candidates. With a sessionId, rows of that session and of session_id
-        // 'global' are both candidates. Without either, only 'global' rows are.
-        if (categoryPrefix is not null)
+        await _writeLock.WaitAsync(ct);
+        try
         {
-            cmd.CommandText = """
-                SELECT id, content, vector_blob, tier, importance, category
-                FROM   vector_memory
-                WHERE  category LIKE $cat || '%'
-                  AND  (expires_at IS NULL OR expires_at > $now)
-                ORDER  BY importance DESC, access_count DESC;
-                """;
-            cmd.Parameters.AddWithValue("$cat", categoryPrefix);
-        }
-        else if (sessionId is not null)
-        {
-            cmd.CommandText = """
-                SELECT id, content, vector_blob, tier, importance, category
-                FROM   vector_memory
-                WHERE  (session_id = $sid OR session_id = 'global')
-                  AND  (expires_at IS NULL OR expires_at > $now)
-                ORDER  BY importance DESC, access_count DESC;
-                """;
-            cmd.Parameters.AddWithValue("$sid", sessionId);
-        }
-        else
-        {
-            cmd.CommandText = """
-                SELECT id, content, vector_blob, tier, importance, category
-                FROM   vector_memory
-                WHERE  session_id = 'global'
-                  AND  (expires_at IS NULL OR expires_at > $now)
-                ORDER  BY importance DESC, access_count DESC;
-                """;
-        }
-        cmd.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
-        cmd.CommandTimeout = 5;
+            using var cmd = conn.CreateCommand();
+            // With a category prefix (the archive's web_* categories), rows of every session in those
+            // categories are candidates. With a sessionId, rows of that session and of session_id
+            // 'global' are both candidates. Without either, only 'global' rows are.
+            if (categoryPrefix is not null)
+            {
+                cmd.CommandText = """
+                    SELECT id, content, vector_blob, tier, importance, category
+                    FROM   vector_memory
+                    WHERE  category LIKE $cat || '%'
+                      AND  (expires_at IS NULL OR expires_at > $now)
+                    ORDER  BY importance DESC, access_count DESC;
+                    """;
+                cmd.Parameters.AddWithValue("$cat", categoryPrefix);
+            }
+            else if (sessionId is not null)
+            {
+                cmd.CommandText = """
+                    SELECT id, content, vector_blob, tier, importance, category
+                    FROM   vector_memory
+                    WHERE  (session_id = $sid OR session_id = 'global')
+                      AND  (expires_at IS NULL OR expires_at > $now)
+                    ORDER  BY importance DESC, access_count DESC;
+                    """;
+                cmd.Parameters.AddWithValue("$sid", sessionId);
+            }
+            else
+            {
+                cmd.CommandText = """
+                    SELECT id, content, vector_blob, tier, importance, category
+                    FROM   vector_memory
+                    WHERE  session_id = 'global'
+                      AND  (expires_at IS NULL OR expires_at > $now)
+                    ORDER  BY importance DESC, access_count DESC;
+                    """;
+            }
+            cmd.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
+            cmd.CommandTimeout = 5;
 
-        using var reader = await cmd.ExecuteReaderAsync(ct);
-        while (await reader.ReadAsync(ct))
-        {
-            var memId      = reader.GetInt32(0);
-            var memContent = reader.GetString(1);
-            var blob       = (byte[])reader.GetValue(2);
-            var memTier    = (MemoryTier)reader.GetInt32(3);
-            var memImp     = reader.GetInt32(4);
-            var memCat     = reader.GetString(5);
+            using var reader = await cmd.ExecuteReaderAsync(ct);
+            while (await reader.ReadAsync(ct))
+            {
+                var memId      = reader.GetInt32(0);
+                var memContent = reader.GetString(1);
+                var blob       = (byte[])reader.GetValue(2);
+                var memTier    = (MemoryTier)reader.GetInt32(3);
+                var memImp     = reader.GetInt32(4);
+                var memCat     = reader.GetString(5);
 
-            float[] memVec;
-            // Unreadable blobs are skipped so one bad row does not fail the whole search.
-            try { memVec = DeserializeVector(blob); }
-            catch { continue; }
+                float[] memVec;
+                // Unreadable blobs are skipped so one bad row does not fail the whole search.
+                try { memVec = DeserializeVector(blob); }
+                catch { continue; }
 
-            candidates.Add((memId, memContent, memVec, memTier, memImp, memCat));
+                candidates.Add((memId, memContent, memVec, memTier, memImp, memCat));
+            }
         }
+        finally { _writeLock.Release(); }
 
         if (candidates.Count == 0) return [];
 
@@ -449,36 +453,41 @@ public sealed class VectorMemoryService : IAsyncDisposable
         var conn = _conn;
         if (conn is null) return 0;
 
-        // This read runs without the write lock. A row deleted or changed before the delete loop
-        // below just makes its DELETE affect zero rows.
+        // The lock is released between this read and the deletes. A row deleted or changed before
+        // the delete loop below just makes its DELETE affect zero rows.
         var items = new List<(int Id, float[] Vec, int Importance)>();
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = """
-            SELECT id, vector_blob, importance
-            FROM   vector_memory
-            WHERE  session_id = $sid
-              AND  (expires_at IS NULL OR expires_at > $now)
-            ORDER  BY importance DESC;
-            """;
-        cmd.Parameters.AddWithValue("$sid", sessionId);
-        cmd.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
-        cmd.CommandTimeout = 5;
-
-        using (var reader = await cmd.ExecuteReaderAsync(ct))
+        await _writeLock.WaitAsync(ct);
+        try
         {
-            while (await reader.ReadAsync(ct))
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = """
+                SELECT id, vector_blob, importance
+                FROM   vector_memory
+                WHERE  session_id = $sid
+                  AND  (expires_at IS NULL OR expires_at > $now)
+                ORDER  BY importance DESC;
+                """;
+            cmd.Parameters.AddWithValue("$sid", sessionId);
+            cmd.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
+            cmd.CommandTimeout = 5;
+
+            using (var reader = await cmd.ExecuteReaderAsync(ct))
             {
-                var memId = reader.GetInt32(0);
-                var blob = (byte[])reader.GetValue(1);
-                var memImp = reader.GetInt32(2);
-                try
+                while (await reader.ReadAsync(ct))
                 {
-                    var memVec = DeserializeVector(blob);
-                    items.Add((memId, memVec, memImp));
+                    var memId = reader.GetInt32(0);
+                    var blob = (byte[])reader.GetValue(1);
+                    var memImp = reader.GetInt32(2);
+                    try
+                    {
+                        var memVec = DeserializeVector(blob);
+                        items.Add((memId, memVec, memImp));
+                    }
+                    catch { /* skip */ }
                 }
-                catch { /* skip */ }
             }
         }
+        finally { _writeLock.Release(); }
 
         // With fewer than two live rows there is no pair to compare.
         if (items.Count < 2) return 0;
@@ -572,36 +581,41 @@ public sealed class VectorMemoryService : IAsyncDisposable
         if (conn is null)
             return new MemoryStats(0, 0, 0, null, null);
 
-        using var cmd = conn.CreateCommand();
-        cmd.CommandText = """
-            SELECT
-                SUM(CASE WHEN tier = 0 AND (expires_at IS NULL OR expires_at > $now) THEN 1 ELSE 0 END) AS short_count,
-                SUM(CASE WHEN tier = 1 AND (expires_at IS NULL OR expires_at > $now) THEN 1 ELSE 0 END) AS mid_count,
-                SUM(CASE WHEN tier = 2                                                THEN 1 ELSE 0 END) AS long_count,
-                MIN(created_at) AS oldest_at,
-                MAX(created_at) AS newest_at
-            FROM vector_memory
-            WHERE session_id = $sid;
-            """;
-        cmd.Parameters.AddWithValue("$sid", sessionId);
-        cmd.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
-        cmd.CommandTimeout = 5;
+        await _writeLock.WaitAsync(ct);
+        try
+        {
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = """
+                SELECT
+                    SUM(CASE WHEN tier = 0 AND (expires_at IS NULL OR expires_at > $now) THEN 1 ELSE 0 END) AS short_count,
+                    SUM(CASE WHEN tier = 1 AND (expires_at IS NULL OR expires_at > $now) THEN 1 ELSE 0 END) AS mid_count,
+                    SUM(CASE WHEN tier = 2                                                THEN 1 ELSE 0 END) AS long_count,
+                    MIN(created_at) AS oldest_at,
+                    MAX(created_at) AS newest_at
+                FROM vector_memory
+                WHERE session_id = $sid;
+                """;
+            cmd.Parameters.AddWithValue("$sid", sessionId);
+            cmd.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
+            cmd.CommandTimeout = 5;
 
-        using var reader = await cmd.ExecuteReaderAsync(ct);
-        if (!await reader.ReadAsync(ct))
-            return new MemoryStats(0, 0, 0, null, null);
+            using var reader = await cmd.ExecuteReaderAsync(ct);
+            if (!await reader.ReadAsync(ct))
+                return new MemoryStats(0, 0, 0, null, null);
 
-        // With no rows for the session, SUM returns NULL and the counts fall back to 0.
-        var shortCount = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
-        var midCount   = reader.IsDBNull(1) ? 0 : reader.GetInt32(1);
-        var longCount  = reader.IsDBNull(2) ? 0 : reader.GetInt32(2);
-        DateTime? oldestAt = null, newestAt = null;
-        // An unparsable timestamp leaves the value null instead of failing the call.
-        if (!reader.IsDBNull(3) && DateTimeOffset.TryParse(reader.GetString(3), out var oldestDto))
-            oldestAt = oldestDto.UtcDateTime;
-        if (!reader.IsDBNull(4) && DateTimeOffset.TryParse(reader.GetString(4), out var newestDto))
-            newestAt = newestDto.UtcDateTime;
-        return new MemoryStats(shortCount, midCount, longCount, oldestAt, newestAt);
+            // With no rows for the session, SUM returns NULL and the counts fall back to 0.
+            var shortCount = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
+            var midCount   = reader.IsDBNull(1) ? 0 : reader.GetInt32(1);
+            var longCount  = reader.IsDBNull(2) ? 0 : reader.GetInt32(2);
+            DateTime? oldestAt = null, newestAt = null;
+            // An unparsable timestamp leaves the value null instead of failing the call.
+            if (!reader.IsDBNull(3) && DateTimeOffset.TryParse(reader.GetString(3), out var oldestDto))
+                oldestAt = oldestDto.UtcDateTime;
+            if (!reader.IsDBNull(4) && DateTimeOffset.TryParse(reader.GetString(4), out var newestDto))
+                newestAt = newestDto.UtcDateTime;
+            return new MemoryStats(shortCount, midCount, longCount, oldestAt, newestAt);
+        }
+        finally { _writeLock.Release(); }
     }
 
     // ──────────────────────────── 内部辅助 ─────────────────────────────────
@@ -836,24 +850,29 @@ public sealed class VectorMemoryService : IAsyncDisposable
         var snapshot = new Dictionary<string, SkillUsageStat>(StringComparer.OrdinalIgnoreCase);
         try
         {
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = """
-                SELECT skill_id, success_count, fail_count, last_used_at, last_session_id
-                FROM   skill_usage;
-                """;
-            cmd.CommandTimeout = 5;
-
-            using var reader = await cmd.ExecuteReaderAsync(ct);
-            while (await reader.ReadAsync(ct))
+            await _writeLock.WaitAsync(ct);
+            try
             {
-                var stat = new SkillUsageStat(
-                    reader.GetString(0),
-                    reader.GetInt32(1),
-                    reader.GetInt32(2),
-                    DateTimeOffset.TryParse(reader.GetString(3), out var dto) ? dto : DateTimeOffset.UtcNow,
-                    reader.GetString(4));
-                snapshot[stat.SkillId] = stat;
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = """
+                    SELECT skill_id, success_count, fail_count, last_used_at, last_session_id
+                    FROM   skill_usage;
+                    """;
+                cmd.CommandTimeout = 5;
+
+                using var reader = await cmd.ExecuteReaderAsync(ct);
+                while (await reader.ReadAsync(ct))
+                {
+                    var stat = new SkillUsageStat(
+                        reader.GetString(0),
+                        reader.GetInt32(1),
+                        reader.GetInt32(2),
+                        DateTimeOffset.TryParse(reader.GetString(3), out var dto) ? dto : DateTimeOffset.UtcNow,
+                        reader.GetString(4));
+                    snapshot[stat.SkillId] = stat;
+                }
             }
+            finally { _writeLock.Release(); }
         }
         catch (Exception ex)
         {
