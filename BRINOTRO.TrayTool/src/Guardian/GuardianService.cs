@@ -120,7 +120,7 @@ public sealed class GuardianService : IDisposable
                     .ConfigureAwait(false);
 
                 // The exit code is read while the handle still holds the exited process.
-                if (waitResult == Win32Api.WAIT_OBJECT_0 && GetExitCodeProcess(hProc, out int code))
+                if (waitResult == Win32Api.WAIT_OBJECT_0 && Win32Api.GetExitCodeProcess(hProc, out int code))
                     handleExitCode = code;
                 Win32Api.CloseHandle(hProc);
 
@@ -215,9 +215,6 @@ public sealed class GuardianService : IDisposable
             catch (OperationCanceledException) { break; }
         }
     }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetExitCodeProcess(nint hProcess, out int lpExitCode);
 
     private static int TryGetExitCode(int pid)
     {

@@ -25,6 +25,9 @@ internal static class Win32Api
     [DllImport("kernel32.dll", SetLastError = true)]
     public static extern bool CloseHandle(nint hObject);
 
+    [DllImport("kernel32.dll", SetLastError = true)]
+    public static extern bool GetExitCodeProcess(nint hProcess, out int lpExitCode);
+
     [StructLayout(LayoutKind.Sequential)]
     public struct MARGINS { public int cxLeftWidth, cxRightWidth, cyTopHeight, cyBottomHeight; }
 

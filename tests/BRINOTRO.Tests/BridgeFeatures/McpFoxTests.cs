@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using BRINOTRO.Stubs;
 using BRINOTRO.TrayTool.Bridge.Rpa.McpFox;
 using Xunit;
 
@@ -11,39 +12,28 @@ namespace BRINOTRO.Tests.BridgeFeatures;
 /// </summary>
 public sealed class McpFoxTests : IDisposable
 {
-    private readonly HttpListener _http = new();
-    private readonly string _url = $"http://127.0.0.1:{Loopback.FreePort()}";
-
-    public McpFoxTests()
+    private sealed class FoxService : LoopbackServer
     {
-        _http.Prefixes.Add(_url + "/");
-        _http.Start();
-        _ = Task.Run(async () =>
+        protected override async Task Handle(HttpListenerContext ctx)
         {
-            while (_http.IsListening)
-            {
-                var ctx = await _http.GetContextAsync();
-                _ = Task.Run(async () =>
-                {
-                    var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
-                    if (body.Contains("fox_extract")) return; // held until the client gives up
-                    var reply = ctx.Request.Url!.AbsolutePath == "/health"
-                        ? """{"status":"healthy","version":"1.0"}"""
-                        : """{"jsonrpc":"2.0","id":"1","result":{"content":[{"type":"text","text":"{\"uptime\":1}"}]}}""";
-                    await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
-                    ctx.Response.Close();
-                });
-            }
-        });
+            var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+            if (body.Contains("fox_extract")) await Task.Delay(Timeout.Infinite); // held until the client gives up
+            var reply = ctx.Request.Url!.AbsolutePath == "/health"
+                ? """{"status":"healthy","version":"1.0"}"""
+                : """{"jsonrpc":"2.0","id":"1","result":{"content":[{"type":"text","text":"{\"uptime\":1}"}]}}""";
+            await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
+        }
     }
 
-    public void Dispose() => _http.Stop();
+    private readonly FoxService _service = new();
+
+    public void Dispose() => _service.Dispose();
 
     [Fact]
     public async Task Configured_client_calls_a_tool_and_a_callers_cancel_leaves_it_available()
     {
         var fox = McpFoxBridgeClient.Instance;
-        fox.Configure(_url);
+        fox.Configure(_service.BaseUrl);
         await fox.CheckHealthAsync();
         Assert.Equal((true, "1.0"), (fox.IsAvailable, fox.FoxVersion));
         Assert.Contains("uptime", (await fox.GetFoxStatusAsync())!.Keys);
