@@ -174,6 +174,9 @@ public sealed class CanvasTests
         Assert.False(Present());
         Assert.True(Vm.Redo());
         Assert.True(Present());
+        // A refresh from the channel monitors keeps the user's router.
+        Vm.RefreshNodes();
+        Assert.True(Present());
 
         Vm.RemoveNode(router.NodeId);
         Assert.False(Present());

@@ -419,9 +419,10 @@ public sealed class OcCanvasViewModel
             lock (_lock)
             {
                 // Only these types survive a refresh. Channel nodes are rebuilt from the monitors,
-                // and any other type, such as Router, is not kept.
+                // and router nodes, added only by the user, are kept with the synced types.
                 var preservedNonChannelNodes = _nodes
-                    .Where(n => n.NodeType == CanvasNodeType.Capability ||
+                    .Where(n => n.NodeType == CanvasNodeType.Router ||
+                                n.NodeType == CanvasNodeType.Capability ||
                                 n.NodeType == CanvasNodeType.OcInstance ||
                                 n.NodeType == CanvasNodeType.RemoteOcInstance ||
                                 n.NodeType == CanvasNodeType.BridgeRule)
