@@ -358,10 +358,15 @@ public sealed class GuardianService : IDisposable
         // Stop cancels the old token without disposing it; a new source is created below so the
         // relaunched process gets a live token.
         Stop();
+        // The running process is ended after the watch is cancelled, so its exit starts no second
+        // restart and the loop below does not launch a second instance beside it.
+        int oldPid = AppState.Instance.UnityProcessId;
+        if (oldPid > 0) TryKillProcess(oldPid);
         await Task.Delay(300).ConfigureAwait(false);  // 300ms 让旧进程句柄释放
         // Manual restart starts the attempt count from zero and always skips the delay-free
         // normalExit check (normalExit defaults to false).
         AppState.Instance.RestartAttempts = 0;
+        AppState.Instance.UnityProcessId = -1;
         AppState.Instance.RunState = AppRunState.Recovering;
         AppState.Instance.IpcConnected = false;  // 重启前主动标记，防止其他组件误用旧连接
         _cts = new CancellationTokenSource();
