@@ -288,7 +288,7 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
         var steps = planText
             .Split('\n', StringSplitOptions.RemoveEmptyEntries)
             .Where(s => !string.IsNullOrWhiteSpace(s))
-            .Take(Math.Min(estimatedSteps, MaxHandoffSteps))
+            .Take(MaxHandoffSteps)
             .ToList();
 
         Logger.Info($"[OmniAssistant] Handoff 步骤数={steps.Count}  taskId={taskId}",
