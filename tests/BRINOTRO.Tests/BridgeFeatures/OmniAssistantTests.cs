@@ -34,9 +34,9 @@ public sealed class OmniAssistantTests
         var seen = new List<string>();
         await Run(model, "端到端自动化季度报表", seen);
 
-        // One round was asked, so the model's next reply is its second.
+        // One round was asked, so the model's next reply is its second; that round saw the context.
         Assert.Equal("第二轮", (await model.GetResponseAsync([])).Text);
-        Assert.Single(seen);
+        Assert.Contains("q3.xlsx", Assert.Single(seen));
     }
 
     [Fact]
@@ -49,5 +49,6 @@ public sealed class OmniAssistantTests
 
         Assert.Equal("next", (await model.GetResponseAsync([])).Text);
         Assert.Equal(6, seen.Count);
+        Assert.All(seen, prompt => Assert.Contains("q3.xlsx", prompt));
     }
 }

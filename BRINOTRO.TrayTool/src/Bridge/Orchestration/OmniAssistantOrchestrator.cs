@@ -280,6 +280,7 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
                 "你是任务规划助手。将用户任务分解为简洁执行步骤（每行一步，前缀序号，最多10步）。只输出步骤列表，不要解释。"),
             new(ChatRole.User, input)
         };
+        AppendContextMessages(planMessages, context);
 
         var planResponse = await _chatClient.GetResponseAsync(planMessages, cancellationToken: ct);
         var planText = planResponse.Text ?? string.Empty;
@@ -315,6 +316,7 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
             stepMessages.Add(new ChatMessage(ChatRole.System, stepSystem.ToString()));
             stepMessages.Add(new ChatMessage(ChatRole.User,
                 $"原始任务：{input}\n\n当前步骤（{i + 1}/{steps.Count}）：{steps[i]}\n\n请执行此步骤并给出结果："));
+            AppendContextMessages(stepMessages, context);
 
             var stepResponse = await _chatClient.GetResponseAsync(stepMessages, cancellationToken: ct);
             var stepResult = stepResponse.Text ?? "[无响应]";
@@ -355,6 +357,7 @@ public sealed class OmniAssistantOrchestrator : IAgentOrchestrator, IAsyncDispos
             new(ChatRole.System, systemContent.ToString()),
             new(ChatRole.User, input)
         };
+        AppendContextMessages(convMsgs, context);
 
         var resultBuilder = new System.Text.StringBuilder();
         int iteration = 0;
