@@ -123,3 +123,23 @@ public sealed class RpaCdpTests : IAsyncLifetime
     }
 
 }
+
+/// <summary>The RPA state sync as the kernel's Web Companion mount and suspend drive it.</summary>
+public sealed class RpaStateSyncTests
+{
+    [Fact]
+    public async Task State_sync_starts_again_after_the_callers_token_ended_its_loop()
+    {
+        var sync = RpaStateSync.Instance;
+        using (var cts = new CancellationTokenSource())
+        {
+            await sync.StartAsync(cts.Token);
+            cts.Cancel();
+            for (int i = 0; i < 100 && sync.IsRunning; i++) await Task.Delay(20);
+        }
+        await sync.StopAsync();
+        await sync.StartAsync();
+        try { Assert.True(sync.IsRunning); }
+        finally { await sync.StopAsync(); }
+    }
+}

@@ -84,7 +84,7 @@ public sealed class RpaStateSync : IAsyncDisposable
     /// </summary>
     public async Task StopAsync()
     {
-        if (!IsRunning) return;
+        if (!_started) return;
 
         _cts?.Cancel();
         if (_cronLoop is not null)
