@@ -17,7 +17,7 @@ public sealed class RpaCdpTests : IAsyncLifetime
     private const string Page = """
         <html><head><title>RPA 测试页</title></head><body>
         <p id="msg">你好 RPA</p><input id="name"><button id="go" onclick="document.getElementById('out').textContent='hi '+document.getElementById('name').value">Go</button>
-        <p id="out"></p></body></html>
+        <p id="out"></p><textarea id="note"></textarea></body></html>
         """;
 
     private readonly HttpListener _http = new();
@@ -78,6 +78,8 @@ public sealed class RpaCdpTests : IAsyncLifetime
         Assert.True((await l2.TypeTextAsync(RpaSelector.ByCss("#name"), "小明")).Success);
         Assert.True((await l2.ClickAsync(RpaSelector.ByCss("#go"))).Success);
         Assert.Equal("hi 小明", (await l2.GetTextAsync(RpaSelector.ByCss("#out"))).Value);
+        Assert.True((await l2.TypeTextAsync(RpaSelector.ByCss("#note"), "第一行")).Success);
+        Assert.Equal("第一行", (await l2.GetTextAsync(RpaSelector.ByCss("#note"))).Value);
 
         var missing = await l2.ClickAsync(RpaSelector.ByCss("#nope"), TimeSpan.FromSeconds(1));
         Assert.False(missing.Success);

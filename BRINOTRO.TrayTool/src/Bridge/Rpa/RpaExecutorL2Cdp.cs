@@ -187,8 +187,8 @@ public sealed class RpaExecutorL2Cdp : IRpaExecutor, IAsyncDisposable
     if (!el) return {{ ok: false, err: 'element not found' }};
     el.focus();
     {clearLine}
-    var nativeInputValueSetter = Object.getOwnPropertyDescriptor(window.HTMLInputElement.prototype, 'value')?.set
-                               || Object.getOwnPropertyDescriptor(window.HTMLTextAreaElement.prototype, 'value')?.set;
+    var nativeInputValueSetter = Object.getOwnPropertyDescriptor(el instanceof HTMLTextAreaElement
+                               ? window.HTMLTextAreaElement.prototype : window.HTMLInputElement.prototype, 'value')?.set;
     if (nativeInputValueSetter) {{
         nativeInputValueSetter.call(el, '{textLiteral}');
     }} else {{
