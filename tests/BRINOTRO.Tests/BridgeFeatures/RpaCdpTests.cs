@@ -80,6 +80,9 @@ public sealed class RpaCdpTests : IAsyncLifetime
         Assert.Equal("hi 小明", (await l2.GetTextAsync(RpaSelector.ByCss("#out"))).Value);
         Assert.True((await l2.TypeTextAsync(RpaSelector.ByCss("#note"), "第一行")).Success);
         Assert.Equal("第一行", (await l2.GetTextAsync(RpaSelector.ByCss("#note"))).Value);
+        var eval = await l2.EvalJsAsync(RpaSelector.ByCss("html"), "({ title: document.title })");
+        Assert.True(eval.Success, eval.ErrorMessage);
+        Assert.Equal("RPA 测试页", System.Text.Json.Nodes.JsonNode.Parse(eval.Value!)!["title"]!.GetValue<string>());
 
         var missing = await l2.ClickAsync(RpaSelector.ByCss("#nope"), TimeSpan.FromSeconds(1));
         Assert.False(missing.Success);

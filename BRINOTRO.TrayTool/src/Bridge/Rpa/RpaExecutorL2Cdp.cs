@@ -489,9 +489,10 @@ public sealed class RpaExecutorL2Cdp : IRpaExecutor, IAsyncDisposable
         // 期望返回 {ok: bool, err?: string}
         try
         {
-            // Action scripts return {ok, err}. A missing ok counts as failure. A value that is not
-            // a JSON object falls through to the raw result.
+            // Action scripts return {ok, err}. A value without ok (any other object, text or
+            // undefined) is an evaluated value and comes back as the raw result.
             var obj = JsonNode.Parse(result.Value ?? "{}");
+            if (obj?["ok"] is null) return result;
             var ok  = obj?["ok"]?.GetValue<bool>() ?? false;
             var err = obj?["err"]?.GetValue<string>();
             return ok
