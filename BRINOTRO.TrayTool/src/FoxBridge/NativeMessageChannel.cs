@@ -303,9 +303,9 @@ internal sealed class NativeMessageChannel : IAsyncDisposable
 
             while (!ct.IsCancellationRequested)
             {
-                var json = await ReadFrameAsync(ct).ConfigureAwait(false);
-                // Every later read goes through the shared _readStream, not through this pipe, so
-                // after a newer connection swaps streams this loop may read from that connection.
+                // Each read goes through this connection's own pipe, not the shared _readStream, so
+                // after a newer connection swaps streams this loop never reads from that connection.
+                var json = await ReadFrameAsync(ct, pipe).ConfigureAwait(false);
                 if (json is null) break; // EOF：Relay 关闭了管道
 
                 if (json.Length > 0)
@@ -526,7 +526,7 @@ internal sealed class NativeMessageChannel : IAsyncDisposable
     /// 返回 null 表示 EOF 或连接已断开。
     /// 超过 MaxFrameBytes 的帧会被丢弃（通过 <see cref="DrainStreamAsync"/> 消耗后续字节）。
     /// </summary>
-    private async Task<string?> ReadFrameAsync(CancellationToken ct)
+    private async Task<string?> ReadFrameAsync(CancellationToken ct, Stream? source = null)
     {
         // The lock is held only while taking the stream reference, not during the read, so a swap
         // or close can happen in the middle of a frame.
@@ -534,7 +534,7 @@ internal sealed class NativeMessageChannel : IAsyncDisposable
         Stream rs;
         try
         {
-            rs = _readStream ?? throw new InvalidOperationException("读取流为空");
+            rs = source ?? _readStream ?? throw new InvalidOperationException("读取流为空");
         }
         finally
         {

@@ -164,6 +164,49 @@ public class FoxBridgeTests
     }
 
     [Fact]
+    public async Task ASecondRelay_TakesOverWhileTheFirstSessionIsBusy_AndItsFramesArriveWhole()
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var channel = new NativeMessageChannel(FoxBridgeConfig.Default());
+        var busy = new TaskCompletionSource();
+        var release = new TaskCompletionSource();
+        var got = System.Threading.Channels.Channel.CreateUnbounded<string>();
+        channel.MessageReceived += (_, e) =>
+        {
+            if (e.Json != """{"n":0}""") { got.Writer.TryWrite(e.Json); return; }
+            busy.SetResult();
+            release.Task.Wait(cts.Token);   // the first session is still handling its frame
+        };
+        channel.StartPipeServer();
+        var in1 = new Pipe();
+        var in2 = new Pipe();
+        try
+        {
+            var relay1 = FoxBridgeRelayEntry.RunRelayAsync(cts.Token, in1.Reader.AsStream(), Stream.Null);
+            await WriteFrameAsync(in1.Writer.AsStream(), """{"n":0}""", cts.Token);
+            await busy.Task.WaitAsync(cts.Token);
+            // The extension's worker restarts and its next relay connects.
+            var relay2 = FoxBridgeRelayEntry.RunRelayAsync(cts.Token, in2.Reader.AsStream(), Stream.Null);
+            await WriteFrameAsync(in2.Writer.AsStream(), """{"n":1}""", cts.Token);
+            Assert.Equal("""{"n":1}""", await got.Reader.ReadAsync(cts.Token));
+            Assert.Equal(0, await relay1.WaitAsync(cts.Token));   // the new relay replaced the first
+            release.SetResult();
+            for (var i = 2; i < 5; i++)
+            {
+                await WriteFrameAsync(in2.Writer.AsStream(), $$"""{"n":{{i}}}""", cts.Token);
+                Assert.Equal($$"""{"n":{{i}}}""", await got.Reader.ReadAsync(cts.Token));
+            }
+        }
+        finally
+        {
+            release.TrySetResult();
+            in1.Writer.Complete();
+            in2.Writer.Complete();
+            await channel.DisposeAsync();
+        }
+    }
+
+    [Fact]
     public async Task StartedAsTheAppStartsIt_WithNoSection_SavesItsToken_WritesTheClientConfig_AndLetsTheTokenIn()
     {
         var cm = ConfigurationManager.Instance;
