@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using BRINOTRO.TrayTool.Core;
 using BRINOTRO.TrayTool.IPC;
@@ -75,8 +77,25 @@ public sealed class VoiceServicesTests
             // a session id shorter than eight characters is spoken the same way
             await tts.HandleTtsRequestAsync(new TtsRequestPayload { SessionId = "tts-2", Text = "短会话号" });
             Assert.True(await WaitFor(() => tts.CurrentSessionStatus == new TtsSessionStatus("tts-2", TtsLifecycleState.Completed)));
+
+            // with the cache on (set as the setup assistant sets it), the same text at another speed or format is
+            // rendered anew, and a repeat gets the cached clip under the format the engine gave it
+            await TtsConfigStore.Instance.UpdateAsync(c => c.CacheSize = 8);
+            tts.Reconfigure(TtsConfigStore.Instance.Current);
+            var echo = UseEngine(tts, new EchoTtsEngine());
+            (string Id, float Speed, string Format)[] asks = [("tts-cache-1", 1.0f, Mp3), ("tts-cache-2", 1.5f, Mp3), ("tts-cache-3", 1.5f, Pcm), ("tts-cache-4", 1.5f, Pcm)];
+            foreach (var a in asks)
+                await tts.HandleTtsRequestAsync(new TtsRequestPayload { SessionId = a.Id, Text = "缓存这一句", Speed = a.Speed, OutputFormat = a.Format });
+            Assert.True(await WaitFor(() => Sent<VcTtsAudioPayload>("vc_tts_audio").Any(p => p.SessionId == "tts-cache-4")));
+            var clips = Sent<VcTtsAudioPayload>("vc_tts_audio").Where(p => p.SessionId.StartsWith("tts-cache-")).ToDictionary(p => p.SessionId);
+            Assert.Equal(3, echo.Calls);
+            foreach (var a in asks)
+            {
+                Assert.Equal($"{a.Format}|{a.Speed}|缓存这一句", Encoding.UTF8.GetString(Convert.FromBase64String(clips[a.Id].AudioBase64)));
+                Assert.Equal("wav", clips[a.Id].AudioFormat);
+            }
         }
-        finally { SetConnected(false); }
+        finally { tts.Reconfigure(TtsConfigStore.Instance.Current); SetConnected(false); }
 
         // hot reload: a change to tts_config.json on disk is seen by the store and reconfigures the service
         var reloaded = new TaskCompletionSource<TtsConfig>();
@@ -85,6 +104,15 @@ public sealed class VoiceServicesTests
         var seen = await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("zh-CN-YunxiNeural", seen.DefaultVoiceId);
         Assert.Equal("zh-CN-YunxiNeural", TtsConfigStore.Instance.Current.DefaultVoiceId);
+    }
+
+    private const string Mp3 = "audio-24khz-48kbitrate-mono-mp3", Pcm = "raw-16khz-16bit-mono-pcm";
+
+    /// <summary>Puts the engine in the service's engine slot, as Reconfigure would after building it.</summary>
+    private static EchoTtsEngine UseEngine(TtsOutputService tts, EchoTtsEngine engine)
+    {
+        typeof(TtsOutputService).GetField("_engine", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(tts, engine);
+        return engine;
     }
 
     [Fact]
@@ -133,4 +161,32 @@ public sealed class VoiceServicesTests
         Assert.False(ModelManager.Instance.GetLanguageInfoList().Single(i => i.Language == "en-US").IsInstalled);
         ModelManager.Instance.UninstallModel("ja-JP");
     }
+}
+
+/// <summary>The speech server's part: renders "format|rate|text" as its clip, labelled wav (as SAPI labels its own).
+/// A held engine waits for <see cref="Release"/>; once disposed it renders nothing, as the HTTP engines then fail.</summary>
+internal sealed class EchoTtsEngine(bool hold = false) : ITtsEngine
+{
+    private readonly TaskCompletionSource _gate = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public int Calls;
+    public volatile bool Disposed;
+    public string Name => "echo";
+    public string DisplayName => "echo";
+    public bool IsAvailable => !Disposed;
+    public bool SupportsStreaming => false;
+    public bool CanGeneratePhonemes => false;
+    public void Release() => _gate.TrySetResult();
+
+    public async Task<TtsSynthesisResult> SynthesizeAsync(string text, TtsSynthesisOptions opts, CancellationToken ct = default)
+    {
+        Interlocked.Increment(ref Calls);
+        if (hold) await _gate.Task.WaitAsync(ct);
+        return Disposed ? TtsSynthesisResult.Failure("engine disposed")
+            : new TtsSynthesisResult { Audio = Encoding.UTF8.GetBytes($"{opts.OutputFormat}|{opts.Rate}|{text}"), AudioFormat = "wav", EngineUsed = Name };
+    }
+
+    public IAsyncEnumerable<TtsAudioFrame> StreamAsync(string text, TtsSynthesisOptions opts, CancellationToken ct = default) =>
+        throw new NotSupportedException();
+
+    public ValueTask DisposeAsync() { Disposed = true; return ValueTask.CompletedTask; }
 }

@@ -9,7 +9,7 @@ namespace BRINOTRO.TrayTool.Voice.Tts
     internal sealed class TtsLruCache
     {
         private readonly int _capacity;
-        private readonly Dictionary<string, byte[]> _map = new();
+        private readonly Dictionary<string, TtsSynthesisResult> _map = new();
         private readonly LinkedList<string> _order = new();
         private readonly object _lock = new();
 
@@ -19,7 +19,7 @@ namespace BRINOTRO.TrayTool.Voice.Tts
             _capacity = System.Math.Max(0, capacity);
         }
 
-        public bool TryGet(string key, out byte[] value)
+        public bool TryGet(string key, out TtsSynthesisResult value)
         {
             lock (_lock)
             {
@@ -33,7 +33,7 @@ namespace BRINOTRO.TrayTool.Voice.Tts
             }
         }
 
-        public void Put(string key, byte[] value)
+        public void Put(string key, TtsSynthesisResult value)
         {
             if (_capacity == 0) return;
             lock (_lock)
@@ -51,8 +51,8 @@ namespace BRINOTRO.TrayTool.Voice.Tts
                     _map.Remove(dropped);
                 }
 
-                // The stored array is the caller's own reference, so later changes to it show up
-                // in the cache.
+                // The stored result is the caller's own reference, so later changes to its audio
+                // array show up in the cache.
                 _map[key] = value;
                 _order.AddFirst(key);
             }

@@ -336,19 +336,20 @@ public sealed class TtsOutputService : IAsyncDisposable
         CurrentSessionStatus = new TtsSessionStatus(session.SessionId, TtsLifecycleState.Synthesizing);
 
         // 缓存查询
-        string cacheKey = $"{opts.VoiceName}|{opts.EmotionStyle}|{session.Text}";
-        // The cache key is voice, emotion style and text only, so two requests that differ just in
-        // rate, pitch, volume or output format share one cached clip. A CacheSize of zero or less
-        // turns both lookup and store off.
+        string cacheKey = $"{opts.VoiceName}|{opts.EmotionStyle}|{opts.Rate}|{opts.Pitch}|{opts.Volume}|{opts.StyleDegree}|{opts.OutputFormat}|{session.Text}";
+        // The cache key holds every option that shapes the audio, so a request that differs in
+        // rate, pitch, volume, style degree or output format gets its own clip; a hit keeps the
+        // format and duration the engine gave. A CacheSize of zero or less turns both lookup and
+        // store off.
         if (cfg.CacheSize > 0 && _cache.TryGet(cacheKey, out var cached))
         {
             Interlocked.Increment(ref _cacheHits);
             Logger.Debug($"{Tag} 缓存命中  key={cacheKey[..Math.Min(30, cacheKey.Length)]}");
             var cachedResult = new TtsSynthesisResult
             {
-                Audio = cached,
-                AudioFormat = "mp3",
-                DurationMs = (int)(cached.Length * 1000L / 6_000), // 粗估
+                Audio = cached.Audio,
+                AudioFormat = cached.AudioFormat,
+                DurationMs = cached.DurationMs,
                 Phonemes = Array.Empty<TtsPhonemeEvent>(),
                 EngineUsed = _engine.Name + "(cached)",
                 LatencyMs = 0
@@ -432,7 +433,7 @@ public sealed class TtsOutputService : IAsyncDisposable
         // 写入缓存
         if (cfg.CacheSize > 0 && result.Audio.Length > 0)
         {
-            _cache.Put(cacheKey, result.Audio);
+            _cache.Put(cacheKey, result);
         }
 
         return result;
