@@ -97,13 +97,27 @@ public sealed class VoiceServicesTests
         }
         finally { tts.Reconfigure(TtsConfigStore.Instance.Current); SetConnected(false); }
 
-        // hot reload: a change to tts_config.json on disk is seen by the store and reconfigures the service
+        // hot reload: a change to tts_config.json on disk is seen by the store and reconfigures the service;
+        // a session still rendering on the old engine finishes on it, and that engine is released after it
+        var held = UseEngine(tts, new EchoTtsEngine(hold: true));
         var reloaded = new TaskCompletionSource<TtsConfig>();
         TtsConfigStore.Instance.ConfigReloaded += (_, c) => reloaded.TrySetResult(c);
-        File.WriteAllText(TtsConfigPath, JsonSerializer.Serialize(new TtsConfig { PrimaryEngine = "noop", DefaultVoiceId = "zh-CN-YunxiNeural", CacheSize = 0 }));
-        var seen = await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal("zh-CN-YunxiNeural", seen.DefaultVoiceId);
-        Assert.Equal("zh-CN-YunxiNeural", TtsConfigStore.Instance.Current.DefaultVoiceId);
+        SetConnected(true);
+        try
+        {
+            await tts.HandleTtsRequestAsync(new TtsRequestPayload { SessionId = "tts-reload-1", Text = "重载时还在合成" });
+            Assert.True(await WaitFor(() => held.Calls == 1));
+            File.WriteAllText(TtsConfigPath, JsonSerializer.Serialize(new TtsConfig { PrimaryEngine = "noop", DefaultVoiceId = "zh-CN-YunxiNeural", CacheSize = 0 }));
+            var seen = await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("zh-CN-YunxiNeural", seen.DefaultVoiceId);
+            Assert.Equal("zh-CN-YunxiNeural", TtsConfigStore.Instance.Current.DefaultVoiceId);
+            Assert.Equal("noop", tts.ActiveEngineName);
+            Assert.False(held.Disposed);
+            held.Release();
+            Assert.True(await WaitFor(() => Sent<VcTtsAudioPayload>("vc_tts_audio").Any(p => p.SessionId == "tts-reload-1")));
+            Assert.True(await WaitFor(() => held.Disposed));
+        }
+        finally { held.Release(); SetConnected(false); }
     }
 
     private const string Mp3 = "audio-24khz-48kbitrate-mono-mp3", Pcm = "raw-16khz-16bit-mono-pcm";

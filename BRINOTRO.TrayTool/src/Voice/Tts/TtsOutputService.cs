@@ -61,6 +61,9 @@ public sealed class TtsOutputService : IAsyncDisposable
 
     private readonly object _engineLock = new();
 
+    /// <summary>The engine the running session captured; Reconfigure leaves its release to that session.</summary>
+    private ITtsEngine? _busyEngine;
+
     public string ActiveEngineName => _engine.Name;
     public bool IsReady => _engine.IsAvailable;
     public int QueuedCount => _sessionManager.QueuedCount;
@@ -280,6 +283,7 @@ public sealed class TtsOutputService : IAsyncDisposable
     {
         var newEngine = SelectEngine(newConfig);
         ITtsEngine oldEngine;
+        bool oldInUse;
 
         lock (_engineLock)
         {
@@ -287,11 +291,12 @@ public sealed class TtsOutputService : IAsyncDisposable
             // either the old or the new engine, never a half-set state.
             oldEngine = _engine;
             _engine = newEngine;
+            oldInUse = oldEngine == _busyEngine;
             Logger.Info($"{Tag} 引擎重配置  {oldEngine.Name} → {newEngine.Name}  primaryEngine={newConfig.PrimaryEngine}");
         }
 
-        // 同步释放旧引擎
-        if (oldEngine != null)
+        // 同步释放旧引擎；正在合成的会话仍在用它时，由该会话结束后释放
+        if (oldEngine != null && !oldInUse)
             oldEngine.DisposeAsync().AsTask().GetAwaiter().GetResult();
 
         // 同步重建缓存（新容量生效）
@@ -360,83 +365,94 @@ public sealed class TtsOutputService : IAsyncDisposable
 
         ITtsEngine engine;
         // The engine reference is read under the lock once and used for the whole session, so a
-        // Reconfigure mid-synthesis does not switch engines halfway through this request.
-        lock (_engineLock) { engine = _engine; }
-        if (!engine.IsAvailable)
+        // Reconfigure mid-synthesis does not switch engines halfway through this request; an engine
+        // it replaced meanwhile is released when the session ends.
+        lock (_engineLock) { engine = _engine; _busyEngine = engine; }
+        try
         {
-            // 降级：发送不带音频的 tts_request 给 Unity
-            Logger.Warning($"{Tag} 引擎不可用 {engine.Name}，发送降级请求（无音频）");
-            // When the engine is unavailable, a text-only request goes back so the front end can
-            // still react. Nothing is cached and the result carries no audio.
-            _publisher.SendTtsRequest(session, opts.EmotionStyle);
-            return new TtsSynthesisResult { EngineUsed = engine.Name + "(unavailable)" };
-        }
-
-        TtsSynthesisResult result;
-
-        if (session.Streaming && engine.SupportsStreaming)
-        {
-            // 流式路径：实时推送 + 收集结果
-            var allFrames = new List<byte[]>(32);
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            // The publisher pushes frames to the front end as they arrive and also appends each
-            // one to allFrames, which is then joined into one buffer for the summary packet and
-            // the cache.
-            await _publisher.PublishStreamAsync(session, engine.StreamAsync(session.Text, opts, ct),
-                allFrames, ct);
-            sw.Stop();
-            CurrentSessionStatus = new TtsSessionStatus(session.SessionId, TtsLifecycleState.DispatchedToPlayer);
-
-            int totalLen = allFrames.Sum(f => f.Length);
-            var merged = new byte[totalLen];
-            int off = 0;
-            foreach (var f in allFrames)
+            if (!engine.IsAvailable)
             {
-                Array.Copy(f, 0, merged, off, f.Length);
-                off += f.Length;
-            }
-
-            result = new TtsSynthesisResult
-            {
-                Audio = merged,
-                AudioFormat = "mp3",
-                DurationMs = (int)((long)totalLen * 1000 / 6_000),
-                Phonemes = Array.Empty<TtsPhonemeEvent>(),
-                EngineUsed = engine.Name,
-                LatencyMs = sw.ElapsedMilliseconds
-            };
-
-            // 发送最终汇总包
-            if (result.Audio.Length > 0)
-            {
-                _publisher.SendFinalPacket(session, result, opts.EmotionStyle);
-                _publisher.SendAudioEnd(session);
-            }
-        }
-        else
-        {
-            // 批量路径
-            result = await engine.SynthesizeAsync(session.Text, opts, ct);
-
-            // On a failed batch synthesis the text-only request is sent and the method returns
-            // before the cache write, so failures are never cached.
-            if (!result.IsSuccess)
-            {
-                Logger.Warning($"{Tag} 合成失败，降级到无音频模式  engine={engine.Name}");
+                // 降级：发送不带音频的 tts_request 给 Unity
+                Logger.Warning($"{Tag} 引擎不可用 {engine.Name}，发送降级请求（无音频）");
+                // When the engine is unavailable, a text-only request goes back so the front end can
+                // still react. Nothing is cached and the result carries no audio.
                 _publisher.SendTtsRequest(session, opts.EmotionStyle);
-                return result;
+                return new TtsSynthesisResult { EngineUsed = engine.Name + "(unavailable)" };
             }
 
-            await PublishResultAsync(session, result, opts.EmotionStyle, session.Streaming, ct);
-        }
+            TtsSynthesisResult result;
 
-        // 写入缓存
-        if (cfg.CacheSize > 0 && result.Audio.Length > 0)
+            if (session.Streaming && engine.SupportsStreaming)
+            {
+                // 流式路径：实时推送 + 收集结果
+                var allFrames = new List<byte[]>(32);
+                var sw = System.Diagnostics.Stopwatch.StartNew();
+                // The publisher pushes frames to the front end as they arrive and also appends each
+                // one to allFrames, which is then joined into one buffer for the summary packet and
+                // the cache.
+                await _publisher.PublishStreamAsync(session, engine.StreamAsync(session.Text, opts, ct),
+                    allFrames, ct);
+                sw.Stop();
+                CurrentSessionStatus = new TtsSessionStatus(session.SessionId, TtsLifecycleState.DispatchedToPlayer);
+
+                int totalLen = allFrames.Sum(f => f.Length);
+                var merged = new byte[totalLen];
+                int off = 0;
+                foreach (var f in allFrames)
+                {
+                    Array.Copy(f, 0, merged, off, f.Length);
+                    off += f.Length;
+                }
+
+                result = new TtsSynthesisResult
+                {
+                    Audio = merged,
+                    AudioFormat = "mp3",
+                    DurationMs = (int)((long)totalLen * 1000 / 6_000),
+                    Phonemes = Array.Empty<TtsPhonemeEvent>(),
+                    EngineUsed = engine.Name,
+                    LatencyMs = sw.ElapsedMilliseconds
+                };
+
+                // 发送最终汇总包
+                if (result.Audio.Length > 0)
+                {
+                    _publisher.SendFinalPacket(session, result, opts.EmotionStyle);
+                    _publisher.SendAudioEnd(session);
+                }
+            }
+            else
+            {
+                // 批量路径
+                result = await engine.SynthesizeAsync(session.Text, opts, ct);
+
+                // On a failed batch synthesis the text-only request is sent and the method returns
+                // before the cache write, so failures are never cached.
+                if (!result.IsSuccess)
+                {
+                    Logger.Warning($"{Tag} 合成失败，降级到无音频模式  engine={engine.Name}");
+                    _publisher.SendTtsRequest(session, opts.EmotionStyle);
+                    return result;
+                }
+
+                await PublishResultAsync(session, result, opts.EmotionStyle, session.Streaming, ct);
+            }
+
+            // 写入缓存
+            if (cfg.CacheSize > 0 && result.Audio.Length > 0)
+            {
+                _cache.Put(cacheKey, result);
+            }
+
+            return result;
+        }
+        finally
         {
-            _cache.Put(cacheKey, result);
+            bool retired;
+            lock (_engineLock) { _busyEngine = null; retired = engine != _engine; }
+            if (retired)
+                await engine.DisposeAsync();
         }
-
-        return result;
     }
 
     private async Task PublishResultAsync(TtsSession session, TtsSynthesisResult result,
