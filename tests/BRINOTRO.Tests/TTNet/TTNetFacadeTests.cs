@@ -35,7 +35,8 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
     {
         if (F.Status != TTNetStatus.Ready)
         {
-            await TTNetConfigStore.Instance.UpdateAsync(KeepToLoopback).WaitAsync(TimeSpan.FromSeconds(10));
+            // AQC evaluates each second (its shortest period), so its test waits seconds, not tens of seconds.
+            await TTNetConfigStore.Instance.UpdateAsync(c => { KeepToLoopback(c); c.Pro.Aqc.EvaluationIntervalMs = 1000; }).WaitAsync(TimeSpan.FromSeconds(10));
             await F.StartAsync().WaitAsync(TimeSpan.FromSeconds(10));
         }
         Assert.Equal(TTNetStatus.Ready, F.Status);
@@ -279,6 +280,28 @@ public sealed class TTNetFacadeTests : IAsyncLifetime
         Assert.Contains("connected=True", report.Items.Single(i => i.TestId == "S2-03").Detail);
         Assert.True(report.Items.Single(i => i.TestId == "S3-02").Passed);
         Assert.True(report.Items.Single(i => i.TestId == "S2-06").Passed); // the loopback candidate wins the race
+    }
+
+    [Fact]
+    public async Task Aqc_ThrottlesTheRelayWhileQualityIsPoor_AndPutsTheUserLimitsBackWhenItRecovers()
+    {
+        var aqc = TTNetAqcService.Instance;
+        // The peer status service publishes the session's own level too, so the test tells its level again while it waits.
+        bool At(PeerStatusLevel level, bool throttled)
+        {
+            TTNetEventBus.Instance.Publish(new TTNetPeerStatusChangedEvent(1, level, level.ToString()));
+            return aqc.IsRelayThrottled == throttled;
+        }
+        async Task<(int, int)> Limits() { var r = (await TTNetConfigStore.Instance.GetAsync()).Pro.Relay; return (r.RelayBandwidthLimitMbps, r.MaxConcurrentSessions); }
+
+        Assert.True(await Loopback.WaitUntilAsync(() => At(PeerStatusLevel.Excellent, false)));
+        await TTNetConfigStore.Instance.UpdateAsync(c => (c.Pro.Relay.RelayBandwidthLimitMbps, c.Pro.Relay.MaxConcurrentSessions,
+            c.Pro.Relay.AqcBandwidthLimitMbps, c.Pro.Relay.AqcMaxSessionsOverride) = (50, 8, 5, 2));
+        Assert.True(await Loopback.WaitUntilAsync(() => At(PeerStatusLevel.Poor, true)));
+        Assert.Equal((5, 2), await Limits());
+        Assert.True(await Loopback.WaitUntilAsync(() => At(PeerStatusLevel.Excellent, false)));
+        Assert.Equal((50, 8), await Limits());
+        await TTNetConfigStore.Instance.UpdateAsync(c => (c.Pro.Relay.AqcBandwidthLimitMbps, c.Pro.Relay.AqcMaxSessionsOverride) = (0, 0));
     }
 
     [Fact]

@@ -35,6 +35,9 @@ public sealed class TTNetAqcService : IAsyncDisposable
     private volatile int _degradedCycles;
     private volatile int _isRelayThrottled;
     public bool IsRelayThrottled => Volatile.Read(ref _isRelayThrottled) == 1;
+    // 裁剪前的中继限额，恢复时写回
+    private int _savedRelayBandwidthLimitMbps;
+    private int _savedMaxConcurrentSessions;
 
     private IDisposable? _statusSub;
 
@@ -178,7 +181,13 @@ public sealed class TTNetAqcService : IAsyncDisposable
 
                 if (relayThrottle)
                 {
-                    // Apply relay throttle
+                    // Apply relay throttle; the limits in force before the first throttle are kept
+                    // so that recovery can write them back.
+                    if (!IsRelayThrottled)
+                    {
+                        _savedRelayBandwidthLimitMbps = cfg.Pro.Relay.RelayBandwidthLimitMbps;
+                        _savedMaxConcurrentSessions   = cfg.Pro.Relay.MaxConcurrentSessions;
+                    }
                     int overrideLimit = cfg.Pro.Relay.AqcBandwidthLimitMbps;
                     // An override of zero or below leaves the existing relay bandwidth limit in
                     // place.
@@ -193,9 +202,12 @@ public sealed class TTNetAqcService : IAsyncDisposable
                 }
                 else
                 {
-                    // Clearing the flag does not restore the earlier relay limits; those stay as
-                    // last written into the stored config.
-                    Interlocked.Exchange(ref _isRelayThrottled, 0);
+                    // Leaving the throttle restores the relay limits saved when it was applied.
+                    if (Interlocked.Exchange(ref _isRelayThrottled, 0) == 1)
+                    {
+                        cfg.Pro.Relay.RelayBandwidthLimitMbps = _savedRelayBandwidthLimitMbps;
+                        cfg.Pro.Relay.MaxConcurrentSessions   = _savedMaxConcurrentSessions;
+                    }
                 }
             }, ct).ConfigureAwait(false);
         }
